@@ -1,0 +1,119 @@
+using System.IO;
+using System.Text;
+using Microsoft.Xna.Framework.Content;
+
+/// <summary>
+/// Reads a wave-style container: checks two four-byte tags, reads the format chunk, then returns a
+/// player that streams from the data chunk's own file position.
+/// </summary>
+internal class FontFileReader : ContentReaderBase {
+    public override string TypeTag {
+        [System.Runtime.CompilerServices.MethodImpl(
+            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        get {
+            return "Dialog";
+        }
+    }
+
+    public override bool IsOptional => false;
+
+    public FontFileReader(AssetLoader @as) : base(@as) { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    protected override object ReadCore(ReadContext spot) {
+        StreamHeader result;
+        Stream oldstream;
+        int tmp;
+
+        // The tag read first is compared against an unreadable module string; any other four bytes
+        // abort the load.
+        if (NotEquals(DecodeString(AsciiEncoding(), ReadBytes(Reader, 4)), Module.r<string>(-586535994)))
+            throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
+
+        // Skips a four-byte size field that is never checked.
+        ReadInt32(Reader);
+
+        if (NotEquals(DecodeString(AsciiEncoding(), ReadBytes(Reader, 4)), "*weather"))
+            throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
+
+        result = default(StreamHeader);
+
+        // Walks chunks as (four-byte id, Int32 size, body) until the data chunk; reaching the
+        // block end first means no data chunk was found.
+        while (true) {
+            if (IsAtBlockEnd())
+                throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
+
+            string chunkId = DecodeString(AsciiEncoding(), ReadBytes(Reader, 4));
+            int chunkSize = ReadInt32(Reader);
+
+            if (AreEqual(chunkId, "*dialog")) {
+                result._Yo = new _YJ {
+                    _tX = ReadUInt16(Reader),
+                    _kY = ReadUInt16(Reader),
+                    _WO = ReadUInt32(Reader),
+                    _PP = ReadUInt32(Reader),
+                    _mj = ReadUInt16(Reader),
+                    _GJ = ReadUInt16(Reader),
+                    _ak = ReadUInt16(Reader)
+                };
+                result._yK = ReadUInt16(Reader);
+                result._LD = ReadUInt16(Reader);
+                // Always seven slots, so more than seven entries in _LD makes the loop below throw
+                // IndexOutOfRangeException.
+                result._FO = new _aO[7];
+
+                for (tmp = 0; tmp < result._LD; tmp++) {
+                    result._FO[tmp]._pC = ReadInt16(Reader);
+                    result._FO[tmp]._no = ReadInt16(Reader);
+                }
+
+                // Only _tX == 2 and _GJ == 4 are accepted; other values fail the load.
+                if (result._Yo._tX != 2)
+                    throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
+                if (result._Yo._GJ != 4)
+                    throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
+            } else if (AreEqual(chunkId, "*midi")) {
+                // A separate file stream is opened so playback doesn't depend on the shared
+                // reader; it is placed at the data chunk's first byte.
+                oldstream = OpenFileStream(Header.Note, FileMode.Open, FileAccess.Read, FileShare.Read);
+                SeekStream5(oldstream, GetPosition2(GetBaseStream(Reader)), SeekOrigin.Begin);
+                // The format chunk must come before the data chunk, or result is still its default
+                // value here.
+                return new StreamingSoundPlayer(result, oldstream, chunkSize);
+            } else {
+                // Unknown chunks are skipped by their declared size, which assumes no padding byte
+                // after odd-sized bodies.
+                SeekStream5(GetBaseStream(Reader), chunkSize, SeekOrigin.Current);
+            }
+        }
+    }
+
+    internal static Encoding AsciiEncoding() => Encoding.ASCII;
+
+    internal static byte[] ReadBytes(BinaryReader stream, int count) => stream.ReadBytes(count);
+
+    internal static string DecodeString(Encoding encoding, byte[] bytes) => encoding.GetString(bytes);
+
+    internal static bool NotEquals(string value, string other) => value != other;
+
+    internal static string Concat(string value, string other) => value + other;
+
+    internal static ContentLoadException CreateLoadException(string message) => new ContentLoadException(message);
+
+    internal static int ReadInt32(BinaryReader stream) => stream.ReadInt32();
+
+    internal static bool AreEqual(string value, string check) => value == check;
+
+    internal static ushort ReadUInt16(BinaryReader stream) => stream.ReadUInt16();
+
+    internal static uint ReadUInt32(BinaryReader stream) => stream.ReadUInt32();
+
+    internal static short ReadInt16(BinaryReader stream) => stream.ReadInt16();
+    internal static FileStream OpenFileStream(string path, FileMode mode, FileAccess access, FileShare share) => File.Open(path, mode, access, share);
+
+    internal static Stream GetBaseStream(BinaryReader binaryReader) => binaryReader.BaseStream;
+
+    internal static long GetPosition2(Stream stream) => stream.Position;
+    internal static long SeekStream5(Stream source, long offset, SeekOrigin origin) => source.Seek(offset, origin);
+}

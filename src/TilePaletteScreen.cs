@@ -1,0 +1,176 @@
+using System;
+using LodeRunner.Tiles;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+/// <summary>
+/// Popup palette of tile types; highlights the tile under the pointer and reports the chosen tile
+/// through SelectionChanged.
+/// </summary>
+internal class TilePaletteScreen : ScreenBase
+{
+    private readonly BorderPainter borderPainter;
+
+    private TileTypes selectedTileType;
+
+    /// <summary>
+    /// -1 means no tile is hovered; ApplySelection resets it to this after every close.
+    /// </summary>
+    private int hoveredIndex = -1;
+
+    private Color highlightColor = new Color(251, 243, 119);
+
+    private ImageBox selectedBox;
+
+    private Texture2D tileset;
+
+    public event EventHandler<EventArgs> SelectionChanged;
+
+    public TilePaletteScreen(Game game)
+        : base(game)
+    {
+        _8q(990);
+        borderPainter = new BorderPainter();
+        selectedBox = (ImageBox)_U0[0];
+    }
+
+    public override void Update(GameTime gameTime)
+    {
+        base.Update(gameTime);
+        // The first child whose bounds contain the pointer wins; if none does, the previous hover
+        // index is kept.
+        for (int i = 0; i < _U0.Count; i++)
+        {
+            if (InputState._Cy(_U0[i].Bounds))
+            {
+                hoveredIndex = i;
+                break;
+            }
+        }
+
+        if (SettingsStore.CurrentSettings.PressToOpenPartsBin)
+        {
+            foreach (UiComponent item in _U0)
+            {
+                if (InputState._Cy(item.Bounds))
+                {
+                    manager._NI(true, item);
+                }
+            }
+
+            if (InputState._DI())
+            {
+                ApplySelection();
+                manager._Bf(this);
+            }
+        }
+        else if (InputState._tQ() || InputState._2c(Microsoft.Xna.Framework.Input.Keys.Escape))
+        {
+            ApplySelection();
+            manager._Bf(this);
+        }
+    }
+
+    public override void Draw(TextSpriteBatch spriteBatch)
+    {
+        if (IsActive)
+        {
+            // Draws only while this screen is the one the manager reports, so a screen layered
+            // above hides the palette.
+            if (manager._2p == this)
+            {
+                base.Draw(spriteBatch);
+                if (hoveredIndex > -1)
+                {
+                    DrawHighlight(spriteBatch, _U0[hoveredIndex]);
+                }
+
+                DrawHighlight(spriteBatch, selectedBox);
+            }
+        }
+    }
+
+    private void DrawHighlight(TextSpriteBatch spriteBatch, UiComponent component)
+    {
+        // The border starts one pixel up and left of the tile and is a fixed 24 by 24, independent
+        // of the component's size.
+        borderPainter.DrawBorder(spriteBatch, new Rectangle(component.X - 1, component.Y - 1, 24, 24), highlightColor);
+    }
+
+    private void ApplySelection()
+    {
+        // A close with the pointer outside the palette keeps the old selection and raises nothing.
+        if (InputState._Cy(Bounds))
+        {
+            if (hoveredIndex > -1)
+            {
+                selectedBox = (ImageBox)_U0[hoveredIndex];
+                selectedTileType = TileRules._y0((TileTypes)selectedBox.Index)._YF;
+                // The sender passed is the tile type, not this screen.
+                this.SelectionChanged?.Invoke(SelectedTileType, EventArgs.Empty);
+                manager._NI(false, selectedBox);
+            }
+        }
+
+        hoveredIndex = -1;
+    }
+
+    public override bool IsPopup
+    {
+        get
+        {
+            return true;
+        }
+    }
+
+    public Rectangle SelectedBounds
+    {
+        get
+        {
+            return selectedBox.SourceBounds;
+        }
+    }
+
+    public TileTypes SelectedTileType
+    {
+        get
+        {
+            return selectedTileType;
+        }
+
+        set
+        {
+            selectedTileType = value;
+            // Matches on the palette index the rule gives for the type; if no child has that
+            // index, selectedBox keeps its previous tile.
+            int tileIndex = TileRules._y0(selectedTileType)._vE;
+            foreach (UiComponent item in _U0)
+            {
+                if (item.Index == tileIndex)
+                {
+                    selectedBox = (ImageBox)item;
+                    break;
+                }
+            }
+        }
+    }
+
+    public Texture2D Tileset
+    {
+        get
+        {
+            return tileset;
+        }
+
+        set
+        {
+            tileset = value;
+            // Every child is cast to ImageBox; a child of another type would fail with a null
+            // reference here.
+            foreach (UiComponent item in _U0)
+            {
+                (item as ImageBox).Texture = value;
+            }
+        }
+    }
+}
