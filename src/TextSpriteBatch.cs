@@ -3,7 +3,6 @@ using System.Text;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Storage;
 
 /// <summary>
 /// Adds string overloads that take a BitmapFont in place of SpriteFont.

@@ -1,0 +1,15 @@
+// Stand-in for the obfuscator's string table. The program's own strings are hidden behind
+// numeric ids; this file does not decode them. Every accessor returns the id itself as text,
+// which is non-null and safe inside file paths.
+internal static class Module
+{
+    private static T Text<T>(int id) => (T)(object)id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    internal static T n<T>(int id) => Text<T>(id);
+    internal static T o<T>(int id) => Text<T>(id);
+    internal static T p<T>(int id) => Text<T>(id);
+    internal static T q<T>(int id) => Text<T>(id);
+    internal static T r<T>(int id) => Text<T>(id);
+    internal static T s<T>(int id) => Text<T>(id);
+    internal static T t<T>(int id) => Text<T>(id);
+}

@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Points the program's data directory at a fresh folder before anything reads it. SDL works
+/// the folder out from XDG_DATA_HOME, which it reads from the native environment.
+/// </summary>
+internal static class TestEnvironment
+{
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    public static readonly string DataHome = Init();
+
+    private static string Init()
+    {
+        string home = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        setenv("XDG_DATA_HOME", home, 1);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        return home;
+    }
+
+    /// <summary>Loads the settings once per test run, as the program does at start.</summary>
+    public static void LoadSettings()
+    {
+        _ = DataHome;
+        if (SettingsStore.CurrentSettings == null) SettingsStore.Load();
+    }
+}
