@@ -61,8 +61,8 @@ internal class AnimationPlayer : IDisposable, IEnumerable<Frame>
       return;
     if (disposing)
     {
-      this._assetLoader._wE((object) this.Renderer);
-      this._assetLoader._wE((object) this.SpriteSheet);
+      this._assetLoader.Unload((object) this.Renderer);
+      this._assetLoader.Unload((object) this.SpriteSheet);
       // Runs before Frames is cleared because enumeration reads it; only audio frames active at
       // CurrentTime are paused.
       foreach (Frame frame in this)
@@ -150,7 +150,7 @@ internal class AnimationPlayer : IDisposable, IEnumerable<Frame>
       if (frame.Type >= Frame.FrameTypes.Unknown2 && frame.Type <= Frame.FrameTypes.Repeat)
       {
         this.Renderer.StartFrame = frame.ImageIndex;
-        this.Renderer._Cd(spriteBatch, new Vector2(position.X + frame.OffsetX, position.Y + frame.OffsetY), bounds);
+        this.Renderer.Draw(spriteBatch, new Vector2(position.X + frame.OffsetX, position.Y + frame.OffsetY), bounds);
         Action<Frame> frameDrawn = this.FrameDrawn;
         if (frameDrawn != null)
           frameDrawn(frame);

@@ -80,9 +80,9 @@ class AudioManager : GameComponent
     {
         _assetLoader = (AssetLoader)Game.Services.GetService(typeof(AssetLoader));
         _musicEntries = _assetLoader._BD<StreamingSoundPlayer>();
-        // Music is considered present only when the first entry has a non-empty Note and the
-        // loader accepts it.
-        if (!string.IsNullOrEmpty(_musicEntries.ElementAt(0).Note))
+        // Music is considered present only when there is a first entry, it has a non-empty Note
+        // and the loader accepts it.
+        if (!string.IsNullOrEmpty(_musicEntries.FirstOrDefault().Note))
             HasMusic = _assetLoader._DE(_musicEntries.ElementAt(0));
         _soundInstances = new Dictionary<int, SoundEffectInstance>();
         _playOnceSounds = new Dictionary<int, bool>();
@@ -109,7 +109,7 @@ class AudioManager : GameComponent
             {
                 // A play-once sound is handed to the loader, dropped from all three maps, and its
                 // callback is discarded without being invoked.
-                _assetLoader._wE(_soundInstances[soundId]);
+                _assetLoader.Unload(_soundInstances[soundId]);
                 _soundInstances.Remove(soundId);
                 _playOnceSounds.Remove(soundId);
                 _completionCallbacks.Remove(soundId);
@@ -220,7 +220,7 @@ class AudioManager : GameComponent
         if (!IsTracked(soundId)) {
             try
             {
-                var effect = _assetLoader._G<SoundEffect>(soundId, null);
+                var effect = _assetLoader.Load<SoundEffect>(soundId, null);
                 _soundInstances.Add(soundId, effect.CreateInstance());
             }
             catch (System.Exception) {
@@ -428,7 +428,7 @@ class AudioManager : GameComponent
             _musicPlayer.Dispose();
         }
 
-        _musicPlayer = _assetLoader._G<StreamingSoundPlayer>(musicIndex, null);
+        _musicPlayer = _assetLoader.Load<StreamingSoundPlayer>(musicIndex, null);
         // The handler restarts the track when looping, or clears CurrentTrack when it ends.
         _musicPlayer.PlaybackCompleted += OnMusicCompleted;
         _musicPlayer.Volume = SettingsStore.CurrentSettings.MusicVolume;

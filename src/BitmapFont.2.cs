@@ -257,12 +257,12 @@ internal class BitmapFont
 
 	private float GetKerning(char first, char second)
 	{
-		int num = GetCharacterIndex(first);
-		int num2 = GetCharacterIndex(second);
+		int num = first;
+		int num2 = second;
 		foreach (Vector3 current in _kerning)
 		{
-			// Kerning entries store glyph indices in X and Y as floats; the first match wins, and
-			// the search is linear per character pair.
+			// Kerning entries store character codes in X and Y as floats; the first match wins,
+			// and the search is linear per character pair.
 			if ((int)current.X == num && (int)current.Y == num2)
 			{
 				return current.Z;

@@ -28,6 +28,13 @@ internal class BitmapFontReader : ContentReaderBase
 
 	private readonly byte[] _signature;
 
+	public BitmapFontReader(AssetLoader loader)
+		: base(loader)
+	{
+		// The binary font layout read below starts with the three letters "BMF".
+		_signature = Encoding.ASCII.GetBytes("BMF");
+	}
+
 	public override string TypeTag
 	{
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -3,8 +3,8 @@ using System.Text;
 using Microsoft.Xna.Framework.Content;
 
 /// <summary>
-/// Reads a wave-style container: checks two four-byte tags, reads the format chunk, then returns a
-/// player that streams from the data chunk's own file position.
+/// Reads a wave-style container: checks the file signature and the four-byte form tag, reads the
+/// format chunk, then returns a player that streams from the data chunk's own file position.
 /// </summary>
 internal class FontFileReader : ContentReaderBase {
     public override string TypeTag {
@@ -25,15 +25,15 @@ internal class FontFileReader : ContentReaderBase {
         Stream oldstream;
         int tmp;
 
-        // The tag read first is compared against an unreadable module string; any other four bytes
-        // abort the load.
-        if (NotEquals(DecodeString(AsciiEncoding(), ReadBytes(Reader, 4)), Module.r<string>(-586535994)))
+        // The signature read first is compared against an unreadable module string, read at that
+        // string's length; any other bytes abort the load.
+        if (NotEquals(DecodeString(AsciiEncoding(), ReadBytes(Reader, Module.r<string>(-586535994).Length)), Module.r<string>(-586535994)))
             throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
 
         // Skips a four-byte size field that is never checked.
         ReadInt32(Reader);
 
-        if (NotEquals(DecodeString(AsciiEncoding(), ReadBytes(Reader, 4)), "*weather"))
+        if (NotEquals(DecodeString(AsciiEncoding(), ReadBytes(Reader, 4)), "WAVE"))
             throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
 
         result = default(StreamHeader);
@@ -47,7 +47,7 @@ internal class FontFileReader : ContentReaderBase {
             string chunkId = DecodeString(AsciiEncoding(), ReadBytes(Reader, 4));
             int chunkSize = ReadInt32(Reader);
 
-            if (AreEqual(chunkId, "*dialog")) {
+            if (AreEqual(chunkId, "fmt ")) {
                 result._Yo = new _YJ {
                     _tX = ReadUInt16(Reader),
                     _kY = ReadUInt16(Reader),
@@ -73,7 +73,7 @@ internal class FontFileReader : ContentReaderBase {
                     throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
                 if (result._Yo._GJ != 4)
                     throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
-            } else if (AreEqual(chunkId, "*midi")) {
+            } else if (AreEqual(chunkId, "data")) {
                 // A separate file stream is opened so playback doesn't depend on the shared
                 // reader; it is placed at the data chunk's first byte.
                 oldstream = OpenFileStream(Header.Note, FileMode.Open, FileAccess.Read, FileShare.Read);

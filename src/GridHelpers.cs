@@ -140,6 +140,7 @@ static class GridHelpers
     }
     #endregion
 
+#if PART_GAMEPLAY
     // Renvoie les cases voisines (gauche, droite, haut, bas) qui sont dans la grille
     public static IEnumerable<Point> FloodFill(int column, int row)
     {
@@ -154,6 +155,7 @@ static class GridHelpers
         if (!Level.IsOutOfBounds2(column, row + 1))
             yield return new Point(column, row + 1);
     }
+#endif
 
     #region Colors
     public static readonly Color HighlightColor = new Color(255, 191, 0); // Amber
@@ -290,7 +292,7 @@ static class GridHelpers
         // The key bytes come from a resource file read in a loop. XOR is its own inverse, so
         // calling this again with the returned offset on the same file restores the original
         // bytes.
-        using (var stream = File.OpenRead(AssetLoader._B(2)))
+        using (var stream = File.OpenRead(AssetLoader.GetPath(2)))
         {
             // An offset of -1 picks a random start in [0, Length - 2], because the upper bound of
             // Random.Next is exclusive.

@@ -13,6 +13,14 @@ internal class RecordArrayReader : ContentReaderBase
 
 	private readonly int _growStep;
 
+	public RecordArrayReader(AssetLoader loader)
+		: base(loader)
+	{
+		// An entry that starts with four zero bytes is an image with no frames.
+		_signature = new byte[4];
+		_growStep = 1;
+	}
+
 	public override string TypeTag
 	{
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 
 /// <summary>
-/// Reads 8-bit unsigned sound data and returns it as a 16-bit stereo sound effect.
+/// Reads 8-bit unsigned sound data and returns it as a 16-bit mono sound effect.
 /// </summary>
 internal class SoundEffectReader : ContentReaderBase
 {
@@ -45,7 +45,7 @@ internal class SoundEffectReader : ContentReaderBase
 		// One byte more than the stored length is read.
 		length++;
 		byte[] data = ReadBytes(Reader, (int)length);
-		SoundEffect soundEffect = CreateSoundEffect(ConvertTo16Bit(data), sampleRate, AudioChannels.Stereo);
+		SoundEffect soundEffect = CreateSoundEffect(ConvertTo16Bit(data), sampleRate, AudioChannels.Mono);
 		SetName(soundEffect, Header.Text);
 		return soundEffect;
 	}

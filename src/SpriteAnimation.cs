@@ -77,7 +77,7 @@ internal class SpriteAnimation : IDisposable
 			StartIndex = this.StartIndex,
 			EndFrame = this.EndFrame,
 			Repeats = this.Repeats,
-			Name = string.Copy(this.Name),
+			Name = this.Name,
 			Origin = this.Origin,
 			IsInitialized = this.IsInitialized
 		};

@@ -60,6 +60,29 @@ internal class StreamingSoundPlayer : IDisposable
 	private bool _isDisposed;
 
 	/// <summary>
+	///  Creates a player for the encoded data that starts at the stream's current position
+	/// </summary>
+	/// <param name="header">The format chunk of the stream</param>
+	/// <param name="stream">The stream, placed at the first byte of the data</param>
+	/// <param name="length">The length of the data in bytes</param>
+	public StreamingSoundPlayer(StreamHeader header, Stream stream, int length)
+	{
+		_header = header;
+		_reader = new BinaryReader(stream);
+		_startOffset = stream.Position;
+		_length = length;
+		_firstCoefficients = new int[header._FO.Length];
+		_secondCoefficients = new int[header._FO.Length];
+		for (int i = 0; i < header._FO.Length; i++)
+		{
+			_firstCoefficients[i] = header._FO[i]._pC;
+			_secondCoefficients[i] = header._FO[i]._no;
+		}
+		_scaleMultipliers = new int[] { 230, 230, 230, 230, 307, 409, 512, 614, 768, 614, 512, 409, 307, 230, 230, 230 };
+		_instance = new DynamicSoundEffectInstance((int)header._Yo._WO, header._Yo._kY == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
+	}
+
+	/// <summary>
 	///  Releases unmanaged resources before the player is reclaimed by garbage collection.
 	/// </summary>
 	~StreamingSoundPlayer()
@@ -204,9 +227,9 @@ internal class StreamingSoundPlayer : IDisposable
 		{
 			throw new ObjectDisposedException("<unreadable>");
 		}
-		// The output is sized as the header's sample count per block times its second field; bytes
-		// not written stay zero, and the whole backing array is returned.
-		byte[] data = new byte[_header._yK * _header._Yo._GJ];
+		// The output holds the header's sample count per block for each channel, two bytes a
+		// sample; bytes not written stay zero, and the whole backing array is returned.
+		byte[] data = new byte[_header._yK * _header._Yo._kY * 2];
 		int bytesRead;
 		using (BinaryWriter writer = new BinaryWriter(new MemoryStream(data, 0, data.Length, true, true)))
 		{
@@ -256,13 +279,13 @@ internal class StreamingSoundPlayer : IDisposable
 			}
 			// Decoding stops once the block's encoded byte count reaches the header's block size;
 			// each byte yields two samples, high nibble first, so the high nibble always goes to
-			// channel 0 and the low nibble to channel 1.
+			// channel 0 and the low nibble to the last channel (channel 1 in stereo).
 			while (bytesRead < _header._Yo._mj)
 			{
 				byte value = _reader.ReadByte();
 				bytesRead++;
 				writer.Write(DecodeSample((byte)(value >> 4), 0, ref coefficientIndices, ref scales, ref history1, ref history2));
-				writer.Write(DecodeSample((byte)(value & 0xF), 1, ref coefficientIndices, ref scales, ref history1, ref history2));
+				writer.Write(DecodeSample((byte)(value & 0xF), channels - 1, ref coefficientIndices, ref scales, ref history1, ref history2));
 			}
 			// GetBuffer hands back the full array rather than only the bytes written, with no
 			// copy.

@@ -25,8 +25,8 @@ internal class TextureRegionReader : ContentReaderBase {
         Element[] elements;
         TextEntry regionEntry;
 
-        // The rectangle entry must exist; the sequence definition lookup below ignores its result
-        // and reads whatever entry comes back.
+        // The rectangle entry must exist; without a sequence definition the sprite gets the default
+        // one.
         if (!Services._lX<Rectangle[]>(Header.Flag, out regionEntry)) {
             throw CreateLoadError(FormatMessage(
                 "Failed to load {0} resource with ID of '{1}'.",
@@ -40,8 +40,8 @@ internal class TextureRegionReader : ContentReaderBase {
 
         Texture2D texture = Services._aQ<Texture2D>(GetStream4(Reader), Header, spot);
         Rectangle[] regions = Services._aQ<Rectangle[]>(GetStream4(Reader), regionEntry);
-        Services._lX<SequenceDefinition>(Header.Flag, out TextEntry definitionEntry);
-        SequenceDefinition definition = Services._aQ<SequenceDefinition>(GetStream4(Reader), definitionEntry);
+        SequenceDefinition definition = Services._lX<SequenceDefinition>(Header.Flag, out TextEntry definitionEntry)
+            ? Services._aQ<SequenceDefinition>(GetStream4(Reader), definitionEntry) : default(SequenceDefinition);
 
         return new SpriteAnimation(texture, elements, regions, definition) {
             Name = definition.Label
