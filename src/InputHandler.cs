@@ -1,3 +1,5 @@
+using LodeRunner;
+
 internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 	private Microsoft.Xna.Framework.Input.KeyboardState currentKeyboard;
 	private Microsoft.Xna.Framework.Input.KeyboardState previousKeyboard;
