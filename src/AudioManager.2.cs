@@ -330,13 +330,15 @@ class AudioManager : GameComponent
         // Early exit to avoid unnecessary set of every sound
         if (this._sfxVolume == value) return;
 
+        float previousVolume = _sfxVolume;
         _sfxVolume = MathHelper.Clamp(value, 0.0f, 1.0f);
         foreach (var instance in _soundInstances.Values)
         {
             // Stopped instances are left alone; their volume is set again when PlaySound runs.
+            // Playing ones trade the old sfx volume for the new one, keeping their own part.
             if (instance.State != SoundState.Stopped)
             {
-                instance.Volume = instance.Volume * _sfxVolume;
+                instance.Volume = previousVolume > 0 ? MathHelper.Clamp(instance.Volume / previousVolume * _sfxVolume, 0.0f, 1.0f) : _sfxVolume;
             }
         }
     }

@@ -234,10 +234,10 @@ internal class Dialog : ScreenBase {
         // raises StateChanged.
         if (session.CurrentLevel != ConnectionState.ONLINE) {
             IsVisible = false;
-            input.StopSounds();
+            input.StopAllSounds();
             input.PlaySound(5027);
             playButton.IsFocused = true;
-            input.PlaySoundThen(5027, CompleteStart);
+            input.AddCompletionCallback(5027, CompleteStart);
             return;
         }
         // Online start raises StateChanged at once, without the delayed sound.

@@ -134,15 +134,15 @@ internal class EditorContext : ScreenBase
         nameEntry = new NameEntryScreen(_d4);
         nameEntry._gn += new EventHandler<EventArgs>(OnNameEntryClosed);
 
-        array = ContentLoader2._G<Element[]>(_mV, null);
+        array = ContentLoader2.Load<Element[]>(_mV, null);
         // Icon order must match FileEntry.kind: 0 parent folder, 1 folder, 2 new folder.
         iconSources = new Rectangle[]
         {
-            array[0x16]._vF,
-            array[0x17]._vF,
-            array[0x18]._vF
+            array[0x16].Bounds,
+            array[0x17].Bounds,
+            array[0x18].Bounds
         };
-        pixelTexture = ContentLoader2._G<Texture2D>(0x82, null);
+        pixelTexture = ContentLoader2.Load<Texture2D>(0x82, null);
         // Taken once at load, so the underline width stays fixed even if the list is resized
         // later.
         maxUnderlineWidth = fileList.GetContentWidth();
@@ -209,9 +209,9 @@ internal class EditorContext : ScreenBase
         // otherwise the mode's default title is used.
         if (string.IsNullOrEmpty(titleLabel._ji))
         {
-            titleLabel._ji = Strings._bC(7502);
+            titleLabel._ji = Strings.Get(7502);
             if (openMode)
-                titleLabel._ji = Strings._bC(7501);
+                titleLabel._ji = Strings.Get(7501);
         }
     }
 
@@ -345,7 +345,7 @@ internal class EditorContext : ScreenBase
                 ClearEntries();
                 return;
             }
-            ScreenManager._JP.Open(Strings._bC(75010), PromptScreen.PromptChoice.Yes);
+            ScreenManager._JP.Open(Strings.Get(75010), PromptScreen.PromptChoice.Yes);
             ScreenManager._JP.SetThresholds(7505, 0, 0);
             return;
         }
@@ -361,11 +361,11 @@ internal class EditorContext : ScreenBase
         // Read-only files are refused with a message instead of an overwrite prompt.
         if (info.IsReadOnly)
         {
-            ScreenManager._JP.Open(Strings._bC(75011), PromptScreen.PromptChoice.Yes);
+            ScreenManager._JP.Open(Strings.Get(75011), PromptScreen.PromptChoice.Yes);
             ScreenManager._JP.SetThresholds(7505, 0, 0);
             return;
         }
-        ScreenManager._JP.Open(Strings._bC(7508), PromptScreen.PromptChoice.YesCancel);
+        ScreenManager._JP.Open(Strings.Get(7508), PromptScreen.PromptChoice.YesCancel);
         ScreenManager._JP.SetThresholds(7509, 0, 7506);
         // The overwrite happens only through the prompt's yes callback.
         ScreenManager._JP.SetCallbacks(() => Finish(path), null, null);
@@ -443,7 +443,7 @@ internal class EditorContext : ScreenBase
         index = 0;
         if (rootFolder != CurrentFolder)
         {
-            fileList.AddItem(Module.n<string>(1067335924) + Strings._bC(7503) + Module.p<string>(1560376590));
+            fileList.AddItem(Module.n<string>(1067335924) + Strings.Get(7503) + Module.p<string>(1560376590));
             filePaths.Add(string.Empty);
             // Opening this row moves to the parent of the current folder.
             entries.Add(new FileEntry { sourcePath = new DirectoryInfo(CurrentFolder).Parent.FullName, index = index, enabled = true, displayName = string.Empty, kind = 0 });
@@ -451,7 +451,7 @@ internal class EditorContext : ScreenBase
         }
         if (!openMode)
         {
-            fileList.AddItem(Strings._bC(75029));
+            fileList.AddItem(Strings.Get(75029));
             filePaths.Add(string.Empty);
             entries.Add(new FileEntry { index = index, enabled = true, callback = () => OnNewFolderClicked(null, EventArgs.Empty), kind = 2 });
             index++;
@@ -645,7 +645,7 @@ internal class EditorContext : ScreenBase
 
     void OnDeleteFileClicked(object O, EventArgs Q)
     {
-        ScreenManager._JP.Open(Strings._bC(75018), PromptScreen.PromptChoice.YesCancel);
+        ScreenManager._JP.Open(Strings.Get(75018), PromptScreen.PromptChoice.YesCancel);
         ScreenManager._JP.SetThresholds(75019, 0, 7506);
         ScreenManager._JP.SetCallbacks(() => DeleteSelectedFile(), null, null);
     }
@@ -663,7 +663,7 @@ internal class EditorContext : ScreenBase
 
     void OnDeleteFolderClicked(object O, EventArgs Q)
     {
-        ScreenManager._JP.Open(Strings._bC(75025), PromptScreen.PromptChoice.YesCancel);
+        ScreenManager._JP.Open(Strings.Get(75025), PromptScreen.PromptChoice.YesCancel);
         ScreenManager._JP.SetThresholds(75026, 0, 7506);
         ScreenManager._JP.SetCallbacks(() => DeleteSelectedFolder(), null, null);
     }

@@ -193,7 +193,7 @@ internal class GameplayScreen : ScreenBase
 				Rectangle bounds = button.Bounds;
 				// The cast to bool fails unless the button's Tag was set, and LoadContent only
 				// sets it on buttons with an index of 1100 or less.
-				if (bounds.Contains(this.scrolling.MousePosition) && button.IsChecked && (bool)button.Tag)
+				if (bounds.Contains(this.scrolling.PointerPosition) && button.IsChecked && (bool)button.Tag)
 				{
 					// Clicking the button whose track is already on turns the music off; clicking
 					// any other moves the marker and switches to that button's track.

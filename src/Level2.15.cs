@@ -141,7 +141,7 @@ internal partial class Level2
             return;
         }
         this.Paused = true;
-        this.screenManager.helpOverlay.Open(Strings._bC(20019), PromptScreen.PromptChoice.YesCancel);
+        this.screenManager.helpOverlay.Open(Strings.Get(20019), PromptScreen.PromptChoice.YesCancel);
         this.screenManager.helpOverlay.SetThresholds(2003, 0, 2004);
         this.screenManager.helpOverlay.SetCallbacks(new Action(this.MarkSceneDirty), null, new Action(this.ClearSelectionFlag));
     }
@@ -179,7 +179,7 @@ internal partial class Level2
             this.onConfirm = new Action(this.RefreshHud);
             this.clearAction = new Action(this.MarkCameraDirty);
         }
-        this.screenManager.helpOverlay.Open(Strings._bC(2001), PromptScreen.PromptChoice.YesNoCancel);
+        this.screenManager.helpOverlay.Open(Strings.Get(2001), PromptScreen.PromptChoice.YesNoCancel);
         this.screenManager.helpOverlay.SetThresholds(2002, 2003, 2004);
         this.screenManager.helpOverlay.SetCallbacks(new Action(this.UpdatePopupText), this.onConfirm, null);
     }
@@ -195,7 +195,7 @@ internal partial class Level2
         // player is refused here.
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
-            this._1l(Strings._bC(20039));
+            this._1l(Strings.Get(20039));
             return;
         }
         this.SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
@@ -213,7 +213,7 @@ internal partial class Level2
         {
             return;
         }
-        this.screenManager.helpOverlay.Open(Strings._bC(20010), PromptScreen.PromptChoice.YesCancel);
+        this.screenManager.helpOverlay.Open(Strings.Get(20010), PromptScreen.PromptChoice.YesCancel);
         this.screenManager.helpOverlay.SetThresholds(20012, 0, 20011);
         this.screenManager.helpOverlay.SetCallbacks(new Action(raiser.RaiseRestoreGame), null, new Action(raiser.ForwardEvent));
     }
@@ -240,7 +240,7 @@ internal partial class Level2
         context._Q = name;
         this.popup._eE(Module.p<string>(-1272287610), this.state.CurrentLevel == ConnectionState.ONLINE ? Module.n<string>(1916073931) : Module.p<string>(-450290167));
         this.popup._aL(20030, 20031);
-        this.popup._RM = Strings._bC(20018);
+        this.popup._RM = Strings.Get(20018);
     }
 
     private void OnAcceptClicked(object sender, EventArgs e)
@@ -393,7 +393,7 @@ internal partial class Level2
             this.Paused = true;
         }
         int messageId = forward ? 2005 : 2006;
-        this.screenManager.helpOverlay.Open(Strings._bC(messageId), PromptScreen.PromptChoice.Yes);
+        this.screenManager.helpOverlay.Open(Strings.Get(messageId), PromptScreen.PromptChoice.Yes);
         this.screenManager.helpOverlay.SetCallbacks(new Action(this.ClearHoverFlag), null, null);
         this.screenManager.helpOverlay.SetThresholds(2004, 0, 0);
     }

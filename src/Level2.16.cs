@@ -35,7 +35,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			this.Paused = true;
 		}
 		this.screenManager.helpOverlay.SetCallbacks(new Action(this.ConfirmExit), null, new Action(this.CancelExit));
-		this.screenManager.helpOverlay.Open(Strings._bC(2007), PromptScreen.PromptChoice.YesCancel);
+		this.screenManager.helpOverlay.Open(Strings.Get(2007), PromptScreen.PromptChoice.YesCancel);
 		this.screenManager.helpOverlay.SetThresholds(2008, 0, 2009);
 		this.soundPlayer.PlaySound(5250);
 	}
@@ -80,7 +80,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.session.AddListener(this);
 		// After 2 seconds the scheduled ClearPauseFlag callback runs.
 		this.session.ScheduleCallback(2000, new Action(this.ClearPauseFlag));
-		this.backgroundTexture = this.contentLoader._G<Texture2D>(130, null);
+		this.backgroundTexture = this.contentLoader.Load<Texture2D>(130, null);
 		this.isPending = true;
 		this.holeTileId = (ushort)(this.goldTileId / 2);
 		this.frameHistory = new List<int>();
@@ -217,7 +217,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			if (flag5)
 			{
 				this.WriteResyncReport();
-				this.screenManager.helpOverlay.Open(Strings._bC(20033), PromptScreen.PromptChoice.None);
+				this.screenManager.helpOverlay.Open(Strings.Get(20033), PromptScreen.PromptChoice.None);
 				this.session.ScheduleCallback(this.levelNumber, new Action(this.ResumeAfterResync));
 				this.isFinished = true;
 				// The resync counter restarts whenever the level revision changes, so only
@@ -405,7 +405,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	{
 		this.SaveReport();
 		this.isFinished = true;
-		this.screenManager.helpOverlay.Open(Strings._bC(messageId), PromptScreen.PromptChoice.None);
+		this.screenManager.helpOverlay.Open(Strings.Get(messageId), PromptScreen.PromptChoice.None);
 		this.session.ScheduleCallback(this.levelNumber, new Action(this.MarkPanelDirty));
 	}
 

@@ -470,7 +470,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         internal void ScatterBombDebris()
         {
-            this.Owner.soundPlayer._8G(5104);
+            this.Owner.soundPlayer.PlaySound(5104);
             TileTypes tileType = (TileTypes)this.Source.Tag;
             // Only pre-lit regenerating bombs schedule a regenerator at the bomb's cell, and this
             // happens before the rumble.
@@ -488,7 +488,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 // index.
                 if (entity.UsesGamepad())
                 {
-                    this.Owner.clock._qH(entity.ControllerIndex, strength, strength, 350f);
+                    this.Owner.clock.AddRumble(entity.ControllerIndex, strength, strength, 350f);
                 }
             }
         }

@@ -32,7 +32,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Contents of the cell under the mouse
         //
-        if (GridHelpers.BoardBounds.Contains(clock.MousePosition))
+        if (GridHelpers.BoardBounds.Contains(clock.PointerPosition))
         {
             List<string> lines = new List<string>();
             foreach (Actor actor in Entities)
@@ -90,7 +90,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Right - 1, bounds.Bottom - 2, 1, 2), marker(3));
         }
 
-        if (GridHelpers.BoardBounds.Contains(clock.MousePosition))
+        if (GridHelpers.BoardBounds.Contains(clock.PointerPosition))
         {
             // Cells are 22 pixels square and the grid is 1-based, so cell (1,1) starts at the
             // board's top-left corner. For example, cell (3,2) starts 44 pixels right of and 22
@@ -117,7 +117,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     {
         // playerTile holds the cell under the mouse, not the player's position. Both the debug
         // readout and the selection box read it.
-        playerTile = GridHelpers.ToGridCell(clock.MousePosition);
+        playerTile = GridHelpers.ToGridCell(clock.PointerPosition);
         UpdateRestart(gameTime);
 
         // While this state is visible, only Space/B and Escape/Back are handled. The rest of the
@@ -245,11 +245,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Flare
         //
-        if (state.CurrentLevel == ConnectionState.ONLINE && clock.IsRightTriggerHeld() && GridHelpers.BoardBounds.Contains(clock.MousePosition))
+        if (state.CurrentLevel == ConnectionState.ONLINE && clock.IsRightTriggerHeld() && GridHelpers.BoardBounds.Contains(clock.PointerPosition))
         {
             // The flare is tagged with the local player's tile type. It is sent on every frame the
             // trigger is held, not just once.
-            Point cell = GridHelpers.ToGridCell(clock.MousePosition);
+            Point cell = GridHelpers.ToGridCell(clock.PointerPosition);
             SendNetworkMessage(GameCommand.Flare, new object[] { state.GetCellById(session.ActorNumber).TileType, cell.X, cell.Y });
         }
 

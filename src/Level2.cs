@@ -383,7 +383,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.exitRequested = false;
 		this.clock.IsEnabled = false;
 		// Caches the cursor position while input is disabled for play.
-		this.cameraOffset = this.clock.Position;
+		this.cameraOffset = this.clock.PointerPosition;
 		// Seeding from SelectedIndex gives the same random sequence each time the same session is
 		// started, so replays line up. capacity records how many queued message keys the session
 		// supplied.

@@ -22,7 +22,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		}
 		ColoredTextQueue.EnqueueRed(string.Format(Module.n<string>(267907736), this.currentLane.Count, MaxStackDepth));
 		Rectangle boardBounds = GridHelpers.BoardBounds;
-		if (!boardBounds.Contains(this.inputState.MousePosition))
+		if (!boardBounds.Contains(this.inputState.PointerPosition))
 		{
 			return;
 		}

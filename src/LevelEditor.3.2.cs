@@ -24,7 +24,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		// The mouse is moved only when the cell actually changed, so an idle frame never snaps the
 		// pointer back onto a cell.
 		if (cell != cursorCell)
-			inputState.MousePosition = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(cell));
+			inputState.PointerPosition = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(cell));
 
 		TileTypes tile = TileTypes.None;
 		if (inputState.WasKeyReleased(Keys.D0))

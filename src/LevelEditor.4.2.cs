@@ -64,7 +64,7 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 
 	private Microsoft.Xna.Framework.Rectangle GetTargetBounds()
 	{
-		Microsoft.Xna.Framework.Point mouseCell = GridHelpers.ToGridCell(inputState.MousePosition);
+		Microsoft.Xna.Framework.Point mouseCell = GridHelpers.ToGridCell(inputState.PointerPosition);
 		// Cells are converted back to pixel corners with a 22-pixel tile size and a one-based
 		// grid, so cell (1,1) maps to the top-left corner of the board.
 		Microsoft.Xna.Framework.Vector2 mouseCorner = new Microsoft.Xna.Framework.Vector2((float)((mouseCell.X - 1) * 22 + GridHelpers.BoardBounds.X), (float)((mouseCell.Y - 1) * 22 + GridHelpers.BoardBounds.Y));

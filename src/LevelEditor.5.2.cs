@@ -72,7 +72,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	{
 		editorContext._2j(SettingsStore.UseLoadingFlag || IsDebuggerAttached() ? new string[] { "", "", "", "" } : new string[] { "", "" }, null);
 		editorContext._aL(95035, 95036);
-		editorContext._RM = Strings._bC(95029);
+		editorContext._RM = Strings.Get(95029);
 		pendingAction = CommitContext;
 	}
 
@@ -82,7 +82,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		editorContext._Q = BuildCountSummary();
 		editorContext._eE("Could not delete title progress data.", null);
 		editorContext._aL(95037, 95036);
-		editorContext._RM = Strings._bC(95030);
+		editorContext._RM = Strings.Get(95030);
 	}
 
 	private void LoadLevel2(string path)
@@ -209,7 +209,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		if (changeCount > 0)
 		{
 			dialogHost.helpOverlay.SetCallbacks(handler.RaiseChanged, handler.ResetEditor, handler.ClearAction);
-			dialogHost.helpOverlay.Open(Strings._bC(95016), PromptScreen.PromptChoice.YesNoCancel);
+			dialogHost.helpOverlay.Open(Strings.Get(95016), PromptScreen.PromptChoice.YesNoCancel);
 			dialogHost.helpOverlay.SetThresholds(95017, 95018, 95019);
 			// Queued so that choosing Yes saves first and then resets.
 			pendingAction = ResetState;
@@ -231,7 +231,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			return;
 		}
 		dialogHost.helpOverlay.SetCallbacks(handler.RaiseSaved, handler.UpdateState, handler.ClearSavedAction);
-		dialogHost.helpOverlay.Open(Strings._bC(95016), PromptScreen.PromptChoice.YesNoCancel);
+		dialogHost.helpOverlay.Open(Strings.Get(95016), PromptScreen.PromptChoice.YesNoCancel);
 		dialogHost.helpOverlay.SetThresholds(95017, 95018, 95019);
 		pendingAction = ReportFailure;
 	}
@@ -275,7 +275,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			return;
 		}
 		dialogHost.helpOverlay.SetCallbacks(handler.RaiseReset, handler.Restart, handler.ClearResetAction);
-		dialogHost.helpOverlay.Open(Strings._bC(95016), PromptScreen.PromptChoice.YesNoCancel);
+		dialogHost.helpOverlay.Open(Strings.Get(95016), PromptScreen.PromptChoice.YesNoCancel);
 		dialogHost.helpOverlay.SetThresholds(95017, 95018, 95019);
 		pendingAction = NewLevel;
 	}
@@ -305,7 +305,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	private void OnLaunchClicked(object sender, EventArgs e)
 	{
 		editorContext._2j(new string[] { "" }, null);
-		editorContext._RM = Strings._bC(95028);
+		editorContext._RM = Strings.Get(95028);
 		pendingAction = PresentContext;
 	}
 
@@ -315,7 +315,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		handler.Owner = this;
 		handler.Sender = sender;
 		handler.Args = e;
-		dialogHost.helpOverlay.Open(Strings._bC(95020), PromptScreen.PromptChoice.YesCancel);
+		dialogHost.helpOverlay.Open(Strings.Get(95020), PromptScreen.PromptChoice.YesCancel);
 		dialogHost.helpOverlay.SetThresholds(95021, 0, 95014);
 		dialogHost.helpOverlay.SetCallbacks(handler.RaiseRefresh, null, null);
 	}

@@ -40,7 +40,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		// Mode 0 means no players are placed, so a warning is shown instead of starting the test.
 		if (tileMap.Mode == 0)
 		{
-			dialogHost.helpOverlay.Open(Strings._bC(95015), PromptScreen.PromptChoice.Yes);
+			dialogHost.helpOverlay.Open(Strings.Get(95015), PromptScreen.PromptChoice.Yes);
 			dialogHost.helpOverlay.SetThresholds(95014, 0, 0);
 			return;
 		}
@@ -178,7 +178,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			{
 				MoveSelectionBy(GridHelpers.GridCellToPosition(p));
 			}
-			if (inputState.IsMiddleButtonHeld() && !cameraBounds.Contains(inputState._P0) && !activeState._vF.Contains(inputState._6U))
+			if (inputState.IsMiddleButtonHeld() && !cameraBounds.Contains(inputState.PointerPosition) && !activeState._vF.Contains(inputState.PressPosition))
 			{
 				CommitMove();
 				return;
@@ -190,9 +190,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 					CommitMove();
 					return;
 				}
-				if (!activeState._vF.Contains(inputState._6U))
+				if (!activeState._vF.Contains(inputState.PressPosition))
 				{
-					MoveSelectionBy(new Vector2(inputState._P0.X - (inputState._6U.X - dragOffset.X), inputState._P0.Y - (inputState._6U.Y - dragOffset.Y)));
+					MoveSelectionBy(new Vector2(inputState.PointerPosition.X - (inputState.PressPosition.X - dragOffset.X), inputState.PointerPosition.Y - (inputState.PressPosition.Y - dragOffset.Y)));
 				}
 			}
 			if (inputState.IsIdle())

@@ -143,7 +143,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     {
         // The cursor is snapped to its grid cell first, and the pixel position is taken from that
         // cell, so drawing lines up with tiles rather than following the raw pointer.
-        cursorCell = GridHelpers.ToGridCell(inputState._P0);
+        cursorCell = GridHelpers.ToGridCell(inputState.PointerPosition);
         cursorPixel = GridHelpers.GridCellToPosition(cursorCell.X, cursorCell.Y);
 
         // Editor input is handled only when the dialog host has nothing to refresh; otherwise only

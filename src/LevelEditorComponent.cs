@@ -67,7 +67,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
             // Link highlighting only happens while the mouse is over the board, so cursorCell is
             // not used for a point outside it.
-            if (currentTool == EditorTool.AdjustSettings && bounds.Contains(inputState._P0))
+            if (currentTool == EditorTool.AdjustSettings && bounds.Contains(inputState.PointerPosition))
             {
                 if (TileRules._q(tileMap.GetTileType(cursorCell.X, cursorCell.Y)))
                 {
@@ -131,7 +131,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         // The tool is unavailable when the mouse is off the board or the active state is not
         // playable.
-        if (!bounds.Contains(inputState._P0) || !activeState.IsPlayable)
+        if (!bounds.Contains(inputState.PointerPosition) || !activeState.IsPlayable)
         {
             return false;
         }
@@ -139,7 +139,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         bounds = activeState._vF;
 
         // Inside _vF the tool is blocked only while _uN is set on the active state.
-        if (bounds.Contains(inputState._P0) && activeState._uN)
+        if (bounds.Contains(inputState.PointerPosition) && activeState._uN)
         {
             return false;
         }

@@ -381,10 +381,10 @@ internal class LevelScreen : DrawableGameComponent
 
     private void DrawMask(Frame frame)
     {
-        if (frame.ImageIndex == this.animation.Renderer.FrameCount - 1)
+        if (frame.ImageIndex == this.animation.Renderer.FrameTotal - 1)
         {
             Vector2 position = new Vector2(this.animationPosition.X + frame.OffsetX, this.animationPosition.Y + frame.OffsetY);
-            Rectangle source = this.animation.Renderer.SourceRectangles[this.animation.Renderer.FrameCount - 1];
+            Rectangle source = this.animation.Renderer.Frames[this.animation.Renderer.FrameTotal - 1];
             // Black fills above and below the frame, then to its right and left. The side bars are
             // clamped to the top of the viewport, and the left width never goes below zero.
             this.spriteBatch.Draw(this.blankTexture, new Rectangle(this.viewport.X, this.viewport.Y, this.viewport.Width, (int)position.Y - this.viewport.Y), Color.Black);

@@ -22,8 +22,8 @@ internal class LevelTileMap : UiComponent
         : base(g)
     {
         digits = new int[0];
-        texture = loader._G<Texture2D>(890, (ReadContext)null);
-        elements = loader._G<Element[]>(890, (ReadContext)null);
+        texture = loader.Load<Texture2D>(890, (ReadContext)null);
+        elements = loader.Load<Element[]>(890, (ReadContext)null);
     }
 
     protected internal override void Deserialize(BinaryReader input)
@@ -49,7 +49,7 @@ internal class LevelTileMap : UiComponent
                     b,
                     texture,
                     new Vector2(X + i * (WideStride ? 9 : 8), Y),
-                    elements[digits[i] + (AltFrames ? 11 : 0)]._vF,
+                    elements[digits[i] + (AltFrames ? 11 : 0)].Bounds,
                     Color.White);
             }
         }
@@ -90,7 +90,7 @@ internal class LevelTileMap : UiComponent
 
     public LodeRunner.Size TileSize
     {
-        get { return elements[0]._uh; }
+        get { return elements[0].Size; }
     }
 
     public bool AltFrames

@@ -64,7 +64,7 @@ internal class ListMenu : UiComponent
 		// Fields are read in stream order, so this sequence must match the binary layout exactly.
 		this.ReadLayout(reader);
 		this.RowHeight = reader.ReadInt32();
-		this.Font = this.loader._G<BitmapFont>(reader.ReadInt32(), null);
+		this.Font = this.loader.Load<BitmapFont>(reader.ReadInt32(), null);
 		this.DefaultItemColor = new Microsoft.Xna.Framework.Color((int)reader.ReadByte(), (int)reader.ReadByte(), (int)reader.ReadByte());
 		this.ShowCursor = reader.ReadBoolean();
 		this.CursorSourceRect = this.GetItemBounds(reader.ReadInt32());
@@ -79,7 +79,7 @@ internal class ListMenu : UiComponent
 		baseStream.Seek(offset, SeekOrigin.Current);
 		// This needs Font, so it must come after the font is loaded.
 		this.cursorWidth = (int)this.Font.MeasureText("_").X;
-		this.CursorTexture = this.loader._G<Texture2D>(this.itemCount, null);
+		this.CursorTexture = this.loader.Load<Texture2D>(this.itemCount, null);
 	}
 
 	/// <summary>
@@ -150,7 +150,7 @@ internal class ListMenu : UiComponent
 	{
 		base.Update(gameTime);
 		bool flag = false;
-		bool flag2 = this.scrolling._2c(Keys.Up) || this.scrolling._BF(Buttons.DPadUp);
+		bool flag2 = this.scrolling.WasKeyReleased(Keys.Up) || this.scrolling.WasButtonReleased(Buttons.DPadUp);
 		if (flag2)
 		{
 			flag = true;
@@ -168,7 +168,7 @@ internal class ListMenu : UiComponent
 		}
 		else
 		{
-			bool flag4 = this.scrolling._2c(Keys.Down) || this.scrolling._BF(Buttons.DPadDown);
+			bool flag4 = this.scrolling.WasKeyReleased(Keys.Down) || this.scrolling.WasButtonReleased(Buttons.DPadDown);
 			if (flag4)
 			{
 				flag = true;
@@ -336,7 +336,7 @@ internal class ListMenu : UiComponent
 	{
 		// The row is counted from the top of the content. For example, pointer Y 130, Y 100,
 		// padding 6 and RowHeight 24 give floor(24 / 24) = 1.
-		int num = (int)Math.Floor((double)(this.scrolling._P0.Y - this.Y - this.Padding.Y) / (double)this.RowHeight);
+		int num = (int)Math.Floor((double)(this.scrolling.PointerPosition.Y - this.Y - this.Padding.Y) / (double)this.RowHeight);
 		bool flag = num < 0;
 		int result;
 		if (flag)

@@ -53,7 +53,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	protected override void Initialize()
 	{
 		_8q(993);
-		Element[] elements = loader._G<Element[]>(Index, (ReadContext)null);
+		Element[] elements = loader.Load<Element[]>(Index, (ReadContext)null);
 		propertyKeys = new Dictionary<SettingKey, string>
 		{
 			{ SettingKey.AllowCheats, Module.q<string>(37949854) },
@@ -80,8 +80,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		chatList.RefreshLayout();
 		playerList = _lr<ListMenu>(Module.q<string>(-388901762));
 		chatInput = _lr<TextBox>(Module.o<string>(-26465070));
-		progressSources[0] = elements[29]._vF;
-		progressSources[1] = elements[30]._vF;
+		progressSources[0] = elements[29].Bounds;
+		progressSources[1] = elements[30].Bounds;
 		progressBarWidth = progressBars[0].Width;
 		_lr<ImageWidget>(Module.o<string>(-417560757)).Activated2 += OnSendClicked;
 		_lr<ImageWidget>(Module.r<string>(1746474214)).Activated2 += OnScrollDownClicked;
@@ -159,7 +159,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		_lr<ImageWidget>(Module.q<string>(244989968)).LocalX = (photon.Properties.IsLocalMaster ? masterButtonX : _lr<ImageWidget>(Module.r<string>(-1034951167)).LocalX);
 		_lr<ImageBox>(Module.r<string>(-1401303656)).IsActive = !photon.Properties.IsLocalMaster || state.HasStarted;
 		_lr<ImageBox>(Module.n<string>(1687668228)).IsActive = false;
-		_lr<TextLabel>(Module.n<string>(1163370701))._ji = string.Format(CultureInfo.InvariantCulture, Strings._bC(9936), photon.Properties.CurrentMaster.NickName);
+		_lr<TextLabel>(Module.n<string>(1163370701))._ji = string.Format(CultureInfo.InvariantCulture, Strings.Get(9936), photon.Properties.CurrentMaster.NickName);
 		if (photon.Properties.IsLocalMaster)
 		{
 			if (!state.HasStarted)
@@ -177,7 +177,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		}
 		else
 		{
-			AddChatLine(Strings._bC(99323), GridHelpers.HighlightColor);
+			AddChatLine(Strings.Get(99323), GridHelpers.HighlightColor);
 			ApplyOption(Module.n<string>(1236693328), (bool)GetRoomProperty(SettingKey.AllowCheats));
 			ApplyOption(Module.q<string>(1151595472), (bool)GetRoomProperty(SettingKey.QuirksMode));
 			ApplyOption(Module.o<string>(974796142), (bool)GetRoomProperty(SettingKey.ClassicMode));
@@ -202,12 +202,12 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	private void OnStartClicked(object sender, EventArgs e)
 	{
-		input._8G(7001);
+		input.PlaySound(7001);
 		if (session.HasStarted)
 		{
 			if (photon.Properties.PlayerCount != session.cells.Count())
 			{
-				manager.helpOverlay.Open(Strings._bC(99337), PromptScreen.PromptChoice.Yes);
+				manager.helpOverlay.Open(Strings.Get(99337), PromptScreen.PromptChoice.Yes);
 				manager.helpOverlay.SetThresholds(9933, 0, 0);
 				return;
 			}
@@ -216,11 +216,11 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		{
 			if (photon.Properties.PlayerCount == 1)
 			{
-				manager.helpOverlay.Open(Strings._bC(99336), PromptScreen.PromptChoice.Yes);
+				manager.helpOverlay.Open(Strings.Get(99336), PromptScreen.PromptChoice.Yes);
 				manager.helpOverlay.SetThresholds(9933, 0, 0);
 				return;
 			}
-			AddChatLine(Strings._bC(99338), GridHelpers.HighlightColor);
+			AddChatLine(Strings.Get(99338), GridHelpers.HighlightColor);
 			SetRoomProperty(SettingKey.LockUI, true);
 			photon.Properties.IsOpen = false;
 			session.cells.Clear();
@@ -241,13 +241,13 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	private void OnLeaveClicked(object sender, EventArgs e)
 	{
-		input._8G(7002);
+		input.PlaySound(7002);
 		LeaveLobby();
 	}
 
 	private void OnSettingsClicked(object sender, EventArgs e)
 	{
-		input._8G(7000);
+		input.PlaySound(7000);
 		settingsDialog._nK();
 		settingsDialog._FC = WindowManager.WindowMode.Modal;
 		settingsDialog.LoadState(session);
@@ -390,7 +390,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	private void AnnounceRoom()
 	{
-		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings._bC(99329), photon.Properties.RoomName), GridHelpers.HighlightColor);
+		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings.Get(99329), photon.Properties.RoomName), GridHelpers.HighlightColor);
 		SDL.SDL_SetClipboardText(photon.Properties.RoomName);
 	}
 
@@ -418,11 +418,11 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 				}
 				else if (slot > photon.Properties.MaxPlayers)
 				{
-					playerList.AddItem(Strings._bC(99331));
+					playerList.AddItem(Strings.Get(99331));
 				}
 				else
 				{
-					playerList.AddItem(Strings._bC(99330));
+					playerList.AddItem(Strings.Get(99330));
 				}
 				playerIcons[slot - 1].IsActive = slot <= photon.Properties.PlayerCount;
 			}
@@ -444,13 +444,13 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 				}
 				else
 				{
-					playerList.AddItem(string.Format(CultureInfo.InvariantCulture, Strings._bC(99332), userId));
+					playerList.AddItem(string.Format(CultureInfo.InvariantCulture, Strings.Get(99332), userId));
 				}
 			}
 			int freeSlots = 4 - playerList.ItemCount;
 			for (int n = 0; n < freeSlots; n++)
 			{
-				playerList.AddItem(Strings._bC(99331));
+				playerList.AddItem(Strings.Get(99331));
 			}
 		}
 		for (int count = 1; count < 5; count++)
@@ -559,7 +559,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			apply();
 			return;
 		}
-		manager.helpOverlay.Open(Strings._bC(99333), PromptScreen.PromptChoice.YesCancel);
+		manager.helpOverlay.Open(Strings.Get(99333), PromptScreen.PromptChoice.YesCancel);
 		manager.helpOverlay.SetThresholds(99334, 0, 99335);
 		manager.helpOverlay.SetCallbacks(apply, null, null);
 	}
@@ -603,10 +603,10 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	public void LoadLevel(PlayerProperties player)
 	{
 		RefreshPlayers();
-		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings._bC(99324), player.NickName), GridHelpers.HighlightColor);
+		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings.Get(99324), player.NickName), GridHelpers.HighlightColor);
 		if (!GameInstance.IsActive)
 		{
-			input._8G(7004);
+			input.PlaySound(7004);
 		}
 	}
 
@@ -616,16 +616,16 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		photon.CancelDownload();
 		if (player.IsFirstActor)
 		{
-			manager.helpOverlay.Open(Strings._bC(9932), PromptScreen.PromptChoice.Yes);
+			manager.helpOverlay.Open(Strings.Get(9932), PromptScreen.PromptChoice.Yes);
 			manager.helpOverlay.SetCallbacks(LeaveLobby, null, null);
 			manager.helpOverlay.SetThresholds(9934, 0, 0);
 			return;
 		}
 		RefreshPlayers();
-		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings._bC(99325), player.NickName), GridHelpers.HighlightColor);
+		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings.Get(99325), player.NickName), GridHelpers.HighlightColor);
 		if (!GameInstance.IsActive)
 		{
-			input._8G(7004);
+			input.PlaySound(7004);
 		}
 	}
 
@@ -636,7 +636,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			AddChatLine((string)content, TileEntry._QQ((TileTypes)(GetSlot(actorNumber) + 1)));
 			if (!GameInstance.IsActive)
 			{
-				input._8G(7004);
+				input.PlaySound(7004);
 			}
 		}
 	}
@@ -688,7 +688,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		{
 			if (GetSlot(photon.LocalPlayer.ActorNumber) + 1 > photon.Properties.MaxPlayers)
 			{
-				manager.helpOverlay.Open(Strings._bC(9932), PromptScreen.PromptChoice.Yes);
+				manager.helpOverlay.Open(Strings.Get(9932), PromptScreen.PromptChoice.Yes);
 				manager.helpOverlay.SetCallbacks(LeaveLobby, null, null);
 				manager.helpOverlay.SetThresholds(9934, 0, 0);
 				return;
@@ -737,7 +737,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			{
 				if (!photon.Properties.IsLocalMaster)
 				{
-					AddChatLine(Strings._bC(99339), GridHelpers.HighlightColor);
+					AddChatLine(Strings.Get(99339), GridHelpers.HighlightColor);
 					photon.DownloadData(new Uri((string)value));
 				}
 			}
@@ -802,15 +802,15 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	{
 		if (uploadRetried)
 		{
-			input._8G(6007, 0.2f);
-			manager.helpOverlay.Open(Strings._bC(99342), PromptScreen.PromptChoice.Yes);
+			input.PlaySound(6007, 0.2f);
+			manager.helpOverlay.Open(Strings.Get(99342), PromptScreen.PromptChoice.Yes);
 			manager.helpOverlay.SetThresholds(9934, 0, 0);
 			manager.helpOverlay.SetCallbacks(LeaveLobby, null, null);
 			return;
 		}
 		uploadRetried = true;
 		SetPlayerProperty(SettingKey.DownloadProgress, 0);
-		AddChatLine(Strings._bC(99340), GridHelpers.HighlightColor);
+		AddChatLine(Strings.Get(99340), GridHelpers.HighlightColor);
 		UploadSession();
 	}
 
@@ -848,15 +848,15 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	{
 		if (downloadRetried)
 		{
-			input._8G(6007, 0.2f);
-			manager.helpOverlay.Open(Strings._bC(99343), PromptScreen.PromptChoice.Yes);
+			input.PlaySound(6007, 0.2f);
+			manager.helpOverlay.Open(Strings.Get(99343), PromptScreen.PromptChoice.Yes);
 			manager.helpOverlay.SetThresholds(9934, 0, 0);
 			manager.helpOverlay.SetCallbacks(LeaveLobby, null, null);
 			return;
 		}
 		downloadRetried = true;
 		SetPlayerProperty(SettingKey.DownloadProgress, 0);
-		AddChatLine(Strings._bC(99341), GridHelpers.HighlightColor);
+		AddChatLine(Strings.Get(99341), GridHelpers.HighlightColor);
 		photon.DownloadData(new Uri((string)photon.Properties.RoomCustomProperties[propertyKeys[SettingKey.DownloadUrl]]));
 	}
 

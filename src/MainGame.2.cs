@@ -114,7 +114,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		_dialog = new Dialog(GameInstance);
 		_onlineGame = new OnlineGame(GameInstance);
 		_photonClient = (PhotonClientComponent)GameInstance.Services.GetService(typeof(PhotonClientComponent));
-		_panelAnimation = loader._G<SpriteAnimation>(757, (ReadContext)null);
+		_panelAnimation = loader.Load<SpriteAnimation>(757, (ReadContext)null);
 		_panelAnimation.IsLooping = true;
 		_8q(940);
 		_lr<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
@@ -206,7 +206,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		ShowScreen(screen, false);
 		// Music is restarted only when neither the intro nor the menu track is playing, so
 		// returning to the menu does not cut the current track.
-		if (input._Ks != AudioManager.AudioTracks.Intro && input._Ks != AudioManager.AudioTracks.Menu)
+		if (input.CurrentTrack != AudioManager.AudioTracks.Intro && input.CurrentTrack != AudioManager.AudioTracks.Menu)
 		{
 			input.PlayMusic(AudioManager.AudioTracks.Menu, true);
 		}
@@ -225,7 +225,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		// off; once the flag is set this block never runs again.
 		if (!SettingsStore.UseSavingFlag && _codeEnabled)
 		{
-			if (scrolling._2c(_code[_codeIndex]))
+			if (scrolling.WasKeyReleased(_code[_codeIndex]))
 			{
 				_codeIndex++;
 			}
@@ -238,7 +238,7 @@ internal class MainGame : ScreenBase, IUpdatable
 				input.PlaySound(6007);
 			}
 		}
-		if (scrolling._Fc() && scrolling._2c(Keys.A))
+		if (scrolling.IsMacCommandHeld() && scrolling.WasKeyReleased(Keys.A))
 		{
 			StartLevelScreen();
 		}
@@ -271,7 +271,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		// attempted.
 		if (!SettingsStore.UseReadyFlag)
 		{
-			manager._JP.Open(Strings._bC(94016), PromptScreen.PromptChoice.Yes);
+			manager._JP.Open(Strings.Get(94016), PromptScreen.PromptChoice.Yes);
 			return;
 		}
 		input.PlaySound(7003);
@@ -281,7 +281,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		_panelAnimation.StartFrame = 2;
 		_panelAnimation.SetRange(2, 18);
 		manager._JP.SetCallbacks(null, null, OnConnectCancelled);
-		manager._JP.Open(Strings._bC(94014), PromptScreen.PromptChoice.Cancel);
+		manager._JP.Open(Strings.Get(94014), PromptScreen.PromptChoice.Cancel);
 		manager._JP.SetThresholds(0, 0, 94015);
 		_photonClient.AddListener(this);
 		_photonClient.Connect();
@@ -390,7 +390,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		manager._JP.AttachPanel(_panelAnimation);
 		_panelAnimation.StartFrame = 0;
 		_panelAnimation.SetRange(0, 2);
-		manager._JP.Open(Strings._bC(94018), PromptScreen.PromptChoice.Yes);
+		manager._JP.Open(Strings.Get(94018), PromptScreen.PromptChoice.Yes);
 		manager._JP.SetThresholds(94017, 0, 0);
 	}
 
@@ -408,15 +408,15 @@ internal class MainGame : ScreenBase, IUpdatable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void LoadResources()
 	{
-		_transitionEffect = loader._G<Effect>(871, (ReadContext)null);
+		_transitionEffect = loader.Load<Effect>(871, (ReadContext)null);
 		_maskParameter = _transitionEffect.Parameters[Module.p<string>(-2095381150)];
 		_progressParameter = _transitionEffect.Parameters[Module.o<string>(1860713593)];
 		_offsetParameter = _transitionEffect.Parameters[Module.r<string>(1029427040)];
-		_maskTexture = loader._G<Texture2D>(941, (ReadContext)null);
-		_font = loader._G<BitmapFont>(901, (ReadContext)null);
+		_maskTexture = loader.Load<Texture2D>(941, (ReadContext)null);
+		_font = loader.Load<BitmapFont>(901, (ReadContext)null);
 		SpriteOptions obj = new SpriteOptions();
 		obj._uh = new LodeRunner.Size(1024, 1024);
-		_logoTexture = loader._G<Texture2D>(830, (ReadContext)obj);
+		_logoTexture = loader.Load<Texture2D>(830, (ReadContext)obj);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -497,19 +497,19 @@ internal class MainGame : ScreenBase, IUpdatable
 		// Click zones across the table: right strip (x 593-617) jumps forward without fade, the
 		// middle (47-592) advances with a fade, the left strip (22-45) steps back.
 		item = new Rectangle(593, 62, 25, _tableSize._pL);
-		if (item.Contains(scrolling._P0))
+		if (item.Contains(scrolling.PointerPosition))
 		{
 			ShowScreen(_screen + 1, false);
 			return;
 		}
 		item = new Rectangle(47, 62, 546, _tableSize._pL);
-		if (item.Contains(scrolling._P0))
+		if (item.Contains(scrolling.PointerPosition))
 		{
 			ShowScreen(_screen + 1, true);
 			return;
 		}
 		item = new Rectangle(22, 62, 24, _tableSize._pL);
-		if (item.Contains(scrolling._P0))
+		if (item.Contains(scrolling.PointerPosition))
 		{
 			ShowScreen(_screen - 1, false);
 		}
@@ -542,13 +542,13 @@ internal class MainGame : ScreenBase, IUpdatable
 		// fill 980 of the 1024-pixel target.
 		for (int i = 0; i <= 3; i++)
 		{
-			string text = Strings._bC(94010 + i);
+			string text = Strings.Get(94010 + i);
 			// Centres the title in the 596-pixel width: a 200-pixel title starts at x = 198.
 			int num3 = (int)Math.Round((double)((_tableSize._ag - (int)_font.MeasureText(text).X) / 2), 0, MidpointRounding.AwayFromZero);
 			batch.DrawString(_font, text, new Vector2(num3, 14 + num2), GridHelpers.HighlightColor);
-			batch.DrawString(_font, Strings._bC(9407), new Vector2(110f, 43 + num2), GridHelpers.HighlightColor);
-			batch.DrawString(_font, Strings._bC(9408), new Vector2(348f, 43 + num2), GridHelpers.HighlightColor);
-			batch.DrawString(_font, Strings._bC(9409), new Vector2(487f, 43 + num2), GridHelpers.HighlightColor);
+			batch.DrawString(_font, Strings.Get(9407), new Vector2(110f, 43 + num2), GridHelpers.HighlightColor);
+			batch.DrawString(_font, Strings.Get(9408), new Vector2(348f, 43 + num2), GridHelpers.HighlightColor);
+			batch.DrawString(_font, Strings.Get(9409), new Vector2(487f, 43 + num2), GridHelpers.HighlightColor);
 			int num4 = 67 + num2;
 			int num5 = 1;
 			// At most 8 rows, each 19 pixels tall, starting 67 pixels into the table.

@@ -153,19 +153,19 @@ public class MainGame2 : Game
             SettingsStore.CurrentSettings.FirstRun = false;
             ExtractPlayerFiles();
         }
-        assetLoader._G<BitmapFont>(901, null);
-        assetLoader._G<BitmapFont>(902, null);
-        assetLoader._G<BitmapFont>(903, null);
-        pixelTexture = assetLoader._G<Texture2D>(130, null);
-        pillarBoxTexture = assetLoader._G<Texture2D>(810, null);
-        creditsBackground = assetLoader._G<Texture2D>(1010, null);
+        assetLoader.Load<BitmapFont>(901, null);
+        assetLoader.Load<BitmapFont>(902, null);
+        assetLoader.Load<BitmapFont>(903, null);
+        pixelTexture = assetLoader.Load<Texture2D>(130, null);
+        pillarBoxTexture = assetLoader.Load<Texture2D>(810, null);
+        creditsBackground = assetLoader.Load<Texture2D>(1010, null);
         // Sound 6000 is the Sierra intro; UpdateCredits waits for it to stop before moving to the
         // level screen.
         audioManager.PlaySound(6000);
         // Input stays disabled during the credits; skipping is still detected through direct key
         // queries in UpdateCredits.
         input.IsEnabled = false;
-        Strings._hP(SettingsStore.CurrentSettings.Language);
+        Strings.SetLanguage(SettingsStore.CurrentSettings.Language);
         startupStopwatch.Stop();
     }
 
@@ -380,7 +380,7 @@ public class MainGame2 : Game
         }
         if (files.Count > 0)
         {
-            using (BinaryReader binaryReader = new BinaryReader(File.OpenRead(AssetLoader._B(13))))
+            using (BinaryReader binaryReader = new BinaryReader(File.OpenRead(AssetLoader.GetPath(13))))
             {
                 foreach (TextEntry entry in assetLoader._BD(13))
                 {
@@ -492,7 +492,7 @@ public class MainGame2 : Game
                 if (creditTime >= creditDuration)
                 {
                     creditTime = 0f;
-                    studioTexture = assetLoader._G<Texture2D>(1040, null);
+                    studioTexture = assetLoader.Load<Texture2D>(1040, null);
                     currentCredit = MainGame2.CreditScreen.GallaTra;
                 }
                 break;
@@ -500,7 +500,7 @@ public class MainGame2 : Game
                 if (creditTime >= creditDuration)
                 {
                     creditTime = 0f;
-                    titleTexture = assetLoader._G<Texture2D>(1030, null);
+                    titleTexture = assetLoader.Load<Texture2D>(1030, null);
                     currentCredit = MainGame2.CreditScreen.LodeRunner;
                 }
                 break;
@@ -558,7 +558,7 @@ public class MainGame2 : Game
             EndCredits();
             return;
         }
-        presageTexture = assetLoader._G<Texture2D>(1020, null);
+        presageTexture = assetLoader.Load<Texture2D>(1020, null);
         audioManager.PlayMusic(AudioManager.AudioTracks.Intro, false);
         currentCredit = MainGame2.CreditScreen.Presage;
         creditTime = 0f;
@@ -569,10 +569,10 @@ public class MainGame2 : Game
         levelScreen.ReleaseLevel();
         // Unsubscribing is harmless even if the handler was never attached.
         levelScreen.Completed -= new EventHandler<EventArgs>(this.OnLevelScreenCompleted);
-        assetLoader._wE(creditsBackground);
-        assetLoader._wE(presageTexture);
-        assetLoader._wE(studioTexture);
-        assetLoader._wE(titleTexture);
+        assetLoader.Unload(creditsBackground);
+        assetLoader.Unload(presageTexture);
+        assetLoader.Unload(studioTexture);
+        assetLoader.Unload(titleTexture);
         audioManager.PauseSound(6000);
     }
     #endregion

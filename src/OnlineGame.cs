@@ -116,7 +116,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnBackClicked(object sender, EventArgs e)
 	{
-		this.input.Track(7002);
+		this.input.PlaySound(7002);
 		this.manager.Remove(this);
 		// The screen is removed before disconnecting, and Updated is raised last so listeners see
 		// the lobby already gone.
@@ -135,7 +135,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.Track(7001);
+		this.input.PlaySound(7001);
 		this.manager.Prompt.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
 		// Public room with no expected players; the waiting prompt stays open until a connection
 		// callback replaces or removes it.
@@ -148,7 +148,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.Track(7001);
+		this.input.PlaySound(7001);
 		if (this.levelPicker == null)
 		{
 			this.levelPicker = new EditorContext(GameInstance);
@@ -206,7 +206,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.Track(7001);
+		this.input.PlaySound(7001);
 		// Remembered so OnShutdown can choose the random-room or room-code failure message.
 		this.joiningRandomRoom = true;
 		this.client.JoinRandomRoom();
@@ -217,7 +217,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.Track(7001);
+		this.input.PlaySound(7001);
 		if (this.roomCodeEditor == null)
 		{
 			this.roomCodeEditor = new TextEditScreen(this.GameInstance);
@@ -255,7 +255,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnChangeNameClicked(object sender, EventArgs e)
 	{
-		this.input.Track(7000);
+		this.input.PlaySound(7000);
 		this.nameEntry.SetName(this.nameLabel.Text);
 		this.nameEntry.SetLimits(98516, 98517, 98518);
 		this.nameEntry.MaxLength = 16;
@@ -267,7 +267,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnChangeRegionClicked(object sender, EventArgs e)
 	{
-		this.input.Track(7000);
+		this.input.PlaySound(7000);
 		this.regionScreen.Update();
 	}
 	private void OnRegionSelected(object sender, EventArgs e)
@@ -317,7 +317,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		GameSession value = new GameSession
 		{
 			CurrentLevel = ConnectionState.ONLINE,
-			Hero = new PageSet(AssetLoader.Load(10)),
+			Hero = new PageSet(AssetLoader.GetPath(10)),
 			LevelName = Module.p<string>(759836617)
 		};
 		this.gameScreen.ApplyState(value);

@@ -103,7 +103,7 @@ internal class PromptScreen : ScreenBase
         // one of them set anyway.
         if (hasPanel)
         {
-            panel._Cd(batch, new Vector2(X, Y), default(Rectangle));
+            panel.Draw(batch, new Vector2(X, Y), default(Rectangle));
         }
         else if (hasBackground)
         {

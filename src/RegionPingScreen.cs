@@ -39,7 +39,7 @@ internal class RegionPingScreen : ScreenBase
 	{
 		this.photonClient = (global::PhotonClientComponent)this.GameInstance.Services.GetService(typeof(global::PhotonClientComponent));
 		this.regionDropDown = this._lr<global::DropDown>("PublicNetworkScene");
-		this.pixelTexture = this.loader._G<global::Microsoft.Xna.Framework.Graphics.Texture2D>(130, (global::ReadContext)null);
+		this.pixelTexture = this.loader.Load<global::Microsoft.Xna.Framework.Graphics.Texture2D>(130, (global::ReadContext)null);
 		this.cachedSummary = this.photonClient.Client.RegionHandler.SummaryToCache;
 		this.lastCloudRegion = this.photonClient.CloudRegion;
 		this._gn += this.OnReset;
@@ -157,7 +157,7 @@ internal class RegionPingScreen : ScreenBase
 						this.regionDropDown.AddItem(text, region.Code);
 					}
 					global::ImageBox imageBox = this._lr<global::ImageBox>(region.Code);
-					imageBox.Label = global::Strings._bC(imageBox.RowCount) + string.Format("{0} ms", region.Ping);
+					imageBox.Label = global::Strings.Get(imageBox.RowCount) + string.Format("{0} ms", region.Ping);
 					// Selects the best region by default. The index counts every enabled region,
 					// including those that were not added to the list.
 					if (this.photonClient.Client.RegionHandler.BestRegion.Code == region.Code)

@@ -345,7 +345,7 @@ internal sealed class RunnerActor : Actor
         Sprite.AtFrame(Sprite.FrameTotal - 1, OnRopeTrapPlaced);
         ClearCarriedItem();
         Board.ConsumeItem(TileType);
-        Camera.Play(5123);
+        Camera.PlaySound(5123);
     }
 
     private void UseBefuddlementGas()
@@ -588,7 +588,7 @@ internal sealed class RunnerActor : Actor
             Sprite.StartFrame = 1;
             Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, sequence.ContinueExit);
         }
-        Camera.Play(5026, true, 1f);
+        Camera.PlaySound(5026, true, 1f);
         Board.SetRunnerInPlay(TileType, true);
         // Ends with IsBusy false. Update does nothing until ProcessPuzzleTick sets it again.
         IsBusy = false;
@@ -639,7 +639,7 @@ internal sealed class RunnerActor : Actor
         }
         SetPosition(Position.X, Position.Y);
         SetState(ActorState.ExitPuzzle, true);
-        Camera.Play(5027);
+        Camera.PlaySound(5027);
         Sprite.StartFrame = 2;
         // The OnExitFrame callback is hooked only when the exit starts airborne.
         if (IsAirborne)
@@ -664,7 +664,7 @@ internal sealed class RunnerActor : Actor
         int previousCenter = previous.X + previous.Width / 2;
         SpriteEffects effects = Sprite.Effects;
         SetState(ActorState.EatenByBungler, true);
-        Camera.Play(!silent ? 5007 : -1);
+        Camera.PlaySound(!silent ? 5007 : -1);
         Rectangle bounds = GetBounds();
         DrawOffset.X = bounds.X;
         int center = bounds.X + bounds.Width / 2;
@@ -830,7 +830,7 @@ internal sealed class RunnerActor : Actor
     {
         DrawOffset.Y -= 1f + Sprite.OriginPosition.Y;
         SetState(ActorState.Fall, true);
-        Camera.Play(5006);
+        Camera.PlaySound(5006);
         // _leftBungler is a one-shot flag and is consumed by the first fall after leaving a
         // bungler.
         if (_leftBungler)
@@ -1183,7 +1183,7 @@ internal sealed class RunnerActor : Actor
     protected override void UpdateSwimming()
     {
         base.UpdateSwimming();
-        Camera.Play(6502);
+        Camera.PlaySound(6502);
         Sprite.AtFrame(30, SwitchSwimSound);
     }
 
@@ -1214,7 +1214,7 @@ internal sealed class RunnerActor : Actor
         if (Position.Y != Cell.StartY && IntersectsTileBounds(Position.X, Position.Y + 1, false))
         {
             SetState(ActorState.IdleStraight, true);
-            Camera.Play(5008);
+            Camera.PlaySound(5008);
         }
         AdvanceHorizontal(Home);
         AlignDrawOffset(Exit, top);
@@ -1346,8 +1346,8 @@ internal sealed class RunnerActor : Actor
 
     private void SwitchSwimSound()
     {
-        Camera.Stop(6502);
-        Camera.Play(6503);
+        Camera.StopSound(6502);
+        Camera.PlaySound(6503);
     }
 
     private sealed class DigRequest
@@ -1368,7 +1368,7 @@ internal sealed class RunnerActor : Actor
 
         internal void PlayPickAxeEffect()
         {
-            Owner.Camera.Play(5120);
+            Owner.Camera.PlaySound(5120);
             Owner.ApplyInput(0.8f, 0.8f, 0f, 0f, 200f);
         }
 

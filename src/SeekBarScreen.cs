@@ -110,16 +110,16 @@ class SeekBarScreen : CompositeComponent
         base.Update(gameTime);
 
         // Up and Down step a horizontal bar only while the pointer is over its thumb.
-        if (this.IsHorizontal && this.scrolling.IsPointerOver(this.thumb.Bounds))
+        if (this.IsHorizontal && this.scrolling.IsPointerInside(this.thumb.Bounds))
         {
             bool moved = false;
-            if (this.scrolling.IsButtonPressed(Buttons.DPadUp) || this.scrolling.IsKeyPressed(Keys.Up))
+            if (this.scrolling.WasButtonReleased(Buttons.DPadUp) || this.scrolling.WasKeyReleased(Keys.Up))
             {
                 this.StepBackward(this, EventArgs.Empty);
                 moved = true;
             }
 
-            if (this.scrolling.IsButtonPressed(Buttons.DPadDown) || this.scrolling.IsKeyPressed(Keys.Down))
+            if (this.scrolling.WasButtonReleased(Buttons.DPadDown) || this.scrolling.WasKeyReleased(Keys.Down))
             {
                 this.StepForward(this, EventArgs.Empty);
                 moved = true;
@@ -145,7 +145,7 @@ class SeekBarScreen : CompositeComponent
             // pressing at a limit is silent.
             if (previous != this.Value && this.Interactive)
             {
-                this.input.Trigger(7000, true, 1.0f);
+                this.input.PlaySound(7000, true, 1.0f);
             }
         }
     }
@@ -159,7 +159,7 @@ class SeekBarScreen : CompositeComponent
 
             if (previous != this.Value && this.Interactive)
             {
-                this.input.Trigger(7000, true, 1.0f);
+                this.input.PlaySound(7000, true, 1.0f);
             }
         }
     }
@@ -265,12 +265,12 @@ class SeekBarScreen : CompositeComponent
             if (IsHorizontal)
             {
                 current = this.scrolling.PointerPosition.X;
-                previous = this.scrolling.PreviousPointerPosition.X;
+                previous = this.scrolling.PressPosition.X;
             }
             else
             {
                 current = this.scrolling.PointerPosition.Y;
-                previous = this.scrolling.PreviousPointerPosition.Y;
+                previous = this.scrolling.PressPosition.Y;
             }
 
             // Work is done only when the pointer moved along the bar's own axis.
@@ -332,11 +332,11 @@ class SeekBarScreen : CompositeComponent
         {
             // The starting value comes from the pointer position, dividing the bar into Maximum +
             // 1 equal cells.
-            this.currentValue = this.Snap((int)((this.scrolling.PreviousPointerPosition.X - this.X) / ((float)this.Width / (this.Maximum + 1))));
+            this.currentValue = this.Snap((int)((this.scrolling.PressPosition.X - this.X) / ((float)this.Width / (this.Maximum + 1))));
         }
         else
         {
-            this.currentValue = this.Snap((int)((this.scrolling.PreviousPointerPosition.Y - this.Y) / ((float)this.Height / (this.Maximum + 1))));
+            this.currentValue = this.Snap((int)((this.scrolling.PressPosition.Y - this.Y) / ((float)this.Height / (this.Maximum + 1))));
         }
 
         this.UpdateThumb(this.currentValue);

@@ -347,7 +347,7 @@ internal class TextBox : Widget
             for (int trim = 0; trim < GetLength(text); trim++)
             {
                 visibleText = SubstringOf(text, scrollOffset, GetLength(text) - scrollOffset - trim);
-                if (!(Font.MeasureString(visibleText).X > availableWidth))
+                if (!(Font.MeasureText(visibleText).X > availableWidth))
                 {
                     break;
                 }
@@ -360,7 +360,7 @@ internal class TextBox : Widget
             for (int step = 0; step < GetLength(text); step++)
             {
                 visibleText = SubstringOf(text, scrollOffset, caretIndex - scrollOffset);
-                if (Font.MeasureString(visibleText).X < availableWidth)
+                if (Font.MeasureText(visibleText).X < availableWidth)
                 {
                     break;
                 }
@@ -374,7 +374,7 @@ internal class TextBox : Widget
             for (int trim = 0; trim < GetLength(text); trim++)
             {
                 visibleText = SubstringOf(text, scrollOffset, GetLength(text) - scrollOffset - trim);
-                if (Font.MeasureString(visibleText).X <= availableWidth)
+                if (Font.MeasureText(visibleText).X <= availableWidth)
                 {
                     break;
                 }
@@ -387,8 +387,8 @@ internal class TextBox : Widget
         charSpans.Clear();
         for (int i = 0; i < GetLength(visibleText); i++)
         {
-            var width = (int)Font.MeasureString(SubstringOf(visibleText, i, 1)).X;
-            charSpans.Add(new WordSpan { Start = i, Left = width, HalfWidth = width / 2, Right = (int)Font.MeasureString(SubstringOf(visibleText, 0, i)).X });
+            var width = (int)Font.MeasureText(SubstringOf(visibleText, i, 1)).X;
+            charSpans.Add(new WordSpan { Start = i, Left = width, HalfWidth = width / 2, Right = (int)Font.MeasureText(SubstringOf(visibleText, 0, i)).X });
         }
 
         UpdateCaretOffset();
@@ -423,7 +423,7 @@ internal class TextBox : Widget
             }
             // Once the remaining text fits without scrolling, the view is reset to the start and
             // rebuilt.
-            if (Font.MeasureString(this.text).X <= Bounds.Width - Padding.X * 2)
+            if (Font.MeasureText(this.text).X <= Bounds.Width - Padding.X * 2)
             {
                 this.scrollOffset = 0;
                 this.UpdateVisibleText();
@@ -454,7 +454,7 @@ internal class TextBox : Widget
             selectionEnd = GetLength(text);
             caretIndex = selectionEnd;
             UpdateVisibleText();
-            selectionEndX = (int)Font.MeasureString(SubstringOf(visibleText, 0, caretIndex - scrollOffset)).X;
+            selectionEndX = (int)Font.MeasureText(SubstringOf(visibleText, 0, caretIndex - scrollOffset)).X;
         }
         #endregion
 
@@ -574,7 +574,7 @@ internal class TextBox : Widget
 
             selectionStart = caretIndex;
 
-            selectionStartX = (int)Font.MeasureString(SubstringOf(visibleText, 0, selectionStart - scrollOffset)).X;
+            selectionStartX = (int)Font.MeasureText(SubstringOf(visibleText, 0, selectionStart - scrollOffset)).X;
         }
 
         // Walks right from the word start to the next whitespace or the end of the visible text to
@@ -598,7 +598,7 @@ internal class TextBox : Widget
 
         caretIndex = selectionEnd;
 
-        selectionEndX = (int)Font.MeasureString(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
+        selectionEndX = (int)Font.MeasureText(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
     }
 
     private void OnTextInput(char c)
@@ -746,7 +746,7 @@ internal class TextBox : Widget
             return;
         }
 
-        caretOffset.X = (int)Font.MeasureString(visibleText).X;
+        caretOffset.X = (int)Font.MeasureText(visibleText).X;
     }
 
     private void OnEntered(object sender, EventArgs e)
@@ -793,7 +793,7 @@ internal class TextBox : Widget
 
         selectionStart = caretIndex;
 
-        selectionStartX = (int)Font.MeasureString(SubstringOf(visibleText, 0, selectionStart - scrollOffset)).X;
+        selectionStartX = (int)Font.MeasureText(SubstringOf(visibleText, 0, selectionStart - scrollOffset)).X;
 
         UpdateCaretOffset();
     }
@@ -875,13 +875,13 @@ internal class TextBox : Widget
 
             selectionEnd = index + scrollOffset;
 
-            selectionEndX = (int)Font.MeasureString(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
+            selectionEndX = (int)Font.MeasureText(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
         }
         else if (x > 0)
         {
             selectionEnd = index + scrollOffset;
 
-            selectionEndX = (int)Font.MeasureString(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
+            selectionEndX = (int)Font.MeasureText(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
         }
         else
         {

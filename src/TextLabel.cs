@@ -33,7 +33,7 @@ internal class TextLabel : Widget
     // Fields are read in a fixed order that must match the writer of the layout data. The text is
     // set last because layout reads Font, Alignment, Origin and the flags.
     this._Qm(reader);
-    this.Font = ContentLoader._zgA<BitmapFont>(reader.ReadInt32(), null);
+    this.Font = ContentLoader.Load<BitmapFont>(reader.ReadInt32(), null);
     this.Style = (TextLabel.TextStyle) reader.ReadByte();
     this.TextColor = new Color((int) reader.ReadByte(), (int) reader.ReadByte(), (int) reader.ReadByte());
     this.Alignment = (TextLabel.Alignment2) reader.ReadByte();
@@ -95,7 +95,7 @@ internal class TextLabel : Widget
     if (text.Contains(Module.s<string>(-624979967)))
       text = new Regex(Module.t<string>(464299867)).Replace(text, "");
     string[] lines = text.Split(Environment.NewLine.ToCharArray());
-    Vector2 size = this.Font.MeasureString(text);
+    Vector2 size = this.Font.MeasureText(text);
     int offsetX = 0;
     switch (this.Alignment)
     {
@@ -123,7 +123,7 @@ internal class TextLabel : Widget
         // Only Middle is worked out again for each line. Left and Right keep the offset measured
         // from the whole block.
         if (this.Alignment == TextLabel.Alignment2.Middle)
-          offsetX = (this.Width - (int) this.Font.MeasureString(line.Trim()).X) / 2;
+          offsetX = (this.Width - (int) this.Font.MeasureText(line.Trim()).X) / 2;
         this._lines.Add(Tuple.Create<string, Vector2>(line.Trim(), new Vector2((float) (this.PositionX + this.Origin.X + offsetX), (float) (this.PositionY + this.Origin.Y + offsetY + lineOffset))));
         lineOffset += this.Font.LineSpacing;
       }
@@ -132,7 +132,7 @@ internal class TextLabel : Widget
     {
       // Shortening applies only to single-line text, and 18 pixels of the width are held back.
       if (this.IsCompact)
-        text = this.Font.TruncateToWidth(text, this.Width - 18, true);
+        text = this.Font.Ellipsize(text, this.Width - 18, true);
       this._lines.Add(Tuple.Create<string, Vector2>(text, new Vector2((float) (this.PositionX + this.Origin.X + offsetX), (float) (this.PositionY + this.Origin.Y + offsetY))));
     }
     if (!this.IsUnderlined)
@@ -155,7 +155,7 @@ internal class TextLabel : Widget
             charCount += words[index].Length;
           // charCount + wordIndex adds one space for each earlier word. For example, with "ab cd
           // ef" and wordIndex 2 this gives 4 + 2 = 6, so "ab cd " is measured.
-          x += this.Font.MeasureString(this._lines[lineIndex].Item1.Substring(0, charCount + wordIndex)).X;
+          x += this.Font.MeasureText(this._lines[lineIndex].Item1.Substring(0, charCount + wordIndex)).X;
           if (word.StartsWith(Module.s<string>(-712050893), StringComparison.InvariantCulture))
           {
             // An underline is a 2-pixel bar placed one LineSpacing below the line, with the same
@@ -163,7 +163,7 @@ internal class TextLabel : Widget
             this._segments.Add(new TextLabel.TextSegment()
             {
               Tint = this.TextColor,
-              Width = (int) this.Font.MeasureString(words[wordIndex]).X,
+              Width = (int) this.Font.MeasureText(words[wordIndex]).X,
               IsHighlight = true,
               Position = new Vector2(x, this._lines[lineIndex].Item2.Y + (float) this.Font.LineSpacing)
             });
@@ -188,7 +188,7 @@ internal class TextLabel : Widget
     // The pixel texture is loaded only once, and only when underlining is on.
     if (this._textureLoaded)
       return;
-    this._pixel = ContentLoader._zgA<Texture2D>(130, null);
+    this._pixel = ContentLoader.Load<Texture2D>(130, null);
     this._textureLoaded = true;
   }
 

@@ -28,10 +28,10 @@ sealed class WindowManager : DrawableGameComponent
 	readonly List<DraggablePanel> windows = new List<DraggablePanel>();
 	int modalIndex = -1;
 	
-	InputManager input;
+	InputHandler input;
 	PhotonNetworkComponent network;
 	BitmapFont font;
-	ContentLoader2 content;
+	AssetLoader content;
 	FrameRateCounter frameRate;
 	global::DrawContext spriteBatch;
 	int firstDrawnIndex;
@@ -144,7 +144,7 @@ sealed class WindowManager : DrawableGameComponent
 	
 	public override void Initialize()
 	{
-		DrawOrder = 12;  Game.Services.AddService(typeof(WindowManager), this);  input = (InputManager)Game.Services.GetService(typeof(InputManager));  content = (ContentLoader2)Game.Services.GetService(typeof(ContentLoader2));
+		DrawOrder = 12;  Game.Services.AddService(typeof(WindowManager), this);  input = (InputHandler)Game.Services.GetService(typeof(InputHandler));  content = (AssetLoader)Game.Services.GetService(typeof(AssetLoader));
 		
 		base.Initialize();  ScreenManager2.ScreenChanged += OnScreenChanged;  network = (PhotonNetworkComponent)Game.Services.GetService(typeof(PhotonNetworkComponent));  frameRate = (FrameRateCounter)Game.Services.GetService(typeof(FrameRateCounter));
 	}
@@ -154,24 +154,24 @@ sealed class WindowManager : DrawableGameComponent
 	protected override void LoadContent()
 	{
 		spriteBatch = new global::DrawContext(Game.GraphicsDevice);  font = content.Load<BitmapFont>(902, null);
-		var frames = content.Load<Frame[]>(745, null);
+		var frames = content.Load<Element[]>(745, null);
 		frameParts = new Dictionary<FrameSegment, Rectangle>()
 		{
-		{ FrameSegment.Bottom, frames[0].SourceRectangle },
-		{ FrameSegment.BottomLeftCorner, frames[1].SourceRectangle },
-		{ FrameSegment.BottomLeftTalk, frames[2].SourceRectangle },
-		{ FrameSegment.BottomRightCorner, frames[3].SourceRectangle },
-		{ FrameSegment.BottomRightTalk, frames[4].SourceRectangle },
-		{ FrameSegment.Left, frames[5].SourceRectangle },
-		{ FrameSegment.Right, frames[6].SourceRectangle },
-		{ FrameSegment.Top, frames[7].SourceRectangle },
-		{ FrameSegment.TopLeftCorner, frames[8].SourceRectangle },
-		{ FrameSegment.TopLeftTalk, frames[9].SourceRectangle },
-		{ FrameSegment.TopRightCorner, frames[10].SourceRectangle },
-		{ FrameSegment.TopRightTalk, frames[11].SourceRectangle },
-		{ FrameSegment.KeyLeft, frames[12].SourceRectangle },
-		{ FrameSegment.KeyMiddle, frames[13].SourceRectangle },
-		{ FrameSegment.KeyRight, frames[14].SourceRectangle },
+		{ FrameSegment.Bottom, frames[0].Bounds },
+		{ FrameSegment.BottomLeftCorner, frames[1].Bounds },
+		{ FrameSegment.BottomLeftTalk, frames[2].Bounds },
+		{ FrameSegment.BottomRightCorner, frames[3].Bounds },
+		{ FrameSegment.BottomRightTalk, frames[4].Bounds },
+		{ FrameSegment.Left, frames[5].Bounds },
+		{ FrameSegment.Right, frames[6].Bounds },
+		{ FrameSegment.Top, frames[7].Bounds },
+		{ FrameSegment.TopLeftCorner, frames[8].Bounds },
+		{ FrameSegment.TopLeftTalk, frames[9].Bounds },
+		{ FrameSegment.TopRightCorner, frames[10].Bounds },
+		{ FrameSegment.TopRightTalk, frames[11].Bounds },
+		{ FrameSegment.KeyLeft, frames[12].Bounds },
+		{ FrameSegment.KeyMiddle, frames[13].Bounds },
+		{ FrameSegment.KeyRight, frames[14].Bounds },
 		};
 		
 		frameTexture = content.Load<Texture2D>(745, null);  pixelTexture = content.Load<Texture2D>(130, null);  HelpBalloon = new GameplayScene(Game);
@@ -185,7 +185,7 @@ sealed class WindowManager : DrawableGameComponent
 		// the balloon can still be shown.
 		if (balloonTimer < balloonLifetime)
 		{
-			if (CurrentControl != null  &&  !input.ContainsMouse(CurrentControl.Bounds))  SelectControl(false, CurrentControl);
+			if (CurrentControl != null  &&  !input.IsPointerInside(CurrentControl.Bounds))  SelectControl(false, CurrentControl);
 			balloonTimer += gameTime.ElapsedGameTime.TotalSeconds;
 		}
 		
@@ -204,7 +204,7 @@ sealed class WindowManager : DrawableGameComponent
 				windows[i].Update(gameTime);
 				Rectangle bounds = windows[i].Bounds;
 				
-				if (bounds.Contains(input.MousePosition))
+				if (bounds.Contains(input.PointerPosition))
 				{
 					ActiveWindow = windows[i];  if (PressedControl == null)  windows[i].UnloadContent();
 					break;
@@ -282,7 +282,7 @@ sealed class WindowManager : DrawableGameComponent
 		
 		DrawDebugLine(string.Format("FPS: {0}", fps), fpsColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("{0} {1} {2} {3}", SettingsManager.Platform, SettingsManager.Architecture, SettingsManager.AssemblyVersion, Strings.Language), debugColor, ref context, ref cursor);
-		DrawDebugLine(string.Format("PlayerX: {0}", input.MousePosition), debugColor, ref context, ref cursor);
+		DrawDebugLine(string.Format("PlayerX: {0}", input.PointerPosition), debugColor, ref context, ref cursor);
 		DrawDebugLine("Talk: " + (network.IsClientActive ? network.CloudRegion + "%" : "Null"), debugColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("StackCount: {0}", SettingsManager.IsLocked), debugColor, ref context, ref cursor);
 		cursor.Position.Y += lineHeight;
@@ -466,11 +466,11 @@ sealed class WindowManager : DrawableGameComponent
 		{
 			// The last control is forgotten once the mouse leaves it, so hovering back in shows
 			// the balloon again.
-			if (!input.ContainsMouse(lastControl.Bounds))  lastControl = null;
+			if (!input.IsPointerInside(lastControl.Bounds))  lastControl = null;
 			else if (lastControl == control)  return;
 		}
 		
-		if (control == null  ||  !input.ContainsMouse(control.Bounds))  return;
+		if (control == null  ||  !input.IsPointerInside(control.Bounds))  return;
 		
 		balloonWindow = ActiveWindow;  lastControl = control;
 		CurrentControl = control;  RebuildText();
@@ -485,13 +485,13 @@ sealed class WindowManager : DrawableGameComponent
 		
 		// Text is wrapped to 170 pixels; a control with no text falls back to the string for its
 		// Layer, if above zero.
-		if (CurrentControl.Text.Length > 0)  lines = font.WrapText(CurrentControl.Text, wrapWidth, true);  else if (CurrentControl.Layer > 0)  lines = font.WrapText(Strings.Get(CurrentControl.Layer), wrapWidth, true);  else lines = new string[0];
+		if (CurrentControl.Text.Length > 0)  lines = font.WrapLines(CurrentControl.Text, wrapWidth, true);  else if (CurrentControl.Layer > 0)  lines = font.WrapLines(Strings.Get(CurrentControl.Layer), wrapWidth, true);  else lines = new string[0];
 		
 		if (lines == null)  return;
 		// A control with nothing to show is deselected so no empty balloon is drawn.
 		if (lines.Length == 0)  {  CurrentControl = null;  return;  }
 		
-		balloonText.Append(string.Join(Environment.NewLine,  lines));  textSize = font.MeasureStringBuilder(balloonText);
+		balloonText.Append(string.Join(Environment.NewLine,  lines));  textSize = font.MeasureText(balloonText);
 	}
 	
 	
@@ -506,7 +506,7 @@ sealed class WindowManager : DrawableGameComponent
 	{
 		// The balloon starts at the mouse and is sized to the text plus the frame borders, e.g. 4
 		// + 120 + 4 = 128 wide for a 120-pixel text with 4-pixel sides.
-		balloonBounds = new Rectangle(){X = input.MousePosition.X, Y = input.MousePosition.Y, Width = frameParts[FrameSegment.Left].Width + (int)textSize.X + frameParts[FrameSegment.Right].Width, Height = frameParts[FrameSegment.Top].Height + (int)textSize.Y + frameParts[FrameSegment.Bottom].Height};
+		balloonBounds = new Rectangle(){X = input.PointerPosition.X, Y = input.PointerPosition.Y, Width = frameParts[FrameSegment.Left].Width + (int)textSize.X + frameParts[FrameSegment.Right].Width, Height = frameParts[FrameSegment.Top].Height + (int)textSize.Y + frameParts[FrameSegment.Bottom].Height};
 		// baseSize keeps the size without key labels so the text can be centred in the text area
 		// alone; MeasureKeys must run after textSize is set because it reads it.
 		var baseSize = new LodeRunner.Size(balloonBounds.Width, balloonBounds.Height);  var keysSize = MeasureKeys();  balloonBounds.Width += keysSize.Width;  balloonBounds.Height += keysSize.Height;
@@ -578,23 +578,23 @@ sealed class WindowManager : DrawableGameComponent
 		
 		if (button.ModifierHeld)
 		{
-			name = input.GetKeyName(Keys.LeftControl, false);
-			keyLines[index] = new TextLine(){Text = name, Size = font.MeasureString(name)};
+			name = input.GetKeyLabel(Keys.LeftControl, false);
+			keyLines[index] = new TextLine(){Text = name, Size = font.MeasureText(name)};
 			// Single-character labels get one extra pixel on top of the one every label gets.
 			if (keyLines[index].Text.Length <= 1)  keyLines[index].Size.X++;
 			keyLines[index].Size.X++;  index++;
 		}
 		
-		name = input.GetKeyName(button.PressedKey, false);
+		name = input.GetKeyLabel(button.PressedKey, false);
 		if (name.Length == 1)  name = name.ToUpperInvariant();
-		keyLines[index] = new TextLine(){Text = name, Size = font.MeasureString(name)};
+		keyLines[index] = new TextLine(){Text = name, Size = font.MeasureText(name)};
 		if (keyLines[index].Text.Length <= 1)  keyLines[index].Size.X++;
 		keyLines[index].Size.X++;
 		
 		// Keys start 7 pixels after the last text line, on the same row as that line.
 		int keysWidth = 0;  float left = 7f;  float top = (int)textSize.Y - font.LineSpacing;
 		string lastLine = balloonText.ToString().Split(new string[]{Environment.NewLine, "\n"}, StringSplitOptions.None).Last();
-		int lastLineWidth = (int)font.MeasureString(lastLine).X;
+		int lastLineWidth = (int)font.MeasureText(lastLine).X;
 		
 		for (int i = 0; i < keyLines.Length; i++)
 		{
@@ -692,7 +692,7 @@ sealed class WindowManager : DrawableGameComponent
 	{
 		if (!string.IsNullOrEmpty(text))
 		{
-			int width = (int)font.MeasureString(text).X;
+			int width = (int)font.MeasureText(text).X;
 			// Debug lines are right-aligned to the virtual width with a margin.
 			cursor.Position.X = ScreenManager2.VirtualSize.Width - width - margin;
 			
