@@ -98,14 +98,14 @@ internal class GameSession : EventArgs
     public int Scale
     {
         get => _scale;
-        // Setting the scale also pushes it to every tile in cells, so tiles added afterwards keep
-        // their own scale until it is set again.
+        // Setting the scale also pushes it to every player's lives in cells, so players added
+        // afterwards keep their own lives until it is set again.
         set
         {
             _scale = value;
             foreach (var tile in cells)
             {
-                tile.Scale = Scale;
+                tile.Lives = Scale;
             }
         }
     }

@@ -111,11 +111,11 @@ internal partial class Level : IDisposable {
             return;
         }
         // Actors go into the actor list rather than into cell attributes.
-        if (TileRules.IsActor(type)) {
+        if (TileRules.IsBasicTile(type)) {
             AddItem(type, x, y);
             return;
         }
-        Tile tile = TileRules.GetTile(type);
+        Tile tile = TileRules.GetRenderer(type);
         foreach (KeyValuePair<int, int> current in tile.EnumerateAttributes()) {
             SetTile(current.Key, x, y, current.Value);
         }
@@ -129,7 +129,7 @@ internal partial class Level : IDisposable {
         if (type == 0 || IsOutOfBounds2(x, y)) {
             return;
         }
-        Tile tile = TileRules.GetTile(type);
+        Tile tile = TileRules.GetRenderer(type);
         // The value is clamped to the tile's range from Attribute4 to Attribute5 and then
         // truncated to a byte, so it always ends up within 0 to 255.
         value = (byte)MathHelper.Clamp(value, tile.Attribute4, tile.Attribute5);
@@ -143,7 +143,7 @@ internal partial class Level : IDisposable {
         }
         // Position-storing tiles keep the value as a coordinate pair in attributes 13 and 14
         // instead of as a single value.
-        if (TileRules.StoresPosition(type)) {
+        if (TileRules.IsExitDoor(type)) {
             int[] position = IndexToPosition(value);
             SetTile(13, x, y, position[0]);
             SetTile(14, x, y, position[1]);
@@ -158,11 +158,12 @@ internal partial class Level : IDisposable {
             return -1;
         }
         foreach (TileTypes type in this[x, y]) {
-            Tile tile = TileRules.GetTile(type);
-            if (!tile.IsSolid) {
+            Tile tile = TileRules.GetRenderer(type);
+            // A Bungler's value is its record's Value, read after the loop.
+            if (!tile.IsSolid || type == TileTypes.Bungler) {
                 continue;
             }
-            if (!TileRules.StoresPosition(type)) {
+            if (!TileRules.IsExitDoor(type)) {
                 return GetTile(tile.Attribute3, x, y);
             }
             int index = PositionToIndex(GetTile(13, x, y), GetTile(14, x, y));
@@ -181,7 +182,7 @@ internal partial class Level : IDisposable {
         context.TargetX = x;
         context.TargetY = y;
         // Attribute 7 is set to 255 before the transporter is processed.
-        if (TileRules.IsTransporter(GetTileType(context.TargetX, context.TargetY))) {
+        if (TileRules.IsSwitchTile(GetTileType(context.TargetX, context.TargetY))) {
             SetTile(7, context.TargetX, context.TargetY, 255);
             MoveThroughTransporter(context.TargetX, context.TargetY);
         }
@@ -204,24 +205,24 @@ internal partial class Level : IDisposable {
         if (type == 0) {
             return;
         }
-        if (TileRules.IsActor(type)) {
+        if (TileRules.IsBasicTile(type)) {
             Cell cell;
             if (TryGetActorAt(x, y, out cell)) {
                 RemoveActor(cell);
             }
             return;
         }
-        if (TileRules.IsLadder(type)) {
+        if (TileRules.IsEditorOnlyTile(type)) {
             ResetCell(x, y, true);
             return;
         }
-        if (TileRules.IsDiggable(type)) {
+        if (TileRules.IsSpecialTile(type)) {
             ClearTile(x, y);
         }
     }
 
     private void ClearTile(TileTypes type, int x, int y) {
-        if (TileRules.IsTransporter(type)) {
+        if (TileRules.IsSwitchTile(type)) {
             MoveThroughTransporter(x, y);
             return;
         }
@@ -246,12 +247,12 @@ internal partial class Level : IDisposable {
     public void ApplyCell(ActorState state) {
         int x = state.Position.X;
         int y = state.Position.Y;
-        // Attributes 1 to 14 are restored first. RemoveItemAt then clears the cell's actors and
-        // slot before the saved actor is added back, and finally each tile present is redrawn.
+        // The cell is cleared first, so attributes 1 to 14 and the saved actor land on an empty
+        // cell; finally each tile present is redrawn.
+        this.RemoveItemAt(x, y);
         for (int i = 1; i <= 14; i++) {
             this.SetTile(i, x, y, state.Values[i]);
         }
-        this.RemoveItemAt(x, y);
         this.UpdateItem(state.Packed);
         using (IEnumerator<TileTypes> enumerator = this.EnumerateTiles(x, y).GetEnumerator()) {
             while (enumerator.MoveNext()) {
@@ -339,7 +340,7 @@ internal partial class Level : IDisposable {
     private void UpdateItem(Cell cell) {
         Level.KeyMatchHelper helper = new Level.KeyMatchHelper();
         helper.Target = cell;
-        if (!TileRules.IsActor(helper.Target.TileType)) {
+        if (!TileRules.IsBasicTile(helper.Target.TileType)) {
             return;
         }
         if (helper.Target.TileType == TileTypes.Bungler) {
@@ -358,7 +359,7 @@ internal partial class Level : IDisposable {
 
     private void AddItem(TileTypes type, int x, int y) {
         UpdateItem(new Cell {
-            Kind = (type == TileTypes.Bungler) ? (byte)1 : (byte)(int)type,
+            Variant = (type == TileTypes.Bungler) ? (byte)1 : (byte)(int)type,
             X = (byte)x,
             Y = (byte)y,
             TileType = type

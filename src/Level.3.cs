@@ -7,21 +7,21 @@ internal partial class Level : IDisposable {
   /// <summary>
   /// Only cells that pass the rule are removed, and the remaining list is then saved.
   /// </summary>
-  private void RemoveActor(Cell cell) { if (!TileRules._LF(cell._YF)) return; this.Actors.Remove(cell); this.SaveTiles(this.Actors); }
-  public bool ContainsActorAt(int x, int y) { foreach (Cell actor in this.Actors) { if (actor._UE != x) continue; if (actor._Gd != y) continue; return true; } return false; }
-  public bool TryGetActorAt(int x, int y, out Cell cell) { foreach (Cell actor in this.Actors) { if (actor._UE != x) continue; if (actor._Gd != y) continue; cell = actor; return true; } cell = default(Cell); return false; }
+  private void RemoveActor(Cell cell) { if (!TileRules.IsBasicTile(cell.TileType)) return; this.Actors.Remove(cell); this.SaveTiles(this.Actors); }
+  public bool ContainsActorAt(int x, int y) { foreach (Cell actor in this.Actors) { if (actor.X != x) continue; if (actor.Y != y) continue; return true; } return false; }
+  public bool TryGetActorAt(int x, int y, out Cell cell) { foreach (Cell actor in this.Actors) { if (actor.X != x) continue; if (actor.Y != y) continue; cell = actor; return true; } cell = default(Cell); return false; }
   public bool HasBorderAt(int x, int y) { return this.GetTile(1, x, y) > 0; }
   /// <summary>
   /// Code is 100 + high*10 + low, with an extra digit when low is 10 or more. For example, high 3
   /// and low 4 give 134, and high 3 and low 12 give 1312.
   /// </summary>
-  public TileTypes GetTileType(int x, int y) { int high = this.GetTile(1, x, y); if (high == 0) { return TileTypes.None; } int code = 100 + high * 10; if (this.GetTile(2, x, y) >= 10) { code *= 10; } code += this.GetTile(2, x, y); return TileRules._pz((TileTypes) code, out Tile tile) ? tile.TileType : TileTypes.None; }
+  public TileTypes GetTileType(int x, int y) { int high = this.GetTile(1, x, y); if (high == 0) { return TileTypes.None; } int code = 100 + high * 10; if (this.GetTile(2, x, y) >= 10) { code *= 10; } code += this.GetTile(2, x, y); return TileRules.TryGetRenderer((TileTypes) code, out Tile tile) ? tile.TileType : TileTypes.None; }
   public bool TryGetTileType(int x, int y, out TileTypes type) { type = this.GetTileType(x, y); return type != 0; }
   /// <summary>
   /// The transporter move runs before layers 1 and 2 are zeroed, while the tile type can still be
   /// read.
   /// </summary>
-  public void ClearTile(int x, int y) { if (TileRules._q(this.GetTileType(x, y))) { this.SetTile(7, x, y, 255); this.MoveThroughTransporter(x, y); } for (int layer = 1; layer <= 2; layer++) { this.SetTile(layer, x, y, 0); } }
+  public void ClearTile(int x, int y) { if (TileRules.IsSwitchTile(this.GetTileType(x, y))) { this.SetTile(7, x, y, 255); this.MoveThroughTransporter(x, y); } for (int layer = 1; layer <= 2; layer++) { this.SetTile(layer, x, y, 0); } }
   public int GetTileValue(int x, int y) { return this.GetTile(10, x, y); }
   /// <summary>
   /// Liquid uses a bitmask of liquid neighbours: left 1, down 2, right 4, up 8, plus one, so the
@@ -45,6 +45,6 @@ internal partial class Level : IDisposable {
   /// one digit. The final digit is 1 when a variant is stored or high is at most 2. For example,
   /// high 2 and low 5 give 825, then 8250, then 8251.
   /// </summary>
-  public TileTypes GetTileTypeAt(int x, int y) { int high = this.GetTile(8, x, y); if (high == 0) { return TileTypes.None; } int code = 800 + high * 10; if (this.GetTile(9, x, y) > 10) { code *= 10; } code += this.GetTile(9, x, y); code *= 10; if (this.GetTile(10, x, y) > 0 || this.GetTile(8, x, y) <= 2) { code++; } return TileRules._pz((TileTypes) code, out Tile tile) ? tile.TileType : TileTypes.None; }
+  public TileTypes GetTileTypeAt(int x, int y) { int high = this.GetTile(8, x, y); if (high == 0) { return TileTypes.None; } int code = 800 + high * 10; if (this.GetTile(9, x, y) > 10) { code *= 10; } code += this.GetTile(9, x, y); code *= 10; if (this.GetTile(10, x, y) > 0 || this.GetTile(8, x, y) <= 2) { code++; } return TileRules.TryGetRenderer((TileTypes) code, out Tile tile) ? tile.TileType : TileTypes.None; }
   public bool TryGetTileTypeAt(int x, int y, out TileTypes type) { type = this.GetTileTypeAt(x, y); return type != 0; }
 }

@@ -36,7 +36,7 @@ internal partial class Level : IDisposable
             {
                 num -= 14;
             }
-            using (IEnumerator<KeyValuePair<int, int>> enumerator = TileRules._y0(type)._k().GetEnumerator())
+            using (IEnumerator<KeyValuePair<int, int>> enumerator = TileRules.GetRenderer(type).EnumerateAttributes().GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
@@ -56,7 +56,7 @@ internal partial class Level : IDisposable
                 return;
             }
         }
-        using (IEnumerator<KeyValuePair<int, int>> enumerator = TileRules._y0(type)._k().GetEnumerator())
+        using (IEnumerator<KeyValuePair<int, int>> enumerator = TileRules.GetRenderer(type).EnumerateAttributes().GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
@@ -129,7 +129,7 @@ internal partial class Level : IDisposable
     /// </summary>
     public void SetCells(TileFlag[] segments, int x, int y)
     {
-        if (this.IsOutOfBounds2(x, y))
+        if (IsOutOfBounds2(x, y))
         {
             return;
         }
@@ -162,7 +162,7 @@ internal partial class Level : IDisposable
     /// </summary>
     public void ClearCells(TileFlag[] segments, int x, int y)
     {
-        if (this.IsOutOfBounds2(x, y))
+        if (IsOutOfBounds2(x, y))
         {
             return;
         }
@@ -217,7 +217,7 @@ internal partial class Level : IDisposable
     /// </summary>
     public bool ContainsAnyCell(TileFlag[] segments, int x, int y)
     {
-        if (this.IsOutOfBounds2(x, y))
+        if (IsOutOfBounds2(x, y))
         {
             return false;
         }
@@ -245,10 +245,10 @@ internal partial class Level : IDisposable
         TileTypes tileTypes = this.GetTileType(x, y);
         // Only sending transporters have an exit. Receivers, other tiles and links that point
         // outside the grid all give Point.Zero.
-        if (TileRules._q(tileTypes) && tileTypes != TileTypes.TransporterReceiver)
+        if (TileRules.IsSwitchTile(tileTypes) && tileTypes != TileTypes.TransporterReceiver)
         {
             point = new Point(this.GetTile(5, x, y), this.GetTile(6, x, y));
-            if (this.IsOutOfBounds2(point.X, point.Y))
+            if (IsOutOfBounds2(point.X, point.Y))
             {
                 point = Point.Zero;
             }
@@ -259,7 +259,7 @@ internal partial class Level : IDisposable
     public void MoveThroughTransporter(int x, int y)
     {
         TileTypes tileType = this.GetTileType(x, y);
-        if (!TileRules._q(tileType))
+        if (!TileRules.IsSwitchTile(tileType))
         {
             return;
         }
@@ -292,7 +292,7 @@ internal partial class Level : IDisposable
     public bool IsOutOfBounds(int x, int y)
     {
         // The name reads inverted: this returns true when the stored exit lies inside the grid.
-        return !this.IsOutOfBounds2(this.GetTile(5, x, y), this.GetTile(6, x, y));
+        return !IsOutOfBounds2(this.GetTile(5, x, y), this.GetTile(6, x, y));
     }
 
     public IEnumerable<Point> EnumerateMoves(Point point, TileTypes type)
@@ -378,15 +378,15 @@ internal partial class Level : IDisposable
             {
                 TileTypes tileTypes = enumerator.Current;
                 string str = tileTypes.ToString();
-                if (TileRules._CY(tileTypes))
+                if (TileRules.IsExitDoor(tileTypes))
                 {
                     str += FormatOne(Module.o<string>(-629545334), this.ScoreAt(x, y));
                 }
-                else if (TileRules._q(tileTypes))
+                else if (TileRules.IsSwitchTile(tileTypes))
                 {
                     str += FormatOne(Module.q<string>(1227756033), new Point(this.GetTile(5, x, y), this.GetTile(6, x, y)));
                 }
-                else if (TileRules._LF(tileTypes))
+                else if (TileRules.IsBasicTile(tileTypes))
                 {
                     using (List<Cell>.Enumerator enumerator2 = this.Actors.GetEnumerator())
                     {
@@ -395,7 +395,7 @@ internal partial class Level : IDisposable
                             Cell cell = enumerator2.Current;
                             // One suffix is appended for every actor standing on this cell, so two
                             // actors give two suffixes.
-                            if (cell._UE == x && cell._Gd == y)
+                            if (cell.X == x && cell.Y == y)
                             {
                                 str += Module.q<string>(-2025624999);
                             }
@@ -417,7 +417,7 @@ internal partial class Level : IDisposable
     private void ProcessTransporterCell(Point neighbour)
     {
         TileTypes tileType = this.GetTileType(neighbour.X, neighbour.Y);
-        if (TileRules._q(tileType) && tileType != TileTypes.TransporterReceiver)
+        if (TileRules.IsSwitchTile(tileType) && tileType != TileTypes.TransporterReceiver)
         {
             this.MoveThroughTransporter(neighbour.X, neighbour.Y);
         }

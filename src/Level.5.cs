@@ -86,7 +86,7 @@ internal partial class Level : IDisposable {
                 cell.Y = level.data[++readIndex];
                 // The player number doubles as the tile type, so slot 1 maps to TileTypes value 1,
                 // slot 2 to value 2, and so on.
-                cell.Type = (TileTypes)cellIndex;
+                cell.TileType = (TileTypes)cellIndex;
                 if (cell.X != 0 && cell.Y != 0) {
                     current = cell;
                     state = 1;
@@ -118,10 +118,10 @@ internal partial class Level : IDisposable {
                 cell.Attribute = level.data[++readIndex];
                 cell.Variant = level.data[++readIndex];
                 cell.Parameter = level.data[++readIndex];
-                cell.Extra = level.data[++readIndex];
+                cell.Value = level.data[++readIndex];
                 cell.X = level.data[++readIndex];
                 cell.Y = level.data[++readIndex];
-                cell.Type = TileTypes.Bungler;
+                cell.TileType = TileTypes.Bungler;
                 if (cell.X != 0 && cell.Y != 0) {
                     current = cell;
                     state = 2;
@@ -190,11 +190,11 @@ internal partial class Level : IDisposable {
         public static Func<Cell, bool> BunglerPredicate;
 
         internal TileTypes GetTileType(Cell cell) {
-            return cell.Type;
+            return cell.TileType;
         }
 
         internal bool IsBungler(Cell cell) {
-            return cell.Type == TileTypes.Bungler;
+            return cell.TileType == TileTypes.Bungler;
         }
     }
 
@@ -274,7 +274,7 @@ internal partial class Level : IDisposable {
                         // MatchesFilter, so that filter can carry state between cells.
                         walker.Depth = baseY;
                         walker.Owner = owner;
-                        if (TileRules.IsActorType(targetType)) {
+                        if (TileRules.IsBasicTile(targetType)) {
                             cells = level.Actors.GetEnumerator();
                             state = -3;
                             return MoveToNextActor(level);
@@ -311,7 +311,7 @@ internal partial class Level : IDisposable {
         private bool MoveToNextActor(Level level) {
             while (cells.MoveNext()) {
                 var cell = cells.Current;
-                if (cell.Type != targetType)
+                if (cell.TileType != targetType)
                     continue;
                 if (!level.MatchesFilter(cell.X, cell.Y, ref walker))
                     continue;
@@ -336,7 +336,7 @@ internal partial class Level : IDisposable {
                     if (!level.MatchesFilter(column, row, ref walker))
                         continue;
 
-                    if (TileRules.IsPlacedType(targetType) && level.GetTileTypeAt(column, row) == targetType) {
+                    if (TileRules.IsEditorOnlyTile(targetType) && level.GetTileTypeAt(column, row) == targetType) {
                         current = new Point(column, row);
                         state = 2;
                         return true;
@@ -351,7 +351,7 @@ internal partial class Level : IDisposable {
         }
 
         private bool TryYieldTerrain(Level level) {
-            if (TileRules.IsTerrainType(targetType) && level.GetTileType(column, row) == targetType) {
+            if (TileRules.IsSpecialTile(targetType) && level.GetTileType(column, row) == targetType) {
                 current = new Point(column, row);
                 state = 3;
                 return true;
@@ -487,7 +487,7 @@ internal partial class Level : IDisposable {
         private bool MoveToActor(Level level) {
             Cell cell;
             if (level.TryGetActorAt(queryX, queryY, out cell)) {
-                current = cell.Type;
+                current = cell.TileType;
                 // State 3 falls to default on the next MoveNext, so at most one actor type is
                 // yielded.
                 state = 3;

@@ -202,9 +202,9 @@ internal partial class Level : IDisposable
             if (marker == byte.MaxValue)
             {
                 byte count = data[readIndex++];
-                // Reject a group whose count would read past the block size instead of throwing an
-                // index error partway through.
-                if (readIndex + count > length)
+                // Reject a group whose count would read past the input or write past the block
+                // instead of throwing an index error partway through.
+                if (readIndex + count > data.Length || writeIndex + count > length)
                 {
                     failed = true;
                     break;
@@ -221,7 +221,7 @@ internal partial class Level : IDisposable
             }
             else
             {
-                if (readIndex + marker > length)
+                if (writeIndex + marker > length)
                 {
                     failed = true;
                     break;
@@ -322,7 +322,7 @@ internal partial class Level : IDisposable
         int enemyCount = 0;
         foreach (Cell cell in cells)
         {
-            if (cell._YF != TileTypes.Bungler)
+            if (cell.TileType != TileTypes.Bungler)
             {
                 playerCount++;
             }
@@ -346,21 +346,21 @@ internal partial class Level : IDisposable
         playerCount = enemyCount = 0;
         // Sorting by type gives a stable record order, so saving the same cells twice gives the
         // same bytes.
-        foreach (Cell cell in cells.OrderBy((Cell item) => item._YF))
+        foreach (Cell cell in cells.OrderBy((Cell item) => item.TileType))
         {
-            if (cell._YF == TileTypes.Bungler)
+            if (cell.TileType == TileTypes.Bungler)
             {
                 if (enemyCount++ > defaultSlot)
                 {
                     continue;
                 }
                 // Enemy records are six bytes each, written just after the chosen base offset.
-                data[++enemyIndex] = cell._Hw;
-                data[++enemyIndex] = cell._ZR;
-                data[++enemyIndex] = cell._nX;
-                data[++enemyIndex] = cell._vQ;
-                data[++enemyIndex] = cell._UE;
-                data[++enemyIndex] = cell._Gd;
+                data[++enemyIndex] = cell.Attribute;
+                data[++enemyIndex] = cell.Variant;
+                data[++enemyIndex] = cell.Parameter;
+                data[++enemyIndex] = cell.Value;
+                data[++enemyIndex] = cell.X;
+                data[++enemyIndex] = cell.Y;
             }
             else
             {
@@ -369,10 +369,10 @@ internal partial class Level : IDisposable
                     continue;
                 }
                 // Player records are four bytes each, starting at 7852.
-                data[++playerIndex] = cell._ZR;
-                data[++playerIndex] = cell._Hw;
-                data[++playerIndex] = cell._UE;
-                data[++playerIndex] = cell._Gd;
+                data[++playerIndex] = cell.Variant;
+                data[++playerIndex] = cell.Attribute;
+                data[++playerIndex] = cell.X;
+                data[++playerIndex] = cell.Y;
             }
         }
         if (!IsComplete)

@@ -56,8 +56,8 @@ internal class LevelFile
                 WriteByte(writer, ConvertToByte(entry.TileType, GetInvariantCulture()));
                 WriteString(writer, entry.Name);
                 WriteString(writer, entry.Label);
-                WriteInt(writer, entry.X);
-                WriteInt(writer, entry.Y);
+                WriteInt(writer, entry.Count);
+                WriteInt(writer, entry.Lives);
             }
 
             payload = ToByteArray(GetWriterStream(writer) as MemoryStream);
@@ -188,8 +188,8 @@ internal class LevelFile
                         TileType = (LodeRunner.Tiles.TileTypes) ReadByte(data),
                         Name = ReadText(data),
                         Label = ReadText(data),
-                        X = ReadInt(data),
-                        Y = ReadInt(data),
+                        Count = ReadInt(data),
+                        Lives = ReadInt(data),
                     });
                 }
             }

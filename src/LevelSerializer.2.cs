@@ -43,8 +43,8 @@ internal class LevelSerializer
             WriteInt32(payloadWriter, session.cells.Count);
             foreach (TileEntry entry in session.cells)
             {
-                WriteByte(payloadWriter, ConvertToByte((object) entry._Xm, InvariantCulture()));
-                WriteInt32(payloadWriter, entry._ww);
+                WriteByte(payloadWriter, ConvertToByte((object) entry.TileType, InvariantCulture()));
+                WriteInt32(payloadWriter, entry.StartLives);
             }
             WriteInt32(payloadWriter, session.packetQueues.Count);
             foreach (KeyValuePair<ushort, List<Packet>> queue in session.packetQueues)
@@ -173,8 +173,8 @@ internal class LevelSerializer
                     {
                         session.cells.Add(new TileEntry()
                         {
-                            _Xm = (TileTypes) ReadByte(payloadReader),
-                            _ub = ReadInt32(payloadReader)
+                            TileType = (TileTypes) ReadByte(payloadReader),
+                            Lives = ReadInt32(payloadReader)
                         });
                     }
                     session.packetQueues = new ConcurrentDictionary<ushort, List<Packet>>();

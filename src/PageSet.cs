@@ -41,6 +41,23 @@ internal class PageSet : IEnumerable, IEnumerable<Level>
 
 	private List<Level> pages = new List<Level>();
 
+	public PageSet()
+	{
+	}
+
+	public PageSet(string path)
+	{
+		Load(path);
+	}
+
+	/// <summary>
+	/// Reads a level set from the stream's current position; the stream is closed afterwards.
+	/// </summary>
+	public PageSet(Stream stream)
+	{
+		Load(stream);
+	}
+
 	public string FilePath
 	{
 		get

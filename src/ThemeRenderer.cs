@@ -29,24 +29,24 @@ class ThemeRenderer : DrawableGameComponent {
         // The type animation plays over frames 15 to 16 and the background one over 15 to 20.
         animations[0].SetRange(15, 16);
         animations[1].SetRange(15, 20);
-        TileRules.GetTile(type).AddActors(animations);
+        TileRules.GetRenderer(type).AddActors(animations);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddInternalAnimation(TileTypes type, int frame)
     {
-        TileRules.GetTile(type).AddActor(SpriteAnimation.Create(type.ToString() + "_INTERNAL", themeTexture, animationRow, frame, 10, 0));
+        TileRules.GetRenderer(type).AddActor(SpriteAnimation.Create(type.ToString() + "_INTERNAL", themeTexture, animationRow, frame, 10, 0));
     }
 
     private void AddSharedAnimations(TileTypes[] types, int firstId, int secondId)
     {
         foreach (var type in types)
         {
-            TileRules.GetTile(type).AddActors(new SpriteAnimation[] { assetLoader.Load<SpriteAnimation>(firstId, null), assetLoader.Load<SpriteAnimation>(secondId, null) });
-            if (TileRules.HasIcon(type))
+            TileRules.GetRenderer(type).AddActors(new SpriteAnimation[] { assetLoader.Load<SpriteAnimation>(firstId, null), assetLoader.Load<SpriteAnimation>(secondId, null) });
+            if (TileRules.IsSpecialBlock(type))
             {
                 // Only types with an icon get the extra HUD animation, named after the type.
-                TileRules.GetTile(type).AddActor(SpriteAnimation.Create(type.ToString(), hudTexture, 13, 135, 16, 0));
+                TileRules.GetRenderer(type).AddActor(SpriteAnimation.Create(type.ToString(), hudTexture, 13, 135, 16, 0));
             }
         }
     }
@@ -54,7 +54,7 @@ class ThemeRenderer : DrawableGameComponent {
     private void AddTile(TileTypes type, int first, int second, int value0, int value1, int value2, int value3 = 0, int value4 = 0, int value5 = 0)
     {
         int[] data = new int[] { value0, value1, value2, value3, value4, value5 };
-        TileRules.Register(new Tile(type, first, second, data));
+        TileRules.RegisterRenderer(new Tile(type, first, second, data));
     }
 
     private void AddTileWithFallback(TileTypes type, int first, int second, int value0, int value1, int value3 = 0, int value4 = 0, int value5 = 0)
@@ -67,26 +67,168 @@ class ThemeRenderer : DrawableGameComponent {
         }
         // The third data value is always zero for tiles registered this way.
         int[] data = new int[] { value0, value1, 0, value3, value4, value5 };
-        TileRules.Register(new Tile(type, first, height, data));
+        TileRules.RegisterRenderer(new Tile(type, first, height, data));
     }
 
     private void AddSimpleTile(TileTypes type, int first)
     {
         int second = first;
+        int[] data = new int[6];
         // Bungler is the one simple tile whose second size is fixed at 257 instead of matching the
-        // first.
+        // first, and the one actor with a value: its entry-door number, 0 to 9, in layer 7.
         if (type == TileTypes.Bungler)
         {
             second = 257;
+            data = new int[] { 0, 0, 0, 7, 0, 9 };
         }
-        int[] data = { 0, 0, 0, 7, 0, 9 };
-        TileRules.Register(new Tile(type, first, second, data));
+        TileRules.RegisterRenderer(new Tile(type, first, second, data));
     }
 
     public ThemeRenderer(Game game) : base(game)
     {
         var services = game.Services;
         services.AddService(typeof(ThemeRenderer), this);
+    }
+
+    /// <summary>
+    /// Loads the grid-line pixel and the Moss theme, then registers every tile.
+    /// </summary>
+    protected override void LoadContent()
+    {
+        pixelTexture = assetLoader.Load<Texture2D>(130, null);
+        LoadTheme(WorldTheme.Moss);
+        RegisterTiles();
+    }
+
+    /// <summary>
+    /// One Tile per TileTypes value. Its first two data values are the layer codes that decode to
+    /// that value (layers 1 and 2 for items, 8 and 9 for terrain, then the default of layer 10),
+    /// then the layer that holds the tile's value and the value's range. Sheet cells are numbers
+    /// in the 17-wide grid of the theme's sprite texture.
+    /// </summary>
+    private void RegisterTiles()
+    {
+        // Actors: the runners share their sheet cell for both frames; Bungler has its own.
+        AddSimpleTile(TileTypes.JakePeril, 1);
+        AddSimpleTile(TileTypes.WesReckless, 2);
+        AddSimpleTile(TileTypes.JanePeril, 3);
+        AddSimpleTile(TileTypes.Digmo, 4);
+        AddSimpleTile(TileTypes.Bungler, 5);
+        // Items: layers 1 and 2 (TileTypes gives the codes). Transporters hold their channel in
+        // layer 7.
+        AddTileWithFallback(TileTypes.BefuddlementGas, 17, 0, 1, 1);
+        AddTileWithFallback(TileTypes.BefuddlementGasJake, 18, 0, 1, 2);
+        AddTileWithFallback(TileTypes.BefuddlementGasWes, 19, 0, 1, 3);
+        AddTileWithFallback(TileTypes.BefuddlementGasJane, 20, 0, 1, 4);
+        AddTileWithFallback(TileTypes.BefuddlementGasDigmo, 21, 0, 1, 5);
+        AddTileWithFallback(TileTypes.Bomb, 22, 0, 2, 1);
+        AddTileWithFallback(TileTypes.BombJake, 23, 0, 2, 2);
+        AddTileWithFallback(TileTypes.BombWes, 24, 0, 2, 3);
+        AddTileWithFallback(TileTypes.BombPreLit, 25, 0, 2, 4);
+        AddTileWithFallback(TileTypes.BombJane, 26, 0, 2, 5);
+        AddTileWithFallback(TileTypes.BombDigmo, 27, 0, 2, 6);
+        AddTileWithFallback(TileTypes.BombRegen, 28, 0, 2, 7);
+        AddTileWithFallback(TileTypes.BombRegenJake, 29, 0, 2, 8);
+        AddTileWithFallback(TileTypes.BombRegenWes, 30, 0, 2, 9);
+        AddTileWithFallback(TileTypes.BombPreLitRegen, 31, 0, 2, 10);
+        AddTileWithFallback(TileTypes.BombRegenJane, 32, 0, 2, 11);
+        AddTileWithFallback(TileTypes.BombRegenDigmo, 33, 0, 2, 12);
+        AddTileWithFallback(TileTypes.BombRegen3D, 34, 0, 2, 13);
+        AddTileWithFallback(TileTypes.BombRegen3DJake, 35, 0, 2, 14);
+        AddTileWithFallback(TileTypes.BombRegen3DWes, 36, 0, 2, 15);
+        AddTileWithFallback(TileTypes.BombRegen3DJane, 37, 0, 2, 16);
+        AddTileWithFallback(TileTypes.BombRegen3DDigmo, 38, 0, 2, 17);
+        AddTileWithFallback(TileTypes.BombBig, 39, 0, 3, 1);
+        AddTileWithFallback(TileTypes.BombBigJake, 40, 0, 3, 2);
+        AddTileWithFallback(TileTypes.BombBigWes, 41, 0, 3, 3);
+        AddTileWithFallback(TileTypes.BombBigJane, 42, 0, 3, 4);
+        AddTileWithFallback(TileTypes.BombBigDigmo, 43, 0, 3, 5);
+        AddTileWithFallback(TileTypes.GoldCoin, 44, 0, 4, 1);
+        AddTileWithFallback(TileTypes.GoldOre, 45, 0, 4, 2);
+        AddTileWithFallback(TileTypes.GoldSkull, 46, 0, 4, 3);
+        AddTileWithFallback(TileTypes.GoldIgnot, 47, 0, 4, 4);
+        AddTileWithFallback(TileTypes.KeyGreen, 48, 0, 4, 5);
+        AddTileWithFallback(TileTypes.KeyOrange, 49, 0, 4, 6);
+        AddTileWithFallback(TileTypes.KeyRed, 50, 0, 4, 7);
+        AddTileWithFallback(TileTypes.KeyJake, 51, 0, 4, 8);
+        AddTileWithFallback(TileTypes.KeyWes, 52, 0, 4, 9);
+        AddTileWithFallback(TileTypes.GoldCoinJake, 53, 0, 4, 10);
+        AddTileWithFallback(TileTypes.GoldOreJake, 54, 0, 4, 11);
+        AddTileWithFallback(TileTypes.GoldSkullJake, 55, 0, 4, 12);
+        AddTileWithFallback(TileTypes.GoldIgnotJake, 56, 0, 4, 13);
+        AddTileWithFallback(TileTypes.GoldCoinWes, 57, 0, 4, 14);
+        AddTileWithFallback(TileTypes.GoldOreWes, 58, 0, 4, 15);
+        AddTileWithFallback(TileTypes.GoldSkullWes, 59, 0, 4, 16);
+        AddTileWithFallback(TileTypes.GoldIgnotWes, 60, 0, 4, 17);
+        AddTileWithFallback(TileTypes.KeyJane, 61, 0, 4, 18);
+        AddTileWithFallback(TileTypes.GoldCoinJane, 62, 0, 4, 19);
+        AddTileWithFallback(TileTypes.GoldOreJane, 63, 0, 4, 20);
+        AddTileWithFallback(TileTypes.GoldSkullJane, 64, 0, 4, 21);
+        AddTileWithFallback(TileTypes.GoldIgnotJane, 65, 0, 4, 22);
+        AddTileWithFallback(TileTypes.KeyDigmo, 66, 0, 4, 23);
+        AddTileWithFallback(TileTypes.GoldCoinDigmo, 67, 0, 4, 24);
+        AddTileWithFallback(TileTypes.GoldOreDigmo, 68, 0, 4, 25);
+        AddTileWithFallback(TileTypes.GoldSkullDigmo, 69, 0, 4, 26);
+        AddTileWithFallback(TileTypes.GoldIgnotDigmo, 70, 0, 4, 27);
+        AddTileWithFallback(TileTypes.PickAxe, 71, 0, 5, 1);
+        AddTileWithFallback(TileTypes.PickAxeJake, 72, 0, 5, 2);
+        AddTileWithFallback(TileTypes.PickAxeWes, 73, 0, 5, 3);
+        AddTileWithFallback(TileTypes.PickAxeJane, 74, 0, 5, 4);
+        AddTileWithFallback(TileTypes.PickAxeDigmo, 75, 0, 5, 5);
+        AddTileWithFallback(TileTypes.Jackhammer, 76, 0, 6, 1);
+        AddTileWithFallback(TileTypes.JackhammerJake, 77, 0, 6, 2);
+        AddTileWithFallback(TileTypes.JackhammerWes, 78, 0, 6, 3);
+        AddTileWithFallback(TileTypes.JackhammerJane, 79, 0, 6, 4);
+        AddTileWithFallback(TileTypes.JackhammerDigmo, 80, 0, 6, 5);
+        AddTileWithFallback(TileTypes.Transporter, 81, 0, 7, 1, 7, 0, 9);
+        AddTileWithFallback(TileTypes.TransporterJake, 82, 0, 7, 2, 7, 0, 9);
+        AddTileWithFallback(TileTypes.TransporterWes, 83, 0, 7, 3, 7, 0, 9);
+        AddTileWithFallback(TileTypes.TransporterReceiver, 84, 0, 7, 4, 7, 0, 9);
+        AddTileWithFallback(TileTypes.TransporterJane, 85, 0, 7, 5, 7, 0, 9);
+        AddTileWithFallback(TileTypes.TransporterDigmo, 86, 0, 7, 6, 7, 0, 9);
+        AddTileWithFallback(TileTypes.Snare, 87, 0, 8, 1);
+        AddTileWithFallback(TileTypes.SnareJake, 88, 0, 8, 2);
+        AddTileWithFallback(TileTypes.SnareWes, 89, 0, 8, 3);
+        AddTileWithFallback(TileTypes.SnareJane, 90, 0, 8, 4);
+        AddTileWithFallback(TileTypes.SnareDigmo, 91, 0, 8, 5);
+        AddTileWithFallback(TileTypes.SlimeBucket, 92, 0, 9, 1);
+        AddTileWithFallback(TileTypes.SlimeBucketJake, 93, 0, 9, 2);
+        AddTileWithFallback(TileTypes.SlimeBucketWes, 94, 0, 9, 3);
+        AddTileWithFallback(TileTypes.SlimeBucketJane, 95, 0, 9, 4);
+        AddTileWithFallback(TileTypes.SlimeBucketDigmo, 96, 0, 9, 5);
+        // Terrain: layers 8 to 10. The tiles that join their neighbours take a block of 30 sheet
+        // cells, one per layer-10 variant; exit doors keep their target level in layers 13 and 14,
+        // entry doors their number in layer 7.
+        AddTile(TileTypes.Blastable, 102, 0, 1, 1, 1);
+        AddTile(TileTypes.Solid, 132, 0, 1, 2, 1);
+        AddTileWithFallback(TileTypes.Fossil, 162, 0, 1, 3);
+        AddTileWithFallback(TileTypes.Stone, 163, 0, 1, 4);
+        AddTileWithFallback(TileTypes.EBrick, 164, 0, 1, 5);
+        AddTile(TileTypes.Phaze, 165, 0, 1, 6, 1);
+        AddTile(TileTypes.PhazeExit, 195, 0, 1, 7, 1);
+        AddTile(TileTypes.Goo, 225, 0, 1, 8, 1);
+        AddTile(TileTypes.Trapdoor, 255, 0, 1, 9, 1);
+        AddTile(TileTypes.LadderBuried, 285, 0, 2, 1, 1);
+        AddTile(TileTypes.Hideout, 315, 0, 2, 2, 1);
+        AddTile(TileTypes.Liquid, 345, 0, 2, 3, 1);
+        AddTileWithFallback(TileTypes.Ladder, 375, 0, 4, 1);
+        AddTileWithFallback(TileTypes.LadderExit, 376, 0, 4, 2);
+        AddTileWithFallback(TileTypes.InvisibleLadder, 377, 0, 4, 3);
+        AddTileWithFallback(TileTypes.HHBar, 378, 0, 4, 4);
+        AddTileWithFallback(TileTypes.BombTriggerTimed, 379, 0, 5, 1);
+        AddTile(TileTypes.BombTriggerVisible, 380, 0, 5, 1, 1);
+        AddTileWithFallback(TileTypes.ExitDoor, 381, 0, 6, 1, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorAll, 382, 0, 6, 2, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitToSecret, 383, 0, 6, 3, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorJake, 384, 0, 6, 4, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorWes, 385, 0, 6, 5, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorJane, 386, 0, 6, 6, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorDigmo, 387, 0, 6, 7, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorGreen, 388, 0, 7, 1, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorRed, 389, 0, 7, 2, 13, 0, 255);
+        AddTileWithFallback(TileTypes.ExitDoorOrange, 390, 0, 7, 3, 13, 0, 255);
+        AddTileWithFallback(TileTypes.BunglerEntryDoor, 391, 0, 8, 1, 7, 0, 9);
+        AddTileWithFallback(TileTypes.LegendReturnsEdge, 392, 0, 9, 1);
     }
 
     public override void Initialize()

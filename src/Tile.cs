@@ -96,12 +96,12 @@ class Tile {
 	/// </summary>
 	/// <returns>Sequence of attribute keys and values</returns>
 	public IEnumerable<KeyValuePair<int, int>> EnumerateAttributes() {
-		// A tile that is both diggable and a ladder yields both groups, so keys appear in this
-		// order. Keys 5 to 7 carry fixed values instead of attribute data.
+		// Items write layers 1 and 2 and terrain writes layers 8 to 10; a transporter also resets
+		// its link (layers 5 and 6) and channel (layer 7). Actors yield nothing.
 		if (IsDiggable) {
 			yield return new KeyValuePair<int, int>(1, attributes[0]);
 			yield return new KeyValuePair<int, int>(2, attributes[1]);
-			if (TileRules.IsSpecial(TileType)) {
+			if (TileRules.IsSwitchTile(TileType)) {
 				yield return new KeyValuePair<int, int>(5, byte.MaxValue);
 				yield return new KeyValuePair<int, int>(6, byte.MaxValue);
 				yield return new KeyValuePair<int, int>(7, 0);
@@ -123,24 +123,24 @@ class Tile {
 	public bool IsSolid => attributes[3] != 0;
 
 	/// <summary>
-	/// Determine if the tile is a ladder tile
+	/// Determine if the tile is terrain (layers 8 to 10)
 	/// </summary>
-	public bool IsLadder => TileRules.IsLadder(TileType);
+	public bool IsLadder => TileRules.IsEditorOnlyTile(TileType);
 
 	/// <summary>
-	/// Determine if the tile is a rope tile
+	/// Determine if the tile is an item, which can sit inside a blastable tile
 	/// </summary>
-	public bool IsRope => TileRules.IsRope(TileType);
+	public bool IsRope => TileRules.IsSpecialTile(TileType);
 
 	/// <summary>
-	/// Determine if the tile is a diggable tile
+	/// Determine if the tile is an item (layers 1 and 2)
 	/// </summary>
-	public bool IsDiggable => TileRules.IsDiggable(TileType);
+	public bool IsDiggable => TileRules.IsSpecialTile(TileType);
 
 	/// <summary>
-	/// Determine if the tile is a hidden ladder tile
+	/// Determine if the tile is an actor, kept in the level's start records
 	/// </summary>
-	public bool IsHiddenLadder => TileRules.IsHiddenLadder(TileType);
+	public bool IsHiddenLadder => TileRules.IsBasicTile(TileType);
 
 	/// <summary>
 	/// Determines the bounds of the tile
