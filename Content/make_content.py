@@ -15,6 +15,8 @@ reads the Texture2D entry. A raw entry's key is the type string its caller passe
 same bytes share them. The byte layout of each type is the one its reader in src/ reads.
 
 To add entries, call the helpers below (image, sprite, font, sound, music, bundle, raw) in ENTRIES.
+Files 9 and 10, the built-in single-player and two-player level sets, are written by level_set in
+the level-set layout src/PageSet.cs reads.
 """
 import os
 import struct
@@ -138,9 +140,85 @@ def raw(key, id, data):
     return [(key, id, data)]
 
 
+# Layer codes of the tiles the built-in levels use, as ThemeRenderer.RegisterTiles registers them:
+# terrain (layers 8, 9, 10) and items (layers 1, 2).
+BRICK, SOLID, LADDER, BAR, EXIT, GUARD_DOOR = (1, 1, 1), (1, 2, 1), (4, 1, 0), (4, 4, 0), (6, 1, 0), (8, 1, 0)
+GOLD = (4, 1)
+
+
+def pack(data, end):
+    """Level.Compress: bytes 0-7 as they are, then runs (count 1-254, byte) and literal groups
+    (255, count, bytes) up to end, a 0, and the packed length less 6 in bytes 0-1."""
+    out, r = bytearray(data[:8]), 8
+    while r != end:
+        if data[r] == data[r + 1]:
+            value, count = data[r], 1
+            r += 1
+            while r < end and count < 254 and data[r] == value:
+                count, r = count + 1, r + 1
+            out += bytes([count, value])
+        else:
+            out += b'\xff\0'
+            at, count = len(out) - 1, 0
+            while data[r] != data[r + 1] and r < end and count < 254:
+                out.append(data[r])
+                count, r = count + 1, r + 1
+            out[at] = count
+    out.append(0)
+    out[0:2] = struct.pack('<h', len(out) - 6)
+    return bytes(out)
+
+
+def level(number, tiles, runners, guards):
+    """One level: tiles maps (x, y) cells (1-28, 1-16) to layer codes; runner and guard start cells;
+    theme Moss, music 1000, background 4. Cell (layer, x, y) is at -250 + 540 layer + 18 x + y."""
+    data = bytearray(7924)
+    data[4:8] = struct.pack('<hh', number, 1)
+    data[266:272] = struct.pack('<hhh', 1000, 0, 4)
+    for (x, y), codes in tiles.items():
+        for layer, code in zip((8, 9, 10) if len(codes) == 3 else (1, 2), codes):
+            data[-250 + 540 * layer + 18 * x + y] = code
+    data[7850:7852] = struct.pack('<h', len(runners))
+    for n, (x, y) in enumerate(runners):
+        data[7852 + 4 * n:7856 + 4 * n] = bytes([n + 1, 0, x, y])
+    # A guard record is attribute (the count's high byte, so 0), variant, parameter, entry door, x, y.
+    data[7860:7862] = struct.pack('<h', len(guards))
+    for n, (x, y) in enumerate(guards):
+        data[7862 + 6 * n:7867 + 6 * n] = bytes([1, 0, 0, x, y])
+    return pack(data, 7922)
+
+
+def level_set(levels):
+    """A level set: the 43-byte signature, zeros to 100, then int16 format 4, level count and the
+    three flags (0), and the packed levels from 112."""
+    signature = b'\0\1\0\xbfLoderunn LevelFile version\n:)\r\n$#%@?&&#'
+    head = signature + bytes(57) + struct.pack('<hhhhh', 4, len(levels), 0, 0, 0) + bytes(2)
+    return head + b''.join(levels)
+
+
+def room(bricks, ladders, bars, gold, exit, door):
+    """A solid floor on row 16, brick rows (y, x1, x2), ladders (x, y1, y2), bars (y, x1, x2), gold
+    cells, the exit door and the guards' entry door."""
+    tiles = {(x, 16): SOLID for x in range(1, 29)}
+    tiles.update({(x, y): BRICK for y, x1, x2 in bricks for x in range(x1, x2 + 1)})
+    tiles.update({(x, y): LADDER for x, y1, y2 in ladders for y in range(y1, y2 + 1)})
+    tiles.update({(x, y): BAR for y, x1, x2 in bars for x in range(x1, x2 + 1)})
+    tiles.update({cell: GOLD for cell in gold})
+    tiles.update({exit: EXIT, door: GUARD_DOOR})
+    return tiles
+
+
+ROOMS = [
+    (room([(12, 2, 13), (12, 18, 26)], [(27, 11, 15)], [(11, 14, 17)], [(7, 11), (22, 11), (12, 15)], (3, 11), (20, 15)), (9, 11)),
+    (room([(12, 2, 25), (8, 10, 25)], [(26, 7, 15)], [(7, 4, 9)], [(12, 7), (20, 11), (5, 15)], (24, 7), (15, 15)), (15, 11)),
+    (room([(12, 4, 24)], [(3, 11, 15), (25, 11, 15), (5, 8, 11)], [(8, 6, 20)], [(13, 11), (22, 15), (8, 15)], (23, 11), (14, 15)), (18, 11)),
+]
+
 ENTRIES = {
     0: [
         ('Texture2D', 130, image([(1, 1)], WHITE)),
+        # The Moss theme: tile sheet 870, sprites 2010, HUD 2020, background panels 2034-2037.
+        *[('Texture2D', id, image([(1, 1)])) for id in (870, 2010, 2020, 2034, 2035, 2036, 2037)],
         *[('Texture2D', id, image([(1, 1)])) for id in (810, 880, 1000, 1010, 1020, 1030, 1040)],
         ('Texture2D', 740, image([(21, 20)] * 2)),
         ('Texture2D', 745, image([(8, 8)] * 15)),
@@ -159,6 +237,8 @@ ENTRIES = {
 
 PLAIN_FILES = {
     2: bytes((i * 73 + 41) % 255 + 1 for i in range(1024)),
+    9: level_set([level(n, tiles, [(2, 15)], [guard]) for n, (tiles, guard) in enumerate(ROOMS, 1)]),
+    10: level_set([level(n, tiles, [(2, 15), (28, 15)], [guard]) for n, (tiles, guard) in enumerate(ROOMS, 1)]),
 }
 
 

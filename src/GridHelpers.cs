@@ -140,7 +140,6 @@ static class GridHelpers
     }
     #endregion
 
-#if PART_GAMEPLAY
     // Renvoie les cases voisines (gauche, droite, haut, bas) qui sont dans la grille
     public static IEnumerable<Point> FloodFill(int column, int row)
     {
@@ -155,7 +154,6 @@ static class GridHelpers
         if (!Level.IsOutOfBounds2(column, row + 1))
             yield return new Point(column, row + 1);
     }
-#endif
 
     #region Colors
     public static readonly Color HighlightColor = new Color(255, 191, 0); // Amber
