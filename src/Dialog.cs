@@ -173,7 +173,7 @@ internal class Dialog : ScreenBase {
                 session.cells.Add(
                     new TileEntry {
                         TileType = (TileTypes)(index + 1),
-                        Scale = session.Scale
+                        Lives = session.Scale
                     }
                 );
             }

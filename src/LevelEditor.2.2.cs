@@ -57,7 +57,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 				}
 				foreach (TileTypes tileType in this.tileMap[x, y])
 				{
-					Tile tile = TileRules.GetTile(tileType);
+					Tile tile = TileRules.GetRenderer(tileType);
 					if (tile.IsLadder)
 					{
 						this.canvas.Draw(this.level.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);
@@ -83,11 +83,11 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void DrawTile(TileTypes tileType, int x, int y)
 	{
-		if (tileType == TileTypes.NoTile)
+		if (tileType == TileTypes.None)
 		{
 			return;
 		}
-		Tile tile = TileRules.GetTile(tileType);
+		Tile tile = TileRules.GetRenderer(tileType);
 		if (tile.IsLadder)
 		{
 			this.canvas.Draw(this.level.spriteTexture, GridHelpers.GridCellToPosition(x, y), new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);

@@ -203,7 +203,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			return;
 
 		dragOrigin = cell;
-		Tile info = TileRules.GetTileInfo(tile);
+		Tile info = TileRules.GetRenderer(tile);
 		QueueAction(cell.X, cell.Y);
 
 		bool replacesBlock = (info.IsRope && tileMap.GetTileTypeAt(cell.X, cell.Y) == TileTypes.Blastable)

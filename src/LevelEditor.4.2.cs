@@ -115,8 +115,8 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 
 	private void ApplyTileAction(bool increase, Microsoft.Xna.Framework.Point cell)
 	{
-		Tile tile = TileRules.GetTile(tileMap.LastTile(cell.X, cell.Y));
-		if (TileRules.HasPages(tile.TileType))
+		Tile tile = TileRules.GetRenderer(tileMap.LastTile(cell.X, cell.Y));
+		if (TileRules.IsExitDoor(tile.TileType))
 		{
 			cursorPosition = cell;
 			// Tiles with pages open the page view for the value stored in the cell instead of
@@ -139,7 +139,7 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 				value = tile.Attribute4;
 			}
 			tileMap.ApplyTileChange(tile.TileType, cell.X, cell.Y, value);
-			if (TileRules.IsTransporter(tile.TileType))
+			if (TileRules.IsSwitchTile(tile.TileType))
 			{
 				// Transporters also relink their destination after their value changes.
 				tileMap.MoveThroughTransporter(cell.X, cell.Y);
@@ -284,7 +284,7 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 			{
 				// Gold is placed only where the tile below gives support, so the coins rest on
 				// floors, ladders or similar tiles.
-				if (TileRules.IsSupport(tileMap.GetTileTypeAt(x + offset, y + 1)) && tileMap.CanEnter(x + offset, y, true))
+				if (TileRules.IsBlocking(tileMap.GetTileTypeAt(x + offset, y + 1)) && tileMap.CanEnter(x + offset, y, true))
 				{
 					PlaceTile(new Microsoft.Xna.Framework.Point(x + offset, y), LodeRunner.Tiles.TileTypes.GoldCoin);
 				}

@@ -12,7 +12,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 {
 	/// <summary>
 	/// Sets isLevelComplete when any page needs the extended file format: an MSDOS or Commodore64
-	/// theme, or a Mode above 2 with a tile that TileRules._m2 accepts. Also leaves pendingCount at
+	/// theme, or a Mode above 2 with a tile that TileRules.IsActiveTrigger accepts. Also leaves pendingCount at
 	/// the largest Mode across all pages.
 	/// </summary>
 	private void CountTiles()
@@ -50,7 +50,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 					{
 						foreach (TileTypes tile in level[x, y])
 						{
-							if (TileRules._m2(tile))
+							if (TileRules.IsActiveTrigger(tile))
 							{
 								isLevelComplete = true;
 								break;

@@ -51,7 +51,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		GameSession session = new GameSession
 		{
 			LevelName = (GetFileStem(currentLevel.FilePath) ?? "未知"),
-			CurrentLevel = ((tileMap.Mode != 1) ? ConnectionState._cg : ConnectionState._Sj),
+			CurrentLevel = ((tileMap.Mode != 1) ? ConnectionState.MULTIPLAYER : ConnectionState.SINGLEPLAYER),
 			Difficulty = tileMap.Clone(),
 			Attempts = tileMap.Mode,
 			IsFalling = true,
@@ -70,8 +70,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			int lives = (tileMap.Mode == 1) ? 1 : 5;
 			session.cells.Add(new TileEntry
 			{
-				_Xm = (LodeRunner.Tiles.TileTypes)(num + 1),
-				_ub = lives,
+				TileType = (LodeRunner.Tiles.TileTypes)(num + 1),
+				Lives = lives,
 				_xB = lives
 			});
 		}
@@ -101,15 +101,15 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 				Vector2 vector = GridHelpers.GridCellToPosition(current.Position);
 				if (current.PrimaryTile != 0)
 				{
-					DrawTexture(batch, level.spriteTexture, vector, TileRules._y0(current.PrimaryTile)._NH(current.Values[10], true), Color.White);
+					DrawTexture(batch, level.spriteTexture, vector, TileRules.GetRenderer(current.PrimaryTile).GetBounds(current.Values[10], true), Color.White);
 				}
 				if (current.SecondaryTile != 0)
 				{
-					DrawTexture(batch, level.spriteTexture, vector, TileRules._y0(current.SecondaryTile)._NH(current.PrimaryTile != 0), Color.White);
+					DrawTexture(batch, level.spriteTexture, vector, TileRules.GetRenderer(current.SecondaryTile).GetBounds(current.PrimaryTile != 0), Color.White);
 				}
-				if (current.Packed._YF > 0)
+				if (current.Packed.TileType > 0)
 				{
-					DrawTexture(batch, level.spriteTexture, vector, TileRules._y0(current.Packed._YF)._NH(current.PrimaryTile != 0), Color.White);
+					DrawTexture(batch, level.spriteTexture, vector, TileRules.GetRenderer(current.Packed.TileType).GetBounds(current.PrimaryTile != 0), Color.White);
 				}
 			}
 		}

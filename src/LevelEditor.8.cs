@@ -190,7 +190,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         activeState._Xc();
         activeState.PlaceWithinBounds(SettingsStore.CurrentSettings.ToolboxPosition.X, SettingsStore.CurrentSettings.ToolboxPosition.Y);
-        activeState.TileType = brushTile = LodeRunner.Tiles.TileTypes.Brick;
+        activeState.TileType = brushTile = LodeRunner.Tiles.TileTypes.Blastable;
 
         OnViewportChanged(this, EventArgs.Empty);
         SetTool(EditorTool.Paint);

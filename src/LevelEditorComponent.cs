@@ -69,7 +69,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
             // not used for a point outside it.
             if (currentTool == EditorTool.AdjustSettings && bounds.Contains(inputState.PointerPosition))
             {
-                if (TileRules._q(tileMap.GetTileType(cursorCell.X, cursorCell.Y)))
+                if (TileRules.IsSwitchTile(tileMap.GetTileType(cursorCell.X, cursorCell.Y)))
                 {
                     foreach (Point neighbor in tileMap.EnumerateAdjacent(cursorCell.X, cursorCell.Y))
                     {
@@ -93,20 +93,20 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
                 Cell actor;
                 // The reverse direction: a bungler's _vQ picks the entry doors that share its id.
-                if (tileMap.TryGetActorAt(cursorCell.X, cursorCell.Y, out actor) && actor._YF == TileTypes.Bungler)
+                if (tileMap.TryGetActorAt(cursorCell.X, cursorCell.Y, out actor) && actor.TileType == TileTypes.Bungler)
                 {
-                    foreach (Point door in tileMap.GetPoints(TileTypes.BunglerEntryDoor, actor._vQ))
+                    foreach (Point door in tileMap.GetPoints(TileTypes.BunglerEntryDoor, actor.Value))
                     {
                         DrawLineBetween(cursorCell, door);
-                        ShowFloatingSelection(door.X, door.Y, actor._vQ);
+                        ShowFloatingSelection(door.X, door.Y, actor.Value);
                     }
                 }
 
                 if (!tileMap.CanEnter(cursorCell.X, cursorCell.Y, true))
                 {
-                    Tile tile = TileRules._y0(tileMap.LastTile(cursorCell.X, cursorCell.Y));
+                    Tile tile = TileRules.GetRenderer(tileMap.LastTile(cursorCell.X, cursorCell.Y));
 
-                    if (TileRules._CY(tile.TileType))
+                    if (TileRules.IsExitDoor(tile.TileType))
                     {
                         // The returned value is discarded here.
                         tileMap.ScoreAt(cursorCell.X, cursorCell.Y);
@@ -168,13 +168,13 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
                 bool matched = false;
 
-                // For _Q4 tile types, a move target counts when any tile in its stack satisfies
-                // _wO; otherwise it must be non-blastable, actor-free and not _Tf.
-                if (TileRules._Q4(tileMap.GetTileType(cursorCell.X, cursorCell.Y)))
+                // For big-bomb tile types, a move target counts when any tile in its stack satisfies
+                // IsTraversable; otherwise it must be non-blastable, actor-free and not a bomb.
+                if (TileRules.IsBigBomb(tileMap.GetTileType(cursorCell.X, cursorCell.Y)))
                 {
                     foreach (TileTypes tileType in tileMap[point.X, point.Y])
                     {
-                        if (TileRules._wO(tileType))
+                        if (TileRules.IsTraversable(tileType))
                         {
                             matched = true;
                             break;
@@ -185,7 +185,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
                 {
                     matched = tileMap.GetTileTypeAt(point.X, point.Y) != TileTypes.Blastable
                         && !tileMap.ContainsActorAt(point.X, point.Y)
-                        && !TileRules._Tf(tileMap.GetTileType(point.X, point.Y));
+                        && !TileRules.IsAnyBomb(tileMap.GetTileType(point.X, point.Y));
                 }
 
                 if (!matched)
@@ -199,7 +199,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
                 // default(TileTypes) means an empty cell, which is skipped before looking up its
                 // Tile.
-                if (currentTool == EditorTool.AdjustSettings && lastTile != default(TileTypes) && TileRules._y0(lastTile).IsSolid)
+                if (currentTool == EditorTool.AdjustSettings && lastTile != default(TileTypes) && TileRules.GetRenderer(lastTile).IsSolid)
                 {
                     ShowFloatingSelection(point.X, point.Y, tileMap.ScoreAt(point.X, point.Y));
                 }
@@ -219,7 +219,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         {
             Cell actor;
             // Only non-bungler actors on a locked map get the range highlight.
-            if (!tileMap.IsLocked || !tileMap.TryGetActorAt(cursorCell.X, cursorCell.Y, out actor) || actor._YF == TileTypes.Bungler)
+            if (!tileMap.IsLocked || !tileMap.TryGetActorAt(cursorCell.X, cursorCell.Y, out actor) || actor.TileType == TileTypes.Bungler)
             {
                 return false;
             }
@@ -257,7 +257,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
                 burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, 22, 22), true, Color.Yellow * opacity); //draw the highlighter
             }
 
-            DrawTile(actor._YF, cursorCell.X, cursorCell.Y);
+            DrawTile(actor.TileType, cursorCell.X, cursorCell.Y);
 
             return true;
         }

@@ -158,7 +158,7 @@ internal class LevelRenderer : UiComponent
             {
                 TileTypes tile = LevelGrid.GetTileTypeAt(x, y);
                 // Exit links to the secret level are left out of the list.
-                if (!TileRules.IsExitLink(tile) || tile == TileTypes.ExitToSecret)
+                if (!TileRules.IsExitDoor(tile) || tile == TileTypes.ExitToSecret)
                 {
                     continue;
                 }
@@ -261,7 +261,7 @@ internal class LevelRenderer : UiComponent
                 break;
         }
 
-        if (TileRules.IsExit(tile))
+        if (TileRules.IsCharacterExitDoor(tile))
         {
             return TileTypes.ExitDoor;
         }
@@ -270,7 +270,7 @@ internal class LevelRenderer : UiComponent
         // Any actor other than a Bungler is drawn as JakePeril.
         if (LevelGrid.TryGetActorAt(x, y, out cell))
         {
-            if (cell.Type == TileTypes.Bungler)
+            if (cell.TileType == TileTypes.Bungler)
             {
                 return TileTypes.Bungler;
             }
@@ -285,12 +285,12 @@ internal class LevelRenderer : UiComponent
             return TileTypes.GoldCoin;
         }
 
-        if (TileRules.IsTrap(tile))
+        if (TileRules.IsKeyCompatible(tile))
         {
             return TileTypes.Snare;
         }
 
-        if (TileRules.IsTransporter(tile))
+        if (TileRules.IsSwitchTile(tile))
         {
             return TileTypes.Transporter;
         }
@@ -300,7 +300,7 @@ internal class LevelRenderer : UiComponent
             return TileTypes.Bomb;
         }
 
-        if (TileRules.IsSnare(tile))
+        if (TileRules.IsToolTile(tile))
         {
             return TileTypes.Snare;
         }

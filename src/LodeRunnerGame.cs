@@ -230,8 +230,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 				{
 					_ad = player.NickName,
 					_0G = player.UserId,
-					_ub = session.Scale,
-					_Xm = (TileTypes)(GetSlot(player.ActorNumber) + 1)
+					Lives = session.Scale,
+					TileType = (TileTypes)(GetSlot(player.ActorNumber) + 1)
 				});
 			}
 			session.Speed = new decimal(55, 0, 0, isNegative: false, 2);

@@ -105,7 +105,7 @@ internal class TilePaletteScreen : ScreenBase
             if (hoveredIndex > -1)
             {
                 selectedBox = (ImageBox)_U0[hoveredIndex];
-                selectedTileType = TileRules._y0((TileTypes)selectedBox.Index)._YF;
+                selectedTileType = TileRules.GetRenderer((TileTypes)selectedBox.Index).TileType;
                 // The sender passed is the tile type, not this screen.
                 this.SelectionChanged?.Invoke(SelectedTileType, EventArgs.Empty);
                 manager._NI(false, selectedBox);
@@ -143,7 +143,7 @@ internal class TilePaletteScreen : ScreenBase
             selectedTileType = value;
             // Matches on the palette index the rule gives for the type; if no child has that
             // index, selectedBox keeps its previous tile.
-            int tileIndex = TileRules._y0(selectedTileType)._vE;
+            int tileIndex = TileRules.GetRenderer(selectedTileType).TileTypeId;
             foreach (UiComponent item in _U0)
             {
                 if (item.Index == tileIndex)
