@@ -2,25 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using LodeRunner.Tiles;
-using Microsoft.Xna.Framework;
 using Xunit;
 
 public class LevelTests
 {
-    /// <summary>
-    /// Registers the tile table the way the program does: the theme renderer's LoadContent.
-    /// </summary>
-    private static readonly Lazy<bool> Registered = new Lazy<bool>(() =>
-    {
-        TestEnvironment.LoadSettings();
-        using var game = new Game();
-        new GraphicsDeviceManager(game);
-        game.Components.Add(new AssetLoader(game));
-        game.Components.Add(new ThemeRenderer(game));
-        game.RunOneFrame();
-        return true;
-    });
-
     private static int[] Cells(Level level) =>
         Enumerable.Range(1, 14).SelectMany(l => Enumerable.Range(1, 28).SelectMany(x => Enumerable.Range(1, 16).Select(y => level.GetTile(l, x, y)))).ToArray();
 
@@ -92,7 +77,7 @@ public class LevelTests
     [Fact]
     public void EveryRegisteredTileDecodesToItsTypeAndKind()
     {
-        Assert.True(Registered.Value);
+        TestEnvironment.RegisterTiles();
         foreach (TileTypes type in Enum.GetValues<TileTypes>().Where(t => t != TileTypes.None))
         {
             var level = new Level();
@@ -113,7 +98,7 @@ public class LevelTests
     [InlineData(10, 2)]
     public void BuiltInLevelSetsHoldPlayableLevels(int file, int runners)
     {
-        Assert.True(Registered.Value);
+        TestEnvironment.RegisterTiles();
         var set = new PageSet(AssetLoader.GetPath(file));
 
         Assert.Equal(3, set.PageCount);

@@ -22,6 +22,23 @@ internal static class TestEnvironment
         return home;
     }
 
+    private static readonly Lazy<bool> TilesRegistered = new Lazy<bool>(() =>
+    {
+        LoadSettings();
+        using var game = new Microsoft.Xna.Framework.Game();
+        new Microsoft.Xna.Framework.GraphicsDeviceManager(game);
+        game.Components.Add(new AssetLoader(game));
+        game.Components.Add(new ThemeRenderer(game));
+        game.RunOneFrame();
+        return true;
+    });
+
+    /// <summary>
+    /// Registers the tile table once per test run, as the program does: the theme renderer's
+    /// LoadContent. The table is static, so a second theme renderer would register it twice.
+    /// </summary>
+    public static void RegisterTiles() => _ = TilesRegistered.Value;
+
     /// <summary>Loads the settings once per test run, as the program does at start.</summary>
     public static void LoadSettings()
     {
