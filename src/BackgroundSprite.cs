@@ -40,16 +40,13 @@ internal class BackgroundSprite : CompositeComponent
     {
         if (IsActive)
         {
-            // Without both a texture and a non-empty source rectangle, drawing falls back to the
-            // base component.
+            // The frame is drawn only with both a texture and a non-empty source rectangle; the
+            // children are drawn over it.
             if (!SourceRect.IsEmpty && Texture != null)
             {
                 DrawTexture(batch, Texture, Bounds, SourceRect, Color.White);
             }
-            else
-            {
-                base.Draw(batch);
-            }
+            base.Draw(batch);
         }
     }
 

@@ -4,6 +4,12 @@ using Microsoft.Xna.Framework;
 abstract class CompositeComponent : UiComponent {
     public List<UiComponent> Children = new List<UiComponent>();
 
+    /// <summary>
+    /// Set while a screen is being dragged. The screen then takes the input itself, not its
+    /// children.
+    /// </summary>
+    protected bool IsClosing { get; set; }
+
     public CompositeComponent(Game game)
         : base(game) {
     }
@@ -29,9 +35,13 @@ abstract class CompositeComponent : UiComponent {
     /// none matched.
     /// </summary>
     public override void Refresh() {
+        if (IsClosing) {
+            base.Refresh();
+            return;
+        }
         for (int i = Children.Count - 1; i >= 0; i--) {
             Rectangle bounds = Children[i].Bounds;
-            if (!bounds.Contains(InputState.MousePosition)) {
+            if (!bounds.Contains(scrolling.PointerPosition)) {
                 continue;
             }
             if (!Children[i].IsActive) {
@@ -80,12 +90,12 @@ abstract class CompositeComponent : UiComponent {
     /// </summary>
     public bool HitTest() {
         Rectangle bounds = Bounds;
-        if (bounds.Contains(InputState.MousePosition)) {
+        if (bounds.Contains(scrolling.PointerPosition)) {
             return true;
         }
         foreach (UiComponent child in Children) {
             bounds = child.Bounds;
-            if (bounds.Contains(InputState.MousePosition)) {
+            if (bounds.Contains(scrolling.PointerPosition)) {
                 return true;
             }
         }
@@ -140,6 +150,25 @@ abstract class CompositeComponent : UiComponent {
             child.LocalX = child.LocalX;
             child.LocalY = child.LocalY;
         }
+    }
+
+    /// <summary>
+    /// Returns the first direct child of this type whose Name matches, or null. Nested containers
+    /// are searched through their own GetControl.
+    /// </summary>
+    public T GetControl<T>(string name) where T : UiComponent {
+        foreach (UiComponent child in Children) {
+            T control = child as T;
+            if (control != null && control.Name == name) {
+                return control;
+            }
+        }
+        return null;
+    }
+
+    public bool TryGetChild<T>(string name, out T control) where T : UiComponent {
+        control = GetControl<T>(name);
+        return control != null;
     }
 
     /// <summary>

@@ -90,32 +90,32 @@ internal class Dialog : ScreenBase {
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void Initialize() {
+    protected override void LoadContent() {
         // Widget lookups below depend on this layout being loaded first; Find runs against it.
         LoadLayout(0x3DF);
-        titleLabel = this.Find<TextLabel>(Module.o<string>(2044357126));
-        this.Find<ImageWidget>(Module.p<string>(-428832697)).Activated2 += new EventHandler<EventArgs>(OnBrowseClicked);
-        this.Find<ImageWidget>(Module.n<string>(422340483)).Activated2 += new EventHandler<EventArgs>(OnResetClicked);
-        levelNameLabel = this.Find<TextLabel>(Module.r<string>(-1116384907));
-        levelRenderer = this.Find<LevelRenderer>(Module.o<string>(-865338532));
-        seekBar = this.Find<SeekBarScreen>(Module.n<string>(688382993));
+        titleLabel = this.GetControl<TextLabel>(Module.o<string>(2044357126));
+        this.GetControl<ImageWidget>(Module.p<string>(-428832697)).Activated2 += new EventHandler<EventArgs>(OnBrowseClicked);
+        this.GetControl<ImageWidget>(Module.n<string>(422340483)).Activated2 += new EventHandler<EventArgs>(OnResetClicked);
+        levelNameLabel = this.GetControl<TextLabel>(Module.r<string>(-1116384907));
+        levelRenderer = this.GetControl<LevelRenderer>(Module.o<string>(-865338532));
+        seekBar = this.GetControl<SeekBarScreen>(Module.n<string>(688382993));
         // Pressing and releasing on the level preview step the seek bar back and forward, so the
         // preview doubles as a pager.
         levelRenderer.Pressed += seekBar.StepBackward;
-        this.Find<ImageWidget>(Module.p<string>(-740997031)).Activated2 += new EventHandler<EventArgs>(OnNextClicked);
+        this.GetControl<ImageWidget>(Module.p<string>(-740997031)).Activated2 += new EventHandler<EventArgs>(OnNextClicked);
         optionsScreen = new OptionsScreen(GameInstance);
         seekBar.PositionChanged += OnSeekPositionChanged;
         levelRenderer.Released += seekBar.StepForward;
         editor = new EditorContext(GameInstance);
-        this.Find<ImageWidget>(Module.p<string>(556687357)).Activated2 += new EventHandler<EventArgs>(OnPreviousClicked);
+        this.GetControl<ImageWidget>(Module.p<string>(556687357)).Activated2 += new EventHandler<EventArgs>(OnPreviousClicked);
         seekBar.Committed += OnSeekCommitted;
-        playButton = this.Find<ImageWidget>(Module.q<string>(1214984645));
+        playButton = this.GetControl<ImageWidget>(Module.q<string>(1214984645));
         playButton.Activated2 += OnPlayClicked;
-        this.Find<ImageWidget>(Module.q<string>(244989968)).Activated2 += new EventHandler<EventArgs>(OnBackClicked);
-        tileMap = this.Find<LevelTileMap>(Module.r<string>(792640250));
-        onlinePlayButton = this.Find<ImageWidget>(Module.r<string>(1907256180));
+        this.GetControl<ImageWidget>(Module.q<string>(244989968)).Activated2 += new EventHandler<EventArgs>(OnBackClicked);
+        tileMap = this.GetControl<LevelTileMap>(Module.r<string>(792640250));
+        onlinePlayButton = this.GetControl<ImageWidget>(Module.r<string>(1907256180));
         onlinePlayButton.Activated2 += OnPlayClicked;
-        this.Find<ImageWidget>(Module.o<string>(863984804)).Activated2 += new EventHandler<EventArgs>(OnOptionsClicked);
+        this.GetControl<ImageWidget>(Module.o<string>(863984804)).Activated2 += new EventHandler<EventArgs>(OnOptionsClicked);
         // The browse handler only configures the editor; the session is replaced later, when this
         // event reports a chosen file.
         editor.FileSelected += new EventHandler<EventArgs>(OnFileSelected);
@@ -125,12 +125,12 @@ internal class Dialog : ScreenBase {
     /// ResetSession.
     /// </summary>
     public void SetMode(ConnectionState connectionState) {
-        base.Show();
+        base.Activate();
         mode = connectionState;
         ResetSession();
     }
     public void LoadState(GameSession state) {
-        base.Show();
+        base.Activate();
         // Works on a clone so edits made here do not reach the caller's session until StateChanged
         // hands it back.
         session = state.Clone();
@@ -184,9 +184,9 @@ internal class Dialog : ScreenBase {
             session.CurrentLevel = ConnectionState.MULTIPLAYER;
         }
         session.Status = session.IsFlipped && !session.HasStarted ? string.Empty : editor.FilePath;
-        this.Find<ImageBox>(Module.r<string>(1980546546)).IsActive = session.IsActive;
-        this.Find<ImageWidget>(Module.r<string>(-798892662)).IsVisible = !session.IsActive;
-        this.Find<ImageWidget>(Module.p<string>(-740997031)).IsVisible = !session.IsActive;
+        this.GetControl<ImageBox>(Module.r<string>(1980546546)).IsActive = session.IsActive;
+        this.GetControl<ImageWidget>(Module.r<string>(-798892662)).IsVisible = !session.IsActive;
+        this.GetControl<ImageWidget>(Module.p<string>(-740997031)).IsVisible = !session.IsActive;
         seekBar.IsVisible = !session.IsActive;
         // Lives is used as the current page index, so it must stay inside the page set for the
         // indexer below.
@@ -292,7 +292,7 @@ internal class Dialog : ScreenBase {
                 session = LevelFile.Load(editor.FilePath);
             }
             catch (Exception) {
-                manager.Prompt.Open(Strings.Get(99115), PromptScreen.PromptChoice.Yes);
+                manager.helpOverlay.Open(Strings.Get(99115), PromptScreen.PromptChoice.Yes);
                 return;
             }
         }
@@ -302,7 +302,7 @@ internal class Dialog : ScreenBase {
                 // A theme that differs from the assembly version is reported; the load continues
                 // only when UseLoadingFlag is set.
                 if (!StringsEqual(loaded.Theme, SettingsStore.AssemblyVersion, StringComparison.InvariantCultureIgnoreCase)) {
-                    manager.Prompt.Open(FormatText(GetInvariantCulture(), Strings.Get(99118), new object[] { loaded.Theme }), PromptScreen.PromptChoice.Yes);
+                    manager.helpOverlay.Open(FormatText(GetInvariantCulture(), Strings.Get(99118), new object[] { loaded.Theme }), PromptScreen.PromptChoice.Yes);
                     if (!SettingsStore.UseLoadingFlag) {
                         return;
                     }
@@ -310,7 +310,7 @@ internal class Dialog : ScreenBase {
                 session = loaded;
             }
             catch (Exception) {
-                manager.Prompt.Open(Strings.Get(99117), PromptScreen.PromptChoice.Yes);
+                manager.helpOverlay.Open(Strings.Get(99117), PromptScreen.PromptChoice.Yes);
                 return;
             }
         }
@@ -323,7 +323,7 @@ internal class Dialog : ScreenBase {
                 };
             }
             catch (Exception) {
-                manager.Prompt.Open(Strings.Get(99116), PromptScreen.PromptChoice.Yes);
+                manager.helpOverlay.Open(Strings.Get(99116), PromptScreen.PromptChoice.Yes);
                 return;
             }
         }

@@ -89,14 +89,14 @@ class DropDown: CompositeComponent
     {
         base.Update(gtc);
 
-        if (InputState.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.A) && InputState.IsCursorOver(headerBounds))
+        if (scrolling.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.A) && scrolling.IsCursorOver(headerBounds))
             Toggle(this, EventArgs.Empty);
 
         if (!IsOpen)
             return;
 
-        if (InputState.IsKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up) ||
-            InputState.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
+        if (scrolling.IsKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up) ||
+            scrolling.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
         {
             highlightIndex--;
 
@@ -105,8 +105,8 @@ class DropDown: CompositeComponent
                 highlightIndex = Items.Count - 1;
         }
 
-        if (InputState.IsKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down) ||
-            InputState.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
+        if (scrolling.IsKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down) ||
+            scrolling.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
         {
             highlightIndex++;
 
@@ -116,10 +116,10 @@ class DropDown: CompositeComponent
         }
 
         // Point.Zero means no click is pending, so the list stays open.
-        if (InputState.ClickPosition == Point.Zero)
+        if (scrolling.ClickPosition == Point.Zero)
             return;
 
-        if (headerBounds.Contains(InputState.ClickPosition) || listBounds.Contains(InputState.ClickPosition))
+        if (headerBounds.Contains(scrolling.ClickPosition) || listBounds.Contains(scrolling.ClickPosition))
             return;
 
         // A click outside both the header and the list closes it without changing the selection.
@@ -168,7 +168,7 @@ class DropDown: CompositeComponent
         ((CompositeComponent)Parent).Children.Insert(childIndex, this);
 
         // Clears the click so the same click is not handled again.
-        InputState.ResetClick();
+        scrolling.ResetClick();
     }
 
     void Toggle(object ibo, EventArgs e)
@@ -180,10 +180,10 @@ class DropDown: CompositeComponent
 
         if (!IsOpen)
         {
-            if (listBounds.Contains(InputState.MousePosition))
-                SelectedIndex = (int)Math.Floor((InputState.MousePosition.Y - listBounds.Y) / (double)ItemHeight);
+            if (listBounds.Contains(scrolling.MousePosition))
+                SelectedIndex = (int)Math.Floor((scrolling.MousePosition.Y - listBounds.Y) / (double)ItemHeight);
 
-            else if (headerBounds.Contains(InputState.MousePosition) && highlightIndex != -1)
+            else if (headerBounds.Contains(scrolling.MousePosition) && highlightIndex != -1)
                 SelectedIndex = highlightIndex;
 
             Close();
@@ -231,7 +231,7 @@ class DropDown: CompositeComponent
         // siblings.
         ovY.Children.Add(this);
 
-        InputState.ResetClick();
+        scrolling.ResetClick();
     }
 
     public ListItem SelectedItem

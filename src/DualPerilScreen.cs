@@ -40,22 +40,22 @@ internal sealed class DualPerilScreen : LevelScreenBase
 		// The layout must load before any FindControl lookup, and base.LoadContent runs last,
 		// after every control is wired.
 		LoadLayout(860);
-		jakeRemovedTilesMap = FindControl<LevelTileMap>(Module.p<string>(1268573629));
-		jakeAddedTilesMap = FindControl<LevelTileMap>(Module.n<string>(-1381559117));
-		jakeSwappedTileImage = FindControl<ImageBox>(Module.n<string>(954425503));
-		FindControl<ImageWidget>(Module.o<string>(-969064609)).Activated2 += OnJakeTriggerActivated;
-		wesAddedTilesMap = FindControl<LevelTileMap>(Module.r<string>(476505234));
-		FindControl<ImageWidget>(Module.r<string>(-1432519923)).Activated2 += OnWesTriggerActivated;
-		wesSwappedTileImage = FindControl<ImageBox>(Module.q<string>(1185340662));
+		jakeRemovedTilesMap = GetControl<LevelTileMap>(Module.p<string>(1268573629));
+		jakeAddedTilesMap = GetControl<LevelTileMap>(Module.n<string>(-1381559117));
+		jakeSwappedTileImage = GetControl<ImageBox>(Module.n<string>(954425503));
+		GetControl<ImageWidget>(Module.o<string>(-969064609)).Activated2 += OnJakeTriggerActivated;
+		wesAddedTilesMap = GetControl<LevelTileMap>(Module.r<string>(476505234));
+		GetControl<ImageWidget>(Module.r<string>(-1432519923)).Activated2 += OnWesTriggerActivated;
+		wesSwappedTileImage = GetControl<ImageBox>(Module.q<string>(1185340662));
 		// Both swap previews sample from TilesTexture, so GetTileBounds results are taken as
 		// regions of that texture.
 		wesSwappedTileImage.Texture = TilesTexture;
-		wesRemovedTilesMap = FindControl<LevelTileMap>(Module.n<string>(-2024603571));
+		wesRemovedTilesMap = GetControl<LevelTileMap>(Module.n<string>(-2024603571));
 		wesRemovedTilesMap.Initialized += OnWesRemovedTilesInitialized;
 		jakeSwappedTileImage.Texture = TilesTexture;
 		jakeRemovedTilesMap.Initialized += OnJakeRemovedTilesInitialized;
-		jakeCountOrigin = FindControl<ImageBox>(Module.r<string>(157655760)).Location;
-		wesCountOrigin = FindControl<ImageBox>(Module.n<string>(-1987617093)).Location;
+		jakeCountOrigin = GetControl<ImageBox>(Module.r<string>(157655760)).Location;
+		wesCountOrigin = GetControl<ImageBox>(Module.n<string>(-1987617093)).Location;
 		base.LoadContent();
 	}
 

@@ -80,11 +80,11 @@ internal class EditorContext : ScreenBase
     {
         get
         {
-            return titleLabel._ji;
+            return titleLabel.Text;
         }
         set
         {
-            titleLabel._ji = value;
+            titleLabel.Text = value;
         }
     }
 
@@ -101,40 +101,40 @@ internal class EditorContext : ScreenBase
     protected override void LoadContent()
     {
         Element[] array;
-        _8q(750);
+        LoadLayout(750);
 
-        titleLabel = _lr<TextLabel>(Module.o<string>(2044357126));
-        _lr<ImageWidget>(Module.n<string>(141373316)).Activated2 += new EventHandler<EventArgs>(OnConfirmClicked);
-        _lr<ImageWidget>(Module.p<string>(355730291)).Activated2 += new EventHandler<EventArgs>(OnCancelClicked);
-        nameBox = _lr<TextBox>(Module.n<string>(-1379608130));
+        titleLabel = GetControl<TextLabel>(Module.o<string>(2044357126));
+        GetControl<ImageWidget>(Module.n<string>(141373316)).Activated2 += new EventHandler<EventArgs>(OnConfirmClicked);
+        GetControl<ImageWidget>(Module.p<string>(355730291)).Activated2 += new EventHandler<EventArgs>(OnCancelClicked);
+        nameBox = GetControl<TextBox>(Module.n<string>(-1379608130));
         nameBox.Submitted += new EventHandler<EventArgs>(OnNameSubmitted);
-        scrollBar = _lr<SeekBarScreen>(Module.p<string>(1912167573));
-        _lr<ImageWidget>(Module.p<string>(556687357)).Activated2 += new EventHandler<EventArgs>(OnScrollUpClicked);
-        _lr<ImageWidget>(Module.n<string>(481388782)).Activated2 += new EventHandler<EventArgs>(OnScrollDownClicked);
-        fileList = _lr<ListMenu>(Module.o<string>(-1468418796));
+        scrollBar = GetControl<SeekBarScreen>(Module.p<string>(1912167573));
+        GetControl<ImageWidget>(Module.p<string>(556687357)).Activated2 += new EventHandler<EventArgs>(OnScrollUpClicked);
+        GetControl<ImageWidget>(Module.n<string>(481388782)).Activated2 += new EventHandler<EventArgs>(OnScrollDownClicked);
+        fileList = GetControl<ListMenu>(Module.o<string>(-1468418796));
 
         fileList.SelectionChanged += new EventHandler<EventArgs>(OnSelectionChanged);
         fileList.ItemActivated += new EventHandler<EventArgs>(OnItemActivated);
         fileList.ScrollChanged += new EventHandler<EventArgs>(OnListScrolled);
-        fileList.AttachHost(_lr<SeekBarScreen>(fileList.Caption));
+        fileList.AttachHost(GetControl<SeekBarScreen>(fileList.Caption));
 
-        _lr<ImageWidget>(Module.o<string>(-1393033763)).Activated2 += new EventHandler<EventArgs>(OnOptionsClicked);
+        GetControl<ImageWidget>(Module.o<string>(-1393033763)).Activated2 += new EventHandler<EventArgs>(OnOptionsClicked);
 
-        BackgroundSprite folderActions = _lr<BackgroundSprite>(Module.r<string>(374084115));
-        folderActions._lr<ImageWidget>(Module.o<string>(1028925392)).Activated2 += new EventHandler<EventArgs>(OnDeleteFolderClicked);
-        folderActions._lr<ImageWidget>(Module.p<string>(1747548865)).Activated2 += new EventHandler<EventArgs>(OnCopyFolderClicked);
-        folderActions._lr<ImageWidget>(Module.n<string>(-1623588819)).Activated2 += new EventHandler<EventArgs>(OnRenameFolderClicked);
-        _lr<ImageWidget>(Module.o<string>(-1159793403)).Activated2 += new EventHandler<EventArgs>(OnFileOptionsClicked);
+        BackgroundSprite folderActions = GetControl<BackgroundSprite>(Module.r<string>(374084115));
+        folderActions.GetControl<ImageWidget>(Module.o<string>(1028925392)).Activated2 += new EventHandler<EventArgs>(OnDeleteFolderClicked);
+        folderActions.GetControl<ImageWidget>(Module.p<string>(1747548865)).Activated2 += new EventHandler<EventArgs>(OnCopyFolderClicked);
+        folderActions.GetControl<ImageWidget>(Module.n<string>(-1623588819)).Activated2 += new EventHandler<EventArgs>(OnRenameFolderClicked);
+        GetControl<ImageWidget>(Module.o<string>(-1159793403)).Activated2 += new EventHandler<EventArgs>(OnFileOptionsClicked);
 
-        BackgroundSprite fileActions = _lr<BackgroundSprite>(Module.o<string>(-535457356));
-        fileActions._lr<ImageWidget>(Module.r<string>(-1695723008)).Activated2 += new EventHandler<EventArgs>(OnDeleteFileClicked);
-        fileActions._lr<ImageWidget>(Module.r<string>(1485985587)).Activated2 += new EventHandler<EventArgs>(OnCopyFileClicked);
-        fileActions._lr<ImageWidget>(Module.n<string>(-1209600397)).Activated2 += new EventHandler<EventArgs>(OnRenameFileClicked);
+        BackgroundSprite fileActions = GetControl<BackgroundSprite>(Module.o<string>(-535457356));
+        fileActions.GetControl<ImageWidget>(Module.r<string>(-1695723008)).Activated2 += new EventHandler<EventArgs>(OnDeleteFileClicked);
+        fileActions.GetControl<ImageWidget>(Module.r<string>(1485985587)).Activated2 += new EventHandler<EventArgs>(OnCopyFileClicked);
+        fileActions.GetControl<ImageWidget>(Module.n<string>(-1209600397)).Activated2 += new EventHandler<EventArgs>(OnRenameFileClicked);
 
-        nameEntry = new NameEntryScreen(_d4);
-        nameEntry._gn += new EventHandler<EventArgs>(OnNameEntryClosed);
+        nameEntry = new NameEntryScreen(GameInstance);
+        nameEntry.Closing += new EventHandler<EventArgs>(OnNameEntryClosed);
 
-        array = ContentLoader2.Load<Element[]>(_mV, null);
+        array = loader.Load<Element[]>(itemCount, null);
         // Icon order must match FileEntry.kind: 0 parent folder, 1 folder, 2 new folder.
         iconSources = new Rectangle[]
         {
@@ -142,7 +142,7 @@ internal class EditorContext : ScreenBase
             array[0x17].Bounds,
             array[0x18].Bounds
         };
-        pixelTexture = ContentLoader2.Load<Texture2D>(0x82, null);
+        pixelTexture = loader.Load<Texture2D>(0x82, null);
         // Taken once at load, so the underline width stays fixed even if the list is resized
         // later.
         maxUnderlineWidth = fileList.GetContentWidth();
@@ -159,7 +159,7 @@ internal class EditorContext : ScreenBase
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void ResetToDefault()
+    public override void Activate()
     {
         // Extensions are matched with a plain EndsWith, so an entry does not need a leading dot.
         OpenFiles(new string[] { "loderunn" });
@@ -193,13 +193,13 @@ internal class EditorContext : ScreenBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetStatus(int O, int Q)
     {
-        _lr<ImageWidget>(Module.p<string>(-2075019777))._mL = O;
-        _lr<ImageWidget>(Module.p<string>(355730291))._mL = Q;
+        GetControl<ImageWidget>(Module.p<string>(-2075019777)).RowCount = O;
+        GetControl<ImageWidget>(Module.p<string>(355730291)).RowCount = Q;
     }
 
     void ResetView(string name = null)
     {
-        base.ResetToDefault();
+        base.Activate();
         // RefreshList does not touch nameBox, so the name set here survives the refresh.
         if (!string.IsNullOrEmpty(name))
             nameBox.Text = name;
@@ -207,11 +207,11 @@ internal class EditorContext : ScreenBase
         UpdateButtons(false);
         // ClearEntries empties the title on every close. A CurrentName set before showing is kept;
         // otherwise the mode's default title is used.
-        if (string.IsNullOrEmpty(titleLabel._ji))
+        if (string.IsNullOrEmpty(titleLabel.Text))
         {
-            titleLabel._ji = Strings.Get(7502);
+            titleLabel.Text = Strings.Get(7502);
             if (openMode)
-                titleLabel._ji = Strings.Get(7501);
+                titleLabel.Text = Strings.Get(7501);
         }
     }
 
@@ -240,7 +240,7 @@ internal class EditorContext : ScreenBase
         entries.Clear();
         filePaths.Clear();
         nameBox.Text = string.Empty;
-        titleLabel._ji = string.Empty;
+        titleLabel.Text = string.Empty;
         fileList.Items.Clear();
         fileList.ClearSelection();
     }
@@ -250,7 +250,7 @@ internal class EditorContext : ScreenBase
         base.Update(gameTime);
         FileEntry entry;
         // Entry rows go to folder delete and file rows to file delete.
-        if (InputState._2c(Keys.Delete) || InputState._BF(Buttons.Y))
+        if (scrolling._2c(Keys.Delete) || scrolling._BF(Buttons.Y))
         {
             if (fileList.SelectedIndex != -1)
             {
@@ -260,11 +260,11 @@ internal class EditorContext : ScreenBase
                     OnDeleteFileClicked(this, EventArgs.Empty);
             }
         }
-        if (InputState._2c(Keys.F5))
+        if (scrolling._2c(Keys.F5))
             OnNameSubmitted(null, EventArgs.Empty);
-        object focused = ScreenManager._bO;
+        object focused = manager.FocusedWidget;
         // Gamepad A confirms only while the list or this screen has focus.
-        if ((focused == fileList || focused == this) && InputState._BF(Buttons.A))
+        if ((focused == fileList || focused == this) && scrolling._BF(Buttons.A))
             OnConfirmClicked(this, EventArgs.Empty);
     }
 
@@ -276,8 +276,8 @@ internal class EditorContext : ScreenBase
         int[] visible = fileList.GetVisibleIndices();
         foreach (FileEntry entry in entries)
         {
-            x = fileList._XG + fileList.Padding.X + fileList.ItemOffset.X;
-            y = fileList._qq + fileList.ItemOffset.Y;
+            x = fileList.X + fileList.Padding.X + fileList.ItemOffset.X;
+            y = fileList.Y + fileList.ItemOffset.Y;
             if (visible.Contains(entry.index))
             {
                 Rectangle value = iconSources[entry.kind];
@@ -288,21 +288,21 @@ internal class EditorContext : ScreenBase
                 // icon give an offset of 4.
                 y += fileList.RowHeight / 2 - value.Height / 2;
                 y += Array.IndexOf(visible, entry.index) * fileList.RowHeight;
-                batch.Draw(_lC, new Vector2(x, y), value, GridHelpers.HighlightColor);
+                batch.Draw(TilesTexture, new Vector2(x, y), value, GridHelpers.HighlightColor);
             }
         }
         for (int i = 0; i < fileList.VisibleCount; i++)
         {
-            x = fileList._XG + fileList.Padding.X + fileList.ItemOffset.X;
+            x = fileList.X + fileList.Padding.X + fileList.ItemOffset.X;
             // (i + 1) puts the line at the bottom of row i. Drawing it for SelectedIndex and
             // SelectedIndex - 1 gives one line under the selected row and one above it.
-            y = fileList._qq + fileList.ItemOffset.Y + (i + 1) * fileList.RowHeight;
+            y = fileList.Y + fileList.ItemOffset.Y + (i + 1) * fileList.RowHeight;
             row = visible[0] + i;
             if (row > fileList.ItemCount - 1)
                 continue;
             if (row == fileList.SelectedIndex || row == fileList.SelectedIndex - 1)
             {
-                width = (int)MathHelper.Clamp(fileList.Font._1I(fileList.Items[row]._ji).X, 0.0f, maxUnderlineWidth);
+                width = (int)MathHelper.Clamp(fileList.Font._1I(fileList.Items[row].Text).X, 0.0f, maxUnderlineWidth);
                 batch.Draw(pixelTexture, new Vector2(x, y), new Rectangle(0, 0, width, 1), GridHelpers.HighlightColor * 0.1f);
             }
         }
@@ -340,13 +340,13 @@ internal class EditorContext : ScreenBase
                 EventHandler<EventArgs> handler = FileChanged;
                 if (handler != null)
                     handler(this, EventArgs.Empty);
-                Telemetry._8G(7001);
-                ScreenManager._Bf(this);
+                input._8G(7001);
+                manager.Remove(this);
                 ClearEntries();
                 return;
             }
-            ScreenManager._JP.Open(Strings.Get(75010), PromptScreen.PromptChoice.Yes);
-            ScreenManager._JP.SetThresholds(7505, 0, 0);
+            manager.helpOverlay.Open(Strings.Get(75010), PromptScreen.PromptChoice.Yes);
+            manager.helpOverlay.SetThresholds(7505, 0, 0);
             return;
         }
         // Save mode adds the first extension when the name lacks it.
@@ -361,20 +361,20 @@ internal class EditorContext : ScreenBase
         // Read-only files are refused with a message instead of an overwrite prompt.
         if (info.IsReadOnly)
         {
-            ScreenManager._JP.Open(Strings.Get(75011), PromptScreen.PromptChoice.Yes);
-            ScreenManager._JP.SetThresholds(7505, 0, 0);
+            manager.helpOverlay.Open(Strings.Get(75011), PromptScreen.PromptChoice.Yes);
+            manager.helpOverlay.SetThresholds(7505, 0, 0);
             return;
         }
-        ScreenManager._JP.Open(Strings.Get(7508), PromptScreen.PromptChoice.YesCancel);
-        ScreenManager._JP.SetThresholds(7509, 0, 7506);
+        manager.helpOverlay.Open(Strings.Get(7508), PromptScreen.PromptChoice.YesCancel);
+        manager.helpOverlay.SetThresholds(7509, 0, 7506);
         // The overwrite happens only through the prompt's yes callback.
-        ScreenManager._JP.SetCallbacks(() => Finish(path), null, null);
+        manager.helpOverlay.SetCallbacks(() => Finish(path), null, null);
     }
 
     void OnCancelClicked(object O, EventArgs Q)
     {
-        Telemetry._8G(7002);
-        ScreenManager._Bf(this);
+        input._8G(7002);
+        manager.Remove(this);
         Refreshed?.Invoke(this, EventArgs.Empty);
         ClearEntries();
     }
@@ -394,17 +394,17 @@ internal class EditorContext : ScreenBase
             return;
         // File rows show their label. Entry rows then replace it with displayName, which is empty
         // for the parent row and null for the new-folder row.
-        nameBox.Text = fileList.SelectedItem._ji;
+        nameBox.Text = fileList.SelectedItem.Text;
         if (TryGetSelectedEntry(out entry))
         {
             nameBox.Text = entry.displayName;
             // Only plain folders are created with enabled false, so the parent and new-folder rows
             // never get folder options.
             if (!entry.enabled)
-                _lr<ImageWidget>(Module.p<string>(1711210507))._uN = true;
+                GetControl<ImageWidget>(Module.p<string>(1711210507)).IsActive = true;
             return;
         }
-        _lr<ImageWidget>(Module.r<string>(691576360))._uN = true;
+        GetControl<ImageWidget>(Module.r<string>(691576360)).IsActive = true;
     }
 
     void OnItemActivated(object O, EventArgs Q)
@@ -559,8 +559,8 @@ internal class EditorContext : ScreenBase
 
     void Finish(string path)
     {
-        Telemetry._8G(7001);
-        ScreenManager._Bf(this);
+        input._8G(7001);
+        manager.Remove(this);
         ClearEntries();
         // Set after ClearEntries and before Dismissed so handlers see the chosen path.
         PendingPath = path;
@@ -645,9 +645,9 @@ internal class EditorContext : ScreenBase
 
     void OnDeleteFileClicked(object O, EventArgs Q)
     {
-        ScreenManager._JP.Open(Strings.Get(75018), PromptScreen.PromptChoice.YesCancel);
-        ScreenManager._JP.SetThresholds(75019, 0, 7506);
-        ScreenManager._JP.SetCallbacks(() => DeleteSelectedFile(), null, null);
+        manager.helpOverlay.Open(Strings.Get(75018), PromptScreen.PromptChoice.YesCancel);
+        manager.helpOverlay.SetThresholds(75019, 0, 7506);
+        manager.helpOverlay.SetCallbacks(() => DeleteSelectedFile(), null, null);
     }
 
     void OnRenameFileClicked(object O, EventArgs Q)
@@ -663,9 +663,9 @@ internal class EditorContext : ScreenBase
 
     void OnDeleteFolderClicked(object O, EventArgs Q)
     {
-        ScreenManager._JP.Open(Strings.Get(75025), PromptScreen.PromptChoice.YesCancel);
-        ScreenManager._JP.SetThresholds(75026, 0, 7506);
-        ScreenManager._JP.SetCallbacks(() => DeleteSelectedFolder(), null, null);
+        manager.helpOverlay.Open(Strings.Get(75025), PromptScreen.PromptChoice.YesCancel);
+        manager.helpOverlay.SetThresholds(75026, 0, 7506);
+        manager.helpOverlay.SetCallbacks(() => DeleteSelectedFolder(), null, null);
     }
 
     void OnRenameFolderClicked(object O, EventArgs Q)
@@ -699,7 +699,7 @@ internal class EditorContext : ScreenBase
             // File rows are updated in place without a rebuild, so a renamed file keeps its row
             // until the next refresh.
             File.Move(filePaths[selected], target);
-            fileList.Items[selected]._ji = Path.GetFileNameWithoutExtension(target);
+            fileList.Items[selected].Text = Path.GetFileNameWithoutExtension(target);
             filePaths[selected] = target;
         }
         fileList.ScrollToIndex(selected);
@@ -712,17 +712,17 @@ internal class EditorContext : ScreenBase
     {
         FileEntry entry;
         bool isEntry = TryGetSelectedEntry(out entry);
-        _lr<ImageWidget>(Module.o<string>(-1159793403))._uN = visible && !isEntry;
+        GetControl<ImageWidget>(Module.o<string>(-1159793403)).IsActive = visible && !isEntry;
         // `&` on bools gives the same result as `&&`.
-        _lr<ImageWidget>(Module.p<string>(1711210507))._uN = visible & isEntry;
-        BackgroundSprite filePanel = _lr<BackgroundSprite>(Module.p<string>(1564760978));
+        GetControl<ImageWidget>(Module.p<string>(1711210507)).IsActive = visible & isEntry;
+        BackgroundSprite filePanel = GetControl<BackgroundSprite>(Module.p<string>(1564760978));
         bool showFile = visible && !isEntry;
-        filePanel._54 = showFile;
-        filePanel._uN = showFile;
-        BackgroundSprite folderPanel = _lr<BackgroundSprite>(Module.n<string>(-758625497));
+        filePanel.IsVisible = showFile;
+        filePanel.IsActive = showFile;
+        BackgroundSprite folderPanel = GetControl<BackgroundSprite>(Module.n<string>(-758625497));
         bool showFolder = visible & isEntry;
-        folderPanel._54 = showFolder;
-        folderPanel._uN = showFolder;
+        folderPanel.IsVisible = showFolder;
+        folderPanel.IsActive = showFolder;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -731,10 +731,10 @@ internal class EditorContext : ScreenBase
         // -1 means no selection; -100 moves the row buttons off-screen.
         if (y == -1)
             y = -100;
-        _lr<BackgroundSprite>(Module.q<string>(-2006467917))._Gd = y;
-        _lr<BackgroundSprite>(Module.n<string>(-758625497))._Gd = y;
-        _lr<ImageWidget>(Module.r<string>(691576360))._Gd = y;
-        _lr<ImageWidget>(Module.n<string>(616361024))._Gd = y;
+        GetControl<BackgroundSprite>(Module.q<string>(-2006467917)).LocalY = y;
+        GetControl<BackgroundSprite>(Module.n<string>(-758625497)).LocalY = y;
+        GetControl<ImageWidget>(Module.r<string>(691576360)).LocalY = y;
+        GetControl<ImageWidget>(Module.n<string>(616361024)).LocalY = y;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -753,7 +753,7 @@ internal class EditorContext : ScreenBase
         for (int i = 0; i < fileList.ItemCount; i++)
         {
             // Finds the copy's row by its label, since the rebuild may have moved it.
-            if (fileList.Items[i]._ji == Path.GetFileNameWithoutExtension(path))
+            if (fileList.Items[i].Text == Path.GetFileNameWithoutExtension(path))
             {
                 fileList.SelectIndex(i);
                 fileList.ScrollToIndex(i);

@@ -94,7 +94,7 @@ internal abstract class GameplayBase : ScreenBase
 
 	public GameplayBase(Game game) : base(game)
 	{
-		this.IsEnabled = false;
+		this.IsActive = false;
 		this.IsEditing = false;
 	}
 
@@ -103,7 +103,7 @@ internal abstract class GameplayBase : ScreenBase
 	public abstract bool CanStep { get; }
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void SetUpLevel()
+	protected override void LoadContent()
 	{
 		// Widgets with Index 0 are not wired, so activating them never raises Refreshed.
 		foreach (ImageWidget widget in this.Children.OfType<ImageWidget>())
@@ -115,20 +115,20 @@ internal abstract class GameplayBase : ScreenBase
 		}
 		// The board must be found before the palette is created, because the selection handler
 		// writes to the board.
-		this.board = this.FindChild<ImageWidget>(Module.p<string>(-1232660961));
+		this.board = this.GetControl<ImageWidget>(Module.p<string>(-1232660961));
 		this.board.Activated += this.OnBoardActivated;
 		this.board.Activated2 += this.OnBoardActivated2;
 		this.player = new TilePaletteScreen(this.GameInstance);
 		this.player.SelectionChanged += this.OnSelectionChanged;
 	}
 
-	public override void ProcessPlayerState(TextSpriteBatch spriteBatch)
+	public override void Draw(TextSpriteBatch spriteBatch)
 	{
 		// Input is handled only while editing and when no pop-up is on top, unless that pop-up is
 		// this screen's own palette.
-		if (this.IsEditing && (!this.manager.ActiveScreen.IsPopup || (object)this.manager.ActiveScreen == (object)this.player))
+		if (this.IsEditing && (!this.manager.TopDialog.IsPopup || (object)this.manager.TopDialog == (object)this.player))
 		{
-			base.ProcessPlayerState(spriteBatch);
+			base.Draw(spriteBatch);
 		}
 	}
 
@@ -179,7 +179,7 @@ internal abstract class GameplayBase : ScreenBase
 		// restart its timer.
 		if (!this.player.IsEditing)
 		{
-			this.player.ResetTimer();
+			this.player.Activate();
 		}
 	}
 
@@ -201,7 +201,7 @@ internal abstract class GameplayBase : ScreenBase
 		{
 			// False while the palette is editing, since IsDisabled mirrors the palette's editing
 			// state.
-			return this.IsEnabled && !this.IsClosing && !this.IsDisabled;
+			return this.IsActive && !this.IsClosing && !this.IsDisabled;
 		}
 	}
 

@@ -96,7 +96,7 @@ internal class GameplayScreen : ScreenBase
 		this.GetControl<ImageWidget>("1001_001").Activated2 += new EventHandler<EventArgs>(this.OnConfirm);
 		this.GetControl<ImageWidget>("UNREADABLE_STRING_2").Activated2 += new EventHandler<EventArgs>(this.OnPreviousPage);
 		this.GetControl<ImageWidget>("UNREADABLE_STRING_3").Activated2 += new EventHandler<EventArgs>(this.OnNextPage);
-		foreach (UiComponent gameObject in this.Controls)
+		foreach (UiComponent gameObject in this.Children)
 		{
 			// Only image widgets with LocalY of 110 or less are theme buttons; those at index 1100
 			// or below also carry a music track.
@@ -112,7 +112,7 @@ internal class GameplayScreen : ScreenBase
 		this.Unloaded += new EventHandler<EventArgs>(this.OnUnloaded);
 	}
 
-	public override void Initialize()
+	public override void Activate()
 	{
 		this.ResetState(ThemeRenderer.WorldTheme.Classic, 4, AudioManager.AudioTracks.Classic);
 	}
@@ -121,7 +121,7 @@ internal class GameplayScreen : ScreenBase
 	{
 		// The base is initialised again each time so ResetState can reopen the screen with a new
 		// starting theme, page and track.
-		base.Initialize();
+		base.Activate();
 		this.page = positionID;
 		this.mode = nextPID;
 		this.LoadedMode = nextPID;
@@ -129,7 +129,7 @@ internal class GameplayScreen : ScreenBase
 		this.initialTrack = audioTrackToEnable;
 		this.CurrentTrack = audioTrackToEnable;
 		this.RefreshButtons();
-		foreach (ImageWidget button in this.Controls.OfType<ImageWidget>())
+		foreach (ImageWidget button in this.Children.OfType<ImageWidget>())
 		{
 			if (button.IsChecked)
 			{
@@ -172,8 +172,8 @@ internal class GameplayScreen : ScreenBase
 		{
 			return;
 		}
-		batch.Draw(this.SpriteSheet, this.markerPosition, this.markerShadowSource, Color.White * 0.4f);
-		batch.Draw(this.SpriteSheet, this.markerPosition, this.markerSource, Color.White * 0.8f);
+		batch.Draw(this.TilesTexture, this.markerPosition, this.markerShadowSource, Color.White * 0.4f);
+		batch.Draw(this.TilesTexture, this.markerPosition, this.markerSource, Color.White * 0.8f);
 	}
 
 	public override void Update(GameTime gameTime)
@@ -188,7 +188,7 @@ internal class GameplayScreen : ScreenBase
 		}
 		if (this.scrolling.IsClicked())
 		{
-			foreach (ImageWidget button in this.Controls.OfType<ImageWidget>())
+			foreach (ImageWidget button in this.Children.OfType<ImageWidget>())
 			{
 				Rectangle bounds = button.Bounds;
 				// The cast to bool fails unless the button's Tag was set, and LoadContent only
@@ -219,14 +219,14 @@ internal class GameplayScreen : ScreenBase
 		this.LoadedPage = this.page;
 		// The screen is removed before Changed fires, so handlers already see it closed, with
 		// LoadedMode and LoadedPage set.
-		this.manager.RemoveScreen(this);
+		this.manager.Remove(this);
 		this.Changed?.Invoke(this, EventArgs.Empty);
 	}
 
 	private void OnCancel(object of, EventArgs ef)
 	{
 		this.input.PlaySound(7002);
-		this.manager.RemoveScreen(this);
+		this.manager.Remove(this);
 		// The previews loaded a theme on the live renderer, so the saved theme is loaded again
 		// only when the mode or page changed.
 		if (this.LoadedMode != this.mode || this.LoadedPage != this.page)

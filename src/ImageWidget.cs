@@ -106,7 +106,7 @@ class ImageWidget : UiComponent {
 
         // A gamepad A press while the pointer is over the widget fires it and bypasses the
         // shortcut checks below.
-        if (InputState.IsMouseOver(Bounds) && InputState.IsButtonPressed(Buttons.A)) {
+        if (scrolling.IsMouseOver(Bounds) && scrolling.IsButtonPressed(Buttons.A)) {
             RaiseActivated2();
             return;
         }
@@ -118,16 +118,16 @@ class ImageWidget : UiComponent {
 
         // In this mode the shortcut fires only while Ctrl is held, and plain presses are ignored.
         if (IsActive2) {
-            if (InputState.IsControlDown() && InputState.IsKeyPressed(PressedKey)) {
+            if (scrolling.IsControlDown() && scrolling.IsKeyPressed(PressedKey)) {
                 RaiseActivated2();
             }
             return;
         }
 
         // Otherwise it fires on a press without Ctrl, or on a key repeat even if Ctrl is held.
-        if ((!InputState.IsControlDown() && InputState.IsKeyPressed(PressedKey)) || InputState.IsKeyRepeated(PressedKey)) {
+        if ((!scrolling.IsControlDown() && scrolling.IsKeyPressed(PressedKey)) || scrolling.IsKeyRepeated(PressedKey)) {
             // Alt+Enter is left for other handling and does not fire this widget.
-            if (PressedKey == Keys.Enter && InputState.IsAltDown()) {
+            if (PressedKey == Keys.Enter && scrolling.IsAltDown()) {
                 return;
             }
             RaiseActivated2();

@@ -32,15 +32,15 @@ internal sealed class JakePerilScreen : LevelScreenBase
 		// The layout must load before any FindControl lookup below, or the controls will not exist
 		// yet.
 		LoadLayout(850);
-		removedTilesMap = FindControl<LevelTileMap>(Module.o<string>(1528279579));
-		addedTilesMap = FindControl<LevelTileMap>(Module.r<string>(-961031857));
-		FindControl<ImageWidget>(Module.p<string>(-29110759)).Activated2 += OnTriggerActivated;
-		swappedTileImage = FindControl<ImageBox>(Module.q<string>(288313699));
+		removedTilesMap = GetControl<LevelTileMap>(Module.o<string>(1528279579));
+		addedTilesMap = GetControl<LevelTileMap>(Module.r<string>(-961031857));
+		GetControl<ImageWidget>(Module.p<string>(-29110759)).Activated2 += OnTriggerActivated;
+		swappedTileImage = GetControl<ImageBox>(Module.q<string>(288313699));
 		swappedTileImage.Texture = TilesTexture;
 		removedTilesMap.Initialized += OnRemovedTilesInitialized;
 		// Only the location of this control is kept; it anchors the row of counter tiles drawn in
 		// Draw.
-		countOrigin = FindControl<ImageBox>(Module.n<string>(-1817609360)).Location;
+		countOrigin = GetControl<ImageBox>(Module.n<string>(-1817609360)).Location;
 		base.LoadContent();
 	}
 

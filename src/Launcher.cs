@@ -2,6 +2,7 @@
 
 using Microsoft.Xna.Framework;
 using SDL2;
+using LodeRunner;
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -173,7 +174,7 @@ internal class Launcher
       for (int index = 0; index < Launcher.GetComponents(game).Count; ++index)
       {
         if (Launcher.GetComponents(game)[index] is IRenderable)
-          ((IRenderable) Launcher.GetComponents(game)[index])._cl();
+          ((IRenderable) Launcher.GetComponents(game)[index]).SaveReport();
       }
     }
     catch (Exception)

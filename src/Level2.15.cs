@@ -262,7 +262,7 @@ internal partial class Level2
     {
         this.SetComponentEnabled(this, true);
         this.SetComponentVisible(this, true);
-        this.screenManager.BringToFront(this.currentScene);
+        this.screenManager.ShowDialog(this.currentScene);
         this.toolbar.ApplyEditMode(this.state.CurrentLevel == ConnectionState.ONLINE);
         this.soundPlayer.PlayMusic(this.currentTrack, false);
     }

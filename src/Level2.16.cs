@@ -318,7 +318,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			return;
 		}
-		bool flag2 = this.screenManager.TopDialog != this.pendingScreen && this.pendingScreen._uN;
+		bool flag2 = this.screenManager.TopDialog != this.pendingScreen && this.pendingScreen.IsActive;
 		if (flag2)
 		{
 			this.screenManager.ShowDialog(this.pendingScreen);
@@ -334,7 +334,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			return;
 		}
-		if (this.pendingScreen._uN)
+		if (this.pendingScreen.IsActive)
 		{
 			this.screenManager.ShowDialog(this.pendingScreen);
 			bool flag5 = !this.IsNullOrEmptyString(this.pendingScreen.LabelText);
@@ -345,7 +345,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		}
 		else
 		{
-			this.pendingScreen.ClearLabel();
+			this.pendingScreen.Activate();
 		}
 	}
 

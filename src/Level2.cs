@@ -340,10 +340,10 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			this.popup.Confirmed += this.OnPopupConfirmed;
 			this.cameraController = new PageScreen(base.Game);
 			this.cameraController.PageChanged += this.OnLevelSkipped;
-			this.cameraController.Closed += this.OnNetworkStateChanged;
+			this.cameraController.Closing += this.OnNetworkStateChanged;
 			this.dialog = new OptionsScreen3(base.Game);
 			this.dialog.Exited += this.OnSpeedChanged;
-			this.dialog.Closed += this.OnLevelStarted;
+			this.dialog.Closing += this.OnLevelStarted;
 			this.hudPanel = new TextEditScreen(base.Game);
 			this.hudPanel.ValueChanged += this.PublishPlayerState;
 			this.hudPanel.Saved += this.OnRefreshRequested;

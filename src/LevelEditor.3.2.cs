@@ -160,11 +160,11 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			activeState = baseState;
 		else
 			activeState = defaultState;
-		activeState.ResetTimer();
+		activeState.Activate();
 		activeState.SetTexture(level.spriteTexture);
 		activeState.TileType = brushTile;
 		activeState.ClearFocus();
-		activeState.GetChild<ImageWidget>((int)currentTool).IsFocused = true;
+		((ImageWidget)activeState.FindChild((int)currentTool)).IsFocused = true;
 		if (activeState.CanStep)
 			activeState.PlaceWithinBounds(-1, -1);
 		isClimbing = true;
@@ -174,7 +174,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	{
 		// Routes through the click handler so focus and previous-tool tracking stay consistent
 		// with a real click.
-		OnToolChanged(activeState.GetChild((int)tool), EventArgs.Empty);
+		OnToolChanged(activeState.FindChild((int)tool), EventArgs.Empty);
 	}
 
 	private void UpdateToolFromTile()

@@ -163,7 +163,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	public void WriteLog()
+	public void SaveReport()
 	{
 		// Backups are written only when there are unsaved changes, so an unchanged set produces no
 		// file.

@@ -46,8 +46,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		}
 		SetEnabled(this, false);
 		SetVisible(this, false);
-		toolbar._Bf();
-		activeState._Bf();
+		toolbar.Reset();
+		activeState.Reset();
 		GameSession session = new GameSession
 		{
 			LevelName = (GetFileStem(currentLevel.FilePath) ?? "未知"),

@@ -175,7 +175,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         actorController = new PageScreen(Game);
         actorController.PageChanged += new EventHandler<PageChangedEventArgs>(RefreshLevelTiles);
-        actorController._gn += new EventHandler<EventArgs>(ResetCursor);
+        actorController.Closing += new EventHandler<EventArgs>(ResetCursor);
         enemyManager = new NameEntryScreen(Game);
         enemyManager.Confirmed += new EventHandler<EventArgs>(OnImportCompleted);
         modeState = new GameplayScreen(Game);
@@ -183,12 +183,12 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         doorManager = new OptionsScreen2(Game);
         doorManager.StateChanged += new EventHandler<EventArgs>(LoadSettings);
 
-        toolbar._Xc();
+        toolbar.Activate();
 
         burstEffect = new BorderPainter() { BorderThickness = 22, Opacity = 0.6f };
         lineDrawer = new LineDrawer() { Height = 2 };
 
-        activeState._Xc();
+        activeState.Activate();
         activeState.PlaceWithinBounds(SettingsStore.CurrentSettings.ToolboxPosition.X, SettingsStore.CurrentSettings.ToolboxPosition.Y);
         activeState.TileType = brushTile = LodeRunner.Tiles.TileTypes.Blastable;
 
@@ -255,8 +255,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         // creates new ones each session.
         dialogHost.MarkRemoved(new ScreenBase[] { enemyManager, modeState, editorContext, actorController, doorManager });
 
-        activeState._Bf();
-        toolbar._Bf();
+        activeState.Reset();
+        toolbar.Reset();
         // The toolbox placement and orientation are written back to settings here; LoadContent
         // reads HorizontalToolbox to pick which toolbox to show next time, and StartGame reads
         // ToolboxPosition to place it.
@@ -281,8 +281,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         // StartGame returns at once if a session is already open, so the steps below still enable
         // input, the toolboxes and drawing in that case.
         StartGame(null, 1);
-        toolbar._Xc();
-        activeState._Xc();
+        toolbar.Activate();
+        activeState.Activate();
         inputState.IsEnabled = true;
         inputState.UseGamePadCursor = true;
         Enabled = true;

@@ -12,7 +12,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         level.DrawGrid(canvas, showGrid); //render base level / grid
 
-        if (!modeState._uN)
+        if (!modeState.IsActive)
         {
             DrawTiles();
         }
@@ -138,8 +138,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         bounds = activeState._vF;
 
-        // Inside _vF the tool is blocked only while _uN is set on the active state.
-        if (bounds.Contains(inputState.PointerPosition) && activeState._uN)
+        // Inside _vF the tool is blocked only while IsActive is set on the active state.
+        if (bounds.Contains(inputState.PointerPosition) && activeState.IsActive)
         {
             return false;
         }

@@ -10,24 +10,24 @@ internal sealed class LevelScreen2 : GameplayBase
 		this.firstRefresh = true;
 	}
 
-	protected override void SetUpLevel()
+	protected override void LoadContent()
 	{
 		// The width cap is set before base setup builds and wires the children.
-		this.SetMaxWidth(960);
+		this.LoadLayout(960);
 		this.Opened += this.OnOpening;
 		this.Unloaded += this.OnUnloaded;
-		base.SetUpLevel();
+		base.LoadContent();
 	}
 
-	public override void ResetTimer()
+	public override void Activate()
 	{
-		base.ResetTimer();
+		base.Activate();
 		this.elapsed = 0f;
 	}
 
-	public override void UpdateScreen(GameTime gameTime)
+	public override void Update(GameTime gameTime)
 	{
-		base.UpdateScreen(gameTime);
+		base.Update(gameTime);
 		if (this.IsClosing)
 		{
 			// Adds whole milliseconds of the frame; completion fires once more than 500 ms of
@@ -57,13 +57,13 @@ internal sealed class LevelScreen2 : GameplayBase
 		{
 			this.player.LocalY = DisplayManager.DefaultSize.Height - this.player.Height;
 		}
-		this.player.UpdatePosition();
+		this.player.Refresh2();
 	}
 
 	private void OnUnloaded(object sender, EventArgs e)
 	{
 		// Moves the screen back to its default spot only if the mouse is over it when it unloads.
-		if (this.Bounds.Contains(this.InputState.MousePosition))
+		if (this.Bounds.Contains(this.scrolling.MousePosition))
 		{
 			this.PlaceWithinBounds(-1, -1);
 		}
@@ -113,7 +113,7 @@ internal sealed class LevelScreen2 : GameplayBase
 			this.LocalX = (int)MathHelper.Clamp(x, -DisplayManager.Offset.X, DisplayManager.DefaultSize.Width + DisplayManager.Offset.X - this.Width);
 			this.LocalY = (int)MathHelper.Clamp(y, -DisplayManager.Offset.Y, DisplayManager.DefaultSize.Height + DisplayManager.Offset.Y - this.Height);
 		}
-		this.UpdatePosition();
+		this.Refresh2();
 	}
 
 	protected override void RefreshPlayer()

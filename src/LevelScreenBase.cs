@@ -36,12 +36,12 @@ internal abstract class LevelScreenBase : ScreenBase
     protected override void LoadContent()
     {
         Element[] elements;
-        this.FindElement<ImageWidget>(Module.q<string>(-1572322247)).Activated2 += (new EventHandler<EventArgs>(this.OnWidgetActivated));
-        HudPanel = this.FindElement<LevelTileMap>(Module.p<string>(1689753037));
+        this.GetControl<ImageWidget>(Module.q<string>(-1572322247)).Activated2 += (new EventHandler<EventArgs>(this.OnWidgetActivated));
+        HudPanel = this.GetControl<LevelTileMap>(Module.p<string>(1689753037));
         HudPanel.Initialized += (new EventHandler<EventArgs>(this.OnHudInitialized));
-        pauseBox = this.FindElement<ImageBox>(Module.q<string>(-792495089));
+        pauseBox = this.GetControl<ImageBox>(Module.q<string>(-792495089));
         pauseBox.Initialized += (new EventHandler<EventArgs>(this.OnPauseBoxInitialized));
-        menuBox = this.FindElement<ImageBox>(Module.q<string>(-1369383340));
+        menuBox = this.GetControl<ImageBox>(Module.q<string>(-1369383340));
         menuBox.Initialized += (new EventHandler<EventArgs>(this.OnMenuBoxInitialized));
         // The screen starts inactive and hidden until something activates it.
         IsActive = (false);

@@ -50,9 +50,9 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void Initialize()
+	protected override void LoadContent()
 	{
-		_8q(993);
+		LoadLayout(993);
 		Element[] elements = loader.Load<Element[]>(Index, (ReadContext)null);
 		propertyKeys = new Dictionary<SettingKey, string>
 		{
@@ -69,37 +69,37 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			{ SettingKey.LockUI, Module.r<string>(190229256) },
 			{ SettingKey.IsRestoredGame, Module.r<string>(-286687726) }
 		};
-		chatList = _lr<ListMenu>(Module.q<string>(658161836));
+		chatList = GetControl<ListMenu>(Module.q<string>(658161836));
 		for (int i = 0; i < 4; i++)
 		{
-			playerIcons[i] = _lr<ImageBox>(Module.r<string>(-82474432) + i.ToString());
-			progressBars[i] = _lr<ImageBox>(Module.o<string>(-1590847818) + i.ToString());
+			playerIcons[i] = GetControl<ImageBox>(Module.r<string>(-82474432) + i.ToString());
+			progressBars[i] = GetControl<ImageBox>(Module.o<string>(-1590847818) + i.ToString());
 		}
-		chatScrollBar = _lr<SeekBarScreen>(Module.o<string>(289245584));
+		chatScrollBar = GetControl<SeekBarScreen>(Module.o<string>(289245584));
 		chatList.AttachHost(chatScrollBar);
 		chatList.RefreshLayout();
-		playerList = _lr<ListMenu>(Module.q<string>(-388901762));
-		chatInput = _lr<TextBox>(Module.o<string>(-26465070));
+		playerList = GetControl<ListMenu>(Module.q<string>(-388901762));
+		chatInput = GetControl<TextBox>(Module.o<string>(-26465070));
 		progressSources[0] = elements[29].Bounds;
 		progressSources[1] = elements[30].Bounds;
 		progressBarWidth = progressBars[0].Width;
-		_lr<ImageWidget>(Module.o<string>(-417560757)).Activated2 += OnSendClicked;
-		_lr<ImageWidget>(Module.r<string>(1746474214)).Activated2 += OnScrollDownClicked;
-		_lr<ImageWidget>(Module.o<string>(34749441)).Activated2 += OnSettingsClicked;
-		masterButtonX = _lr<ImageWidget>(Module.o<string>(2105571637)).LocalX;
+		GetControl<ImageWidget>(Module.o<string>(-417560757)).Activated2 += OnSendClicked;
+		GetControl<ImageWidget>(Module.r<string>(1746474214)).Activated2 += OnScrollDownClicked;
+		GetControl<ImageWidget>(Module.o<string>(34749441)).Activated2 += OnSettingsClicked;
+		masterButtonX = GetControl<ImageWidget>(Module.o<string>(2105571637)).LocalX;
 		for (int i = 2; i < 5; i++)
 		{
-			_lr<ImageWidget>(Module.r<string>(-575678162) + i.ToString(CultureInfo.InvariantCulture) + Module.o<string>(2079783431)).Activated2 += OnPlayerCountClicked;
+			GetControl<ImageWidget>(Module.r<string>(-575678162) + i.ToString(CultureInfo.InvariantCulture) + Module.o<string>(2079783431)).Activated2 += OnPlayerCountClicked;
 		}
-		_lr<ImageWidget>(Module.o<string>(-1041896804)).Activated2 += OnVisibleClicked;
-		_lr<ImageWidget>(Module.r<string>(1827907954)).Activated2 += OnAllowCheatsClicked;
-		_lr<ImageWidget>(Module.r<string>(633215513)).Activated2 += OnQuirksModeClicked;
-		_lr<ImageWidget>(Module.r<string>(-563463101)).Activated2 += OnLimitedLivesClicked;
-		_lr<ImageWidget>(Module.n<string>(1213330849)).Activated2 += OnClassicModeClicked;
-		_lr<ImageWidget>(Module.q<string>(244989968)).Activated2 += OnLeaveClicked;
-		_lr<ImageWidget>(Module.o<string>(225478235)).Activated2 += OnScrollUpClicked;
-		_gn += OnHidden;
-		_lr<ImageWidget>(Module.q<string>(-25439319)).Activated2 += OnStartClicked;
+		GetControl<ImageWidget>(Module.o<string>(-1041896804)).Activated2 += OnVisibleClicked;
+		GetControl<ImageWidget>(Module.r<string>(1827907954)).Activated2 += OnAllowCheatsClicked;
+		GetControl<ImageWidget>(Module.r<string>(633215513)).Activated2 += OnQuirksModeClicked;
+		GetControl<ImageWidget>(Module.r<string>(-563463101)).Activated2 += OnLimitedLivesClicked;
+		GetControl<ImageWidget>(Module.n<string>(1213330849)).Activated2 += OnClassicModeClicked;
+		GetControl<ImageWidget>(Module.q<string>(244989968)).Activated2 += OnLeaveClicked;
+		GetControl<ImageWidget>(Module.o<string>(225478235)).Activated2 += OnScrollUpClicked;
+		Closing += OnHidden;
+		GetControl<ImageWidget>(Module.q<string>(-25439319)).Activated2 += OnStartClicked;
 	}
 
 	private void OnHidden(object sender, EventArgs e)
@@ -138,7 +138,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		StateChanged?.Invoke(this, session);
 	}
 
-	public override void ResetState()
+	public override void Activate()
 	{
 		session = new GameSession();
 		session.CurrentLevel = ConnectionState.ONLINE;
@@ -148,18 +148,18 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void ApplyState(GameSession state)
 	{
-		base.ResetState();
+		base.Activate();
 		session = state;
 		PublishSession();
 		photon.AddListener(this);
 		ApplyOption(Module.r<string>(-1559371164), photon.Properties.IsVisible);
-		_lr<ImageBox>(Module.r<string>(2097897184)).IsActive = false;
-		_lr<ImageBox>(Module.o<string>(-1171411087)).IsActive = !photon.Properties.IsLocalMaster;
-		_lr<ImageWidget>(Module.n<string>(1377502076)).IsVisible = photon.Properties.IsLocalMaster && !state.HasStarted;
-		_lr<ImageWidget>(Module.q<string>(244989968)).LocalX = (photon.Properties.IsLocalMaster ? masterButtonX : _lr<ImageWidget>(Module.r<string>(-1034951167)).LocalX);
-		_lr<ImageBox>(Module.r<string>(-1401303656)).IsActive = !photon.Properties.IsLocalMaster || state.HasStarted;
-		_lr<ImageBox>(Module.n<string>(1687668228)).IsActive = false;
-		_lr<TextLabel>(Module.n<string>(1163370701))._ji = string.Format(CultureInfo.InvariantCulture, Strings.Get(9936), photon.Properties.CurrentMaster.NickName);
+		GetControl<ImageBox>(Module.r<string>(2097897184)).IsActive = false;
+		GetControl<ImageBox>(Module.o<string>(-1171411087)).IsActive = !photon.Properties.IsLocalMaster;
+		GetControl<ImageWidget>(Module.n<string>(1377502076)).IsVisible = photon.Properties.IsLocalMaster && !state.HasStarted;
+		GetControl<ImageWidget>(Module.q<string>(244989968)).LocalX = (photon.Properties.IsLocalMaster ? masterButtonX : GetControl<ImageWidget>(Module.r<string>(-1034951167)).LocalX);
+		GetControl<ImageBox>(Module.r<string>(-1401303656)).IsActive = !photon.Properties.IsLocalMaster || state.HasStarted;
+		GetControl<ImageBox>(Module.n<string>(1687668228)).IsActive = false;
+		GetControl<TextLabel>(Module.n<string>(1163370701)).Text = string.Format(CultureInfo.InvariantCulture, Strings.Get(9936), photon.Properties.CurrentMaster.NickName);
 		if (photon.Properties.IsLocalMaster)
 		{
 			if (!state.HasStarted)
@@ -183,9 +183,9 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			ApplyOption(Module.o<string>(974796142), (bool)GetRoomProperty(SettingKey.ClassicMode));
 			ApplyOption(Module.o<string>(1050181175), (bool)GetRoomProperty(SettingKey.LimitedLives));
 		}
-		_lr<TextLabel>(Module.o<string>(934837414))._ji = (string)GetRoomProperty(SettingKey.PuzzleSetTitle);
-		_lr<TextLabel>(Module.q<string>(-1293222779))._ji = (string)GetRoomProperty(SettingKey.PuzzleTitle);
-		_lr<LevelTileMap>(Module.q<string>(-375222014)).Level = (int)GetRoomProperty(SettingKey.PuzzleNumber);
+		GetControl<TextLabel>(Module.o<string>(934837414)).Text = (string)GetRoomProperty(SettingKey.PuzzleSetTitle);
+		GetControl<TextLabel>(Module.q<string>(-1293222779)).Text = (string)GetRoomProperty(SettingKey.PuzzleTitle);
+		GetControl<LevelTileMap>(Module.q<string>(-375222014)).Level = (int)GetRoomProperty(SettingKey.PuzzleNumber);
 		RefreshPlayers();
 		for (int i = 0; i < 4; i++)
 		{
@@ -248,8 +248,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	private void OnSettingsClicked(object sender, EventArgs e)
 	{
 		input.PlaySound(7000);
-		settingsDialog._nK();
-		settingsDialog._FC = WindowManager.WindowMode.Modal;
+		settingsDialog.Initialize();
+		settingsDialog.Mode = WindowManager.WindowMode.Modal;
 		settingsDialog.LoadState(session);
 		chatInput.Deactivate();
 	}
@@ -332,13 +332,13 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void SetLocked(bool locked)
 	{
-		_lr<ImageWidget>(Module.p<string>(-428832697)).IsVisible = !locked;
-		_lr<ImageBox>(Module.n<string>(1687668228)).IsActive = locked;
+		GetControl<ImageWidget>(Module.p<string>(-428832697)).IsVisible = !locked;
+		GetControl<ImageBox>(Module.n<string>(1687668228)).IsActive = locked;
 		if (!photon.Properties.IsLocalMaster)
 		{
 			return;
 		}
-		_lr<ImageBox>(Module.o<string>(859452381)).IsActive = locked;
+		GetControl<ImageBox>(Module.o<string>(859452381)).IsActive = locked;
 		string[] names = new string[5]
 		{
 			Module.r<string>(-1559371164),
@@ -350,17 +350,17 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		for (int i = 0; i < names.Length; i++)
 		{
 			string name = names[i];
-			ImageWidget checkbox = _lr<ImageWidget>(Module.r<string>(-575678162) + name);
+			ImageWidget checkbox = GetControl<ImageWidget>(Module.r<string>(-575678162) + name);
 			if (checkbox.IsFocused)
 			{
-				_lr<ImageBox>(Module.o<string>(1717028788) + name).IsActive = locked;
+				GetControl<ImageBox>(Module.o<string>(1717028788) + name).IsActive = locked;
 			}
 			checkbox.IsActive = !locked;
 		}
 		ResetSelection();
 		for (int j = 1; j < 5; j++)
 		{
-			ImageWidget button = _lr<ImageWidget>(Module.p<string>(139892337) + j.ToString(CultureInfo.InvariantCulture) + Module.p<string>(1326369457));
+			ImageWidget button = GetControl<ImageWidget>(Module.p<string>(139892337) + j.ToString(CultureInfo.InvariantCulture) + Module.p<string>(1326369457));
 			button.IsVisible = !locked;
 			button.IsActive = !locked || j == photon.Properties.MaxPlayers;
 			if (!locked && button.Index == photon.Properties.MaxPlayers)
@@ -455,7 +455,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		}
 		for (int count = 1; count < 5; count++)
 		{
-			ImageWidget button = _lr<ImageWidget>(string.Format(Module.q<string>(-1613361491), count));
+			ImageWidget button = GetControl<ImageWidget>(string.Format(Module.q<string>(-1613361491), count));
 			if (!photon.Properties.IsLocalMaster || session.HasStarted)
 			{
 				button.IsVisible = false;
@@ -567,8 +567,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void ApplyOption(string name, bool value)
 	{
-		ImageBox icon = _lr<ImageBox>(Module.r<string>(188872027) + name);
-		ImageWidget checkbox = _lr<ImageWidget>(Module.r<string>(-575678162) + name);
+		ImageBox icon = GetControl<ImageBox>(Module.r<string>(188872027) + name);
+		ImageWidget checkbox = GetControl<ImageWidget>(Module.r<string>(-575678162) + name);
 		if (!photon.Properties.IsLocalMaster)
 		{
 			checkbox.IsActive = false;
@@ -717,15 +717,15 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		}
 		if (TryGetValue(changed, SettingKey.PuzzleSetTitle, out value))
 		{
-			_lr<TextLabel>(Module.o<string>(934837414))._ji = (string)value;
+			GetControl<TextLabel>(Module.o<string>(934837414)).Text = (string)value;
 		}
 		if (TryGetValue(changed, SettingKey.PuzzleTitle, out value))
 		{
-			_lr<TextLabel>(Module.p<string>(-1265711028))._ji = (string)value;
+			GetControl<TextLabel>(Module.p<string>(-1265711028)).Text = (string)value;
 		}
 		if (TryGetValue(changed, SettingKey.PuzzleNumber, out value))
 		{
-			_lr<LevelTileMap>(Module.q<string>(-375222014)).Level = (int)value;
+			GetControl<LevelTileMap>(Module.q<string>(-375222014)).Level = (int)value;
 		}
 		if (TryGetValue(changed, SettingKey.LockUI, out value))
 		{

@@ -104,7 +104,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void Initialize()
+	protected override void LoadContent()
 	{
 		LoadResources();
 		_levelScreen = (LevelScreen)GameInstance.Services.GetService(typeof(LevelScreen));
@@ -116,18 +116,18 @@ internal class MainGame : ScreenBase, IUpdatable
 		_photonClient = (PhotonClientComponent)GameInstance.Services.GetService(typeof(PhotonClientComponent));
 		_panelAnimation = loader.Load<SpriteAnimation>(757, (ReadContext)null);
 		_panelAnimation.IsLooping = true;
-		_8q(940);
-		_lr<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
-		_optionsScreen._gn += OnOptionsClosed;
+		LoadLayout(940);
+		GetControl<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
+		_optionsScreen.Closing += OnOptionsClosed;
 		_levelEditor.Cleared += OnClosed;
 		_level.StatusChanged += OnLevelStatusChanged;
 		_level.Reset += OnLevelReset;
-		_lr<ImageWidget>(Module.r<string>(-406752822)).Activated2 += OnMultiPlayerClicked;
-		_lr<ImageWidget>(Module.o<string>(-1138537620)).Activated2 += OnOnlineClicked;
-		_lr<ImageWidget>(Module.q<string>(-45504761)).Activated2 += OnCustomClicked;
-		_lr<ImageWidget>(Module.q<string>(-1793042109)).Activated2 += OnOptionsClicked;
-		_lr<ImageWidget>(Module.r<string>(-1691651321)).Activated2 += OnExitClicked;
-		_lr<ImageWidget>(Module.o<string>(267989801)).Activated2 += OnUnlockClicked;
+		GetControl<ImageWidget>(Module.r<string>(-406752822)).Activated2 += OnMultiPlayerClicked;
+		GetControl<ImageWidget>(Module.o<string>(-1138537620)).Activated2 += OnOnlineClicked;
+		GetControl<ImageWidget>(Module.q<string>(-45504761)).Activated2 += OnCustomClicked;
+		GetControl<ImageWidget>(Module.q<string>(-1793042109)).Activated2 += OnOptionsClicked;
+		GetControl<ImageWidget>(Module.r<string>(-1691651321)).Activated2 += OnExitClicked;
+		GetControl<ImageWidget>(Module.o<string>(267989801)).Activated2 += OnUnlockClicked;
 		_onlineGame.Updated += OnOnlineGameUpdated;
 		_onlineGame.StatusChanged += OnSessionReady;
 		_onlineGame.Disconnected += OnOnlineGameDisconnected;
@@ -172,7 +172,7 @@ internal class MainGame : ScreenBase, IUpdatable
 			}
 			if (!string.IsNullOrEmpty(text))
 			{
-				_nK();
+				Initialize();
 				// Relative names are resolved under a fixed subfolder of the data directory; paths
 				// already inside it are used as given.
 				if (!text.StartsWith(SettingsStore.DataDirectory, StringComparison.OrdinalIgnoreCase))
@@ -210,7 +210,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		{
 			input.PlayMusic(AudioManager.AudioTracks.Menu, true);
 		}
-		manager._Xc(this);
+		manager.ShowDialog(this);
 	}
 
 	public override void Activate()
@@ -254,14 +254,14 @@ internal class MainGame : ScreenBase, IUpdatable
 	private void OnSinglePlayerClicked(object sender, EventArgs e)
 	{
 		input.PlaySound(7003);
-		manager._Bf(this);
+		manager.Remove(this);
 		_dialog.SetMode(ConnectionState.SINGLEPLAYER);
 	}
 
 	private void OnMultiPlayerClicked(object sender, EventArgs e)
 	{
 		input.PlaySound(7003);
-		manager._Bf(this);
+		manager.Remove(this);
 		_dialog.SetMode(ConnectionState.MULTIPLAYER);
 	}
 
@@ -271,18 +271,18 @@ internal class MainGame : ScreenBase, IUpdatable
 		// attempted.
 		if (!SettingsStore.UseReadyFlag)
 		{
-			manager._JP.Open(Strings.Get(94016), PromptScreen.PromptChoice.Yes);
+			manager.helpOverlay.Open(Strings.Get(94016), PromptScreen.PromptChoice.Yes);
 			return;
 		}
 		input.PlaySound(7003);
-		manager._JP.AttachPanel(_panelAnimation);
+		manager.helpOverlay.AttachPanel(_panelAnimation);
 		// Frames 2 to 18 play the connecting animation; ShowMessage uses frames 0 to 2 for the
 		// error panel.
 		_panelAnimation.StartFrame = 2;
 		_panelAnimation.SetRange(2, 18);
-		manager._JP.SetCallbacks(null, null, OnConnectCancelled);
-		manager._JP.Open(Strings.Get(94014), PromptScreen.PromptChoice.Cancel);
-		manager._JP.SetThresholds(0, 0, 94015);
+		manager.helpOverlay.SetCallbacks(null, null, OnConnectCancelled);
+		manager.helpOverlay.Open(Strings.Get(94014), PromptScreen.PromptChoice.Cancel);
+		manager.helpOverlay.SetThresholds(0, 0, 94015);
 		_photonClient.AddListener(this);
 		_photonClient.Connect();
 	}
@@ -293,7 +293,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		string text = null;
 		input.PlaySound(7003);
 		input.StopMusic();
-		manager._Bf(this);
+		manager.Remove(this);
 		// With a debugger attached the editor opens a fixed file; otherwise null starts it empty.
 		if (Debugger.IsAttached)
 		{
@@ -312,7 +312,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	{
 		ShowScreen(ScreenId.Logo, false);
 		input.PlayMusic(AudioManager.AudioTracks.Menu, false);
-		manager._Xc(this);
+		manager.ShowDialog(this);
 	}
 
 	private void OnSessionReady(object sender, GameSession session)
@@ -359,7 +359,7 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void StartLevelScreen()
 	{
-		manager._Bf(this);
+		manager.Remove(this);
 		// Subscribed here and removed in the handler, so repeated starts never stack handlers.
 		_levelScreen.Completed += OnLevelScreenCompleted;
 		_levelScreen.StartLevel(false);
@@ -387,18 +387,18 @@ internal class MainGame : ScreenBase, IUpdatable
 		Activate();
 		input.PlaySound(6007, 0.2f);
 		_photonClient.RemoveListener(this);
-		manager._JP.AttachPanel(_panelAnimation);
+		manager.helpOverlay.AttachPanel(_panelAnimation);
 		_panelAnimation.StartFrame = 0;
 		_panelAnimation.SetRange(0, 2);
-		manager._JP.Open(Strings.Get(94018), PromptScreen.PromptChoice.Yes);
-		manager._JP.SetThresholds(94017, 0, 0);
+		manager.helpOverlay.Open(Strings.Get(94018), PromptScreen.PromptChoice.Yes);
+		manager.helpOverlay.SetThresholds(94017, 0, 0);
 	}
 
 	public void Resume()
 	{
 		_photonClient.RemoveListener(this);
-		manager._Bf(this);
-		_onlineGame._Xc();
+		manager.Remove(this);
+		_onlineGame.Activate();
 	}
 
 	public void OnDeactivated()

@@ -24,13 +24,17 @@ public class MainGame2 : Game
 
     private readonly AudioManager audioManager;
 
+#if PART_GAMEPLAY
     private readonly Level2 level;
+#endif
 
     private readonly LevelScreen levelScreen;
 
     private readonly InputHandler input;
 
+#if PART_ONLINE
     private readonly PhotonClientComponent photonClient;
+#endif
 
     private RenderTarget2D gameTarget;
 
@@ -100,7 +104,6 @@ public class MainGame2 : Game
         Window.AllowUserResizing = false;
         AssemblyTitleAttribute titleAttribute = ((AssemblyTitleAttribute)(Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)));
         SDL.SDL_SetWindowTitle(Window.Handle, titleAttribute.Title);
-        LoadWindowIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Content\icon.png"));
         assetLoader = new AssetLoader(this);
         // Components update and draw in the order they are added, so this sequence also fixes
         // their per-frame order.
@@ -115,11 +118,17 @@ public class MainGame2 : Game
         Components.Add(windowManager);
         levelScreen = new LevelScreen(this);
         Components.Add(levelScreen);
+#if PART_ONLINE
         photonClient = new PhotonClientComponent(this);
         Components.Add(photonClient);
+#endif
+#if PART_GAMEPLAY
         level = new Level2(this);
         Components.Add(level);
+#endif
+#if PART_EDITOR
         Components.Add(new LevelEditor(this));
+#endif
     }
     #endregion
 
@@ -135,7 +144,7 @@ public class MainGame2 : Game
         graphics.GraphicsProfile = GraphicsProfile.HiDef;
         // The game renders at the fixed default resolution into this target; Draw later scales it
         // into DisplayManager.Viewport.
-        gameTarget = new RenderTarget2D(GraphicsDevice, DisplayManager.DefaultSize.ScreenWidth, DisplayManager.DefaultSize.ScreenHeight);
+        gameTarget = new RenderTarget2D(GraphicsDevice, DisplayManager.DefaultSize.Width, DisplayManager.DefaultSize.Height);
         // Overlay is sized to the full display mode, not the game size, so dialogs and balloons
         // are drawn at display resolution.
         overlayTarget = new RenderTarget2D(GraphicsDevice, DisplayManager.CurrentDisplayMode.Width, DisplayManager.CurrentDisplayMode.Height);
@@ -146,6 +155,7 @@ public class MainGame2 : Game
     protected override void LoadContent()
     {
         spriteBatch = new TextSpriteBatch(GraphicsDevice);
+        LoadWindowIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "icon.png"));
         // The flag is cleared before extracting, so a failed extraction is not retried on the next
         // run once settings are saved.
         if (SettingsStore.CurrentSettings.FirstRun)
@@ -172,7 +182,9 @@ public class MainGame2 : Game
     protected override void UnloadContent()
     {
         ReleaseCredits();
+#if PART_ONLINE
         photonClient.DisconnectClient();
+#endif
         windowManager.MarkAllRemoved();
         // Settings are saved last, after the FullScreen and audio toggles made in Update have been
         // recorded.
@@ -186,17 +198,21 @@ public class MainGame2 : Game
         // While the Photon client runs, the game keeps updating when the window loses focus,
         // presumably so the session stays live; otherwise it pauses music and level and skips
         // drawing.
+#if PART_ONLINE
         if (!photonClient.IsRunning)
         {
             if (!IsActive)
             {
                 audioManager.PauseMusic();
+#if PART_GAMEPLAY
                 level.Paused = true;
+#endif
                 SuppressDraw();
                 return;
             }
             audioManager.ResumeMusic();
         }
+#endif
         if (input.IsEnterPressed())
         {
             DisplayManager.NeedsRefresh = !DisplayManager.NeedsRefresh;
@@ -343,8 +359,14 @@ public class MainGame2 : Game
         byte[] pixels;
         using (FileStream fileStream = File.OpenRead(path))
         {
-            // Decodes the PNG into 32-bit RGBA bytes; -1 keeps the original size.
-            Texture2D.TextureDataFromStreamEXT(fileStream, out width, out height, out pixels, -1, -1, false);
+            // Decodes the PNG into 32-bit RGBA bytes at its original size.
+            using (Texture2D icon = Texture2D.FromStream(GraphicsDevice, fileStream))
+            {
+                width = icon.Width;
+                height = icon.Height;
+                pixels = new byte[width * height * 4];
+                icon.GetData(pixels);
+            }
             IntPtr pixelBuffer = Marshal.AllocHGlobal(pixels.Length);
             Marshal.Copy(pixels, 0, pixelBuffer, pixels.Length);
             // Masks match RGBA byte order on a little-endian machine; pitch is 4 bytes per pixel.
@@ -420,15 +442,15 @@ public class MainGame2 : Game
             number++;
         }
         string path = string.Format("{0}/Screenshot{1}.png", directory, number);
-        int[] array = new int[size.ScreenWidth * size.ScreenHeight];
+        int[] array = new int[size.Width * size.Height];
         // Reads the back buffer, which still holds the last presented frame.
         GraphicsDevice.GetBackBufferData<int>(array);
-        using (Texture2D texture2D = new Texture2D(GraphicsDevice, size.ScreenWidth, size.ScreenHeight, false, GraphicsDevice.PresentationParameters.BackBufferFormat))
+        using (Texture2D texture2D = new Texture2D(GraphicsDevice, size.Width, size.Height, false, GraphicsDevice.PresentationParameters.BackBufferFormat))
         {
             texture2D.SetData<int>(array);
             using (FileStream fileStream = new FileStream(path, FileMode.Create))
             {
-                texture2D.SaveAsPng(fileStream, size.ScreenWidth, size.ScreenHeight);
+                texture2D.SaveAsPng(fileStream, size.Width, size.Height);
             }
         }
     }
@@ -445,7 +467,7 @@ public class MainGame2 : Game
         bool result;
         try
         {
-            gameTarget.SaveAsPng(stream, DisplayManager.DefaultSize.ScreenWidth, DisplayManager.DefaultSize.ScreenHeight);
+            gameTarget.SaveAsPng(stream, DisplayManager.DefaultSize.Width, DisplayManager.DefaultSize.Height);
             stream.Position = 0L;
             result = true;
         }
@@ -546,7 +568,9 @@ public class MainGame2 : Game
         ReleaseCredits();
         // Hands control to the main menu; reached by skipping, by the LodeRunner timeout, or by an
         // unfinished level screen.
+#if PART_MENUS
         new MainGame(this).Activate();
+#endif
     }
 
     private void OnLevelScreenCompleted(object sender, EventArgs e)

@@ -164,16 +164,16 @@ internal class MainScreen : ScreenBase {
     /// its event.
     /// </summary>
     protected override void LoadContent() {
-        _8q(942);
-        ((ImageWidget)this._lr<ImageWidget>(Module.n<string>(-745651827))).Activated2 += this.OnReloadClicked;
-        ((ImageWidget)this._lr<ImageWidget>(Module.n<string>(520326247))).Activated2 += this.OnSaveClicked;
-        ((ImageWidget)this._lr<ImageWidget>(Module.q<string>(407797991))).Activated2 += this.OnClearClicked;
-        ((ImageWidget)this._lr<ImageWidget>(Module.q<string>(1782294355))).Activated2 += this.OnPageClicked;
-        ((ImageWidget)this._lr<ImageWidget>(Module.o<string>(863984804))).Activated2 += this.OnRefreshClicked;
-        ((ImageWidget)this._lr<ImageWidget>(Module.q<string>(941362511))).Activated2 += this.OnCloseClicked;
+        LoadLayout(942);
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.n<string>(-745651827))).Activated2 += this.OnReloadClicked;
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.n<string>(520326247))).Activated2 += this.OnSaveClicked;
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.q<string>(407797991))).Activated2 += this.OnClearClicked;
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.q<string>(1782294355))).Activated2 += this.OnPageClicked;
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.o<string>(863984804))).Activated2 += this.OnRefreshClicked;
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.q<string>(941362511))).Activated2 += this.OnCloseClicked;
         // The label's starting colour is recorded once so ApplyEditMode(false) can put it back
         // after editing.
-        defaultLabelColor = ((TextLabel)this._lr<TextLabel>(Module.o<string>(-1091493631))).BackColor;
+        defaultLabelColor = ((TextLabel)this.GetControl<TextLabel>(Module.o<string>(-1091493631))).Color;
     }
 
     /// <summary>
@@ -181,10 +181,10 @@ internal class MainScreen : ScreenBase {
     /// in LoadContent.
     /// </summary>
     public void ApplyEditMode(bool value) {
-        base._Xc();
-        ((ImageBox)this._lr<ImageBox>(Module.q<string>(2095139013))).IsEditing = value;
-        ((ImageWidget)this._lr<ImageWidget>(Module.o<string>(-1400119024))).IsEnabled = !value;
-        ((TextLabel)this._lr<TextLabel>(Module.o<string>(315033790))).BackColor = (!value) ? defaultLabelColor : editLabelColor;
+        base.Activate();
+        ((ImageBox)this.GetControl<ImageBox>(Module.q<string>(2095139013))).IsActive = value;
+        ((ImageWidget)this.GetControl<ImageWidget>(Module.o<string>(-1400119024))).IsEnabled = !value;
+        ((TextLabel)this.GetControl<TextLabel>(Module.o<string>(315033790))).Color = (!value) ? defaultLabelColor : editLabelColor;
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ internal class MainScreen : ScreenBase {
             // instance raised the event.
             eventHandler(null, EventArgs.Empty);
         }
-        manager._Bf(this);
+        manager.Remove(this);
     }
 
     private void OnReloadClicked(object sender, EventArgs e) {

@@ -26,26 +26,26 @@ internal class NameEntryScreen : ScreenBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void LoadContent()
     {
-        _8q(970);
-        okButton = _lr<ImageWidget>(Module.p<string>(-2075019777));
+        LoadLayout(970);
+        okButton = GetControl<ImageWidget>(Module.p<string>(-2075019777));
         okButton.Activated2 += OnOkActivated;
-        cancelButton = _lr<ImageWidget>(Module.r<string>(-638110696));
+        cancelButton = GetControl<ImageWidget>(Module.r<string>(-638110696));
         cancelButton.Activated2 += OnCancelActivated;
-        nameBox = _lr<TextBox>(Module.q<string>(-899207993));
+        nameBox = GetControl<TextBox>(Module.q<string>(-899207993));
     }
 
-    public override void Reset()
+    public override void Activate()
     {
         SetName(string.Empty);
     }
 
     /// <summary>
-    /// Calls base.Reset before storing the name, so anything the base reset touches is cleared
+    /// Calls base.Activate before storing the name, so anything the base activation touches is cleared
     /// first and the new name is then applied on top.
     /// </summary>
     public void SetName(string value)
     {
-        base.Reset();
+        base.Activate();
         initialName = value;
         nameBox.Text = value;
     }
@@ -62,7 +62,7 @@ internal class NameEntryScreen : ScreenBase
 
     private void OnOkActivated(object sender, EventArgs e)
     {
-        Telemetry._8G(7001);
+        input._8G(7001);
         // An unchanged name closes the dialog without raising Confirmed, so listeners never see a
         // no-op rename.
         if (initialName != nameBox.Text)
@@ -70,7 +70,7 @@ internal class NameEntryScreen : ScreenBase
             this.Confirmed?.Invoke(this, EventArgs.Empty);
         }
 
-        manager._Bf(this);
+        manager.Remove(this);
     }
 
     private void OnCancelActivated(object sender, EventArgs e)
@@ -78,8 +78,8 @@ internal class NameEntryScreen : ScreenBase
         // Cancel clears the remembered name and never raises Confirmed; the text box keeps
         // whatever was typed.
         initialName = string.Empty;
-        Telemetry._8G(7002);
-        manager._Bf(this);
+        input._8G(7002);
+        manager.Remove(this);
     }
 
     public int MaxLength

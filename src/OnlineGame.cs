@@ -43,26 +43,26 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		base.Update(gameTime);
 	}
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void Initialize()
+	protected override void LoadContent()
 	{
 		LoadLayout(985);
 		client = (PhotonClientComponent)GameInstance.Services.GetService(typeof(PhotonClientComponent));
 		Closing += new EventHandler<EventArgs>(this.OnClosing);
-		this.FindControl<ImageWidget>(Module.q<string>(244989968)).Activated2 += new EventHandler<EventArgs>(this.OnBackClicked);
-		this.FindControl<ImageWidget>(Module.q<string>(-1819493245)).Activated2 += new EventHandler<EventArgs>(this.OnJoinRandomClicked);
-		this.FindControl<ImageWidget>(Module.r<string>(-1039022854)).Activated2 += new EventHandler<EventArgs>(this.OnJoinByCodeClicked);
-		this.FindControl<ImageWidget>(Module.n<string>(-1845507687)).Activated2 += new EventHandler<EventArgs>(this.OnCreatePublicClicked);
-		this.FindControl<ImageWidget>(Module.o<string>(138475518)).Activated2 += new EventHandler<EventArgs>(this.OnChallengeClicked);
-		playersOnMasterMap = this.FindControl<LevelTileMap>(Module.n<string>(1318453777));
-		roomsMap = this.FindControl<LevelTileMap>(Module.q<string>(1171660914));
-		playersInRoomsMap = this.FindControl<LevelTileMap>(Module.r<string>(1028069811));
+		this.GetControl<ImageWidget>(Module.q<string>(244989968)).Activated2 += new EventHandler<EventArgs>(this.OnBackClicked);
+		this.GetControl<ImageWidget>(Module.q<string>(-1819493245)).Activated2 += new EventHandler<EventArgs>(this.OnJoinRandomClicked);
+		this.GetControl<ImageWidget>(Module.r<string>(-1039022854)).Activated2 += new EventHandler<EventArgs>(this.OnJoinByCodeClicked);
+		this.GetControl<ImageWidget>(Module.n<string>(-1845507687)).Activated2 += new EventHandler<EventArgs>(this.OnCreatePublicClicked);
+		this.GetControl<ImageWidget>(Module.o<string>(138475518)).Activated2 += new EventHandler<EventArgs>(this.OnChallengeClicked);
+		playersOnMasterMap = this.GetControl<LevelTileMap>(Module.n<string>(1318453777));
+		roomsMap = this.GetControl<LevelTileMap>(Module.q<string>(1171660914));
+		playersInRoomsMap = this.GetControl<LevelTileMap>(Module.r<string>(1028069811));
 		nameEntry = new NameEntryScreen(GameInstance);
 		nameEntry.Confirmed += new EventHandler<EventArgs>(this.OnNameConfirmed);
-		nameLabel = this.FindControl<TextLabel>(Module.r<string>(-1357872328));
+		nameLabel = this.GetControl<TextLabel>(Module.r<string>(-1357872328));
 		nameLabel.Text = this.client.NickName;
-		this.FindControl<ImageWidget>(Module.q<string>(-345578031)).Activated2 += new EventHandler<EventArgs>(this.OnChangeNameClicked);
-		this.FindControl<ImageWidget>(Module.p<string>(193303777)).Activated2 += new EventHandler<EventArgs>(this.OnChangeRegionClicked);
-		regionLabel = this.FindControl<TextLabel>(Module.n<string>(-699577198));
+		this.GetControl<ImageWidget>(Module.q<string>(-345578031)).Activated2 += new EventHandler<EventArgs>(this.OnChangeNameClicked);
+		this.GetControl<ImageWidget>(Module.p<string>(193303777)).Activated2 += new EventHandler<EventArgs>(this.OnChangeRegionClicked);
+		regionLabel = this.GetControl<TextLabel>(Module.n<string>(-699577198));
 		regionScreen = new RegionPingScreen(GameInstance);
 		regionScreen.RegionSelected += new EventHandler<EventArgs>(this.OnRegionSelected);
 		gameScreen = new LodeRunnerGame(GameInstance);
@@ -71,9 +71,9 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		spinner = loader.Load<SpriteAnimation>(757, null);
 		spinner.IsLooping = true;
 	}
-	public override void Show()
+	public override void Activate()
 	{
-		base.Show();
+		base.Activate();
 		// A fresh show always starts outside a region switch, so a stale flag cannot make OnReady
 		// reconnect again.
 		this.changingRegion = false;
@@ -136,7 +136,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			return;
 		}
 		this.input.PlaySound(7001);
-		this.manager.Prompt.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
+		this.manager.helpOverlay.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
 		// Public room with no expected players; the waiting prompt stays open until a connection
 		// callback replaces or removes it.
 		this.client.CreateRoom(true, null);
@@ -167,19 +167,19 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			// Only files whose CurrentLevel is ONLINE can be used for a challenge.
 			if (session.CurrentLevel != ConnectionState.ONLINE)
 			{
-				this.manager.Prompt.Open(Strings.Get(98530), PromptScreen.PromptChoice.Yes);
-				this.manager.Prompt.SetThresholds(98522, 0, 0);
+				this.manager.helpOverlay.Open(Strings.Get(98530), PromptScreen.PromptChoice.Yes);
+				this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 				return;
 			}
 			// The first cell names the challenger; a file whose first user is this client is
 			// rejected.
 			if (session.cells[0].UserId == this.client.UserId)
 			{
-				this.manager.Prompt.Open(string.Format(CultureInfo.InvariantCulture, Strings.Get(98529), new object[]
+				this.manager.helpOverlay.Open(string.Format(CultureInfo.InvariantCulture, Strings.Get(98529), new object[]
 				{
 					session.cells[0].UserId
 				}), PromptScreen.PromptChoice.Yes);
-				this.manager.Prompt.SetThresholds(98522, 0, 0);
+				this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 				return;
 			}
 			// Kept so OnPause can start the match from this file when the room is not visible.
@@ -191,13 +191,13 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			{
 				array[i] = session.cells[i].UserId;
 			}
-			this.manager.Prompt.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
+			this.manager.helpOverlay.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
 			// Private room limited to the listed users.
 			this.client.CreateRoom(false, array);
 		}
 		catch (Exception)
 		{
-			this.manager.Prompt.Open(Strings.Get(98528), PromptScreen.PromptChoice.Yes);
+			this.manager.helpOverlay.Open(Strings.Get(98528), PromptScreen.PromptChoice.Yes);
 		}
 	}
 	private void OnJoinRandomClicked(object sender, EventArgs e)
@@ -242,7 +242,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnGameClosed(object sender, EventArgs e)
 	{
-		this.Show();
+		this.Activate();
 	}
 	private void OnGameStateChanged(object sender, GameSession e)
 	{
@@ -268,7 +268,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	private void OnChangeRegionClicked(object sender, EventArgs e)
 	{
 		this.input.PlaySound(7000);
-		this.regionScreen.Update();
+		this.regionScreen.Activate();
 	}
 	private void OnRegionSelected(object sender, EventArgs e)
 	{
@@ -277,12 +277,12 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.manager.Prompt.AttachPanel(this.spinner);
+		this.manager.helpOverlay.AttachPanel(this.spinner);
 		this.spinner.StartFrame = 2;
 		this.spinner.SetRange(2, 18);
-		this.manager.Prompt.SetCallbacks(null, null, new Action(this.OnRegionChangeCancelled));
-		this.manager.Prompt.Open(Strings.Get(98535), PromptScreen.PromptChoice.Cancel);
-		this.manager.Prompt.SetThresholds(0, 0, 98536);
+		this.manager.helpOverlay.SetCallbacks(null, null, new Action(this.OnRegionChangeCancelled));
+		this.manager.helpOverlay.Open(Strings.Get(98535), PromptScreen.PromptChoice.Cancel);
+		this.manager.helpOverlay.SetThresholds(0, 0, 98536);
 		this.regionLabel.Text = string.Empty;
 		// Saved before disconnecting; once disconnected, ThrowNotSupported reconnects and OnReady
 		// then connects to this region.
@@ -296,8 +296,8 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	{
 		if (string.IsNullOrEmpty(this.client.CloudRegion))
 		{
-			this.manager.Prompt.Open(Strings.Get(98525), PromptScreen.PromptChoice.Yes);
-			this.manager.Prompt.SetThresholds(92526, 0, 0);
+			this.manager.helpOverlay.Open(Strings.Get(98525), PromptScreen.PromptChoice.Yes);
+			this.manager.helpOverlay.SetThresholds(92526, 0, 0);
 			return false;
 		}
 		return true;
@@ -305,7 +305,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void OnPause()
 	{
-		this.manager.Remove(this.manager.Prompt);
+		this.manager.Remove(this.manager.helpOverlay);
 		this.manager.Remove(this);
 		// A visible room starts a fresh online session from a default page set; a hidden one is a
 		// challenge and uses the level loaded from file.
@@ -327,21 +327,21 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	public void OnResume()
 	{
-		this.manager.Prompt.Open(Strings.Get(98527), PromptScreen.PromptChoice.Yes);
-		this.manager.Prompt.SetThresholds(98522, 0, 0);
+		this.manager.helpOverlay.Open(Strings.Get(98527), PromptScreen.PromptChoice.Yes);
+		this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 	}
 	public void OnDisconnect()
 	{
 		this.manager.Remove(this);
-		this.gameScreen.ResetState();
+		this.gameScreen.Activate();
 	}
 	public void OnShutdown()
 	{
 		// joiningRandomRoom stays set until a code join clears it, so the message follows the last
 		// join attempt.
 		int messageId = this.joiningRandomRoom ? 98523 : 98524;
-		this.manager.Prompt.Open(Strings.Get(messageId), PromptScreen.PromptChoice.Yes);
-		this.manager.Prompt.SetThresholds(98522, 0, 0);
+		this.manager.helpOverlay.Open(Strings.Get(messageId), PromptScreen.PromptChoice.Yes);
+		this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 	}
 	public void NavigateBack(string p8)
 	{
@@ -360,7 +360,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			this.regionLabel.Text = this.client.ResolveName(this.client.CloudRegion);
 			return;
 		}
-		this.manager.Remove(this.manager.Prompt);
+		this.manager.Remove(this.manager.helpOverlay);
 		this.client.ConnectToRegion(SettingsStore.CurrentSettings.PreferredRegion);
 		this.changingRegion = false;
 	}

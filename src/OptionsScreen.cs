@@ -24,7 +24,7 @@ internal class OptionsScreen : ScreenBase
 	}
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-	protected override void Initialize()
+	protected override void LoadContent()
 	{
 		LoadLayout(992);
 		this.GetControl<ImageWidget>(Module.o<string>(2105571637)).Activated2 += OnCancelClicked;
@@ -53,7 +53,7 @@ internal class OptionsScreen : ScreenBase
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public void Show(GameSession session)
 	{
-		base.Show();
+		base.Activate();
 		// A running session gets a fixed dimmed label color. Otherwise the color captured from the
 		// time label in Initialize is restored.
 		_scaleLabel.Color = (session.IsActive ? new Microsoft.Xna.Framework.Color(123, 107, 83) : _defaultLabelColor);
@@ -83,7 +83,7 @@ internal class OptionsScreen : ScreenBase
 	/// </summary>
 	private void OnOkClicked(object sender, System.EventArgs e)
 	{
-		Telemetry.Track(7001);
+		input.Track(7001);
 		_session.PlaySounds = _soundToggle.IsFocused;
 		_session.IsPaused = _pauseToggle.IsFocused;
 		// The bar value is read as whole minutes, so a session time of 2.5 minutes that was shown
@@ -91,7 +91,7 @@ internal class OptionsScreen : ScreenBase
 		_session.Elapsed = new System.TimeSpan(0, _timeBar.Value, 0);
 		_session.IsMuted = _muteToggle.IsFocused;
 		_session.Scale = _scaleBar.Value;
-		ScreenManager.Close(this);
+		manager.Remove(this);
 	}
 
 	/// <summary>
@@ -99,8 +99,8 @@ internal class OptionsScreen : ScreenBase
 	/// </summary>
 	private void OnCancelClicked(object sender, System.EventArgs e)
 	{
-		Telemetry.Track(7002);
-		ScreenManager.Close(this);
+		input.Track(7002);
+		manager.Remove(this);
 	}
 
 	/// <summary>

@@ -44,7 +44,7 @@ internal class OptionsScreen2 : ScreenBase
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void Initialize()
+	protected override void LoadContent()
 	{
 		this.LoadLayout(951);
 		this.GetControl<ImageWidget>(Module.r<string>(633215513)).Activated2 += this.OnToggleClicked;
@@ -55,7 +55,7 @@ internal class OptionsScreen2 : ScreenBase
 
 	private void OnConfirmClicked(object sender, EventArgs e)
 	{
-		Telemetry.Track(7001);
+		input.Track(7001);
 		// Listeners are told only when a value was assigned since the last Configure; closing
 		// happens either way.
 		if (this.isModified)
@@ -66,13 +66,13 @@ internal class OptionsScreen2 : ScreenBase
 				eventHandler(this, EventArgs.Empty);
 			}
 		}
-		ScreenManager.Close(this);
+		manager.Remove(this);
 	}
 
 	private void OnCancelClicked(object sender, EventArgs e)
 	{
-		Telemetry.Track(7002);
-		ScreenManager.Close(this);
+		input.Track(7002);
+		manager.Remove(this);
 	}
 
 	private void OnToggleClicked(object sender, EventArgs e)
@@ -83,7 +83,7 @@ internal class OptionsScreen2 : ScreenBase
 	/// <summary>
 	/// Left empty so the screen keeps its toggle state; Configure calls the base reset itself.
 	/// </summary>
-	public override void Reset()
+	public override void Activate()
 	{
 	}
 
@@ -91,7 +91,7 @@ internal class OptionsScreen2 : ScreenBase
 	{
 		// The flag is cleared before the properties are set, and each property setter marks it
 		// again.
-		base.Reset();
+		base.Activate();
 		this.isModified = false;
 		this.IsActive = isActive;
 		this.IsLocked = isLocked;

@@ -58,11 +58,11 @@ internal class PageCacheGame : ScreenBase
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void OnLoad()
+	protected override void LoadContent()
 	{
 		// Layer 950 is set before controls are looked up; the panel starts hidden and inactive at
 		// the end of OnLoad, so a caller must show it.
-		this.SetLayer(950);
+		this.LoadLayout(950);
 		this.GetControl<ImageWidget>(Module.r<string>(-1906722447)).Activated2 += new EventHandler<EventArgs>(OnClearClicked);
 		this.GetControl<ImageWidget>(Module.r<string>(2302710)).Activated2 += new EventHandler<EventArgs>(OnSaveClicked);
 		this.GetControl<ImageWidget>(Module.p<string>(44662054)).Activated2 += new EventHandler<EventArgs>(OnLoadClicked);
@@ -98,12 +98,12 @@ internal class PageCacheGame : ScreenBase
 		// Hover is recomputed each frame and is true only while the mouse is pressed or held
 		// inside the bottom strip; plain movement without a button never counts.
 		isHovered = false;
-		if (InputState.IsMousePressed() || InputState.IsMouseDown())
+		if (scrolling.IsMousePressed() || scrolling.IsMouseDown())
 		{
 			// Bottom 32 pixels of the panel, e.g. at Y=100 and Height=300 the strip spans Y 368 to
 			// 399.
 			Rectangle rect = new Rectangle(X, Y + Height - 32, Width, 32);
-			isHovered = rect.Contains(InputState.MousePosition);
+			isHovered = rect.Contains(scrolling.MousePosition);
 		}
 		if (!isHovered)
 		{
@@ -162,7 +162,7 @@ internal class PageCacheGame : ScreenBase
 	/// </summary>
 	private void RaiseRequest(EventHandler<EventArgs> handler)
 	{
-		Telemetry.Track(7000);
+		input.Track(7000);
 		// Copied to a local so a handler unsubscribing during the call cannot null the field
 		// between check and invoke.
 		EventHandler<EventArgs> eventHandler = CancelRequested;

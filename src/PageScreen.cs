@@ -38,10 +38,10 @@ internal class PageScreen : ScreenBase
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	protected override void Initialize()
+	protected override void LoadContent()
 	{
 		this.LoadLayout(910);
-		base.Closed += this.OnClosed;
+		base.Closing += this.OnClosed;
 		this.cancelButton = this.GetControl<ImageWidget>(Module.o<string>(2105571637));
 		this.cancelButton.Activated2 += this.OnCancelClicked;
 		this.levelRenderer = this.GetControl<LevelRenderer>(Module.n<string>(-1684588105));
@@ -89,7 +89,7 @@ internal class PageScreen : ScreenBase
 
 	public void LoadPages(PageSet pages, int pageIndex, bool editable = false)
 	{
-		base.Reset();
+		base.Activate();
 		this.pageSet = pages;
 		// Edits go to this copy, and pageSet is only written on confirm, so cancel leaves the
 		// caller's set untouched.
@@ -124,7 +124,7 @@ internal class PageScreen : ScreenBase
 
 	private void OnConfirmClicked(object sender, EventArgs e)
 	{
-		Telemetry.Track(7001);
+		input.Track(7001);
 		if (this.isDirty)
 		{
 			foreach (Level level in this.workingPages)
@@ -141,13 +141,13 @@ internal class PageScreen : ScreenBase
 			// The change list is passed only when something moved; otherwise it is null.
 			handler(this, new PageChangedEventArgs(this.currentLevel.Revision, this.isDirty, this.isDirty ? this.changes.ToArray() : null));
 		}
-		ScreenManager.Close(this);
+		manager.Remove(this);
 	}
 
 	private void OnCancelClicked(object sender, EventArgs e)
 	{
-		Telemetry.Track(7002);
-		ScreenManager.Close(this);
+		input.Track(7002);
+		manager.Remove(this);
 	}
 
 	private void OnClosed(object sender, EventArgs e)

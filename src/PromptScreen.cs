@@ -30,11 +30,11 @@ internal class PromptScreen : ScreenBase
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void Initialize()
+    protected override void LoadContent()
     {
-        _8q(755);
-        base._gn += new EventHandler<EventArgs>(ResetState);
-        titleLabel = _lr<TextLabel>(Module.n<string>(475552276));
+        LoadLayout(755);
+        base.Closing += new EventHandler<EventArgs>(ResetState);
+        titleLabel = GetControl<TextLabel>(Module.n<string>(475552276));
         foreach (UiComponent child in Children)
         {
             BackgroundSprite sprite = child as BackgroundSprite;
@@ -43,17 +43,17 @@ internal class PromptScreen : ScreenBase
                 continue;
             }
             ImageWidget yesButton;
-            if (sprite._aI<ImageWidget>(Module.n<string>(1303529120), out yesButton))
+            if (sprite.TryGetChild<ImageWidget>(Module.n<string>(1303529120), out yesButton))
             {
                 yesButton.Activated2 += new EventHandler<EventArgs>(OnYes);
             }
             ImageWidget cancelButton;
-            if (sprite._aI<ImageWidget>(Module.o<string>(2105571637), out cancelButton))
+            if (sprite.TryGetChild<ImageWidget>(Module.o<string>(2105571637), out cancelButton))
             {
                 cancelButton.Activated2 += new EventHandler<EventArgs>(OnCancel);
             }
             ImageWidget noButton;
-            if (sprite._aI<ImageWidget>(Module.r<string>(-1841575455), out noButton))
+            if (sprite.TryGetChild<ImageWidget>(Module.r<string>(-1841575455), out noButton))
             {
                 noButton.Activated2 += new EventHandler<EventArgs>(OnNo);
             }
@@ -62,7 +62,7 @@ internal class PromptScreen : ScreenBase
 
     public void Open(string text, PromptChoice choice)
     {
-        base.ClearText();
+        base.Activate();
         openId = Guid.NewGuid();
         SourceRect = items[1].Bounds;
         foreach (UiComponent child in Children)
@@ -86,10 +86,10 @@ internal class PromptScreen : ScreenBase
         }
         Width = SourceRect.Width;
         Height = SourceRect.Height;
-        _9u();
+        CenterOnScreen();
         titleLabel.LocalX = 25;
         titleLabel.LocalY = 24;
-        titleLabel._ji = text;
+        titleLabel.Text = text;
         if (hasPanel)
         {
             panel.Play(false);
@@ -141,17 +141,17 @@ internal class PromptScreen : ScreenBase
                 continue;
             }
             ImageWidget yesButton;
-            if (sprite._aI<ImageWidget>(Module.o<string>(666170749), out yesButton))
+            if (sprite.TryGetChild<ImageWidget>(Module.o<string>(666170749), out yesButton))
             {
                 yesButton.RowCount = yesRows;
             }
             ImageWidget cancelButton;
-            if (sprite._aI<ImageWidget>(Module.o<string>(2105571637), out cancelButton))
+            if (sprite.TryGetChild<ImageWidget>(Module.o<string>(2105571637), out cancelButton))
             {
                 cancelButton.RowCount = cancelRows;
             }
             ImageWidget noButton;
-            if (sprite._aI<ImageWidget>(Module.o<string>(275075062), out noButton))
+            if (sprite.TryGetChild<ImageWidget>(Module.o<string>(275075062), out noButton))
             {
                 noButton.RowCount = noRows;
             }
@@ -189,7 +189,7 @@ internal class PromptScreen : ScreenBase
     private void ResetState(object sender, EventArgs e)
     {
         ResetFlags();
-        titleLabel._ji = string.Empty;
+        titleLabel.Text = string.Empty;
         SetCallbacks(null, null, null);
         SetThresholds(0, 0, 0);
     }
@@ -206,19 +206,19 @@ internal class PromptScreen : ScreenBase
 
     private void OnYes(object sender, EventArgs e)
     {
-        Telemetry._8G(7001);
+        input._8G(7001);
         InvokeAndClose(yesAction);
     }
 
     private void OnNo(object sender, EventArgs e)
     {
-        Telemetry._8G(6007, 0.3f);
+        input._8G(6007, 0.3f);
         InvokeAndClose(noAction);
     }
 
     private void OnCancel(object sender, EventArgs e)
     {
-        Telemetry._8G(7002);
+        input._8G(7002);
         InvokeAndClose(cancelAction);
     }
 
@@ -235,7 +235,7 @@ internal class PromptScreen : ScreenBase
         }
         if (currentId == openId)
         {
-            manager._Bf(this);
+            manager.Remove(this);
         }
     }
 
@@ -243,7 +243,7 @@ internal class PromptScreen : ScreenBase
     {
         get
         {
-            return titleLabel._ji;
+            return titleLabel.Text;
         }
         set
         {
@@ -251,7 +251,7 @@ internal class PromptScreen : ScreenBase
             // getter has no such guard.
             if (titleLabel != null)
             {
-                titleLabel._ji = value;
+                titleLabel.Text = value;
             }
         }
     }

@@ -38,14 +38,14 @@ internal class RegionPingScreen : ScreenBase
 	protected override void LoadContent()
 	{
 		this.photonClient = (global::PhotonClientComponent)this.GameInstance.Services.GetService(typeof(global::PhotonClientComponent));
-		this.regionDropDown = this._lr<global::DropDown>("PublicNetworkScene");
+		this.regionDropDown = this.GetControl<global::DropDown>("PublicNetworkScene");
 		this.pixelTexture = this.loader.Load<global::Microsoft.Xna.Framework.Graphics.Texture2D>(130, (global::ReadContext)null);
 		this.cachedSummary = this.photonClient.Client.RegionHandler.SummaryToCache;
 		this.lastCloudRegion = this.photonClient.CloudRegion;
-		this._gn += this.OnReset;
-		this._lr<global::ImageWidget>("AdministratorEAC").Clicked += this.OnOkClicked;
-		this._lr<global::ImageWidget>("AdministratorUAC").Clicked += this.OnCancelClicked;
-		this._8q(987);
+		this.Closing += this.OnReset;
+		this.GetControl<global::ImageWidget>("AdministratorEAC").Clicked += this.OnOkClicked;
+		this.GetControl<global::ImageWidget>("AdministratorUAC").Clicked += this.OnCancelClicked;
+		this.LoadLayout(987);
 	}
 
 	private void OnReset(object sender, global::System.EventArgs e)
@@ -96,7 +96,7 @@ internal class RegionPingScreen : ScreenBase
 						self = new global::Microsoft.Xna.Framework.Color(31, 167, 27);
 					}
 				}
-				if ((string)this.regionDropDown.SelectedItem._WC == region.Code)
+				if ((string)this.regionDropDown.SelectedItem.Tag == region.Code)
 				{
 					// Grows the selected region's rectangle by one pixel on each side, so a 40x20
 					// box is drawn as 42x22.
@@ -110,9 +110,9 @@ internal class RegionPingScreen : ScreenBase
 		}
 	}
 
-	public override void Update()
+	public override void Activate()
 	{
-		base.Update();
+		base.Activate();
 		this.regionDropDown.ClearItems();
 		// Pings from a different cloud region do not apply here, so the cached summary is dropped
 		// and every region is pinged again.
@@ -156,7 +156,7 @@ internal class RegionPingScreen : ScreenBase
 					{
 						this.regionDropDown.AddItem(text, region.Code);
 					}
-					global::ImageBox imageBox = this._lr<global::ImageBox>(region.Code);
+					global::ImageBox imageBox = this.GetControl<global::ImageBox>(region.Code);
 					imageBox.Label = global::Strings.Get(imageBox.RowCount) + string.Format("{0} ms", region.Ping);
 					// Selects the best region by default. The index counts every enabled region,
 					// including those that were not added to the list.
@@ -183,11 +183,11 @@ internal class RegionPingScreen : ScreenBase
 
 	private void OnOkClicked(object sender, global::System.EventArgs e)
 	{
-		global::Telemetry._8G(7001);
+		global::input._8G(7001);
 		if (this.regionDropDown.SelectedIndex != -1)
 		{
 			// Stored before the event is raised so handlers can read SelectedRegionCode.
-			this.SelectedRegionCode = (string)this.regionDropDown.SelectedItem._WC;
+			this.SelectedRegionCode = (string)this.regionDropDown.SelectedItem.Tag;
 			global::System.EventHandler<global::System.EventArgs> eventHandler6 = this.RegionSelected;
 			if (eventHandler6 != null)
 			{
@@ -196,14 +196,14 @@ internal class RegionPingScreen : ScreenBase
 		}
 		// The screen closes whether or not a region was chosen. RegionSelected is raised only when
 		// there is a selection.
-		this.manager._Bf(this);
+		this.manager.Remove(this);
 	}
 
 	private void OnCancelClicked(object sender, global::System.EventArgs e)
 	{
-		global::Telemetry._8G(7002);
+		global::input._8G(7002);
 		// Closes the screen without changing SelectedRegionCode or raising RegionSelected.
-		this.manager._Bf(this);
+		this.manager.Remove(this);
 	}
 
 	public string SelectedRegionCode

@@ -28,12 +28,12 @@ internal class ScoreBannerScreen : ScreenBase
 		Mode = WindowManager.WindowMode.Regular;
 		titleLabel = new TextLabel(GameInstance);
 		inputBox = new TextBox(GameInstance);
-		AddComponent(inputBox);
+		AddChild(inputBox);
 		overlayTexture = loader.Load<Texture2D>(130, null);
 		inputBox.Font = font;
-		AddComponent(titleLabel);
+		AddChild(titleLabel);
 		titleLabel.Font = font;
-		titleLabel.TextColor = Color.White;
+		titleLabel.Color = Color.White;
 		titleLabel.Style = TextLabel.TextStyle.Shadow;
 		titleLabel.Text = Module.q<string>(608452411);
 		// The label is placed 5 pixels from the strip's left edge and one pixel above it, so it
@@ -60,9 +60,9 @@ internal class ScoreBannerScreen : ScreenBase
 		base.Draw(spriteBatch);
 	}
 
-	public override void ClearLabel()
+	public override void Activate()
 	{
-		base.ClearLabel();
+		base.Activate();
 		// Clearing the label also empties the typed text that LabelText returns.
 		inputBox.Text = string.Empty;
 	}

@@ -10,7 +10,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 using SDL2;
 
-internal class TextBox : Widget
+internal class TextBox : UiComponent
 {
     private readonly int blinkInterval = 500;
 
@@ -35,7 +35,7 @@ internal class TextBox : Widget
     private readonly Texture2D pixelTexture;
     private TimeSpan lastLimitSound;
 
-    public char[] allowedChars;
+    public char[] AllowedChars;
 
     private readonly List<WordSpan> charSpans = new List<WordSpan>();
 
@@ -44,7 +44,7 @@ internal class TextBox : Widget
     /// <summary>
     /// gets or sets the text on the textbox
     /// </summary>
-    public string Text2
+    public string Text
     {
         /// <summary>
         /// gets the text on the textbox
@@ -146,7 +146,7 @@ internal class TextBox : Widget
     }
     public int Length
     {
-        get { return GetLength(Text2); }
+        get { return GetLength(Text); }
     }
     public int MaxLength
     {
@@ -163,10 +163,10 @@ internal class TextBox : Widget
         get { return font; }
         set { font = value; }
     }
-    public int Height2
+    public new int Height
     {
-        get { return Height; }
-        set { Height = value; UpdateVerticalOffsets(); }
+        get { return base.Height; }
+        set { base.Height = value; UpdateVerticalOffsets(); }
     }
     private Point padding;
     private int maxLength;
@@ -180,27 +180,27 @@ internal class TextBox : Widget
     /// <param name="game">the game.</param>
     public TextBox(Game game) : base(game)
     {
-        Entered += OnEntered;
-        Selected += OnSelected;
+        Activated += OnEntered;
+        Clicked += OnSelected;
         // One texture is stretched into both the caret bar and the selection highlight.
-        pixelTexture = Content.Load<Texture2D>(130, null);
+        pixelTexture = loader.Load<Texture2D>(130, null);
     }
 
     /// <summary>
     /// loads the requested options of this instance from the <see cref="BinaryReader" />.
     /// </summary>
     /// <param name="reader">The binary reader to use for loading options.</param>
-    protected internal override void LoadState(BinaryReader reader)
+    protected internal override void Deserialize(BinaryReader reader)
     {
-        LoadCommonState(reader);
-        Font = Content.Load<BitmapFont>(ReadInt(reader), null);
+        ReadLayout(reader);
+        Font = loader.Load<BitmapFont>(ReadInt(reader), null);
         // Three bytes in R, G, B order. Arguments are evaluated left to right, so the read order
         // is fixed.
         TextColor = new Color((int)ReadByteValue(reader), (int)ReadByteValue(reader), (int)ReadByteValue(reader));
         MaxLength = ReadInt(reader);
         Padding = new Point(ReadInt(reader), ReadInt(reader));
         // The length prefix is read first, then that many hex-encoded characters.
-        allowedChars = ConvertToCharArray(GridHelper.ReadHexString(reader, ReadInt(reader)));
+        AllowedChars = ConvertToCharArray(GridHelpers.ReadHexString(reader, ReadInt(reader)));
 
         // Font and height are only known once state is loaded, so the caret and text vertical
         // offsets are computed here.
@@ -217,26 +217,36 @@ internal class TextBox : Widget
 
         // The text input handler is registered once per activation. Deactivate clears the flag so
         // the next visible Update registers it again without doubling the subscription.
-        if (IsShown() && !textInputActive)
+        if (IsInteractable() && !textInputActive)
         {
             textInputActive = true;
-            AddTextInputHandler(OnTextInput);
+            AddTextInputHandler(OnWindowTextInput);
             StartTextInput();
         }
 
         // A fresh press moves one step immediately. The repeat timer below handles holding the
         // key.
-        if (Input.IsKeyPressed(Keys.Left))
+        if (scrolling.WasKeyReleased(Keys.Left))
         {
             MoveCaret(caretIndex - 1);
         }
-        if (Input.IsKeyPressed(Keys.Right))
+        if (scrolling.WasKeyReleased(Keys.Right))
         {
             MoveCaret(caretIndex + 1);
         }
 
-        var left = Input.IsKeyDown(Keys.Left);
-        var right = Input.IsKeyDown(Keys.Right);
+        // Home and End come as the codes 2 and 3, which MonoGame's text input does not send.
+        if (textInputActive && scrolling.WasKeyReleased(Keys.Home))
+        {
+            OnTextInput((char)2);
+        }
+        if (textInputActive && scrolling.WasKeyReleased(Keys.End))
+        {
+            OnTextInput((char)3);
+        }
+
+        var left = scrolling.IsKeyDown(Keys.Left);
+        var right = scrolling.IsKeyDown(Keys.Right);
         if (left || right)
         {
             // Holding an arrow key waits 500 ms before the first repeat, then repeats every 50 ms.
@@ -268,7 +278,7 @@ internal class TextBox : Widget
 
         // While any key is held, the next toggle keeps being pushed back. Draw also shows the
         // caret while typing, so it stays solid during input.
-        isTyping = Input.IsAnyKeyDown();
+        isTyping = scrolling.AnyKeyPressed();
         if (isTyping)
         {
             nextBlinkTime = GetTotalTime(gameTime).TotalMilliseconds + blinkInterval;
@@ -276,10 +286,10 @@ internal class TextBox : Widget
 
         // OnTextInput only sets the flag. The sound itself is played here, spaced by a 250 ms
         // comparison, so repeated rejected keys don't stack sounds.
-        if (limitSoundPending && (GetTotalTime(gameTime) - lastLimitSound).Milliseconds > 250)
+        if (limitSoundPending && (GetTotalTime(gameTime) - lastLimitSound).TotalMilliseconds > 250)
         {
             lastLimitSound = GetTotalTime(gameTime);
-            Audio.PlaySound(6007, 0.2f);
+            input.PlaySound(6007, 0.2f);
             this.limitSoundPending = false;
         }
 
@@ -291,17 +301,17 @@ internal class TextBox : Widget
     /// draws the current instance.
     /// </summary>
     /// <param name="context">The draw context.</param>
-    public override void Draw(DrawContext context)
+    public override void Draw(TextSpriteBatch context)
     {
-        if (IsEnabled)
+        if (IsActive)
         {
-            context.DrawString(Font, visibleText, new Vector2(PositionX + Padding.X, PositionY + Padding.Y + textOffsetY), TextColor);
+            context.DrawString(Font, visibleText, new Vector2(X + Padding.X, Y + Padding.Y + textOffsetY), TextColor);
 
             if (textInputActive && (caretVisible || isTyping))
             {
                 // Caret bar: 2 px wide and 60% of the box height, placed at the precomputed
                 // vertical offset.
-                DrawTexture(context, pixelTexture, new Rectangle(caretOffset.X + PositionX + Padding.X, PositionY + caretOffset.Y, 2, (int)(Height2 * 0.6)), TextColor);
+                DrawTexture(context, pixelTexture, new Rectangle(caretOffset.X + X + Padding.X, Y + caretOffset.Y, 2, (int)(Height * 0.6)), TextColor);
             }
 
             if (HasSelection())
@@ -310,7 +320,7 @@ internal class TextBox : Widget
 
                 // The selection may have been made right to left, so the rectangle starts at the
                 // smaller x and uses the absolute width.
-                DrawTexture(context, pixelTexture, new Rectangle(x + PositionX + Padding.X, PositionY + caretOffset.Y, AbsoluteValue(selectionEndX - selectionStartX), (int)(Height2 * 0.6)), Color.White * 0.5f);
+                DrawTexture(context, pixelTexture, new Rectangle(x + X + Padding.X, Y + caretOffset.Y, AbsoluteValue(selectionEndX - selectionStartX), (int)(Height * 0.6)), Color.White * 0.5f);
             }
         }
     }
@@ -320,7 +330,7 @@ internal class TextBox : Widget
         // Stops text input and unhooks the handler, so keystrokes no longer reach this box once it
         // is hidden.
         StopTextInput();
-        RemoveTextInputHandler(OnTextInput);
+        RemoveTextInputHandler(OnWindowTextInput);
 
         textInputActive = false;
         selectionEnd = -1;
@@ -433,7 +443,7 @@ internal class TextBox : Widget
 
     private void HandleShortcuts()
     {
-        if (!Input.IsControlDown())
+        if (!scrolling.IsMacCommandHeld())
         {
             return;
         }
@@ -445,7 +455,7 @@ internal class TextBox : Widget
         bool hasSelection = !(selectionStart == -1) & !(selectionEnd == -1);
 
         #region select all text
-        if (Input.IsKeyPressed(Keys.A))
+        if (scrolling.WasKeyReleased(Keys.A))
         {
             selectionStart = 0;
             selectionStartX = 0;
@@ -459,7 +469,7 @@ internal class TextBox : Widget
         #endregion
 
         #region cut to clipboard
-        if (Input.IsKeyPressed(Keys.X) && hasSelection)
+        if (scrolling.WasKeyReleased(Keys.X) && hasSelection)
         {
             SetClipboard(SubstringOf(text, start, length));
             DeleteSelection();
@@ -472,7 +482,7 @@ internal class TextBox : Widget
         #endregion
 
         #region copy to clipboard
-        if (Input.IsKeyPressed(Keys.C) && hasSelection)
+        if (scrolling.WasKeyReleased(Keys.C) && hasSelection)
         {
             SetClipboard(SubstringOf(text, start, length));
             selectionEnd = -1;
@@ -481,18 +491,18 @@ internal class TextBox : Widget
 
         #region paste from clipboard
         // The rest of the method is paste handling only; without Ctrl+V it exits here.
-        if (!Input.IsKeyPressed(Keys.V))
+        if (!scrolling.WasKeyReleased(Keys.V))
         {
             return;
         }
 
-        var pasted = GridHelper.GetClipboardFirstLine();
+        var pasted = GridHelpers.ReadClipboardFirstLine();
 
-        if (allowedChars != null)
+        if (AllowedChars != null)
         {
-            // Every character listed in allowedChars is stripped from the pasted text, the same
+            // Every character listed in AllowedChars is stripped from the pasted text, the same
             // rule typed input follows.
-            foreach (var c in allowedChars)
+            foreach (var c in AllowedChars)
             {
                 pasted = ReplaceText(pasted, c.ToString(GetInvariantCulture()), "");
             }
@@ -512,7 +522,7 @@ internal class TextBox : Widget
         // played at once.
         if (GetLength(this.text) == MaxLength & MaxLength != 0)
         {
-            Audio.PlaySound(6007, 0.2f);
+            input.PlaySound(6007, 0.2f);
             return;
         }
 
@@ -540,11 +550,11 @@ internal class TextBox : Widget
         }
 
         var bounds = Bounds;
-        if (!bounds.Contains(Input.MousePosition))
+        if (!bounds.Contains(scrolling.PointerPosition))
         {
             return;
         }
-        if (!Input.IsDoubleClick())
+        if (!scrolling.IsTriggerHeld())
         {
             return;
         }
@@ -599,6 +609,15 @@ internal class TextBox : Widget
         caretIndex = selectionEnd;
 
         selectionEndX = (int)Font.MeasureText(SubstringOf(visibleText, 0, selectionEnd - scrollOffset)).X;
+    }
+
+    private void OnWindowTextInput(object sender, TextInputEventArgs e)
+    {
+        // MonoGame reports Escape as a control character too, but it is no text.
+        if (e.Key != Keys.Escape)
+        {
+            OnTextInput(e.Character);
+        }
     }
 
     private void OnTextInput(char c)
@@ -659,8 +678,8 @@ internal class TextBox : Widget
         }
         else
         {
-            // A character that appears in allowedChars is rejected, not accepted.
-            if (allowedChars != null && System.Linq.Enumerable.Contains(allowedChars, c))
+            // A character that appears in AllowedChars is rejected, not accepted.
+            if (AllowedChars != null && System.Linq.Enumerable.Contains(AllowedChars, c))
             {
                 return;
             }
@@ -718,10 +737,10 @@ internal class TextBox : Widget
     {
         // The caret is 60% of the height and centred. For a height of 40 that is 24 px tall with
         // an offset of 8.
-        caretOffset.Y = (int)RoundValue((Height2 - Height2 * 0.6) / 2d, 0, MidpointRounding.AwayFromZero);
+        caretOffset.Y = (int)RoundValue((Height - Height * 0.6) / 2d, 0, MidpointRounding.AwayFromZero);
         // Centres one line of the font. The division is integer division, so rounding has no
         // effect on it.
-        textOffsetY = (int)RoundValue((Height2 - Font.LineSpacing) / 2, 0, MidpointRounding.AwayFromZero);
+        textOffsetY = (int)RoundValue((Height - Font.LineSpacing) / 2, 0, MidpointRounding.AwayFromZero);
     }
 
     private void UpdateCaretOffset()
@@ -772,7 +791,7 @@ internal class TextBox : Widget
         // the click. A click past the last character's midpoint plus half its width goes after it.
         index = GetLength(visibleText) - 1;
 
-        x = Input.PressPosition.X - PositionX - Padding.X;
+        x = scrolling.PressPosition.X - X - Padding.X;
 
         foreach (var span in charSpans)
         {
@@ -805,7 +824,7 @@ internal class TextBox : Widget
         {
             return;
         }
-        if (!Input.IsMouseDown())
+        if (!scrolling.IsLeftButtonHeld())
         {
             return;
         }
@@ -815,7 +834,7 @@ internal class TextBox : Widget
 
         // Dragging left of the text area scrolls one character back. The selection anchor's x is
         // shifted right by one character width, capped at the inner width.
-        if (Input.MousePosition.X < PositionX + Padding.X)
+        if (scrolling.PointerPosition.X < X + Padding.X)
         {
             int previousScroll = scrollOffset;
 
@@ -836,7 +855,7 @@ internal class TextBox : Widget
                 }
             }
         }
-        else if (Input.MousePosition.X > PositionX + Width + Padding.X)
+        else if (scrolling.PointerPosition.X > X + Width + Padding.X)
         {
             MoveCaret(caretIndex + 1);
 
@@ -855,7 +874,7 @@ internal class TextBox : Widget
 
         index = GetLength(visibleText) - 1;
 
-        x = Input.MousePosition.X - PositionX - Padding.X;
+        x = scrolling.PointerPosition.X - X - Padding.X;
 
         // Same midpoint test as a click. The result becomes the moving end of the selection, and
         // the caret follows it.
@@ -945,14 +964,14 @@ internal class TextBox : Widget
         return value.ToCharArray();
     }
 
-    internal static void AddTextInputHandler(Action<char> handler)
+    internal void AddTextInputHandler(EventHandler<TextInputEventArgs> handler)
     {
-        TextInputEXT.TextInput += handler;
+        GameInstance.Window.TextInput += handler;
     }
 
     internal static void StartTextInput()
     {
-        TextInputEXT.StartTextInput();
+        SDL.SDL_StartTextInput();
     }
 
     internal static TimeSpan GetElapsedTime(GameTime gameTime)
@@ -982,12 +1001,12 @@ internal class TextBox : Widget
 
     internal static void StopTextInput()
     {
-        TextInputEXT.StopTextInput();
+        SDL.SDL_StopTextInput();
     }
 
-    internal static void RemoveTextInputHandler(Action<char> handler)
+    internal void RemoveTextInputHandler(EventHandler<TextInputEventArgs> handler)
     {
-        TextInputEXT.TextInput -= handler;
+        GameInstance.Window.TextInput -= handler;
     }
 
     internal static bool IsEmptyString(string value)

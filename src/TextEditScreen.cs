@@ -33,35 +33,35 @@ internal class TextEditScreen : ScreenBase
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void Initialize()
+    protected override void LoadContent()
     {
-        _8q(972);
-        okButton = _lr<ImageWidget>(Module.n<string>(141373316));
+        LoadLayout(972);
+        okButton = GetControl<ImageWidget>(Module.n<string>(141373316));
         okButton.Activated2 += new EventHandler<EventArgs>(OnOk);
-        cancelButton = _lr<ImageWidget>(Module.q<string>(244989968));
+        cancelButton = GetControl<ImageWidget>(Module.q<string>(244989968));
         cancelButton.Activated2 += new EventHandler<EventArgs>(OnCancel);
-        pasteButton = _lr<ImageWidget>(Module.q<string>(1771807454));
+        pasteButton = GetControl<ImageWidget>(Module.q<string>(1771807454));
         pasteButton.Activated2 += new EventHandler<EventArgs>(OnPaste);
-        captionLabel = _lr<TextLabel>(Module.p<string>(-99595281));
-        textBox = _lr<TextBox>(Module.p<string>(-483340234));
-        _WJ = true;
+        captionLabel = GetControl<TextLabel>(Module.p<string>(-99595281));
+        textBox = GetControl<TextBox>(Module.p<string>(-483340234));
+        IsInitialized = true;
     }
 
     /// <summary>
     /// Resets both the text and the caption to empty through Configure, which also makes the empty
     /// string the cancel fallback.
     /// </summary>
-    public override void ClearText()
+    public override void Activate()
     {
         Configure(string.Empty, string.Empty);
     }
 
     public void Configure(string text, string caption)
     {
-        base.ClearText();
+        base.Activate();
         originalText = text;
         textBox.Text = text;
-        captionLabel._ji = caption;
+        captionLabel.Text = caption;
         // The paste button is shown only when IsChecked is set before Configure. Changing
         // IsChecked later has no effect until the next Configure call.
         pasteButton.IsActive = IsChecked;
@@ -82,7 +82,7 @@ internal class TextEditScreen : ScreenBase
 
     private void OnOk(object sender, EventArgs e)
     {
-        Telemetry._8G(7001);
+        input._8G(7001);
         CurrentText = textBox.Text;
         // An empty or null entry falls back to the text passed to Configure, so CurrentText is
         // never left empty when OK is pressed.
@@ -97,14 +97,14 @@ internal class TextEditScreen : ScreenBase
             // when CurrentText fell back to originalText.
             eventHandler(textBox.Text, EventArgs.Empty);
         }
-        manager._Bf(this);
+        manager.Remove(this);
     }
 
     private void OnCancel(object sender, EventArgs e)
     {
-        Telemetry._8G(7002);
+        input._8G(7002);
         // On cancel the screen closes before CurrentText is reverted and Saved is raised.
-        manager._Bf(this);
+        manager.Remove(this);
         CurrentText = originalText;
         EventHandler<EventArgs> eventHandler = Saved;
         if (eventHandler != null)

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 #nullable disable
-internal class TextLabel : Widget
+internal class TextLabel : UiComponent
 {
   private string _text = string.Empty;
   private bool _textureLoaded;
@@ -15,7 +15,7 @@ internal class TextLabel : Widget
   private bool _isCompact;
   private int _textId;
   private Point _origin;
-  private TextLabel.Alignment2 _alignment;
+  private TextLabel.TextAlignment _alignment;
   private bool _isUnderlined;
   private Color _textColor = Color.Black;
   private BitmapFont _font;
@@ -28,26 +28,26 @@ internal class TextLabel : Widget
   {
   }
 
-  protected internal override void LoadState(BinaryReader reader)
+  protected internal override void Deserialize(BinaryReader reader)
   {
     // Fields are read in a fixed order that must match the writer of the layout data. The text is
     // set last because layout reads Font, Alignment, Origin and the flags.
-    this._Qm(reader);
-    this.Font = ContentLoader.Load<BitmapFont>(reader.ReadInt32(), null);
+    this.ReadLayout(reader);
+    this.Font = this.loader.Load<BitmapFont>(reader.ReadInt32(), null);
     this.Style = (TextLabel.TextStyle) reader.ReadByte();
-    this.TextColor = new Color((int) reader.ReadByte(), (int) reader.ReadByte(), (int) reader.ReadByte());
-    this.Alignment = (TextLabel.Alignment2) reader.ReadByte();
-    this.IsCompact = reader.ReadBoolean();
+    this.Color = new Color((int) reader.ReadByte(), (int) reader.ReadByte(), (int) reader.ReadByte());
+    this.Alignment = (TextLabel.TextAlignment) reader.ReadByte();
+    this.Centered = reader.ReadBoolean();
     this.IsUnderlined = reader.ReadBoolean();
     this.Origin = new Point(reader.ReadInt32(), reader.ReadInt32());
     this.TextId = reader.ReadInt32();
-    this.Text3 = Strings._1g(this.TextId);
+    this.Text = Strings.Get(this.TextId);
   }
 
-  public void SetArea(int x, int y, int width, int height)
+  public void SetBounds(int x, int y, int width, int height)
   {
-    this.RelativeX = x;
-    this.RelativeY = y;
+    this.LocalX = x;
+    this.LocalY = y;
     this.Width = width;
     this.Height = height;
   }
@@ -55,16 +55,16 @@ internal class TextLabel : Widget
   /// <summary>
   /// Nothing is drawn while disabled, but the laid-out lines are kept.
   /// </summary>
-  public override void Draw(DrawContext context)
+  public override void Draw(TextSpriteBatch context)
   {
-    if (!this.IsEnabled)
+    if (!this.IsActive)
       return;
     foreach (Tuple<string, Vector2> tuple in this._lines)
     {
       // The shadow is drawn first, one pixel down and right, so the coloured text covers it.
       if (this.Style == TextLabel.TextStyle.Shadow)
-        context._tS(this.Font, tuple.Item1, new Vector2(tuple.Item2.X + 1f, tuple.Item2.Y + 1f), Color.Black);
-      context._tS(this.Font, tuple.Item1, tuple.Item2, this.TextColor);
+        context.DrawString(this.Font, tuple.Item1, new Vector2(tuple.Item2.X + 1f, tuple.Item2.Y + 1f), Color.Black);
+      context.DrawString(this.Font, tuple.Item1, tuple.Item2, this.Color);
     }
     // Segments are drawn after the lines so underlines and coloured words paint over the plain
     // text.
@@ -73,7 +73,7 @@ internal class TextLabel : Widget
       if (segment.IsHighlight)
         context.Draw(this._pixel, new Rectangle((int) segment.Position.X, (int) segment.Position.Y, segment.Width, 2), segment.Tint);
       else
-        context._tS(this.Font, segment.Word, segment.Position, segment.Tint);
+        context.DrawString(this.Font, segment.Word, segment.Position, segment.Tint);
     }
   }
 
@@ -99,14 +99,14 @@ internal class TextLabel : Widget
     int offsetX = 0;
     switch (this.Alignment)
     {
-      case TextLabel.Alignment2.Left:
+      case TextLabel.TextAlignment.Left:
         offsetX = 0;
         break;
-      case TextLabel.Alignment2.Middle:
+      case TextLabel.TextAlignment.Middle:
         // Integer division. For example, Width 200 and a 150-pixel text give an offset of 25.
         offsetX = (this.Width - (int) size.X) / 2;
         break;
-      case TextLabel.Alignment2.Right:
+      case TextLabel.TextAlignment.Right:
         offsetX = this.Width - (int) size.X + this.Origin.X;
         break;
     }
@@ -122,18 +122,18 @@ internal class TextLabel : Widget
       {
         // Only Middle is worked out again for each line. Left and Right keep the offset measured
         // from the whole block.
-        if (this.Alignment == TextLabel.Alignment2.Middle)
+        if (this.Alignment == TextLabel.TextAlignment.Middle)
           offsetX = (this.Width - (int) this.Font.MeasureText(line.Trim()).X) / 2;
-        this._lines.Add(Tuple.Create<string, Vector2>(line.Trim(), new Vector2((float) (this.PositionX + this.Origin.X + offsetX), (float) (this.PositionY + this.Origin.Y + offsetY + lineOffset))));
+        this._lines.Add(Tuple.Create<string, Vector2>(line.Trim(), new Vector2((float) (this.X + this.Origin.X + offsetX), (float) (this.Y + this.Origin.Y + offsetY + lineOffset))));
         lineOffset += this.Font.LineSpacing;
       }
     }
     else
     {
       // Shortening applies only to single-line text, and 18 pixels of the width are held back.
-      if (this.IsCompact)
+      if (this.Centered)
         text = this.Font.Ellipsize(text, this.Width - 18, true);
-      this._lines.Add(Tuple.Create<string, Vector2>(text, new Vector2((float) (this.PositionX + this.Origin.X + offsetX), (float) (this.PositionY + this.Origin.Y + offsetY))));
+      this._lines.Add(Tuple.Create<string, Vector2>(text, new Vector2((float) (this.X + this.Origin.X + offsetX), (float) (this.Y + this.Origin.Y + offsetY))));
     }
     if (!this.IsUnderlined)
       return;
@@ -162,7 +162,7 @@ internal class TextLabel : Widget
             // width as the word.
             this._segments.Add(new TextLabel.TextSegment()
             {
-              Tint = this.TextColor,
+              Tint = this.Color,
               Width = (int) this.Font.MeasureText(words[wordIndex]).X,
               IsHighlight = true,
               Position = new Vector2(x, this._lines[lineIndex].Item2.Y + (float) this.Font.LineSpacing)
@@ -170,9 +170,9 @@ internal class TextLabel : Widget
           }
           else if (word.StartsWith(Module.r<string>(-1956105864), StringComparison.InvariantCulture))
           {
-            // Takes six hex digits after a two-character prefix. TextColor is passed in alongside
+            // Takes six hex digits after a two-character prefix. Color is passed in alongside
             // them.
-            Color tint = GraphicsExtensions.ParseHexColor(this.TextColor, word.Substring(2, 6));
+            Color tint = ConversionExtensions.ParseHexColor(this.Color, word.Substring(2, 6));
             this._segments.Add(new TextLabel.TextSegment()
             {
               Tint = tint,
@@ -188,7 +188,7 @@ internal class TextLabel : Widget
     // The pixel texture is loaded only once, and only when underlining is on.
     if (this._textureLoaded)
       return;
-    this._pixel = ContentLoader.Load<Texture2D>(130, null);
+    this._pixel = this.loader.Load<Texture2D>(130, null);
     this._textureLoaded = true;
   }
 
@@ -198,13 +198,13 @@ internal class TextLabel : Widget
   /// </summary>
   public void RebuildLines() => this.LayoutText(this._text);
 
-  public bool IsCompact
+  public bool Centered
   {
     get => this._isCompact;
     set => this._isCompact = value;
   }
 
-  public string Text3
+  public string Text
   {
     get => this._text;
     // Setting the text redoes layout at once, using the current font and settings.
@@ -231,11 +231,11 @@ internal class TextLabel : Widget
   {
     get
     {
-      return this.Text3.Length;
+      return this.Text.Length;
     }
   }
 
-  public TextLabel.Alignment2 Alignment
+  public TextLabel.TextAlignment Alignment
   {
     get => this._alignment;
     set => this._alignment = value;
@@ -247,7 +247,7 @@ internal class TextLabel : Widget
     set => this._isUnderlined = value;
   }
 
-  public Color TextColor
+  public Color Color
   {
     get => this._textColor;
     set => this._textColor = value;
@@ -271,7 +271,7 @@ internal class TextLabel : Widget
     Shadow,
   }
 
-  public enum Alignment2
+  public enum TextAlignment
   {
     Left,
     Middle,

@@ -29,9 +29,9 @@ internal class TilePaletteScreen : ScreenBase
     public TilePaletteScreen(Game game)
         : base(game)
     {
-        _8q(990);
+        LoadLayout(990);
         borderPainter = new BorderPainter();
-        selectedBox = (ImageBox)_U0[0];
+        selectedBox = (ImageBox)Children[0];
     }
 
     public override void Update(GameTime gameTime)
@@ -39,9 +39,9 @@ internal class TilePaletteScreen : ScreenBase
         base.Update(gameTime);
         // The first child whose bounds contain the pointer wins; if none does, the previous hover
         // index is kept.
-        for (int i = 0; i < _U0.Count; i++)
+        for (int i = 0; i < Children.Count; i++)
         {
-            if (InputState._Cy(_U0[i].Bounds))
+            if (scrolling._Cy(Children[i].Bounds))
             {
                 hoveredIndex = i;
                 break;
@@ -50,24 +50,24 @@ internal class TilePaletteScreen : ScreenBase
 
         if (SettingsStore.CurrentSettings.PressToOpenPartsBin)
         {
-            foreach (UiComponent item in _U0)
+            foreach (UiComponent item in Children)
             {
-                if (InputState._Cy(item.Bounds))
+                if (scrolling._Cy(item.Bounds))
                 {
-                    manager._NI(true, item);
+                    manager.SetBalloonTarget(true, item);
                 }
             }
 
-            if (InputState._DI())
+            if (scrolling._DI())
             {
                 ApplySelection();
-                manager._Bf(this);
+                manager.Remove(this);
             }
         }
-        else if (InputState._tQ() || InputState._2c(Microsoft.Xna.Framework.Input.Keys.Escape))
+        else if (scrolling._tQ() || scrolling._2c(Microsoft.Xna.Framework.Input.Keys.Escape))
         {
             ApplySelection();
-            manager._Bf(this);
+            manager.Remove(this);
         }
     }
 
@@ -77,12 +77,12 @@ internal class TilePaletteScreen : ScreenBase
         {
             // Draws only while this screen is the one the manager reports, so a screen layered
             // above hides the palette.
-            if (manager._2p == this)
+            if (manager.TopDialog == this)
             {
                 base.Draw(spriteBatch);
                 if (hoveredIndex > -1)
                 {
-                    DrawHighlight(spriteBatch, _U0[hoveredIndex]);
+                    DrawHighlight(spriteBatch, Children[hoveredIndex]);
                 }
 
                 DrawHighlight(spriteBatch, selectedBox);
@@ -100,15 +100,15 @@ internal class TilePaletteScreen : ScreenBase
     private void ApplySelection()
     {
         // A close with the pointer outside the palette keeps the old selection and raises nothing.
-        if (InputState._Cy(Bounds))
+        if (scrolling._Cy(Bounds))
         {
             if (hoveredIndex > -1)
             {
-                selectedBox = (ImageBox)_U0[hoveredIndex];
+                selectedBox = (ImageBox)Children[hoveredIndex];
                 selectedTileType = TileRules.GetRenderer((TileTypes)selectedBox.Index).TileType;
                 // The sender passed is the tile type, not this screen.
                 this.SelectionChanged?.Invoke(SelectedTileType, EventArgs.Empty);
-                manager._NI(false, selectedBox);
+                manager.SetBalloonTarget(false, selectedBox);
             }
         }
 
@@ -144,7 +144,7 @@ internal class TilePaletteScreen : ScreenBase
             // Matches on the palette index the rule gives for the type; if no child has that
             // index, selectedBox keeps its previous tile.
             int tileIndex = TileRules.GetRenderer(selectedTileType).TileTypeId;
-            foreach (UiComponent item in _U0)
+            foreach (UiComponent item in Children)
             {
                 if (item.Index == tileIndex)
                 {
@@ -167,7 +167,7 @@ internal class TilePaletteScreen : ScreenBase
             tileset = value;
             // Every child is cast to ImageBox; a child of another type would fail with a null
             // reference here.
-            foreach (UiComponent item in _U0)
+            foreach (UiComponent item in Children)
             {
                 (item as ImageBox).Texture = value;
             }

@@ -237,6 +237,7 @@ internal abstract class UiComponent
             if (!bounds.Contains(this.scrolling.PressPosition) || this.manager.PressedWidget == this)
                 return;
             this.manager.PressedWidget = this;
+            this.manager.FocusedComponent = this;
             this.manager.SetBalloonTarget(false, this);
             if (this.Activated != null)
                 this.Activated(this, EventArgs.Empty);

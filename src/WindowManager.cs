@@ -14,7 +14,7 @@ using LodeRunner;
 
 sealed class WindowManager : DrawableGameComponent
 {
-	public enum WindowKind
+	public enum WindowMode
 	{
 		Regular,
 		RegularPlus,
@@ -25,23 +25,25 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	
-	readonly List<DraggablePanel> windows = new List<DraggablePanel>();
+	readonly List<ScreenBase> windows = new List<ScreenBase>();
 	int modalIndex = -1;
 	
 	InputHandler input;
-	PhotonNetworkComponent network;
+#if PART_ONLINE
+	PhotonClientComponent network;
+#endif
 	BitmapFont font;
 	AssetLoader content;
 	FrameRateCounter frameRate;
-	global::DrawContext spriteBatch;
+	TextSpriteBatch spriteBatch;
 	int firstDrawnIndex;
 	double balloonTimer;
 	readonly int margin = 5;
 	readonly int lineHeight = 15;
 	readonly Color debugColor = Color.PaleVioletRed;
-	DraggablePanel balloonWindow;
-	Widget currentControl;
-	Widget lastControl;
+	ScreenBase balloonWindow;
+	UiComponent currentControl;
+	UiComponent lastControl;
 	Texture2D frameTexture;
 	Texture2D pixelTexture;
 	Vector2 tailPosition;
@@ -53,12 +55,12 @@ sealed class WindowManager : DrawableGameComponent
 	Vector2 textPosition;
 	readonly int balloonLifetime = 7;
 	TextLine[] keyLines;
-	public GameplayScene HelpBalloon;
-	DraggablePanel activeWindow;
-	Widget pressedControl;
-	Widget focusedControl;
-	Widget hoverControl;
-	Widget contextControl;
+	public PromptScreen helpOverlay;
+	ScreenBase activeWindow;
+	UiComponent pressedControl;
+	UiComponent focusedControl;
+	UiComponent hoverControl;
+	UiComponent contextControl;
 	bool isModalOpen;
 	
 	
@@ -67,48 +69,48 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	
-	public Widget CurrentControl
+	public UiComponent CurrentControl
 	{
 		get { return currentControl; }
 		set { currentControl = value; }
 	}
 	
-	public DraggablePanel ActiveWindow
+	public ScreenBase ActiveWindow
 	{
 		get { return activeWindow; }
 		set { activeWindow = value; }
 	}
 	
-	public Widget PressedControl
+	public UiComponent PressedWidget
 	{
 		get { return pressedControl; }
 		set { pressedControl = value; }
 	}
 	
-	public Widget FocusedControl
+	public UiComponent FocusedComponent
 	{
 		get { return focusedControl; }
 		set { focusedControl = value; }
 	}
 	
-	public Widget HoverControl
+	public UiComponent FocusedWidget
 	{
 		get { return hoverControl; }
 		set { hoverControl = value; }
 	}
 	
-	public Widget ContextControl
+	public UiComponent DraggedWidget
 	{
 		get { return contextControl; }
 		set { contextControl = value; }
 	}
 	
-	public DraggablePanel TopWindow
+	public ScreenBase TopDialog
 	{
 		get { return windows.Last(); }
 	}
 	
-	public bool IsModalOpen
+	public bool NeedsRefresh
 	{
 		get { return isModalOpen; }
 		private set { isModalOpen = value; }
@@ -116,11 +118,11 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-	struct MessageContext { public WindowManager Owner; public global::DrawContext Batch; }
+	struct MessageContext { public WindowManager Owner; public TextSpriteBatch Batch; }
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
 	struct TextCursor { public Vector2 Position; }
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-	struct DrawContext { public global::DrawContext Batch; public WindowManager Owner; }
+	struct DrawContext { public TextSpriteBatch Batch; public WindowManager Owner; }
 	
 	
 	
@@ -146,14 +148,18 @@ sealed class WindowManager : DrawableGameComponent
 	{
 		DrawOrder = 12;  Game.Services.AddService(typeof(WindowManager), this);  input = (InputHandler)Game.Services.GetService(typeof(InputHandler));  content = (AssetLoader)Game.Services.GetService(typeof(AssetLoader));
 		
-		base.Initialize();  ScreenManager2.ScreenChanged += OnScreenChanged;  network = (PhotonNetworkComponent)Game.Services.GetService(typeof(PhotonNetworkComponent));  frameRate = (FrameRateCounter)Game.Services.GetService(typeof(FrameRateCounter));
+		base.Initialize();  DisplayManager.LayoutChanged += OnScreenChanged;
+#if PART_ONLINE
+		network = (PhotonClientComponent)Game.Services.GetService(typeof(PhotonClientComponent));
+#endif
+		frameRate = (FrameRateCounter)Game.Services.GetService(typeof(FrameRateCounter));
 	}
 	
 	
 	
 	protected override void LoadContent()
 	{
-		spriteBatch = new global::DrawContext(Game.GraphicsDevice);  font = content.Load<BitmapFont>(902, null);
+		spriteBatch = new TextSpriteBatch(Game.GraphicsDevice);  font = content.Load<BitmapFont>(902, null);
 		var frames = content.Load<Element[]>(745, null);
 		frameParts = new Dictionary<FrameSegment, Rectangle>()
 		{
@@ -174,7 +180,7 @@ sealed class WindowManager : DrawableGameComponent
 		{ FrameSegment.KeyRight, frames[14].Bounds },
 		};
 		
-		frameTexture = content.Load<Texture2D>(745, null);  pixelTexture = content.Load<Texture2D>(130, null);  HelpBalloon = new GameplayScene(Game);
+		frameTexture = content.Load<Texture2D>(745, null);  pixelTexture = content.Load<Texture2D>(130, null);  helpOverlay = new PromptScreen(Game);
 	}
 	
 	
@@ -185,13 +191,13 @@ sealed class WindowManager : DrawableGameComponent
 		// the balloon can still be shown.
 		if (balloonTimer < balloonLifetime)
 		{
-			if (CurrentControl != null  &&  !input.IsPointerInside(CurrentControl.Bounds))  SelectControl(false, CurrentControl);
+			if (CurrentControl != null  &&  !input.IsPointerInside(CurrentControl.Bounds))  SetBalloonTarget(false, CurrentControl);
 			balloonTimer += gameTime.ElapsedGameTime.TotalSeconds;
 		}
 		
 		if (ActiveWindow == null)  {  lastControl = null;  balloonWindow = null;  }
-		else if (PressedControl == null)  ActiveWindow = null;
-		else  PressedControl.UnloadContent();
+		else if (PressedWidget == null)  ActiveWindow = null;
+		else  PressedWidget.Refresh();
 		
 		// Windows are scanned from the top of the stack down, so the first enabled, visible window
 		// under the mouse becomes active and lower ones are not updated that frame.
@@ -199,14 +205,14 @@ sealed class WindowManager : DrawableGameComponent
 		
 		while (i >= 0)
 		{
-			if (windows[i].IsEnabled && windows[i].IsVisible)
+			if (windows[i].IsActive && windows[i].IsVisible)
 			{
 				windows[i].Update(gameTime);
 				Rectangle bounds = windows[i].Bounds;
 				
 				if (bounds.Contains(input.PointerPosition))
 				{
-					ActiveWindow = windows[i];  if (PressedControl == null)  windows[i].UnloadContent();
+					ActiveWindow = windows[i];  if (PressedWidget == null)  windows[i].Refresh();
 					break;
 				}
 			}
@@ -214,10 +220,10 @@ sealed class WindowManager : DrawableGameComponent
 			i--;
 		}
 		
-		if (ActiveWindow == null  &&  HoverControl != null)
+		if (ActiveWindow == null  &&  FocusedWidget != null)
 		{
-			if (HoverControl != PressedControl)  HoverControl.Deactivate();
-			HoverControl.UnloadContent();
+			if (FocusedWidget != PressedWidget)  FocusedWidget.Deactivate();
+			FocusedWidget.Refresh();
 		}
 		
 		// Removal happens after the update loop so indices stay valid while iterating.
@@ -234,27 +240,27 @@ sealed class WindowManager : DrawableGameComponent
 		// when there is none.
 		for (int i = windows.Count - 1; i >= 0; i--)
 		{
-			if (windows[i].Modality == WindowKind.Fullscreen  &&  windows[i].IsEnabled)  {  firstDrawnIndex = i;  break;  }
+			if (windows[i].Mode == WindowMode.Fullscreen  &&  windows[i].IsActive)  {  firstDrawnIndex = i;  break;  }
 		}
 		
-		modalIndex = -1;  IsModalOpen = false;
+		modalIndex = -1;  NeedsRefresh = false;
 		
 		// Scanning stops at the first Modal window from the top; ModalBasic windows above it only
-		// set IsModalOpen and get no dimming.
+		// set NeedsRefresh and get no dimming.
 		for (int i = windows.Count - 1; i >= firstDrawnIndex; i--)
 		{
-			if (!windows[i].IsEnabled)  continue;
-			if (windows[i].Modality == WindowKind.ModalBasic)  IsModalOpen = true;
-			if (windows[i].Modality == WindowKind.Modal)  {  modalIndex = i;  IsModalOpen = true;  break;  }
+			if (!windows[i].IsActive)  continue;
+			if (windows[i].Mode == WindowMode.ModalBasic)  NeedsRefresh = true;
+			if (windows[i].Mode == WindowMode.Modal)  {  modalIndex = i;  NeedsRefresh = true;  break;  }
 		}
 		
 		for (int i = firstDrawnIndex; i < windows.Count; i++)
 		{
-			if (!windows[i].IsEnabled)  continue;
+			if (!windows[i].IsActive)  continue;
 			// The dim layer is drawn just before the modal window, so everything below it is
 			// shaded and the modal stays bright.
-			if (i == modalIndex)  spriteBatch.Draw(pixelTexture, new Rectangle(0, 0, ScreenManager2.DesignSize.Width, ScreenManager2.DesignSize.Height), Color.Black * 0.6f);
-			else if (windows[i].Modality == WindowKind.RegularPlus)  continue;
+			if (i == modalIndex)  spriteBatch.Draw(pixelTexture, new Rectangle(0, 0, DisplayManager.DefaultSize.Width, DisplayManager.DefaultSize.Height), Color.Black * 0.6f);
+			else if (windows[i].Mode == WindowMode.RegularPlus)  continue;
 			windows[i].Draw(spriteBatch);
 		}
 		
@@ -264,12 +270,12 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	public void DrawDebugOverlay(global::DrawContext batch)
+	public void DrawDebugInfo(TextSpriteBatch batch)
 	{
 		// Отображать состояние игры в виде текста, если включён отладочный режим
 		MessageContext context = new MessageContext(){Owner = this, Batch = batch};
 		
-		if (!SettingsManager.IsAllowed)  return;
+		if (!SettingsStore.UseLoadingFlag)  return;
 		
 		TextCursor cursor = new TextCursor(){Position = new Vector2(margin, margin)};
 		int fps = frameRate.FramesPerSecond;
@@ -281,24 +287,26 @@ sealed class WindowManager : DrawableGameComponent
 		else  fpsColor = Color.Yellow;
 		
 		DrawDebugLine(string.Format("FPS: {0}", fps), fpsColor, ref context, ref cursor);
-		DrawDebugLine(string.Format("{0} {1} {2} {3}", SettingsManager.Platform, SettingsManager.Architecture, SettingsManager.AssemblyVersion, Strings.Language), debugColor, ref context, ref cursor);
+		DrawDebugLine(string.Format("{0} {1} {2} {3}", SettingsStore.CurrentPlatform, SettingsStore.Architecture, SettingsStore.AssemblyVersion, Strings.Language), debugColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("PlayerX: {0}", input.PointerPosition), debugColor, ref context, ref cursor);
+#if PART_ONLINE
 		DrawDebugLine("Talk: " + (network.IsClientActive ? network.CloudRegion + "%" : "Null"), debugColor, ref context, ref cursor);
-		DrawDebugLine(string.Format("StackCount: {0}", SettingsManager.IsLocked), debugColor, ref context, ref cursor);
+#endif
+		DrawDebugLine(string.Format("StackCount: {0}", SettingsStore.UseSavingFlag), debugColor, ref context, ref cursor);
 		cursor.Position.Y += lineHeight;
 		
 		string message;  Color messageColor;
-		while (ColoredMessageQueue.TryDequeue(out message, out messageColor))  DrawDebugLine(message, messageColor, ref context, ref cursor);
+		while (ColoredTextQueue.TryDequeue(out message, out messageColor))  DrawDebugLine(message, messageColor, ref context, ref cursor);
 		
 		// Every message queued is drawn once and then dropped.
-		ColoredMessageQueue.ClearQueue();
+		ColoredTextQueue.Clear();
 	}
 	
 	
 	
-	public void DrawBalloon(global::DrawContext batch)
+	public void DrawBalloon(TextSpriteBatch batch)
 	{
-		if (SettingsManager.Settings.EnableBalloonHelp)
+		if (!SettingsStore.CurrentSettings.EnableBalloonHelp)  return;
 		{
 			if (CurrentControl == null)  return;
 			// The balloon shows only between one and seven seconds after the control was selected;
@@ -309,9 +317,7 @@ sealed class WindowManager : DrawableGameComponent
 			if (balloonBounds == Rectangle.Empty)  LayoutBalloon();
 		}
 		
-		// The frame is drawn from balloonBounds even when balloon help is off or the early returns
-		// are skipped; the guards only apply while EnableBalloonHelp is set.
-		batch.Draw(frameTexture, GraphicsExtensions.TopLeftVector(balloonBounds), frameParts[FrameSegment.TopLeftCorner], Color.White);
+		batch.Draw(frameTexture, ConversionExtensions.RectangleToVector2(balloonBounds), frameParts[FrameSegment.TopLeftCorner], Color.White);
 		batch.Draw(frameTexture, new Rectangle(balloonBounds.X, balloonBounds.Y + frameParts[FrameSegment.TopLeftCorner].Height, frameParts[FrameSegment.Left].Width, balloonBounds.Height - frameParts[FrameSegment.TopLeftCorner].Height - frameParts[FrameSegment.BottomLeftCorner].Height),  frameParts[FrameSegment.Left],  Color.White);
 		batch.Draw(frameTexture, new Vector2(balloonBounds.X, balloonBounds.Bottom - frameParts[FrameSegment.BottomLeftCorner].Height), frameParts[FrameSegment.BottomLeftCorner], Color.White);
 		batch.Draw(frameTexture, new Vector2(balloonBounds.Right - frameParts[FrameSegment.BottomRightCorner].Width, balloonBounds.Bottom - frameParts[FrameSegment.BottomRightCorner].Height), frameParts[FrameSegment.BottomRightCorner], Color.White);
@@ -322,7 +328,7 @@ sealed class WindowManager : DrawableGameComponent
 		batch.Draw(frameTexture, new Vector2(balloonBounds.Right - frameParts[FrameSegment.TopRightCorner].Width, balloonBounds.Y), frameParts[FrameSegment.TopRightCorner], Color.White);  batch.Draw(frameTexture, new Rectangle(balloonBounds.Right - frameParts[FrameSegment.Right].Width, balloonBounds.Y + frameParts[FrameSegment.TopRightCorner].Height, frameParts[FrameSegment.Right].Width, balloonBounds.Height - frameParts[FrameSegment.TopRightCorner].Height - frameParts[FrameSegment.BottomRightCorner].Height),  frameParts[FrameSegment.Right],  Color.White);
 		batch.Draw(pixelTexture, new Rectangle(balloonBounds.X + frameParts[FrameSegment.Left].Width, balloonBounds.Y + frameParts[FrameSegment.Top].Height, inner, balloonBounds.Height - frameParts[FrameSegment.Top].Height - frameParts[FrameSegment.Bottom].Height),  Color.White);
 		batch.Draw(frameTexture, new Rectangle(balloonBounds.X + frameParts[FrameSegment.BottomLeftCorner].Width, balloonBounds.Bottom - frameParts[FrameSegment.Bottom].Height, inner, frameParts[FrameSegment.Bottom].Height),  frameParts[FrameSegment.Bottom],  Color.White);
-		batch.Draw(frameTexture, tailPosition, frameParts[tailSegment], Color.White);  batch.DrawTextBuilder(font, balloonText, textPosition, Color.Black);
+		batch.Draw(frameTexture, tailPosition, frameParts[tailSegment], Color.White);  batch.DrawString(font, balloonText, textPosition, Color.Black);
 		
 		if (keyLines == null)  return;
 		
@@ -334,29 +340,29 @@ sealed class WindowManager : DrawableGameComponent
 			batch.Draw(frameTexture, new Vector2(key.X, key.Y), frameParts[FrameSegment.KeyLeft], Color.White);
 			batch.Draw(frameTexture, new Rectangle((int)key.X + frameParts[FrameSegment.KeyLeft].Width, (int)key.Y, key.Width - frameParts[FrameSegment.KeyLeft].Width - frameParts[FrameSegment.KeyRight].Width, frameParts[FrameSegment.KeyMiddle].Height), frameParts[FrameSegment.KeyMiddle], Color.White);
 			batch.Draw(frameTexture, new Vector2(key.X + key.Width - frameParts[FrameSegment.KeyRight].Width, key.Y), frameParts[FrameSegment.KeyRight], Color.White);
-			batch.DrawText(font, key.Text, key.TextPosition, Color.Black);  index++;
+			batch.DrawString(font, key.Text, key.TextPosition, Color.Black);  index++;
 		}
 	}
 	
 	
 	
-	public void DrawWindowTree(global::DrawContext batch)
+	public void MoveDialogs(TextSpriteBatch batch)
 	{
 		for (int i = 0; i < windows.Count; i++)
 		{
-			if (windows[i].Modality != WindowKind.RegularPlus)  continue;
+			if (windows[i].Mode != WindowMode.RegularPlus)  continue;
 			
 			// Positions are shifted by the render offset only for this draw and restored right
 			// after; the two loops must stay symmetric or windows drift each frame.
-			windows[i].PositionX += ScreenManager2.RenderOffset.X;  windows[i].PositionY += ScreenManager2.RenderOffset.Y;  foreach (Widget w in windows[i].children)  {  w.PositionX += ScreenManager2.RenderOffset.X;  w.PositionY += ScreenManager2.RenderOffset.Y;  }  windows[i].Draw(batch);
-			foreach (Widget w in windows[i].children)  {  w.PositionX -= ScreenManager2.RenderOffset.X;  w.PositionY -= ScreenManager2.RenderOffset.Y;  }  windows[i].PositionX -= ScreenManager2.RenderOffset.X;  windows[i].PositionY -= ScreenManager2.RenderOffset.Y;
+			windows[i].X += DisplayManager.Offset.X;  windows[i].Y += DisplayManager.Offset.Y;  foreach (UiComponent w in windows[i].Children)  {  w.X += DisplayManager.Offset.X;  w.Y += DisplayManager.Offset.Y;  }  windows[i].Draw(batch);
+			foreach (UiComponent w in windows[i].Children)  {  w.X -= DisplayManager.Offset.X;  w.Y -= DisplayManager.Offset.Y;  }  windows[i].X -= DisplayManager.Offset.X;  windows[i].Y -= DisplayManager.Offset.Y;
 		}
 	}
 	
 	
 	
 	///<summary>Добавляет Ваше сообщение в очередь</summary>
-	public void AddWindow(DraggablePanel window)
+	public void AddDialog(ScreenBase window)
 	{
 		// Adding a window already in the stack leaves its position unchanged.
 		if (!windows.Contains(window))  windows.Add(window);
@@ -364,14 +370,14 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	
-	public void FlagWindow(DraggablePanel window)  {  window.IsMarked = true;  }
+	public void FlagWindow(ScreenBase window)  {  window.IsMarked = true;  }
 	
 	
 	
 	/// <summary>
 	/// Only the windows passed in are flagged; the rest are left alone.
 	/// </summary>
-	public void FlagWindowsExcept(params DraggablePanel[] windowsToFlag)
+	public void MarkRemoved(params ScreenBase[] windowsToFlag)
 	{
 		if (windowsToFlag.Count() > 0)
 		
@@ -381,6 +387,12 @@ sealed class WindowManager : DrawableGameComponent
 			
 			windows[i].IsMarked = true;
 		}
+	}
+	
+	
+	public void MarkAllRemoved()
+	{
+		foreach (ScreenBase window in windows)  window.IsMarked = true;
 	}
 	
 	
@@ -400,7 +412,7 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	
-	public void BringWindowToFront(DraggablePanel window)
+	public void ShowDialog(ScreenBase window)
 	{
 		if (!windows.Contains(window))  return;
 		
@@ -410,25 +422,25 @@ sealed class WindowManager : DrawableGameComponent
 		
 		// A fullscreen or modal window hides every other window; only fullscreen also calls Hide
 		// on them.
-		if (window.Modality == WindowKind.Fullscreen  ||  window.IsModal)
+		if (window.Mode == WindowMode.Fullscreen  ||  window.IsPopup)
 		{
-			foreach (DraggablePanel other in windows)
+			foreach (ScreenBase other in windows)
 			{
 				if (other == window)  continue;
 				
 				other.IsVisible = false;
-				if (window.Modality == WindowKind.Fullscreen)  other.Hide();
+				if (window.Mode == WindowMode.Fullscreen)  other.Hide();
 			}
 		}
 		
-		window.Show();  PressedControl = null;
+		window.Show();  PressedWidget = null;
 	}
 	
 	
 	
-	public void SendWindowToBack(DraggablePanel window)
+	public void Remove(ScreenBase window)
 	{
-		PressedControl = null;
+		PressedWidget = null;
 		
 		if (!windows.Contains(window))  return;
 		
@@ -436,18 +448,18 @@ sealed class WindowManager : DrawableGameComponent
 		
 		// If a Modal window is sent back while another Modal is on top, the top one is made
 		// visible again.
-		bool sentModal = window.Modality == WindowKind.Modal, topModal = windows[windows.Count - 1].Modality == WindowKind.Modal;
+		bool sentModal = window.Mode == WindowMode.Modal, topModal = windows[windows.Count - 1].Mode == WindowMode.Modal;
 		if (sentModal & topModal)  windows[windows.Count - 1].IsVisible = true;
 		
-		if (window.Modality == WindowKind.Fullscreen  ||  window.IsModal)
-			foreach (DraggablePanel other in windows)  if (other != window)  other.IsVisible = true;
+		if (window.Mode == WindowMode.Fullscreen  ||  window.IsPopup)
+			foreach (ScreenBase other in windows)  if (other != window)  other.IsVisible = true;
 		
 		window.Hide();
 	}
 	
 	
 	
-	public void SelectControl(bool selected, Widget control)
+	public void SetBalloonTarget(bool selected, UiComponent control)
 	{
 		if (!selected)
 		{
@@ -473,11 +485,11 @@ sealed class WindowManager : DrawableGameComponent
 		if (control == null  ||  !input.IsPointerInside(control.Bounds))  return;
 		
 		balloonWindow = ActiveWindow;  lastControl = control;
-		CurrentControl = control;  RebuildText();
+		CurrentControl = control;  Refresh();
 	}
 	
 	
-	public void RebuildText()
+	public void Refresh()
 	{
 		string[] lines;  int wrapWidth = 170;
 		
@@ -485,7 +497,7 @@ sealed class WindowManager : DrawableGameComponent
 		
 		// Text is wrapped to 170 pixels; a control with no text falls back to the string for its
 		// Layer, if above zero.
-		if (CurrentControl.Text.Length > 0)  lines = font.WrapLines(CurrentControl.Text, wrapWidth, true);  else if (CurrentControl.Layer > 0)  lines = font.WrapLines(Strings.Get(CurrentControl.Layer), wrapWidth, true);  else lines = new string[0];
+		if (CurrentControl.Label.Length > 0)  lines = font.WrapLines(CurrentControl.Label, wrapWidth, true);  else if (CurrentControl.RowCount > 0)  lines = font.WrapLines(Strings.Get(CurrentControl.RowCount), wrapWidth, true);  else lines = new string[0];
 		
 		if (lines == null)  return;
 		// A control with nothing to show is deselected so no empty balloon is drawn.
@@ -511,14 +523,14 @@ sealed class WindowManager : DrawableGameComponent
 		// alone; MeasureKeys must run after textSize is set because it reads it.
 		var baseSize = new LodeRunner.Size(balloonBounds.Width, balloonBounds.Height);  var keysSize = MeasureKeys();  balloonBounds.Width += keysSize.Width;  balloonBounds.Height += keysSize.Height;
 		
-		int limit = ScreenManager2.DesignSize.Width;
-		if (!ScreenManager2.FullScreen)  limit = (int)(ScreenManager2.CurrentDisplayMode.Width / ScreenManager2.RenderScale.X - ScreenManager2.RenderArea.X / ScreenManager2.RenderScale.Y);
+		int limit = DisplayManager.DefaultSize.Width;
+		if (!DisplayManager.NeedsRefresh)  limit = (int)(DisplayManager.CurrentDisplayMode.Width / DisplayManager.Scale.X - DisplayManager.Viewport.X / DisplayManager.Scale.Y);
 		
 		// Narrow controls (up to 200 wide) get the balloon centred on the control; wider ones keep
 		// the mouse X.
 		if (CurrentControl.Width <= 200)
 		{
-			int center = CurrentControl.PositionX + CurrentControl.Width / 2;
+			int center = CurrentControl.X + CurrentControl.Width / 2;
 			center -= balloonBounds.Width / 2;
 			balloonBounds.X = center;
 		}
@@ -528,7 +540,7 @@ sealed class WindowManager : DrawableGameComponent
 		{
 			// The -3 overlaps the tail with the frame edge so the two join without a gap.
 			if (balloonBounds.Right < limit)  {  tailSegment = FrameSegment.BottomLeftTalk;  balloonBounds.Y -= balloonBounds.Height + frameParts[FrameSegment.BottomLeftTalk].Height - 3;  tailPosition = new Vector2(balloonBounds.X, balloonBounds.Bottom - 3);  }
-			else  {  tailSegment = FrameSegment.BottomRightTalk;  balloonBounds.Y -= balloonBounds.Height + frameParts[FrameSegment.BottomRightTalk].Height - 3;  balloonBounds.X -= balloonBounds.Width;  tailPosition = new Vector2(balloonBounds.Right - frameParts[FrameSegment.BottomLeftTalk].Width - 2, balloonBounds.Bottom - 3);  }
+			else  {  tailSegment = FrameSegment.BottomRightTalk;  balloonBounds.Y -= balloonBounds.Height + frameParts[FrameSegment.BottomRightTalk].Height - 3;  balloonBounds.X -= balloonBounds.Width;  tailPosition = new Vector2(balloonBounds.Right - frameParts[FrameSegment.BottomRightTalk].Width - 2, balloonBounds.Bottom - 3);  }
 		}
 		else
 		{
@@ -539,7 +551,7 @@ sealed class WindowManager : DrawableGameComponent
 		}
 		
 		// Подгонка под расположение
-		balloonBounds.X += ScreenManager2.RenderOffset.X;  balloonBounds.Y += ScreenManager2.RenderOffset.Y;  tailPosition.X += ScreenManager2.RenderOffset.X;  tailPosition.Y += ScreenManager2.RenderOffset.Y;
+		balloonBounds.X += DisplayManager.Offset.X;  balloonBounds.Y += DisplayManager.Offset.Y;  tailPosition.X += DisplayManager.Offset.X;  tailPosition.Y += DisplayManager.Offset.Y;
 		
 		// Координаты расположения кнопок
 		float offsetX = baseSize.Width - 2;  offsetX = (offsetX - textSize.X) / 2f;
@@ -566,17 +578,17 @@ sealed class WindowManager : DrawableGameComponent
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private LodeRunner.Size MeasureKeys()
 	{
-		var button = CurrentControl as Button;
+		var button = CurrentControl as ImageWidget;
 		// Only buttons with a key assigned get key labels; otherwise a zero size leaves the
 		// balloon unchanged.
 		if (button == null  ||  button.PressedKey == Keys.None)  return default(LodeRunner.Size);
 		
-		int count = 1;  if (button.ModifierHeld)  count++;
+		int count = 1;  if (button.IsActive2)  count++;
 		keyLines = new TextLine[count];
 		
 		int index = 0;  string name;
 		
-		if (button.ModifierHeld)
+		if (button.IsActive2)
 		{
 			name = input.GetKeyLabel(Keys.LeftControl, false);
 			keyLines[index] = new TextLine(){Text = name, Size = font.MeasureText(name)};
@@ -634,10 +646,10 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	
-	public void RenderWindows(global::DrawContext batch, RenderTarget2D target)
+	public void RenderDialogs(TextSpriteBatch batch, RenderTarget2D target)
 	{
 		for (int i = 0; i < windows.Count; i++)
-		if (windows[i].IsEnabled)  windows[i].DrawOffscreen(batch, target);
+		if (windows[i].IsActive)  windows[i].DrawToTarget(batch, target);
 	}
 	
 	
@@ -646,18 +658,18 @@ sealed class WindowManager : DrawableGameComponent
 	{
 		for (int i = windows.Count - 1; i >= 0; i--)
 		{
-			foreach (Widget child in windows[i].children)
+			foreach (UiComponent child in windows[i].Children)
 			{
 				var label = child as TextLabel;
-				if (label != null)  {  if (label.TextId != 0)  label.Text3 = Strings.Get(label.TextId);  continue;  }
+				if (label != null)  {  if (label.TextId != 0)  label.Text = Strings.Get(label.TextId);  continue;  }
 				
-				var container = child as Container;
+				var container = child as CompositeComponent;
 				if (container == null)  continue;
 				
-				foreach (Widget inner in container.children)
+				foreach (UiComponent inner in container.Children)
 				{
 					var innerLabel = inner as TextLabel;
-					if (innerLabel != null  &&  innerLabel.TextId != 0)  innerLabel.Text3 = Strings.Get(innerLabel.TextId);
+					if (innerLabel != null  &&  innerLabel.TextId != 0)  innerLabel.Text = Strings.Get(innerLabel.TextId);
 				}
 			}
 		}
@@ -673,15 +685,15 @@ sealed class WindowManager : DrawableGameComponent
 	
 	
 	
-	public void DrawLetterbox(global::DrawContext batch)
+	public void DimOutsideBalloon(TextSpriteBatch batch)
 	{
 		DrawContext context = new DrawContext{Batch = batch, Owner = this};
 		
 		// Bars outside the render area are shaded only in fullscreen while a modal is open,
 		// matching the dim layer inside.
-		if (!ScreenManager2.FullScreen  ||  !IsModalOpen)  return;
+		if (!DisplayManager.NeedsRefresh  ||  !NeedsRefresh)  return;
 		
-		int height = ScreenManager2.CurrentDisplayMode.Height;  Rectangle area = ScreenManager2.RenderArea;
+		int height = DisplayManager.CurrentDisplayMode.Height;  Rectangle area = DisplayManager.Viewport;
 		
 		DrawShade(0, 0, area.Left, height, ref context);  DrawShade(area.Right, 0, area.Left, height, ref context);  DrawShade(area.Left, 0, area.Width, area.Top, ref context);  DrawShade(area.Left, area.Bottom, area.Width, area.Top, ref context);
 	}
@@ -694,9 +706,9 @@ sealed class WindowManager : DrawableGameComponent
 		{
 			int width = (int)font.MeasureText(text).X;
 			// Debug lines are right-aligned to the virtual width with a margin.
-			cursor.Position.X = ScreenManager2.VirtualSize.Width - width - margin;
+			cursor.Position.X = DisplayManager.VirtualSize.Width - width - margin;
 			
-			if (!SettingsManager.IsHidden)  context.Batch.Draw(pixelTexture, new Rectangle((int)cursor.Position.X - margin,
+			if (!SettingsStore.UseDirtyFlag)  context.Batch.Draw(pixelTexture, new Rectangle((int)cursor.Position.X - margin,
 				(int)cursor.Position.Y + 1,
 				width + margin + margin,
 				font.LineSpacing - 1),
@@ -707,7 +719,7 @@ sealed class WindowManager : DrawableGameComponent
 				font.LineSpacing - 1),
 				Color.Black * 0.6f);
 			
-			context.Batch.DrawText(font, text, cursor.Position, color);
+			context.Batch.DrawString(font, text, cursor.Position, color);
 		}
 		
 		// The cursor advances even for empty text, so blank entries keep their line.

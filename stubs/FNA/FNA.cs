@@ -1,0 +1,30 @@
+// Stand-in for the outside calls the launcher makes that MonoGame does not have: the engine log
+// hooks of FNA (FNALoggerEXT) and the Windows calls that point native library loading at the
+// architecture folder (LogWriter, kernel32). Only the members the launcher calls are here.
+using System;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.Xna.Framework
+{
+    /// <summary>
+    /// The launcher hands its log sink to these hooks. MonoGame writes no messages to them.
+    /// </summary>
+    public static class FNALoggerEXT
+    {
+        public static Action<string> LogInfo;
+        public static Action<string> LogWarn;
+        public static Action<string> LogError;
+    }
+}
+
+internal static class LogWriter
+{
+    [DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories", SetLastError = true)]
+    internal static extern bool _00(int directoryFlags);
+
+    [DllImport("kernel32.dll", EntryPoint = "AddDllDirectory", CharSet = CharSet.Unicode, SetLastError = true)]
+    internal static extern IntPtr _0D(string path);
+
+    [DllImport("kernel32.dll", EntryPoint = "SetDllDirectory", CharSet = CharSet.Unicode, SetLastError = true)]
+    internal static extern bool _Ip(string path);
+}
