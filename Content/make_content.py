@@ -20,6 +20,7 @@ the level-set layout src/PageSet.cs reads.
 """
 import os
 import struct
+import zlib
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 CLEAR, WHITE = (0, 0, 0, 0), (255, 255, 255, 255)
@@ -140,6 +141,71 @@ def raw(key, id, data):
     return [(key, id, data)]
 
 
+# Layout records are read by ScreenBase.LoadLayout; their type names and the names the screens
+# look their widgets up by are hidden in the program (Module), so the pack writes the stand-in's
+# text for them.
+LAYOUT_KEY = '-1198156324'
+PANEL, BUTTON, LABEL, SHEET = '259975254', '-10010141', '-943164708', '-197459817'
+
+
+def text18(s):
+    return s.encode('latin-1').ljust(18, b'\0')
+
+
+def widget(kind, image, index, name, box, rows=0):
+    """A layout record: the type name, then what every widget reads first (UiComponent.ReadLayout):
+    image id, Index, name, active and visible flags, x, y, width, height (panel-relative), balloon
+    text id, 22 skipped bytes."""
+    return (text18(kind) + struct.pack('<ii', image, index) + text18(name)
+            + struct.pack('<??iiiii', True, True, *box, rows) + bytes(22))
+
+
+def panel(image, box, mode, frame, centre=True):
+    """The screen's own record: colour key (magenta: none), centre flag, WindowMode, draggable flag,
+    an empty skipped block and the skin's frame."""
+    return widget(PANEL, image, 0, '', box) + bytes([255, 0, 255, centre, mode, 0]) + struct.pack('<ii', 0, frame)
+
+
+def button(image, name, box, key, normal, highlight):
+    """ImageWidget: checked, focused, enabled and Ctrl flags, shortcut key, then the normal and the
+    highlight frame, each after an empty skipped block."""
+    return widget(BUTTON, image, 0, name, box) + bytes([0, 0, 1, 0, key]) + struct.pack('<iiii', 0, normal, 0, highlight)
+
+
+def label(name, box, font=902, color=(255, 255, 255), text=0):
+    """TextLabel: font, style, colour, alignment, compact and markup flags, origin, text id."""
+    return widget(LABEL, 0, 0, name, box) + struct.pack('<iB3BB??iii', font, 0, *color, 0, False, False, 0, 0, text)
+
+
+def sheet(index, box):
+    """BackgroundSprite without an image; the records after it are its children."""
+    return widget(SHEET, 0, index, '', box) + struct.pack('<ii', 0, -1)
+
+
+def layout(id, records):
+    """A layout: a 55-byte header (skipped), then the records."""
+    return [(LAYOUT_KEY, id, bytes(55) + b''.join(records))]
+
+
+def prompt():
+    """Layout 755, the prompt (PromptScreen): skin frames 0 (no buttons) and 1, a title, and one
+    sheet of buttons for each PromptChoice (its Index); Enter is yes, N no and Escape cancel."""
+    yes, no, cancel = ('1303529120', 13), ('-1841575455', 78), ('2105571637', 27)
+    records = [panel(755, (0, 0, 400, 150), 3, 1), label('475552276', (25, 24, 350, 60))]
+    for choice, buttons in enumerate([[cancel], [yes], [yes, cancel], [yes, no, cancel]], 1):
+        records.append(sheet(choice, (0, 110, 400, 30)))
+        records += [button(755, name, (40 + 120 * n, 112, 80, 24), key, 2, 3) for n, (name, key) in enumerate(buttons)]
+    return [('Texture2D', 755, image([(300, 80), (400, 150), (80, 24), (80, 24)]))] + layout(755, records)
+
+
+def png(width, height):
+    """A blank (transparent) RGBA PNG."""
+    chunk = lambda tag, body: struct.pack('>I', len(body)) + tag + body + struct.pack('>I', zlib.crc32(tag + body))
+    rows = b''.join(b'\0' + bytes(4 * width) for _ in range(height))
+    return (b'\x89PNG\r\n\x1a\n' + chunk(b'IHDR', struct.pack('>IIBBBBB', width, height, 8, 6, 0, 0, 0))
+            + chunk(b'IDAT', zlib.compress(rows)) + chunk(b'IEND', b''))
+
+
 # Layer codes of the tiles the built-in levels use, as ThemeRenderer.RegisterTiles registers them:
 # terrain (layers 8, 9, 10) and items (layers 1, 2).
 BRICK, SOLID, LADDER, BAR, EXIT, GUARD_DOOR = (1, 1, 1), (1, 2, 1), (4, 1, 0), (4, 4, 0), (6, 1, 0), (8, 1, 0)
@@ -228,6 +294,7 @@ ENTRIES = {
         *[e for id in [900, 920, 940] + list(range(1000, 2101, 100)) for e in music(id)],
         *bundle(747, [(4, 0, 0, 2), (4, 1, 2, 2)], frames=[(4, 4)] * 2),
         *effect(871, 'action_HUD', [('fRadius', 1), ('fTargetRadius', 1), ('vTargetCenter', 2)]),
+        *prompt(),
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),
@@ -267,3 +334,6 @@ if __name__ == '__main__':
     for number, data in PLAIN_FILES.items():
         with open(os.path.join(HERE, '%d.dat' % number), 'wb') as f:
             f.write(data)
+    # The window icon, read from Content/icon.png next to the program.
+    with open(os.path.join(HERE, 'icon.png'), 'wb') as f:
+        f.write(png(32, 32))

@@ -89,14 +89,14 @@ class DropDown: CompositeComponent
     {
         base.Update(gtc);
 
-        if (scrolling.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.A) && scrolling.IsCursorOver(headerBounds))
+        if (scrolling.WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons.A) && scrolling.IsPointerInside(headerBounds))
             Toggle(this, EventArgs.Empty);
 
         if (!IsOpen)
             return;
 
-        if (scrolling.IsKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up) ||
-            scrolling.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
+        if (scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Up) ||
+            scrolling.WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
         {
             highlightIndex--;
 
@@ -105,8 +105,8 @@ class DropDown: CompositeComponent
                 highlightIndex = Items.Count - 1;
         }
 
-        if (scrolling.IsKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down) ||
-            scrolling.IsButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
+        if (scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Down) ||
+            scrolling.WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
         {
             highlightIndex++;
 
@@ -116,10 +116,10 @@ class DropDown: CompositeComponent
         }
 
         // Point.Zero means no click is pending, so the list stays open.
-        if (scrolling.ClickPosition == Point.Zero)
+        if (scrolling.LastClickPosition == Point.Zero)
             return;
 
-        if (headerBounds.Contains(scrolling.ClickPosition) || listBounds.Contains(scrolling.ClickPosition))
+        if (headerBounds.Contains(scrolling.LastClickPosition) || listBounds.Contains(scrolling.LastClickPosition))
             return;
 
         // A click outside both the header and the list closes it without changing the selection.
@@ -168,7 +168,7 @@ class DropDown: CompositeComponent
         ((CompositeComponent)Parent).Children.Insert(childIndex, this);
 
         // Clears the click so the same click is not handled again.
-        scrolling.ResetClick();
+        scrolling.ResetInputState();
     }
 
     void Toggle(object ibo, EventArgs e)
@@ -180,10 +180,10 @@ class DropDown: CompositeComponent
 
         if (!IsOpen)
         {
-            if (listBounds.Contains(scrolling.MousePosition))
-                SelectedIndex = (int)Math.Floor((scrolling.MousePosition.Y - listBounds.Y) / (double)ItemHeight);
+            if (listBounds.Contains(scrolling.PointerPosition))
+                SelectedIndex = (int)Math.Floor((scrolling.PointerPosition.Y - listBounds.Y) / (double)ItemHeight);
 
-            else if (headerBounds.Contains(scrolling.MousePosition) && highlightIndex != -1)
+            else if (headerBounds.Contains(scrolling.PointerPosition) && highlightIndex != -1)
                 SelectedIndex = highlightIndex;
 
             Close();
@@ -231,7 +231,7 @@ class DropDown: CompositeComponent
         // siblings.
         ovY.Children.Add(this);
 
-        scrolling.ResetClick();
+        scrolling.ResetInputState();
     }
 
     public ListItem SelectedItem

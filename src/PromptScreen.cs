@@ -206,19 +206,19 @@ internal class PromptScreen : ScreenBase
 
     private void OnYes(object sender, EventArgs e)
     {
-        input._8G(7001);
+        input.PlaySound(7001);
         InvokeAndClose(yesAction);
     }
 
     private void OnNo(object sender, EventArgs e)
     {
-        input._8G(6007, 0.3f);
+        input.PlaySound(6007, 0.3f);
         InvokeAndClose(noAction);
     }
 
     private void OnCancel(object sender, EventArgs e)
     {
-        input._8G(7002);
+        input.PlaySound(7002);
         InvokeAndClose(cancelAction);
     }
 

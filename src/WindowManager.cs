@@ -287,7 +287,7 @@ sealed class WindowManager : DrawableGameComponent
 		else  fpsColor = Color.Yellow;
 		
 		DrawDebugLine(string.Format("FPS: {0}", fps), fpsColor, ref context, ref cursor);
-		DrawDebugLine(string.Format("{0} {1} {2} {3}", SettingsStore.CurrentPlatform, SettingsStore.Architecture, SettingsStore.AssemblyVersion, Strings.Language), debugColor, ref context, ref cursor);
+		DrawDebugLine(string.Format("{0} {1} {2} {3}", SettingsStore.CurrentPlatform, SettingsStore.Architecture, SettingsStore.AssemblyVersion, SettingsStore.CurrentSettings.Language), debugColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("PlayerX: {0}", input.PointerPosition), debugColor, ref context, ref cursor);
 #if PART_ONLINE
 		DrawDebugLine("Talk: " + (network.IsClientActive ? network.CloudRegion + "%" : "Null"), debugColor, ref context, ref cursor);
