@@ -193,7 +193,7 @@ def prompt():
     yes, no, cancel = ('1303529120', 13), ('-1841575455', 78), ('2105571637', 27)
     records = [panel(755, (0, 0, 400, 150), 3, 1), label('475552276', (25, 24, 350, 60))]
     for choice, buttons in enumerate([[cancel], [yes], [yes, cancel], [yes, no, cancel]], 1):
-        records.append(sheet(choice, (0, 110, 400, 30)))
+        records.append(sheet(choice, (20, 110, 360, 30)))
         records += [button(755, name, (40 + 120 * n, 112, 80, 24), key, 2, 3) for n, (name, key) in enumerate(buttons)]
     return [('Texture2D', 755, image([(300, 80), (400, 150), (80, 24), (80, 24)]))] + layout(755, records)
 

@@ -39,6 +39,23 @@ internal static class TestEnvironment
     /// </summary>
     public static void RegisterTiles() => _ = TilesRegistered.Value;
 
+    /// <summary>
+    /// The program after its first frame. Its theme renderer registers the tile table again, so the
+    /// table is emptied first. Sound and music stay off: MonoGame's audio stops working in a later
+    /// game of the same process once one has played (MonoGame issue 6496), and the tests start
+    /// several games.
+    /// </summary>
+    public static MainGame2 StartProgram()
+    {
+        RegisterTiles();
+        SettingsStore.CurrentSettings.PlaySfx = SettingsStore.CurrentSettings.PlayMusic = false;
+        SettingsStore.Save();
+        ((System.Collections.IDictionary)typeof(TileRules).GetField("Renderers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        var game = new MainGame2();
+        game.RunOneFrame();
+        return game;
+    }
+
     /// <summary>Loads the settings once per test run, as the program does at start.</summary>
     public static void LoadSettings()
     {
