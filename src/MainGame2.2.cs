@@ -101,6 +101,9 @@ public class MainGame2 : Game
         // Settings must be loaded before anything below reads SettingsStore.CurrentSettings.
         SettingsStore.Load();
         graphics = new GraphicsDeviceManager(this);
+        // Set before the device exists: MonoGame makes a new device, and loses every texture and
+        // target made on the old one, when the profile changes later.
+        graphics.GraphicsProfile = GraphicsProfile.HiDef;
         Window.AllowUserResizing = false;
         AssemblyTitleAttribute titleAttribute = ((AssemblyTitleAttribute)(Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)));
         SDL.SDL_SetWindowTitle(Window.Handle, titleAttribute.Title);
@@ -141,7 +144,6 @@ public class MainGame2 : Game
         base.Initialize();
         DisplayManager.Initialize(graphics);
         DisplayManager.ApplyWindowSize(SettingsStore.CurrentSettings.WindowSize);
-        graphics.GraphicsProfile = GraphicsProfile.HiDef;
         // The game renders at the fixed default resolution into this target; Draw later scales it
         // into DisplayManager.Viewport.
         gameTarget = new RenderTarget2D(GraphicsDevice, DisplayManager.DefaultSize.Width, DisplayManager.DefaultSize.Height);

@@ -3,8 +3,10 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
-public class StartTests
+public class StartTests : System.IDisposable
 {
+    public void Dispose() => TestEnvironment.ReleaseAudio();
+
     /// <summary>Keys held this frame (none the frame before), as the input handler read them.</summary>
     private static void Hold(Game game, params Keys[] keys)
     {
@@ -29,7 +31,9 @@ public class StartTests
         using MainGame2 game = TestEnvironment.StartProgram();
         FieldInfo finished = typeof(MainGame2).GetField("creditsFinished", BindingFlags.NonPublic | BindingFlags.Instance);
         var sequence = game.Services.GetService<LevelScreen>();
-        game.RunOneFrame();
+        // The sequence starts once sound 6000 has ended.
+        for (int frame = 0; frame < 200 && !sequence.Active; frame++)
+            game.RunOneFrame();
         Assert.True(sequence.Active);
 
         Hold(game, Keys.Escape);

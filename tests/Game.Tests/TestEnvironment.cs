@@ -41,19 +41,26 @@ internal static class TestEnvironment
 
     /// <summary>
     /// The program after its first frame. Its theme renderer registers the tile table again, so the
-    /// table is emptied first. Sound and music stay off: MonoGame's audio stops working in a later
-    /// game of the same process once one has played (MonoGame issue 6496), and the tests start
-    /// several games.
+    /// table is emptied first.
     /// </summary>
     public static MainGame2 StartProgram()
     {
         RegisterTiles();
-        SettingsStore.CurrentSettings.PlaySfx = SettingsStore.CurrentSettings.PlayMusic = false;
-        SettingsStore.Save();
         ((System.Collections.IDictionary)typeof(TileRules).GetField("Renderers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         var game = new MainGame2();
         game.RunOneFrame();
         return game;
+    }
+
+    /// <summary>
+    /// A disposed game shuts MonoGame's audio down but leaves it marked as started, so no later
+    /// game in the process could make a sound (MonoGame issue 6496). Call after disposing a game
+    /// that loaded sounds.
+    /// </summary>
+    public static void ReleaseAudio()
+    {
+        var state = typeof(Microsoft.Xna.Framework.Audio.SoundEffect).GetField("_systemState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        state.SetValue(null, Enum.Parse(state.FieldType, "NotInitialized"));
     }
 
     /// <summary>Loads the settings once per test run, as the program does at start.</summary>
