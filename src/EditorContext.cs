@@ -250,7 +250,7 @@ internal class EditorContext : ScreenBase
         base.Update(gameTime);
         FileEntry entry;
         // Entry rows go to folder delete and file rows to file delete.
-        if (scrolling._2c(Keys.Delete) || scrolling._BF(Buttons.Y))
+        if (scrolling.WasKeyReleased(Keys.Delete) || scrolling.WasButtonReleased(Buttons.Y))
         {
             if (fileList.SelectedIndex != -1)
             {
@@ -260,11 +260,11 @@ internal class EditorContext : ScreenBase
                     OnDeleteFileClicked(this, EventArgs.Empty);
             }
         }
-        if (scrolling._2c(Keys.F5))
+        if (scrolling.WasKeyReleased(Keys.F5))
             OnNameSubmitted(null, EventArgs.Empty);
         object focused = manager.FocusedWidget;
         // Gamepad A confirms only while the list or this screen has focus.
-        if ((focused == fileList || focused == this) && scrolling._BF(Buttons.A))
+        if ((focused == fileList || focused == this) && scrolling.WasButtonReleased(Buttons.A))
             OnConfirmClicked(this, EventArgs.Empty);
     }
 
@@ -340,7 +340,7 @@ internal class EditorContext : ScreenBase
                 EventHandler<EventArgs> handler = FileChanged;
                 if (handler != null)
                     handler(this, EventArgs.Empty);
-                input._8G(7001);
+                input.PlaySound(7001);
                 manager.Remove(this);
                 ClearEntries();
                 return;
@@ -373,7 +373,7 @@ internal class EditorContext : ScreenBase
 
     void OnCancelClicked(object O, EventArgs Q)
     {
-        input._8G(7002);
+        input.PlaySound(7002);
         manager.Remove(this);
         Refreshed?.Invoke(this, EventArgs.Empty);
         ClearEntries();
@@ -559,7 +559,7 @@ internal class EditorContext : ScreenBase
 
     void Finish(string path)
     {
-        input._8G(7001);
+        input.PlaySound(7001);
         manager.Remove(this);
         ClearEntries();
         // Set after ClearEntries and before Dismissed so handlers see the chosen path.

@@ -63,7 +63,7 @@ internal sealed class LevelScreen2 : GameplayBase
 	private void OnUnloaded(object sender, EventArgs e)
 	{
 		// Moves the screen back to its default spot only if the mouse is over it when it unloads.
-		if (this.Bounds.Contains(this.scrolling.MousePosition))
+		if (this.Bounds.Contains(this.scrolling.PointerPosition))
 		{
 			this.PlaceWithinBounds(-1, -1);
 		}

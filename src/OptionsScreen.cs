@@ -83,7 +83,7 @@ internal class OptionsScreen : ScreenBase
 	/// </summary>
 	private void OnOkClicked(object sender, System.EventArgs e)
 	{
-		input.Track(7001);
+		input.PlaySound(7001);
 		_session.PlaySounds = _soundToggle.IsFocused;
 		_session.IsPaused = _pauseToggle.IsFocused;
 		// The bar value is read as whole minutes, so a session time of 2.5 minutes that was shown
@@ -99,7 +99,7 @@ internal class OptionsScreen : ScreenBase
 	/// </summary>
 	private void OnCancelClicked(object sender, System.EventArgs e)
 	{
-		input.Track(7002);
+		input.PlaySound(7002);
 		manager.Remove(this);
 	}
 

@@ -98,12 +98,12 @@ internal class PageCacheGame : ScreenBase
 		// Hover is recomputed each frame and is true only while the mouse is pressed or held
 		// inside the bottom strip; plain movement without a button never counts.
 		isHovered = false;
-		if (scrolling.IsMousePressed() || scrolling.IsMouseDown())
+		if (scrolling.IsMousePressed() || scrolling.IsLeftButtonHeld())
 		{
 			// Bottom 32 pixels of the panel, e.g. at Y=100 and Height=300 the strip spans Y 368 to
 			// 399.
 			Rectangle rect = new Rectangle(X, Y + Height - 32, Width, 32);
-			isHovered = rect.Contains(scrolling.MousePosition);
+			isHovered = rect.Contains(scrolling.PointerPosition);
 		}
 		if (!isHovered)
 		{
@@ -162,7 +162,7 @@ internal class PageCacheGame : ScreenBase
 	/// </summary>
 	private void RaiseRequest(EventHandler<EventArgs> handler)
 	{
-		input.Track(7000);
+		input.PlaySound(7000);
 		// Copied to a local so a handler unsubscribing during the call cannot null the field
 		// between check and invoke.
 		EventHandler<EventArgs> eventHandler = CancelRequested;

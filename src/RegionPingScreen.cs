@@ -183,7 +183,7 @@ internal class RegionPingScreen : ScreenBase
 
 	private void OnOkClicked(object sender, global::System.EventArgs e)
 	{
-		global::input._8G(7001);
+		input.PlaySound(7001);
 		if (this.regionDropDown.SelectedIndex != -1)
 		{
 			// Stored before the event is raised so handlers can read SelectedRegionCode.
@@ -201,7 +201,7 @@ internal class RegionPingScreen : ScreenBase
 
 	private void OnCancelClicked(object sender, global::System.EventArgs e)
 	{
-		global::input._8G(7002);
+		input.PlaySound(7002);
 		// Closes the screen without changing SelectedRegionCode or raising RegionSelected.
 		this.manager.Remove(this);
 	}

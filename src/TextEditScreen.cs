@@ -82,7 +82,7 @@ internal class TextEditScreen : ScreenBase
 
     private void OnOk(object sender, EventArgs e)
     {
-        input._8G(7001);
+        input.PlaySound(7001);
         CurrentText = textBox.Text;
         // An empty or null entry falls back to the text passed to Configure, so CurrentText is
         // never left empty when OK is pressed.
@@ -102,7 +102,7 @@ internal class TextEditScreen : ScreenBase
 
     private void OnCancel(object sender, EventArgs e)
     {
-        input._8G(7002);
+        input.PlaySound(7002);
         // On cancel the screen closes before CurrentText is reverted and Saved is raised.
         manager.Remove(this);
         CurrentText = originalText;

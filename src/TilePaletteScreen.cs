@@ -41,7 +41,7 @@ internal class TilePaletteScreen : ScreenBase
         // index is kept.
         for (int i = 0; i < Children.Count; i++)
         {
-            if (scrolling._Cy(Children[i].Bounds))
+            if (scrolling.IsPointerInside(Children[i].Bounds))
             {
                 hoveredIndex = i;
                 break;
@@ -52,7 +52,7 @@ internal class TilePaletteScreen : ScreenBase
         {
             foreach (UiComponent item in Children)
             {
-                if (scrolling._Cy(item.Bounds))
+                if (scrolling.IsPointerInside(item.Bounds))
                 {
                     manager.SetBalloonTarget(true, item);
                 }
@@ -64,7 +64,7 @@ internal class TilePaletteScreen : ScreenBase
                 manager.Remove(this);
             }
         }
-        else if (scrolling._tQ() || scrolling._2c(Microsoft.Xna.Framework.Input.Keys.Escape))
+        else if (scrolling._tQ() || scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Escape))
         {
             ApplySelection();
             manager.Remove(this);
@@ -100,7 +100,7 @@ internal class TilePaletteScreen : ScreenBase
     private void ApplySelection()
     {
         // A close with the pointer outside the palette keeps the old selection and raises nothing.
-        if (scrolling._Cy(Bounds))
+        if (scrolling.IsPointerInside(Bounds))
         {
             if (hoveredIndex > -1)
             {
