@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LodeRunner;
 using LodeRunner.Tiles;
-using LODERUNNER4;
-using LODERUNNER5;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

@@ -277,14 +277,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
     private void UpdateLevel(int levelIndex)
     {
         ResetLevelData();
-        // Mode 1 means online; every other mode counts as offline.
-        state.CurrentLevel = ((level.Mode != 1) ? ConnectionState.OFFLINE : ConnectionState.ONLINE);
-        // Two attempts reload the whole level list before the active tile is chosen.
-        if (state.Attempts == 2)
+        // The level is cloned so play never changes the stored copy.
+        level = (state.IsFalling ? state.Difficulty.Clone() : state.Hero[levelIndex].Clone());
+        // A two-player set plays its one-runner levels (Mode 1) as single player.
+        if (state.Attempts == 2 && state.CurrentLevel != ConnectionState.ONLINE)
         {
-            LoadLevels();
+            state.CurrentLevel = ((level.Mode != 1) ? ConnectionState.MULTIPLAYER : ConnectionState.SINGLEPLAYER);
         }
-        else if (state.CurrentLevel != ConnectionState.ONLINE)
+        LoadLevels();
+        if (state.CurrentLevel != ConnectionState.ONLINE)
         {
             if (state.CurrentLevel == ConnectionState.MULTIPLAYER)
             {
@@ -295,11 +296,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
                 keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).Type;
             }
         }
-        // The level is cloned so play never changes the stored copy.
-        level = (state.IsFalling ? state.Difficulty.Clone() : state.Hero[levelIndex].Clone());
         SetTextureParameter(effectParameter, contentLoader.Load<CachedTexture>(ThemeRenderer.GetThemeOffset(level.Style), null).Texture);
-        AdvanceStage(level.Revision + 1);
-        if (level.Mode == 0)
+        if (level.Mode != 1)
         {
             currentScene = gamepadInput;
         }
@@ -325,8 +323,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         screen.ShowMessage(messageIndex, level.Title);
         LoadTileMap();
         state.Lives = level.Revision;
-        // Whatever scene Mode picked, keyboard input becomes the scene after the message is shown.
-        currentScene = keyboardInput;
         keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).Type;
         assets.LoadTheme(level.Style, level.Lives, true);
         if (state.CurrentLevel == ConnectionState.ONLINE)

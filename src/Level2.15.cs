@@ -195,7 +195,7 @@ internal partial class Level2
         // player is refused here.
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
-            this._1l(Strings.Get(20039));
+            this.SendChatMessage(Strings.Get(20039));
             return;
         }
         this.SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
@@ -299,7 +299,7 @@ internal partial class Level2
         // next-step and skip.
         if (!this.state.IsCompleted && !SettingsStore.UseSavingFlag)
         {
-            this._yb();
+            this.RequestExit();
             this.exitCallback = new Action(forwarder.ForwardEventLater);
             return;
         }
@@ -338,7 +338,7 @@ internal partial class Level2
         if (!this.state.IsCompleted && !SettingsStore.UseSavingFlag)
         {
             this.exitCallback = new Action(this.RaiseChanged);
-            this._yb();
+            this.RequestExit();
             return;
         }
         if (this.state.CurrentLevel != ConnectionState.ONLINE)
@@ -360,7 +360,7 @@ internal partial class Level2
         }
         if (!this.state.IsCompleted && !SettingsStore.UseSavingFlag)
         {
-            this._yb();
+            this.RequestExit();
             this.exitCallback = new Action(setter.ApplyEnabled);
             return;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -24,7 +25,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		// With the prompts turned off, the game exits at once without asking.
 		if (flag)
 		{
-			this.ConfirmExit();
+			this.RunExitCallback();
 			return;
 		}
 		// The game is paused while the prompt is open only when playing offline, because an online
@@ -34,13 +35,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			this.Paused = true;
 		}
-		this.screenManager.helpOverlay.SetCallbacks(new Action(this.ConfirmExit), null, new Action(this.CancelExit));
+		this.screenManager.helpOverlay.SetCallbacks(new Action(this.RunExitCallback), null, new Action(this.CancelExit));
 		this.screenManager.helpOverlay.Open(Strings.Get(2007), PromptScreen.PromptChoice.YesCancel);
 		this.screenManager.helpOverlay.SetThresholds(2008, 0, 2009);
 		this.soundPlayer.PlaySound(5250);
 	}
 
-	private void ConfirmExit()
+	private void RunExitCallback()
 	{
 		this.Paused = false;
 		this.state.IsCompleted = true;
@@ -420,6 +421,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
 	public void OnConnected()
 	{
+	}
+
+	public void OnDisconnectedByClient()
+	{
+		throw CreateNotImplemented();
 	}
 
 	public void OnPlayerJoined(PlayerProperties player)

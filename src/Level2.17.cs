@@ -22,7 +22,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
     private void SetTileType(short tileType, byte first, byte second)
     {
-        _IM((TileTypes)tileType, first, second);
+        OnTileChanged((TileTypes)tileType, first, second);
     }
 
     private void CommitRefresh()

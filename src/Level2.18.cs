@@ -197,7 +197,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         internal bool IsEventActive(CacheEntry entry)
         {
-            return TileRules._Et(entry._YF);
+            return TileRules._Et(entry.TileType);
         }
 
         internal bool IsRemoved(SpriteAnimation sprite)
@@ -587,7 +587,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         internal bool MatchesPendingTarget(CacheEntry entry)
         {
             // Pending entries are matched by their grid target, not by pixel position.
-            return entry._Pg == this.Target;
+            return entry.Position == this.Target;
         }
     }
 

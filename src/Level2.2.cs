@@ -54,7 +54,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 				// step grows by AudioTrackOffset.
 				bonusStep += (state.Elapsed.TotalMinutes - GetStopwatchElapsed(frameTimer).Minutes <= 10.0) ? 5 : AudioTrackOffset;
 				object[] args = new object[] { RoundValue(state.Elapsed.TotalMinutes - GetStopwatchElapsed(frameTimer).Minutes, 0) };
-				ShowMessage(FormatWithProvider(GetInvariantCulture(), Strings.Get(20016), args), GridHelpers.HighlightColor, true);
+				AddMessage(FormatWithProvider(GetInvariantCulture(), Strings.Get(20016), args), GridHelpers.HighlightColor, true);
 				soundPlayer.PlaySound(7004, true, 1f);
 			}
 		}
@@ -123,7 +123,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			// player's input for that step is present.
 			if (messageQueues.ContainsKey(currentKey) && messageQueues[currentKey].Count >= state.Attempts)
 			{
-				BeginTick();
+				UpdateLatencyMarker();
 				foreach (Packet packet in messageQueues[currentKey])
 				{
 					if (!packet.IsEmpty)
@@ -140,7 +140,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 				// keys the packets carry.
 				currentKey = ToTileKey(currentKey + 1);
 				isCompleted = false;
-				EndTick();
+				CheckSync();
 			}
 		}
 
@@ -160,7 +160,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		// Online play sends input instead of building packets locally.
 		if (state.CurrentLevel == ConnectionState.ONLINE)
 		{
-			SendInput(key);
+			SendTurn(key);
 			return;
 		}
 
@@ -232,23 +232,23 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
 		// The defaults are reset before each Inspect pass, so they reflect only the actors seen in
 		// this step.
-		flags.AnyDigging = false;
 		flags.AnyFalling = false;
-		flags.AllCollected = true;
+		flags.AnyJackhammer = false;
+		flags.AllIdle = true;
 		Entities.ForEach(flags.Inspect);
 
-		if (!flags.AnyDigging && soundPlayer.IsPlaying(5006))
+		if (!flags.AnyFalling && soundPlayer.IsPlaying(5006))
 		{
 			soundPlayer.StopSound(5006);
 		}
-		if (!flags.AnyFalling && soundPlayer.IsPlaying(5117))
+		if (!flags.AnyJackhammer && soundPlayer.IsPlaying(5117))
 		{
 			soundPlayer.StopSound(5117);
 		}
 
 		// If all items are collected but HasSpriteOfType is false, the level enters the saving
 		// state and pauses every sound except 5026; the exit opens once that check passes.
-		if (!hasExitOpened && flags.AllCollected)
+		if (!hasExitOpened && flags.AllIdle)
 		{
 			if (!HasSpriteOfType())
 			{
@@ -286,7 +286,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			CacheEntry tile = pendingTiles[index];
 			// When the picked tile is busy or disabled, cursor stays at or below 0, so another
 			// tile is tried on the next step.
-			if (!tile.IsEnabled || tile.Animation.IsPlaying)
+			if (!tile.HasAnimation || tile.Animation.IsPlaying)
 			{
 				return;
 			}

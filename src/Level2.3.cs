@@ -1,3 +1,5 @@
+using Microsoft.Xna.Framework;
+
 internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, IResettable, ILevelHost {
 	private void RunStartupSequence() {
 		// Pauses play before saving so the saved report reflects a halted level.

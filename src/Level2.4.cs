@@ -9,7 +9,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	public override void Draw(GameTime gameTime)
 	{
 		// While the session is suspended nothing is drawn, not even the background.
-		if (this.gameSession.IsSuspended)
+		if (this.gameSession.Active)
 		{
 			return;
 		}
@@ -219,7 +219,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			int width = this.currentKey * 100 / this.capacity * 616 / 100;
 			this.effectBatch.FillRectangle(this.renderer, new Rectangle(12, 404, width, 1), Color.WhiteSmoke * 0.4f);
 		}
-		this.DrawForeground();
+		this.DrawMessages();
 		this.DrawDebugOverlay();
 		this.EndSprites(this.renderer);
 	}

@@ -167,7 +167,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // The result of the lookup is not checked, so an animated kind relies on a cache entry
             // existing for this cell.
             TryFindEntry(x, y, out entry);
-            entry.Sprite.Draw(renderer, position, default(Rectangle));
+            entry.Animation.Draw(renderer, position, default(Rectangle));
             DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(tile).GetSourceRect(false), Color.White);
         }
     }

@@ -132,7 +132,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             return;
         }
 
-        UpdateInterface();
+        UpdateChatInput();
 
         // When another dialog is on top or the scene is inactive, the gamepad drives the cursor
         // instead of the level.

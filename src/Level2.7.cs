@@ -35,7 +35,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			this.holdTimer = 0f;
 			return true;
 		}
-		if (!this.clock.WasKeyReleased(keys[0]) && !this.clock.WasKeyReleased(keys[1]))
+		// Holding either key repeats every 300 ms.
+		if (!this.clock.IsKeyDown(keys[0]) && !this.clock.IsKeyDown(keys[1]))
 		{
 			return false;
 		}
@@ -58,8 +59,24 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	{
 		if (SettingsStore.CurrentSettings.PlayMusic && !this.soundPlayer.IsMusicPlaying())
 		{
-			// Counts down only while music is enabled but silent.
+			// Counts down only while music is enabled but silent, then starts the level's track again.
 			this.musicDelay -= (float)this.GetElapsedGameTime(gameTime).Milliseconds;
+			if (this.musicDelay <= 0f)
+			{
+				this.musicDelay = SettingsStore.CurrentSettings.PlayMidi ? 0 : NextInRange(GridHelpers.RandomSource, AudioTrackOffset, 20) * 1000;
+				AudioManager.AudioTracks track = this.ChooseAudioTrack();
+				// None and other values of 1 or less start no music.
+				if ((short)track > 1)
+				{
+					this.currentTrack = track;
+					// Draws above 5 play the variant AudioTrackOffset above the base track.
+					if (!SettingsStore.CurrentSettings.PlayMidi && NextInRange(GridHelpers.RandomSource, 1, 11) > 5)
+					{
+						track = (AudioManager.AudioTracks)((short)track + AudioTrackOffset);
+					}
+					this.soundPlayer.PlayMusic(track, false);
+				}
+			}
 		}
 	}
 }

@@ -79,7 +79,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (this.isPaused) {
             if (this.state.CurrentLevel == ConnectionState.ONLINE) {
                 // Online, the message names the player whose tile paused the game.
-                this.ShowMessage(Strings.Get(20037), this.state.GetCellByType(tile).GetDisplayName(), false);
+                this.AddMessage(Strings.Get(20037), this.state.GetCellByType(tile).GetDisplayName(), false);
             }
 
             this.soundPlayer.PauseAll();

@@ -14,7 +14,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         CacheEntry entry;
         TryFindEntryByType(type, out entry);
         entry.Position = new Point(x, y);
-        entry.Carrier = TileTypes.None;
+        entry.PendingType = TileTypes.None;
         level.PlaceTile(entry.TileType, x, y);
     }
 
@@ -37,16 +37,16 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
                 // Only the first entry carried by this type is dropped at the cleared cell. The
                 // entry that was at that cell then becomes carried by the type, with its position
                 // reset to zero.
-                if (held.Carrier == type) {
+                if (held.PendingType == type) {
                     held.Position = new Point(x, y);
-                    held.Carrier = TileTypes.None;
+                    held.PendingType = TileTypes.None;
                     level.PlaceTile(held.TileType, x, y);
                     break;
                 }
             }
         }
         target.Position = Point.Zero;
-        target.Carrier = type;
+        target.PendingType = type;
         soundPlayer.PlaySound(5100);
     }
 
@@ -56,7 +56,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         if (!TryFindEntryByType(type, out entry)) {
             return;
         }
-        entry.Carrier = TileTypes.None;
+        entry.PendingType = TileTypes.None;
         entry.Position = entry.Origin;
         // If the home cell has a border, the tile moves to the first pending entry whose origin
         // has none. If there is no such entry, it stays at its home cell.

@@ -141,6 +141,41 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	private ushort currentMarker;
 
 	/// <summary>
+	/// Registers the component as the Level2 service. The fake target runs the 28 by 16 board's
+	/// edges; checksums are compared every 60 turns and latency is averaged over 30.
+	/// </summary>
+	public Level2(Game game) : base(game)
+	{
+		this.game = game;
+		this.actors = new List<SpriteAnimation>();
+		this.activeEffects = new List<SpriteAnimation>();
+		this.ladders = new List<SpriteAnimation>();
+		this.cells = new Dictionary<Point, SpriteAnimation>();
+		this.columnLimits = new int[28];
+		this.pendingTiles = new List<Level2.CacheEntry>();
+		this.cellSprites = new Dictionary<Point, SpriteAnimation>();
+		this.frameTimer = new Stopwatch();
+		this.Entities = new List<Actor>();
+		this.columns = 16;
+		this.colMax = 1;
+		this.colTarget = 28;
+		this.rowMax = 1;
+		this.enemies = new List<SpriteAnimation>();
+		this.actors2 = new List<SpriteAnimation>();
+		this.digs = new List<SpriteAnimation>();
+		this.activeSprites = new List<SpriteAnimation>();
+		this.bricks = new List<SpriteAnimation>();
+		this.digSprites = new List<SpriteAnimation>();
+		this.levelNumber = 3000;
+		this.levelIndex = 3;
+		this.levelName = "GameComplete";
+		this.slotCount = 60;
+		this.messageLines = new Level2.MessageLine[6];
+		this.goldTileId = 30;
+		game.Services.AddService(typeof(Level2), this);
+	}
+
+	/// <summary>
 	/// Subscriptions use a lock-free compare-and-swap loop. If another thread swaps the delegate
 	/// between the read and the exchange, CompareExchange returns the newer value and the combine
 	/// is retried on it, so no handler is lost.
@@ -249,14 +284,14 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.keyboardInput.Loaded += this.OnFadeComplete;
 		this.keyboardInput.HudUpdated += this.OnNextStepRequested;
 		this.keyboardInput.TileChanged += this.OnExtraLifeCollected;
-		this.keyboardInput.PauseChanged += this.OnPauseChanged;
+		this.keyboardInput.PauseChanged += this.OnActivated;
 		this.keyboardInput.MenuToggled += this.OnRestartRequested;
 		this.gamepadInput = new DualPerilScreen(this.game);
 		this.gamepadInput.TileTriggered += this.OnRunnerKilled;
 		this.gamepadInput.Loaded += this.OnFadeComplete;
 		this.gamepadInput.HudUpdated += this.OnNextStepRequested;
 		this.gamepadInput.TileChanged += this.OnExtraLifeCollected;
-		this.gamepadInput.PauseChanged += this.OnDualPauseChanged;
+		this.gamepadInput.PauseChanged += this.OnDeactivated;
 		this.gamepadInput.MenuToggled += this.OnRestartRequested;
 		this.toolbar = new MainScreen(base.Game);
 		this.toolbar.ReloadRequested += this.OnPauseRequested;
@@ -276,13 +311,13 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		// Network message ids map to handlers. The delegate's parameter types must match what the
 		// sender writes for that id.
 		this.codec = new MessageSerializer();
-		this.codec.RegisterHandler(1, new Action<bool>(this.OnReadyReceived));
-		this.codec.RegisterHandler(3, new Action<byte>(this.OnInputReceived));
-		this.codec.RegisterHandler(5, new Action<short, byte, byte>(this.OnTileReceived));
-		this.codec.RegisterHandler(6, new Action(this.OnSyncReceived));
-		this.codec.RegisterHandler(9, new Action<bool, short>(this.OnFlagReceived));
-		this.codec.RegisterHandler(8, new Action<short, short>(this.OnPositionReceived));
-		this.codec.RegisterHandler(10, new Action<decimal>(this.OnCarryReceived));
+		this.codec.RegisterHandler(1, new Action<bool>(this.OnStateChanged));
+		this.codec.RegisterHandler(3, new Action<byte>(this.OnActorReleased));
+		this.codec.RegisterHandler(5, new Action<short, byte, byte>(this.OnGoldCollected));
+		this.codec.RegisterHandler(6, new Action(this.OnMarksCleared));
+		this.codec.RegisterHandler(9, new Action<bool, short>(this.OnPlayStateChanged));
+		this.codec.RegisterHandler(8, new Action<short, short>(this.OnTileCountsShifted));
+		this.codec.RegisterHandler(10, new Action<decimal>(this.OnSpeedChanged));
 		this.codec.RegisterHandler(12, new Action<short, byte, byte>(this.SetTileType));
 		this.codec.RegisterHandler(11, new Action(this.CommitRefresh));
 		this.codec.RegisterHandler(7, new Action<int>(this.SetCurrentLevel));
@@ -314,6 +349,15 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	private void WriteLogEntry()
 	{
 		this.exitRequested = true;
+		this.SaveRecording();
+	}
+
+	/// <summary>
+	/// Saves the session's recording when the session records (IsLocked).
+	/// </summary>
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	private void SaveRecording()
+	{
 		if (this.state.IsLocked)
 		{
 			string directory = Path.Combine(SettingsStore.DataDirectory, Module.p<string>(-1948931621), Module.o<string>(1834352134));
@@ -350,7 +394,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		}
 		if (this.state.CurrentLevel == ConnectionState.ONLINE)
 		{
-			this.StartOnline();
+			this.BeginOnlineSession();
 		}
 		TimeSpan elapsed = this.state.Elapsed;
 		// Bonus step rounds elapsed minutes down to a multiple of ten, e.g. 25.4 min gives 20.
@@ -429,11 +473,11 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.exitCallback = null;
 		this.clearAction = null;
 		this.soundPlayer.StopAllSounds();
-		// Checks the same condition StartLevel used to call StartOnline, so every online start is
+		// Checks the same condition StartLevel used to call BeginOnlineSession, so every online start is
 		// matched by a stop.
 		if (this.state.CurrentLevel == ConnectionState.ONLINE)
 		{
-			this.StopOnline();
+			this.EndOnlineSession();
 		}
 		this.isPending = false;
 		this.messageQueues.Clear();
