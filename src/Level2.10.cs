@@ -66,7 +66,7 @@ internal partial class Level2
         e.Owner = this;
         e.TileX = i_Map_X_Cell;
         e.TileY = i_Map_Y_Cell;
-        e.Actor = TileRules.GetRule(TileTypes.PickAxe).CreateAnimation((int)stage);
+        e.Actor = TileRules.GetRenderer(TileTypes.PickAxe).GetActor((int)stage);
         Vector2 startLocation = GridHelpers.GridCellToPosition(e.TileX, e.TileY);
         e.Actor.Offset = new Vector2(startLocation.X, startLocation.Y + 1f);
         e.Actor.Tag = stage;
@@ -79,9 +79,9 @@ internal partial class Level2
                 e.Actor.IsLooping = true;
                 level.SetCell(TileFlag.Rubble, e.TileX, e.TileY);
                 e.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, e.DropOneRow);
-                e.Actor.OnFrame(3, e.SpawnRubble);
+                e.Actor.SubscribeFrame(3, e.SpawnRubble);
                 e.Actor.Subscribe(SpriteAnimation.AnimationEvent.Start, e.ReleaseSelf);
-                e.Actor.OnFrame(0, e.ReleaseFromPile);
+                e.Actor.SubscribeFrame(0, e.ReleaseFromPile);
                 break;
             // Pile marks the cell both Solid and Rubble, so it blocks movement while still
             // counting as rubble until it crumbles.
@@ -107,7 +107,7 @@ internal partial class Level2
                     {
                         e.Actor.StartFrame = 2;
                         e.Actor.TotalFrames = 6;
-                        e.Actor.OnFrame(5, e.FallThroughRubble);
+                        e.Actor.SubscribeFrame(5, e.FallThroughRubble);
                     }
                 }
                 e.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, e.Settle);
@@ -303,9 +303,9 @@ internal partial class Level2
         }
 
         // This string names the animation to create; it is passed through unchanged.
-        SpriteAnimation e = TileRules.GetRule(TileTypes.Blastable).CreateAnimation("2555aab19aeb3d65844bc8bf1c205c48273acccc35e98c7dc2390dddf435cdc8");
+        SpriteAnimation e = TileRules.GetRenderer(TileTypes.Blastable).FindActor("2555aab19aeb3d65844bc8bf1c205c48273acccc35e98c7dc2390dddf435cdc8");
         // The shader is set up with the frame of this cell's solid tile value.
-        e.InitializeShader(effect, assets.spriteTexture, TileRules.GetRule(TileTypes.Solid).GetFrameRectangle(level.GetTileValue(context.TileX, context.TileY), false));
+        e.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Solid).GetBounds(level.GetTileValue(context.TileX, context.TileY), false));
         e.Offset = GridHelpers.GridCellToPosition(context.TileX, context.TileY);
         e.StartFrame = 1;
         e.Play(false);

@@ -10,7 +10,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlaceSnare(TileTypes tileType, int x, int y)
     {
-        SpriteAnimation animation = TileRules.GetAnimations(TileTypes.Snare).CreateAnimation("DigAni_Dig");
+        SpriteAnimation animation = TileRules.GetRenderer(TileTypes.Snare).FindActor("DigAni_Dig");
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
         animation.Tag = (object)tileType;
         this.activeSprites.Add(animation);
@@ -51,7 +51,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                     // Re-enabling the dig sprite keeps it out of the RemoveAll pass, and the early
                     // return skips that pass entirely this frame.
                     sprite.IsEnabled = true;
-                    SpriteAnimation cover = TileRules.GetAnimations(TileTypes.Snare).CreateAnimation("Snare_CoverHole");
+                    SpriteAnimation cover = TileRules.GetRenderer(TileTypes.Snare).FindActor("Snare_CoverHole");
                     cover.Offset = sprite.Offset;
                     cover.Play(false);
                     this.activeSprites.Add(cover);
@@ -115,7 +115,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         // regenerating.
         TileTypes tileType = this.level.GetTileType(x, y);
         this.level.ClearTile(x, y);
-        if (TileRules.IsRegenerating(tileType))
+        if (TileRules.IsSpecialBlock(tileType))
         {
             this.SpawnRegenerator(tileType, x, y);
         }
@@ -129,7 +129,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
     public void SpawnTile(TileTypes tileType, int x, int y)
     {
-        SpriteAnimation animation = TileRules.GetAnimations(tileType).CreateAnimation(0);
+        SpriteAnimation animation = TileRules.GetRenderer(tileType).GetActor(0);
         animation.Tag = (object)tileType;
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
         animation.IsLooping = true;
@@ -147,15 +147,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         spreader.Source = source;
         // Silences the looping spawn sound started by SpawnTile before the debris animation plays.
         this.soundPlayer.StopSound(5103);
-        spreader.Actor = TileRules.GetAnimations((TileTypes)spreader.Source.Tag).CreateAnimation(1);
+        spreader.Actor = TileRules.GetRenderer((TileTypes)spreader.Source.Tag).GetActor(1);
         spreader.Actor.Tag = spreader.Source.Tag;
         Vector2 offset = spreader.Source.Offset;
         // Keeps the source enabled so the regen list does not drop it while the spreader runs.
         spreader.Source.IsEnabled = true;
         spreader.Actor.Offset = offset;
-        spreader.Actor.AddFrameAction(5, new Action(spreader.Discard));
+        spreader.Actor.SubscribeFrame(5, new Action(spreader.Discard));
         spreader.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, new Action(spreader.Deactivate));
-        spreader.Actor.AddFrameAction(1, new Action(spreader.ScatterBombDebris));
+        spreader.Actor.SubscribeFrame(1, new Action(spreader.ScatterBombDebris));
         spreader.Actor.Play(false);
         this.digSprites.Add(spreader.Actor);
     }
@@ -167,7 +167,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         regen.Owner = this;
         regen.TileX = x;
         regen.TileY = y;
-        regen.Source = TileRules.GetAnimations(regen.TileType).CreateAnimation(2);
+        regen.Source = TileRules.GetRenderer(regen.TileType).GetActor(2);
         regen.Source.Subscribe(SpriteAnimation.AnimationEvent.End, new Action(regen.PlaceTileAndFinish));
         regen.Source.Tag = (object)regen.TileType;
         regen.Source.Offset = GridHelpers.GridCellToPosition(regen.TileX, regen.TileY);
@@ -188,7 +188,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             Point point = GridHelpers.ToGridCell(animation.Offset);
             bool flag = this.level.HasBorderAt(point.X, point.Y);
             // Blockable tiles also wait while a runner has this cell as a pending point.
-            if (TileRules.IsBlockable((TileTypes)animation.Tag) && !flag)
+            if (TileRules.IsBunglerRange((TileTypes)animation.Tag) && !flag)
             {
                 foreach (RunnerActor runner in this.Entities.OfType<RunnerActor>())
                 {
@@ -252,7 +252,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         }
         foreach (Point current in source)
         {
-            if (TileRules.IsExplosive(sourceType))
+            if (TileRules.IsBigBomb(sourceType))
             {
                 this.ClearCell(current.X, current.Y);
             }
@@ -261,26 +261,26 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 this.RefreshCell(current.X, current.Y);
             }
             TileTypes tileType = this.level.GetTileType(current.X, current.Y);
-            if (!TileRules.IsDestructible(tileType))
+            if (!TileRules.IsAnyBomb(tileType))
             {
                 continue;
             }
             // With sounds on, explosive tiles other than BombBig stay in place here rather than
             // being cleared by this blast.
-            if (this.state.PlaySounds && tileType != TileTypes.BombBig && TileRules.IsExplosive(tileType))
+            if (this.state.PlaySounds && tileType != TileTypes.BombBig && TileRules.IsBigBomb(tileType))
             {
                 continue;
             }
             this.level.ClearTile(current.X, current.Y);
             // Non-regenerating tiles and pre-lit regen bombs only get the spawn animation and
             // never the regen timer.
-            if (!TileRules.IsRegenerating(tileType) || tileType == TileTypes.BombPreLitRegen)
+            if (!TileRules.IsSpecialBlock(tileType) || tileType == TileTypes.BombPreLitRegen)
             {
                 this.SpawnTile(tileType, current.X, current.Y);
                 continue;
             }
             this.SpawnRegenerator(tileType, current.X, current.Y);
-            if (!TileRules.IsExplosive(sourceType))
+            if (!TileRules.IsBigBomb(sourceType))
             {
                 this.SpawnTile(tileType, current.X, current.Y);
             }
@@ -289,7 +289,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
-        if (!TileRules.IsExplosive(sourceType))
+        if (!TileRules.IsBigBomb(sourceType))
         {
             return;
         }

@@ -51,11 +51,11 @@ internal partial class Level2
         TileTypes tileType;
         if (level.TryGetTileType(x, y, out tileType))
         {
-            if (TileRules._Et(tileType))
+            if (TileRules.IsGold(tileType))
             {
                 activeCount--;
             }
-            if (!TileRules._wO(tileType))
+            if (!TileRules.IsTraversable(tileType))
             {
                 level.ClearTile(x, y);
             }
@@ -63,7 +63,7 @@ internal partial class Level2
         // Read before ResetCell and ResetSlot wipe the flags. It is used to restore Solid
         // afterwards unless the new tile type rules it out.
         bool wasSolid = level.ContainsCell(TileFlag.Solid, x, y);
-        if (level.TryGetTileTypeAt(x, y, out tileType) && !TileRules._wO(tileType))
+        if (level.TryGetTileTypeAt(x, y, out tileType) && !TileRules.IsTraversable(tileType))
         {
             level.ResetCell(x, y, false);
             ScheduleTileAction(x, y);
@@ -77,7 +77,7 @@ internal partial class Level2
         {
             level.SetCell(TileFlag.DontDraw, x, y);
         }
-        if (wasSolid && !TileRules._tC(tileType))
+        if (wasSolid && !TileRules.IsBlocking(tileType))
         {
             level.SetCell(TileFlag.Solid, x, y);
         }
@@ -253,11 +253,11 @@ internal partial class Level2
             TileFlag.Solid,
             TileFlag.FadeOut
         }, notifier.Parent.Target.X, notifier.Parent.Target.Y);
-        notifier.Actor = TileRules._y0(TileTypes.Blastable)._NG(Module.p<string>(-1657128660));
+        notifier.Actor = TileRules.GetRenderer(TileTypes.Blastable).FindActor(Module.p<string>(-1657128660));
         notifier.Actor.Offset = GridHelpers.GridCellToPosition(x, y);
         notifier.Actor.Effects = effects;
         notifier.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, notifier.NotifyOwner);
-        notifier.Actor.InitializeShader(effect, assets.spriteTexture, TileRules._y0(TileTypes.Blastable)._NH(level.GetTileValue(x, y), false));
+        notifier.Actor.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(x, y), false));
         notifier.Actor.Play(false);
         actors.Add(notifier.Actor);
     }
@@ -322,11 +322,11 @@ internal partial class Level2
         ActorDropper dropper = new ActorDropper();
         dropper.Owner = this;
         Point cell = new Point(x, y);
-        dropper.Actor = TileRules._y0(TileTypes.Blastable)._NG(Module.n<string>(-1720924254));
+        dropper.Actor = TileRules.GetRenderer(TileTypes.Blastable).FindActor(Module.n<string>(-1720924254));
         dropper.Actor.Offset = GridHelpers.GridCellToPosition(cell);
         dropper.Actor.Subscribe(SpriteAnimation.AnimationEvent.Start, dropper.Drop);
         dropper.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, dropper.Hold);
-        dropper.Actor.InitializeShader(effect, assets.spriteTexture, TileRules._y0(TileTypes.Blastable)._NH(level.GetTileValue(cell.X, cell.Y), false));
+        dropper.Actor.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(cell.X, cell.Y), false));
         return dropper.Actor;
     }
 

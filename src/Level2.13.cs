@@ -28,7 +28,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
             ScheduleTileAction(point.X, point.Y);
             // The target rect is read after UpdateTileVariant so the new variant's source rect is
             // used.
-            animation.SetTargetRect(TileRules.Get(TileTypes.Blastable).GetSourceRect(level.GetTileValue(point.X, point.Y), false));
+            animation.SetTargetRect(TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(point.X, point.Y), false));
         }
     }
 
@@ -153,9 +153,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
 
     private SpriteAnimation CreatePhaze(int x, int y)
     {
-        SpriteAnimation animation = TileRules.Get(TileTypes.Phaze).CreateAnimation();
+        SpriteAnimation animation = TileRules.GetRenderer(TileTypes.Phaze).GetFirstActor();
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
-        animation.InitializeShader(effect, assets.spriteTexture, TileRules.Get(TileTypes.Phaze).GetSourceRect(level.GetTileValue(x, y), false));
+        animation.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(x, y), false));
         // Default repeat count; StartEffect overwrites it with the score-based value.
         animation.Repeats = 58;
         activeEffects.Add(animation);
@@ -166,9 +166,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
     private SpriteAnimation CreatePhazeSprite(int x, int y)
     {
         // Same as CreatePhaze except for the animation key and a horizontal flip.
-        SpriteAnimation animation = TileRules.Get(TileTypes.Phaze).CreateAnimation(_bn._Bk[-450890866]);
+        SpriteAnimation animation = TileRules.GetRenderer(TileTypes.Phaze).FindActor(_bn._Bk[-450890866]);
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
-        animation.InitializeShader(effect, assets.spriteTexture, TileRules.Get(TileTypes.Phaze).GetSourceRect(level.GetTileValue(x, y), false));
+        animation.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(x, y), false));
         animation.Effects = SpriteEffects.FlipHorizontally;
         animation.Repeats = 58;
         activeEffects.Add(animation);
@@ -186,7 +186,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         {
             level.SetCell(TileFlag.DontDraw, point.X, point.Y);
             level.UpdateTileVariant(point.X, point.Y);
-            animation.SetTargetRect(TileRules.Get(TileTypes.Phaze).GetSourceRect(level.GetTileValue(point.X, point.Y), false));
+            animation.SetTargetRect(TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(point.X, point.Y), false));
             ScheduleTileAction(point.X, point.Y);
         }
     }
@@ -293,7 +293,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
             }
             else
             {
-                keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).Type;
+                keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
             }
         }
         SetTextureParameter(effectParameter, contentLoader.Load<CachedTexture>(ThemeRenderer.GetThemeOffset(level.Style), null).Texture);
@@ -323,22 +323,22 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         screen.ShowMessage(messageIndex, level.Title);
         LoadTileMap();
         state.Lives = level.Revision;
-        keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).Type;
+        keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
         assets.LoadTheme(level.Style, level.Lives, true);
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {
             RefreshMusic();
         }
         UpdateEnemies();
-        // Each tile count is added, then used tiles are taken off; pending tiles join the count
-        // for the next load.
+        // The score and lives are shown, then the gold collected joins the score for the next
+        // load.
         foreach (TileEntry entry in state.cells)
         {
-            currentScene.AddTiles(entry.Type, entry.Count);
-            entry.LastUsed = entry.Used;
-            currentScene.RemoveTiles(entry.Type, entry.Used);
-            entry.Count += entry.Pending;
-            entry.Pending = 0;
+            currentScene.AddTiles(entry.TileType, entry.Count);
+            entry.StartLives = entry.Lives;
+            currentScene.RemoveTiles(entry.TileType, entry.Lives);
+            entry.Count += entry.Collected;
+            entry.Collected = 0;
             // The check is inside the loop, so counters are reset once per entry when the state is
             // completed.
             if (state.IsCompleted)

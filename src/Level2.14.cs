@@ -50,8 +50,8 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 				item2.IsFrozen2 = false;
 			}
 			if (state.CurrentLevel == ConnectionState.ONLINE && item2.TileType != LodeRunner.Tiles.TileTypes.Bungler) {
-				item2.IsFrozen2 = !entry.IsActive;
-				if (entry.IsActive) {
+				item2.IsFrozen2 = !entry.IsLocal;
+				if (entry.IsLocal) {
 					lastIndex = item2.ActorId;
 				}
 			}
@@ -123,10 +123,10 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			return;
 		}
 		foreach (TileEntry item3 in state.cells) {
-			item3.Score = 0;
-			item3.Bonus = 0;
+			item3.Count = 0;
+			item3.Collected = 0;
 			item3.Lives = state.Scale;
-			currentScene.AddTiles(item3.TileType, item3.Score);
+			currentScene.AddTiles(item3.TileType, item3.Count);
 			currentScene.RemoveTiles(item3.TileType, item3.Lives);
 		}
 		currentLevel = level.Revision;

@@ -24,11 +24,11 @@ internal partial class Level2
         }
         // Bonus stages are loaded only when the hero's count is exactly 187. After loading, the
         // count is no longer 187, so a second call adds nothing more.
-        if (this.state.Hero._ul != 187)
+        if (this.state.Hero.PageCount != 187)
         {
             return;
         }
-        this.state.Hero._Ap();
+        this.state.Hero.AddNewPage();
         // Five extra stages are read, from content ids 2000 to 2004, and each is appended to the
         // hero's stage list.
         for (int i = 0; i <= 4; i++)
@@ -39,7 +39,7 @@ internal partial class Level2
                 byte[] buffer = new byte[this.GetStreamLength(stream)];
                 this.ReadStream(stream, buffer, 0, Enumerable.Count<byte>(buffer));
                 Level extraLevel = Level.FromBytes(buffer);
-                this.state.Hero._3K.Add(extraLevel);
+                this.state.Hero.Pages.Add(extraLevel);
                 if (i == 4)
                 {
                     // Only the last bonus stage, loaded when i is 4, gets this extra tile.
@@ -62,12 +62,12 @@ internal partial class Level2
 
     private void ClearExtraRows()
     {
-        if (this.state.IsFlipped && (int)this.state.CurrentLevel == 0 && this.state.Hero._ul > 187)
+        if (this.state.IsFlipped && (int)this.state.CurrentLevel == 0 && this.state.Hero.PageCount > 187)
         {
             // This only runs while the list holds more than 187 entries, and it removes the six
             // entries starting at index 187. It must match the count that LoadLevels can add, so
             // that a restart or exit returns the list to its base size.
-            this.state.Hero._3K.RemoveRange(187, 6);
+            this.state.Hero.Pages.RemoveRange(187, 6);
         }
     }
 
@@ -75,11 +75,11 @@ internal partial class Level2
     {
         // The save happens before Status is updated. If the save throws, Status still holds the
         // previous path.
-        LevelFile.Save(this.popup._Q, this.state);
+        LevelFile.Save(this.popup.PendingPath, this.state);
         // Recording the current revision in frameTicks lets OnStateChanged skip its save prompt
         // until the revision changes.
         this.frameTicks = this.level.Revision;
-        this.state.Status = this.popup._Q;
+        this.state.Status = this.popup.PendingPath;
         this.onConfirm.Invoke();
     }
 
@@ -98,9 +98,9 @@ internal partial class Level2
         {
             foreach (TileEntry entry in this.state.cells)
             {
-                entry._rd = 0;
-                entry._2O = 0;
-                entry._ub = this.state.Scale;
+                entry.Collected = 0;
+                entry.Count = 0;
+                entry.Lives = this.state.Scale;
             }
             this.state.IsCompleted = false;
         }
@@ -122,7 +122,7 @@ internal partial class Level2
         if (this.state.CurrentLevel == ConnectionState.ONLINE)
         {
             folder = this.CombinePath(folder, Module.p<string>(1231139174));
-            fileName = this.ConcatThreeStrings(this.ToUpperWith(this.state.cells[0]._0G, this.GetCurrentCulture()), Module.n<string>(-1210901055), fileName);
+            fileName = this.ConcatThreeStrings(this.ToUpperWith(this.state.cells[0].Label, this.GetCurrentCulture()), Module.n<string>(-1210901055), fileName);
         }
         LevelFile.Save(this.CombinePath(folder, fileName), this.state);
     }
@@ -237,10 +237,10 @@ internal partial class Level2
         {
             name = Module.r<string>(646787803);
         }
-        context._Q = name;
-        this.popup._eE(Module.p<string>(-1272287610), this.state.CurrentLevel == ConnectionState.ONLINE ? Module.n<string>(1916073931) : Module.p<string>(-450290167));
-        this.popup._aL(20030, 20031);
-        this.popup._RM = Strings.Get(20018);
+        context.PendingPath = name;
+        this.popup.OpenFile(Module.p<string>(-1272287610), this.state.CurrentLevel == ConnectionState.ONLINE ? Module.n<string>(1916073931) : Module.p<string>(-450290167));
+        this.popup.SetStatus(20030, 20031);
+        this.popup.CurrentName = Strings.Get(20018);
     }
 
     private void OnAcceptClicked(object sender, EventArgs e)
@@ -278,7 +278,7 @@ internal partial class Level2
         Actor actor = this.FindActorOfType((TileTypes)sender);
         // A kill is sent only for cells flagged _h4. It relies on an actor of that type existing,
         // since ActorId is read without a null check.
-        if (entry._h4)
+        if (entry.IsLocal)
         {
             this.SendNetworkMessage(GameCommand.KillRunner, new object[] { actor.ActorId });
         }

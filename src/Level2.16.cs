@@ -354,7 +354,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	{
 		TileEntry entry = this.state.GetCellById(this.session.ActorNumber);
 		this.session.RaiseEvent(3, text, false);
-		this.AddMessage(text, entry._QQ(), false);
+		this.AddMessage(text, entry.GetColor(), false);
 	}
 
 	private void AddMessage(string text, Color color, bool playSound = true)
@@ -460,7 +460,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			break;
 		case Level2.MessageKind.Message:
 		{
-			Color color = this.state.GetCellById(actorNumber)._QQ();
+			Color color = this.state.GetCellById(actorNumber).GetColor();
 			this.AddMessage((string)data, color, true);
 			break;
 		}

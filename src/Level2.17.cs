@@ -111,7 +111,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                     doorSprite.Play(false);
                     // The return below means an exit door never reaches the rule check or the
                     // top-row portal step.
-                    cellSprites[context.Position]._X(12, true, context.ActivateExitPortal);
+                    cellSprites[context.Position].SubscribeFrame(12, true, context.ActivateExitPortal);
                     return;
                 }
                 else
@@ -154,18 +154,18 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
             // This runs for every tile type except exit doors. It replaces the cell's sprite only
             // while the current one is still playing.
-            if (TileRules._4m(tileType) && cellSprites[context.Position].IsPlaying)
+            if (TileRules.IsCharacterExitDoor(tileType) && cellSprites[context.Position].IsPlaying)
             {
                 // The new sprite's name is built from the tile type's text. For example, a
                 // LadderExit tile gives "_3e-LadderExit".
-                cellSprites[context.Position] = TileRules._y0(tileType)._NG("_3e-" + tileType);
+                cellSprites[context.Position] = TileRules.GetRenderer(tileType).FindActor("_3e-" + tileType);
                 SpriteAnimation cellSprite = cellSprites[context.Position];
                 // Playback starts at frame 15, and the same frame number is passed below together
                 // with the portal reactivation.
                 cellSprite.StartFrame = 15;
                 cellSprite.IsLooping = true;
                 cellSprite.Play(false);
-                cellSprites[context.Position]._X(15, true, context.ReactivateExitPortal);
+                cellSprites[context.Position].SubscribeFrame(15, true, context.ReactivateExitPortal);
             }
 
             // The portal is flagged only on row 1 and only while deathCount is zero. This applies
@@ -214,7 +214,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     /// </summary>
     private void EraseTileAt(Point point)
     {
-        if (TileRules._Et(level.GetTileType(point.X, point.Y)))
+        if (TileRules.IsGold(level.GetTileType(point.X, point.Y)))
         {
             level.ClearTile(point.X, point.Y);
         }
@@ -260,7 +260,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     /// example, 0x1234 gives 0x12 then 0x34. Higher bits are dropped by the byte casts: 0x12345
     /// writes 0x23, 0x45, and -1 writes 0xFF, 0xFF.
     /// </summary>
-    private static void WriteInt16BigEndian(int value, ref BufferWriter writer)
+    private void WriteInt16BigEndian(int value, ref BufferWriter writer)
     {
         // No space check is made here. If Index + 1 is past the end of Data, the array access
         // throws, and Index is left unchanged only if the first write also failed.
@@ -280,7 +280,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     /// Same byte layout as WriteInt16BigEndian: the high byte goes first and Index grows by 2. For
     /// example, 300 (0x012C) gives 0x01, 0x2C.
     /// </summary>
-    private static void WriteInt16Split(int value, ref ByteSink sink)
+    private void WriteInt16Split(int value, ref ByteSink sink)
     {
         sink.Data[sink.Index] = (byte)(value >> 8);
         sink.Data[sink.Index + 1] = (byte)(value & 0xff);
@@ -337,12 +337,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return container.GetService(type);
     }
 
-    internal static void SetComponentEnabled(GameComponent component, bool enabled)
+    internal void SetComponentEnabled(GameComponent component, bool enabled)
     {
         component.Enabled = enabled;
     }
 
-    internal static void SetComponentVisible(DrawableGameComponent component, bool visible)
+    internal void SetComponentVisible(DrawableGameComponent component, bool visible)
     {
         component.Visible = visible;
     }
@@ -412,12 +412,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         stopwatch.Reset();
     }
 
-    internal static string CombinePathThree(string first, string second, string third)
+    internal string CombinePathThree(string first, string second, string third)
     {
         return Path.Combine(first, second, third);
     }
 
-    internal static CultureInfo GetCurrentCulture()
+    internal CultureInfo GetCurrentCulture()
     {
         return CultureInfo.CurrentCulture;
     }
@@ -427,12 +427,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return string.Format(format, arg0, arg1, arg2);
     }
 
-    internal static string CombinePath(string first, string second)
+    internal string CombinePath(string first, string second)
     {
         return Path.Combine(first, second);
     }
 
-    internal static TimeSpan GetElapsedGameTime(GameTime gameTime)
+    internal TimeSpan GetElapsedGameTime(GameTime gameTime)
     {
         return gameTime.ElapsedGameTime;
     }
@@ -482,57 +482,57 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return Math.Min(first, second);
     }
 
-    internal static void BeginSprites(SpriteBatch spriteBatch, SpriteSortMode sortMode, BlendState blendState)
+    internal void BeginSprites(SpriteBatch spriteBatch, SpriteSortMode sortMode, BlendState blendState)
     {
         spriteBatch.Begin(sortMode, blendState);
     }
 
-    internal static void EndSprites(SpriteBatch spriteBatch)
+    internal void EndSprites(SpriteBatch spriteBatch)
     {
         spriteBatch.End();
     }
 
-    internal static void BeginSpritesFull(SpriteBatch spriteBatch, SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect)
+    internal void BeginSpritesFull(SpriteBatch spriteBatch, SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect)
     {
         spriteBatch.Begin(sortMode, blendState, samplerState, depthStencilState, rasterizerState, effect);
     }
 
-    internal static EffectTechniqueCollection GetTechniques(Effect effect)
+    internal EffectTechniqueCollection GetTechniques(Effect effect)
     {
         return effect.Techniques;
     }
 
-    internal static EffectTechnique GetTechnique(EffectTechniqueCollection techniques, string name)
+    internal EffectTechnique GetTechnique(EffectTechniqueCollection techniques, string name)
     {
         return techniques[name];
     }
 
-    internal static void SetCurrentTechnique(Effect effect, EffectTechnique technique)
+    internal void SetCurrentTechnique(Effect effect, EffectTechnique technique)
     {
         effect.CurrentTechnique = technique;
     }
 
-    internal static bool IsSameString(string first, string second)
+    internal bool IsSameString(string first, string second)
     {
         return first == second;
     }
 
-    internal static void SetTextureParameter(EffectParameter parameter, Texture texture)
+    internal void SetTextureParameter(EffectParameter parameter, Texture texture)
     {
         parameter.SetValue(texture);
     }
 
-    internal static void SetVector2Parameter(EffectParameter parameter, Vector2[] values)
+    internal void SetVector2Parameter(EffectParameter parameter, Vector2[] values)
     {
         parameter.SetValue(values);
     }
 
-    internal static void DrawTexture(SpriteBatch spriteBatch, Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color)
+    internal void DrawTexture(SpriteBatch spriteBatch, Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color)
     {
         spriteBatch.Draw(texture, position, sourceRectangle, color);
     }
 
-    internal static string FormatOne(string format, object arg0)
+    internal string FormatOne(string format, object arg0)
     {
         return string.Format(format, arg0);
     }
@@ -542,17 +542,17 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return first + second;
     }
 
-    internal static string ConcatThreeStrings(string first, string second, string third)
+    internal string ConcatThreeStrings(string first, string second, string third)
     {
         return first + second + third;
     }
 
-    internal static string FormatTwo(string format, object arg0, object arg1)
+    internal string FormatTwo(string format, object arg0, object arg1)
     {
         return string.Format(format, arg0, arg1);
     }
 
-    internal static string ToText(object value)
+    internal string ToText(object value)
     {
         return value.ToString();
     }
@@ -567,7 +567,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return enumerator.MoveNext();
     }
 
-    internal static void DisposeObject(IDisposable disposable)
+    internal void DisposeObject(IDisposable disposable)
     {
         disposable.Dispose();
     }
@@ -577,12 +577,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return GamePad.GetState(playerIndex);
     }
 
-    internal static long GetStreamLength(Stream stream)
+    internal long GetStreamLength(Stream stream)
     {
         return stream.Length;
     }
 
-    internal static int ReadStream(Stream stream, byte[] buffer, int offset, int count)
+    internal int ReadStream(Stream stream, byte[] buffer, int offset, int count)
     {
         return stream.Read(buffer, offset, count);
     }
@@ -592,37 +592,37 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return value.ToUpper(culture);
     }
 
-    internal static string GetFileNameNoExtension(string path)
+    internal string GetFileNameNoExtension(string path)
     {
         return Path.GetFileNameWithoutExtension(path);
     }
 
-    internal static float ClampValue(float value, float min, float max)
+    internal float ClampValue(float value, float min, float max)
     {
         return MathHelper.Clamp(value, min, max);
     }
 
-    internal static double AverageOf(IEnumerable<int> values)
+    internal double AverageOf(IEnumerable<int> values)
     {
         return values.Average();
     }
 
-    internal static StringBuilder CreateStringBuilder()
+    internal StringBuilder CreateStringBuilder()
     {
         return new StringBuilder();
     }
 
-    internal static StringBuilder AppendLine(StringBuilder builder, string line)
+    internal StringBuilder AppendLine(StringBuilder builder, string line)
     {
         return builder.AppendLine(line);
     }
 
-    internal static StringBuilder AppendNewLine(StringBuilder builder)
+    internal StringBuilder AppendNewLine(StringBuilder builder)
     {
         return builder.AppendLine();
     }
 
-    internal static int NextAny(Random random)
+    internal int NextAny(Random random)
     {
         return random.Next();
     }
@@ -637,17 +637,17 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return new BinaryWriter(stream);
     }
 
-    internal static void WriteBytes(BinaryWriter writer, byte[] buffer)
+    internal void WriteBytes(BinaryWriter writer, byte[] buffer)
     {
         writer.Write(buffer);
     }
 
-    internal static bool IsNullOrEmptyString(string value)
+    internal bool IsNullOrEmptyString(string value)
     {
         return string.IsNullOrEmpty(value);
     }
 
-    internal static void DrawTextureRect(SpriteBatch spriteBatch, Texture2D texture, Rectangle destinationRectangle, Color color)
+    internal void DrawTextureRect(SpriteBatch spriteBatch, Texture2D texture, Rectangle destinationRectangle, Color color)
     {
         spriteBatch.Draw(texture, destinationRectangle, color);
     }
@@ -677,10 +677,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
             // An animation is created only for types the rule accepts. For other types, Animation
             // stays null and HasAnimation stays false.
-            if (TileRules._wW(tileType))
+            if (TileRules.IsTimedPowerup(tileType))
             {
                 hasAnimation = true;
-                Animation = TileRules._y0(tileType)._NG();
+                Animation = TileRules.GetRenderer(tileType).GetFirstActor();
             }
 
             Position = Origin;

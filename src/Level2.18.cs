@@ -56,12 +56,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             // Phaze cells are skipped entirely; only non-Phaze cells are cleared and have their
             // sprites re-targeted.
-            if (this.Owner.level._Ji(point.X, point.Y) != TileTypes.Phaze)
+            if (this.Owner.level.GetTileTypeAt(point.X, point.Y) != TileTypes.Phaze)
             {
-                this.Owner.level._6y(point.X, point.Y);
+                this.Owner.level.UpdateTileVariant(point.X, point.Y);
                 // The blastable check reads the spreader's own tile (TileX, TileY), not the
                 // blasted point, so it decides which list is searched for a sprite at the point.
-                if (this.Owner.level._Ji(this.TileX, this.TileY) == TileTypes.Blastable)
+                if (this.Owner.level.GetTileTypeAt(this.TileX, this.TileY) == TileTypes.Blastable)
                 {
                     foreach (SpriteAnimation actor in this.Owner.actors)
                     {
@@ -69,20 +69,20 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                         // sprite that is mid-move between cells is not re-targeted.
                         if (actor.Offset == GridHelpers.GridCellToPosition(point.X, point.Y))
                         {
-                            actor.SetTargetRect(TileRules._y0(TileTypes.Blastable)._NH(this.Owner.level._pt(point.X, point.Y), false));
+                            actor.SetTargetRect(TileRules.GetRenderer(TileTypes.Blastable).GetBounds(this.Owner.level.GetTileValue(point.X, point.Y), false));
                             // Only the first sprite found at the cell is updated; any further
                             // sprites on the same cell keep their old frame.
                             break;
                         }
                     }
                 }
-                if (this.Owner.level._Ji(this.TileX, this.TileY) == TileTypes.PhazeExit)
+                if (this.Owner.level.GetTileTypeAt(this.TileX, this.TileY) == TileTypes.PhazeExit)
                 {
                     foreach (SpriteAnimation effect in this.Owner.activeEffects)
                     {
                         if (effect.Offset == GridHelpers.GridCellToPosition(point.X, point.Y))
                         {
-                            effect.SetTargetRect(TileRules._y0(TileTypes.Phaze)._NH(this.Owner.level._pt(point.X, point.Y), false));
+                            effect.SetTargetRect(TileRules.GetRenderer(TileTypes.Phaze).GetBounds(this.Owner.level.GetTileValue(point.X, point.Y), false));
                             break;
                         }
                     }
@@ -137,7 +137,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         internal void OpenPortal()
         {
-            this.Owner.level._o5(TileFlag.ExitPortal, this.Position.X, this.Position.Y);
+            this.Owner.level.SetCell(TileFlag.ExitPortal, this.Position.X, this.Position.Y);
         }
     }
 
@@ -149,12 +149,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         internal void ActivateExitPortal()
         {
-            this.Owner.level._o5(TileFlag.ExitPortal, this.Position.X, this.Position.Y);
+            this.Owner.level.SetCell(TileFlag.ExitPortal, this.Position.X, this.Position.Y);
         }
 
         internal void ReactivateExitPortal()
         {
-            this.Owner.level._o5(TileFlag.ExitPortal, this.Position.X, this.Position.Y);
+            this.Owner.level.SetCell(TileFlag.ExitPortal, this.Position.X, this.Position.Y);
         }
     }
 
@@ -197,7 +197,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         internal bool IsEventActive(CacheEntry entry)
         {
-            return TileRules._Et(entry.TileType);
+            return TileRules.IsGold(entry.TileType);
         }
 
         internal bool IsRemoved(SpriteAnimation sprite)
@@ -270,10 +270,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         internal void LandOrFall()
         {
             Point point = GridHelpers.ToGridCell(this.Actor.Offset);
-            TileTypes below = this.Owner.level._Ji(point.X, point.Y + 1);
+            TileTypes below = this.Owner.level.GetTileTypeAt(point.X, point.Y + 1);
             // The actor stops falling on a qualifying tile, on liquid, on a Solid-flagged cell, or
             // when the row below is 17, which is treated as the floor of the grid.
-            if (TileRules._tC(below) || below == TileTypes.Liquid || point.Y + 1 == 17 || this.Owner.level._B5(TileFlag.Solid, point.X, point.Y + 1))
+            if (TileRules.IsBlocking(below) || below == TileTypes.Liquid || point.Y + 1 == 17 || this.Owner.level.ContainsCell(TileFlag.Solid, point.X, point.Y + 1))
             {
                 // A cell whose fall motion is still Falling does not end the fall, so the actor
                 // keeps dropping through it.
@@ -359,8 +359,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             Point point = GridHelpers.ToGridCell((int)this.Actor.Offset.X, (int)this.Actor.Offset.Y + this.Actor.GetCurrentFrameRect().Height);
             // Rubble moves down one row: the flag is removed from the cell above and set on the
             // cell the brick now occupies.
-            this.Owner.level._7k(TileFlag.Rubble, point.X, point.Y - 1);
-            this.Owner.level._o5(TileFlag.Rubble, point.X, point.Y);
+            this.Owner.level.ClearCell(TileFlag.Rubble, point.X, point.Y - 1);
+            this.Owner.level.SetCell(TileFlag.Rubble, point.X, point.Y);
         }
 
         internal void ReleaseSelf()
@@ -387,7 +387,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             // The Rubble flag is cleared from this cell before the brick is spawned one row lower,
             // so the two cells never both carry rubble from the same brick.
-            this.Owner.level._7k(TileFlag.Rubble, this.TileX, this.TileY);
+            this.Owner.level.ClearCell(TileFlag.Rubble, this.TileX, this.TileY);
             this.Owner.SpawnBrick(this.TileX, this.TileY + 1, CrumbleStage.Falling);
         }
 
@@ -397,8 +397,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // cell stays solid under the actor.
             if (!this.Owner.IsActorAt(this.TileX, this.TileY))
             {
-                this.Owner.level._7k(TileFlag.Solid, this.TileX, this.TileY);
-                this.Owner.level._7k(TileFlag.Rubble, this.TileX, this.TileY);
+                this.Owner.level.ClearCell(TileFlag.Solid, this.TileX, this.TileY);
+                this.Owner.level.ClearCell(TileFlag.Rubble, this.TileX, this.TileY);
             }
             this.Actor.IsEnabled = true;
         }
@@ -481,7 +481,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             }
             // The rumble is weaker (0.3) for tile types matched by _93 and stronger (0.6) for the
             // rest, and it lasts 350 ms on both motors.
-            float strength = TileRules._93(tileType) ? 0.3f : 0.6f;
+            float strength = TileRules.IsBomb(tileType) ? 0.3f : 0.6f;
             foreach (Actor entity in this.Owner.Entities)
             {
                 // Rumble is only sent to entities that use a gamepad, each on its own controller
@@ -523,13 +523,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             }
             // If _eT reports the cell as blocked, a regenerator is spawned again to retry later;
             // otherwise the tile is written straight into the level.
-            if (this.Owner.level._eT(this.TileX, this.TileY))
+            if (this.Owner.level.HasBorderAt(this.TileX, this.TileY))
             {
                 this.Owner.SpawnRegenerator(this.TileType, this.TileX, this.TileY);
             }
             else
             {
-                this.Owner.level._3G(this.TileType, this.TileX, this.TileY);
+                this.Owner.level.PlaceTile(this.TileType, this.TileX, this.TileY);
             }
         }
     }

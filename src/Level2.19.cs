@@ -119,14 +119,14 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         stageNumber++;
         TileEntry entry = state.GetCellByType((TileTypes)stageNumber);
 #if PART_MENUS
-        if (!NetworkClient.IsScoreBeaten(state.CurrentLevel, !state.IsFlipped, entry.Banked + entry.Collected))
+        if (!NetworkClient.IsScoreBeaten(state.CurrentLevel, !state.IsFlipped, entry.Count + entry.Collected))
         {
             RefreshHud();
             return;
         }
 #endif
         // The score is kept in Tag so PublishPlayerState can save it with the name.
-        hudPanel.Tag = entry.Banked + entry.Collected;
+        hudPanel.Tag = entry.Count + entry.Collected;
         hudPanel.Configure(Strings.Get(20021 + stageNumber), Strings.Get(20025 + stageNumber));
         hudPanel.Position = 30;
         hudPanel.SetRange(20020, 20021, 0);
@@ -158,7 +158,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     private void RegisterSessionHandler(Action onDone)
     {
         EventRelay relay = new EventRelay();
-        screenManager.Close(currentScene);
+        screenManager.Remove(currentScene);
         relay.Owner = this;
         relay.OnDone = onDone;
         if (sessionChanged != null)
@@ -174,7 +174,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         // Detached before onDone runs, so a later completion cannot run it twice.
         gameSession.Completed -= sessionChanged;
         sessionChanged = null;
-        screenManager.BringToFront(currentScene);
+        screenManager.ShowDialog(currentScene);
         if (onDone != null)
         {
             onDone();
@@ -277,7 +277,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 level.ResetSlot(x, y);
                 foreach (TileTypes id in level[x, y])
                 {
-                    if (TileRules.IsTimedPowerup(id) || TileRules.IsItem(id))
+                    if (TileRules.IsTimedPowerup(id) || TileRules.IsToolTile(id))
                     {
                         pendingTiles.Add(new CacheEntry(id, x, y));
                     }
@@ -293,9 +293,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                         {
                             deathCount++;
                         }
-                        if (TileRules.HasCellSprite(id))
+                        if (TileRules.GetRenderer(id).HasActors)
                         {
-                            cellSprites.Add(point, TileRules.Get(id).CreateAnimation());
+                            cellSprites.Add(point, TileRules.GetRenderer(id).GetFirstActor());
                         }
                         // The door's animation is kept in cellSprites, so the tile is not drawn.
                         level.SetCell(TileFlag.DontDraw, x, y);
@@ -333,7 +333,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                     else if (id == TileTypes.Liquid)
                     {
                         // The stored value is 1-based while the animation index is 0-based.
-                        cells.Add(point, TileRules.Get(id).CreateAnimation(level.GetTileValue(x, y) - 1));
+                        cells.Add(point, TileRules.GetRenderer(id).GetActor(level.GetTileValue(x, y) - 1));
                         cells[point].Offset = GridHelpers.GridCellToPosition(x, y);
                         cells[point].StartFrame = columnLimits[x - 1];
                         cells[point].Play(false);

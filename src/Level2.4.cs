@@ -14,7 +14,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			return;
 		}
 		this.BeginSprites(this.renderer, SpriteSortMode.Deferred, BlendState.AlphaBlend);
-		this.assets.DrawBackground(this.renderer, false);
+		this.assets.DrawGrid(this.renderer, false);
 		this.DrawTiles();
 		foreach (SpriteAnimation brick in this.bricks)
 		{
@@ -25,15 +25,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			}
 			// In this first pass, looping or already cycled bricks are left out unless they are
 			// special bricks. They are drawn after the actors instead.
-			if ((brick.IsLooping || brick.CycleCount != 0) && !TileRules.IsSpecialBrick(brickType))
+			if ((brick.IsLooping || brick.CycleCount != 0) && !TileRules.IsSpecialBlock(brickType))
 			{
 				continue;
 			}
 			Point cell = GridHelpers.ToGridCell(brick.Offset);
-			TileTypes tileType = this.level.GetTile(cell.X, cell.Y);
+			TileTypes tileType = this.level.GetTileTypeAt(cell.X, cell.Y);
 			// A brick sprite is drawn only while its cell is still a blastable or phaze tile that
 			// is mid blast or fade. After that the plain tile draw covers the cell.
-			if ((tileType == TileTypes.Blastable || tileType == TileTypes.Phaze || tileType == TileTypes.PhazeExit) && this.level.HasAnyFlag(new TileFlag[]
+			if ((tileType == TileTypes.Blastable || tileType == TileTypes.Phaze || tileType == TileTypes.PhazeExit) && this.level.ContainsAnyCell(new TileFlag[]
 			{
 				TileFlag.BlastedOrPhazed,
 				TileFlag.FadeIn,
@@ -65,8 +65,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			if (actor2.State == Actor.ActorState.UseHideyHole)
 			{
-				TileTypes hiddenTile = this.level.GetHiddenTile(actor2.Position2.X, actor2.Position2.Y);
-				if (hiddenTile != TileTypes.Null)
+				TileTypes hiddenTile = this.level.GetTileType(actor2.Position2.X, actor2.Position2.Y);
+				if (hiddenTile != TileTypes.None)
 				{
 					this.DrawTileAt(hiddenTile, actor2.Position2.X, actor2.Position2.Y);
 				}
@@ -80,13 +80,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			// This second pass draws special bricks and any brick named BlastedOrPhazed above the
 			// actors from the first shader pass.
-			if (!TileRules.IsSpecialBrick((TileTypes)brick2.Tag) && !this.IsSameString(brick2.Name, "BlastedOrPhazed"))
+			if (!TileRules.IsSpecialBlock((TileTypes)brick2.Tag) && !this.IsSameString(brick2.Name, "BlastedOrPhazed"))
 			{
 				continue;
 			}
 			Point cell2 = GridHelpers.ToGridCell(brick2.Offset);
-			TileTypes tileType2 = this.level.GetTile(cell2.X, cell2.Y);
-			if ((tileType2 == TileTypes.Blastable || tileType2 == TileTypes.Phaze || tileType2 == TileTypes.PhazeExit) && this.level.HasAnyFlag(new TileFlag[]
+			TileTypes tileType2 = this.level.GetTileTypeAt(cell2.X, cell2.Y);
+			if ((tileType2 == TileTypes.Blastable || tileType2 == TileTypes.Phaze || tileType2 == TileTypes.PhazeExit) && this.level.ContainsAnyCell(new TileFlag[]
 			{
 				TileFlag.BlastedOrPhazed,
 				TileFlag.FadeIn,
@@ -168,7 +168,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			}
 		}
 		this.EndSprites(this.renderer);
-		if (this.level.IsDark && !SettingsStore.UseLoadingFlag)
+		if (this.level.IsLocked && !SettingsStore.UseLoadingFlag)
 		{
 			// The shader takes exactly four light centres. Slots left at (-255, -255) sit far off
 			// the board, so unused slots light nothing.
@@ -210,7 +210,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.BeginSprites(this.renderer, SpriteSortMode.Deferred, BlendState.AlphaBlend);
 		if (GameFlags.ShowPlayArea)
 		{
-			this.effectBatch.DrawOutline(this.renderer, new Rectangle(11, 52, 618, 354), Color.Red);
+			this.effectBatch.DrawBorder(this.renderer, new Rectangle(11, 52, 618, 354), Color.Red);
 		}
 		if (GameFlags.ShowProgress)
 		{

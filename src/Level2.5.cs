@@ -26,7 +26,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 {
                     // Regenerating bombs have no sprite of their own here; each plain or 3D
                     // variant is drawn as the matching base bomb kind.
-                    if (TileRules.IsRegenBomb(item))
+                    if (TileRules.IsSpecialBlock(item))
                     {
                         switch (item)
                         {
@@ -88,7 +88,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                         case TileTypes.BunglerEntryDoor:
                             if (SettingsStore.UseLoadingFlag)
                             {
-                                DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(tile).GetSourceRect(false), Color.White);
+                                DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(false), Color.White);
                                 handled = true;
                             }
                             break;
@@ -108,15 +108,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                         // Liquid is never drawn from the static sprite sheet here.
                         if (visible && tile != TileTypes.Liquid)
                         {
-                            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(tile).GetSourceRect(tileValue, false), Color.White);
+                            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(tileValue, false), Color.White);
                         }
                         // In the loading view a trapdoor gets a second, alternate frame drawn over
                         // its normal one.
                         if (SettingsStore.UseLoadingFlag && tile == TileTypes.Trapdoor)
                         {
-                            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(tile).GetSourceRect(tileValue, true), Color.White);
+                            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(tileValue, true), Color.White);
                         }
-                        if (TileRules.IsContainer(tile) && TileRules.HasCellSprite(tile))
+                        if (TileRules.IsExitDoor(tile) && TileRules.IsCharacterExitDoor(tile))
                         {
                             cellSprites[new Point(x, y)].Draw(renderer, position, default(Rectangle));
                         }
@@ -129,7 +129,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 {
                     DrawTileAt(item, x, y);
                 }
-                if (TileRules.IsContainer(tile) && item > 0)
+                if (TileRules.IsExitDoor(tile) && item > 0)
                 {
                     DrawTileAt(item, x, y);
                 }
@@ -140,13 +140,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                     // and the cell is also flagged as buried.
                     if (level.TryGetActorAt(x, y, out cell) && cell.TileType == TileTypes.Bungler && level.ContainsCell(TileFlag.BuriedBungler, x, y))
                     {
-                        DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(TileTypes.Bungler).GetSourceRect(true), Color.White);
+                        DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(TileTypes.Bungler).GetBounds(true), Color.White);
                     }
                     // Reveals the item held inside a visible blastable or sticky tile by drawing
                     // its alternate frame over the tile.
                     if (item > 0 && (tile == TileTypes.Blastable || tile == TileTypes.Goo) && visible)
                     {
-                        DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(item).GetSourceRect(true), Color.White);
+                        DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(item).GetBounds(true), Color.White);
                     }
                 }
                 y++;
@@ -162,13 +162,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     {
         CacheEntry entry;
         Vector2 position = GridHelpers.GridCellToPosition(x, y);
-        if (TileRules.HasAnimation(tile))
+        if (TileRules.IsTimedPowerup(tile))
         {
             // The result of the lookup is not checked, so an animated kind relies on a cache entry
             // existing for this cell.
             TryFindEntry(x, y, out entry);
             entry.Animation.Draw(renderer, position, default(Rectangle));
-            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetSprite(tile).GetSourceRect(false), Color.White);
+            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(false), Color.White);
         }
     }
 
@@ -179,7 +179,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (edge > 0)
         {
             Vector2 position = GridHelpers.GridCellToPosition(x, y);
-            DrawTexture(batch, assets.spriteTexture, position, TileRules.GetSprite(TileTypes.LegendReturnsEdge).GetSourceRect(edge, false), Color.White);
+            DrawTexture(batch, assets.spriteTexture, position, TileRules.GetRenderer(TileTypes.LegendReturnsEdge).GetBounds(edge, false), Color.White);
         }
     }
 }

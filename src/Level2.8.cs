@@ -79,7 +79,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (this.isPaused) {
             if (this.state.CurrentLevel == ConnectionState.ONLINE) {
                 // Online, the message names the player whose tile paused the game.
-                this.AddMessage(Strings.Get(20037), this.state.GetCellByType(tile).GetDisplayName(), false);
+                this.AddMessage(Strings.Get(20037), this.state.GetCellByType(tile).GetColor(), false);
             }
 
             this.soundPlayer.PauseAll();
@@ -133,7 +133,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             }
 
             int num = this.level.GetTileValue(index.X, index.Y);
-            this.cells[index] = TileRules.GetTileSet(TileTypes.Liquid).CreateAnimation(num - 1);
+            this.cells[index] = TileRules.GetRenderer(TileTypes.Liquid).GetActor(num - 1);
             this.cells[index].Offset = GridHelpers.GridCellToPosition(index.X, index.Y);
             // Each animation starts at its column's frame so that liquid in one column stays in
             // step.
@@ -157,8 +157,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     public void Respawn(TileTypes tile, bool force = false) {
         var entry = this.state.GetCellByType(tile);
         // A forced respawn empties the count outright; otherwise one piece is taken away.
-        entry.Count = force ? 0 : entry.Count - 1;
-        this.currentScene.RemoveTiles(tile, entry.Count);
+        entry.Lives = force ? 0 : entry.Lives - 1;
+        this.currentScene.RemoveTiles(tile, entry.Lives);
         this.currentScene.RedrawTile(tile);
         this.ReleaseTile(tile);
         // With the default connection state no bunglers are checked, and the round ends or the
@@ -186,7 +186,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         // Online, once a player has no pieces left, the bungler at index TileType - 1 is unfrozen,
         // and for the local player its actor id is remembered.
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && entry.Count == 0) {
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && entry.Lives == 0) {
             int index = (int) entry.TileType - 1;
             foreach (var bungler in this.Entities.OfType<BunglerController>()) {
                 if (bungler.Index != index) {
@@ -209,7 +209,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         foreach (var entry in this.state.cells) {
             // Bungler entries are left out, so the count covers only the players' pieces.
             if (entry.TileType != TileTypes.Bungler) {
-                remaining += entry.Count;
+                remaining += entry.Lives;
             }
         }
 
@@ -251,15 +251,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         }
 
         var entry = this.state.GetCellByType(tile);
-        entry.Count += value;
-        this.currentScene.RemoveTiles(tile, entry.Count);
+        entry.Lives += value;
+        this.currentScene.RemoveTiles(tile, entry.Lives);
         this.UpdateActors();
     }
 
     private void UpdateActors() {
         foreach (RunnerActor current in this.Entities.OfType<RunnerActor>()) {
             var entry = this.state.GetCellByType(current.TileType);
-            if (entry.Count <= 0) {
+            if (entry.Lives <= 0) {
                 continue;
             }
 
@@ -285,7 +285,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     private void ShiftTileCounts(TileTypes from, TileTypes to) {
         // A move needs a connected state and leaves the source at least one piece, so 2 becomes 1
         // but 1 stays.
-        if (this.state.CurrentLevel == default(ConnectionState) || this.state.GetCellByType(from).Count <= 1) {
+        if (this.state.CurrentLevel == default(ConnectionState) || this.state.GetCellByType(from).Lives <= 1) {
             return;
         }
         this.AdjustTileCount(from, -1);
@@ -294,9 +294,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
     private void ResetCounters() {
         foreach (var entry in this.state.cells) {
-            entry.Score = 0;
-            entry.Bonus = 0;
-            this.currentScene.AddTiles(entry.TileType, entry.Score);
+            entry.Count = 0;
+            entry.Collected = 0;
+            this.currentScene.AddTiles(entry.TileType, entry.Count);
         }
     }
 

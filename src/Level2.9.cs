@@ -90,7 +90,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         }
 
         TileTypes tile = level.GetTileType(x, y);
-        if (TileRules.IsPlayer(player)) {
+        if (TileRules.IsSolidBasicTile(player)) {
             TileEntry cell = state.GetCellByType(player);
             // Coin, ore, skull and ingot variants score 1, 2, 3 and 4. Any other tile adds nothing
             // but still plays the sound and lowers the active count.
@@ -126,7 +126,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
             }
             // The scene gets the running total, banked plus collected, not just the amount added.
             // With 5 banked and 2 collected, a skull reports 10.
-            currentScene.AddTiles(player, cell.Banked + cell.Collected);
+            currentScene.AddTiles(player, cell.Count + cell.Collected);
             soundPlayer.PlaySound(5005);
             activeCount--;
         }
@@ -168,7 +168,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         if (fall.Depth > 0 && !CanFallInto(fall.TileX, fall.TileY, new Point(fall.TileX, fall.TileY))) {
             return;
         }
-        fall.Actor = TileRules.GetTemplate(TileTypes.SlimeBucket).CreateSprite((int)motion);
+        fall.Actor = TileRules.GetRenderer(TileTypes.SlimeBucket).GetActor((int)motion);
         if (fall.MovingRight) {
             fall.Actor.Effects = SpriteEffects.FlipHorizontally;
         }
@@ -182,7 +182,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
                 fall.Actor.Offset = GridHelpers.GridCellToPosition(fall.TileX, fall.TileY + 1);
                 fall.Actor.IsLooping = true;
                 fall.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, new Action(fall.DropOneRow));
-                fall.Actor.OnFrame(3, new Action(fall.LandOrFall));
+                fall.Actor.SubscribeFrame(3, new Action(fall.LandOrFall));
                 break;
             case FallState.Splat:
                 soundPlayer.PlaySound(5116);
@@ -196,7 +196,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         // Only depths 1 and 2 hook frame 2 to cross a hole. A depth-0 fall and chains of 3 or
         // deeper never do.
         if (fall.Depth > 0 && fall.Depth < 3) {
-            fall.Actor.OnFrame(2, new Action(fall.WalkAcrossHole));
+            fall.Actor.SubscribeFrame(2, new Action(fall.WalkAcrossHole));
         }
         enemies.Add(fall.Actor);
         fall.Actor.Play(false);
@@ -214,7 +214,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
             return;
         }
         TileTypes tile = level.GetTileTypeAt(cell.X, cell.Y);
-        if (!TileRules.IsSolid(tile)) {
+        if (!TileRules.IsBlocking(tile)) {
             return;
         }
         // A phaze cell that is blasted, fading in or fading out lets slime fall through. Any other
@@ -235,7 +235,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
     {
         FallState result = FallState.Falling;
         TileTypes tile = level.GetTileTypeAt(x, y);
-        if (TileRules.IsSolid(tile)) {
+        if (TileRules.IsBlocking(tile)) {
             result = FallState.Splat;
             // A phaze cell in transition counts as open, so slime keeps falling instead of
             // splatting.
@@ -268,7 +268,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
             return false;
         }
         TileTypes tile = level.GetTileTypeAt(x, y);
-        if (!TileRules.IsSolid(tile)) {
+        if (!TileRules.IsBlocking(tile)) {
             // Open cells accept slime unless they hold liquid.
             return tile != TileTypes.Liquid;
         }
@@ -309,7 +309,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         spawner.Actor.SetRange(11, 15);
         spawner.Actor.Play(false);
         // Frame 11 opens the 11–15 loop range, so the pending state resets on every cycle.
-        spawner.Actor.OnFrame(11, new Action(spawner.ResetPendingState));
+        spawner.Actor.SubscribeFrame(11, new Action(spawner.ResetPendingState));
         spawner.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, new Action(spawner.MarkIfNotPending));
         soundPlayer.PlaySound(5118);
         actors2.Add(spawner.Actor);

@@ -381,7 +381,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		if (!newState.IsFalling)
 		{
 			this.popup = new EditorContext(base.Game);
-			this.popup.Confirmed += this.OnPopupConfirmed;
+			this.popup.FileChanged += this.OnPopupConfirmed;
 			this.cameraController = new PageScreen(base.Game);
 			this.cameraController.PageChanged += this.OnLevelSkipped;
 			this.cameraController.Closing += this.OnNetworkStateChanged;
@@ -507,8 +507,8 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			this.popup,
 			this.hudPanel
 		});
-		this.toolbar.Reset();
-		this.currentScene.Reset();
+		this.screenManager.Remove(this.toolbar);
+		this.screenManager.Remove(this.currentScene);
 		// During unload, teardown stops here. No events are raised and state is left in place.
 		if (this.isLoaded)
 		{

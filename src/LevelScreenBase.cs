@@ -90,7 +90,7 @@ internal abstract class LevelScreenBase : ScreenBase
     {
         // The tests run in this order, so a tile matching more than one rule takes the first
         // region listed.
-        if ((TileRules.IsKey(tile)))
+        if ((TileRules.IsKeyCompatible(tile)))
         {
             return this.tileBounds[TileTypes.KeyOrange];
         }
@@ -102,7 +102,7 @@ internal abstract class LevelScreenBase : ScreenBase
         {
             return this.tileBounds[TileTypes.PickAxe];
         }
-        else if ((TileRules.IsGas(tile)))
+        else if ((TileRules.IsBefuddlementGas(tile)))
         {
             return this.tileBounds[TileTypes.BefuddlementGas];
         }
@@ -110,11 +110,11 @@ internal abstract class LevelScreenBase : ScreenBase
         {
             return this.tileBounds[TileTypes.Snare];
         }
-        else if ((TileRules.IsSlime(tile)))
+        else if ((TileRules.IsSlimeBucket(tile)))
         {
             return this.tileBounds[TileTypes.SlimeBucket];
         }
-        else if ((TileRules.IsBomb(tile)))
+        else if ((TileRules.IsBigBomb(tile)))
         {
             return this.tileBounds[TileTypes.Bomb];
         }

@@ -13,3 +13,14 @@ internal static class Module
     internal static T s<T>(int id) => Text<T>(id);
     internal static T t<T>(int id) => Text<T>(id);
 }
+
+// The second table (_bn._Bk[id]) is stood in for the same way.
+internal static class _bn
+{
+    internal static readonly Table _Bk = new Table();
+
+    internal sealed class Table
+    {
+        public string this[int id] => id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+}

@@ -29,6 +29,9 @@ namespace LodeRunner
         public bool EnableBalloonHelp = true;
         public decimal GameSpeed = 0.5m;
         public decimal DefaultGameSpeed = 0.5m;
+        // Second keys for the game speed, beside F6 and F5.
+        public Keys IncreaseSpeed = Keys.Add;
+        public Keys DecreaseSpeed = Keys.Subtract;
         public bool DisableCheatPrompts;
         public bool OnlineBeta;
         public string PreferredRegion = "";
