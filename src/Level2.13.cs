@@ -293,7 +293,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
             }
             else
             {
+#if PART_ONLINE
                 keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
+#endif
             }
         }
         SetTextureParameter(effectParameter, contentLoader.Load<CachedTexture>(ThemeRenderer.GetThemeOffset(level.Style), null).Texture);
@@ -323,7 +325,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         screen.ShowMessage(messageIndex, level.Title);
         LoadTileMap();
         state.Lives = level.Revision;
+#if PART_ONLINE
         keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
+#endif
         assets.LoadTheme(level.Style, level.Lives, true);
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {

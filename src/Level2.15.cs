@@ -193,11 +193,13 @@ internal partial class Level2
     {
         // In an online room, only a player with the _NC property may send commands. Every other
         // player is refused here.
+#if PART_ONLINE
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
             this.SendChatMessage(Strings.Get(20039));
             return;
         }
+#endif
         this.SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
     }
 
@@ -250,11 +252,13 @@ internal partial class Level2
 
     private void OnSpeedChanged(object sender, EventArgs e)
     {
+#if PART_ONLINE
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
             this.PollGamePads();
             return;
         }
+#endif
         this.SendNetworkMessage(GameCommand.AdjustSpeed, new object[] { SettingsStore.CurrentSettings.GameSpeed });
     }
 
@@ -304,19 +308,23 @@ internal partial class Level2
             return;
         }
         this.exitCallback = null;
+#if PART_ONLINE
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
             return;
         }
+#endif
         this.SendNetworkMessage(GameCommand.ExtraLife, new object[] { (TileTypes)forwarder.Sender });
     }
 
     private void OnRestartRequested(object sender, EventArgs e)
     {
+#if PART_ONLINE
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
             return;
         }
+#endif
         this.SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
     }
 
@@ -326,10 +334,12 @@ internal partial class Level2
         {
             return;
         }
+#if PART_ONLINE
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
         {
             return;
         }
+#endif
         // This stops a next step past the last regular stage while bonus stages are active.
         if (this.state.IsFlipped && (int)this.state.CurrentLevel == 0 && this.level.Revision > this.state.Capacity)
         {

@@ -587,7 +587,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return stream.Read(buffer, offset, count);
     }
 
-    internal static string ToUpperWith(string value, CultureInfo culture)
+    internal string ToUpperWith(string value, CultureInfo culture)
     {
         return value.ToUpper(culture);
     }
@@ -627,7 +627,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return random.Next();
     }
 
-    internal static FileStream OpenFileStream(string path, FileMode mode, FileAccess access)
+    internal FileStream OpenFileStream(string path, FileMode mode, FileAccess access)
     {
         return new FileStream(path, mode, access);
     }

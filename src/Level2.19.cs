@@ -353,10 +353,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
+#if PART_ONLINE
         if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties._NC)
         {
             return;
         }
+#endif
         decimal step = 0.05m;
         decimal change = decimal.Zero;
         if (state.Speed > step && IsHoldElapsed(gameTime, new Keys[] { Keys.F5, SettingsStore.CurrentSettings.DecreaseSpeed }))
@@ -399,10 +401,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
+#if PART_ONLINE
         if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties._NC)
         {
             return;
         }
+#endif
         if (clock.IsMacCommandHeld())
         {
             if (clock.WasKeyReleased(Keys.OemOpenBrackets))

@@ -55,9 +55,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
     private void SendPauseState(bool paused) {
         if (this.IsEnabled()) {
-            TileTypes tile = this.state.CurrentLevel != ConnectionState.ONLINE
-                ? default(TileTypes)
-                : this.state.GetCellById(this.session.ActorNumber).TileType;
+            TileTypes tile = default(TileTypes);
+#if PART_ONLINE
+            if (this.state.CurrentLevel == ConnectionState.ONLINE)
+                tile = this.state.GetCellById(this.session.ActorNumber).TileType;
+#endif
             this.SendNetworkMessage(GameCommand.PauseGame, paused, tile);
         }
     }
@@ -147,11 +149,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             return false;
         }
 
-        if (this.state.CurrentLevel != ConnectionState.ONLINE) {
-            return true;
+#if PART_ONLINE
+        if (this.state.CurrentLevel == ConnectionState.ONLINE) {
+            return this.session.Properties.IsReady();
         }
+#endif
 
-        return this.session.Properties.IsReady();
+        return true;
     }
 
     public void Respawn(TileTypes tile, bool force = false) {
