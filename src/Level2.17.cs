@@ -632,7 +632,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         return new FileStream(path, mode, access);
     }
 
-    internal static BinaryWriter CreateBinaryWriter(Stream stream)
+    internal BinaryWriter CreateBinaryWriter(Stream stream)
     {
         return new BinaryWriter(stream);
     }
