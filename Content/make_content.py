@@ -119,22 +119,37 @@ void main()
 '''
 
 
-def effect(id, technique, floats):
+def effect(id, techniques, params):
     """Effect: MonoGame MGFX version 10 for OpenGL: no constant buffers, one pixel shader whose
-    sampler takes the Texture parameter, the given float parameters (name, count), and one
-    technique with one pass."""
+    sampler takes the Texture parameter, the given parameters (name, kind: a float count, a
+    (float count, elements) array or 'texture'), and the techniques, each with one pass."""
     text = lambda s: bytes([len(s)]) + s.encode()
+
+    def param(name, kind):
+        if kind == 'texture':
+            return bytes([3, 7]) + text(name) + text('') + struct.pack('<iBBii', 0, 0, 0, 0, 0)
+        count, elements = kind if isinstance(kind, tuple) else (kind, 0)
+        head = bytes([0 if count == 1 else 1, 3]) + text(name) + text('') + struct.pack('<i', 0) + bytes([1, count])
+        if elements:
+            return head + struct.pack('<i', elements) + b''.join(param('', count) for _ in range(elements)) + bytes(4)
+        return head + struct.pack('<ii', 0, 0) + bytes(4 * count)
+
     out = b'MGFX' + bytes([10, 0]) + struct.pack('<ii', id, 0)
     out += struct.pack('<i?i', 1, False, len(PASS_THROUGH)) + PASS_THROUGH
-    out += bytes([1, 0, 0, 0, 0]) + text('ps_s0') + bytes([len(floats), 0, 0])
-    out += struct.pack('<i', len(floats) + 1)
-    for name, count in floats:
-        out += bytes([0 if count == 1 else 1, 3]) + text(name) + text('') + struct.pack('<i', 0)
-        out += bytes([1, count]) + struct.pack('<ii', 0, 0) + bytes(4 * count)
-    out += bytes([3, 7]) + text('Texture') + text('') + struct.pack('<iBBii', 0, 0, 0, 0, 0)
-    out += struct.pack('<i', 1) + text(technique) + struct.pack('<ii', 0, 1)
-    out += text('') + struct.pack('<iii???', 0, -1, 0, False, False, False) + b'MGFX'
-    return [('Effect', id, out)]
+    out += bytes([1, 0, 0, 0, 0]) + text('ps_s0') + bytes([len(params), 0, 0])
+    out += struct.pack('<i', len(params) + 1) + b''.join(param(name, kind) for name, kind in params)
+    out += param('Texture', 'texture') + struct.pack('<i', len(techniques))
+    for technique in techniques:
+        out += text(technique) + struct.pack('<ii', 0, 1)
+        out += text('') + struct.pack('<iii???', 0, -1, 0, False, False, False)
+    return [('Effect', id, out + b'MGFX')]
+
+
+def palette(id, colors=((0, 0, 0),)):
+    """CachedTexture: a theme's colour table: uint32 checksum, int16 width, the last index as a
+    big-endian int16, then four uint16 a colour (skipped, red, green, blue; the high byte counts)."""
+    head = struct.pack('<Ih', 0, len(colors)) + struct.pack('>h', len(colors) - 1)
+    return [('CachedTexture', id, head + b''.join(struct.pack('<4H', 0, r << 8, g << 8, b << 8) for r, g, b in colors))]
 
 
 def raw(key, id, data):
@@ -293,7 +308,12 @@ ENTRIES = {
         *[e for id in (6000, 6007, 7000, 7001, 7002, 7003, 7004) for e in sound(id)],
         *[e for id in [900, 920, 940] + list(range(1000, 2101, 100)) for e in music(id)],
         *bundle(747, [(4, 0, 0, 2), (4, 1, 2, 2)], frames=[(4, 4)] * 2),
-        *effect(871, 'action_HUD', [('fRadius', 1), ('fTargetRadius', 1), ('vTargetCenter', 2)]),
+        # Level2 binds the theme's colour table and the light sheet as textures and four light
+        # centres, and draws with all four techniques.
+        *effect(871, ['action_HUD', 'gfx_HUD', 'area_Exit', 'gfx_ExitOverlay'],
+                [('fRadius', 'texture'), ('fTargetRadius', 'texture'), ('vTargetCenter', (2, 4))]),
+        *palette(2000),
+        *[e for id in (5005, 5019, 5027, 5300, 5301, 5302, 5303) for e in sound(id)],
         *prompt(),
     ],
     13: [

@@ -57,9 +57,9 @@ public class ContentTests
         Assert.Equal(new Vector2(24, 20), font.MeasureText("Ab\n?é?"));
 
         Effect effect = loader.Load<Effect>(871);
-        effect.Parameters["fRadius"].SetValue(0.5f);
-        effect.Parameters["fTargetRadius"].SetValue(1f);
-        effect.Parameters["vTargetCenter"].SetValue(new Vector2(320, 240));
+        effect.Parameters["fRadius"].SetValue(sheet);
+        effect.Parameters["fTargetRadius"].SetValue(sheet);
+        effect.Parameters["vTargetCenter"].SetValue(new Vector2[4]);
         Assert.Equal("action_HUD", effect.CurrentTechnique.Name);
         using (var batch = new SpriteBatch(game.GraphicsDevice))
         {
