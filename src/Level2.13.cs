@@ -307,10 +307,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         {
             currentScene = keyboardInput;
         }
+        // The HUD is opened (and loaded the first time) before it is reset; a replay hides it.
+        currentScene.Activate();
         currentScene.ResetLevel();
-        currentScene.IsPaused = !state.IsVisible;
+        currentScene.IsVisible = !state.IsVisible;
         level.IsDirty = false;
-        currentScene.Deactivate();
         LevelScreenBase screen = currentScene;
         int messageIndex;
         // Revisions above the capacity show no numbered message, signalled by -1.
