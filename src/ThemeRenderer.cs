@@ -229,6 +229,17 @@ class ThemeRenderer : DrawableGameComponent {
         AddTileWithFallback(TileTypes.ExitDoorOrange, 390, 0, 7, 3, 13, 0, 255);
         AddTileWithFallback(TileTypes.BunglerEntryDoor, 391, 0, 8, 1, 7, 0, 9);
         AddTileWithFallback(TileTypes.LegendReturnsEdge, 392, 0, 9, 1);
+        // Animations (the game board plays them): the timed power-ups sparkle and the exit doors
+        // open, from the sheet's first cells.
+        foreach (TileTypes type in System.Enum.GetValues(typeof(TileTypes)))
+        {
+            if (!TileRules.TryGetRenderer(type, out Tile tile))
+                continue;
+            if (TileRules.IsTimedPowerup(type))
+                AddInternalAnimation(type, 0);
+            else if (TileRules.IsExitDoor(type) && type != TileTypes.ExitToSecret)
+                AddTypeAnimations(type, 0, 20);
+        }
     }
 
     public override void Initialize()
