@@ -213,6 +213,47 @@ def prompt():
     return [('Texture2D', 755, image([(300, 80), (400, 150), (80, 24), (80, 24)]))] + layout(755, records)
 
 
+IMAGE_BOX, DIGITS = '1547010863', '926657990'
+
+
+def image_box(image, name, box, frame=-1):
+    """ImageBox: an empty skipped block, its frame of the image (-1: none) and its opacity."""
+    return widget(IMAGE_BOX, image, 0, name, box) + struct.pack('<iif', 0, frame, 1)
+
+
+def digits(name, box, columns):
+    """LevelTileMap: a row of digit sprites (sheet 890): the column count and the alternate-frames
+    flag."""
+    return widget(DIGITS, 0, 0, name, box) + struct.pack('<i?', columns, False)
+
+
+def hud(id, runners):
+    """The HUD strip under the board (LevelScreenBase): the menu button, the level number, the pause
+    and menu boxes, and per runner its lives and score, the kill button, the carried tool and the
+    bomb counter (names as JakePerilScreen and DualPerilScreen look them up). Frames 11-18 of its
+    image are the tool icons."""
+    records = [panel(id, (0, 406, 640, 74), 0, -1, False), button(id, '-1572322247', (590, 410, 40, 20), 0, 0, 0),
+               digits('1689753037', (290, 410, 30, 10), 3), image_box(id, '-792495089', (250, 430, 140, 20)),
+               image_box(id, '-1369383340', (250, 450, 140, 20))]
+    for n, (lives, score, kill, tool, bombs) in enumerate(runners):
+        x = 10 + 400 * n
+        records += [digits(lives, (x, 410, 20, 10), 2), digits(score, (x, 425, 70, 10), 8),
+                    button(id, kill, (x + 90, 410, 40, 20), 0, 0, 0), image_box(id, tool, (x + 140, 410, 22, 22)),
+                    image_box(id, bombs, (x, 445, 44, 11))]
+    return [('Texture2D', id, image([(22, 22)] * 19))] + layout(id, records)
+
+
+def menu():
+    """Layout 942, the in-game menu (MainScreen): its six buttons, two labels, the edit-mode box and
+    the button edit mode disables."""
+    names = ['-745651827', '520326247', '407797991', '1782294355', '863984804', '941362511']
+    records = [panel(942, (0, 0, 200, 240), 3, -1), label('-1091493631', (20, 8, 160, 16)),
+               label('315033790', (20, 212, 160, 16)), image_box(942, '2095139013', (170, 8, 22, 22)),
+               button(942, '-1400119024', (20, 180, 160, 24), 0, 0, 0)]
+    records += [button(942, name, (20, 30 + 25 * n, 160, 24), 0, 0, 0) for n, name in enumerate(names)]
+    return [('Texture2D', 942, image([(22, 22)]))] + layout(942, records)
+
+
 def png(width, height):
     """A blank (transparent) RGBA PNG."""
     chunk = lambda tag, body: struct.pack('>I', len(body)) + tag + body + struct.pack('>I', zlib.crc32(tag + body))
@@ -315,6 +356,10 @@ ENTRIES = {
         *palette(2000),
         *[e for id in (5005, 5019, 5027, 5300, 5301, 5302, 5303) for e in sound(id)],
         *prompt(),
+        *hud(850, [('1528279579', '-961031857', '-29110759', '288313699', '-1817609360')]),
+        *hud(860, [('1268573629', '-1381559117', '-969064609', '954425503', '157655760'),
+                   ('-2024603571', '476505234', '-1432519923', '1185340662', '-1987617093')]),
+        *menu(),
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),

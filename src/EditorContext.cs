@@ -302,7 +302,7 @@ internal class EditorContext : ScreenBase
                 continue;
             if (row == fileList.SelectedIndex || row == fileList.SelectedIndex - 1)
             {
-                width = (int)MathHelper.Clamp(fileList.Font._1I(fileList.Items[row].Text).X, 0.0f, maxUnderlineWidth);
+                width = (int)MathHelper.Clamp(fileList.Font.MeasureText(fileList.Items[row].Text).X, 0.0f, maxUnderlineWidth);
                 batch.Draw(pixelTexture, new Vector2(x, y), new Rectangle(0, 0, width, 1), GridHelpers.HighlightColor * 0.1f);
             }
         }

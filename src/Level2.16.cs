@@ -307,7 +307,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	{
 		this.UpdateState(false);
 		this.isFinished = false;
-		this.screenManager.ShowDialog(this.screenManager.helpOverlay);
+		this.screenManager.Remove(this.screenManager.helpOverlay);
 	}
 
 	private uint ComputeLocalChecksum()
@@ -338,7 +338,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		bool flag2 = this.screenManager.TopDialog != this.pendingScreen && this.pendingScreen.IsActive;
 		if (flag2)
 		{
-			this.screenManager.ShowDialog(this.pendingScreen);
+			this.screenManager.Remove(this.pendingScreen);
 			return;
 		}
 		bool flag3 = this.clock.IsAltHeld();
@@ -353,7 +353,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		}
 		if (this.pendingScreen.IsActive)
 		{
-			this.screenManager.ShowDialog(this.pendingScreen);
+			this.screenManager.Remove(this.pendingScreen);
 			bool flag5 = !this.IsNullOrEmptyString(this.pendingScreen.LabelText);
 			if (flag5)
 			{

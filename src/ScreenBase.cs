@@ -167,12 +167,10 @@ internal abstract class ScreenBase : CompositeComponent
                     widget = new ImageBox(this.GameInstance);
                 if (typeName == Module.q<string>(-1937437896))
                     widget = new SeekBarScreen(this.GameInstance);
-#if PART_MENUS
                 if (typeName == Module.p<string>(926657990))
                     widget = new LevelTileMap(this.GameInstance);
                 if (typeName == Module.t<string>(-1567205963))
                     widget = new LevelRenderer(this.GameInstance);
-#endif
                 // An unknown type name stops loading, because its data length is unknown.
                 if (widget == null)
                     throw new InvalidDataException(Module.r<string>(-1493213717));
