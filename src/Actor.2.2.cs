@@ -301,7 +301,7 @@ abstract partial class Actor {
 
             // In Normal or RunInGoo state, pressing up where the cell is not blocked and is not a
             // Hideout turns into a move in the facing direction.
-            if((TileType != TileTypes.Bungler) && ((State == ActorState.Normal) || (State == ActorState.RunInGoo)) && !IsBlockedAt(Position.X, Position.Y) && (Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Hideout))
+            if((TileType != TileTypes.Bungler) && ((State == ActorState.Run) || (State == ActorState.RunInGoo)) && !IsBlockedAt(Position.X, Position.Y) && (Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Hideout))
             {
                 Action = Sprite.Effects == SpriteEffects.FlipHorizontally ? ActorAction.Left : ActorAction.Right;
             }
@@ -312,7 +312,7 @@ abstract partial class Actor {
             Action = ActorAction.Down;
 
             // Down becomes a move in the facing direction when the cell below is not blocked.
-            if((TileType != TileTypes.Bungler) && ((State == ActorState.Normal) || (State == ActorState.RunInGoo)) && !IsBlockedAt(Position.X, Position.Y + 1))
+            if((TileType != TileTypes.Bungler) && ((State == ActorState.Run) || (State == ActorState.RunInGoo)) && !IsBlockedAt(Position.X, Position.Y + 1))
             {
                 Action = Sprite.Effects == SpriteEffects.FlipHorizontally ? ActorAction.Left : ActorAction.Right;
             }

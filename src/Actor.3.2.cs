@@ -22,8 +22,13 @@ internal abstract partial class Actor
 		Sprite.SetRange(1, Sprite.FrameTotal);
 	}
 
+	/// <summary>
+	/// Stops a run on the cell reached.
+	/// </summary>
 	protected virtual void OnTick(bool flag = false)
 	{
+		SetPosition(Position.X, Position.Y);
+		AdvanceHorizontal(default(Point));
 	}
 
 	public virtual TileTypes Tile
@@ -185,7 +190,7 @@ internal abstract partial class Actor
 		Sprite.Effects = effects;
 		Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, ResetPosition);
 		// Kill runs at frame 4, before the End event triggers ResetPosition.
-		Sprite.AtFrame(4, Kill);
+		Sprite.SubscribeFrame(4, Kill);
 	}
 
 	protected bool IsBlockedAt(int x, int y)
@@ -264,7 +269,7 @@ internal abstract partial class Actor
 	{
 		Point target = Position + direction;
 		// Targets outside the level are refused before any map lookup on them.
-		if (Level.IsOutOfBounds2(target.X, target.Y))
+		if (global::Level.IsOutOfBounds2(target.X, target.Y))
 		{
 			return false;
 		}
@@ -324,7 +329,7 @@ internal abstract partial class Actor
 			return false;
 		}
 		BunglerController bungler = null;
-		if (TryGetBunglerAt(below.X, below.Y, ref bungler))
+		if (HasBunglerAt(below.X, below.Y, ref bungler))
 		{
 			ActorState bunglerState = bungler.State;
 			if (bunglerState == ActorState.Idle)
@@ -375,18 +380,18 @@ internal abstract partial class Actor
 			{
 				return true;
 			}
-			if (TryGetBunglerAt(below.X, below.Y - 1, ref bungler) && bungler.State == ActorState.Befuddled)
+			if (HasBunglerAt(below.X, below.Y - 1, ref bungler) && bungler.State == ActorState.Befuddled)
 			{
 				return false;
 			}
 			// An airborne character on a Ladder tile falls only while climbing.
-			return Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Ladder || IsClimbing;
+			return Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Ladder || IsFalling;
 		}
 		if (!IsAirborne)
 		{
 			return true;
 		}
-		return Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Ladder || IsClimbing;
+		return Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Ladder || IsFalling;
 	}
 
 	protected virtual void RefreshAnimation()

@@ -182,7 +182,7 @@ internal abstract partial class Actor
     {
         TileTypes tile;
 
-        if (IsTransitioning())
+        if (IsInTransit())
         {
             return;
         }
@@ -327,9 +327,18 @@ internal abstract partial class Actor
         }
     }
 
+    /// <summary>
+    /// Ends a fall on the floor once the actor has reached its cell.
+    /// </summary>
     protected virtual void OnTick()
     {
+        if (State != ActorState.Fall || CanFallDown() || GetBounds().Bottom < GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f)
+        {
+            return;
+        }
 
+        SetPosition(Position.X, Position.Y);
+        AdvanceHorizontal(default(Point));
     }
 
     #endregion

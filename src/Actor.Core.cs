@@ -99,7 +99,7 @@ internal abstract partial class Actor
         {
             // Rope movement runs only while the tile under the current position is a hand-hand
             // bar; on any other tile this call does nothing.
-            if (Owner.Map._Ji(Owner.Position.X, Owner.Position.Y) == TileTypes.HHBar)
+            if (Owner.Map.GetTileTypeAt(Owner.Position.X, Owner.Position.Y) == TileTypes.HHBar)
                 Owner.UpdateRopeMovement(Destination);
         }
 
@@ -160,7 +160,7 @@ internal abstract partial class Actor
         internal void ApplyAtCell()
         {
             // Column is passed first, then Row.
-            Owner._OO(Column, Row);
+            Owner.StartTeleport(Column, Row);
         }
     }
 }

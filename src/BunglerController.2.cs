@@ -15,7 +15,7 @@ internal sealed partial class BunglerController : Actor
         if (IsDead)
         {
             BunglerController below = null;
-            if (FindBunglerAt(Position.X, Position.Y + 1, ref below))
+            if (HasBunglerAt(Position.X, Position.Y + 1, ref below))
             {
                 foreach (RunnerActor runner in Actors.OfType<RunnerActor>())
                 {
@@ -40,8 +40,8 @@ internal sealed partial class BunglerController : Actor
         // even when airborne.
         if (IsAirborne
             && IsBlastedAt(Position.X, Position.Y)
-            && Map.HasTileFlag(TileFlag.Solid, Position.X, Position.Y)
-            && FindBunglerAt(Position.X, Position.Y + 1))
+            && Map.ContainsCell(TileFlag.Solid, Position.X, Position.Y)
+            && HasBunglerAt(Position.X, Position.Y + 1))
         {
             return false;
         }
@@ -83,7 +83,7 @@ internal sealed partial class BunglerController : Actor
         // While falling onto a bungler that is not stuck in a hole and overlaps the next tile,
         // keep the animation advancing instead of respawning. If this tile is blocked, start
         // climbing.
-        if (FindBunglerAt(Position.X, Position.Y + 1, ref below)
+        if (HasBunglerAt(Position.X, Position.Y + 1, ref below)
             && below.State != ActorState.StuckInHole
             && IntersectsTileBounds(Position.X, Position.Y + 1, true))
         {
@@ -95,7 +95,7 @@ internal sealed partial class BunglerController : Actor
             return;
         }
 
-        if (Map.GetTileType(Position.X, Position.Y) != TileTypes.Blastable)
+        if (Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.Blastable)
         {
             base.Respawn();
             return;
@@ -198,7 +198,7 @@ internal sealed partial class BunglerController : Actor
         {
             // Waiting for a bungler above: the animation keeps advancing, but the base update is
             // skipped, so the climber stays in place.
-            if (FindBunglerAt(Position.X, Position.Y - 1) && IntersectsTileBounds(Position.X, Position.Y - 1, false))
+            if (HasBunglerAt(Position.X, Position.Y - 1) && IntersectsTileBounds(Position.X, Position.Y - 1, false))
             {
                 Sprite.IsAdvancing = true;
                 return;
@@ -207,7 +207,7 @@ internal sealed partial class BunglerController : Actor
             BunglerController ip = null;
             // Also wait for a bungler crossing ladders diagonally above once its crossing passes
             // frame 4.
-            if (FindBunglerAt(Position.X - 1, Position.Y - 1, ref ip)
+            if (HasBunglerAt(Position.X - 1, Position.Y - 1, ref ip)
                 && ip.State == ActorState.CrossLadders
                 && ip.Sprite.CurrentFrameIndex > 4)
             {
@@ -215,7 +215,7 @@ internal sealed partial class BunglerController : Actor
                 return;
             }
 
-            if (FindBunglerAt(Position.X + 1, Position.Y - 1, ref ip)
+            if (HasBunglerAt(Position.X + 1, Position.Y - 1, ref ip)
                 && ip.State == ActorState.CrossLadders
                 && ip.Sprite.CurrentFrameIndex > 4)
             {
@@ -230,7 +230,7 @@ internal sealed partial class BunglerController : Actor
 
             // A blastable tile that can no longer be stood on puts the climber back into the hole
             // one tile up and to the left.
-            if (Map.GetTileType(Position.X, Position.Y) == TileTypes.Blastable && !CanStandAt(Position.X, Position.Y))
+            if (Map.GetTileTypeAt(Position.X, Position.Y) == TileTypes.Blastable && !CanStandAt(Position.X, Position.Y))
             {
                 SetPosition(Position.X - 1, Position.Y - 1);
                 EnterHole();
@@ -262,7 +262,7 @@ internal sealed partial class BunglerController : Actor
         if (State == ActorState.Idle)
         {
             if (IsBlockedAt(Position.X, Position.Y + 1)
-                && FindBunglerAt(Position.X, Position.Y + 1, ref ip)
+                && HasBunglerAt(Position.X, Position.Y + 1, ref ip)
                 && ip.State == ActorState.ClimbLadder)
             {
                 Sprite.IsAdvancing = true;
@@ -271,7 +271,7 @@ internal sealed partial class BunglerController : Actor
         }
         else if (State == ActorState.ClimbLadder)
         {
-            if (FindBunglerAt(Position.X, Position.Y + 1, ref ip) && IntersectsTileBounds(Position.X, Position.Y + 1, false))
+            if (HasBunglerAt(Position.X, Position.Y + 1, ref ip) && IntersectsTileBounds(Position.X, Position.Y + 1, false))
             {
                 Sprite.IsAdvancing = true;
                 return;
@@ -279,7 +279,7 @@ internal sealed partial class BunglerController : Actor
         }
         else if (State == ActorState.ClimbDownLadder)
         {
-            if (FindBunglerAt(Position.X, Position.Y + 1, ref ip)
+            if (HasBunglerAt(Position.X, Position.Y + 1, ref ip)
                 && (IntersectsTileBounds(Position.X, Position.Y + 1, false) || ip.State == ActorState.FallInHole))
             {
                 Sprite.IsAdvancing = true;
@@ -288,7 +288,7 @@ internal sealed partial class BunglerController : Actor
 
             // Going down, yield to crossers below from frame 4 on, one frame earlier than the
             // climb-up check.
-            if (FindBunglerAt(Position.X - 1, Position.Y + 1, ref ip)
+            if (HasBunglerAt(Position.X - 1, Position.Y + 1, ref ip)
                 && ip.State == ActorState.CrossLadders
                 && ip.Sprite.CurrentFrameIndex >= 4)
             {
@@ -296,7 +296,7 @@ internal sealed partial class BunglerController : Actor
                 return;
             }
 
-            if (FindBunglerAt(Position.X + 1, Position.Y + 1, ref ip)
+            if (HasBunglerAt(Position.X + 1, Position.Y + 1, ref ip)
                 && ip.State == ActorState.CrossLadders
                 && ip.Sprite.CurrentFrameIndex >= 4)
             {
@@ -306,7 +306,7 @@ internal sealed partial class BunglerController : Actor
 
             // Wait for a bungler two rows down and to either side that is climbing out of a hole
             // past frame 19.
-            if ((FindBunglerAt(Position.X - 1, Position.Y + 2, ref ip) || FindBunglerAt(Position.X + 1, Position.Y + 2, ref ip))
+            if ((HasBunglerAt(Position.X - 1, Position.Y + 2, ref ip) || HasBunglerAt(Position.X + 1, Position.Y + 2, ref ip))
                 && ip.State == ActorState.ClimbOutOfHole
                 && ip.Sprite.CurrentFrameIndex > 19)
             {

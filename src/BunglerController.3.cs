@@ -7,28 +7,26 @@ internal sealed partial class BunglerController : Actor
 {
     private bool TouchesOtherRunner()
     {
-        bool result = false;
-
-        // Scan stops at the first other bungler whose state is ClimbLadder, ClimbDownLadder or
-        // Idle; only Idle returns true.
         foreach (BunglerController other in Actors.OfType<BunglerController>())
         {
             if (other.ActorId == ActorId)
                 continue;
 
-            if (other.State == ActorState.ClimbLadder)
-                return result;
+            // Only guards that climb, stand, run or run in goo are in the way.
+            if (other.State != ActorState.ClimbLadder && other.State != ActorState.ClimbDownLadder && other.State != ActorState.Run
+                && other.State != ActorState.RunInGoo && other.State != ActorState.Idle)
+                continue;
 
-            if (other.State == ActorState.ClimbDownLadder)
-                return false;
+            // A one-pixel strip along the edge facing the vertical move: the bottom when moving
+            // down, otherwise the top.
+            Rectangle bounds = GetBounds();
+            Rectangle edge = new Rectangle(bounds.X, Origin2.Y != 1 ? bounds.Top : bounds.Bottom, bounds.Width, 1);
+            if (!edge.Intersects(other.GetBounds()))
+                continue;
 
-            if (other.State == ActorState.Idle)
-                return true;
-
-            // This flag is never returned: every exit after the loop or via ClimbLadder yields
-            // false, since result is still false whenever ClimbLadder can return it first.
-            if (other.State == ActorState.None || other.State == ActorState.RunInGoo)
-                result = true;
+            // The guard holds its frame while the other is in the way.
+            Sprite.IsAdvancing = true;
+            return true;
         }
 
         return false;
@@ -66,7 +64,7 @@ internal sealed partial class BunglerController : Actor
             // makes this one wait instead of walking into it.
             if (previous == Down2 || previous == DownDirection)
             {
-                if (IsBunglerAt(Position.X + previous.X, Position.Y)
+                if (HasBunglerAt(Position.X + previous.X, Position.Y)
                     && IntersectsTileBounds(Position.X + previous.X, Position.Y, true))
                 {
                     Sprite.IsAdvancing = true;
@@ -76,7 +74,7 @@ internal sealed partial class BunglerController : Actor
                 BunglerController layer = null;
                 // A bungler falling from the row above also blocks, but only once its bounds'
                 // bottom edge has reached this row's grid cell.
-                if (IsBunglerAt(Position.X + previous.X, Position.Y - 1, ref layer)
+                if (HasBunglerAt(Position.X + previous.X, Position.Y - 1, ref layer)
                     && layer.State == ActorState.Fall
                     && GridHelpers.ToGridCell(0, layer.GetBounds().Y + layer.GetBounds().Height).Y == Position.Y
                     && IntersectsTileBounds(Position.X + previous.X, Position.Y, false))
@@ -87,7 +85,7 @@ internal sealed partial class BunglerController : Actor
             }
             else if (previous == Exit)
             {
-                if (IsBunglerAt(Position.X, Position.Y + 1))
+                if (HasBunglerAt(Position.X, Position.Y + 1))
                 {
                     Sprite.IsAdvancing = true;
                     return;
@@ -139,8 +137,8 @@ internal sealed partial class BunglerController : Actor
 
         // The bungler stays stuck while the cell above it or the diagonal exit cell is blocking;
         // both checks always run because of the non-short-circuit |.
-        if (TileRules.IsBlocking(Map.GetTile(Position.X, Position.Y - 1))
-            | TileRules.IsBlocking(Map.GetTile(Position.X + closure.Offset.X, Position.Y - 1)))
+        if (TileRules.IsBlocking(Map.GetTileTypeAt(Position.X, Position.Y - 1))
+            | TileRules.IsBlocking(Map.GetTileTypeAt(Position.X + closure.Offset.X, Position.Y - 1)))
             return;
 
         if (!CanMoveTo(Home))
@@ -156,7 +154,7 @@ internal sealed partial class BunglerController : Actor
             }
         }
 
-        TileTypes tile = Map.GetTile(Position.X + closure.Offset.X, Position.Y - 1);
+        TileTypes tile = Map.GetTileTypeAt(Position.X + closure.Offset.X, Position.Y - 1);
 
         bool canClimb = CanMoveTo(closure.Offset + Home);
         // Airborne bunglers may also exit into liquid, a trapdoor or rubble, even where CanMoveTo
@@ -164,7 +162,7 @@ internal sealed partial class BunglerController : Actor
         if (IsAirborne)
             canClimb |= tile == TileTypes.Liquid
                 || tile == TileTypes.Trapdoor
-                || Map.HasFlag(TileFlag.Rubble, Position.X + closure.Offset.X, Position.Y - 1);
+                || Map.ContainsCell(TileFlag.Rubble, Position.X + closure.Offset.X, Position.Y - 1);
 
         // Any ladder kind on the exit cell allows climbing even when the move check failed.
         if (!canClimb & !(tile == TileTypes.Ladder) && tile != TileTypes.LadderBuried)
@@ -208,16 +206,16 @@ internal sealed partial class BunglerController : Actor
                 return;
             }
 
-            if (Map.GetTile(Position.X, Position.Y) == TileTypes.HHBar)
+            if (Map.GetTileTypeAt(Position.X, Position.Y) == TileTypes.HHBar)
             {
-                if (!IsBunglerAt(Position.X - 1, Position.Y))
+                if (!HasBunglerAt(Position.X - 1, Position.Y))
                     UpdateRopeMovement(GridHelpers.EffectsToDirection(Sprite.Effects));
                 return;
             }
 
             // A bungler at the next cell past frame 19 of its animation makes this one keep
             // advancing in place.
-            if (IsBunglerAt(Position.X + previous.X, Position.Y, ref layer) && layer.Sprite.CurrentFrameIndex > 19)
+            if (HasBunglerAt(Position.X + previous.X, Position.Y, ref layer) && layer.Sprite.CurrentFrameIndex > 19)
             {
                 Sprite.IsAdvancing = true;
                 return;
@@ -246,7 +244,7 @@ internal sealed partial class BunglerController : Actor
         {
             layer = null;
 
-            if (IsBunglerAt(Position.X + previous.X * 2, Position.Y, ref layer))
+            if (HasBunglerAt(Position.X + previous.X * 2, Position.Y, ref layer))
             {
                 if (layer.Position2.X + layer.Origin2.X == Position.X + Origin2.X
                     && layer.Position2.Y + layer.Origin2.Y == Position.Y)
@@ -255,7 +253,7 @@ internal sealed partial class BunglerController : Actor
                     return;
                 }
             }
-            else if (IsBunglerAt(Position.X + previous.X, Position.Y - 1, ref layer))
+            else if (HasBunglerAt(Position.X + previous.X, Position.Y - 1, ref layer))
             {
                 if (layer.State != ActorState.Fall)
                 {
@@ -263,7 +261,7 @@ internal sealed partial class BunglerController : Actor
                     return;
                 }
             }
-            else if (IsBunglerAt(Position.X + Origin2.X, Position.Y + 1, ref layer))
+            else if (HasBunglerAt(Position.X + Origin2.X, Position.Y + 1, ref layer))
             {
                 if (layer.State == ActorState.ClimbOutOfHole
                     || layer.State == ActorState.FallInHole
@@ -277,7 +275,7 @@ internal sealed partial class BunglerController : Actor
 
         if (IsDead)
         {
-            if (IsBunglerAt(Position.X + Origin2.X, Position.Y - 1, ref layer)
+            if (HasBunglerAt(Position.X + Origin2.X, Position.Y - 1, ref layer)
                 && layer.State == ActorState.Fall
                 && IsBlastedAt(Position.X + Origin2.X, Position.Y + 1))
             {

@@ -76,7 +76,7 @@ internal sealed partial class BunglerController : Actor
         if (carriedTile != TileTypes.None)
             return;
 
-        TileTypes tile = Map.GetItem(Position.X, Position.Y);
+        TileTypes tile = Map.GetTileType(Position.X, Position.Y);
         if (!TileRules.IsPickup(tile))
             return;
 
@@ -93,24 +93,24 @@ internal sealed partial class BunglerController : Actor
         // onto the hole's rim, provided that cell holds no item.
         if (State == ActorState.FallInHole
             && PreviousState == ActorState.Fall
-            && !Map.HasItem(Position.X, Position.Y - 1))
+            && !Map.HasBorderAt(Position.X, Position.Y - 1))
         {
             Board.PlaceItem(carriedTile, Position.X, Position.Y - 1, false);
             carriedTile = TileTypes.None;
             return;
         }
 
-        if (Map.HasItem(Position.X, Position.Y))
+        if (Map.HasBorderAt(Position.X, Position.Y))
             return;
         // Holding on while the enemy can still fall keeps the item from being dropped mid-air. A
         // hole fall is exempt, as it ends inside the hole.
         if (base.CanFallDown() && State != ActorState.FallInHole)
             return;
 
-        TileTypes tile = Map.GetTile(Position.X, Position.Y);
+        TileTypes tile = Map.GetTileTypeAt(Position.X, Position.Y);
         // Items are left only where they can rest: on supported ground or on tiles such as doors,
         // ladders, exits and drop spots.
-        if (Map.IsSupported(Position.X, Position.Y, false)
+        if (Map.CanEnter(Position.X, Position.Y, false)
             || tile == TileTypes.Hideout
             || tile == TileTypes.BunglerEntryDoor
             || TileRules.IsClimbable(tile)
@@ -171,7 +171,7 @@ internal sealed partial class BunglerController : Actor
             && State != ActorState.StuckInRopeTrap
             && State != ActorState.EatRunner)
             return;
-        if (Map.HasItem(Position.X, Position.Y))
+        if (Map.HasBorderAt(Position.X, Position.Y))
             return;
 
         Board.PlaceItem(carriedTile, Position.X, Position.Y, false);
@@ -194,11 +194,11 @@ internal sealed partial class BunglerController : Actor
         // Facing left above two goo cells with the right cell open means the enemy is sinking
         // sideways into goo.
         bool sinking = facingLeft
-            && Map.GetTile(Position.X, Position.Y + 1) == TileTypes.Goo
-            && Map.GetTile(Position.X + 1, Position.Y + 1) == TileTypes.Goo
-            && !Map.IsSolid(Position.X + 1, Position.Y);
+            && Map.GetTileTypeAt(Position.X, Position.Y + 1) == TileTypes.Goo
+            && Map.GetTileTypeAt(Position.X + 1, Position.Y + 1) == TileTypes.Goo
+            && !Map.CanEnter(Position.X + 1, Position.Y);
         if (!sinking
-            && !TileRules.IsClimbable(Map.GetTile(Position.X + 1, Position.Y))
+            && !TileRules.IsClimbable(Map.GetTileTypeAt(Position.X + 1, Position.Y))
             && !IsBlockedAt(Position.X + 1, Position.Y))
             return;
 
@@ -217,7 +217,7 @@ internal sealed partial class BunglerController : Actor
 
         // Roughly one roll in three (5 or 6 of 1..5 if the upper bound is exclusive, else 5..6)
         // extends the struggle frames to 24, which lets the enemy break free.
-        if (NextInRange(PhotonClientComponent.RandomSource, 1, 6) > 4)
+        if (Level2.NextInRange(PhotonClientComponent.RandomSource, 1, 6) > 4)
             Sprite.SetRange(9, 24);
         else
             Sprite.SetRange(9, 21);
@@ -239,7 +239,7 @@ internal sealed partial class BunglerController : Actor
 
         // A buried enemy is moved up and left by one cell before EnterHole, so the climb-out
         // animation starts from the hole's edge.
-        if (Map.HasFlag(TileFlag.BuriedBungler, Position.X, Position.Y))
+        if (Map.ContainsCell(TileFlag.BuriedBungler, Position.X, Position.Y))
         {
             hasPendingReset = true;
             IsBusy = false;
@@ -251,7 +251,7 @@ internal sealed partial class BunglerController : Actor
         }
 
         // A live enemy in a shelter stays idle there instead of replaying the entry animation.
-        if (!IsDead && TileRules.IsShelter(Map.GetTile(Position.X, Position.Y)))
+        if (!IsDead && TileRules.IsShelter(Map.GetTileTypeAt(Position.X, Position.Y)))
         {
             SetState(ActorState.Idle, false);
             hasPendingReset = true;
@@ -265,7 +265,7 @@ internal sealed partial class BunglerController : Actor
         Sprite.IsLooping = true;
         // A spawn door that is occupied leaves the enemy inactive, so the entry animation does not
         // play until it clears.
-        if (IsOccupied(SpawnPoint.X, SpawnPoint.Y))
+        if (HasBunglerAt(SpawnPoint.X, SpawnPoint.Y))
             IsActive = false;
         if (IsActive)
             Sprite.Play(false);
@@ -280,10 +280,7 @@ internal sealed partial class BunglerController : Actor
         if (carriedTile > TileTypes.None)
         {
             if (State != ActorState.CrushedByBrick)
-            {
                 DropTile();
-                return;
-            }
             Board.PlaceItem(TileTypes.None, 0, 0, true);
         }
 
@@ -291,7 +288,7 @@ internal sealed partial class BunglerController : Actor
         // With no entry doors left, a dead enemy uses respawn points and a live one uses spawn
         // points. An empty result leaves SpawnPoint and state untouched.
         if (entries.Count == 0)
-            entries = IsDead ? GetRespawnPoints() : GetSpawnPoints();
+            entries = IsDead ? GetTopFreeCells() : GetRandomFreeCells();
 
         int count = entries.Count;
         int attempts = 0;
@@ -302,8 +299,8 @@ internal sealed partial class BunglerController : Actor
         // repeat, so a free door may be missed and the last pick kept even if occupied.
         do
         {
-            SpawnPoint = entries[NextInRange(PhotonClientComponent.RandomSource, 0, count)];
-            if (!IsOccupied(SpawnPoint.X, SpawnPoint.Y))
+            SpawnPoint = entries[Level2.NextInRange(PhotonClientComponent.RandomSource, 0, count)];
+            if (!HasBunglerAt(SpawnPoint.X, SpawnPoint.Y))
                 break;
             attempts++;
         }
@@ -316,7 +313,7 @@ internal sealed partial class BunglerController : Actor
 
     private List<Point> GetEntryDoorsExcludingCurrent()
     {
-        List<Point> doors = Map.FindTiles(TileTypes.BunglerEntryDoor, Cell.Layer).ToList();
+        List<Point> doors = Map.GetPoints(TileTypes.BunglerEntryDoor, Cell.Value).ToList();
         // The last used door is dropped only when another exists, so a map with a single entry
         // door still respawns there.
         if (doors.Count > 1)

@@ -36,7 +36,7 @@ internal sealed partial class BunglerController : Actor
         visited = 0;
         while (true)
         {
-            if (Map.IsFree(x, y, false) && !HasActorAt(x, y))
+            if (Map.CanEnter(x, y, false) && !HasActorAt(x, y))
             {
                 found++;
                 cells.Add(new Point(x, y));
@@ -69,7 +69,7 @@ internal sealed partial class BunglerController : Actor
         while (true)
         {
             // Ladder exits count as valid spawn cells here even when not free.
-            if ((Map.IsFree(x, y, false) || Map.GetTileType(x, y) == TileTypes.LadderExit) && !IsReserved(x, y))
+            if ((Map.CanEnter(x, y, false) || Map.GetTileTypeAt(x, y) == TileTypes.LadderExit) && !HasBunglerAt(x, y))
             {
                 found++;
                 cells.Add(new Point(x, y));
@@ -97,9 +97,9 @@ internal sealed partial class BunglerController : Actor
         // Re-solidifies the tile only once, on the advancing pass through frame 11, matching the
         // frame StartBuried subscribes to when it removes the solid flag.
         if (!IsAirborne && State == ActorState.BuriedUnderRocks && Sprite.CurrentFrameIndex == 11
-            && Sprite.IsAdvancing && !Map.IsSolid(Position.X, Position.Y))
+            && Sprite.IsAdvancing && !Map.ContainsCell(TileFlag.Solid, Position.X, Position.Y))
         {
-            Map.AddFlag(TileFlag.Solid, Position.X, Position.Y);
+            Map.SetCell(TileFlag.Solid, Position.X, Position.Y);
         }
         base.UpdateAnimation();
     }
@@ -134,7 +134,7 @@ internal sealed partial class BunglerController : Actor
         if (!base.CanFallDown() && IntersectsTileBounds(Position.X, Position.Y + 1, false))
         {
             IntersectsTileBounds(Position.X, Position.Y + 1, false);
-            Sprite.SubscribeAtFrame(Sprite.GetNextIndex(), FinishLanding);
+            Sprite.SubscribeFrame(Sprite.GetNextIndex(), FinishLanding);
         }
     }
 
@@ -151,18 +151,18 @@ internal sealed partial class BunglerController : Actor
         Sprite.Effects = effects;
     }
 
-    public override void Respawn()
+    public override void HitByBlast()
     {
-        // A pending reset consumes this respawn: the actor stays in place and its cell is marked
+        // A pending reset consumes this blast: the actor stays in place and its cell is marked
         // as holding a buried bungler.
         if (hasPendingReset)
         {
             hasPendingReset = false;
             IsBusy = false;
-            Map.AddFlag(TileFlag.BuriedBungler, Position.X, Position.Y);
+            Map.SetCell(TileFlag.BuriedBungler, Position.X, Position.Y);
             return;
         }
-        base.Respawn();
+        base.HitByBlast();
     }
 
     /// <summary>
@@ -274,9 +274,9 @@ internal sealed partial class BunglerController : Actor
             // until frame 11, where UpdateAnimation closes it again.
             Sprite.RemoveCallbacks(4);
             frame = 11;
-            Map.RemoveFlag(TileFlag.Solid, x, y);
+            Map.ClearCell(TileFlag.Solid, x, y);
         }
-        Sprite.SubscribeAtFrame(frame, FlagFinished);
+        Sprite.SubscribeFrame(frame, FlagFinished);
     }
 
     protected override void ApplyTileEffects()
@@ -285,7 +285,7 @@ internal sealed partial class BunglerController : Actor
         {
             // While buried, tile effects apply only when held still on frame 11.
             if (State == ActorState.BuriedUnderRocks && (Sprite.CurrentFrameIndex != 11 || Sprite.IsAdvancing)) return;
-            if (State == ActorState.ClimbOutOfHole && Map.HasFlag(TileFlag.Rubble, Position.X, Position.Y))
+            if (State == ActorState.ClimbOutOfHole && Map.ContainsCell(TileFlag.Rubble, Position.X, Position.Y))
             {
                 // Remembers the rubble cell so tile effects stay suppressed until the actor leaves
                 // it.

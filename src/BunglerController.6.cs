@@ -17,7 +17,7 @@ internal sealed partial class BunglerController : Actor
 		// The scan never goes below column 1, so scanX - 1 stays at column 0 or above.
 		while (this.scanX > 1)
 		{
-			tileTypes = this.Map._Ji(this.scanX - 1, this.currentRow);
+			tileTypes = this.Map.GetTileTypeAt(this.scanX - 1, this.currentRow);
 			if (this.IsBlockingTile(this.scanX - 1, this.currentRow))
 			{
 				break;
@@ -30,7 +30,7 @@ internal sealed partial class BunglerController : Actor
 				&& this.currentRow < BunglerController.ClimbAnimationIndex
 				&& !this.IsBlockingTile(this.scanX - 1, this.currentRow + 1))
 			{
-				tileTypes = this.Map._Ji(this.scanX - 1, this.currentRow + 1);
+				tileTypes = this.Map.GetTileTypeAt(this.scanX - 1, this.currentRow + 1);
 				if (tileTypes != LodeRunner.Tiles.TileTypes.Ladder && tileTypes != LodeRunner.Tiles.TileTypes.LadderBuried)
 				{
 					// The drop column is the last reachable column, so the scan stops on it.
@@ -43,7 +43,7 @@ internal sealed partial class BunglerController : Actor
 		// The right scan ends at ColumnLimit, and digCounter + 1 stays within it.
 		for (this.digCounter = this.goalX; this.digCounter < BunglerController.ColumnLimit; this.digCounter++)
 		{
-			tileTypes = this.Map._Ji(this.digCounter + 1, this.currentRow);
+			tileTypes = this.Map.GetTileTypeAt(this.digCounter + 1, this.currentRow);
 			if (this.IsBlockingTile(this.digCounter + 1, this.currentRow))
 			{
 				return;
@@ -54,7 +54,7 @@ internal sealed partial class BunglerController : Actor
 				&& this.currentRow < BunglerController.ClimbAnimationIndex
 				&& !this.IsBlockingTile(this.digCounter + 1, this.currentRow + 1))
 			{
-				tileTypes = this.Map._Ji(this.digCounter + 1, this.currentRow + 1);
+				tileTypes = this.Map.GetTileTypeAt(this.digCounter + 1, this.currentRow + 1);
 				if (tileTypes != LodeRunner.Tiles.TileTypes.Ladder && tileTypes != LodeRunner.Tiles.TileTypes.LadderBuried)
 				{
 					this.digCounter++;
@@ -79,7 +79,7 @@ internal sealed partial class BunglerController : Actor
 		{
 			return;
 		}
-		tileTypes = this.Map._Ji(this.goalX, this.currentRow);
+		tileTypes = this.Map.GetTileTypeAt(this.goalX, this.currentRow);
 		if (tileTypes == LodeRunner.Tiles.TileTypes.Ladder || tileTypes == LodeRunner.Tiles.TileTypes.LadderBuried)
 		{
 			num = this.FindFloorBelow(this.goalX);
@@ -102,7 +102,7 @@ internal sealed partial class BunglerController : Actor
 			}
 			if (this.currentRow > 1)
 			{
-				tileTypes = this.Map._Ji(this.digCounter, this.currentRow);
+				tileTypes = this.Map.GetTileTypeAt(this.digCounter, this.currentRow);
 				if (tileTypes == LodeRunner.Tiles.TileTypes.Ladder || tileTypes == LodeRunner.Tiles.TileTypes.LadderBuried)
 				{
 					num = this.FindFloorBelow(this.digCounter);
@@ -126,7 +126,7 @@ internal sealed partial class BunglerController : Actor
 			}
 			if (this.currentRow > 1)
 			{
-				tileTypes = this.Map._Ji(this.scanX, this.currentRow);
+				tileTypes = this.Map.GetTileTypeAt(this.scanX, this.currentRow);
 				if (tileTypes == LodeRunner.Tiles.TileTypes.Ladder || tileTypes == LodeRunner.Tiles.TileTypes.LadderBuried)
 				{
 					num = this.FindFloorBelow(this.scanX);
@@ -188,15 +188,15 @@ internal sealed partial class BunglerController : Actor
 		num = this.currentRow;
 		while (num > 1)
 		{
-			tileTypes = this.Map._Ji(x, num);
+			tileTypes = this.Map.GetTileTypeAt(x, num);
 			if (tileTypes != LodeRunner.Tiles.TileTypes.Ladder && tileTypes != LodeRunner.Tiles.TileTypes.LadderBuried)
 			{
 				return num;
 			}
 			if (x > 1)
 			{
-				tileTypes2 = this.Map._Ji(x - 1, num);
-				tileTypes = this.Map._Ji(x - 1, num - 1);
+				tileTypes2 = this.Map.GetTileTypeAt(x - 1, num);
+				tileTypes = this.Map.GetTileTypeAt(x - 1, num - 1);
 				// A side exit is a blocking tile or a ladder beside the ladder, or an HHBar one
 				// row further up. It only counts when it lowers the row below climbProgress.
 				if ((this.IsBlockingTile(x - 1, num)
@@ -210,8 +210,8 @@ internal sealed partial class BunglerController : Actor
 			}
 			if (x < BunglerController.ColumnLimit)
 			{
-				tileTypes2 = this.Map._Ji(x + 1, num);
-				tileTypes = this.Map._Ji(x + 1, num - 1);
+				tileTypes2 = this.Map.GetTileTypeAt(x + 1, num);
+				tileTypes = this.Map.GetTileTypeAt(x + 1, num - 1);
 				if ((this.IsBlockingTile(x + 1, num)
 					|| tileTypes2 == LodeRunner.Tiles.TileTypes.Ladder
 					|| tileTypes2 == LodeRunner.Tiles.TileTypes.LadderBuried
@@ -243,13 +243,13 @@ internal sealed partial class BunglerController : Actor
 			{
 				return num;
 			}
-			tileTypes = this.Map._Ji(x, num);
+			tileTypes = this.Map.GetTileTypeAt(x, num);
 			if (tileTypes != LodeRunner.Tiles.TileTypes.EBrick)
 			{
 				if (x > 1)
 				{
-					tileTypes = this.Map._Ji(x - 1, num + 1);
-					tileTypes2 = this.Map._Ji(x - 1, num);
+					tileTypes = this.Map.GetTileTypeAt(x - 1, num + 1);
+					tileTypes2 = this.Map.GetTileTypeAt(x - 1, num);
 					if ((this.IsBlockingTile(x - 1, num + 1)
 						|| tileTypes == LodeRunner.Tiles.TileTypes.Ladder
 						|| tileTypes == LodeRunner.Tiles.TileTypes.LadderBuried
@@ -261,8 +261,8 @@ internal sealed partial class BunglerController : Actor
 				}
 				if (x < BunglerController.ColumnLimit)
 				{
-					tileTypes = this.Map._Ji(x + 1, num + 1);
-					tileTypes2 = this.Map._Ji(x + 1, num);
+					tileTypes = this.Map.GetTileTypeAt(x + 1, num + 1);
+					tileTypes2 = this.Map.GetTileTypeAt(x + 1, num);
 					if ((this.IsBlockingTile(x + 1, num + 1)
 						|| tileTypes == LodeRunner.Tiles.TileTypes.Ladder
 						|| tileTypes == LodeRunner.Tiles.TileTypes.LadderBuried
@@ -285,12 +285,12 @@ internal sealed partial class BunglerController : Actor
 
 	private void SnapFeetToTile()
 	{
-		this.DrawOffset.Y = (this.GetBounds().Y - this.Sprite._gU(0).Y - this.Sprite._oo.Y) - 1f;
+		this.DrawOffset.Y = (this.GetBounds().Y - this.Sprite.GetFrameRect(0).Y - this.Sprite.OriginPosition.Y) - 1f;
 	}
 
 	private void AlignFeetToTile()
 	{
-		this.DrawOffset.Y = (this.GetBounds().Y - this.Sprite._gU(0).Y - this.Sprite._oo.Y) - 1f;
+		this.DrawOffset.Y = (this.GetBounds().Y - this.Sprite.GetFrameRect(0).Y - this.Sprite.OriginPosition.Y) - 1f;
 	}
 
 	private void TrapInHole()
@@ -298,22 +298,22 @@ internal sealed partial class BunglerController : Actor
 		// The sprite effects are saved before SetState and restored after it, so the facing does
 		// not change when the state is switched.
 		this.SetPosition(this.Position.X, this.Position.Y - 1);
-		Microsoft.Xna.Framework.Graphics.SpriteEffects bi = this.Sprite._Bi;
+		Microsoft.Xna.Framework.Graphics.SpriteEffects bi = this.Sprite.Effects;
 		this.SetState(Actor.ActorState.StuckInHole, true);
-		this.Sprite._Bi = bi;
-		this.Sprite._Aj = true;
-		this.Sprite._VF(0, 1);
+		this.Sprite.Effects = bi;
+		this.Sprite.IsLooping = true;
+		this.Sprite.SetRange(0, 1);
 		this.Action = Actor.ActorAction.None;
 	}
 
 	private void HandleFloorReached()
 	{
 		// Nothing happens until the animation has reached its last frame.
-		if (this.Sprite._0k < this.Sprite._uF - 1)
+		if (this.Sprite.CurrentFrameIndex < this.Sprite.FrameTotal - 1)
 		{
 			return;
 		}
-		if (this._tF(this.Position.X, this.Position.Y + 1))
+		if (this.HasBunglerAt(this.Position.X, this.Position.Y + 1))
 		{
 			return;
 		}
@@ -337,6 +337,6 @@ internal sealed partial class BunglerController : Actor
 
 	private void RefreshView()
 	{
-		this.UpdateRopeMovement(GridHelpers.EffectsToDirection(this.Sprite._Bi));
+		this.UpdateRopeMovement(GridHelpers.EffectsToDirection(this.Sprite.Effects));
 	}
 }

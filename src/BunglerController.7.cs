@@ -13,7 +13,7 @@ internal sealed partial class BunglerController : Actor
             return;
         }
         // A buried ladder below also forces the climb out.
-        if (Map.GetTileType(Position.X, Position.Y + 1) == TileTypes.LadderBuried)
+        if (Map.GetTileTypeAt(Position.X, Position.Y + 1) == TileTypes.LadderBuried)
         {
             ProcessClimbStep(Exit);
             return;
@@ -30,7 +30,7 @@ internal sealed partial class BunglerController : Actor
             // Marks the current cell solid when it was blasted, otherwise the cell below, so the
             // filled cell lies under the enemy once it is airborne.
             int row = Position.Y + (IsBlastedAt(Position.X, Position.Y) ? 0 : 1);
-            Map.SetFlag(TileFlag.Solid, Position.X, row);
+            Map.SetCell(TileFlag.Solid, Position.X, row);
         }
         DrawOffset.X = GetBounds().X;
         DrawOffset.Y = GridHelpers.GridCellToPosition(Position.X, Position.Y).Y;
@@ -41,7 +41,7 @@ internal sealed partial class BunglerController : Actor
 
     private void FlagFinished()
     {
-        Sprite.IsFinished = true;
+        Sprite.IsAdvancing = true;
     }
 
     private sealed class MoveClosure
@@ -53,11 +53,11 @@ internal sealed partial class BunglerController : Actor
         {
             int x = Owner.Position.X;
             int y = Owner.Position.Y;
-            if (Owner.Sprite.IsFinished)
+            if (Owner.Sprite.IsAdvancing)
             {
                 if (Owner.Action == ActorAction.Left)
                 {
-                    Owner.Sprite.IsFinished = true;
+                    Owner.Sprite.IsAdvancing = true;
                     return;
                 }
                 if (Owner.Action == ActorAction.Right && Owner.Sprite.Effects == SpriteEffects.FlipHorizontally)
@@ -78,7 +78,7 @@ internal sealed partial class BunglerController : Actor
                 }
             }
 
-            Owner.Sprite.Advance();
+            Owner.Sprite.Resume();
             // The check frame is 2 when the enemy's own cell is blocked and 4 when it is open.
             int frame = 2;
             if (!Owner.IsBlockedAt(x, y))
@@ -88,30 +88,30 @@ internal sealed partial class BunglerController : Actor
 
             // Checks run only while the sprite sits on the chosen frame; every path returns except
             // the ladder-crossing one, which goes back to the top.
-            while (Owner.Sprite.Frame == frame)
+            while (Owner.Sprite.CurrentFrameIndex == frame)
             {
-                if (Owner.FindBunglerAt(x + Owner.Origin2.X, y))
+                if (Owner.HasBunglerAt(x + Owner.Origin2.X, y))
                 {
-                    Owner.Sprite.IsFinished = true;
+                    Owner.Sprite.IsAdvancing = true;
                     return;
                 }
                 BunglerController other = null;
-                if (Owner.FindBunglerAt(x + Owner.Origin2.X * 2, y, ref other) && other.State == ActorState.CrossLadders)
+                if (Owner.HasBunglerAt(x + Owner.Origin2.X * 2, y, ref other) && other.State == ActorState.CrossLadders)
                 {
                     // A ladder-crossing neighbour two cells ahead that is on an earlier frame
                     // makes this enemy hold its frame so the two do not overlap.
-                    if (other.Sprite.Frame < frame)
+                    if (other.Sprite.CurrentFrameIndex < frame)
                     {
                         HoldFrame();
                         return;
                     }
                     continue;
                 }
-                if (Owner.FindBunglerAt(x + Offset.X, y - 1, ref other)
+                if (Owner.HasBunglerAt(x + Offset.X, y - 1, ref other)
                     && (other.State == ActorState.Fall || other.State == ActorState.FallInHole)
                     && Owner.IntersectsTileBounds(x + Offset.X, y, true))
                 {
-                    Owner.Sprite.IsFinished = true;
+                    Owner.Sprite.IsAdvancing = true;
                 }
                 return;
             }
@@ -119,8 +119,7 @@ internal sealed partial class BunglerController : Actor
 
         private void HoldFrame()
         {
-            Owner.Sprite.HeldFrame = Owner.Sprite.Frame;
-            Owner.Sprite.SetHeld(true);
+            Owner.Sprite.IsAdvancing = true;
         }
     }
 
@@ -134,7 +133,7 @@ internal sealed partial class BunglerController : Actor
             Owner.SetPosition(Owner.Position.X, Owner.Position.Y);
             Owner.AdvanceHorizontal(Point.Zero);
             // Shifts the drawing by twice the origin X against the horizontal offset.
-            Owner.DrawOffset.X += Owner.Sprite.Origin.X * 2f * -Offset.X;
+            Owner.DrawOffset.X += Owner.Sprite.OriginPosition.X * 2f * -Offset.X;
             // Returns home only when both this cell and the one above are blocked.
             if (Owner.IsBlockedAt(Owner.Position.X, Owner.Position.Y) && Owner.IsBlockedAt(Owner.Position.X, Owner.Position.Y - 1))
             {
@@ -147,53 +146,53 @@ internal sealed partial class BunglerController : Actor
             int x = Owner.Position.X;
             int side = Owner.Origin2.X;
             // Frames 8 and 19 are where the neighbour checks on the row above take effect.
-            bool atEdge = Owner.Sprite.Frame == 8 || Owner.Sprite.Frame == 19;
+            bool atEdge = Owner.Sprite.CurrentFrameIndex == 8 || Owner.Sprite.CurrentFrameIndex == 19;
             BunglerController other = null;
 
             if (atEdge)
             {
-                if (Owner.FindBunglerAt(x, Owner.Position2.Y - 1, ref other))
+                if (Owner.HasBunglerAt(x, Owner.Position2.Y - 1, ref other))
                 {
-                    Owner.Sprite.IsFinished = true;
+                    Owner.Sprite.IsAdvancing = true;
                     return;
                 }
-                if (Owner.FindBunglerAt(x + side, Owner.Position2.Y - 1, ref other) && !OverlapsHoleBelow(other))
+                if (Owner.HasBunglerAt(x + side, Owner.Position2.Y - 1, ref other) && !OverlapsHoleBelow(other))
                 {
-                    Owner.Sprite.IsFinished = true;
+                    Owner.Sprite.IsAdvancing = true;
                     return;
                 }
                 bool idleBehind = false;
-                if (Owner.FindBunglerAt(x - side, Owner.Position2.Y - 1, ref other))
+                if (Owner.HasBunglerAt(x - side, Owner.Position2.Y - 1, ref other))
                 {
                     idleBehind = other.State == ActorState.Idle;
                     if (!idleBehind && !OverlapsHoleBelow(other))
                     {
-                        Owner.Sprite.IsFinished = true;
+                        Owner.Sprite.IsAdvancing = true;
                         return;
                     }
                 }
                 // An idle enemy behind skips the blocked-ahead check, so an idle neighbour never
                 // stops this one there.
                 if (!idleBehind
-                    && Owner.FindBunglerAt(x + side, Owner.Position.Y, ref other)
+                    && Owner.HasBunglerAt(x + side, Owner.Position.Y, ref other)
                     && Owner.IsBlockedAt(x + side, Owner.Position.Y))
                 {
-                    Owner.Sprite.IsFinished = true;
+                    Owner.Sprite.IsAdvancing = true;
                     return;
                 }
             }
 
             // Stops at frame 8 when an enemy beside it is climbing out of a hole and has passed
             // frame 8.
-            if ((Owner.FindBunglerAt(x + side, Owner.Position2.Y, ref other) || Owner.FindBunglerAt(x - side, Owner.Position2.Y, ref other))
+            if ((Owner.HasBunglerAt(x + side, Owner.Position2.Y, ref other) || Owner.HasBunglerAt(x - side, Owner.Position2.Y, ref other))
                 && other.State == ActorState.ClimbOutOfHole
-                && other.Sprite.Frame > 8
-                && Owner.Sprite.Frame == 8)
+                && other.Sprite.CurrentFrameIndex > 8
+                && Owner.Sprite.CurrentFrameIndex == 8)
             {
-                Owner.Sprite.IsFinished = true;
+                Owner.Sprite.IsAdvancing = true;
                 return;
             }
-            Owner.Sprite.IsFinished = false;
+            Owner.Sprite.IsAdvancing = false;
         }
 
         internal bool OverlapsHoleBelow(BunglerController other)
@@ -202,7 +201,7 @@ internal sealed partial class BunglerController : Actor
             // The area is 44 wide and 22 high, starting 11 left of the cell above. Overlap is only
             // judged at frame 8 and is false on every other frame.
             Rectangle area = new Rectangle((int)cell.X - 11, (int)cell.Y, 44, 22);
-            if (Owner.Sprite.Frame != 8)
+            if (Owner.Sprite.CurrentFrameIndex != 8)
             {
                 return false;
             }
@@ -222,7 +221,7 @@ internal sealed partial class BunglerController : Actor
             // its left edge and not its centre.
             if (State == default(ActorState))
             {
-                Owner.DrawOffset.X = Owner.GetBounds().X - Owner.Sprite.Origin.X;
+                Owner.DrawOffset.X = Owner.GetBounds().X - Owner.Sprite.OriginPosition.X;
                 return;
             }
             Owner.DrawOffset.X = Owner.GetBounds().X;
@@ -243,9 +242,9 @@ internal sealed partial class BunglerController : Actor
         internal void Teleport()
         {
             // Moves only when no actor is on the target and the target is not flagged as busy.
-            if (!Owner.HasActorAt(TargetX, TargetY) && !Owner.Map.HasFlag(TileFlag.TeleportBusy, TargetX, TargetY))
+            if (!Owner.HasActorAt(TargetX, TargetY) && !Owner.Map.ContainsCell(TileFlag.TeleportBusy, TargetX, TargetY))
             {
-                Owner.Sprite.IsFinished = false;
+                Owner.Sprite.IsAdvancing = false;
                 Owner.RelayMove(TargetX, TargetY);
             }
         }

@@ -106,7 +106,7 @@ internal sealed partial class BunglerController : Actor
             IsActive = true;
             Sprite.Play(false);
         }
-        if (IsFrozen2 && !IsWaiting())
+        if (IsFrozen2 && !IsInTransit())
         {
             // Search state is reset every decision tick: bestCost starts at MaxTimer (65535) so
             // any real candidate cost is lower.
@@ -164,7 +164,7 @@ internal sealed partial class BunglerController : Actor
         }
         // Runs even when frozen or without a new decision, so the previous Action is still applied
         // each tick.
-        ApplyAction();
+        TryEatRunner();
         base.Update();
     }
 
@@ -187,7 +187,7 @@ internal sealed partial class BunglerController : Actor
     public override int GetPlayerIndex()
     {
         // Online, a moving bungler with Index 0–3 reports its own Index as player index.
-        if (Board.Connection == ConnectionState.ONLINE && !IsFrozen2 && Index < 4)
+        if (Board.NetworkMode == ConnectionState.ONLINE && !IsFrozen2 && Index < 4)
         {
             return Index;
         }

@@ -20,6 +20,19 @@ internal sealed class RunnerActor : Actor
 
     public RunnerActor(Microsoft.Xna.Framework.Game game, Level level, Cell cell) : base(game, level, cell) { }
 
+    protected override void SetState(ActorState newState, bool force = false)
+    {
+        base.SetState(newState, force);
+        // Each runner's sprites are numbered from its tile type: runner n in state s loads
+        // n * 1000 + s. The shared asset is cloned so each actor has its own playback position.
+        Sprite = Services.Load<SpriteAnimation>((int)TileType * 1000 + (int)State, new SpriteOptions
+        {
+            IsShared = true
+        }).Clone();
+        if (force)
+            Sprite.Play(false);
+    }
+
     public override void Update()
     {
         if (!IsBusy)
@@ -29,15 +42,17 @@ internal sealed class RunnerActor : Actor
         CheckExit();
         base.Update();
         UpdateSlide();
-        // Bungler riding is not tracked while regenerating.
+        // Bungler riding is not tracked while regenerating; any command ends the regeneration.
         if (State == ActorState.RunnerRegen)
+        {
+            if (Action != ActorAction.None)
+                Begin();
             return;
+        }
         if (_leftBungler && State != ActorState.Fall)
             _leftBungler = false;
         if (!_onBungler || _isSliding)
             return;
-        if (Action != ActorAction.None)
-            Begin();
         // Once no bungler is found below, _leftBungler makes the next BeginFall align the sprite
         // to the stored _bungleJarY.
         if (_onBungler && !TryFindBunglerBelow())
@@ -53,9 +68,9 @@ internal sealed class RunnerActor : Actor
         if (_isSliding)
         {
             ActorAction action = Action;
-            // Runs after the base movement update. While sliding, Up and every action from DigLeft
-            // through UseItem are cancelled each frame so input cannot interrupt the slide.
-            if (action == ActorAction.Up || (action >= ActorAction.DigLeft && action <= ActorAction.UseItem))
+            // Runs after the base movement update. While sliding, Up and every action from BlastLeft
+            // through BlastRight are cancelled each frame so input cannot interrupt the slide.
+            if (action == ActorAction.Up || (action >= ActorAction.BlastLeft && action <= ActorAction.BlastRight))
                 Action = ActorAction.None;
         }
     }
@@ -114,7 +129,7 @@ internal sealed class RunnerActor : Actor
             case TileTypes.SlimeBucket:
                 return true;
         }
-        if (TileRules.IsBigBomb(tileType))
+        if (TileRules.IsKeyCompatible(tileType))
             return true;
         // Tile values 141 to 144 can be picked up by every runner.
         if ((int)tileType >= 141 && (int)tileType <= 144)
@@ -202,8 +217,8 @@ internal sealed class RunnerActor : Actor
 
     private bool CanUseItem()
     {
-        // Big bombs skip every state and HHBar check and are usable at any time.
-        if (TileRules.IsBigBomb(Tile))
+        // Keys skip every state and HHBar check and are usable at any time.
+        if (TileRules.IsKeyCompatible(Tile))
             return true;
         if (!IsAirborne && Map.GetTileTypeAt(Position.X, Position.Y) == TileTypes.HHBar)
             return false;
@@ -317,7 +332,7 @@ internal sealed class RunnerActor : Actor
         Sprite.Effects = GridHelpers.DirectionToEffects(request.Position);
         // The goo spreads at frame 8, but the item is cleared and consumed immediately, not at the
         // end of the animation.
-        Sprite.AtFrame(8, request.ApplyPendingDig);
+        Sprite.SubscribeFrame(8, request.ApplyPendingDig);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, FinishItemUse);
         ClearCarriedItem();
         Board.ConsumeItem(TileType);
@@ -342,7 +357,7 @@ internal sealed class RunnerActor : Actor
             return;
         SetState(ActorState.UseRopeTrap, true);
         SetPosition(Position.X, Position.Y);
-        Sprite.AtFrame(Sprite.FrameTotal - 1, OnRopeTrapPlaced);
+        Sprite.SubscribeFrame(Sprite.FrameTotal - 1, OnRopeTrapPlaced);
         ClearCarriedItem();
         Board.ConsumeItem(TileType);
         Camera.PlaySound(5123);
@@ -402,7 +417,7 @@ internal sealed class RunnerActor : Actor
         // OnJackhammerEnd allows.
         Board.Drill(Position.X, Position.Y + 1);
         Sprite.SetRange(4, Sprite.FrameTotal - 1);
-        Sprite.AtFrame(3, OnJackhammerHit);
+        Sprite.SubscribeFrame(3, OnJackhammerHit);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, OnJackhammerEnd);
         ApplyInput(1f, 1f, 0f, 0f, 700f);
     }
@@ -429,8 +444,8 @@ internal sealed class RunnerActor : Actor
         SetPosition(Position.X, Position.Y - 1);
         SetState(ActorState.UsePickAxe, true);
         Sprite.Effects = GridHelpers.DirectionToEffects(sequence.Position);
-        Sprite.AtFrame(14, sequence.PlayPickAxeEffect);
-        Sprite.AtFrame(22, sequence.MoveWithPickAxe);
+        Sprite.SubscribeFrame(14, sequence.PlayPickAxeEffect);
+        Sprite.SubscribeFrame(22, sequence.MoveWithPickAxe);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, sequence.FinishPickAxe);
     }
 
@@ -564,7 +579,7 @@ internal sealed class RunnerActor : Actor
         sequence.HasRun = false;
         // A dead runner above a bungler is treated as grounded. HasRun then makes ShowExitEffect
         // put it on the bungler at 3 pixels below its bounds.
-        if (IsDead && IsBunglerAt(Position.X, Position.Y + 1))
+        if (IsDead && HasBunglerAt(Position.X, Position.Y + 1))
         {
             grounded = true;
             sequence.HasRun = true;
@@ -601,7 +616,7 @@ internal sealed class RunnerActor : Actor
         if (IsBusy || _hasExited)
             return;
         IsBusy = true;
-        SetPosition((int)Cell.StartX, (int)Cell.StartY);
+        SetPosition((int)Cell.X, (int)Cell.Y);
         SetState(ActorState.RunnerRegen, true);
         Sprite.StartFrame = 1;
         Sprite.IsLooping = true;
@@ -641,9 +656,9 @@ internal sealed class RunnerActor : Actor
         SetState(ActorState.ExitPuzzle, true);
         Camera.PlaySound(5027);
         Sprite.StartFrame = 2;
-        // The OnExitFrame callback is hooked only when the exit starts airborne.
+        // The transporter exit is hooked only when the exit starts airborne.
         if (IsAirborne)
-            Sprite.AtFrame(4, OnExitFrame);
+            Sprite.SubscribeFrame(4, MoveStep);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, OnExitAnimationEnd);
     }
 
@@ -687,7 +702,7 @@ internal sealed class RunnerActor : Actor
         // If the runner was placing a rope trap, the trap is handed over at frame 23. Otherwise
         // IsDead3 is set right away.
         if (PreviousState == ActorState.UseRopeTrap)
-            Sprite.AtFrame(23, ReleaseFromRopeTrap);
+            Sprite.SubscribeFrame(23, ReleaseFromRopeTrap);
         else
             IsDead3 = true;
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, PursueTarget);
@@ -764,7 +779,7 @@ internal sealed class RunnerActor : Actor
         Point target = Position + direction;
         BunglerController bungler = null;
         // On a ladder, the runner cannot step into a cell holding a bungler stuck in a hole.
-        if (IsBunglerAt(target.X, target.Y, ref bungler) && bungler.State == ActorState.StuckInHole
+        if (HasBunglerAt(target.X, target.Y, ref bungler) && bungler.State == ActorState.StuckInHole
             && (State == ActorState.ClimbLadder || State == ActorState.ClimbDownLadder))
             return false;
         return base.CanMoveTo(direction);
@@ -857,7 +872,7 @@ internal sealed class RunnerActor : Actor
             Rectangle bounds = GetBounds();
             int bottom = bounds.Bottom - 1;
             DrawOffset.X = GridHelpers.GridCellToPosition(Position.X, SpawnTile.Y).X;
-            SetState(ActorState.ClimbDownLadder, false);
+            SetState(ActorState.ClimbLadder, false);
             Sprite.IsLooping = true;
             Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, AlignToLadderBottom);
             AlignDrawOffset(Exit, bottom);
@@ -867,7 +882,7 @@ internal sealed class RunnerActor : Actor
             Rectangle bounds = GetBounds();
             int bottom = bounds.Bottom - 1;
             SetPosition(Position.X, Position.Y);
-            SetState(ActorState.ClimbLadder, false);
+            SetState(ActorState.ClimbDownLadder, false);
             Sprite.IsLooping = true;
             Sprite.SetRange(0, Sprite.FrameTotal - 1);
             Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, AlignToLadderTop);
@@ -1125,7 +1140,7 @@ internal sealed class RunnerActor : Actor
     {
         // Anchors to the left edge when moving toward Down2, otherwise to the right edge.
         DrawOffset.X = direction == Down2 ? GetBounds().X : GetBounds().Right;
-        DrawOffset.X += Sprite.Origin.Stride * direction.X;
+        DrawOffset.X += Sprite.OriginPosition.X * direction.X;
         AdjustPosition();
         StartTransition(direction, ActorState.Run, 0);
         AlignDrawOffset(direction, DrawOffset.X);
@@ -1184,13 +1199,14 @@ internal sealed class RunnerActor : Actor
     {
         base.UpdateSwimming();
         Camera.PlaySound(6502);
-        Sprite.AtFrame(30, SwitchSwimSound);
+        Sprite.SubscribeFrame(30, SwitchSwimSound);
     }
 
     protected override void OnTick()
     {
         if (_onBungler)
             return;
+        base.OnTick();
         if (State == ActorState.EnterPuzzleFalling || !CanFallDown())
             return;
         BunglerController bungler = null;
@@ -1211,7 +1227,7 @@ internal sealed class RunnerActor : Actor
         SetPosition(Position.X, Position.Y);
         // The IdleStraight landing pose and its sound are skipped on the start row and when the
         // tile below does not intersect the runner's bounds.
-        if (Position.Y != Cell.StartY && IntersectsTileBounds(Position.X, Position.Y + 1, false))
+        if (Position.Y != Cell.Y && IntersectsTileBounds(Position.X, Position.Y + 1, false))
         {
             SetState(ActorState.IdleStraight, true);
             Camera.PlaySound(5008);
@@ -1391,7 +1407,7 @@ internal sealed class RunnerActor : Actor
 
         internal void ShowExitEffect()
         {
-            Owner.SetPosition((int)Owner.Cell.StartX, (int)Owner.Cell.StartY);
+            Owner.SetPosition((int)Owner.Cell.X, (int)Owner.Cell.Y);
             Owner.AdvanceHorizontal(Owner.Home);
             Owner.CanMove2 = true;
             if (HasRun)
@@ -1406,7 +1422,7 @@ internal sealed class RunnerActor : Actor
         internal void ContinueExit()
         {
             // Starts the falling entry one row below the start cell, from frame 2.
-            Owner.SetPosition((int)Owner.Cell.StartX, Owner.Cell.StartY + 1);
+            Owner.SetPosition((int)Owner.Cell.X, Owner.Cell.Y + 1);
             Owner.BeginFall(2);
         }
     }
