@@ -201,7 +201,7 @@ internal abstract partial class Actor
 	protected bool CanStandAt(int x, int y)
 	{
 		TileTypes tileType = Map.GetTileType(x, y);
-		if (TileRules.IsPassable(tileType) && CanEnter(tileType))
+		if (TileRules.IsSwitchTile(tileType) && CanEnter(tileType))
 		{
 			return Map.IsOutOfBounds(x, y);
 		}

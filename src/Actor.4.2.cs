@@ -194,13 +194,13 @@ internal abstract partial class Actor
 
         // A hittable tile takes priority, so a tile that is both hittable and placeable triggers
         // only the hit.
-        if (TileRules.IsHittable(tile) && CanEnter(tile))
+        if (TileRules.IsBomb(tile) && CanEnter(tile))
         {
             OnTileHit(tile, Position.X, Position.Y);
             return;
         }
 
-        if (TileRules.IsPlaceable(tile) && CanEnter(tile))
+        if (TileRules.IsGold(tile) && CanEnter(tile))
         {
             // OnPlace is skipped only for a dead actor in the CrossLadders state.
             if (!IsDead || State != ActorState.CrossLadders)
@@ -242,12 +242,12 @@ internal abstract partial class Actor
             return;
         }
 
-        if (TileRules.IsPlaceable(tile))
+        if (TileRules.IsGold(tile))
         {
             OnPlace(ahead.X, ahead.Y);
         }
 
-        if (TileRules.IsHittable(tile))
+        if (TileRules.IsBomb(tile))
         {
             OnTileHit(tile, ahead.X, ahead.Y);
         }

@@ -73,7 +73,7 @@ internal abstract partial class Actor
     {
         if (cell.TileType == TileTypes.Bungler)
             return new BunglerController(game, level, cell);
-        if (TileRules.IsRunnerType(cell.TileType))
+        if (TileRules.IsSolidBasicTile(cell.TileType))
             return new RunnerActor(game, level, cell);
         // Any other tile type cannot make an actor.
         throw new ArgumentException();

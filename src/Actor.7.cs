@@ -430,7 +430,7 @@ internal abstract partial class Actor
         // The cell above the brick must be open.
         if (Map.ContainsCell(TileFlag.Rubble, x, y - 1) || Map.ContainsCell(TileFlag.Solid, x, y - 1))
             return false;
-        if (IsDead && TileRules.IsPickup(Map.GetTileType(x, y - 1)))
+        if (IsDead && TileRules.IsGold(Map.GetTileType(x, y - 1)))
             return false;
         BunglerController other = null;
         if (HasBunglerAt(x, y - 1, ref other)

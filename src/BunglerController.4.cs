@@ -62,8 +62,8 @@ internal sealed partial class BunglerController : Actor
 
     protected override bool CanEnter(TileTypes tile)
     {
-        if (!TileRules.IsPickup(tile))
-            return TileRules.IsPassable(tile);
+        if (!TileRules.IsGold(tile))
+            return TileRules.IsSwitchTile(tile);
         return true;
     }
 
@@ -77,7 +77,7 @@ internal sealed partial class BunglerController : Actor
             return;
 
         TileTypes tile = Map.GetTileType(Position.X, Position.Y);
-        if (!TileRules.IsPickup(tile))
+        if (!TileRules.IsGold(tile))
             return;
 
         Board.SetItem(TileTypes.Bungler, Position.X, Position.Y);
@@ -113,10 +113,10 @@ internal sealed partial class BunglerController : Actor
         if (Map.CanEnter(Position.X, Position.Y, false)
             || tile == TileTypes.Hideout
             || tile == TileTypes.BunglerEntryDoor
-            || TileRules.IsClimbable(tile)
+            || TileRules.IsExitDoor(tile)
             || tile == TileTypes.Phaze
             || tile == TileTypes.LadderExit
-            || TileRules.IsDropSpot(tile))
+            || TileRules.IsLadder(tile))
         {
             Board.PlaceItem(carriedTile, Position.X, Position.Y, false);
             carriedTile = TileTypes.None;
@@ -198,7 +198,7 @@ internal sealed partial class BunglerController : Actor
             && Map.GetTileTypeAt(Position.X + 1, Position.Y + 1) == TileTypes.Goo
             && !Map.CanEnter(Position.X + 1, Position.Y);
         if (!sinking
-            && !TileRules.IsClimbable(Map.GetTileTypeAt(Position.X + 1, Position.Y))
+            && !TileRules.IsExitDoor(Map.GetTileTypeAt(Position.X + 1, Position.Y))
             && !IsBlockedAt(Position.X + 1, Position.Y))
             return;
 
@@ -251,7 +251,7 @@ internal sealed partial class BunglerController : Actor
         }
 
         // A live enemy in a shelter stays idle there instead of replaying the entry animation.
-        if (!IsDead && TileRules.IsShelter(Map.GetTileTypeAt(Position.X, Position.Y)))
+        if (!IsDead && TileRules.IsBlocking(Map.GetTileTypeAt(Position.X, Position.Y)))
         {
             SetState(ActorState.Idle, false);
             hasPendingReset = true;

@@ -45,7 +45,7 @@ internal sealed partial class BunglerController : Actor
         if (carriedTile == TileTypes.None)
         {
             TileTypes item = Map.GetTileType(Position.X, Position.Y);
-            if (!TileRules.IsPickup(item))
+            if (!TileRules.IsGold(item))
                 pendingAction = ActorAction.None;
             else if (IsDead && State == ActorState.Fall)
                 pendingAction = ActorAction.CollectTool;

@@ -179,7 +179,7 @@ internal sealed class RunnerActor : Actor
         if (IsInTransit())
             return;
         TileTypes tileType = Map.GetTileType(Position.X, Position.Y);
-        if (!TileRules.IsItem(tileType))
+        if (!TileRules.IsToolTile(tileType))
         {
             // Standing on a non-item tile goes through OnHit, which may drop the carried item
             // here.
@@ -258,11 +258,11 @@ internal sealed class RunnerActor : Actor
                 OnTileChanged(TileTypes.BombBig);
             return;
         }
-        if (TileRules.IsPlaceable(_takingOut))
+        if (TileRules.IsKeyCompatible(_takingOut))
         {
             // While falling, the item is placed on the SpawnTile row instead of the current row.
             Point target = new Point(Position.X, State == ActorState.Fall ? SpawnTile.Y : Position.Y);
-            if (TileRules.CanPlaceOn(_takingOut, Map.GetTileTypeAt(target.X, target.Y)))
+            if (TileRules.CanOpenExitDoor(_takingOut, Map.GetTileTypeAt(target.X, target.Y)))
                 Board.PlaceItem(target.X, target.Y);
             return;
         }
@@ -271,7 +271,7 @@ internal sealed class RunnerActor : Actor
             UseBefuddlementGas();
             return;
         }
-        if (TileRules.IsRopeTrap(_takingOut))
+        if (TileRules.IsSnare(_takingOut))
         {
             UseRopeTrap();
             return;
@@ -346,7 +346,7 @@ internal sealed class RunnerActor : Actor
         if (State == ActorState.ClimbLadder || State == ActorState.ClimbDownLadder)
             return;
         if (tileType == TileTypes.Hideout || tileType == TileTypes.Phaze || tileType == TileTypes.PhazeExit
-            || tileType == TileTypes.BunglerEntryDoor || TileRules.IsClimbable(tileType))
+            || tileType == TileTypes.BunglerEntryDoor || TileRules.IsExitDoor(tileType))
             return;
         if (Map.ContainsCell(TileFlag.BlastedOrPhazed, Position.X, Position.Y))
             return;
@@ -518,7 +518,7 @@ internal sealed class RunnerActor : Actor
             _bombLocations[_bombsLaid - 1] = new Point(x, y);
             Board.SetBombCount(TileType, _bombsLaid);
             // The board also tracks the cell, but only when the BombRegen3D tile kind is enabled.
-            if (TileRules.IsEnabled(TileTypes.BombRegen3D))
+            if (TileRules.IsBunglerRange(TileTypes.BombRegen3D))
                 Board.RegisterBomb(x, y);
         }
     }
