@@ -45,12 +45,41 @@ def definition(id, step=1):
     return struct.pack('<hhhihhihhhh', id, 0, 0, 0, 0, 0, 0, 0, step, 0, 0)
 
 
-def sprite(id, frames):
+def sprite(id, frames, offsets=None, size=None):
     """SpriteAnimation: its image, one Rectangle[] record (X, Y, 4 skipped bytes, W, H) a frame,
-    and its SequenceDefinition."""
-    rects = b''.join(struct.pack('<hh4xhh', 0, 0, w, h) for w, h in frames)
+    and its SequenceDefinition. Offsets (x, y) a frame place each frame against the sprite's
+    position, and size, when given, is every frame's box; an actor moves by its frames' offsets."""
+    offsets = offsets or [(0, 0)] * len(frames)
+    rects = b''.join(struct.pack('<hh4xhh', x, y, *(size or frame))
+                     for frame, (x, y) in zip(frames, offsets))
     return [('Texture2D', id, image(frames)), ('SpriteAnimation', id, image(frames)),
             ('Rectangle[]', id, rects), ('SequenceDefinition', id, definition(id))]
+
+
+def move(count, start=(0, 0), end=(0, 0), last=None):
+    """Offsets of a move from start to end over count frames (the last frame at end); the frames
+    from last on, when given, sit at end."""
+    last = count - 1 if last is None else last
+    return [(start[0] + (end[0] - start[0]) * min(i, last) // last,
+             start[1] + (end[1] - start[1]) * min(i, last) // last) for i in range(count)]
+
+
+CELL = (22, 22)
+# Actor sprites by state, as frame count and offsets. A move is one 22-pixel cell a loop; the end
+# callbacks of each state set the actor's position from the last frame (Actor, RunnerActor,
+# BunglerController). States not listed stand still for 24 frames.
+RUNNER_MOVES = {0: move(8, end=(22, 0)), 1: move(8, end=(22, 0)), 3: move(8, end=(0, -22)),
+                4: move(8, (0, 22), (0, 44)), 5: move(8, end=(22, 0)), 7: move(12, end=(0, 22)),
+                8: move(2), 10: move(2), 15: move(32), 25: move(8, end=(22, 0))}
+GUARD_MOVES = {0: move(8, end=(22, 0)), 1: move(8, end=(0, -21)), 2: move(8, end=(0, 23)),
+               3: move(8, end=(22, 0)), 4: move(12, end=(0, 23)), 5: move(2), 6: move(8, end=(22, 0)),
+               14: move(12, end=(22, 22)), 16: move(28, (0, 22), (22, 22), 26), 19: move(8, end=(22, 0)),
+               20: move(2, (0, 22), (0, 22)), 22: move(32)}
+
+
+def actor(id, moves, state):
+    offsets = moves.get(state, move(24))
+    return sprite(id + state, [(1, 1)] * len(offsets), offsets, CELL)
 
 
 def bundle(id, timeline, frames=()):
@@ -360,6 +389,12 @@ ENTRIES = {
         *hud(860, [('1268573629', '-1381559117', '-969064609', '954425503', '157655760'),
                    ('-2024603571', '476505234', '-1432519923', '1185340662', '-1987617093')]),
         *menu(),
+        # Runners 1-4 (n * 1000 + state), guards (5000 + state index) and the dig overlay 6002.
+        *[e for n in range(1, 5) for state in range(31) for e in actor(n * 1000, RUNNER_MOVES, state)],
+        *[e for state in range(23) for e in actor(5000, GUARD_MOVES, state)],
+        *sprite(6002, [CELL] * 8),
+        *[e for id in (5004, 5006, 5007, 5008, 5011, 5012, 5026, 5027, 5028, 5119, 5120, 5123, 5131,
+                       6501, 6502, 6503) for e in sound(id)],
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),
