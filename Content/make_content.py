@@ -293,7 +293,7 @@ def png(width, height):
 
 # Layer codes of the tiles the built-in levels use, as ThemeRenderer.RegisterTiles registers them:
 # terrain (layers 8, 9, 10) and items (layers 1, 2).
-BRICK, SOLID, LADDER, BAR, EXIT, GUARD_DOOR = (1, 1, 1), (1, 2, 1), (4, 1, 0), (4, 4, 0), (6, 1, 0), (8, 1, 0)
+BRICK, SOLID, LADDER, BAR, EXIT, GUARD_DOOR = (1, 1, 1), (1, 2, 1), (5, 1, 0), (4, 4, 0), (6, 1, 0), (8, 1, 0)
 GOLD = (4, 1)
 
 

@@ -42,7 +42,9 @@ internal abstract partial class Actor
     }
 
     /// <summary>
-    /// Up climbs, Down descends, a side move leaves a ladder and no move holds the climb.
+    /// Up climbs, Down descends. On a ladder a side move crosses to the next cell and no move holds
+    /// the climb. On the floor a side move sets off, keeps running, turns or stops at a wall, and
+    /// no move stops the run.
     /// </summary>
     protected virtual void ApplyMovement(Point direction)
     {
@@ -55,6 +57,13 @@ internal abstract partial class Actor
             MoveTowards(direction);
         else if (climbing)
             Sprite.IsAdvancing = true;
+        else if ((IsSuspended() || IsIdleOrDead()) && Map.GetTileTypeAt(Position.X, Position.Y) != TileTypes.HHBar && !CanFallDown())
+        {
+            if (direction != LeftDirection)
+                Run(direction);
+            else if (IsIdleOrDead())
+                OnTick(false);
+        }
     }
 
     /// <summary>
@@ -65,7 +74,7 @@ internal abstract partial class Actor
     {
         if (State != ActorState.ClimbLadder)
         {
-            if ((IsSuspended() || State == ActorState.ClimbDownLadder) && IsBlockedAt(Position.X, Position.Y) && CanMoveTo(Home))
+            if ((IsSuspended() || IsIdleOrDead() || State == ActorState.ClimbDownLadder) && IsLadderAt(Position.X, Position.Y) && CanMoveTo(Home))
             {
                 SetPosition(Position.X, Position.Y);
                 ProcessClimbStep(Home);
@@ -74,7 +83,7 @@ internal abstract partial class Actor
         }
         if (GetBounds().Top <= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y)
         {
-            if (!IsBlockedAt(Position.X, Position.Y))
+            if (!IsLadderAt(Position.X, Position.Y))
             {
                 SetPosition(Position.X, Position.Y);
                 AdvanceHorizontal(Home);
@@ -97,20 +106,20 @@ internal abstract partial class Actor
     {
         if (State != ActorState.ClimbDownLadder)
         {
-            if ((IsSuspended() || State == ActorState.ClimbLadder) && CanMoveTo(Exit)
-                && (IsBlockedAt(Position.X, Position.Y) || IsBlockedAt(Position.X, Position.Y + 1)))
+            if ((IsSuspended() || IsIdleOrDead() || State == ActorState.ClimbLadder) && CanMoveTo(Exit)
+                && (IsLadderAt(Position.X, Position.Y) || IsLadderAt(Position.X, Position.Y + 1)))
             {
                 SetPosition(Position.X, Position.Y);
                 ProcessClimbStep(Exit);
             }
             return;
         }
-        if (GetBounds().Bottom >= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f && !IsBlockedAt(Position.X, Position.Y + 1))
+        if (GetBounds().Bottom >= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f && !IsLadderAt(Position.X, Position.Y + 1))
         {
             SetPosition(Position.X, Position.Y);
-            if (!IsBlockedAt(Position.X, Position.Y) && CanFallDown())
+            if (!IsLadderAt(Position.X, Position.Y) && CanFallDown())
                 BeginFall(0);
-            else if (!CanMoveTo(Exit) || !IsBlockedAt(Position.X, Position.Y))
+            else if (!CanMoveTo(Exit) || !IsLadderAt(Position.X, Position.Y))
                 AdvanceHorizontal(Home);
             else
                 Sprite.Resume();
@@ -136,7 +145,8 @@ internal abstract partial class Actor
     }
 
     /// <summary>
-    /// Starts, turns or ends a run along the floor, and stops at a wall.
+    /// A standing actor takes hold of a bar or stops short of an edge; a run in goo ends when no
+    /// move is asked.
     /// </summary>
     protected virtual void UpdateMovementState(Point direction)
     {
@@ -151,7 +161,6 @@ internal abstract partial class Actor
             }
             if (CanFallDown())
                 return;
-            Run(direction);
             Sprite.Resume();
             Rectangle wall;
             if (!FindNeighborTile(direction, out wall) || !IntersectsBounds(wall, false))
@@ -169,7 +178,7 @@ internal abstract partial class Actor
     }
 
     /// <summary>
-    /// One running step: a standing actor sets off, a runner turns round, and the floor kind
+    /// One running step: a standing actor sets off, a running one turns round, and the floor kind
     /// chooses between a run and a run in goo.
     /// </summary>
     private void Run(Point direction)
@@ -178,10 +187,14 @@ internal abstract partial class Actor
         bool goo = Map.GetTileTypeAt(Position.X, Position.Y + 1) == TileTypes.Goo;
         if (!CanMoveTo(direction))
         {
-            // A wall ahead: a standing actor only turns, a running one stops on its cell.
-            if (State == ActorState.Run || State == ActorState.RunInGoo)
+            // A wall ahead: a standing actor only turns; a running one stops on its cell once it
+            // starts to enter the wall's cell.
+            Rectangle bounds = GetBounds();
+            float left = GridHelpers.GridCellToPosition(Position.X, Position.Y).X;
+            if (!IsIdleOrDead())
+                Sprite.Effects = GridHelpers.DirectionToEffects(direction);
+            else if (direction.X > 0 ? bounds.Right > left + 22f : bounds.Left < left)
                 OnTick(false);
-            Sprite.Effects = GridHelpers.DirectionToEffects(direction);
             return;
         }
         if (State == ActorState.Run)
@@ -399,11 +412,17 @@ internal abstract partial class Actor
     {
     }
 
+    /// <summary>
+    /// Standing: a move may start.
+    /// </summary>
     protected virtual bool IsSuspended()
     {
-        return State == ActorState.Run || State == ActorState.Idle || State == ActorState.RunInGoo || State == ActorState.IdleStraight;
+        return State == ActorState.Idle || State == ActorState.RunInGoo || State == ActorState.IdleStraight;
     }
 
+    /// <summary>
+    /// Running along the floor.
+    /// </summary>
     protected virtual bool IsIdleOrDead()
     {
         return State == ActorState.Run || State == ActorState.RunInGoo;
@@ -489,6 +508,11 @@ internal abstract partial class Actor
             return;
         }
         UpdateAnimation();
+    }
+
+    private bool IsLadderAt(int x, int y)
+    {
+        return TileRules.IsLadder(Map.GetTileTypeAt(x, y));
     }
 
     /// <summary>

@@ -605,8 +605,6 @@ internal sealed class RunnerActor : Actor
         }
         Camera.PlaySound(5026, true, 1f);
         Board.SetRunnerInPlay(TileType, true);
-        // Ends with IsBusy false. Update does nothing until ProcessPuzzleTick sets it again.
-        IsBusy = false;
     }
 
     public void ProcessPuzzleTick()

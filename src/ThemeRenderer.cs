@@ -211,11 +211,11 @@ class ThemeRenderer : DrawableGameComponent {
         AddTile(TileTypes.LadderBuried, 285, 0, 2, 1, 1);
         AddTile(TileTypes.Hideout, 315, 0, 2, 2, 1);
         AddTile(TileTypes.Liquid, 345, 0, 2, 3, 1);
-        AddTileWithFallback(TileTypes.Ladder, 375, 0, 4, 1);
+        AddTileWithFallback(TileTypes.Ladder, 375, 0, 5, 1);
         AddTileWithFallback(TileTypes.LadderExit, 376, 0, 4, 2);
         AddTileWithFallback(TileTypes.InvisibleLadder, 377, 0, 4, 3);
         AddTileWithFallback(TileTypes.HHBar, 378, 0, 4, 4);
-        AddTileWithFallback(TileTypes.BombTriggerTimed, 379, 0, 5, 1);
+        AddTileWithFallback(TileTypes.BombTriggerTimed, 379, 0, 4, 1);
         AddTile(TileTypes.BombTriggerVisible, 380, 0, 5, 1, 1);
         AddTileWithFallback(TileTypes.ExitDoor, 381, 0, 6, 1, 13, 0, 255);
         AddTileWithFallback(TileTypes.ExitDoorAll, 382, 0, 6, 2, 13, 0, 255);
