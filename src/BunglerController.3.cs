@@ -194,6 +194,14 @@ internal sealed partial class BunglerController : Actor
     {
         BunglerController layer = null;
 
+        if (State == ActorState.StuckInHole)
+        {
+            // Escape is attempted only once the hole timer has reached zero.
+            if (holeTimer == 0)
+                ResolveHoleEscape(previous);
+            return;
+        }
+
         if (previous == Down2 || previous == DownDirection)
         {
             if (State != ActorState.Idle)
@@ -226,14 +234,6 @@ internal sealed partial class BunglerController : Actor
                 Sprite.IsAdvancing = true;
                 return;
             }
-        }
-
-        if (State == ActorState.StuckInHole)
-        {
-            // Escape is attempted only once the hole timer has reached zero.
-            if (holeTimer == 0)
-                ResolveHoleEscape(previous);
-            return;
         }
 
         // Right after entering the puzzle an idle bungler makes no move this update.

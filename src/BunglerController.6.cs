@@ -304,6 +304,8 @@ internal sealed partial class BunglerController : Actor
 		this.Sprite.IsLooping = true;
 		this.Sprite.SetRange(0, 1);
 		this.Action = Actor.ActorAction.None;
+		// The time in the hole starts now, so the guard does not climb out on this same update.
+		this.holeTimer = BunglerController.HoleDuration;
 	}
 
 	private void HandleFloorReached()
