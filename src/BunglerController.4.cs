@@ -80,7 +80,7 @@ internal sealed partial class BunglerController : Actor
         if (!TileRules.IsGold(tile))
             return;
 
-        Board.SetItem(TileTypes.Bungler, Position.X, Position.Y);
+        Board.ReplaceTile(TileTypes.Bungler, Position.X, Position.Y);
         carriedTile = tile;
     }
 
@@ -95,7 +95,7 @@ internal sealed partial class BunglerController : Actor
             && PreviousState == ActorState.Fall
             && !Map.HasBorderAt(Position.X, Position.Y - 1))
         {
-            Board.PlaceItem(carriedTile, Position.X, Position.Y - 1, false);
+            Board.SetTile(carriedTile, Position.X, Position.Y - 1, false);
             carriedTile = TileTypes.None;
             return;
         }
@@ -118,7 +118,7 @@ internal sealed partial class BunglerController : Actor
             || tile == TileTypes.LadderExit
             || TileRules.IsLadder(tile))
         {
-            Board.PlaceItem(carriedTile, Position.X, Position.Y, false);
+            Board.SetTile(carriedTile, Position.X, Position.Y, false);
             carriedTile = TileTypes.None;
         }
     }
@@ -128,7 +128,7 @@ internal sealed partial class BunglerController : Actor
         if (carriedTile == TileTypes.None)
             return;
 
-        Board.PlaceItem(TileTypes.None, 0, 0, true);
+        Board.SetTile(TileTypes.None, 0, 0, true);
         carriedTile = TileTypes.None;
     }
 
@@ -174,7 +174,7 @@ internal sealed partial class BunglerController : Actor
         if (Map.HasBorderAt(Position.X, Position.Y))
             return;
 
-        Board.PlaceItem(carriedTile, Position.X, Position.Y, false);
+        Board.SetTile(carriedTile, Position.X, Position.Y, false);
         carriedTile = TileTypes.None;
     }
 
@@ -281,7 +281,7 @@ internal sealed partial class BunglerController : Actor
         {
             if (State != ActorState.CrushedByBrick)
                 DropTile();
-            Board.PlaceItem(TileTypes.None, 0, 0, true);
+            Board.SetTile(TileTypes.None, 0, 0, true);
         }
 
         List<Point> entries = GetEntryDoorsExcludingCurrent();

@@ -171,7 +171,7 @@ internal sealed class RunnerActor : Actor
     {
         _takingOut = TileTypes.None;
         // Keeps the board's record of the carried item in step with _takingOut.
-        Board.SetCarriedItem(TileType, TileTypes.None);
+        Board.ForwardTileChange(TileType, TileTypes.None);
     }
 
     protected override void OnReset()
@@ -189,12 +189,10 @@ internal sealed class RunnerActor : Actor
         if (!CanEnter(tileType))
             return;
         TileTypes item = tileType;
-        // Anything already carried is swapped onto this tile before the new item is picked up.
-        if (_takingOut > TileTypes.None)
-            Board.SwapCarriedItem(TileType, Position.X, Position.Y);
-        Board.PickUpItem(TileType, Position.X, Position.Y);
+        // Anything already carried is swapped onto this tile as the new item is picked up.
+        Board.ReplaceTile(TileType, Position.X, Position.Y);
         _takingOut = item;
-        Board.SetCarriedItem(TileType, _takingOut);
+        Board.ForwardTileChange(TileType, _takingOut);
     }
 
     protected override void OnHit()
@@ -210,7 +208,7 @@ internal sealed class RunnerActor : Actor
                 if (Map.HasBorderAt(Position.X, Position.Y))
                     return;
             }
-            Board.DropItem(TileType, Position.X, Position.Y);
+            Board.QueueTile(TileType, Position.X, Position.Y);
             ClearCarriedItem();
         }
     }
@@ -335,7 +333,7 @@ internal sealed class RunnerActor : Actor
         Sprite.SubscribeFrame(8, request.ApplyPendingDig);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, FinishItemUse);
         ClearCarriedItem();
-        Board.ConsumeItem(TileType);
+        Board.RemoveTile(TileType);
     }
 
     private void UseRopeTrap()
@@ -359,7 +357,7 @@ internal sealed class RunnerActor : Actor
         SetPosition(Position.X, Position.Y);
         Sprite.SubscribeFrame(Sprite.FrameTotal - 1, OnRopeTrapPlaced);
         ClearCarriedItem();
-        Board.ConsumeItem(TileType);
+        Board.RemoveTile(TileType);
         Camera.PlaySound(5123);
     }
 
@@ -377,7 +375,7 @@ internal sealed class RunnerActor : Actor
         SetState(ActorState.UseBefuddlementGas, true);
         Sprite.Effects = GridHelpers.DirectionToEffects(direction);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, FinishItemUse);
-        Board.ReleaseGas(TileType, Position.X, Position.Y, direction);
+        Board.SpawnEffectSprite(TileType, Position.X, Position.Y, direction);
     }
 
     protected override void StartBefuddled()
@@ -415,7 +413,7 @@ internal sealed class RunnerActor : Actor
         Sprite.StartFrame = 4;
         // Drilling happens three ways: immediately, again at frame 3, and on every loop end while
         // OnJackhammerEnd allows.
-        Board.Drill(Position.X, Position.Y + 1);
+        Board.PlaceTrap(Position.X, Position.Y + 1);
         Sprite.SetRange(4, Sprite.FrameTotal - 1);
         Sprite.SubscribeFrame(3, OnJackhammerHit);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, OnJackhammerEnd);
@@ -470,21 +468,21 @@ internal sealed class RunnerActor : Actor
                 // example, with 3 bombs laid, slot 2 is zeroed and the count drops to 2.
                 _bombLocations[_bombsLaid - 1] = Point.Zero;
                 _bombsLaid--;
-                Board.SetBombCount(Cell.TileType, _bombsLaid);
+                Board.RefreshTile(Cell.TileType, _bombsLaid);
             }
             // While falling, the bomb stays carried. Only a grounded drop consumes it.
             if (!IsFalling)
             {
                 ClearCarriedItem();
-                Board.ConsumeItem(TileType);
+                Board.RemoveTile(TileType);
             }
         }
         else if (tileType == TileTypes.BombBig)
         {
             ClearCarriedItem();
-            Board.ConsumeItem(TileType);
+            Board.RemoveTile(TileType);
         }
-        Board.PlaceBomb(tileType, Position.X, Position.Y);
+        Board.SpawnTile(tileType, Position.X, Position.Y);
     }
 
     protected override void OnPlace(int x, int y)
@@ -505,7 +503,7 @@ internal sealed class RunnerActor : Actor
         if (State == ActorState.UseHideyHole && !Sprite.IsAtEnd())
             skip = true;
         if (!skip)
-            Board.RunnerEntered(TileType, x, y);
+            Board.CollectGold(TileType, x, y);
     }
 
     protected override void OnTileHit(TileTypes tileType, int x, int y)
@@ -516,10 +514,10 @@ internal sealed class RunnerActor : Actor
         {
             _bombsLaid++;
             _bombLocations[_bombsLaid - 1] = new Point(x, y);
-            Board.SetBombCount(TileType, _bombsLaid);
+            Board.RefreshTile(TileType, _bombsLaid);
             // The board also tracks the cell, but only when the BombRegen3D tile kind is enabled.
             if (TileRules.IsBunglerRange(TileTypes.BombRegen3D))
-                Board.RegisterBomb(x, y);
+                Board.ChangeTile(x, y);
         }
     }
 
@@ -712,7 +710,7 @@ internal sealed class RunnerActor : Actor
     protected override void PursueTarget()
     {
         if (State == ActorState.BlastedByBomb && PreviousState == ActorState.UseRopeTrap)
-            Board.SetRopeTrap(TileTypes.None, Position.X, Position.Y);
+            Board.PlaceSnare(TileTypes.None, Position.X, Position.Y);
         IsBusy = false;
         Board.SetRunnerInPlay(TileType, false);
         // ResetAnimation also clears the bomb slots, the carried item and the bungler and slide
@@ -1279,13 +1277,13 @@ internal sealed class RunnerActor : Actor
 
     private void OnRopeTrapPlaced()
     {
-        Board.SetRopeTrap(TileType, Position.X, Position.Y);
+        Board.PlaceSnare(TileType, Position.X, Position.Y);
         FinishItemUse();
     }
 
     private void OnJackhammerHit()
     {
-        Board.Drill(Position.X, Position.Y + 1);
+        Board.PlaceTrap(Position.X, Position.Y + 1);
     }
 
     private void OnJackhammerEnd()
@@ -1300,7 +1298,7 @@ internal sealed class RunnerActor : Actor
             done = true;
         else
         {
-            Board.Drill(Position.X, Position.Y + 1);
+            Board.PlaceTrap(Position.X, Position.Y + 1);
             ApplyInput(1f, 1f, 0f, 0f, 700f);
         }
         if (done)
@@ -1318,7 +1316,7 @@ internal sealed class RunnerActor : Actor
     {
         // Airborne runners hand the trap to Bungler instead of their own tile type.
         TileTypes owner = IsAirborne ? TileTypes.Bungler : TileType;
-        Board.SetRopeTrap(owner, Position.X, Position.Y);
+        Board.PlaceSnare(owner, Position.X, Position.Y);
     }
 
     private void AdjustFallOffset()
@@ -1371,7 +1369,7 @@ internal sealed class RunnerActor : Actor
 
         internal void ApplyPendingDig()
         {
-            Owner.Board.SpreadGoo(Owner.Position.X, Owner.Position.Y, Position);
+            Owner.Board.TriggerNeighborFalls(Owner.Position.X, Owner.Position.Y, Position);
         }
     }
 
@@ -1388,7 +1386,7 @@ internal sealed class RunnerActor : Actor
 
         internal void MoveWithPickAxe()
         {
-            Owner.Board.BreakWithPickAxe(Owner.Position.X + Position.X, Owner.Position.Y);
+            Owner.Board.DropItem(Owner.Position.X + Position.X, Owner.Position.Y);
         }
 
         internal void FinishPickAxe()
