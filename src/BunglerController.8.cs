@@ -81,8 +81,8 @@ internal sealed partial class BunglerController : Actor
         }
         if (found)
             return;
-        currentX = Board.TargetPoint.X;
-        climbProgress = Board.TargetPoint.Y;
+        currentX = Board.CursorPosition.X;
+        climbProgress = Board.CursorPosition.Y;
         PlanRoute();
     }
 

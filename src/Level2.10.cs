@@ -349,4 +349,23 @@ internal partial class Level2
             ladders.RemoveAll(PredicateCache.Instance.IsConsumed);
         }
     }
+
+    /// <summary>
+    /// A runner enters play, or leaves it and loses a life.
+    /// </summary>
+    public void SetRunnerInPlay(TileTypes runner, bool inPlay)
+    {
+        if (!inPlay)
+        {
+            Respawn(runner);
+        }
+    }
+
+    /// <summary>
+    /// A key opens the exit door at the cell: it becomes an exit portal.
+    /// </summary>
+    public void PlaceItem(int x, int y)
+    {
+        level.SetCell(TileFlag.ExitPortal, x, y);
+    }
 }

@@ -42,11 +42,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             {
                 foreach (Actor actor in this.Entities)
                 {
-                    // Stops at the first actor that cannot move onto the cell; only when one can
-                    // does the hole get covered.
+                    // The hole is covered once an actor on the cell is caught by the snare.
                     if (!actor.TryMoveTo(point.X, point.Y))
                     {
-                        break;
+                        continue;
                     }
                     // Re-enabling the dig sprite keeps it out of the RemoveAll pass, and the early
                     // return skips that pass entirely this frame.

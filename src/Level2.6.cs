@@ -71,7 +71,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // The marker numbers follow a numeric keypad layout. 7, 8 and 9 are the top row, 4, 5
             // and 6 the middle, and 1, 2 and 3 the bottom. A marker turns yellow when the actor
             // touches in that direction.
-            Func<int, Color> marker = direction => actor.IsTouching(direction) ? Color.Yellow : color;
+            Func<int, Color> marker = direction => actor.IsButtonDown(direction) ? Color.Yellow : color;
 
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Left, bounds.Top, 2, 1), marker(7));
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Left, bounds.Top, 1, 2), marker(7));
@@ -81,7 +81,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.X, bounds.Y + bounds.Height / 2 - 1, 1, 2), marker(4));
             // The centre marker is transparent unless touching, so it is only visible while there
             // is contact.
-            effectBatch.FillRectangle(renderer, new Rectangle(bounds.Center.X - 1, bounds.Center.Y - 1, 2, 2), actor.IsTouching(5) ? Color.Yellow : Color.Transparent);
+            effectBatch.FillRectangle(renderer, new Rectangle(bounds.Center.X - 1, bounds.Center.Y - 1, 2, 2), actor.IsButtonDown(5) ? Color.Yellow : Color.Transparent);
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Right - 1, bounds.Y + bounds.Height / 2 - 1, 1, 2), marker(6));
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Left, bounds.Bottom - 1, 2, 1), marker(1));
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Left, bounds.Bottom - 2, 1, 2), marker(1));

@@ -1309,7 +1309,7 @@ internal sealed class RunnerActor : Actor
     {
         IsBusy = false;
         _hasExited = true;
-        Board.RunnerExited(Position.X, Position.Y, TileType);
+        Board.HandleTileClick(Position.X, Position.Y, TileType);
     }
 
     private void ReleaseFromRopeTrap()
