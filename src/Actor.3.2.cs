@@ -193,9 +193,12 @@ internal abstract partial class Actor
 		Sprite.SubscribeFrame(4, Kill);
 	}
 
+	/// <summary>
+	/// Whether the cell holds a ladder, which the actor climbs rather than walks or falls through.
+	/// </summary>
 	protected bool IsBlockedAt(int x, int y)
 	{
-		return TileRules.IsBlocking(Map.GetTileTypeAt(x, y));
+		return TileRules.IsLadder(Map.GetTileTypeAt(x, y));
 	}
 
 	protected bool CanStandAt(int x, int y)

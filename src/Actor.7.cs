@@ -74,7 +74,7 @@ internal abstract partial class Actor
     {
         if (State != ActorState.ClimbLadder)
         {
-            if ((IsSuspended() || IsIdleOrDead() || State == ActorState.ClimbDownLadder) && IsLadderAt(Position.X, Position.Y) && CanMoveTo(Home))
+            if ((IsSuspended() || IsIdleOrDead() || State == ActorState.ClimbDownLadder) && IsBlockedAt(Position.X, Position.Y) && CanMoveTo(Home))
             {
                 SetPosition(Position.X, Position.Y);
                 ProcessClimbStep(Home);
@@ -83,7 +83,7 @@ internal abstract partial class Actor
         }
         if (GetBounds().Top <= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y)
         {
-            if (!IsLadderAt(Position.X, Position.Y))
+            if (!IsBlockedAt(Position.X, Position.Y))
             {
                 SetPosition(Position.X, Position.Y);
                 AdvanceHorizontal(Home);
@@ -107,19 +107,19 @@ internal abstract partial class Actor
         if (State != ActorState.ClimbDownLadder)
         {
             if ((IsSuspended() || IsIdleOrDead() || State == ActorState.ClimbLadder) && CanMoveTo(Exit)
-                && (IsLadderAt(Position.X, Position.Y) || IsLadderAt(Position.X, Position.Y + 1)))
+                && (IsBlockedAt(Position.X, Position.Y) || IsBlockedAt(Position.X, Position.Y + 1)))
             {
                 SetPosition(Position.X, Position.Y);
                 ProcessClimbStep(Exit);
             }
             return;
         }
-        if (GetBounds().Bottom >= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f && !IsLadderAt(Position.X, Position.Y + 1))
+        if (GetBounds().Bottom >= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f && !IsBlockedAt(Position.X, Position.Y + 1))
         {
             SetPosition(Position.X, Position.Y);
-            if (!IsLadderAt(Position.X, Position.Y) && CanFallDown())
+            if (!IsBlockedAt(Position.X, Position.Y) && CanFallDown())
                 BeginFall(0);
-            else if (!CanMoveTo(Exit) || !IsLadderAt(Position.X, Position.Y))
+            else if (!CanMoveTo(Exit) || !IsBlockedAt(Position.X, Position.Y))
                 AdvanceHorizontal(Home);
             else
                 Sprite.Resume();
@@ -508,11 +508,6 @@ internal abstract partial class Actor
             return;
         }
         UpdateAnimation();
-    }
-
-    private bool IsLadderAt(int x, int y)
-    {
-        return TileRules.IsLadder(Map.GetTileTypeAt(x, y));
     }
 
     /// <summary>
