@@ -107,9 +107,14 @@ def sound(id, rate=22050, samples=11025):
     return [('SoundEffect', id, struct.pack('<HIH', 4, samples - 1, 2 * rate) + b'\x80' * samples)]
 
 
-# The music file's signature is hidden in the program (Module.r(-586535994)); the stand-in Module
-# returns the id as text, so the pack writes that text.
-MUSIC_SIGNATURE = b'-586535994'
+def hid(id):
+    """The text the stand-in Module returns for a hidden string: the id as eight hex digits."""
+    return '%08x' % (id & 0xffffffff)
+
+
+# The music file's signature is hidden in the program (Module.r(-586535994)); the pack writes the
+# stand-in's text for it.
+MUSIC_SIGNATURE = hid(-586535994).encode()
 ADPCM_COEFFICIENTS = [(256, 0), (512, -256), (0, 0), (192, 64), (240, 0), (460, -208), (392, -232)]
 
 
@@ -188,8 +193,8 @@ def raw(key, id, data):
 # Layout records are read by ScreenBase.LoadLayout; their type names and the names the screens
 # look their widgets up by are hidden in the program (Module), so the pack writes the stand-in's
 # text for them.
-LAYOUT_KEY = '-1198156324'
-PANEL, BUTTON, LABEL, SHEET = '259975254', '-10010141', '-943164708', '-197459817'
+LAYOUT_KEY = hid(-1198156324)
+PANEL, BUTTON, LABEL, SHEET = hid(259975254), hid(-10010141), hid(-943164708), hid(-197459817)
 
 
 def text18(s):
@@ -210,20 +215,21 @@ def panel(image, box, mode, frame, centre=True):
     return widget(PANEL, image, 0, '', box) + bytes([255, 0, 255, centre, mode, 0]) + struct.pack('<ii', 0, frame)
 
 
-def button(image, name, box, key, normal, highlight):
+def button(image, name, box, key, normal, highlight, checked=False, index=0):
     """ImageWidget: checked, focused, enabled and Ctrl flags, shortcut key, then the normal and the
-    highlight frame, each after an empty skipped block."""
-    return widget(BUTTON, image, 0, name, box) + bytes([0, 0, 1, 0, key]) + struct.pack('<iiii', 0, normal, 0, highlight)
+    highlight frame, each after an empty skipped block. A checked button is one of a group whose
+    marks are cleared together; its Index may stand for a value."""
+    return widget(BUTTON, image, index, name, box) + bytes([checked, 0, 1, 0, key]) + struct.pack('<iiii', 0, normal, 0, highlight)
 
 
-def label(name, box, font=902, color=(255, 255, 255), text=0):
+def label(name, box, font=902, color=(255, 255, 255), text=0, index=0):
     """TextLabel: font, style, colour, alignment, compact and markup flags, origin, text id."""
-    return widget(LABEL, 0, 0, name, box) + struct.pack('<iB3BB??iii', font, 0, *color, 0, False, False, 0, 0, text)
+    return widget(LABEL, 0, index, name, box) + struct.pack('<iB3BB??iii', font, 0, *color, 0, False, False, 0, 0, text)
 
 
-def sheet(index, box):
+def sheet(index, box, name=''):
     """BackgroundSprite without an image; the records after it are its children."""
-    return widget(SHEET, 0, index, '', box) + struct.pack('<ii', 0, -1)
+    return widget(SHEET, 0, index, name, box) + struct.pack('<ii', 0, -1)
 
 
 def layout(id, records):
@@ -234,20 +240,31 @@ def layout(id, records):
 def prompt():
     """Layout 755, the prompt (PromptScreen): skin frames 0 (no buttons) and 1, a title, and one
     sheet of buttons for each PromptChoice (its Index); Enter is yes, N no and Escape cancel."""
-    yes, no, cancel = ('1303529120', 13), ('-1841575455', 78), ('2105571637', 27)
-    records = [panel(755, (0, 0, 400, 150), 3, 1), label('475552276', (25, 24, 350, 60))]
+    yes, no, cancel = (hid(1303529120), 13), (hid(-1841575455), 78), (hid(2105571637), 27)
+    records = [panel(755, (0, 0, 400, 150), 3, 1), label(hid(475552276), (25, 24, 350, 60))]
     for choice, buttons in enumerate([[cancel], [yes], [yes, cancel], [yes, no, cancel]], 1):
         records.append(sheet(choice, (20, 110, 360, 30)))
         records += [button(755, name, (40 + 120 * n, 112, 80, 24), key, 2, 3) for n, (name, key) in enumerate(buttons)]
     return [('Texture2D', 755, image([(300, 80), (400, 150), (80, 24), (80, 24)]))] + layout(755, records)
 
 
-IMAGE_BOX, DIGITS = '1547010863', '926657990'
+BOX, DROPDOWN, DIGITS = hid(1547010863), hid(-784875858), hid(926657990)
 
 
-def image_box(image, name, box, frame=-1):
-    """ImageBox: an empty skipped block, its frame of the image (-1: none) and its opacity."""
-    return widget(IMAGE_BOX, image, 0, name, box) + struct.pack('<iif', 0, frame, 1)
+def image_box(image, name, box, frame=-1, rows=0):
+    """ImageBox: its frame (-1: none) after an empty skipped block, and its opacity."""
+    return widget(BOX, image, 0, name, box, rows) + struct.pack('<iif', 0, frame, 1)
+
+
+def dropdown(image, name, box):
+    """DropDown: a skipped type name and its TextLabel, item inset, arrow offset, item height and
+    padding, arrow frame (none), item colour, highlight frame (none), fill and border colours."""
+    return (widget(DROPDOWN, image, 0, name, box) + label('', (0, 0, box[2], box[3]))
+            + struct.pack('<iiiiiiiiii3Bi6B', 0, 0, 0, 0, 0, 16, 2, 2, 0, -1, 255, 255, 255, -1, 0, 0, 0, 255, 255, 255))
+
+
+TEXT_BOX, LIST, SEEK, PREVIEW = hid(-1627750978), hid(-2105185709), hid(-1937437896), hid(-1567205963)
+OK, CANCEL = 13, 27
 
 
 def digits(name, box, columns):
@@ -261,9 +278,9 @@ def hud(id, runners):
     and menu boxes, and per runner its lives and score, the kill button, the carried tool and the
     bomb counter (names as JakePerilScreen and DualPerilScreen look them up). Frames 11-18 of its
     image are the tool icons."""
-    records = [panel(id, (0, 406, 640, 74), 0, -1, False), button(id, '-1572322247', (590, 410, 40, 20), 0, 0, 0),
-               digits('1689753037', (290, 410, 30, 10), 3), image_box(id, '-792495089', (250, 430, 140, 20)),
-               image_box(id, '-1369383340', (250, 450, 140, 20))]
+    records = [panel(id, (0, 406, 640, 74), 0, -1, False), button(id, hid(-1572322247), (590, 410, 40, 20), 0, 0, 0),
+               digits(hid(1689753037), (290, 410, 30, 10), 3), image_box(id, hid(-792495089), (250, 430, 140, 20)),
+               image_box(id, hid(-1369383340), (250, 450, 140, 20))]
     for n, (lives, score, kill, tool, bombs) in enumerate(runners):
         x = 10 + 400 * n
         records += [digits(lives, (x, 410, 20, 10), 2), digits(score, (x, 425, 70, 10), 8),
@@ -275,12 +292,149 @@ def hud(id, runners):
 def menu():
     """Layout 942, the in-game menu (MainScreen): its six buttons, two labels, the edit-mode box and
     the button edit mode disables."""
-    names = ['-745651827', '520326247', '407797991', '1782294355', '863984804', '941362511']
-    records = [panel(942, (0, 0, 200, 240), 3, -1), label('-1091493631', (20, 8, 160, 16)),
-               label('315033790', (20, 212, 160, 16)), image_box(942, '2095139013', (170, 8, 22, 22)),
-               button(942, '-1400119024', (20, 180, 160, 24), 0, 0, 0)]
+    names = [hid(-745651827), hid(520326247), hid(407797991), hid(1782294355), hid(863984804), hid(941362511)]
+    records = [panel(942, (0, 0, 200, 240), 3, -1), label(hid(-1091493631), (20, 8, 160, 16)),
+               label(hid(315033790), (20, 212, 160, 16)), image_box(942, hid(2095139013), (170, 8, 22, 22)),
+               button(942, hid(-1400119024), (20, 180, 160, 24), 0, 0, 0)]
     records += [button(942, name, (20, 30 + 25 * n, 160, 24), 0, 0, 0) for n, name in enumerate(names)]
     return [('Texture2D', 942, image([(22, 22)]))] + layout(942, records)
+
+
+def text_box(image, name, box, length=50):
+    """TextBox: font, colour, maximum length, padding, and the characters it refuses (none)."""
+    return widget(TEXT_BOX, image, 0, name, box) + struct.pack('<i3Biiii', 902, 255, 255, 255, length, 2, 2, 0)
+
+
+def list_menu(image, name, box, bar):
+    """ListMenu (its image is the cursor's): row height, font, colour, cursor flag and frame, the
+    name of its scroll bar, padding, item offset and an empty skipped block."""
+    return (widget(LIST, image, 0, name, box) + struct.pack('<ii3B?i', 16, 902, 255, 255, 255, False, -1)
+            + text18(bar) + struct.pack('<iiiii', 2, 2, 0, 0, 0))
+
+
+def seek_bar(image, name, box, low, high, step=1):
+    """SeekBarScreen: minimum, maximum and step, then its thumb, a whole ImageWidget record."""
+    return widget(SEEK, image, 0, name, box) + struct.pack('<iii', low, high, step) + button(image, '', box[:2] + (12, 12), 0, 1, 1)
+
+
+def level_preview(name, box):
+    """LevelRenderer (tile sheet 800): its label lists the levels the exits lead to."""
+    return widget(PREVIEW, 0, 0, name, box) + struct.pack('<?', True)
+
+
+def screen(id, box, mode, records, frames=2):
+    """A screen's layout and its image: frame 0 is the screen's skin, the others its widgets'
+    (blank, one pixel each)."""
+    return [('Texture2D', id, image([(1, 1)] * frames))] + layout(id, [panel(id, box, mode, 0)] + records)
+
+
+def title_screen():
+    """Layout 940, the title screen (MainGame): single player, head-to-head, online, custom,
+    options and exit under the score tables, and the unlock button."""
+    menu = [894845933, -406752822, -1138537620, -45504761, -1793042109, -1691651321]
+    records = [button(940, hid(n), (22 + 100 * i, 330, 90, 28), 0, 1, 1) for i, n in enumerate(menu)]
+    return screen(940, (0, 0, 640, 480), 0, records + [button(940, hid(267989801), (610, 450, 20, 20), 0, 1, 1)])
+
+
+def setup_screen():
+    """Layout 991, the game setup (Dialog): title, level preview with its name, number and seek
+    bar, previous and next, browse, reset, options, play (online play in its place) and back."""
+    records = [label(hid(2044357126), (20, 20, 600, 24)), level_preview(hid(-865338532), (20, 60, 336, 192)),
+               label(hid(-1116384907), (20, 260, 336, 20)), seek_bar(991, hid(688382993), (20, 290, 336, 12), 1, 1),
+               digits(hid(792640250), (370, 60, 27, 10), 3), image_box(991, hid(1980546546), (370, 80, 40, 40))]
+    buttons = [(556687357, 20, 310), (-798892662, 150, 310), (-740997031, 280, 310), (-428832697, 400, 60),
+               (422340483, 400, 100), (863984804, 400, 140), (244989968, 520, 420)]
+    records += [button(991, hid(n), (x, y, 90, 28), CANCEL if n == 244989968 else 0, 1, 1) for n, x, y in buttons]
+    records += [button(991, hid(n), (400, 420, 90, 28), OK, 1, 1) for n in (1214984645, 1907256180)]
+    return screen(991, (0, 0, 640, 480), 0, records)
+
+
+def game_options_screen():
+    """Layout 992, the options of one game (OptionsScreen): three toggles with their rows (a toggle
+    and a box each), count and time-limit bars with their labels, OK and Cancel."""
+    records = [button(992, hid(-1955850132), (200, 250, 80, 24), OK, 1, 1), button(992, hid(2105571637), (300, 250, 80, 24), CANCEL, 1, 1),
+               button(992, hid(-2075019777), (20, 250, 80, 24), 0, 1, 1), image_box(992, hid(466937559), (20, 250, 80, 24))]
+    # A row's button and box lie under its toggle, which takes the clicks.
+    for n, (toggle, row) in enumerate(zip((633215513, -81426102, 410237828), (1365891829, 1050181175, 1244480821))):
+        box = (20, 20 + 40 * n, 24, 24)
+        records += [button(992, hid(-575678162) + hid(row), box, 0, 1, 1), image_box(992, hid(-374486389) + hid(row), box),
+                    button(992, hid(toggle), box, 0, 1, 1)]
+    records += [seek_bar(992, hid(2091946166), (20, 150, 200, 12), 1, 9), label(hid(899411109), (240, 148, 60, 16)),
+                seek_bar(992, hid(-40635592), (20, 190, 200, 12), 0, 60), label(hid(508315422), (240, 188, 60, 16))]
+    return screen(992, (0, 0, 400, 290), 3, records)
+
+
+def name_screen():
+    """Layout 970, the name entry (NameEntryScreen): the name box, OK and Cancel."""
+    return screen(970, (0, 0, 300, 100), 3, [text_box(970, hid(-899207993), (20, 20, 260, 20)),
+                  button(970, hid(-2075019777), (40, 60, 80, 24), OK, 1, 1), button(970, hid(-638110696), (180, 60, 80, 24), CANCEL, 1, 1)])
+
+
+def text_screen():
+    """Layout 972, the text entry (TextEditScreen): caption, text box, OK, Cancel and Paste."""
+    return screen(972, (0, 0, 400, 110), 3, [label(hid(-99595281), (20, 10, 360, 16)), text_box(972, hid(-483340234), (20, 36, 360, 20)),
+                  button(972, hid(141373316), (40, 72, 80, 24), OK, 1, 1), button(972, hid(244989968), (160, 72, 80, 24), CANCEL, 1, 1),
+                  button(972, hid(1771807454), (280, 72, 80, 24), 0, 1, 1)])
+
+
+def pages_screen():
+    """Layout 910, the level browser (PageScreen): preview, title, number and seek bar, previous
+    and next, move up and down, OK and Cancel."""
+    records = [level_preview(hid(-1684588105), (20, 20, 336, 192)), label(hid(-1855893532), (20, 220, 336, 16)),
+               digits(hid(-1100591950), (370, 20, 27, 10), 3), seek_bar(910, hid(616573922), (20, 244, 336, 12), 1, 1)]
+    buttons = [(-588647822, 20, 270, 0), (2023101343, 120, 270, 0), (-738684457, 370, 60, 0), (541188889, 370, 100, 0),
+               (-1955850132, 220, 300, OK), (2105571637, 320, 300, CANCEL)]
+    return screen(910, (0, 0, 480, 340), 3, records + [button(910, hid(n), (x, y, 80, 24), key, 1, 1) for n, x, y, key in buttons])
+
+
+def file_screen():
+    """Layout 750, the file dialog (EditorContext): title, name box, the file list with its scroll
+    bar and buttons, OK and Cancel, the folder and file option buttons and their panels (delete,
+    copy, rename). Frames 22-24 are the list's parent, folder and new-folder icons."""
+    bar = hid(1912167573)
+    records = [label(hid(2044357126), (20, 10, 400, 16)), text_box(750, hid(-1379608130), (20, 30, 400, 20)),
+               list_menu(750, hid(-1468418796), (20, 60, 380, 320), bar), seek_bar(750, bar, (404, 72, 12, 296), 0, 0),
+               button(750, hid(556687357), (404, 60, 12, 12), 0, 1, 1), button(750, hid(481388782), (404, 368, 12, 12), 0, 1, 1),
+               button(750, hid(141373316), (440, 400, 80, 24), OK, 1, 1), button(750, hid(355730291), (540, 400, 80, 24), CANCEL, 1, 1)]
+    records += [button(750, hid(n), (430, -100, 24, 16), 0, 1, 1) for n in (-1393033763, -1159793403, 1711210507, 691576360, 616361024)]
+    records.append(button(750, hid(-2075019777), (440, 430, 80, 24), 0, 1, 1))
+    for panel_name, actions in ((374084115, (1028925392, 1747548865, -1623588819)), (-535457356, (-1695723008, 1485985587, -1209600397))):
+        records.append(sheet(0, (460, 60, 150, 30), hid(panel_name)))
+        records += [button(750, hid(n), (460 + 50 * i, 60, 48, 24), 0, 1, 1) for i, n in enumerate(actions)]
+    records += [sheet(0, (460, 60, 150, 30), hid(n)) for n in (1564760978, -758625497, -2006467917)]
+    return screen(750, (0, 0, 640, 480), 3, records, frames=25)
+
+
+def options_screen():
+    """Layout 920, the options (OptionsScreen3): OK, Cancel, reset, a tab per page ("tab" and the
+    page's name) and the pages ("page" and the name): general 4902, video 4904, audio 4900 and
+    controls 4905. Buttons of a pair are checked, their Index standing for the value."""
+    tab = lambda page, x: button(920, 'tab' + page, (x, 10, 100, 24), 0, 1, 1, checked=True)
+    toggle = lambda name, x, y, **pair: button(920, name, (x, y, 24, 24), 0, 1, 1, **pair)
+    records = [button(920, 'ok', (420, 440, 90, 28), OK, 1, 1), button(920, 'cancel', (530, 440, 90, 28), CANCEL, 1, 1),
+               button(920, 'reset_defaults', (20, 440, 120, 28), 0, 1, 1)]
+    records += [tab(page, 20 + 110 * n) for n, page in enumerate(('4902', '4904', '4900', '4905'))]
+    records += [sheet(0, (0, 40, 640, 390), 'page4902'), dropdown(920, 'language_list', (20, 50, 200, 20)),
+                toggle('bio_graphic_color', 20, 90, checked=True), toggle('bio_teleport_gfx', 60, 90, checked=True, index=1),
+                toggle('new_balloons_png', 20, 130), seek_bar(920, 'game_speed_slider', (20, 180, 300, 12), 10, 200, 5),
+                label('custom_speed_text', (20, 160, 200, 16)), label('speed_2_text', (330, 178, 40, 16)),
+                label('speed_getKey', (20, 210, 30, 16)), label('speed_2_bkd', (60, 210, 30, 16)),
+                toggle('zp1_gos_png', 360, 60), toggle('zp2_gos_png', 490, 60)]
+    records += [sheet(0, (0, 40, 640, 390), 'page4904'), toggle('og_fullscreen', 20, 60), toggle('og_stretch', 20, 100),
+                seek_bar(920, 'window_size_slider', (20, 150, 300, 12), 0, 0), label('window_size_text', (20, 130, 200, 16)),
+                label('og_aspect_text_png', (330, 148, 120, 16)), toggle('og_bilinear', 20, 200, checked=True),
+                toggle('new_3ep', 200, 200, checked=True, index=1), toggle('og_font_png', 20, 240), toggle('new_font_png', 200, 240)]
+    records += [sheet(0, (0, 40, 640, 390), 'page4900'), seek_bar(920, 'music_slider', (20, 80, 300, 12), 0, 100, 5),
+                label('music_volume_text', (330, 78, 40, 16)), seek_bar(920, 'new_sfx_slider_png', (20, 130, 300, 12), 0, 100, 5),
+                label('sfx_volume_text', (330, 128, 40, 16)), toggle('en_music', 20, 170), toggle('en_sfx', 20, 210),
+                toggle('en_midi', 20, 250), image_box(920, 'sync_en_midi', (20, 250, 24, 24))]
+    records += [sheet(0, (0, 40, 640, 390), 'page4905'), toggle('1085', 20, 60, checked=True), toggle('1086', 60, 60, checked=True, index=1),
+                toggle('4908', 60, 60), image_box(920, '4906', (60, 60, 24, 24)), toggle('you_key', 20, 100),
+                toggle('new_using_bank_JS', 60, 100), toggle('1128', 20, 380), toggle('forcefeedback', 60, 380)]
+    records += [toggle('1085_rbtn_%d' % n, 120 + 40 * n, 60, checked=True, index=n) for n in range(4)]
+    records += [label('set_key_%d' % n, (20 + 60 * n, 160, 50, 16), index=n) for n in range(10)]
+    # The level the general and video pages preview, read as a raw entry of the layout's id.
+    return screen(920, (0, 0, 640, 480), 0, records) + raw('LODERUNN', 920, level(1, ROOMS[0][0], [(2, 15)], [ROOMS[0][1]], packed=False)[8:])
 
 
 def png(width, height):
@@ -320,9 +474,10 @@ def pack(data, end):
     return bytes(out)
 
 
-def level(number, tiles, runners, guards):
+def level(number, tiles, runners, guards, packed=True):
     """One level: tiles maps (x, y) cells (1-28, 1-16) to layer codes; runner and guard start cells;
-    theme Moss, music 1000, background 4. Cell (layer, x, y) is at -250 + 540 layer + 18 x + y."""
+    theme Moss, music 1000, background 4. Cell (layer, x, y) is at -250 + 540 layer + 18 x + y.
+    Unpacked, it is the level's bytes as they are."""
     data = bytearray(7924)
     data[4:8] = struct.pack('<hh', number, 1)
     data[266:272] = struct.pack('<hhh', 1000, 0, 4)
@@ -336,7 +491,7 @@ def level(number, tiles, runners, guards):
     data[7860:7862] = struct.pack('<h', len(guards))
     for n, (x, y) in enumerate(guards):
         data[7862 + 6 * n:7867 + 6 * n] = bytes([1, 0, 0, x, y])
-    return pack(data, 7922)
+    return pack(data, 7922) if packed else bytes(data)
 
 
 def level_set(levels):
@@ -380,14 +535,17 @@ ENTRIES = {
         *bundle(747, [(4, 0, 0, 2), (4, 1, 2, 2)], frames=[(4, 4)] * 2),
         # Level2 binds the theme's colour table and the light sheet as textures and four light
         # centres, and draws with all four techniques.
-        *effect(871, ['action_HUD', 'gfx_HUD', 'area_Exit', 'gfx_ExitOverlay'],
-                [('fRadius', 'texture'), ('fTargetRadius', 'texture'), ('vTargetCenter', (2, 4))]),
+        # The title screen's transition takes a mask texture, a progress, an offset and its own
+        # technique.
+        *effect(871, ['action_HUD', 'gfx_HUD', 'area_Exit', 'gfx_ExitOverlay', hid(2146430621)],
+                [('fRadius', 'texture'), ('fTargetRadius', 'texture'), ('vTargetCenter', (2, 4)),
+                 (hid(-2095381150), 'texture'), (hid(1860713593), 1), (hid(1029427040), 2)]),
         *palette(2000),
         *[e for id in (5005, 5019, 5027, 5300, 5301, 5302, 5303) for e in sound(id)],
         *prompt(),
-        *hud(850, [('1528279579', '-961031857', '-29110759', '288313699', '-1817609360')]),
-        *hud(860, [('1268573629', '-1381559117', '-969064609', '954425503', '157655760'),
-                   ('-2024603571', '476505234', '-1432519923', '1185340662', '-1987617093')]),
+        *hud(850, [(hid(1528279579), hid(-961031857), hid(-29110759), hid(288313699), hid(-1817609360))]),
+        *hud(860, [(hid(1268573629), hid(-1381559117), hid(-969064609), hid(954425503), hid(157655760)),
+                   (hid(-2024603571), hid(476505234), hid(-1432519923), hid(1185340662), hid(-1987617093))]),
         *menu(),
         # Runners 1-4 (n * 1000 + state), guards (5000 + state index) and the dig overlay 6002.
         *[e for n in range(1, 5) for state in range(31) for e in actor(n * 1000, RUNNER_MOVES, state)],
@@ -395,6 +553,13 @@ ENTRIES = {
         *sprite(6002, [CELL] * 8),
         *[e for id in (5004, 5006, 5007, 5008, 5011, 5012, 5026, 5027, 5028, 5119, 5120, 5123, 5131,
                        6501, 6502, 6503) for e in sound(id)],
+        # The title screen's logo and transition mask, its spinner (19 frames) and the level
+        # preview's tile sheet (15 tiles).
+        *[('Texture2D', id, image([(1, 1)])) for id in (830, 941)],
+        *sprite(757, [(4, 4)] * 19),
+        ('Texture2D', 800, image([(12, 12)] * 15)),
+        *title_screen(), *setup_screen(), *game_options_screen(), *name_screen(), *text_screen(),
+        *pages_screen(), *file_screen(), *options_screen(),
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),
@@ -434,6 +599,9 @@ if __name__ == '__main__':
     for number, data in PLAIN_FILES.items():
         with open(os.path.join(HERE, '%d.dat' % number), 'wb') as f:
             f.write(data)
+    # The default language's table, empty: its text shows the numbers.
+    os.makedirs(os.path.join(HERE, 'Strings'), exist_ok=True)
+    open(os.path.join(HERE, 'Strings', 'EN.txt'), 'w').close()
     # The window icon, read from Content/icon.png next to the program.
     with open(os.path.join(HERE, 'icon.png'), 'wb') as f:
         f.write(png(32, 32))

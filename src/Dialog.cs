@@ -118,7 +118,7 @@ internal class Dialog : ScreenBase {
         this.GetControl<ImageWidget>(Module.o<string>(863984804)).Activated2 += new EventHandler<EventArgs>(OnOptionsClicked);
         // The browse handler only configures the editor; the session is replaced later, when this
         // event reports a chosen file.
-        editor.FileSelected += new EventHandler<EventArgs>(OnFileSelected);
+        editor.FileChanged += new EventHandler<EventArgs>(OnFileSelected);
     }
     /// <summary>
     /// Starts a fresh session for the given mode; any previous session is discarded by
@@ -148,7 +148,8 @@ internal class Dialog : ScreenBase {
         // data.
         if (!session.IsActive) {
             if (StringEquals(session.Hero.FilePath, AssetLoader.GetPath(9))) {
-                session.LevelName = Strings.Get(99112);
+                session.IsFlipped = true;
+                session.LevelName = Strings.Get(99111);
             }
             else if (StringEquals(session.Hero.FilePath, AssetLoader.GetPath(10))) {
                 session.IsFlipped = true;
@@ -156,7 +157,7 @@ internal class Dialog : ScreenBase {
             }
             else {
                 session.IsFlipped = false;
-                session.LevelName = GetFileStem(editor.FilePath);
+                session.LevelName = GetFileStem(editor.PendingPath);
             }
             // Multiplayer starts from 2 attempts; the loop below can only raise this to the
             // largest level Mode, never lower it.
@@ -183,7 +184,7 @@ internal class Dialog : ScreenBase {
         else if (session.CurrentLevel == ConnectionState.ONLINE && mode != ConnectionState.ONLINE) {
             session.CurrentLevel = ConnectionState.MULTIPLAYER;
         }
-        session.Status = session.IsFlipped && !session.HasStarted ? string.Empty : editor.FilePath;
+        session.Status = session.IsFlipped && !session.HasStarted ? string.Empty : editor.PendingPath;
         this.GetControl<ImageBox>(Module.r<string>(1980546546)).IsActive = session.IsActive;
         this.GetControl<ImageWidget>(Module.r<string>(-798892662)).IsVisible = !session.IsActive;
         this.GetControl<ImageWidget>(Module.p<string>(-740997031)).IsVisible = !session.IsActive;
@@ -202,7 +203,6 @@ internal class Dialog : ScreenBase {
         }
         else if (session.CurrentLevel == ConnectionState.MULTIPLAYER) {
             titleLabel.Text = Strings.Get(9912);
-            return;
         }
         else if (session.CurrentLevel == ConnectionState.ONLINE) {
             titleLabel.Text = Strings.Get(9913);
@@ -269,36 +269,36 @@ internal class Dialog : ScreenBase {
     }
     private void OnOptionsClicked(object sender, EventArgs e) {
         input.PlaySound(0x1B58);
-        optionsScreen.LoadState(session);
+        optionsScreen.Show(session);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnBrowseClicked(object sender, EventArgs e) {
         input.PlaySound(0x1B58);
-        editor.SetFilters(new string[3] {
+        editor.OpenFiles(new string[3] {
             Module.r<string>(-785320372),
             Module.r<string>(-1898579073),
             Module.r<string>(1919471241)
         }, null);
-        editor.SetMessages(99117, 99118);
-        editor.Title = Strings.Get(99113);
+        editor.SetStatus(99117, 99118);
+        editor.CurrentName = Strings.Get(99113);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnFileSelected(object sender, EventArgs e) {
         GameSession loaded;
         // The file kind is chosen by extension, compared without case; each branch reports its own
         // failure in a prompt and leaves the session unchanged.
-        if (StringsEqual(GetFileExtension(editor.FilePath), Module.p<string>(-157391109), StringComparison.OrdinalIgnoreCase)) {
+        if (StringsEqual(GetFileExtension(editor.PendingPath), Module.p<string>(-157391109), StringComparison.OrdinalIgnoreCase)) {
             try {
-                session = LevelFile.Load(editor.FilePath);
+                session = LevelFile.Load(editor.PendingPath);
             }
             catch (Exception) {
                 manager.helpOverlay.Open(Strings.Get(99115), PromptScreen.PromptChoice.Yes);
                 return;
             }
         }
-        else if (StringsEqual(GetFileExtension(editor.FilePath), Module.r<string>(487363066), StringComparison.OrdinalIgnoreCase)) {
+        else if (StringsEqual(GetFileExtension(editor.PendingPath), Module.r<string>(487363066), StringComparison.OrdinalIgnoreCase)) {
             try {
-                loaded = LevelSerializer.Load(editor.FilePath);
+                loaded = LevelSerializer.Load(editor.PendingPath);
                 // A theme that differs from the assembly version is reported; the load continues
                 // only when UseLoadingFlag is set.
                 if (!StringsEqual(loaded.Theme, SettingsStore.AssemblyVersion, StringComparison.InvariantCultureIgnoreCase)) {
@@ -319,7 +319,7 @@ internal class Dialog : ScreenBase {
             try {
                 session = new GameSession {
                     CurrentLevel = mode,
-                    Hero = new PageSet(editor.FilePath)
+                    Hero = new PageSet(editor.PendingPath)
                 };
             }
             catch (Exception) {

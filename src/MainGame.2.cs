@@ -30,21 +30,29 @@ internal class MainGame : ScreenBase, IUpdatable
 		Reset
 	}
 
+#if PART_EDITOR
 	private LevelEditor _levelEditor;
+#endif
 
+#if PART_GAMEPLAY
 	private Level2 _level;
+#endif
 
 	private OptionsScreen3 _optionsScreen;
 
 	private LevelScreen _levelScreen;
 
+#if PART_ONLINE
 	private PhotonClientComponent _photonClient;
+#endif
 
 	private Texture2D _logoTexture;
 
 	private Dialog _dialog;
 
+#if PART_ONLINE
 	private OnlineGame _onlineGame;
+#endif
 
 	private int _codeIndex;
 
@@ -108,29 +116,45 @@ internal class MainGame : ScreenBase, IUpdatable
 	{
 		LoadResources();
 		_levelScreen = (LevelScreen)GameInstance.Services.GetService(typeof(LevelScreen));
+#if PART_EDITOR
 		_levelEditor = (LevelEditor)GameInstance.Services.GetService(typeof(LevelEditor));
+#endif
+#if PART_GAMEPLAY
 		_level = (Level2)GameInstance.Services.GetService(typeof(Level2));
+#endif
 		_optionsScreen = new OptionsScreen3(GameInstance);
 		_dialog = new Dialog(GameInstance);
+#if PART_ONLINE
 		_onlineGame = new OnlineGame(GameInstance);
 		_photonClient = (PhotonClientComponent)GameInstance.Services.GetService(typeof(PhotonClientComponent));
+#endif
 		_panelAnimation = loader.Load<SpriteAnimation>(757, (ReadContext)null);
 		_panelAnimation.IsLooping = true;
 		LoadLayout(940);
 		GetControl<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
 		_optionsScreen.Closing += OnOptionsClosed;
+#if PART_EDITOR
 		_levelEditor.Cleared += OnClosed;
+#endif
+#if PART_GAMEPLAY
 		_level.StatusChanged += OnLevelStatusChanged;
 		_level.Reset += OnLevelReset;
+#endif
 		GetControl<ImageWidget>(Module.r<string>(-406752822)).Activated2 += OnMultiPlayerClicked;
+#if PART_ONLINE
 		GetControl<ImageWidget>(Module.o<string>(-1138537620)).Activated2 += OnOnlineClicked;
+#endif
+#if PART_EDITOR
 		GetControl<ImageWidget>(Module.q<string>(-45504761)).Activated2 += OnCustomClicked;
+#endif
 		GetControl<ImageWidget>(Module.q<string>(-1793042109)).Activated2 += OnOptionsClicked;
 		GetControl<ImageWidget>(Module.r<string>(-1691651321)).Activated2 += OnExitClicked;
 		GetControl<ImageWidget>(Module.o<string>(267989801)).Activated2 += OnUnlockClicked;
+#if PART_ONLINE
 		_onlineGame.Updated += OnOnlineGameUpdated;
 		_onlineGame.StatusChanged += OnSessionReady;
 		_onlineGame.Disconnected += OnOnlineGameDisconnected;
+#endif
 		_dialog.Closed += OnClosed;
 		_dialog.StateChanged += OnSessionReady;
 	}
@@ -181,8 +205,10 @@ internal class MainGame : ScreenBase, IUpdatable
 				}
 				if (text.EndsWith(Module.n<string>(564449889), StringComparison.OrdinalIgnoreCase))
 				{
+#if PART_EDITOR
 					_levelEditor.StartGame(text, num);
 					return;
+#endif
 				}
 				if (text.EndsWith(Module.p<string>(-1656032563), StringComparison.OrdinalIgnoreCase))
 				{
@@ -190,8 +216,10 @@ internal class MainGame : ScreenBase, IUpdatable
 					try
 					{
 						GameSession session = LevelSerializer.Load(text);
+#if PART_GAMEPLAY
 						_level.StartLevel(session);
 						return;
+#endif
 					}
 					catch (Exception)
 					{
@@ -200,8 +228,8 @@ internal class MainGame : ScreenBase, IUpdatable
 			}
 		}
 		base.Activate();
-		scrolling._4O = true;
-		scrolling._if = true;
+		scrolling.IsEnabled = true;
+		scrolling.UseGamePadCursor = true;
 		RenderTables();
 		ShowScreen(screen, false);
 		// Music is restarted only when neither the intro nor the menu track is playing, so
@@ -265,6 +293,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		_dialog.SetMode(ConnectionState.MULTIPLAYER);
 	}
 
+#if PART_ONLINE
 	private void OnOnlineClicked(object sender, EventArgs e)
 	{
 		// Online play needs the ready flag; otherwise only a prompt is shown and no connection is
@@ -286,7 +315,9 @@ internal class MainGame : ScreenBase, IUpdatable
 		_photonClient.AddListener(this);
 		_photonClient.Connect();
 	}
+#endif
 
+#if PART_EDITOR
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnCustomClicked(object sender, EventArgs e)
 	{
@@ -301,6 +332,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		}
 		_levelEditor.StartGame(text, 1);
 	}
+#endif
 
 	private void OnOptionsClicked(object sender, EventArgs e)
 	{
@@ -317,7 +349,9 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnSessionReady(object sender, GameSession session)
 	{
+#if PART_GAMEPLAY
 		_level.StartLevel(session);
+#endif
 	}
 
 	private void OnExitClicked(object sender, EventArgs e)
@@ -333,7 +367,9 @@ internal class MainGame : ScreenBase, IUpdatable
 	private void OnLevelReset(object sender, EventArgs e)
 	{
 		input.StopMusic();
+#if PART_EDITOR
 		_levelEditor.Restart();
+#endif
 	}
 
 	private void OnLevelStatusChanged(object sender, LevelEventArgs e)
@@ -379,14 +415,16 @@ internal class MainGame : ScreenBase, IUpdatable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnOnlineGameDisconnected(object sender, EventArgs e)
 	{
-		ShowMessage(Module.p<string>(-409567421));
+		OnDisconnected(Module.p<string>(-409567421));
 	}
 
-	public void ShowMessage(string message)
+	public void OnDisconnected(string message)
 	{
 		Activate();
 		input.PlaySound(6007, 0.2f);
+#if PART_ONLINE
 		_photonClient.RemoveListener(this);
+#endif
 		manager.helpOverlay.AttachPanel(_panelAnimation);
 		_panelAnimation.StartFrame = 0;
 		_panelAnimation.SetRange(0, 2);
@@ -394,14 +432,18 @@ internal class MainGame : ScreenBase, IUpdatable
 		manager.helpOverlay.SetThresholds(94017, 0, 0);
 	}
 
-	public void Resume()
+	public void OnConnected()
 	{
+#if PART_ONLINE
 		_photonClient.RemoveListener(this);
+#endif
 		manager.Remove(this);
+#if PART_ONLINE
 		_onlineGame.Activate();
+#endif
 	}
 
-	public void OnDeactivated()
+	public void OnDisconnectedByClient()
 	{
 	}
 
@@ -427,22 +469,22 @@ internal class MainGame : ScreenBase, IUpdatable
 		spriteBatch.End();
 		spriteBatch.Begin();
 		Vector2 vector = new Vector2(22f, 62f);
-		Rectangle rectangle = new Rectangle(0, 0, _tableSize._ag, _tableSize._pL);
-		Rectangle rectangle2 = new Rectangle(0, 0, _tableSize._ag, _tableSize._pL);
+		Rectangle rectangle = new Rectangle(0, 0, _tableSize.Width, _tableSize.Height);
+		Rectangle rectangle2 = new Rectangle(0, 0, _tableSize.Width, _tableSize.Height);
 		if (_screen != ScreenId.Logo)
 		{
 			if (_screen == ScreenId.Reset)
 			{
 				spriteBatch.Draw(_logoTexture, vector, rectangle, Color.White);
 				// Reset fades in row 3, the fourth table, over the logo.
-				rectangle2.Y = _tableSize._pL * 3;
+				rectangle2.Y = _tableSize.Height * 3;
 			}
 			else
 			{
-				rectangle.Y = _tableSize._pL * ((int)_screen - 1);
+				rectangle.Y = _tableSize.Height * ((int)_screen - 1);
 				// The previous table (row screen - 2) is passed as the effect offset; for
 				// SinglePlayer this is -1 and is clamped to 0.
-				rectangle2.Y = _tableSize._pL * ((int)_screen - 2);
+				rectangle2.Y = _tableSize.Height * ((int)_screen - 2);
 				if (rectangle2.Y < 0)
 				{
 					rectangle2.Y = 0;
@@ -490,25 +532,25 @@ internal class MainGame : ScreenBase, IUpdatable
 		{
 			ShowScreen(_screen + 1, true);
 		}
-		if (!scrolling._tQ())
+		if (!scrolling.IsMiddleButtonHeld())
 		{
 			return;
 		}
 		// Click zones across the table: right strip (x 593-617) jumps forward without fade, the
 		// middle (47-592) advances with a fade, the left strip (22-45) steps back.
-		item = new Rectangle(593, 62, 25, _tableSize._pL);
+		item = new Rectangle(593, 62, 25, _tableSize.Height);
 		if (item.Contains(scrolling.PointerPosition))
 		{
 			ShowScreen(_screen + 1, false);
 			return;
 		}
-		item = new Rectangle(47, 62, 546, _tableSize._pL);
+		item = new Rectangle(47, 62, 546, _tableSize.Height);
 		if (item.Contains(scrolling.PointerPosition))
 		{
 			ShowScreen(_screen + 1, true);
 			return;
 		}
-		item = new Rectangle(22, 62, 24, _tableSize._pL);
+		item = new Rectangle(22, 62, 24, _tableSize.Height);
 		if (item.Contains(scrolling.PointerPosition))
 		{
 			ShowScreen(_screen - 1, false);
@@ -520,7 +562,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	{
 		// The texture is rebuilt only when the score data timestamp has changed since the last
 		// render.
-		if (_tablesTimestamp == NetworkClient._51)
+		if (_tablesTimestamp == NetworkClient.LastSaved)
 		{
 			return;
 		}
@@ -544,7 +586,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		{
 			string text = Strings.Get(94010 + i);
 			// Centres the title in the 596-pixel width: a 200-pixel title starts at x = 198.
-			int num3 = (int)Math.Round((double)((_tableSize._ag - (int)_font.MeasureText(text).X) / 2), 0, MidpointRounding.AwayFromZero);
+			int num3 = (int)Math.Round((double)((_tableSize.Width - (int)_font.MeasureText(text).X) / 2), 0, MidpointRounding.AwayFromZero);
 			batch.DrawString(_font, text, new Vector2(num3, 14 + num2), GridHelpers.HighlightColor);
 			batch.DrawString(_font, Strings.Get(9407), new Vector2(110f, 43 + num2), GridHelpers.HighlightColor);
 			batch.DrawString(_font, Strings.Get(9408), new Vector2(348f, 43 + num2), GridHelpers.HighlightColor);
@@ -552,19 +594,19 @@ internal class MainGame : ScreenBase, IUpdatable
 			int num4 = 67 + num2;
 			int num5 = 1;
 			// At most 8 rows, each 19 pixels tall, starting 67 pixels into the table.
-			IEnumerator<NetworkClient.ScoreRow> enumerator = NetworkClient._bC(array[i].Item1, array[i].Item2, 8).GetEnumerator();
+			IEnumerator<NetworkClient.ScoreRow> enumerator = NetworkClient.EnumerateRecords(array[i].Item1, array[i].Item2, 8).GetEnumerator();
 			try
 			{
 				NetworkClient.ScoreRow current;
 				while (enumerator.MoveNext())
 				{
 					current = enumerator.Current;
-					batch.DrawString(_font, string.Format(Module.n<string>(-396548210), num5, current._ad), new Vector2(55f, num4), GridHelpers.HighlightColor);
+					batch.DrawString(_font, string.Format(Module.n<string>(-396548210), num5, current.Name), new Vector2(55f, num4), GridHelpers.HighlightColor);
 					// Values below 1 are shown with a placeholder string instead of the number.
-					text = string.Format(CultureInfo.CurrentCulture, Module.q<string>(-1242604994), (current._XA >= 1) ? current._XA.ToString(CultureInfo.CurrentCulture) : Module.r<string>(1131848159), (current._Hy >= 1) ? current._Hy.ToString(CultureInfo.CurrentCulture) : Module.p<string>(-2114646426));
+					text = string.Format(CultureInfo.CurrentCulture, Module.q<string>(-1242604994), (current.StartLevel >= 1) ? current.StartLevel.ToString(CultureInfo.CurrentCulture) : Module.r<string>(1131848159), (current.Level >= 1) ? current.Level.ToString(CultureInfo.CurrentCulture) : Module.p<string>(-2114646426));
 					// Centres the text within a 90-pixel column starting at x 330.
 					batch.DrawString(_font, text, new Vector2((float)(330 + (int)((90f - _font.MeasureText(text).X) / 2f)), num4), GridHelpers.HighlightColor);
-					text = string.Format(CultureInfo.CurrentCulture, Module.r<string>(1348276514), current._2O);
+					text = string.Format(CultureInfo.CurrentCulture, Module.r<string>(1348276514), current.Score);
 					// Right-aligns the value at x 525.
 					batch.DrawString(_font, text, new Vector2(525f - _font.MeasureText(text).X, num4), GridHelpers.HighlightColor);
 					num4 += 19;
@@ -584,7 +626,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		batch.Dispose();
 		GameInstance.GraphicsDevice.SetRenderTarget(null);
 		_tablesTexture = renderTarget2D;
-		_tablesTimestamp = NetworkClient._51;
+		_tablesTimestamp = NetworkClient.LastSaved;
 	}
 
 	private void ShowScreen(ScreenId screen, bool fade = false)
@@ -620,7 +662,9 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnConnectCancelled()
 	{
+#if PART_ONLINE
 		_photonClient.RemoveListener(this);
 		_photonClient.DisconnectClient();
+#endif
 	}
 }

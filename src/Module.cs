@@ -1,9 +1,11 @@
 // Stand-in for the obfuscator's string table. The program's own strings are hidden behind
 // numeric ids; this file does not decode them. Every accessor returns the id itself as text,
-// which is non-null and safe inside file paths.
+// eight hex digits (the id's 32 bits), which is non-null and safe inside file paths. Eight
+// digits keep a widget name joined from two hidden strings within the 18 characters a layout
+// holds.
 internal static class Module
 {
-    private static T Text<T>(int id) => (T)(object)id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    private static T Text<T>(int id) => (T)(object)id.ToString("x8", System.Globalization.CultureInfo.InvariantCulture);
 
     internal static T n<T>(int id) => Text<T>(id);
     internal static T o<T>(int id) => Text<T>(id);

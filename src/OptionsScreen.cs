@@ -60,8 +60,11 @@ internal class OptionsScreen : ScreenBase
 		// The cast drops partial minutes and would overflow past int range.
 		_timeBar.Value = (int)session.Elapsed.TotalMinutes;
 		_timeBar.IsVisible = !session.IsActive;
-		UpdateRow(Module.o<string>(1365891829), session.IsActive);
+		// The toggles are set before the rows, which read them.
 		_pauseToggle.IsFocused = session.IsPaused;
+		_soundToggle.IsFocused = session.PlaySounds;
+		_muteToggle.IsFocused = session.IsMuted;
+		UpdateRow(Module.o<string>(1365891829), session.IsActive);
 		UpdateRow(Module.o<string>(1050181175), session.IsActive);
 		_scaleBar.Value = session.Scale;
 		_scaleBar.IsVisible = !session.IsActive;
@@ -72,9 +75,7 @@ internal class OptionsScreen : ScreenBase
 		ImageWidget obj = this.GetControl<ImageWidget>(Module.p<string>(-2075019777));
 		ImageBox obj2 = this.GetControl<ImageBox>(Module.p<string>(466937559));
 		obj.IsVisible = !session.IsVisible;
-		_soundToggle.IsFocused = session.PlaySounds;
 		obj2.IsActive = (obj2.IsVisible = session.IsVisible);
-		_muteToggle.IsFocused = session.IsMuted;
 	}
 
 	/// <summary>
@@ -130,7 +131,7 @@ internal class OptionsScreen : ScreenBase
 	}
 
 	/// <summary>
-	/// Locking a row shows the widget and hides its image box. Unlocking hides the widget and shows
+	/// Unlocking a row shows the widget and hides its image box. Locking hides the widget and shows
 	/// the box only when the widget is focused.
 	/// </summary>
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -141,7 +142,7 @@ internal class OptionsScreen : ScreenBase
 		ImageBox obj3 = obj2;
 		bool flag3 = (obj2.IsActive = false);
 		obj3.IsVisible = flag3;
-		if (locked)
+		if (!locked)
 		{
 			ImageWidget obj4 = obj;
 			bool flag4 = (obj.IsActive = true);

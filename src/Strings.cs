@@ -28,6 +28,18 @@ internal static class Strings
         _table = table;
     }
 
+    /// <summary>
+    /// The languages that have a table, by the table's name.
+    /// </summary>
+    public static IEnumerable<string> Languages()
+    {
+        string folder = Path.Combine(AppContext.BaseDirectory, "Content", "Strings");
+        if (!Directory.Exists(folder))
+            yield break;
+        foreach (string path in Directory.EnumerateFiles(folder, "*.txt"))
+            yield return Path.GetFileNameWithoutExtension(path);
+    }
+
     public static string Get(int id)
     {
         return _table.TryGetValue(id, out string text) ? text : id.ToString(CultureInfo.InvariantCulture);
