@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("SoundFirst", "Game.Tests")]
 
 public class SettingsTests
 {

@@ -70,3 +70,13 @@ internal static class TestEnvironment
         if (SettingsStore.CurrentSettings == null) SettingsStore.Load();
     }
 }
+
+/// <summary>
+/// Runs ContentTests first, as it plays sound: once a game that used MonoGame's audio is disposed,
+/// the audio of a later game in the same process does not start (MonoGame issue 6496).
+/// </summary>
+public class SoundFirst : Xunit.ITestCollectionOrderer
+{
+    public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        System.Linq.Enumerable.OrderBy(collections, collection => collection.DisplayName.Contains(nameof(ContentTests)) ? 0 : 1);
+}
