@@ -118,13 +118,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         }
         stageNumber++;
         TileEntry entry = state.GetCellByType((TileTypes)stageNumber);
-#if PART_MENUS
         if (!NetworkClient.IsScoreBeaten(state.CurrentLevel, !state.IsFlipped, entry.Count + entry.Collected))
         {
             RefreshHud();
             return;
         }
-#endif
         // The score is kept in Tag so PublishPlayerState can save it with the name.
         hudPanel.Tag = entry.Count + entry.Collected;
         hudPanel.Configure(Strings.Get(20021 + stageNumber), Strings.Get(20025 + stageNumber));
@@ -137,7 +135,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     /// </summary>
     private void PublishPlayerState(object sender, EventArgs e)
     {
-#if PART_MENUS
         NetworkClient.SaveRecord(new NetworkClient.ScoreRow
         {
             Name = hudPanel.CurrentText,
@@ -148,7 +145,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             Mode = state.CurrentLevel,
             IsCustom = !state.IsFlipped
         });
-#endif
         RefreshHud();
     }
 

@@ -390,7 +390,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			this.cameraController.PageChanged += this.OnLevelSkipped;
 			this.cameraController.Closing += this.OnNetworkStateChanged;
 			this.dialog = new OptionsScreen3(base.Game);
-			this.dialog.Exited += this.OnSpeedChanged;
+			this.dialog.ScreenChanged += this.OnSpeedChanged;
 			this.dialog.Closing += this.OnLevelStarted;
 			this.hudPanel = new TextEditScreen(base.Game);
 			this.hudPanel.ValueChanged += this.PublishPlayerState;

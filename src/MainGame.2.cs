@@ -625,6 +625,8 @@ internal class MainGame : ScreenBase, IUpdatable
 		batch.End();
 		batch.Dispose();
 		GameInstance.GraphicsDevice.SetRenderTarget(null);
+		// The old tables are released once the new ones are drawn.
+		_tablesTexture?.Dispose();
 		_tablesTexture = renderTarget2D;
 		_tablesTimestamp = NetworkClient.LastSaved;
 	}

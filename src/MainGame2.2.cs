@@ -570,9 +570,7 @@ public class MainGame2 : Game
         ReleaseCredits();
         // Hands control to the main menu; reached by skipping, by the LodeRunner timeout, or by an
         // unfinished level screen.
-#if PART_MENUS
         new MainGame(this).Activate();
-#endif
     }
 
     private void OnLevelScreenCompleted(object sender, EventArgs e)
