@@ -18,6 +18,7 @@ public class ContentTests
     private static Game Start()
     {
         TestEnvironment.LoadSettings();
+        TestEnvironment.ReleaseAudio();
         SettingsStore.CurrentSettings = new Settings();
         var game = new Game();
         new GraphicsDeviceManager(game);

@@ -10,9 +10,12 @@ public class MenuTests
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    /// <summary>The program on its title screen: the credits skipped with Escape.</summary>
+    /// <summary>The program on its title screen, music and sound off: the credits skipped with Escape.</summary>
     private static (MainGame2 game, MainGame title) StartTitle()
     {
+        TestEnvironment.LoadSettings();
+        SettingsStore.CurrentSettings.PlaySfx = SettingsStore.CurrentSettings.PlayMusic = false;
+        SettingsStore.Save();
         MainGame2 game = TestEnvironment.StartProgram();
         var input = game.Services.GetService<InputHandler>();
         typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(input, new KeyboardState(Keys.Escape));
@@ -156,6 +159,7 @@ public class MenuTests
             Assert.Equal((false, true, true), (NetworkClient.IsScoreBeaten(ConnectionState.SINGLEPLAYER, false, 20),
                 NetworkClient.IsScoreBeaten(ConnectionState.SINGLEPLAYER, false, 21), NetworkClient.IsScoreBeaten(ConnectionState.SINGLEPLAYER, true, 0)));
             title.Activate();
+            game.RunOneFrame();
             Assert.NotSame(tables, Field<object>(title, "_tablesTexture"));
         }
     }

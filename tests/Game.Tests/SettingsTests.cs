@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TestCollectionOrderer("SoundFirst", "Game.Tests")]
 
 public class SettingsTests
 {

@@ -45,6 +45,7 @@ internal static class TestEnvironment
     /// </summary>
     public static MainGame2 StartProgram()
     {
+        ReleaseAudio();
         RegisterTiles();
         ((System.Collections.IDictionary)typeof(TileRules).GetField("Renderers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         var game = new MainGame2();
@@ -54,8 +55,7 @@ internal static class TestEnvironment
 
     /// <summary>
     /// A disposed game shuts MonoGame's audio down but leaves it marked as started, so no later
-    /// game in the process could make a sound (MonoGame issue 6496). Call after disposing a game
-    /// that loaded sounds.
+    /// game in the process could make a sound (MonoGame issue 6496). Called before a game starts.
     /// </summary>
     public static void ReleaseAudio()
     {
@@ -69,14 +69,4 @@ internal static class TestEnvironment
         _ = DataHome;
         if (SettingsStore.CurrentSettings == null) SettingsStore.Load();
     }
-}
-
-/// <summary>
-/// Runs ContentTests first, as it plays sound: once a game that used MonoGame's audio is disposed,
-/// the audio of a later game in the same process does not start (MonoGame issue 6496).
-/// </summary>
-public class SoundFirst : Xunit.ITestCollectionOrderer
-{
-    public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
-        System.Linq.Enumerable.OrderBy(collections, collection => collection.DisplayName.Contains(nameof(ContentTests)) ? 0 : 1);
 }
