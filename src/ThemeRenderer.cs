@@ -239,7 +239,26 @@ class ThemeRenderer : DrawableGameComponent {
                 AddInternalAnimation(type, 0);
             else if (TileRules.IsExitDoor(type) && type != TileTypes.ExitToSecret)
                 AddTypeAnimations(type, 0, 20);
+            else if (TileRules.IsAnyBomb(type))
+                AddActorAnimations(type, null, null, null);
         }
+        // The runners' digging and tools: a brick opens, stays open (the refill's start delay) and
+        // refills, and is drilled; the pick-axe's brick falls, lies and crumbles; the rope trap is
+        // laid and covered; goo falls, splats and splashes; a phaze block opens. A bomb (above)
+        // burns, blasts and grows back.
+        AddActorAnimations(TileTypes.Blastable, Module.p<string>(-1657128660));
+        TileRules.GetRenderer(TileTypes.Blastable).AddActor(SpriteAnimation.Create(Module.n<string>(-1720924254), themeTexture, animationRow, 0, 10, 150));
+        AddActorAnimations(TileTypes.Blastable, "2555aab19aeb3d65844bc8bf1c205c48273acccc35e98c7dc2390dddf435cdc8");
+        AddActorAnimations(TileTypes.PickAxe, null, null, null);
+        AddActorAnimations(TileTypes.Snare, "DigAni_Dig", "Snare_CoverHole");
+        AddActorAnimations(TileTypes.SlimeBucket, null, null, null);
+        AddActorAnimations(TileTypes.Phaze, _bn._Bk[-450890866]);
+    }
+
+    private void AddActorAnimations(TileTypes type, params string[] names)
+    {
+        foreach (string name in names)
+            TileRules.GetRenderer(type).AddActor(SpriteAnimation.Create(name ?? type.ToString(), themeTexture, animationRow, 0, 10, 0));
     }
 
     public override void Initialize()
