@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using LodeRunner.Tiles;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+// Joins the tests when the actors and Level2 are in the build.
+#if PART_ACTORS
+public class ActorTests : IDisposable
+{
+    private MainGame2 game;
+    private Level2 board;
+    private GameSession session;
+    private readonly List<Actor.ActorState> guardStates = new List<Actor.ActorState>();
+    private readonly List<(bool Open, bool Solid)> cellFlags = new List<(bool, bool)>();
+    private Point watched;
+
+    public void Dispose()
+    {
+        game?.Dispose();
+        TestEnvironment.ReleaseAudio();
+    }
+
+    /// <summary>
+    /// Test-plays a level drawn as the rows above a brick floor (the last row is row 15: '#' brick,
+    /// 'H' ladder, '$' gold, 'R' the runner, 'G' a guard) with one life. The runner's buttons (bit n
+    /// is button n) are the turns' packets as its input sends them (bit 10: a button is down);
+    /// each 16 ms update runs one turn.
+    /// </summary>
+    private RunnerActor Play(string[] rows, params (int Turns, int Buttons)[] script)
+    {
+        TestEnvironment.RegisterTiles();
+        var level = new Level();
+        var starts = new List<Cell>();
+        for (int y = 1; y <= 16; y++)
+            for (int x = 1; x <= 28; x++)
+            {
+                int row = y - 16 + rows.Length;
+                char c = y == 16 ? '#' : row >= 0 && x <= rows[row].Length ? rows[row][x - 1] : ' ';
+                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, _ => TileTypes.None }, x, y);
+                if (c == 'R' || c == 'G')
+                    starts.Add(new Cell { TileType = c == 'R' ? TileTypes.JakePeril : TileTypes.Bungler, X = (byte)x, Y = (byte)y });
+            }
+        level.SaveTiles(starts.OrderBy(s => s.TileType));
+        game = TestEnvironment.StartProgram();
+        typeof(MainGame2).GetMethod("EndCredits", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
+        session = new GameSession { Difficulty = level, IsFalling = true, Attempts = 1, Speed = 1m, IsVisible = true };
+        session.cells.Add(new TileEntry { TileType = TileTypes.JakePeril, Lives = 1, Count = 1 });
+        session.packetQueues = new ConcurrentDictionary<ushort, List<Packet>>();
+        ushort key = 0;
+        foreach (var (turns, buttons) in script)
+            for (int i = 0; i < turns; i++, key++)
+                session.packetQueues[key] = new List<Packet> { new Packet { Id = key, Channel = 0, Sequence = buttons == 0 ? 0 : buttons | 1 << 10 } };
+        board = game.Services.GetService<Level2>();
+        board.StartLevel(session);
+        var runner = board.Entities.OfType<RunnerActor>().Single();
+        var turn = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16));
+        for (int i = 0; i < key && board.Enabled; i++)
+        {
+            board.Update(turn);
+            guardStates.AddRange(board.Entities.OfType<BunglerController>().Select(g => g.State));
+            cellFlags.Add((HasFlag(TileFlag.BlastedOrPhazed, watched.X, watched.Y), HasFlag(TileFlag.Solid, watched.X, watched.Y)));
+        }
+        return runner;
+    }
+
+    private bool HasFlag(TileFlag flag, int x, int y) =>
+        ((Level)typeof(Level2).GetField("level", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(board)).ContainsCell(flag, x, y);
+
+    [Fact]
+    public void TheRunnerRunsAlongTheFloorAndClimbsALadder()
+    {
+        var runner = Play(new[] { "     H", "     H", "  R  H" }, (30, 0), (21, 1 << 6), (60, 1 << 8));
+        Assert.Equal(new Point(6, 12), runner.Position2);
+    }
+
+    [Fact]
+    public void AGuardReachingTheRunnerKillsItAndALifeIsLost()
+    {
+        Play(new[] { "  R        G" }, (30, 0), (2, 1 << 4), (200, 0));
+        Assert.Contains(Actor.ActorState.EatRunner, guardStates);
+        Assert.Equal(0, session.cells[0].Lives);
+    }
+
+    [Fact]
+    public void GoldTakenByTheRunnerIsCounted()
+    {
+        Play(new[] { "  R $" }, (30, 0), (20, 1 << 6));
+        Assert.Equal(1, session.cells[0].Collected);
+    }
+
+    [Fact]
+    public void DiggingMakesAHoleThatRefills()
+    {
+        watched = new Point(4, 16);
+        Play(new[] { "  R" }, (30, 0), (2, 1 << 9), (600, 0));
+        int open = cellFlags.FindIndex(f => f.Open && !f.Solid);
+        Assert.True(open > 0 && cellFlags.Skip(open).Any(f => f.Solid));
+    }
+
+    [Fact]
+    public void AGuardWalkingIntoAHoleIsStuckAndClimbsOut()
+    {
+        Play(new[] { "  R        G" }, (30, 0), (2, 1 << 9), (300, 0));
+        int stuck = guardStates.IndexOf(Actor.ActorState.StuckInHole);
+        Assert.True(stuck > 0 && guardStates.IndexOf(Actor.ActorState.ClimbOutOfHole, stuck) > stuck);
+    }
+
+    [Fact]
+    public void ABombBlastsTheBricksAroundIt()
+    {
+        watched = new Point(7, 16);
+        Play(new[] { "      R" }, (30, 0), (2, 1 << 3), (20, 1 << 4), (300, 0));
+        Assert.Contains(cellFlags, f => f.Open && !f.Solid);
+    }
+}
+#endif
