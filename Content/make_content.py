@@ -204,16 +204,16 @@ def widget(kind, image, index, name, box, rows=0):
             + struct.pack('<??iiiii', True, True, *box, rows) + bytes(22))
 
 
-def panel(image, box, mode, frame, centre=True):
+def panel(image, box, mode, frame, centre=True, draggable=False):
     """The screen's own record: colour key (magenta: none), centre flag, WindowMode, draggable flag,
     an empty skipped block and the skin's frame."""
-    return widget(PANEL, image, 0, '', box) + bytes([255, 0, 255, centre, mode, 0]) + struct.pack('<ii', 0, frame)
+    return widget(PANEL, image, 0, '', box) + bytes([255, 0, 255, centre, mode, draggable]) + struct.pack('<ii', 0, frame)
 
 
-def button(image, name, box, key, normal, highlight):
+def button(image, name, box, key, normal, highlight, index=0, checked=False):
     """ImageWidget: checked, focused, enabled and Ctrl flags, shortcut key, then the normal and the
     highlight frame, each after an empty skipped block."""
-    return widget(BUTTON, image, 0, name, box) + bytes([0, 0, 1, 0, key]) + struct.pack('<iiii', 0, normal, 0, highlight)
+    return widget(BUTTON, image, index, name, box) + bytes([checked, 0, 1, 0, key]) + struct.pack('<iiii', 0, normal, 0, highlight)
 
 
 def label(name, box, font=902, color=(255, 255, 255), text=0):
@@ -245,9 +245,9 @@ def prompt():
 IMAGE_BOX, DIGITS = '1547010863', '926657990'
 
 
-def image_box(image, name, box, frame=-1):
+def image_box(image, name, box, frame=-1, index=0):
     """ImageBox: an empty skipped block, its frame of the image (-1: none) and its opacity."""
-    return widget(IMAGE_BOX, image, 0, name, box) + struct.pack('<iif', 0, frame, 1)
+    return widget(IMAGE_BOX, image, index, name, box) + struct.pack('<iif', 0, frame, 1)
 
 
 def digits(name, box, columns):
@@ -281,6 +281,78 @@ def menu():
                button(942, '-1400119024', (20, 180, 160, 24), 0, 0, 0)]
     records += [button(942, name, (20, 30 + 25 * n, 160, 24), 0, 0, 0) for n, name in enumerate(names)]
     return [('Texture2D', 942, image([(22, 22)]))] + layout(942, records)
+
+
+# The level editor's screens (LevelEditor): the names its toolbar, toolbox and dialogs look up.
+TOOLBAR_BUTTONS = ['-1906722447', '2302710', '44662054', '1908879282', '26492875', '-1208859804', '521804949',
+                   '-905615739', '-639183433', '478481218', '-872423793', '1930348259', '1561472687', '841943661',
+                   '2091401115', '-1159640249', '-1750012168', '-1421374807', '692933589']
+TOOLBAR_IMAGES = ['-1935784690', '422340483', '1782294355', '991980296', '-1615645978', '707871261', '1006336638',
+                  '-219746702', '-1887855527', '1967334737', '-1812470494']
+# Tool buttons (LevelEditor.EditorTool): those that stay selected are checked.
+TOOLS = range(1, 15)
+SELECTABLE_TOOLS = (1, 2, 3, 4, 5, 6, 7, 9)
+PALETTE_TILES = [1, 2, 3, 4, 5, 111, 121, 127, 131, 141, 142, 143, 144, 145, 151, 161, 171, 181, 191, 8111, 8121,
+                 8161, 8171, 8181, 8191, 8221, 8231, 8410, 8420, 8430, 8440, 8610, 8810]
+THEMES = [0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400]
+
+
+def editor_toolbar():
+    """Layout 950: the toolbar along the top, its buttons in a row and the images it swaps in its
+    bottom strip."""
+    records = [panel(950, (0, 0, 640, 52), 0, 0, centre=False)]
+    records += [button(950, name, (4 + 33 * n, 2, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_BUTTONS)]
+    records += [button(950, name, (4 + 33 * n, 27, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_IMAGES)]
+    return [('Texture2D', 950, image([(2, 2), (24, 24), (24, 24)]))] + layout(950, records)
+
+
+def editor_toolbox():
+    """Layout 960: the toolbox (LevelScreen2 and MouseController), draggable; skin frames 0 (two
+    columns) and 2 (one row, whose size is the bar's), the tool buttons by EditorTool value and the
+    brush button. A skin is drawn stretched over its screen, so the others are small."""
+    records = [panel(960, (0, 0, 64, 236), 0, 0, centre=False, draggable=True)]
+    records += [button(960, 'tool%d' % tool, (15 + 24 * ((tool - 1) % 2), 13 + 22 * ((tool - 1) // 2) + (13 if tool > 8 else 0), 22, 22),
+                       0, 1, 3, tool, tool in SELECTABLE_TOOLS) for tool in TOOLS]
+    records.append(button(960, '-1232660961', (26, 198, 22, 22), 0, 1, 3))
+    return [('Texture2D', 960, image([(2, 2), (22, 22), (366, 28), (22, 22)]))] + layout(960, records)
+
+
+def tile_palette():
+    """Layout 990: the tile palette, one ImageBox a tile (Index: the tile's TileTypes value)."""
+    records = [panel(990, (0, 0, 206, 118), 0, 0, centre=False)]
+    records += [image_box(990, 'tile%d' % tile, (4 + 25 * (n % 8), 4 + 25 * (n // 8), 22, 22), 1, tile)
+                for n, tile in enumerate(PALETTE_TILES)]
+    return [('Texture2D', 990, image([(2, 2), (22, 22)]))] + layout(990, records)
+
+
+def theme_picker():
+    """Layout 930: the theme, background and music picker over the board: a button a theme (Index:
+    its WorldTheme value), the preview, previous and next background, cancel and confirm; the
+    last two frames are the music marker's shadow and the marker."""
+    records = [panel(930, (12, 53, 616, 352), 3, 0, centre=False)]
+    records += [button(930, 'theme%d' % theme, (8 + 40 * n, 10, 32, 32), 0, 1, 2, theme, True) for n, theme in enumerate(THEMES)]
+    records += [image_box(930, 'shopper', (181, 120, 253, 84), 1), button(930, 'leave', (140, 150, 32, 24), 37, 1, 2),
+                button(930, 'enter', (444, 150, 32, 24), 39, 1, 2), button(930, '1001_002', (200, 300, 80, 24), 27, 1, 2),
+                button(930, '1001_001', (336, 300, 80, 24), 13, 1, 2)]
+    return [('Texture2D', 930, image([(2, 2), (32, 32), (32, 32), (32, 32), (32, 32)]))] + layout(930, records)
+
+
+def set_options():
+    """Layout 951: the level set's two options (toggle buttons), cancel and confirm."""
+    records = [panel(951, (0, 0, 240, 120), 3, 0), button(951, '633215513', (20, 20, 24, 24), 0, 1, 2),
+               button(951, '628517853', (20, 50, 24, 24), 0, 1, 2), button(951, '-638110696', (30, 86, 80, 24), 27, 1, 2),
+               button(951, '74708169', (130, 86, 80, 24), 13, 1, 2)]
+    return [('Texture2D', 951, image([(2, 2), (24, 24), (24, 24)]))] + layout(951, records)
+
+
+def theme_images():
+    """Every theme's images as ThemeRenderer loads them: sprites (theme + 2010) and HUD (+ 2020), and
+    per theme offset the background panels of the nine backgrounds (offset + 30 to 41) and the
+    picker's preview strip (offset + 50)."""
+    offsets = sorted({min(theme + 2000, 3200) for theme in THEMES})
+    ids = [theme + 2000 + n for theme in THEMES for n in (10, 20)]
+    ids += [offset + n for offset in offsets for n in list(range(30, 42)) + [50]]
+    return [('Texture2D', id, image([(1, 1)])) for id in ids]
 
 
 def png(width, height):
@@ -368,8 +440,9 @@ ROOMS = [
 ENTRIES = {
     0: [
         ('Texture2D', 130, image([(1, 1)], WHITE)),
-        # The Moss theme: tile sheet 870, sprites 2010, HUD 2020, background panels 2034-2037.
-        *[('Texture2D', id, image([(1, 1)])) for id in (870, 2010, 2020, 2034, 2035, 2036, 2037)],
+        # The theme tile sheet 870 and every theme's images.
+        ('Texture2D', 870, image([(1, 1)])),
+        *theme_images(),
         *[('Texture2D', id, image([(1, 1)])) for id in (810, 880, 1000, 1010, 1020, 1030, 1040)],
         ('Texture2D', 740, image([(21, 20)] * 2)),
         ('Texture2D', 745, image([(8, 8)] * 15)),
@@ -395,6 +468,7 @@ ENTRIES = {
         *sprite(6002, [CELL] * 8),
         *[e for id in (5004, 5006, 5007, 5008, 5011, 5012, 5026, 5027, 5028, 5119, 5120, 5123, 5131,
                        6501, 6502, 6503) for e in sound(id)],
+        *editor_toolbar(), *editor_toolbox(), *tile_palette(), *theme_picker(), *set_options(),
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),

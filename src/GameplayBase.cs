@@ -95,7 +95,7 @@ internal abstract class GameplayBase : ScreenBase
 	public GameplayBase(Game game) : base(game)
 	{
 		this.IsActive = false;
-		this.IsEditing = false;
+		this.IsActive = false;
 	}
 
 	public abstract void PlaceWithinBounds(int x, int y);
@@ -126,7 +126,7 @@ internal abstract class GameplayBase : ScreenBase
 	{
 		// Input is handled only while editing and when no pop-up is on top, unless that pop-up is
 		// this screen's own palette.
-		if (this.IsEditing && (!this.manager.TopDialog.IsPopup || (object)this.manager.TopDialog == (object)this.player))
+		if (this.IsActive && (!this.manager.TopDialog.IsPopup || (object)this.manager.TopDialog == (object)this.player))
 		{
 			base.Draw(spriteBatch);
 		}
@@ -177,7 +177,7 @@ internal abstract class GameplayBase : ScreenBase
 	{
 		// Does nothing while the palette is already editing, so a repeated activation does not
 		// restart its timer.
-		if (!this.player.IsEditing)
+		if (!this.player.IsActive)
 		{
 			this.player.Activate();
 		}
@@ -223,7 +223,7 @@ internal abstract class GameplayBase : ScreenBase
 	{
 		get
 		{
-			return this.player.IsEditing;
+			return this.player.IsActive;
 		}
 	}
 

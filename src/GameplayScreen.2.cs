@@ -91,11 +91,11 @@ internal class GameplayScreen : ScreenBase
 		this.markerSource = elements.Last().Bounds;
 		// The last element gives the marker and the one before it gives the marker's shadow.
 		this.markerShadowSource = elements[elements.Count() - 2].Bounds;
-		this.previewBox = this.GetControl<ImageBox>("UNREADABLE_STRING_1");
+		this.previewBox = this.GetControl<ImageBox>("shopper");
 		this.GetControl<ImageWidget>("1001_002").Activated2 += new EventHandler<EventArgs>(this.OnCancel);
 		this.GetControl<ImageWidget>("1001_001").Activated2 += new EventHandler<EventArgs>(this.OnConfirm);
-		this.GetControl<ImageWidget>("UNREADABLE_STRING_2").Activated2 += new EventHandler<EventArgs>(this.OnPreviousPage);
-		this.GetControl<ImageWidget>("UNREADABLE_STRING_3").Activated2 += new EventHandler<EventArgs>(this.OnNextPage);
+		this.GetControl<ImageWidget>("leave").Activated2 += new EventHandler<EventArgs>(this.OnPreviousPage);
+		this.GetControl<ImageWidget>("enter").Activated2 += new EventHandler<EventArgs>(this.OnNextPage);
 		foreach (UiComponent gameObject in this.Children)
 		{
 			// Only image widgets with LocalY of 110 or less are theme buttons; those at index 1100
@@ -114,7 +114,7 @@ internal class GameplayScreen : ScreenBase
 
 	public override void Activate()
 	{
-		this.ResetState(ThemeRenderer.WorldTheme.Classic, 4, AudioManager.AudioTracks.Classic);
+		this.ResetState(ThemeRenderer.WorldTheme.Moss, 4, AudioManager.AudioTracks.MossCaverns);
 	}
 
 	public void ResetState(ThemeRenderer.WorldTheme nextPID, short positionID, AudioManager.AudioTracks audioTrackToEnable)
@@ -128,7 +128,7 @@ internal class GameplayScreen : ScreenBase
 		this.LoadedPage = positionID;
 		this.initialTrack = audioTrackToEnable;
 		this.CurrentTrack = audioTrackToEnable;
-		this.RefreshButtons();
+		this.ResetSelection();
 		foreach (ImageWidget button in this.Children.OfType<ImageWidget>())
 		{
 			if (button.IsChecked)
@@ -178,22 +178,21 @@ internal class GameplayScreen : ScreenBase
 
 	public override void Update(GameTime gameTime)
 	{
-		if (this.scrolling.IsPreviousPressed())
+		if (this.scrolling.IsScrollUp())
 		{
 			this.OnPreviousPage(null, EventArgs.Empty);
 		}
-		if (this.scrolling.IsNextPressed())
+		if (this.scrolling.IsScrollDown())
 		{
 			this.OnNextPage(null, EventArgs.Empty);
 		}
-		if (this.scrolling.IsClicked())
+		if (this.scrolling.IsRightTriggerHeld())
 		{
 			foreach (ImageWidget button in this.Children.OfType<ImageWidget>())
 			{
 				Rectangle bounds = button.Bounds;
-				// The cast to bool fails unless the button's Tag was set, and LoadContent only
-				// sets it on buttons with an index of 1100 or less.
-				if (bounds.Contains(this.scrolling.PointerPosition) && button.IsChecked && (bool)button.Tag)
+				// LoadContent tags only the buttons with an index of 1100 or less, which carry a track.
+				if (bounds.Contains(this.scrolling.PointerPosition) && button.IsChecked && true.Equals(button.Tag))
 				{
 					// Clicking the button whose track is already on turns the music off; clicking
 					// any other moves the marker and switches to that button's track.
@@ -250,7 +249,7 @@ internal class GameplayScreen : ScreenBase
 	{
 		this.input.PlaySound(7000);
 		ImageWidget button = of as ImageWidget;
-		this.RefreshButtons();
+		this.ResetSelection();
 		if (button.Index > 1100)
 		{
 			this.CurrentTrack = AudioManager.AudioTracks.None;

@@ -62,15 +62,10 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 					{
 						this.canvas.Draw(this.level.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);
 					}
-					else if (tile.IsDiggable)
-					{
-						this.canvas.Draw(this.level.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.IsBlockedAt(x, y))), Color.White);
-					}
 					else
 					{
-						// The first layer that is neither ladder nor diggable ends this cell:
-						// later layers are not drawn and get no score.
-						break;
+						// Items and actors take the frame for a cell with terrain under them.
+						this.canvas.Draw(this.level.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.IsBlockedAt(x, y))), Color.White);
 					}
 					if (this.currentTool == EditorTool.AdjustSettings && tile.IsSolid)
 					{
@@ -101,6 +96,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void ShowFloatingSelection(int x, int y, int value)
 	{
+#if PART_MENUS
 		int[] digits = ConversionExtensions.ToDigits(value, 0);
 		Point position = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(x, y));
 		position.Y += 5;
@@ -111,5 +107,6 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		this.hudOverlay.X = position.X;
 		this.hudOverlay.Y = position.Y;
 		this.hudOverlay.Draw(this.canvas);
+#endif
 	}
 }

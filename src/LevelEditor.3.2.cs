@@ -99,7 +99,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		// the switch below.
 		if (widget.IsChecked)
 		{
-			activeState.ClearFocus();
+			activeState.ResetSelection();
 			widget.IsFocused = true;
 			previousTool = currentTool;
 			currentTool = tool;
@@ -163,7 +163,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		activeState.Activate();
 		activeState.SetTexture(level.spriteTexture);
 		activeState.TileType = brushTile;
-		activeState.ClearFocus();
+		activeState.ResetSelection();
 		((ImageWidget)activeState.FindChild((int)currentTool)).IsFocused = true;
 		if (activeState.CanStep)
 			activeState.PlaceWithinBounds(-1, -1);
@@ -207,8 +207,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		QueueAction(cell.X, cell.Y);
 
 		bool replacesBlock = (info.IsRope && tileMap.GetTileTypeAt(cell.X, cell.Y) == TileTypes.Blastable)
-			|| (info.TileType == TileTypes.Blastable && TileRules.IsSolid(tileMap.LastTile(cell.X, cell.Y)));
-		bool buriesLadder = (info.IsRope || TileRules.IsHiddenBlocker(tile))
+			|| (info.TileType == TileTypes.Blastable && TileRules.IsBlocking(tileMap.LastTile(cell.X, cell.Y)));
+		bool buriesLadder = (info.IsRope || TileRules.IsSpecialTile(tile))
 			&& tileMap.GetTileTypeAt(cell.X, cell.Y) == TileTypes.LadderBuried;
 
 		if (replacesBlock)
@@ -273,7 +273,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	{
 		var context = new BlastContext();
 		context.Owner = this;
-		if (TileRules.IsGoTile(brushTile))
+		if (TileRules.IsTraversable(brushTile))
 		{
 			if (!alternate)
 				PlaceTile(cursorCell, brushTile);

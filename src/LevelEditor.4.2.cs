@@ -64,7 +64,8 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 
 	private Microsoft.Xna.Framework.Rectangle GetTargetBounds()
 	{
-		Microsoft.Xna.Framework.Point mouseCell = GridHelpers.ToGridCell(inputState.PointerPosition);
+		// The box runs from the cell where the button went down to the cursor cell.
+		Microsoft.Xna.Framework.Point mouseCell = GridHelpers.ToGridCell(inputState.PressPosition);
 		// Cells are converted back to pixel corners with a 22-pixel tile size and a one-based
 		// grid, so cell (1,1) maps to the top-left corner of the board.
 		Microsoft.Xna.Framework.Vector2 mouseCorner = new Microsoft.Xna.Framework.Vector2((float)((mouseCell.X - 1) * 22 + GridHelpers.BoardBounds.X), (float)((mouseCell.Y - 1) * 22 + GridHelpers.BoardBounds.Y));
@@ -121,7 +122,9 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 			cursorPosition = cell;
 			// Tiles with pages open the page view for the value stored in the cell instead of
 			// changing that value.
+#if PART_MENUS
 			actorController.LoadPages(currentLevel, tileMap.ScoreAt(cell.X, cell.Y), false);
+#endif
 		}
 		else if (tile.IsSolid)
 		{
@@ -295,7 +298,7 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	private void LoadLevel(string path)
 	{
-		if (EqualsWith(GetFileExtension(path), "", System.StringComparison.InvariantCultureIgnoreCase))
+		if (EqualsWith(GetFileExtension(path), ".fcpl", System.StringComparison.InvariantCultureIgnoreCase))
 		{
 			try
 			{
@@ -310,11 +313,11 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 				return;
 			}
 		}
-		else if (EqualsWith(GetFileExtension(path), "", System.StringComparison.InvariantCultureIgnoreCase))
+		else if (EqualsWith(GetFileExtension(path), ".fcpk5", System.StringComparison.InvariantCultureIgnoreCase))
 		{
 			try
 			{
-				currentLevel = LevelFile.Load(path).PageSet;
+				currentLevel = LevelFile.Load(path).Hero;
 			}
 			catch (System.Exception)
 			{
@@ -323,11 +326,11 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 				return;
 			}
 		}
-		else if (EqualsWith(GetFileExtension(path), "", System.StringComparison.InvariantCultureIgnoreCase))
+		else if (EqualsWith(GetFileExtension(path), ".fcpf", System.StringComparison.InvariantCultureIgnoreCase))
 		{
 			try
 			{
-				currentLevel = LevelSerializer.Load(path).PageSet;
+				currentLevel = LevelSerializer.Load(path).Hero;
 				// This load path sets the first page's Revision to 1 after the file is read.
 				currentLevel.Pages[0].Revision = 1;
 			}

@@ -70,19 +70,23 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void ReportFailure()
 	{
-		editorContext._2j(SettingsStore.UseLoadingFlag || IsDebuggerAttached() ? new string[] { "", "", "", "" } : new string[] { "", "" }, null);
-		editorContext._aL(95035, 95036);
-		editorContext._RM = Strings.Get(95029);
+#if PART_MENUS
+		editorContext.OpenFiles(SettingsStore.UseLoadingFlag || IsDebuggerAttached() ? new string[] { "", "", "", "" } : new string[] { "", "" }, null);
+		editorContext.SetStatus(95035, 95036);
+		editorContext.CurrentName = Strings.Get(95029);
+#endif
 		pendingAction = CommitContext;
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void ShowStatus()
 	{
-		editorContext._Q = BuildCountSummary();
-		editorContext._eE("Could not delete title progress data.", null);
-		editorContext._aL(95037, 95036);
-		editorContext._RM = Strings.Get(95030);
+#if PART_MENUS
+		editorContext.PendingPath = BuildCountSummary();
+		editorContext.OpenFile(Module.s<string>(1925378489), null);
+		editorContext.SetStatus(95037, 95036);
+		editorContext.CurrentName = Strings.Get(95030);
+#endif
 	}
 
 	private void LoadLevel2(string path)
@@ -130,10 +134,10 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private string BuildCountSummary()
 	{
-		string summary = "";
+		string summary = Module.t<string>(259343934);
 		if (pendingCount > 0)
 		{
-			summary = FormatTextPair("-", pendingCount, summary);
+			summary = FormatTextPair(Module.t<string>(-1726463895), pendingCount, summary);
 		}
 		return summary;
 	}
@@ -169,16 +173,16 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		// file.
 		if (isLogging && changeCount > 0)
 		{
-			string name = GetFileStem(currentLevel.FilePath) ?? "MyDoom";
+			string name = GetFileStem(currentLevel.FilePath) ?? Module.q<string>(-1146989636);
 			DateTime now = DateTime.Now;
 			// Day-first stamp with the invariant culture, for example 310124235959 for 31 Jan 2024
 			// at 23:59:59.
 			string stamp = now.ToString("ddMMyyHHmmss", GetInvariantCulture());
-			if (ContainsText(name, "TRS-80"))
+			if (ContainsText(name, Module.s<string>(-1397562660)))
 			{
-				name = Slice(name, 0, IndexOfText(name, "QrGYR1uwTlc=", StringComparison.InvariantCultureIgnoreCase) - 1);
+				name = Slice(name, 0, IndexOfText(name, Module.t<string>(1229398848), StringComparison.InvariantCultureIgnoreCase) - 1);
 			}
-			string path = CombinePaths(SettingsStore.DataDirectory, "QRKbUl6bS0O3InEmMMppYg==", ConcatFour(name, "QrGYR1uwTlc=", stamp, "XmjC7LK5KVBF9XowKCqw3Q=="));
+			string path = CombinePaths(SettingsStore.DataDirectory, Module.q<string>(-83410201), ConcatFour(name, Module.s<string>(271030895), stamp, Module.t<string>(1921800125)));
 			currentLevel.SaveFile(path);
 		}
 	}
@@ -304,8 +308,10 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnLaunchClicked(object sender, EventArgs e)
 	{
-		editorContext._2j(new string[] { "" }, null);
-		editorContext._RM = Strings.Get(95028);
+#if PART_MENUS
+		editorContext.OpenFiles(new string[] { Module.s<string>(1925378489) }, null);
+		editorContext.CurrentName = Strings.Get(95028);
+#endif
 		pendingAction = PresentContext;
 	}
 
@@ -369,7 +375,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	private void OnToggleGrid(object sender, EventArgs e)
 	{
 		tileMap.IsLocked = !tileMap.IsLocked;
-		toolbar._PZ(tileMap.IsLocked);
+		toolbar.SetToggleState(tileMap.IsLocked);
 		changeCount++;
 	}
 
@@ -389,19 +395,25 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void OnExportRequested(object sender, EventArgs e)
 	{
+#if PART_MENUS
 		enemyManager.SetName(tileMap.Title);
 		enemyManager.SetLimits(95038, 95039, 95040);
+#endif
 	}
 
 	private void OnImportCompleted(object sender, EventArgs e)
 	{
+#if PART_MENUS
 		tileMap.Title = enemyManager.Name;
+#endif
 		changeCount++;
 	}
 
 	private void OnSaveLevel(object sender, EventArgs e)
 	{
+#if PART_MENUS
 		actorController.LoadPages(currentLevel, tileMap.Revision, true);
 		actorController.SetToggleValues(9108, 9109);
+#endif
 	}
 }

@@ -50,7 +50,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		activeState.Reset();
 		GameSession session = new GameSession
 		{
-			LevelName = (GetFileStem(currentLevel.FilePath) ?? "未知"),
+			LevelName = (GetFileStem(currentLevel.FilePath) ?? Module.s<string>(-613924326)),
 			CurrentLevel = ((tileMap.Mode != 1) ? ConnectionState.MULTIPLAYER : ConnectionState.SINGLEPLAYER),
 			Difficulty = tileMap.Clone(),
 			Attempts = tileMap.Mode,
@@ -72,12 +72,14 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			{
 				TileType = (LodeRunner.Tiles.TileTypes)(num + 1),
 				Lives = lives,
-				_xB = lives
+				StartLives = lives
 			});
 		}
 		// The flag is used by one test start only.
 		isDead = false;
+#if PART_GAMEPLAY
 		contentLoader.StartLevel(session);
+#endif
 	}
 
 	private void SyncSettings(object sender, System.EventArgs e)
@@ -178,7 +180,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			{
 				MoveSelectionBy(GridHelpers.GridCellToPosition(p));
 			}
-			if (inputState.IsMiddleButtonHeld() && !cameraBounds.Contains(inputState.PointerPosition) && !activeState._vF.Contains(inputState.PressPosition))
+			if (inputState.IsMiddleButtonHeld() && !cameraBounds.Contains(inputState.PointerPosition) && !activeState.Bounds.Contains(inputState.PressPosition))
 			{
 				CommitMove();
 				return;
@@ -190,7 +192,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 					CommitMove();
 					return;
 				}
-				if (!activeState._vF.Contains(inputState.PressPosition))
+				if (!activeState.Bounds.Contains(inputState.PressPosition))
 				{
 					MoveSelectionBy(new Vector2(inputState.PointerPosition.X - (inputState.PressPosition.X - dragOffset.X), inputState.PointerPosition.Y - (inputState.PressPosition.Y - dragOffset.Y)));
 				}

@@ -107,17 +107,23 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
     private void RefreshFromContext(object sender, EventArgs e)
     {
-        LoadLevel2(editorContext.Location);
+#if PART_MENUS
+        LoadLevel2(editorContext.PendingPath);
+#endif
     }        
 
     private void CommitContext()
     {
-        LoadLevel(editorContext.Location);
+#if PART_MENUS
+        LoadLevel(editorContext.PendingPath);
+#endif
     }
 
     private void PresentContext()
     {
-        ImportLevel(editorContext.Location);
+#if PART_MENUS
+        ImportLevel(editorContext.PendingPath);
+#endif
     }
 
     private void InvokePendingAction(object sender, EventArgs e)

@@ -9,7 +9,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private ThemeRenderer level;
     private WindowManager dialogHost;
     private AudioManager effects;
+#if PART_GAMEPLAY
     private Level2 contentLoader;
+#endif
     private bool isExiting;
     private bool isLogging;
     private TextSpriteBatch canvas;
@@ -31,7 +33,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private PageSet currentLevel;
     private Level tileMap;
 
+#if PART_MENUS
     private LevelTileMap hudOverlay;
+#endif
     private EditorTool currentTool;
     private EditorTool previousTool;
     private float holdElapsed;
@@ -48,11 +52,15 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private GameplayBase activeState;
     private LevelScreen2 defaultState;
     private MouseController baseState;
+#if PART_MENUS
     private NameEntryScreen enemyManager;
+#endif
     private GameplayScreen modeState;
     private PageCacheGame toolbar;
+#if PART_MENUS
     private EditorContext editorContext;
     private PageScreen actorController;
+#endif
     private OptionsScreen2 doorManager;
     private Action pendingAction;
     private Point dragOffset;
@@ -86,7 +94,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         inputState = (InputHandler)Game.Services.GetService(typeof(InputHandler));
         dialogHost = (WindowManager)Game.Services.GetService(typeof(WindowManager));
         effects = (AudioManager)Game.Services.GetService(typeof(AudioManager));
+#if PART_GAMEPLAY
         contentLoader = (Level2)Game.Services.GetService(typeof(Level2));
+#endif
         DisplayManager.LayoutChanged += new EventHandler<EventArgs>(OnViewportChanged);
         // The editor stays disabled and hidden until StartGame turns it on.
         Enabled = false;
@@ -130,7 +140,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         // be swapped in.
         activeState = SettingsStore.CurrentSettings.HorizontalToolbox ? (GameplayBase)baseState : defaultState;
 
+#if PART_MENUS
         hudOverlay = new LevelTileMap(Game) { WideStride = false };
+#endif
     }
 
     protected override void UnloadContent()
@@ -168,16 +180,18 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         var stopwatch = Stopwatch.StartNew();
 
+#if PART_MENUS
         editorContext = new EditorContext(Game);
-        editorContext._Vj += new EventHandler<EventArgs>(InvokePendingAction);
-        editorContext._8e += new EventHandler<EventArgs>(RefreshFromContext);
-        editorContext._fG += new EventHandler<EventArgs>(ClearPendingAction);
+        editorContext.FileChanged += new EventHandler<EventArgs>(InvokePendingAction);
+        editorContext.Dismissed += new EventHandler<EventArgs>(RefreshFromContext);
+        editorContext.Refreshed += new EventHandler<EventArgs>(ClearPendingAction);
 
         actorController = new PageScreen(Game);
         actorController.PageChanged += new EventHandler<PageChangedEventArgs>(RefreshLevelTiles);
         actorController.Closing += new EventHandler<EventArgs>(ResetCursor);
         enemyManager = new NameEntryScreen(Game);
         enemyManager.Confirmed += new EventHandler<EventArgs>(OnImportCompleted);
+#endif
         modeState = new GameplayScreen(Game);
         modeState.Changed += new EventHandler<EventArgs>(OnSettingsChanged);
         doorManager = new OptionsScreen2(Game);
@@ -253,7 +267,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         // The screens created in StartGame are handed back to the window manager here; StartGame
         // creates new ones each session.
+#if PART_MENUS
         dialogHost.MarkRemoved(new ScreenBase[] { enemyManager, modeState, editorContext, actorController, doorManager });
+#endif
 
         activeState.Reset();
         toolbar.Reset();
@@ -311,8 +327,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         tileMap = currentLevel[page];
 
         level.LoadTheme(tileMap.Style, tileMap.Lives, true);
-        toolbar._PZ(tileMap.IsLocked);
-        toolbar._Qj(tileMap.Revision);
+        toolbar.SetToggleState(tileMap.IsLocked);
+        toolbar.SetLevel(tileMap.Revision);
         activeState.SetTexture(level.spriteTexture);
 
         // Undo history is indexed by page revision minus one, so history must already hold a lane

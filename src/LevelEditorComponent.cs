@@ -136,9 +136,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
             return false;
         }
 
-        bounds = activeState._vF;
+        bounds = activeState.Bounds;
 
-        // Inside _vF the tool is blocked only while IsActive is set on the active state.
+        // Inside its bounds the tool is blocked only while IsActive is set on the active state.
         if (bounds.Contains(inputState.PointerPosition) && activeState.IsActive)
         {
             return false;
@@ -270,14 +270,12 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         Vector2 target;
         Vector2 origin = GridHelpers.GridCellToPosition(from);
 
-        // The line drawn is the one set by the previous call; Start and End below are set only for
-        // the next Draw call.
-        lineDrawer.Draw(canvas, Color.Red * 0.7f);
-
         target = GridHelpers.GridCellToPosition(to);
         // Adding half of the 22 pixel cell moves the endpoints from the cell's corner to its
         // center.
         lineDrawer.Start = new Vector2(origin.X + 22 * 0.5f, origin.Y + 22 * 0.5f);
         lineDrawer.End = new Vector2(target.X + 22 * 0.5f, target.Y + 22 * 0.5f);
+
+        lineDrawer.Draw(canvas, Color.Red * 0.7f);
     }
 }

@@ -129,9 +129,7 @@ public class MainGame2 : Game
         level = new Level2(this);
         Components.Add(level);
 #endif
-#if PART_EDITOR
         Components.Add(new LevelEditor(this));
-#endif
     }
     #endregion
 

@@ -13,7 +13,7 @@ internal class OptionsScreen2 : ScreenBase
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
-			return this.GetControl<ImageWidget>(Module.o<string>(-1647529906)).IsFocused;
+			return this.GetControl<ImageWidget>(Module.r<string>(633215513)).IsFocused;
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private set
@@ -29,7 +29,7 @@ internal class OptionsScreen2 : ScreenBase
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		get
 		{
-			return this.GetControl<ImageWidget>(Module.r<string>(-157122027)).IsFocused;
+			return this.GetControl<ImageWidget>(Module.q<string>(628517853)).IsFocused;
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private set

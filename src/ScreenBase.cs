@@ -272,6 +272,14 @@ internal abstract class ScreenBase : CompositeComponent
         this.focusIndex = -1;
     }
 
+    /// <summary>
+    /// Closes the screen: the WindowManager sends it to the back of the stack and hides it.
+    /// </summary>
+    public void Reset()
+    {
+        this.manager.Remove(this);
+    }
+
     public virtual void Show()
     {
         this.IsActive = true;

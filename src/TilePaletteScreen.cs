@@ -58,13 +58,13 @@ internal class TilePaletteScreen : ScreenBase
                 }
             }
 
-            if (scrolling._DI())
+            if (scrolling.IsIdle())
             {
                 ApplySelection();
                 manager.Remove(this);
             }
         }
-        else if (scrolling._tQ() || scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Escape))
+        else if (scrolling.IsMiddleButtonHeld() || scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Escape))
         {
             ApplySelection();
             manager.Remove(this);
