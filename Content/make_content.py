@@ -196,18 +196,19 @@ def text18(s):
     return s.encode('latin-1').ljust(18, b'\0')
 
 
-def widget(kind, image, index, name, box, rows=0):
+def widget(kind, image, index, name, box, rows=0, active=True):
     """A layout record: the type name, then what every widget reads first (UiComponent.ReadLayout):
     image id, Index, name, active and visible flags, x, y, width, height (panel-relative), balloon
     text id, 22 skipped bytes."""
     return (text18(kind) + struct.pack('<ii', image, index) + text18(name)
-            + struct.pack('<??iiiii', True, True, *box, rows) + bytes(22))
+            + struct.pack('<??iiiii', active, True, *box, rows) + bytes(22))
 
 
-def panel(image, box, mode, frame, centre=True, draggable=False):
+def panel(image, box, mode, frame, centre=True, draggable=False, active=True):
     """The screen's own record: colour key (magenta: none), centre flag, WindowMode, draggable flag,
-    an empty skipped block and the skin's frame."""
-    return widget(PANEL, image, 0, '', box) + bytes([255, 0, 255, centre, mode, draggable]) + struct.pack('<ii', 0, frame)
+    an empty skipped block and the skin's frame. A screen that is not active stays closed until it
+    is opened."""
+    return widget(PANEL, image, 0, '', box, active=active) + bytes([255, 0, 255, centre, mode, draggable]) + struct.pack('<ii', 0, frame)
 
 
 def button(image, name, box, key, normal, highlight, index=0, checked=False):
@@ -298,11 +299,11 @@ THEMES = [0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300
 
 
 def editor_toolbar():
-    """Layout 950: the toolbar along the top, its buttons in a row and the images it swaps in its
-    bottom strip."""
-    records = [panel(950, (0, 0, 640, 52), 0, 0, centre=False)]
-    records += [button(950, name, (4 + 33 * n, 2, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_BUTTONS)]
-    records += [button(950, name, (4 + 33 * n, 27, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_IMAGES)]
+    """Layout 950: the toolbar along the top, right of where the toolbox starts, its buttons in a
+    row and the images it swaps in its bottom strip."""
+    records = [panel(950, (64, 0, 576, 52), 0, 0, centre=False, active=False)]
+    records += [button(950, name, (4 + 30 * n, 2, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_BUTTONS)]
+    records += [button(950, name, (4 + 30 * n, 27, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_IMAGES)]
     return [('Texture2D', 950, image([(2, 2), (24, 24), (24, 24)]))] + layout(950, records)
 
 
@@ -310,7 +311,7 @@ def editor_toolbox():
     """Layout 960: the toolbox (LevelScreen2 and MouseController), draggable; skin frames 0 (two
     columns) and 2 (one row, whose size is the bar's), the tool buttons by EditorTool value and the
     brush button. A skin is drawn stretched over its screen, so the others are small."""
-    records = [panel(960, (0, 0, 64, 236), 0, 0, centre=False, draggable=True)]
+    records = [panel(960, (0, 0, 64, 236), 0, 0, centre=False, draggable=True, active=False)]
     records += [button(960, 'tool%d' % tool, (15 + 24 * ((tool - 1) % 2), 13 + 22 * ((tool - 1) // 2) + (13 if tool > 8 else 0), 22, 22),
                        0, 1, 3, tool, tool in SELECTABLE_TOOLS) for tool in TOOLS]
     records.append(button(960, '-1232660961', (26, 198, 22, 22), 0, 1, 3))
@@ -319,7 +320,7 @@ def editor_toolbox():
 
 def tile_palette():
     """Layout 990: the tile palette, one ImageBox a tile (Index: the tile's TileTypes value)."""
-    records = [panel(990, (0, 0, 206, 118), 0, 0, centre=False)]
+    records = [panel(990, (0, 0, 206, 118), 0, 0, centre=False, active=False)]
     records += [image_box(990, 'tile%d' % tile, (4 + 25 * (n % 8), 4 + 25 * (n // 8), 22, 22), 1, tile)
                 for n, tile in enumerate(PALETTE_TILES)]
     return [('Texture2D', 990, image([(2, 2), (22, 22)]))] + layout(990, records)
@@ -329,7 +330,7 @@ def theme_picker():
     """Layout 930: the theme, background and music picker over the board: a button a theme (Index:
     its WorldTheme value), the preview, previous and next background, cancel and confirm; the
     last two frames are the music marker's shadow and the marker."""
-    records = [panel(930, (12, 53, 616, 352), 3, 0, centre=False)]
+    records = [panel(930, (12, 53, 616, 352), 3, 0, centre=False, active=False)]
     records += [button(930, 'theme%d' % theme, (8 + 40 * n, 10, 32, 32), 0, 1, 2, theme, True) for n, theme in enumerate(THEMES)]
     records += [image_box(930, 'shopper', (181, 120, 253, 84), 1), button(930, 'leave', (140, 150, 32, 24), 37, 1, 2),
                 button(930, 'enter', (444, 150, 32, 24), 39, 1, 2), button(930, '1001_002', (200, 300, 80, 24), 27, 1, 2),
@@ -339,7 +340,7 @@ def theme_picker():
 
 def set_options():
     """Layout 951: the level set's two options (toggle buttons), cancel and confirm."""
-    records = [panel(951, (0, 0, 240, 120), 3, 0), button(951, '633215513', (20, 20, 24, 24), 0, 1, 2),
+    records = [panel(951, (0, 0, 240, 120), 3, 0, active=False), button(951, '633215513', (20, 20, 24, 24), 0, 1, 2),
                button(951, '628517853', (20, 50, 24, 24), 0, 1, 2), button(951, '-638110696', (30, 86, 80, 24), 27, 1, 2),
                button(951, '74708169', (130, 86, 80, 24), 13, 1, 2)]
     return [('Texture2D', 951, image([(2, 2), (24, 24), (24, 24)]))] + layout(951, records)

@@ -222,8 +222,10 @@ sealed class WindowManager : DrawableGameComponent
 		
 		if (ActiveWindow == null  &&  FocusedWidget != null)
 		{
-			if (FocusedWidget != PressedWidget)  FocusedWidget.Deactivate();
-			FocusedWidget.Refresh();
+			// Deactivate clears FocusedWidget, so the widget is held here for its Refresh.
+			UiComponent focused = FocusedWidget;
+			if (focused != PressedWidget)  focused.Deactivate();
+			focused.Refresh();
 		}
 		
 		// Removal happens after the update loop so indices stay valid while iterating.
