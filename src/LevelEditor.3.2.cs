@@ -155,7 +155,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void OnResetState(object sender, EventArgs e)
 	{
-		activeState.Deactivate();
+		// The toolbox in use closes; the other one opens in its place.
+		activeState.Reset();
 		if (activeState.CanStep)
 			activeState = baseState;
 		else

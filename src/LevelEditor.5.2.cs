@@ -182,7 +182,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			{
 				name = Slice(name, 0, IndexOfText(name, Module.t<string>(1229398848), StringComparison.InvariantCultureIgnoreCase) - 1);
 			}
-			string path = CombinePaths(SettingsStore.DataDirectory, Module.q<string>(-83410201), ConcatFour(name, Module.s<string>(271030895), stamp, Module.t<string>(1921800125)));
+			// The backup goes beside the sets, into the saves folder made at the program's start.
+			string path = CombinePaths(SettingsStore.DataDirectory, "saves", ConcatFour(name, Module.s<string>(271030895), stamp, Module.t<string>(1921800125)));
 			currentLevel.SaveFile(path);
 		}
 	}

@@ -14,7 +14,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	/// erasing. Paint and Erase act on each cell the pointer reaches; Line, Block and SelectRegion
 	/// show their shape while held and apply it on release; FloodFill, EyeDropper and
 	/// AdjustSettings act on the click. What one press changes is one undo batch. Any other press
-	/// (isClimbing, also set when the toolboxes swap) is ignored until the buttons are released.
+	/// (isClimbing, also set when the toolboxes swap under a held button) is ignored until the
+	/// buttons are released.
 	/// </summary>
 	private void ProcessInput(GameTime gameTime)
 	{
@@ -52,9 +53,12 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 				}
 			}
 			isDragging = false;
-			isClimbing = false;
 			isWaiting = false;
 			SplitPendingQueue();
+			// A window that opens resets the input, so a held button reads as released for a
+			// frame; an ignored press ends only when the buttons are really up.
+			if (inputState.IsIdle())
+				isClimbing = false;
 			return;
 		}
 
