@@ -300,8 +300,8 @@ THEMES = [0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300
 
 def editor_toolbar():
     """Layout 950: the toolbar along the top, right of where the toolbox starts, its buttons in a
-    row and the images it swaps in its bottom strip."""
-    records = [panel(950, (64, 0, 576, 52), 0, 0, centre=False, active=False)]
+    row, the page number and the images it swaps in its bottom strip."""
+    records = [panel(950, (64, 0, 576, 52), 0, 0, centre=False, active=False), digits('-241002485', (334, 30, 30, 10), 3)]
     records += [button(950, name, (4 + 30 * n, 2, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_BUTTONS)]
     records += [button(950, name, (4 + 30 * n, 27, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_IMAGES)]
     return [('Texture2D', 950, image([(2, 2), (24, 24), (24, 24)]))] + layout(950, records)

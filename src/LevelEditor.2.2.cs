@@ -96,7 +96,6 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void ShowFloatingSelection(int x, int y, int value)
 	{
-#if PART_MENUS
 		int[] digits = ConversionExtensions.ToDigits(value, 0);
 		Point position = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(x, y));
 		position.Y += 5;
@@ -107,6 +106,5 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		this.hudOverlay.X = position.X;
 		this.hudOverlay.Y = position.Y;
 		this.hudOverlay.Draw(this.canvas);
-#endif
 	}
 }

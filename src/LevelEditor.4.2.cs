@@ -122,9 +122,7 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 			cursorPosition = cell;
 			// Tiles with pages open the page view for the value stored in the cell instead of
 			// changing that value.
-#if PART_MENUS
 			actorController.LoadPages(currentLevel, tileMap.ScoreAt(cell.X, cell.Y), false);
-#endif
 		}
 		else if (tile.IsSolid)
 		{

@@ -70,23 +70,19 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void ReportFailure()
 	{
-#if PART_MENUS
 		editorContext.OpenFiles(SettingsStore.UseLoadingFlag || IsDebuggerAttached() ? new string[] { "", "", "", "" } : new string[] { "", "" }, null);
 		editorContext.SetStatus(95035, 95036);
 		editorContext.CurrentName = Strings.Get(95029);
-#endif
 		pendingAction = CommitContext;
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void ShowStatus()
 	{
-#if PART_MENUS
 		editorContext.PendingPath = BuildCountSummary();
 		editorContext.OpenFile(Module.s<string>(1925378489), null);
 		editorContext.SetStatus(95037, 95036);
 		editorContext.CurrentName = Strings.Get(95030);
-#endif
 	}
 
 	private void LoadLevel2(string path)
@@ -309,10 +305,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnLaunchClicked(object sender, EventArgs e)
 	{
-#if PART_MENUS
 		editorContext.OpenFiles(new string[] { Module.s<string>(1925378489) }, null);
 		editorContext.CurrentName = Strings.Get(95028);
-#endif
 		pendingAction = PresentContext;
 	}
 
@@ -396,25 +390,19 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void OnExportRequested(object sender, EventArgs e)
 	{
-#if PART_MENUS
 		enemyManager.SetName(tileMap.Title);
 		enemyManager.SetLimits(95038, 95039, 95040);
-#endif
 	}
 
 	private void OnImportCompleted(object sender, EventArgs e)
 	{
-#if PART_MENUS
 		tileMap.Title = enemyManager.Name;
-#endif
 		changeCount++;
 	}
 
 	private void OnSaveLevel(object sender, EventArgs e)
 	{
-#if PART_MENUS
 		actorController.LoadPages(currentLevel, tileMap.Revision, true);
 		actorController.SetToggleValues(9108, 9109);
-#endif
 	}
 }

@@ -107,23 +107,17 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
     private void RefreshFromContext(object sender, EventArgs e)
     {
-#if PART_MENUS
         LoadLevel2(editorContext.PendingPath);
-#endif
     }        
 
     private void CommitContext()
     {
-#if PART_MENUS
         LoadLevel(editorContext.PendingPath);
-#endif
     }
 
     private void PresentContext()
     {
-#if PART_MENUS
         ImportLevel(editorContext.PendingPath);
-#endif
     }
 
     private void InvokePendingAction(object sender, EventArgs e)

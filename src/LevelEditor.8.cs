@@ -33,9 +33,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private PageSet currentLevel;
     private Level tileMap;
 
-#if PART_MENUS
     private LevelTileMap hudOverlay;
-#endif
     private EditorTool currentTool;
     private EditorTool previousTool;
     private float holdElapsed;
@@ -52,15 +50,11 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private GameplayBase activeState;
     private LevelScreen2 defaultState;
     private MouseController baseState;
-#if PART_MENUS
     private NameEntryScreen enemyManager;
-#endif
     private GameplayScreen modeState;
     private PageCacheGame toolbar;
-#if PART_MENUS
     private EditorContext editorContext;
     private PageScreen actorController;
-#endif
     private OptionsScreen2 doorManager;
     private Action pendingAction;
     private Point dragOffset;
@@ -140,9 +134,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         // be swapped in.
         activeState = SettingsStore.CurrentSettings.HorizontalToolbox ? (GameplayBase)baseState : defaultState;
 
-#if PART_MENUS
         hudOverlay = new LevelTileMap(Game) { WideStride = false };
-#endif
     }
 
     protected override void UnloadContent()
@@ -180,7 +172,6 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         var stopwatch = Stopwatch.StartNew();
 
-#if PART_MENUS
         editorContext = new EditorContext(Game);
         editorContext.FileChanged += new EventHandler<EventArgs>(InvokePendingAction);
         editorContext.Dismissed += new EventHandler<EventArgs>(RefreshFromContext);
@@ -191,7 +182,6 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         actorController.Closing += new EventHandler<EventArgs>(ResetCursor);
         enemyManager = new NameEntryScreen(Game);
         enemyManager.Confirmed += new EventHandler<EventArgs>(OnImportCompleted);
-#endif
         modeState = new GameplayScreen(Game);
         modeState.Changed += new EventHandler<EventArgs>(OnSettingsChanged);
         doorManager = new OptionsScreen2(Game);
@@ -267,9 +257,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
         // The screens created in StartGame are handed back to the window manager here; StartGame
         // creates new ones each session.
-#if PART_MENUS
         dialogHost.MarkRemoved(new ScreenBase[] { enemyManager, modeState, editorContext, actorController, doorManager });
-#endif
 
         activeState.Reset();
         toolbar.Reset();

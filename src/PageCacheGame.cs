@@ -8,9 +8,7 @@ using System.Runtime.CompilerServices;
 /// </summary>
 internal class PageCacheGame : ScreenBase
 {
-#if PART_MENUS
     private LevelTileMap levelMap;
-#endif
 
     private bool isHovered;
 
@@ -85,9 +83,7 @@ internal class PageCacheGame : ScreenBase
 		this.GetControl<ImageWidget>(Module.n<string>(-1159640249)).Activated2 += new EventHandler<EventArgs>(OnResetClicked);
 		// Kept in a field because SetLevel writes to it; SetLevel before OnLoad would dereference
 		// null.
-#if PART_MENUS
 		levelMap = this.GetControl<LevelTileMap>(Module.o<string>(-241002485));
-#endif
 		this.GetControl<ImageWidget>(Module.r<string>(-1750012168)).Activated2 += new EventHandler<EventArgs>(OnUndoClicked);
 		this.GetControl<ImageWidget>(Module.o<string>(-1421374807)).Activated2 += new EventHandler<EventArgs>(OnRedoClicked);
 		this.GetControl<ImageWidget>(Module.r<string>(692933589)).Activated2 += new EventHandler<EventArgs>(OnSelectAllClicked);
@@ -141,9 +137,7 @@ internal class PageCacheGame : ScreenBase
 	/// </summary>
 	public void SetLevel(int level)
 	{
-#if PART_MENUS
 		levelMap.Level = level;
-#endif
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
