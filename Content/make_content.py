@@ -285,11 +285,11 @@ def menu():
 
 
 # The level editor's screens (LevelEditor): the names its toolbar, toolbox and dialogs look up.
-TOOLBAR_BUTTONS = ['-1906722447', '2302710', '44662054', '1908879282', '26492875', '-1208859804', '521804949',
-                   '-905615739', '-639183433', '478481218', '-872423793', '1930348259', '1561472687', '841943661',
-                   '2091401115', '-1159640249', '-1750012168', '-1421374807', '692933589']
-TOOLBAR_IMAGES = ['-1935784690', '422340483', '1782294355', '991980296', '-1615645978', '707871261', '1006336638',
-                  '-219746702', '-1887855527', '1967334737', '-1812470494']
+TOOLBAR_BUTTONS = [-1906722447, 2302710, 44662054, 1908879282, 26492875, -1208859804, 521804949,
+                   -905615739, -639183433, 478481218, -872423793, 1930348259, 1561472687, 841943661,
+                   2091401115, -1159640249, -1750012168, -1421374807, 692933589]
+TOOLBAR_IMAGES = [-1935784690, 422340483, 1782294355, 991980296, -1615645978, 707871261, 1006336638,
+                  -219746702, -1887855527, 1967334737, -1812470494]
 # Tool buttons (LevelEditor.EditorTool): those that stay selected are checked.
 TOOLS = range(1, 15)
 SELECTABLE_TOOLS = (1, 2, 3, 4, 5, 6, 7, 9)
@@ -301,9 +301,9 @@ THEMES = [0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300
 def editor_toolbar():
     """Layout 950: the toolbar along the top, right of where the toolbox starts, its buttons in a
     row, the page number and the images it swaps in its bottom strip."""
-    records = [panel(950, (64, 0, 576, 52), 0, 0, centre=False, active=False), digits('-241002485', (334, 30, 30, 10), 3)]
-    records += [button(950, name, (4 + 30 * n, 2, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_BUTTONS)]
-    records += [button(950, name, (4 + 30 * n, 27, 24, 24), 0, 1, 2) for n, name in enumerate(TOOLBAR_IMAGES)]
+    records = [panel(950, (64, 0, 576, 52), 0, 0, centre=False, active=False), digits(str(-241002485), (334, 30, 30, 10), 3)]
+    records += [button(950, name, (4 + 30 * n, 2, 24, 24), 0, 1, 2) for n, name in enumerate(map(str, TOOLBAR_BUTTONS))]
+    records += [button(950, name, (4 + 30 * n, 27, 24, 24), 0, 1, 2) for n, name in enumerate(map(str, TOOLBAR_IMAGES))]
     return [('Texture2D', 950, image([(2, 2), (24, 24), (24, 24)]))] + layout(950, records)
 
 
@@ -314,7 +314,7 @@ def editor_toolbox():
     records = [panel(960, (0, 0, 64, 236), 0, 0, centre=False, draggable=True, active=False)]
     records += [button(960, 'tool%d' % tool, (15 + 24 * ((tool - 1) % 2), 13 + 22 * ((tool - 1) // 2) + (13 if tool > 8 else 0), 22, 22),
                        0, 1, 3, tool, tool in SELECTABLE_TOOLS) for tool in TOOLS]
-    records.append(button(960, '-1232660961', (26, 198, 22, 22), 0, 1, 3))
+    records.append(button(960, str(-1232660961), (26, 198, 22, 22), 0, 1, 3))
     return [('Texture2D', 960, image([(2, 2), (22, 22), (366, 28), (22, 22)]))] + layout(960, records)
 
 
@@ -340,9 +340,9 @@ def theme_picker():
 
 def set_options():
     """Layout 951: the level set's two options (toggle buttons), cancel and confirm."""
-    records = [panel(951, (0, 0, 240, 120), 3, 0, active=False), button(951, '633215513', (20, 20, 24, 24), 0, 1, 2),
-               button(951, '628517853', (20, 50, 24, 24), 0, 1, 2), button(951, '-638110696', (30, 86, 80, 24), 27, 1, 2),
-               button(951, '74708169', (130, 86, 80, 24), 13, 1, 2)]
+    records = [panel(951, (0, 0, 240, 120), 3, 0, active=False), button(951, str(633215513), (20, 20, 24, 24), 0, 1, 2),
+               button(951, str(628517853), (20, 50, 24, 24), 0, 1, 2), button(951, str(-638110696), (30, 86, 80, 24), 27, 1, 2),
+               button(951, str(74708169), (130, 86, 80, 24), 13, 1, 2)]
     return [('Texture2D', 951, image([(2, 2), (24, 24), (24, 24)]))] + layout(951, records)
 
 

@@ -25,7 +25,7 @@ public class EditorTests
 
     private static void Tool(LevelEditor editor, int tool) => Press(Field<GameplayBase>(editor, "activeState").FindChild(tool));
 
-    private static void ToolbarButton(LevelEditor editor, int id) => Press(Field<PageCacheGame>(editor, "toolbar").GetControl<ImageWidget>(id.ToString()));
+    private static void ToolbarButton(LevelEditor editor, int id) => Press(Field<PageCacheGame>(editor, "toolbar").GetControl<ImageWidget>(Module.n<string>(id)));
 
     /// <summary>One editor frame with the pointer on a cell and the buttons as given.</summary>
     private static void Frame(MainGame2 game, LevelEditor editor, (int X, int Y) cell, bool left, bool right = false)
