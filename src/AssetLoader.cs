@@ -124,8 +124,10 @@ internal class AssetLoader : GameComponent
             result = _aQ<T>(stream, entry, options);
         if (shared)
         {
-            _shared[(typeof(T), entry.Flag)] = result;
-            _uses[result] = 1;
+            // A value-type result is boxed once, so the use count finds the shared copy again.
+            object boxed = result;
+            _shared[(typeof(T), entry.Flag)] = boxed;
+            _uses[boxed] = 1;
         }
         return result;
     }
