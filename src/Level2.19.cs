@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using LodeRunner.Tiles;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -179,6 +180,67 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             onDone();
         }
+    }
+
+    /// <summary>
+    /// A runner left through the exit at (x, y): the next level is the door's target, or the next
+    /// one. Every player gains a life (with two players the first runner out three), and a jingle
+    /// plays before the level changes.
+    /// </summary>
+    public void HandleTileClick(int x, int y, TileTypes clickedTile)
+    {
+        // The first runner out is remembered; later ones do not replace it.
+        if (exitedFirst == TileTypes.None)
+        {
+            exitedFirst = clickedTile;
+        }
+        TileTypes tile = level.GetTileTypeAt(x, y);
+        // The exit for all waits while any runner is still in play.
+        if (tile == TileTypes.ExitDoorAll)
+        {
+            foreach (RunnerActor runner in Entities.OfType<RunnerActor>())
+            {
+                if (runner.IsBusy)
+                {
+                    return;
+                }
+            }
+        }
+        currentLevel = TileRules.IsExitDoor(tile) ? level.ScoreAt(x, y) : level.Revision + 1;
+        if (!state.IsFalling)
+        {
+            if (!state.IsCompleted)
+            {
+                foreach (TileEntry entry in state.cells)
+                {
+                    AdjustTileCount(entry.TileType, (entry.TileType == exitedFirst && state.CurrentLevel != ConnectionState.SINGLEPLAYER) ? 3 : 1);
+                }
+            }
+            // Reaching the first bonus stage of the main set gives Jake a big bonus and 20 lives.
+            if (state.IsFlipped && state.CurrentLevel == ConnectionState.SINGLEPLAYER && currentLevel == 189)
+            {
+                TileEntry bonus = state.GetCellByType(TileTypes.JakePeril);
+                bonus.Collected += 1000000;
+                currentScene.AddTiles(bonus.TileType, bonus.Collected);
+                AdjustTileCount(bonus.TileType, 20);
+            }
+            if (SettingsStore.CurrentSettings.PlaySfx
+                && (SettingsStore.CurrentSettings.PlayMidi || level.Revision == state.Capacity
+                    || (state.CurrentLevel != ConnectionState.ONLINE && frameCounter2 % 4 == 0)))
+            {
+                // The level changes once the jingle has ended.
+                hasPendingSpawn = true;
+                if (SettingsStore.CurrentSettings.PlayMidi)
+                {
+                    soundPlayer.StopMusic();
+                }
+                soundPlayer.StopSound(5027);
+                int sound = NextInRange(GridHelpers.RandomSource, 5300, 5303);
+                soundPlayer.PlaySound(sound);
+                soundPlayer.AddCompletionCallback(sound, ClearPendingFlag);
+            }
+        }
+        frameCounter2++;
     }
 
     /// <summary>

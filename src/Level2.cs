@@ -123,6 +123,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	private PhotonClientComponent session;
 #endif
 	private TileTypes selectedTile;
+	private TileTypes exitedFirst;
 	private bool isEditing;
 	private int lastIndex;
 	private SpriteAnimation hoveredTile;
@@ -563,6 +564,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.currentLevel = 0;
 		this.cursor = 0;
 		this.selectedTile = TileTypes.None;
+		this.exitedFirst = TileTypes.None;
 		this.hasSpawnedPlayer = false;
 		this.bombCount = 0;
 		this.isSaving = false;
