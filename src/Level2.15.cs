@@ -247,7 +247,9 @@ internal partial class Level2
 
     private void OnAcceptClicked(object sender, EventArgs e)
     {
+#if PART_MENUS
         this.dialog.Activate(true);
+#endif
     }
 
     private void OnSpeedChanged(object sender, EventArgs e)

@@ -102,7 +102,9 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	private LevelScreenBase currentScene;
 	private TextEditScreen hudPanel;
 	private bool hasCallback;
+#if PART_MENUS
 	private OptionsScreen3 dialog;
+#endif
 	private PageScreen cameraController;
 	private Action exitCallback;
 	private ScoreBannerScreen pendingScreen;
@@ -390,9 +392,11 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			this.cameraController = new PageScreen(base.Game);
 			this.cameraController.PageChanged += this.OnLevelSkipped;
 			this.cameraController.Closing += this.OnNetworkStateChanged;
+#if PART_MENUS
 			this.dialog = new OptionsScreen3(base.Game);
 			this.dialog.Exited += this.OnSpeedChanged;
 			this.dialog.Closing += this.OnLevelStarted;
+#endif
 			this.hudPanel = new TextEditScreen(base.Game);
 			this.hudPanel.ValueChanged += this.PublishPlayerState;
 			this.hudPanel.Saved += this.OnRefreshRequested;
@@ -508,9 +512,11 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		// to the shared LevelScreen.
 		this.gameSession.Completed -= this.sessionChanged;
 		this.sessionChanged = null;
+#if PART_MENUS
+		this.screenManager.MarkRemoved(this.dialog);
+#endif
 		this.screenManager.MarkRemoved(new ScreenBase[]
 		{
-			this.dialog,
 			this.cameraController,
 			this.pendingScreen,
 			this.popup,
