@@ -107,17 +107,17 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
     private void RefreshFromContext(object sender, EventArgs e)
     {
-        LoadLevel2(editorContext.Location);
+        LoadLevel2(editorContext.PendingPath);
     }        
 
     private void CommitContext()
     {
-        LoadLevel(editorContext.Location);
+        LoadLevel(editorContext.PendingPath);
     }
 
     private void PresentContext()
     {
-        ImportLevel(editorContext.Location);
+        ImportLevel(editorContext.PendingPath);
     }
 
     private void InvokePendingAction(object sender, EventArgs e)

@@ -9,7 +9,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private ThemeRenderer level;
     private WindowManager dialogHost;
     private AudioManager effects;
+#if PART_GAMEPLAY
     private Level2 contentLoader;
+#endif
     private bool isExiting;
     private bool isLogging;
     private TextSpriteBatch canvas;
@@ -86,7 +88,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         inputState = (InputHandler)Game.Services.GetService(typeof(InputHandler));
         dialogHost = (WindowManager)Game.Services.GetService(typeof(WindowManager));
         effects = (AudioManager)Game.Services.GetService(typeof(AudioManager));
+#if PART_GAMEPLAY
         contentLoader = (Level2)Game.Services.GetService(typeof(Level2));
+#endif
         DisplayManager.LayoutChanged += new EventHandler<EventArgs>(OnViewportChanged);
         // The editor stays disabled and hidden until StartGame turns it on.
         Enabled = false;
@@ -169,9 +173,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         var stopwatch = Stopwatch.StartNew();
 
         editorContext = new EditorContext(Game);
-        editorContext._Vj += new EventHandler<EventArgs>(InvokePendingAction);
-        editorContext._8e += new EventHandler<EventArgs>(RefreshFromContext);
-        editorContext._fG += new EventHandler<EventArgs>(ClearPendingAction);
+        editorContext.FileChanged += new EventHandler<EventArgs>(InvokePendingAction);
+        editorContext.Dismissed += new EventHandler<EventArgs>(RefreshFromContext);
+        editorContext.Refreshed += new EventHandler<EventArgs>(ClearPendingAction);
 
         actorController = new PageScreen(Game);
         actorController.PageChanged += new EventHandler<PageChangedEventArgs>(RefreshLevelTiles);
@@ -311,8 +315,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         tileMap = currentLevel[page];
 
         level.LoadTheme(tileMap.Style, tileMap.Lives, true);
-        toolbar._PZ(tileMap.IsLocked);
-        toolbar._Qj(tileMap.Revision);
+        toolbar.SetToggleState(tileMap.IsLocked);
+        toolbar.SetLevel(tileMap.Revision);
         activeState.SetTexture(level.spriteTexture);
 
         // Undo history is indexed by page revision minus one, so history must already hold a lane

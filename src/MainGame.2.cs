@@ -30,9 +30,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		Reset
 	}
 
-#if PART_EDITOR
 	private LevelEditor _levelEditor;
-#endif
 
 #if PART_GAMEPLAY
 	private Level2 _level;
@@ -116,9 +114,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	{
 		LoadResources();
 		_levelScreen = (LevelScreen)GameInstance.Services.GetService(typeof(LevelScreen));
-#if PART_EDITOR
 		_levelEditor = (LevelEditor)GameInstance.Services.GetService(typeof(LevelEditor));
-#endif
 #if PART_GAMEPLAY
 		_level = (Level2)GameInstance.Services.GetService(typeof(Level2));
 #endif
@@ -133,9 +129,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		LoadLayout(940);
 		GetControl<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
 		_optionsScreen.Closing += OnOptionsClosed;
-#if PART_EDITOR
 		_levelEditor.Cleared += OnClosed;
-#endif
 #if PART_GAMEPLAY
 		_level.StatusChanged += OnLevelStatusChanged;
 		_level.Reset += OnLevelReset;
@@ -144,9 +138,7 @@ internal class MainGame : ScreenBase, IUpdatable
 #if PART_ONLINE
 		GetControl<ImageWidget>(Module.o<string>(-1138537620)).Activated2 += OnOnlineClicked;
 #endif
-#if PART_EDITOR
 		GetControl<ImageWidget>(Module.q<string>(-45504761)).Activated2 += OnCustomClicked;
-#endif
 		GetControl<ImageWidget>(Module.q<string>(-1793042109)).Activated2 += OnOptionsClicked;
 		GetControl<ImageWidget>(Module.r<string>(-1691651321)).Activated2 += OnExitClicked;
 		GetControl<ImageWidget>(Module.o<string>(267989801)).Activated2 += OnUnlockClicked;
@@ -205,10 +197,8 @@ internal class MainGame : ScreenBase, IUpdatable
 				}
 				if (text.EndsWith(Module.n<string>(564449889), StringComparison.OrdinalIgnoreCase))
 				{
-#if PART_EDITOR
 					_levelEditor.StartGame(text, num);
 					return;
-#endif
 				}
 				if (text.EndsWith(Module.p<string>(-1656032563), StringComparison.OrdinalIgnoreCase))
 				{
@@ -317,7 +307,6 @@ internal class MainGame : ScreenBase, IUpdatable
 	}
 #endif
 
-#if PART_EDITOR
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnCustomClicked(object sender, EventArgs e)
 	{
@@ -332,7 +321,6 @@ internal class MainGame : ScreenBase, IUpdatable
 		}
 		_levelEditor.StartGame(text, 1);
 	}
-#endif
 
 	private void OnOptionsClicked(object sender, EventArgs e)
 	{
@@ -367,9 +355,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	private void OnLevelReset(object sender, EventArgs e)
 	{
 		input.StopMusic();
-#if PART_EDITOR
 		_levelEditor.Restart();
-#endif
 	}
 
 	private void OnLevelStatusChanged(object sender, LevelEventArgs e)
