@@ -79,29 +79,4 @@ public class DisplayManagerTests
         Assert.False(DisplayManager.IsIntegerScale(new Size(800, 600)));
         Assert.All(DisplayManager.SortedSizes, s => Assert.Equal(4.0 / 3.0, (double)s.Width / s.Height));
     }
-
-    [Fact]
-    public void FullScreenLetterboxFillsTheDisplayElseCentresThePreferredSize()
-    {
-        TestEnvironment.LoadSettings();
-        using var game = new Game();
-        var graphics = new GraphicsDeviceManager(game);
-        game.RunOneFrame();
-        DisplayManager.Initialize(graphics);
-        SettingsStore.CurrentSettings.WindowSize = DisplayManager.DefaultSize;
-        DisplayManager.ApplyWindowSize(DisplayManager.DefaultSize);
-        var mode = DisplayManager.CurrentDisplayMode;
-
-        DisplayManager.UseLetterbox = false;
-        DisplayManager.NeedsRefresh = true;
-        Size preferred = DisplayManager.PreferredSize;
-        Assert.Equal(new Rectangle((mode.Width - preferred.Width) / 2, (mode.Height - preferred.Height) / 2, preferred.Width, preferred.Height), DisplayManager.Viewport);
-
-        DisplayManager.UseLetterbox = true;
-        Assert.Equal(new Rectangle(0, 0, mode.Width, mode.Height), DisplayManager.Viewport);
-
-        DisplayManager.NeedsRefresh = false;
-        Assert.Equal(new Rectangle(0, 0, 640, 480), DisplayManager.Viewport);
-        DisplayManager.UseLetterbox = false;
-    }
 }

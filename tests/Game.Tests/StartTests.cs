@@ -31,8 +31,8 @@ public class StartTests : System.IDisposable
         using MainGame2 game = TestEnvironment.StartProgram();
         FieldInfo finished = typeof(MainGame2).GetField("creditsFinished", BindingFlags.NonPublic | BindingFlags.Instance);
         var sequence = game.Services.GetService<LevelScreen>();
-        // The sequence starts once sound 6000 has ended.
-        for (int frame = 0; frame < 200 && !sequence.Active; frame++)
+        // The sequence starts once sound 6000 has ended (in real time).
+        for (var watch = System.Diagnostics.Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 20 && !sequence.Active;)
             game.RunOneFrame();
         Assert.True(sequence.Active);
 
