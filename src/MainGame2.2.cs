@@ -32,9 +32,7 @@ public class MainGame2 : Game
 
     private readonly InputHandler input;
 
-#if PART_ONLINE
     private readonly PhotonClientComponent photonClient;
-#endif
 
     private RenderTarget2D gameTarget;
 
@@ -121,10 +119,8 @@ public class MainGame2 : Game
         Components.Add(windowManager);
         levelScreen = new LevelScreen(this);
         Components.Add(levelScreen);
-#if PART_ONLINE
         photonClient = new PhotonClientComponent(this);
         Components.Add(photonClient);
-#endif
 #if PART_GAMEPLAY
         level = new Level2(this);
         Components.Add(level);
@@ -182,9 +178,7 @@ public class MainGame2 : Game
     protected override void UnloadContent()
     {
         ReleaseCredits();
-#if PART_ONLINE
         photonClient.DisconnectClient();
-#endif
         windowManager.MarkAllRemoved();
         // Settings are saved last, after the FullScreen and audio toggles made in Update have been
         // recorded.
@@ -198,7 +192,6 @@ public class MainGame2 : Game
         // While the Photon client runs, the game keeps updating when the window loses focus,
         // presumably so the session stays live; otherwise it pauses music and level and skips
         // drawing.
-#if PART_ONLINE
         if (!photonClient.IsRunning)
         {
             if (!IsActive)
@@ -212,7 +205,6 @@ public class MainGame2 : Game
             }
             audioManager.ResumeMusic();
         }
-#endif
         if (input.IsEnterPressed())
         {
             DisplayManager.NeedsRefresh = !DisplayManager.NeedsRefresh;

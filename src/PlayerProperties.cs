@@ -114,11 +114,9 @@ class PlayerProperties
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		get
 		{
-			if (HasKey(GetCustomProperties(player), Module.o<string>(894878686)))
+			if (HasKey(GetCustomProperties(player), Module.p<string>(-718443464)))
 			{
-				// The key checked above and the key read here come from separate lookups; if they
-				// differ, a missing key reads null and the bool cast throws.
-				return (bool)GetValue(GetCustomProperties(player), Module.r<string>(44376809));
+				return (bool)GetValue(GetCustomProperties(player), Module.p<string>(-718443464));
 			}
 			return false;
 		}

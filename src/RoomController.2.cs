@@ -7,7 +7,7 @@ internal class RoomController {
     public const int MaxRetries = 4;
     private readonly PhotonClientComponent _photonComponent;
     private readonly LoadBalancingClient _client;
-    private readonly string _propertyKey = Module.q<string>(-2023340512);
+    private readonly string _propertyKey = Module.o<string>(1285974373);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public RoomController(PhotonClientComponent photonComponent, LoadBalancingClient client) {
@@ -107,7 +107,7 @@ internal class RoomController {
         int count = 0;
         if (_client.InRoom) {
             foreach (var player in _client.CurrentRoom.Players.Values)
-                if (player.CustomProperties.ContainsKey(Module.p<string>(-718443464)) && (bool)player.CustomProperties[Module.o<string>(894878686)])
+                if (player.CustomProperties.ContainsKey(Module.p<string>(-718443464)) && (bool)player.CustomProperties[Module.p<string>(-718443464)])
                     count++;
             return count == _client.CurrentRoom.PlayerCount;
         }

@@ -29,9 +29,7 @@ sealed class WindowManager : DrawableGameComponent
 	int modalIndex = -1;
 	
 	InputHandler input;
-#if PART_ONLINE
 	PhotonClientComponent network;
-#endif
 	BitmapFont font;
 	AssetLoader content;
 	FrameRateCounter frameRate;
@@ -149,9 +147,7 @@ sealed class WindowManager : DrawableGameComponent
 		DrawOrder = 12;  Game.Services.AddService(typeof(WindowManager), this);  input = (InputHandler)Game.Services.GetService(typeof(InputHandler));  content = (AssetLoader)Game.Services.GetService(typeof(AssetLoader));
 		
 		base.Initialize();  DisplayManager.LayoutChanged += OnScreenChanged;
-#if PART_ONLINE
 		network = (PhotonClientComponent)Game.Services.GetService(typeof(PhotonClientComponent));
-#endif
 		frameRate = (FrameRateCounter)Game.Services.GetService(typeof(FrameRateCounter));
 	}
 	
@@ -291,9 +287,7 @@ sealed class WindowManager : DrawableGameComponent
 		DrawDebugLine(string.Format("FPS: {0}", fps), fpsColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("{0} {1} {2} {3}", SettingsStore.CurrentPlatform, SettingsStore.Architecture, SettingsStore.AssemblyVersion, SettingsStore.CurrentSettings.Language), debugColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("PlayerX: {0}", input.PointerPosition), debugColor, ref context, ref cursor);
-#if PART_ONLINE
-		DrawDebugLine("Talk: " + (network.IsClientActive ? network.CloudRegion + "%" : "Null"), debugColor, ref context, ref cursor);
-#endif
+		DrawDebugLine("Talk: " + (network.IsRunning ? network.CloudRegion + "%" : "Null"), debugColor, ref context, ref cursor);
 		DrawDebugLine(string.Format("StackCount: {0}", SettingsStore.UseSavingFlag), debugColor, ref context, ref cursor);
 		cursor.Position.Y += lineHeight;
 		

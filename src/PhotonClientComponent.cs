@@ -8,8 +8,9 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using ExitGames.Client.Photon;
 using Hashtable = System.Collections.Hashtable;
+using LodeRunner;
 
-class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallbacks, IMatchmakingCallbacks, IErrorInfoCallback
+class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallbacks, IMatchmakingCallbacks, IErrorInfoCallback
 {
   private readonly string roomSeedKey = Module.t<string>(575764310);
   private readonly string logFileName = Module.q<string>(-1244375426);
@@ -39,9 +40,9 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     }
   }
 
-  public PhotonNetworkComponent(Game game) : base(game)
+  public PhotonClientComponent(Game game) : base(game)
   {
-    game.Services.AddService(typeof (PhotonNetworkComponent), (object) this);
+    game.Services.AddService(typeof (PhotonClientComponent), (object) this);
   }
 
   public override void Initialize()
@@ -57,15 +58,15 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     string userName = Environment.UserName;
     LoadBalancingClient loadBalancingClient = new LoadBalancingClient(ConnectionProtocol.Udp);
     loadBalancingClient.AppId = Module.t<string>(530066309);
-    loadBalancingClient.AppVersion = SettingsManager.AssemblyVersion;
+    loadBalancingClient.AppVersion = SettingsStore.AssemblyVersion;
     loadBalancingClient.NickName = userName;
     loadBalancingClient.UserId = userName;
     this.Client = loadBalancingClient;
     // Codes 97 and 98 tag the custom types in the Photon stream, and every peer in a room must
     // register the same codes. Registration is repeated on each call to CreateClient.
-    PhotonPeer.RegisterType(typeof (ushort), (byte) 97, new SerializeStreamMethod(PhotonNetworkComponent.SerializeUShort), new DeserializeStreamMethod(PhotonNetworkComponent.DeserializeUShort));
-    PhotonPeer.RegisterType(typeof (uint), (byte) 98, new SerializeStreamMethod(PhotonNetworkComponent.SerializeUInt), new DeserializeStreamMethod(PhotonNetworkComponent.DeserializeUInt));
-    this.Lobby = new RoomController(this, this.Client);
+    PhotonPeer.RegisterType(typeof (ushort), (byte) 97, new SerializeStreamMethod(PhotonClientComponent.SerializeUShort), new DeserializeStreamMethod(PhotonClientComponent.DeserializeUShort));
+    PhotonPeer.RegisterType(typeof (uint), (byte) 98, new SerializeStreamMethod(PhotonClientComponent.SerializeUInt), new DeserializeStreamMethod(PhotonClientComponent.DeserializeUInt));
+    this.Properties = new RoomController(this, this.Client);
     this.Client.EventReceived += new Action<EventData>(this.OnEventReceived);
     this.Client.AddCallbackTarget((object) this);
     this.Enabled = true;
@@ -91,7 +92,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     base.Update(gameTime);
   }
 
-  public void ScheduleDelayedAction(int delayMilliseconds, Action action)
+  public void ScheduleCallback(int delayMilliseconds, Action action)
   {
     if (!this.Client.IsConnectedAndReady)
       return;
@@ -155,7 +156,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     this.Client.OpJoinRandomRoom((OpJoinRandomRoomParams) null);
   }
 
-  public void EnsureConnected()
+  public void Connect()
   {
     if (!this.Enabled)
       this.CreateClient();
@@ -170,12 +171,12 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
       return;
     string error = Module.s<string>(-196005977);
     this.LogError(0, error);
-    // This loop reads the listener set without flushing it first, so listeners queued since the
-    // last callback are not told of this failure.
+    // Listeners queued since the last callback are added first, so they are told of this failure.
+    this.FlushPendingListeners();
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        ((IRestartable) enumerator.Current)._GC(error);
+        (enumerator.Current as IUpdatable)?.OnDisconnected(error);
     }
   }
 
@@ -186,7 +187,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     this.Client.ConnectToRegionMaster(region);
   }
 
-  public void Disconnect()
+  public void DisconnectClient()
   {
     if (!this.Enabled)
       return;
@@ -201,7 +202,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     this.delayedAction = (Action) null;
   }
 
-  public string ParseCommand(string command)
+  public string ResolveName(string command)
   {
     if (string.IsNullOrEmpty(command))
       return string.Empty;
@@ -239,10 +240,10 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
       this.LogError(-1, Module.q<string>(-2120505185) + command);
       return string.Empty;
     }
-    return Strings._1g(stringId);
+    return Strings.Get(stringId);
   }
 
-  public IEnumerable<string> GetRegionCodes()
+  public IEnumerable<string> EnumerateRegions()
   {
     using (List<Region>.Enumerator enumerator = this.Client.RegionHandler.EnabledRegions.GetEnumerator())
     {
@@ -255,9 +256,9 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
   {
     // Nothing is written unless online logging is on. Each call opens the log file, appends one
     // line and closes it.
-    if (!SettingsManager.Settings.EnableOnlineLogging)
+    if (!SettingsStore.CurrentSettings.EnableOnlineLogging)
       return;
-    StreamWriter writer = File.AppendText(Path.Combine(SettingsManager.DataPath, this.logFileName));
+    StreamWriter writer = File.AppendText(Path.Combine(SettingsStore.DataDirectory, this.logFileName));
     try
     {
       writer.WriteLine(string.Format(Module.q<string>(-437551914), (object) DateTime.UtcNow.ToShortTimeString(), (object) code, (object) message));
@@ -324,10 +325,10 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
   /// </summary>
   private void EnsureCertificateValidation()
   {
-    if (SettingsManager.Platform == PlatformKind.WINDOWS || this.certificateValidationInstalled)
+    if (SettingsStore.CurrentPlatform == PlatformKind.WINDOWS || this.certificateValidationInstalled)
       return;
     this.certificateValidationInstalled = true;
-    ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(PhotonNetworkComponent.ValidateServerCertificate);
+    ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(PhotonClientComponent.ValidateServerCertificate);
     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
   }
 
@@ -347,7 +348,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     return address;
   }
 
-  public void InvokeUploadCancel()
+  public void CancelUpload()
   {
     Action action = this.cancelUpload;
     if (action == null)
@@ -355,7 +356,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     action();
   }
 
-  public void InvokeDownloadCancel()
+  public void CancelDownload()
   {
     Action action = this.cancelDownload;
     if (action == null)
@@ -376,40 +377,44 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is ILevelListener levelListener)
-          levelListener._kj((int) eventData.Parameters[(byte) 254], eventData.Code, eventData.Parameters[(byte) 245]);
+        if (enumerator.Current is ILevelHost levelListener)
+          levelListener.OnEvent((int) eventData.Parameters[(byte) 254], eventData.Code, eventData.Parameters[(byte) 245]);
       }
     }
   }
 
   /// <summary>
-  /// A listener is queued only if it implements at least one of the three listener interfaces. The
+  /// A listener is queued only if it implements at least one of the four listener interfaces. The
   /// set keeps one entry per object, so registering twice has no extra effect.
   /// </summary>
-  public void RegisterListener(object listener)
+  public void AddListener(object listener)
   {
-    if (listener is IRestartable)
-      this.pendingAdditions.Add((object) (listener as IRestartable));
-    if (listener is ILevelListener)
-      this.pendingAdditions.Add((object) (listener as ILevelListener));
-    if (!(listener is IScreen))
+    if (listener is IUpdatable)
+      this.pendingAdditions.Add((object) (listener as IUpdatable));
+    if (listener is ILevelHost)
+      this.pendingAdditions.Add((object) (listener as ILevelHost));
+    if (listener is IRefreshable)
+      this.pendingAdditions.Add((object) (listener as IRefreshable));
+    if (!(listener is IConnectionAware))
       return;
-    this.pendingAdditions.Add((object) (listener as IScreen));
+    this.pendingAdditions.Add((object) (listener as IConnectionAware));
   }
 
   /// <summary>
   /// Removals take effect at the next flush, which runs after the additions, so a listener added
   /// and removed before one flush ends up absent.
   /// </summary>
-  public void UnregisterListener(object listener)
+  public void RemoveListener(object listener)
   {
-    if (listener is IRestartable)
-      this.pendingRemovals.Add((object) (listener as IRestartable));
-    if (listener is ILevelListener)
-      this.pendingRemovals.Add((object) (listener as ILevelListener));
-    if (!(listener is IScreen))
+    if (listener is IUpdatable)
+      this.pendingRemovals.Add((object) (listener as IUpdatable));
+    if (listener is ILevelHost)
+      this.pendingRemovals.Add((object) (listener as ILevelHost));
+    if (listener is IRefreshable)
+      this.pendingRemovals.Add((object) (listener as IRefreshable));
+    if (!(listener is IConnectionAware))
       return;
-    this.pendingRemovals.Add((object) (listener as IScreen));
+    this.pendingRemovals.Add((object) (listener as IConnectionAware));
   }
 
   private void FlushPendingListeners()
@@ -474,7 +479,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     return (object) BitConverter.ToUInt32(numArray, 0);
   }
 
-  public bool IsClientActive
+  public bool IsRunning
   {
     get
     {
@@ -492,7 +497,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     }
   }
 
-  public int RoomCustomValue
+  public int RandomSeed
   {
     get
     {
@@ -506,7 +511,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     }
   }
 
-  public RoomController Lobby
+  public RoomController Properties
   {
     get
     {
@@ -538,7 +543,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     }
   }
 
-  public int LocalActorNumber
+  public int ActorNumber
   {
     get
     {
@@ -546,11 +551,11 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     }
   }
 
-  public PlayerInfo LocalPlayer
+  public PlayerProperties LocalPlayer
   {
     get
     {
-      return new PlayerInfo(this.Client.LocalPlayer);
+      return new PlayerProperties(this.Client.LocalPlayer);
     }
   }
 
@@ -660,7 +665,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IRestartable)?._cF();
+        (enumerator.Current as IUpdatable)?.OnConnected();
     }
   }
 
@@ -674,7 +679,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
       using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
       {
         while (enumerator.MoveNext())
-          ((IRestartable) enumerator.Current)._PE();
+          (enumerator.Current as IUpdatable)?.OnDisconnectedByClient();
       }
       return;
     }
@@ -682,7 +687,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        ((IRestartable) enumerator.Current)._GC(cause.ToString());
+        (enumerator.Current as IUpdatable)?.OnDisconnected(cause.ToString());
     }
   }
 
@@ -692,7 +697,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IRestartable)?._cF();
+        (enumerator.Current as IUpdatable)?.OnConnected();
     }
   }
 
@@ -707,20 +712,20 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IRestartable)?._GC(debugMessage);
+        (enumerator.Current as IUpdatable)?.OnDisconnected(debugMessage);
     }
   }
 
   public void OnPlayerEnteredRoom(Player newPlayer)
   {
     this.FlushPendingListeners();
-    PlayerInfo playerInfo = new PlayerInfo(newPlayer);
+    PlayerProperties playerInfo = new PlayerProperties(newPlayer);
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is ILevelListener levelListener)
-          levelListener._25(playerInfo);
+        if (enumerator.Current is ILevelHost levelListener)
+          levelListener.OnPlayerJoined(playerInfo);
       }
     }
   }
@@ -728,13 +733,13 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
   public void OnPlayerLeftRoom(Player otherPlayer)
   {
     this.FlushPendingListeners();
-    PlayerInfo playerInfo = new PlayerInfo(otherPlayer);
+    PlayerProperties playerInfo = new PlayerProperties(otherPlayer);
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is ILevelListener levelListener)
-          levelListener._S0(playerInfo);
+        if (enumerator.Current is ILevelHost levelListener)
+          levelListener.OnPlayerLeft(playerInfo);
       }
     }
   }
@@ -746,8 +751,8 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is IScreen screen)
-          screen._VD(propertiesThatChanged);
+        if (enumerator.Current is IConnectionAware screen)
+          screen.ApplySettings(propertiesThatChanged);
       }
     }
   }
@@ -755,13 +760,13 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
   public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps)
   {
     this.FlushPendingListeners();
-    PlayerInfo playerInfo = new PlayerInfo(targetPlayer);
+    PlayerProperties playerInfo = new PlayerProperties(targetPlayer);
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is ILevelListener levelListener)
-          levelListener._2S(playerInfo, changedProps);
+        if (enumerator.Current is ILevelHost levelListener)
+          levelListener.OnPlayerPropertiesChanged(playerInfo, changedProps);
       }
     }
   }
@@ -782,15 +787,15 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is IScreen screen)
-          screen._6iA();
+        if (enumerator.Current is IConnectionAware screen)
+          screen.OnDisconnect();
       }
     }
     // Only the creating client draws the seed. It is stored as a room property so that clients who
     // join later can seed the same sequence.
-    int seed = GridHelper.Rng.Next();
-    this.Lobby.SetRoomProperty(this.roomSeedKey, (object) seed);
-    PhotonNetworkComponent.RandomSource = new Random(seed);
+    int seed = GridHelpers.RandomSource.Next();
+    this.Properties.SetCustomProperty(this.roomSeedKey, (object) seed);
+    PhotonClientComponent.RandomSource = new Random(seed);
   }
 
   public void OnCreateRoomFailed(short returnCode, string message)
@@ -799,7 +804,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IScreen)?._edA();
+        (enumerator.Current as IConnectionAware)?.OnResume();
     }
   }
 
@@ -809,13 +814,13 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IScreen)?._Mv();
+        (enumerator.Current as IConnectionAware)?.OnPause();
     }
     // The master client already seeded RandomSource when it created the room. Every other client
     // reads the stored seed, and the cast throws if the property is missing.
-    if (this.Lobby.IsLocalPlayerMaster)
+    if (this.Properties.IsLocalMaster)
       return;
-    PhotonNetworkComponent.RandomSource = new Random((int) this.Lobby.CustomProperties[(object) this.roomSeedKey]);
+    PhotonClientComponent.RandomSource = new Random((int) this.Properties.RoomCustomProperties[(object) this.roomSeedKey]);
   }
 
   public void OnJoinRoomFailed(short returnCode, string message)
@@ -824,7 +829,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IScreen)?._UA();
+        (enumerator.Current as IConnectionAware)?.OnShutdown();
     }
   }
 
@@ -834,20 +839,20 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IScreen)?._UA();
+        (enumerator.Current as IConnectionAware)?.OnShutdown();
     }
   }
 
   public void OnLeftRoom()
   {
     this.FlushPendingListeners();
-    PlayerInfo playerInfo = new PlayerInfo(this.Client.LocalPlayer);
+    PlayerProperties playerInfo = new PlayerProperties(this.Client.LocalPlayer);
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
       {
-        if (enumerator.Current is ILevelListener levelListener)
-          levelListener._S0(playerInfo);
+        if (enumerator.Current is ILevelHost levelListener)
+          levelListener.OnPlayerLeft(playerInfo);
       }
     }
     // The properties are cleared only after every listener has been told, so listeners still see
@@ -858,10 +863,11 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
   public void OnErrorInfo(ErrorInfo errorInfo)
   {
     this.LogError(0, errorInfo.Info);
+    this.FlushPendingListeners();
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        ((IRestartable) enumerator.Current)._GC(errorInfo.Info);
+        (enumerator.Current as IUpdatable)?.OnDisconnected(errorInfo.Info);
     }
   }
 
@@ -871,7 +877,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as TransferProgressHandler)?._GE(Math.Min(e.ProgressPercentage * 2, 100));
+        (enumerator.Current as IRefreshable)?.SetDownloadProgress(Math.Min(e.ProgressPercentage * 2, 100));
     }
   }
 
@@ -889,10 +895,10 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
           {
             // An error is logged once for the event, and then once more for each transfer handler
             // that is notified.
-            if (enumerator.Current is TransferProgressHandler handler)
+            if (enumerator.Current is IRefreshable handler)
             {
               this.LogError(0, e.Error.ToString());
-              handler._jhA(e.Error.Message);
+              handler.BeginDownload(e.Error.Message);
             }
           }
         }
@@ -903,9 +909,16 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
         using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
         {
           while (enumerator.MoveNext())
-            (enumerator.Current as TransferProgressHandler)?._nQ(e.Result);
+            (enumerator.Current as IRefreshable)?.OnDownloadData(e.Result);
         }
       }
+    }
+    else
+    {
+      // A cancelled transfer is reported as well, so the room can undo its start.
+      this.FlushPendingListeners();
+      foreach (object listener in this.listeners)
+        (listener as IRefreshable)?.ResetDownload();
     }
     // The cancel delegate is cleared whatever the result, including on cancellation, so a later
     // cancel call does nothing.
@@ -918,7 +931,7 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as TransferProgressHandler)?._y8(Math.Min(e.ProgressPercentage * 2, 100));
+        (enumerator.Current as IRefreshable)?.UpdateProgress(Math.Min(e.ProgressPercentage, 100));
     }
   }
 
@@ -934,10 +947,10 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
         {
           while (enumerator.MoveNext())
           {
-            if (enumerator.Current is TransferProgressHandler handler)
+            if (enumerator.Current is IRefreshable handler)
             {
               this.LogError(0, e.Error.ToString());
-              handler._yg(e.Error.Message);
+              handler.ShowDownloadError(e.Error.Message);
             }
           }
         }
@@ -948,9 +961,15 @@ class PhotonNetworkComponent : GameComponent, IConnectionCallbacks, IInRoomCallb
         using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
         {
           while (enumerator.MoveNext())
-            (enumerator.Current as TransferProgressHandler)?._Jo(e.Result);
+            (enumerator.Current as IRefreshable)?.LoadCompressedState(e.Result);
         }
       }
+    }
+    else
+    {
+      this.FlushPendingListeners();
+      foreach (object listener in this.listeners)
+        (listener as IRefreshable)?.CancelDownload();
     }
     this.cancelDownload = (Action) null;
   }
