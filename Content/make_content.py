@@ -508,6 +508,16 @@ def theme_images():
     return [('Texture2D', id, image([(1, 1)])) for id in ids]
 
 
+def region_screen():
+    """Layout 987, the region choice (RegionPingScreen): the region list, OK (Enter) and Cancel
+    (Escape), and one box for each region of the stand-in cloud, named by its code."""
+    records = [panel(987, (0, 0, 300, 200), 3, 0), dropdown(987, 'PublicNetworkScene', (20, 20, 160, 20)),
+               button(987, 'AdministratorEAC', (40, 160, 80, 24), 13, 1, 1),
+               button(987, 'AdministratorUAC', (180, 160, 80, 24), 27, 1, 1)]
+    records += [image_box(987, code, (200, 20 + 30 * n, 80, 20), 2) for n, code in enumerate(['eu', 'us', 'asia'])]
+    return [('Texture2D', 987, image([(8, 8)] * 3))] + layout(987, records)
+
+
 def png(width, height):
     """A blank (transparent) RGBA PNG."""
     chunk = lambda tag, body: struct.pack('>I', len(body)) + tag + body + struct.pack('>I', zlib.crc32(tag + body))
@@ -633,6 +643,7 @@ ENTRIES = {
         *title_screen(), *setup_screen(), *game_options_screen(), *name_screen(), *text_screen(),
         *pages_screen(), *file_screen(), *options_screen(),
         *editor_toolbar(), *editor_toolbox(), *tile_palette(), *theme_picker(), *set_options(),
+        *region_screen(),
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),

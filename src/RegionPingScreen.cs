@@ -37,15 +37,15 @@ internal class RegionPingScreen : ScreenBase
 	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	protected override void LoadContent()
 	{
+		this.LoadLayout(987);
 		this.photonClient = (global::PhotonClientComponent)this.GameInstance.Services.GetService(typeof(global::PhotonClientComponent));
 		this.regionDropDown = this.GetControl<global::DropDown>("PublicNetworkScene");
 		this.pixelTexture = this.loader.Load<global::Microsoft.Xna.Framework.Graphics.Texture2D>(130, (global::ReadContext)null);
 		this.cachedSummary = this.photonClient.Client.RegionHandler.SummaryToCache;
 		this.lastCloudRegion = this.photonClient.CloudRegion;
 		this.Closing += this.OnReset;
-		this.GetControl<global::ImageWidget>("AdministratorEAC").Clicked += this.OnOkClicked;
-		this.GetControl<global::ImageWidget>("AdministratorUAC").Clicked += this.OnCancelClicked;
-		this.LoadLayout(987);
+		this.GetControl<global::ImageWidget>("AdministratorEAC").Activated2 += this.OnOkClicked;
+		this.GetControl<global::ImageWidget>("AdministratorUAC").Activated2 += this.OnCancelClicked;
 	}
 
 	private void OnReset(object sender, global::System.EventArgs e)
@@ -158,13 +158,16 @@ internal class RegionPingScreen : ScreenBase
 					}
 					global::ImageBox imageBox = this.GetControl<global::ImageBox>(region.Code);
 					imageBox.Label = global::Strings.Get(imageBox.RowCount) + string.Format("{0} ms", region.Ping);
-					// Selects the best region by default. The index counts every enabled region,
-					// including those that were not added to the list.
+					// Selects the best region by default. The index counts the regions added to the
+					// list so far, so a region left out of it is neither selected nor counted.
 					if (this.photonClient.Client.RegionHandler.BestRegion.Code == region.Code)
 					{
 						this.regionDropDown.SelectedIndex = num;
 					}
-					num++;
+					if (!string.IsNullOrEmpty(text))
+					{
+						num++;
+					}
 				}
 			}
 			finally
