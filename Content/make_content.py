@@ -209,11 +209,11 @@ def widget(kind, image, index, name, box, rows=0, active=True):
             + struct.pack('<??iiiii', active, True, *box, rows) + bytes(22))
 
 
-def panel(image, box, mode, frame, centre=True, draggable=False, active=True):
+def panel(image, box, mode, frame, centre=True, draggable=False, active=True, index=0):
     """The screen's own record: colour key (magenta: none), centre flag, WindowMode, draggable flag,
     an empty skipped block and the skin's frame. A screen that is not active stays closed until it
     is opened."""
-    return widget(PANEL, image, 0, '', box, active=active) + bytes([255, 0, 255, centre, mode, draggable]) + struct.pack('<ii', 0, frame)
+    return widget(PANEL, image, index, '', box, active=active) + bytes([255, 0, 255, centre, mode, draggable]) + struct.pack('<ii', 0, frame)
 
 
 def button(image, name, box, key, normal, highlight, checked=False, index=0):
@@ -518,6 +518,50 @@ def region_screen():
     return [('Texture2D', 987, image([(8, 8)] * 3))] + layout(987, records)
 
 
+def grid(n, width=90, height=20):
+    """Where the n-th of many widgets goes: rows of six, so none of them overlap."""
+    return (10 + n % 6 * (width + 10), 100 + n // 6 * (height + 6), width, height)
+
+
+def lobby_screen():
+    """Layout 985, the online lobby (OnlineGame): back (Escape), join at random, join by code, create a
+    public room, challenge, change name, change region; the three counters, the name and region."""
+    buttons = [244989968, -1819493245, -1039022854, -1845507687, 138475518, -345578031, 193303777]
+    records = [panel(985, (0, 0, 640, 480), 0, 0)]
+    records += [button(985, hid(id), grid(n), 27 if n == 0 else 0, 1, 1) for n, id in enumerate(buttons)]
+    records += [digits(hid(id), grid(12 + n), 3) for n, id in enumerate([1318453777, 1171660914, 1028069811])]
+    records += [label(hid(id), grid(18 + n)) for n, id in enumerate([-1357872328, -699577198])]
+    return [('Texture2D', 985, image([(8, 8)] * 2))] + layout(985, records)
+
+
+def room_screen():
+    """Layout 993, a room (LodeRunnerGame; its Index 993 names the image whose frames 29 and 30 are
+    the progress bars): chat and player lists, the chat line, scroll bar and buttons (send is Enter),
+    player icons and progress bars, the master's options with their icons, the player-count buttons,
+    the labels and the puzzle counter. The option widgets are looked up under the name of the
+    option joined to a prefix."""
+    records = [panel(993, (0, 0, 640, 480), 0, 0, index=993),
+               list_menu(993, hid(658161836), (10, 10, 300, 80), ''), list_menu(993, hid(-388901762), (320, 10, 150, 80), ''),
+               text_box(993, hid(-26465070), (480, 10, 150, 20), 0), seek_bar(993, hid(289245584), (480, 40, 10, 50), 0, 0)]
+    images = [hid(id) + str(i) for id in (-82474432, -1590847818) for i in range(4)]
+    images += [hid(id) for id in (2097897184, -1171411087, -1401303656, 1687668228, 859452381)]
+    options = [-1559371164, 1236693328, 1151595472, 974796142, 1050181175, -918304433, 506364272, -830746829,
+               -86546119, 209509766, -823047432, -245970856]
+    images += [hid(188872027) + hid(id) for id in options] + [hid(1717028788) + hid(id) for id in options]
+    buttons = [(hid(id), 13 if id == -417560757 else 27 if id == 244989968 else 0, 0) for id in
+               (-417560757, 1746474214, 34749441, 2105571637, -1041896804, 1827907954, 633215513, -563463101,
+                1213330849, 244989968, 225478235, -25439319, 1377502076, -1034951167, -428832697, -1613361491)]
+    buttons += [(hid(-575678162) + hid(id), 0, 0) for id in options]
+    buttons += [(hid(-575678162) + str(n) + hid(2079783431), 0, n) for n in range(2, 5)]
+    buttons += [(hid(139892337) + str(n) + hid(1326369457), 0, n) for n in range(1, 5)]
+    records += [image_box(993, name, grid(n), 2) for n, name in enumerate(images)]
+    records += [button(993, name, grid(len(images) + n), key, 1, 1, index=index) for n, (name, key, index) in enumerate(buttons)]
+    labels = [hid(id) for id in (1163370701, 934837414, -1293222779, -1265711028)]
+    records += [label(name, grid(len(images) + len(buttons) + n)) for n, name in enumerate(labels)]
+    records.append(digits(hid(-375222014), (600, 450, 30, 20), 3))
+    return [('Texture2D', 993, image([(8, 8)] * 31))] + layout(993, records)
+
+
 def png(width, height):
     """A blank (transparent) RGBA PNG."""
     chunk = lambda tag, body: struct.pack('>I', len(body)) + tag + body + struct.pack('>I', zlib.crc32(tag + body))
@@ -643,7 +687,7 @@ ENTRIES = {
         *title_screen(), *setup_screen(), *game_options_screen(), *name_screen(), *text_screen(),
         *pages_screen(), *file_screen(), *options_screen(),
         *editor_toolbar(), *editor_toolbox(), *tile_palette(), *theme_picker(), *set_options(),
-        *region_screen(),
+        *region_screen(), *lobby_screen(), *room_screen(),
     ],
     13: [
         *raw('LodeRunner.Player.dat', 1, b'100=saves\\100.dat\r\n'),

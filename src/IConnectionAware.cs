@@ -6,7 +6,7 @@ using System.Collections;
 internal interface IConnectionAware
 {
     /// <summary>
-    /// The client joined a room (created or found).
+    /// The client created a room (and is in it).
     /// </summary>
     void OnPause();
 
@@ -18,7 +18,7 @@ internal interface IConnectionAware
     void OnResume();
 
     /// <summary>
-    /// The client created a room.
+    /// The client joined a room, after creating it or finding it.
     /// </summary>
     void OnDisconnect();
 

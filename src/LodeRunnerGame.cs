@@ -18,7 +18,9 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	private ListMenu chatList;
 	private TextBox chatInput;
 	private ListMenu playerList;
+#if PART_MENUS
 	private Dialog settingsDialog;
+#endif
 
 	private int masterButtonX;
 	private SeekBarScreen chatScrollBar;
@@ -85,7 +87,9 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		progressBarWidth = progressBars[0].Width;
 		GetControl<ImageWidget>(Module.o<string>(-417560757)).Activated2 += OnSendClicked;
 		GetControl<ImageWidget>(Module.r<string>(1746474214)).Activated2 += OnScrollDownClicked;
+#if PART_MENUS
 		GetControl<ImageWidget>(Module.o<string>(34749441)).Activated2 += OnSettingsClicked;
+#endif
 		masterButtonX = GetControl<ImageWidget>(Module.o<string>(2105571637)).LocalX;
 		for (int i = 2; i < 5; i++)
 		{
@@ -125,16 +129,16 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		{
 			foreach (TileEntry entry in session.cells)
 			{
-				if (entry._0G == player.UserId)
+				if (entry.Label == player.UserId)
 				{
-					entry._pR = player.ActorNumber;
-					entry._h4 = player.IsLocalPlayer;
+					entry.InstanceId = player.ActorNumber;
+					entry.IsLocal = player.IsLocalPlayer;
 				}
 			}
 		}
 		session.Attempts = photon.Properties.PlayerCount;
 		photon.LocalPlayer.FlagEnabled = false;
-		manager.ShowDialog(this);
+		manager.Remove(this);
 		StateChanged?.Invoke(this, session);
 	}
 
@@ -164,11 +168,13 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		{
 			if (!state.HasStarted)
 			{
+#if PART_MENUS
 				if (settingsDialog == null)
 				{
 					settingsDialog = new Dialog(GameInstance);
 					settingsDialog.StateChanged += OnSettingsChanged;
 				}
+#endif
 			}
 			else
 			{
@@ -196,7 +202,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	private void LeaveLobby()
 	{
 		photon.Properties.LeaveRoom();
-		manager.ShowDialog(this);
+		manager.Remove(this);
 		Closed?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -228,8 +234,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			{
 				session.cells.Add(new TileEntry
 				{
-					_ad = player.NickName,
-					_0G = player.UserId,
+					Name = player.NickName,
+					Label = player.UserId,
 					Lives = session.Scale,
 					TileType = (TileTypes)(GetSlot(player.ActorNumber) + 1)
 				});
@@ -245,6 +251,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		LeaveLobby();
 	}
 
+#if PART_MENUS
 	private void OnSettingsClicked(object sender, EventArgs e)
 	{
 		input.PlaySound(7000);
@@ -253,6 +260,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		settingsDialog.LoadState(session);
 		chatInput.Deactivate();
 	}
+#endif
 
 	private void OnSettingsChanged(object sender, GameSession state)
 	{
@@ -274,7 +282,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		else
 		{
 			photon.RaiseEvent(2, chatInput.Text, true);
-			AddChatLine(chatInput.Text, TileEntry._QQ((TileTypes)(GetSlot(photon.LocalPlayer.ActorNumber) + 1)));
+			AddChatLine(chatInput.Text, TileEntry.GetColor((TileTypes)(GetSlot(photon.LocalPlayer.ActorNumber) + 1)));
 		}
 		chatInput.Text = string.Empty;
 	}
@@ -285,7 +293,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		{
 			return;
 		}
-		string[] lines = chatList.Font._D4(text, chatList.GetContentWidth(), true);
+		string[] lines = chatList.Font.WrapLines(text, chatList.GetContentWidth(), true);
 		foreach (string line in lines)
 		{
 			chatList.AddItem(line, color);
@@ -493,7 +501,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			RoomController room = photon.Properties;
 			Hashtable properties = new Hashtable();
 			properties.Add(propertyKeys[SettingKey.PuzzleSetTitle], session.LevelName);
-			properties.Add(propertyKeys[SettingKey.PuzzleTitle], session.Hero._3K[session.Lives - 1]._RM);
+			properties.Add(propertyKeys[SettingKey.PuzzleTitle], session.Hero.Pages[session.Lives - 1].Title);
 			properties.Add(propertyKeys[SettingKey.PuzzleNumber], session.Lives);
 			properties.Add(propertyKeys[SettingKey.LimitedLives], session.IsMuted);
 			properties.Add(propertyKeys[SettingKey.QuirksMode], session.PlaySounds);
@@ -600,7 +608,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		SetRoomProperty(key, checkbox.IsFocused);
 	}
 
-	public void LoadLevel(PlayerProperties player)
+	public void OnPlayerJoined(PlayerProperties player)
 	{
 		RefreshPlayers();
 		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings.Get(99324), player.NickName), GridHelpers.HighlightColor);
@@ -610,7 +618,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		}
 	}
 
-	public void PrepareLevel(PlayerProperties player)
+	public void OnPlayerLeft(PlayerProperties player)
 	{
 		photon.CancelUpload();
 		photon.CancelDownload();
@@ -629,11 +637,11 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		}
 	}
 
-	public void HandleMessage(int actorNumber, byte code, object content)
+	public void OnEvent(int actorNumber, byte code, object content)
 	{
 		if (code == 2)
 		{
-			AddChatLine((string)content, TileEntry._QQ((TileTypes)(GetSlot(actorNumber) + 1)));
+			AddChatLine((string)content, TileEntry.GetColor((TileTypes)(GetSlot(actorNumber) + 1)));
 			if (!GameInstance.IsActive)
 			{
 				input.PlaySound(7004);
@@ -641,7 +649,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		}
 	}
 
-	public void ApplyLevelState(PlayerProperties player, Hashtable changed)
+	public void OnPlayerPropertiesChanged(PlayerProperties player, Hashtable changed)
 	{
 		if (changed.ContainsKey(propertyKeys[SettingKey.DownloadProgress]))
 		{
@@ -764,16 +772,16 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	{
 	}
 
-	public void NavigateBack(string reason)
+	public void OnDisconnected(string reason)
 	{
-		manager.ShowDialog(this);
+		manager.Remove(this);
 	}
 
-	public void OnReady()
+	public void OnConnected()
 	{
 	}
 
-	public void ThrowNotSupported()
+	public void OnDisconnectedByClient()
 	{
 		throw new NotImplementedException();
 	}

@@ -23,6 +23,6 @@ internal static class _bn
 
     internal sealed class Table
     {
-        public string this[int id] => id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public string this[int id] => id.ToString("x8", System.Globalization.CultureInfo.InvariantCulture);
     }
 }

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 
 /// <summary>
 /// Online lobby screen; registers itself with the Photon client while shown so connection callbacks
-/// (OnReady, OnPause, OnShutdown and the rest) arrive here.
+/// (OnConnected, OnPause, OnShutdown and the rest) arrive here.
 /// </summary>
 internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 {
@@ -17,11 +17,17 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	private LevelTileMap playersOnMasterMap;
 	private LevelTileMap roomsMap;
 	private LevelTileMap playersInRoomsMap;
+#if PART_MENUS
 	private NameEntryScreen nameEntry;
+#endif
 	private RegionPingScreen regionScreen;
+#if PART_MENUS
 	private TextEditScreen roomCodeEditor;
+#endif
 	private LodeRunnerGame gameScreen;
+#if PART_MENUS
 	private EditorContext levelPicker;
+#endif
 	private GameSession pendingSession;
 	private bool joiningRandomRoom;
 	private bool changingRegion;
@@ -50,17 +56,27 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		Closing += new EventHandler<EventArgs>(this.OnClosing);
 		this.GetControl<ImageWidget>(Module.q<string>(244989968)).Activated2 += new EventHandler<EventArgs>(this.OnBackClicked);
 		this.GetControl<ImageWidget>(Module.q<string>(-1819493245)).Activated2 += new EventHandler<EventArgs>(this.OnJoinRandomClicked);
+#if PART_MENUS
 		this.GetControl<ImageWidget>(Module.r<string>(-1039022854)).Activated2 += new EventHandler<EventArgs>(this.OnJoinByCodeClicked);
+#endif
 		this.GetControl<ImageWidget>(Module.n<string>(-1845507687)).Activated2 += new EventHandler<EventArgs>(this.OnCreatePublicClicked);
+#if PART_MENUS
 		this.GetControl<ImageWidget>(Module.o<string>(138475518)).Activated2 += new EventHandler<EventArgs>(this.OnChallengeClicked);
+#endif
 		playersOnMasterMap = this.GetControl<LevelTileMap>(Module.n<string>(1318453777));
 		roomsMap = this.GetControl<LevelTileMap>(Module.q<string>(1171660914));
 		playersInRoomsMap = this.GetControl<LevelTileMap>(Module.r<string>(1028069811));
+#if PART_MENUS
 		nameEntry = new NameEntryScreen(GameInstance);
+#endif
+#if PART_MENUS
 		nameEntry.Confirmed += new EventHandler<EventArgs>(this.OnNameConfirmed);
+#endif
 		nameLabel = this.GetControl<TextLabel>(Module.r<string>(-1357872328));
 		nameLabel.Text = this.client.NickName;
+#if PART_MENUS
 		this.GetControl<ImageWidget>(Module.q<string>(-345578031)).Activated2 += new EventHandler<EventArgs>(this.OnChangeNameClicked);
+#endif
 		this.GetControl<ImageWidget>(Module.p<string>(193303777)).Activated2 += new EventHandler<EventArgs>(this.OnChangeRegionClicked);
 		regionLabel = this.GetControl<TextLabel>(Module.n<string>(-699577198));
 		regionScreen = new RegionPingScreen(GameInstance);
@@ -74,13 +90,13 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	public override void Activate()
 	{
 		base.Activate();
-		// A fresh show always starts outside a region switch, so a stale flag cannot make OnReady
+		// A fresh show always starts outside a region switch, so a stale flag cannot make OnConnected
 		// reconnect again.
 		this.changingRegion = false;
 		bool flag = false;
 		this.client.AddListener(this);
 		this.regionLabel.Text = string.Empty;
-		// Already connected to a region: leave the label empty here and let OnReady fill it in.
+		// Already connected to a region: leave the label empty here and let OnConnected fill it in.
 		if (!string.IsNullOrEmpty(this.client.CloudRegion))
 		{
 			return;
@@ -141,6 +157,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		// callback replaces or removes it.
 		this.client.CreateRoom(true, null);
 	}
+#if PART_MENUS
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnChallengeClicked(object sender, EventArgs e)
 	{
@@ -159,6 +176,8 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			Module.r<string>(-1898579073)
 		}, Module.n<string>(1916073931));
 	}
+#endif
+#if PART_MENUS
 	private void OnLevelFileSelected(object sender, EventArgs e)
 	{
 		try
@@ -173,11 +192,11 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			}
 			// The first cell names the challenger; a file whose first user is this client is
 			// rejected.
-			if (session.cells[0].UserId == this.client.UserId)
+			if (session.cells[0].Label == this.client.UserId)
 			{
 				this.manager.helpOverlay.Open(string.Format(CultureInfo.InvariantCulture, Strings.Get(98529), new object[]
 				{
-					session.cells[0].UserId
+					session.cells[0].Label
 				}), PromptScreen.PromptChoice.Yes);
 				this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 				return;
@@ -189,7 +208,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			string[] array = new string[session.Attempts];
 			for (int i = 0; i < array.Length; i++)
 			{
-				array[i] = session.cells[i].UserId;
+				array[i] = session.cells[i].Label;
 			}
 			this.manager.helpOverlay.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
 			// Private room limited to the listed users.
@@ -200,6 +219,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			this.manager.helpOverlay.Open(Strings.Get(98528), PromptScreen.PromptChoice.Yes);
 		}
 	}
+#endif
 	private void OnJoinRandomClicked(object sender, EventArgs e)
 	{
 		if (!this.EnsureRegion())
@@ -211,6 +231,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.joiningRandomRoom = true;
 		this.client.JoinRandomRoom();
 	}
+#if PART_MENUS
 	private void OnJoinByCodeClicked(object sender, EventArgs e)
 	{
 		if (!this.EnsureRegion())
@@ -228,6 +249,8 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.roomCodeEditor.Position = 36;
 		this.roomCodeEditor.IsChecked = true;
 	}
+#endif
+#if PART_MENUS
 	private void OnRoomCodeEntered(object sender, EventArgs e)
 	{
 		// A code whose length differs from the required Position is treated like a failed join and
@@ -240,6 +263,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.joiningRandomRoom = false;
 		this.client.JoinRoom(this.roomCodeEditor.CurrentText);
 	}
+#endif
 	private void OnGameClosed(object sender, EventArgs e)
 	{
 		this.Activate();
@@ -253,6 +277,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			this.StatusChanged(sender, e);
 		}
 	}
+#if PART_MENUS
 	private void OnChangeNameClicked(object sender, EventArgs e)
 	{
 		this.input.PlaySound(7000);
@@ -260,11 +285,14 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.nameEntry.SetLimits(98516, 98517, 98518);
 		this.nameEntry.MaxLength = 16;
 	}
+#endif
+#if PART_MENUS
 	private void OnNameConfirmed(object sender, EventArgs e)
 	{
 		this.client.NickName = this.nameEntry.Name;
 		this.nameLabel.Text = this.nameEntry.Name;
 	}
+#endif
 	private void OnChangeRegionClicked(object sender, EventArgs e)
 	{
 		this.input.PlaySound(7000);
@@ -284,11 +312,11 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.manager.helpOverlay.Open(Strings.Get(98535), PromptScreen.PromptChoice.Cancel);
 		this.manager.helpOverlay.SetThresholds(0, 0, 98536);
 		this.regionLabel.Text = string.Empty;
-		// Saved before disconnecting; once disconnected, ThrowNotSupported reconnects and OnReady
-		// then connects to this region.
+		// Saved before disconnecting; once disconnected, OnDisconnectedByClient reconnects and
+		// OnConnected then connects to this region.
 		SettingsStore.CurrentSettings.PreferredRegion = this.regionScreen.SelectedRegionCode;
-		// Setting changingRegion makes the next OnReady and ThrowNotSupported take the switch
-		// path.
+		// Setting changingRegion makes the next OnConnected and OnDisconnectedByClient take the
+		// switch path.
 		this.changingRegion = true;
 		this.client.DisconnectClient();
 	}
@@ -343,7 +371,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.manager.helpOverlay.Open(Strings.Get(messageId), PromptScreen.PromptChoice.Yes);
 		this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 	}
-	public void NavigateBack(string p8)
+	public void OnDisconnected(string p8)
 	{
 		this.manager.Remove(this);
 		if (this.Disconnected != null)
@@ -351,7 +379,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			this.Disconnected(this, EventArgs.Empty);
 		}
 	}
-	public void OnReady()
+	public void OnConnected()
 	{
 		// Normal connect only updates the label; during a switch it removes the spinner prompt and
 		// connects to the new region.
@@ -364,7 +392,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.client.ConnectToRegion(SettingsStore.CurrentSettings.PreferredRegion);
 		this.changingRegion = false;
 	}
-	public void ThrowNotSupported()
+	public void OnDisconnectedByClient()
 	{
 		// Only a region switch is handled here; any other call throws.
 		if (this.changingRegion)

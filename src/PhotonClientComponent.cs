@@ -788,7 +788,7 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
       while (enumerator.MoveNext())
       {
         if (enumerator.Current is IConnectionAware screen)
-          screen.OnDisconnect();
+          screen.OnPause();
       }
     }
     // Only the creating client draws the seed. It is stored as a room property so that clients who
@@ -814,7 +814,7 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
     using (HashSet<object>.Enumerator enumerator = this.listeners.GetEnumerator())
     {
       while (enumerator.MoveNext())
-        (enumerator.Current as IConnectionAware)?.OnPause();
+        (enumerator.Current as IConnectionAware)?.OnDisconnect();
     }
     // The master client already seeded RandomSource when it created the room. Every other client
     // reads the stored seed, and the cast throws if the property is missing.

@@ -79,7 +79,8 @@ namespace Photon.Realtime
         ConnectedToMasterServer, Joining, Joined, Leaving, Disconnecting, Disconnected
     }
 
-    public enum DisconnectCause { DisconnectByClientLogic }
+    /// <summary>Why a client is disconnected: it asked to be, or its connection was lost (ClientTimeout).</summary>
+    public enum DisconnectCause { DisconnectByClientLogic, ClientTimeout }
 
     public interface IConnectionCallbacks
     {
