@@ -47,7 +47,7 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
 
   public override void Initialize()
   {
-    // The component stays disabled until EnsureConnected creates the client. Update and the
+    // The component stays disabled until Connect creates the client. Update and the
     // members that read Client assume the client already exists.
     this.Enabled = false;
     base.Initialize();
@@ -276,7 +276,7 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
     WebClient webClient = new WebClient();
     try
     {
-      // The cancel delegate keeps a reference to the WebClient, so InvokeUploadCancel can reach it
+      // The cancel delegate keeps a reference to the WebClient, so CancelUpload can reach it
       // later through cancelUpload.
       this.cancelUpload = (Action) (() =>
       {
