@@ -8,8 +8,10 @@ using Xunit;
 /// Two players in one process: each a started program with its own client, meeting in the
 /// stand-in's cloud.
 /// </summary>
-public class OnlineTests
+public class OnlineTests : IDisposable
 {
+    public void Dispose() => TestEnvironment.ReleaseAudio();
+
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
     private static void Pump(params Game[] games)
