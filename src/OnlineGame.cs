@@ -17,17 +17,11 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	private LevelTileMap playersOnMasterMap;
 	private LevelTileMap roomsMap;
 	private LevelTileMap playersInRoomsMap;
-#if PART_MENUS
 	private NameEntryScreen nameEntry;
-#endif
 	private RegionPingScreen regionScreen;
-#if PART_MENUS
 	private TextEditScreen roomCodeEditor;
-#endif
 	private LodeRunnerGame gameScreen;
-#if PART_MENUS
 	private EditorContext levelPicker;
-#endif
 	private GameSession pendingSession;
 	private bool joiningRandomRoom;
 	private bool changingRegion;
@@ -56,27 +50,17 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		Closing += new EventHandler<EventArgs>(this.OnClosing);
 		this.GetControl<ImageWidget>(Module.q<string>(244989968)).Activated2 += new EventHandler<EventArgs>(this.OnBackClicked);
 		this.GetControl<ImageWidget>(Module.q<string>(-1819493245)).Activated2 += new EventHandler<EventArgs>(this.OnJoinRandomClicked);
-#if PART_MENUS
 		this.GetControl<ImageWidget>(Module.r<string>(-1039022854)).Activated2 += new EventHandler<EventArgs>(this.OnJoinByCodeClicked);
-#endif
 		this.GetControl<ImageWidget>(Module.n<string>(-1845507687)).Activated2 += new EventHandler<EventArgs>(this.OnCreatePublicClicked);
-#if PART_MENUS
 		this.GetControl<ImageWidget>(Module.o<string>(138475518)).Activated2 += new EventHandler<EventArgs>(this.OnChallengeClicked);
-#endif
 		playersOnMasterMap = this.GetControl<LevelTileMap>(Module.n<string>(1318453777));
 		roomsMap = this.GetControl<LevelTileMap>(Module.q<string>(1171660914));
 		playersInRoomsMap = this.GetControl<LevelTileMap>(Module.r<string>(1028069811));
-#if PART_MENUS
 		nameEntry = new NameEntryScreen(GameInstance);
-#endif
-#if PART_MENUS
 		nameEntry.Confirmed += new EventHandler<EventArgs>(this.OnNameConfirmed);
-#endif
 		nameLabel = this.GetControl<TextLabel>(Module.r<string>(-1357872328));
 		nameLabel.Text = this.client.NickName;
-#if PART_MENUS
 		this.GetControl<ImageWidget>(Module.q<string>(-345578031)).Activated2 += new EventHandler<EventArgs>(this.OnChangeNameClicked);
-#endif
 		this.GetControl<ImageWidget>(Module.p<string>(193303777)).Activated2 += new EventHandler<EventArgs>(this.OnChangeRegionClicked);
 		regionLabel = this.GetControl<TextLabel>(Module.n<string>(-699577198));
 		regionScreen = new RegionPingScreen(GameInstance);
@@ -157,7 +141,6 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		// callback replaces or removes it.
 		this.client.CreateRoom(true, null);
 	}
-#if PART_MENUS
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnChallengeClicked(object sender, EventArgs e)
 	{
@@ -169,20 +152,18 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		if (this.levelPicker == null)
 		{
 			this.levelPicker = new EditorContext(GameInstance);
-			this.levelPicker.FileSelected += new EventHandler<EventArgs>(this.OnLevelFileSelected);
+			this.levelPicker.FileChanged += new EventHandler<EventArgs>(this.OnLevelFileSelected);
 		}
-		this.levelPicker.Show(new string[]
+		this.levelPicker.OpenFiles(new string[]
 		{
 			Module.r<string>(-1898579073)
 		}, Module.n<string>(1916073931));
 	}
-#endif
-#if PART_MENUS
 	private void OnLevelFileSelected(object sender, EventArgs e)
 	{
 		try
 		{
-			GameSession session = LevelFile.Load(this.levelPicker.FilePath);
+			GameSession session = LevelFile.Load(this.levelPicker.PendingPath);
 			// Only files whose CurrentLevel is ONLINE can be used for a challenge.
 			if (session.CurrentLevel != ConnectionState.ONLINE)
 			{
@@ -219,7 +200,6 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			this.manager.helpOverlay.Open(Strings.Get(98528), PromptScreen.PromptChoice.Yes);
 		}
 	}
-#endif
 	private void OnJoinRandomClicked(object sender, EventArgs e)
 	{
 		if (!this.EnsureRegion())
@@ -231,7 +211,6 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.joiningRandomRoom = true;
 		this.client.JoinRandomRoom();
 	}
-#if PART_MENUS
 	private void OnJoinByCodeClicked(object sender, EventArgs e)
 	{
 		if (!this.EnsureRegion())
@@ -249,8 +228,6 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.roomCodeEditor.Position = 36;
 		this.roomCodeEditor.IsChecked = true;
 	}
-#endif
-#if PART_MENUS
 	private void OnRoomCodeEntered(object sender, EventArgs e)
 	{
 		// A code whose length differs from the required Position is treated like a failed join and
@@ -263,7 +240,6 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.joiningRandomRoom = false;
 		this.client.JoinRoom(this.roomCodeEditor.CurrentText);
 	}
-#endif
 	private void OnGameClosed(object sender, EventArgs e)
 	{
 		this.Activate();
@@ -277,7 +253,6 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 			this.StatusChanged(sender, e);
 		}
 	}
-#if PART_MENUS
 	private void OnChangeNameClicked(object sender, EventArgs e)
 	{
 		this.input.PlaySound(7000);
@@ -285,14 +260,11 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		this.nameEntry.SetLimits(98516, 98517, 98518);
 		this.nameEntry.MaxLength = 16;
 	}
-#endif
-#if PART_MENUS
 	private void OnNameConfirmed(object sender, EventArgs e)
 	{
 		this.client.NickName = this.nameEntry.Name;
 		this.nameLabel.Text = this.nameEntry.Name;
 	}
-#endif
 	private void OnChangeRegionClicked(object sender, EventArgs e)
 	{
 		this.input.PlaySound(7000);
