@@ -10,6 +10,9 @@ using Xunit;
 /// </summary>
 public class OnlineTests : IDisposable
 {
+    /// <summary>Each test's programs start with working audio, whatever games ran before.</summary>
+    public OnlineTests() => TestEnvironment.ReleaseAudio();
+
     public void Dispose() => TestEnvironment.ReleaseAudio();
 
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
