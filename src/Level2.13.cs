@@ -293,9 +293,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
             }
             else
             {
-#if PART_ONLINE
                 keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
-#endif
             }
         }
         SetTextureParameter(effectParameter, contentLoader.Load<CachedTexture>(ThemeRenderer.GetThemeOffset(level.Style), null).Texture);
@@ -326,9 +324,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         screen.ShowMessage(messageIndex, level.Title);
         LoadTileMap();
         state.Lives = level.Revision;
-#if PART_ONLINE
         keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
-#endif
         assets.LoadTheme(level.Style, level.Lives, true);
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {

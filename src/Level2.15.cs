@@ -193,13 +193,11 @@ internal partial class Level2
     {
         // In an online room, only a player with the _NC property may send commands. Every other
         // player is refused here.
-#if PART_ONLINE
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
         {
             this.SendChatMessage(Strings.Get(20039));
             return;
         }
-#endif
         this.SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
     }
 
@@ -252,13 +250,11 @@ internal partial class Level2
 
     private void OnSpeedChanged(object sender, EventArgs e)
     {
-#if PART_ONLINE
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
         {
             this.PollGamePads();
             return;
         }
-#endif
         this.SendNetworkMessage(GameCommand.AdjustSpeed, new object[] { SettingsStore.CurrentSettings.GameSpeed });
     }
 
@@ -308,23 +304,19 @@ internal partial class Level2
             return;
         }
         this.exitCallback = null;
-#if PART_ONLINE
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
         {
             return;
         }
-#endif
         this.SendNetworkMessage(GameCommand.ExtraLife, new object[] { (TileTypes)forwarder.Sender });
     }
 
     private void OnRestartRequested(object sender, EventArgs e)
     {
-#if PART_ONLINE
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
         {
             return;
         }
-#endif
         this.SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
     }
 
@@ -334,12 +326,10 @@ internal partial class Level2
         {
             return;
         }
-#if PART_ONLINE
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties._NC)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
         {
             return;
         }
-#endif
         // This stops a next step past the last regular stage while bonus stages are active.
         if (this.state.IsFlipped && (int)this.state.CurrentLevel == 0 && this.level.Revision > this.state.Capacity)
         {

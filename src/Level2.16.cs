@@ -77,12 +77,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			return;
 		}
 		this.isEditing = true;
-#if PART_ONLINE
 		this.session.LocalPlayer.ExtraFlagEnabled = true;
 		this.session.AddListener(this);
 		// After 2 seconds the scheduled ClearPauseFlag callback runs.
 		this.session.ScheduleCallback(2000, new Action(this.ClearPauseFlag));
-#endif
 		this.backgroundTexture = this.contentLoader.Load<Texture2D>(130, null);
 		this.isPending = true;
 		this.holeTileId = (ushort)(this.goldTileId / 2);
@@ -103,22 +101,17 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			this.lives = 0;
 			this.highestLevel = 0;
 			this.frameHistory.Clear();
-#if PART_ONLINE
 			this.session.DisconnectClient();
-#endif
 			bool flag2 = this.hoveredTile != null;
 			if (flag2)
 			{
 				this.hoveredTile.Dispose();
 			}
 			this.isEditing = false;
-#if PART_ONLINE
 			this.session.RemoveListener(this);
-#endif
 		}
 	}
 
-#if PART_ONLINE
 	private void SendTurn(ushort turn)
 	{
 		Packet cf = new Packet
@@ -149,7 +142,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.RegisterSprite(cf);
 		this.session.RaiseEvent(2, cf.ToBytes(), true);
 	}
-#endif
 
 	private void UpdateLatencyMarker()
 	{
@@ -158,11 +150,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			return;
 		}
-#if PART_ONLINE
 		// Only the first actor measures lag. It averages the Priority values, which hold the
 		// clamped RTTs, over a window of goldTileId turns and broadcasts one marker for everyone
 		// to use.
-		if (this.session.Properties.IsFirstActor)
+		if (this.session.Properties.IsLocalMaster)
 		{
 			foreach (Packet current in this.messageQueues[this.currentKey])
 			{
@@ -195,7 +186,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 				this.frameHistory.Clear();
 			}
 		}
-#endif
 		// Every client, including the first actor, applies the marker to checksumSlot only at its
 		// own lastSlot boundary, so a marker received in between does not take effect in the
 		// middle of a window.
@@ -229,9 +219,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			{
 				this.WriteResyncReport();
 				this.screenManager.helpOverlay.Open(Strings.Get(20033), PromptScreen.PromptChoice.None);
-#if PART_ONLINE
 				this.session.ScheduleCallback(this.levelNumber, new Action(this.ResumeAfterResync));
-#endif
 				this.isFinished = true;
 				// The resync counter restarts whenever the level revision changes, so only
 				// repeated mismatches on the same revision move toward the fatal limit in
@@ -260,9 +248,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			// of the other players.
 			uint item = this.ComputeLocalChecksum();
 			this.frameIds.Add(item);
-#if PART_ONLINE
 			this.session.RaiseEvent(4, item, true);
-#endif
 			this.exitTileId = this.ToTileKey(this.currentKey + this.slotCount);
 		}
 	}
@@ -273,10 +259,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.AppendLine(builder, "melb.ln.resync.printf");
 		this.AppendNewLine(builder);
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.timer", this.currentKey));
-#if PART_ONLINE
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.time", this.session.RandomSeed));
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.rng", this.NextAny(PhotonClientComponent.RandomSource)));
-#endif
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.lde", this.level.Revision));
 		this.AppendLine(builder, this.ConcatThreeStrings("melb.ln.resync.settings", SettingsStore.AssemblyVersion, "melb.ln.resync.sep"));
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.enemy", this.activeCount));
@@ -357,9 +341,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			bool flag5 = !this.IsNullOrEmptyString(this.pendingScreen.LabelText);
 			if (flag5)
 			{
-#if PART_ONLINE
 				this.SendChatMessage(this.pendingScreen.LabelText);
-#endif
 			}
 		}
 		else
@@ -368,14 +350,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		}
 	}
 
-#if PART_ONLINE
 	private void SendChatMessage(string text)
 	{
 		TileEntry entry = this.state.GetCellById(this.session.ActorNumber);
 		this.session.RaiseEvent(3, text, false);
 		this.AddMessage(text, entry.GetColor(), false);
 	}
-#endif
 
 	private void AddMessage(string text, Color color, bool playSound = true)
 	{
@@ -427,9 +407,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.SaveReport();
 		this.isFinished = true;
 		this.screenManager.helpOverlay.Open(Strings.Get(messageId), PromptScreen.PromptChoice.None);
-#if PART_ONLINE
 		this.session.ScheduleCallback(this.levelNumber, new Action(this.MarkPanelDirty));
-#endif
 	}
 
 	private void OnTileChanged(TileTypes type, int x, int y)

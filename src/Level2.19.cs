@@ -82,7 +82,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             return;
         }
         isDirty = true;
-#if PART_ONLINE
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {
             // The other players see the property and do not take this player's leaving as a fault.
@@ -91,7 +90,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             session.ScheduleCallback(1200, RequestRedraw);
             return;
         }
-#endif
         clearAction = FinishGame;
         RefreshHud();
     }
@@ -411,12 +409,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
-#if PART_ONLINE
-        if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties._NC)
+        if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties.IsLocalMaster)
         {
             return;
         }
-#endif
         decimal step = 0.05m;
         decimal change = decimal.Zero;
         if (state.Speed > step && IsHoldElapsed(gameTime, new Keys[] { Keys.F5, SettingsStore.CurrentSettings.DecreaseSpeed }))
@@ -459,12 +455,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
-#if PART_ONLINE
-        if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties._NC)
+        if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties.IsLocalMaster)
         {
             return;
         }
-#endif
         if (clock.IsMacCommandHeld())
         {
             if (clock.WasKeyReleased(Keys.OemOpenBrackets))

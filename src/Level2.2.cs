@@ -158,13 +158,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			return;
 		}
 		// Online play sends input instead of building packets locally.
-#if PART_ONLINE
 		if (state.CurrentLevel == ConnectionState.ONLINE)
 		{
 			SendTurn(key);
 			return;
 		}
-#endif
 
 		foreach (Actor actor in Entities)
 		{

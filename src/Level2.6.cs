@@ -102,11 +102,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {
             ColoredTextQueue.EnqueueRed(string.Empty);
-#if PART_ONLINE
             ColoredTextQueue.EnqueueRed(string.Format("Random Seed: {0}", session.RandomSeed));
             ColoredTextQueue.EnqueueRed(string.Format("Networking In: {0}KB   Out: {1}KB", Math.Round(session.BytesIn / 1024d, 0), Math.Round(session.BytesOut / 1024d, 0)));
             ColoredTextQueue.EnqueueRed(string.Format("Round Trip: {0}", session.RoundTripTime));
-#endif
             ColoredTextQueue.EnqueueRed(string.Format("Checksum Slot: {0}", checksumSlot));
         }
     }
@@ -198,10 +196,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
             // Online, the local player always gives the life, even if another player has more. The
             // receiver is still the non-Bungler entry with the fewest lives.
-#if PART_ONLINE
             if (state.CurrentLevel == ConnectionState.ONLINE)
                 donorType = state.GetCellById(session.ActorNumber).TileType;
-#endif
 
             // Nothing is sent when the donor and receiver are the same type. This happens when
             // only one non-Bungler entry exists, when every entry is a Bungler (both stay None),
@@ -212,9 +208,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         // Online, only the master client may restart the puzzle. Offline, anyone can.
         bool mayRestart = state.CurrentLevel != ConnectionState.ONLINE;
-#if PART_ONLINE
-        mayRestart = mayRestart || session.Properties.IsMasterClient;
-#endif
+        mayRestart = mayRestart || session.Properties.IsLocalMaster;
         if (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.R) && mayRestart)
             SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
 
@@ -257,9 +251,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // The flare is tagged with the local player's tile type. It is sent on every frame the
             // trigger is held, not just once.
             Point cell = GridHelpers.ToGridCell(clock.PointerPosition);
-#if PART_ONLINE
             SendNetworkMessage(GameCommand.Flare, new object[] { state.GetCellById(session.ActorNumber).TileType, cell.X, cell.Y });
-#endif
         }
 
         //

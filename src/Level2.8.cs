@@ -56,10 +56,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     private void SendPauseState(bool paused) {
         if (this.IsEnabled()) {
             TileTypes tile = default(TileTypes);
-#if PART_ONLINE
             if (this.state.CurrentLevel == ConnectionState.ONLINE)
                 tile = this.state.GetCellById(this.session.ActorNumber).TileType;
-#endif
             this.SendNetworkMessage(GameCommand.PauseGame, paused, tile);
         }
     }
@@ -149,11 +147,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             return false;
         }
 
-#if PART_ONLINE
         if (this.state.CurrentLevel == ConnectionState.ONLINE) {
-            return this.session.Properties.IsReady();
+            return this.session.Properties.AllPlayersHaveRequiredProperties();
         }
-#endif
 
         return true;
     }

@@ -119,9 +119,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	private readonly List<SpriteAnimation> activeSprites;
 	private readonly List<SpriteAnimation> bricks;
 	private readonly List<SpriteAnimation> digSprites;
-#if PART_ONLINE
 	private PhotonClientComponent session;
-#endif
 	private TileTypes selectedTile;
 	private TileTypes exitedFirst;
 	private bool isEditing;
@@ -263,9 +261,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		base.DrawOrder = 10;
 		this.contentLoader = (AssetLoader)base.Game.Services.GetService(typeof(AssetLoader));
 		base.Enabled = false;
-#if PART_ONLINE
 		this.session = (PhotonClientComponent)base.Game.Services.GetService(typeof(PhotonClientComponent));
-#endif
 		this.clock = (InputHandler)base.Game.Services.GetService(typeof(InputHandler));
 		this.assets = (ThemeRenderer)base.Game.Services.GetService(typeof(ThemeRenderer));
 		this.gameSession = (LevelScreen)base.Game.Services.GetService(typeof(LevelScreen));
@@ -439,16 +435,12 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		if (this.state.IsVisible)
 		{
 			this.messageQueues = this.state.packetQueues;
-#if PART_ONLINE
 			PhotonClientComponent.RandomSource = new Random(this.state.SelectedIndex);
-#endif
 			this.capacity = this.messageQueues.Count;
 		}
 		if (this.state.IsLocked)
 		{
-#if PART_ONLINE
 			PhotonClientComponent.RandomSource = new Random(this.state.SelectedIndex);
-#endif
 		}
 		this.frameTimer.Restart();
 	}
