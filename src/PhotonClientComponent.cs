@@ -47,9 +47,9 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
 
   public override void Initialize()
   {
-    // The component stays disabled until Connect creates the client. Update and the
-    // members that read Client assume the client already exists.
-    this.Enabled = false;
+    // The client exists from the start, so the members that read it answer before any connection
+    // (actor number -1, no seed, no traffic), as single play reads them.
+    this.CreateClient();
     base.Initialize();
   }
 
