@@ -18,9 +18,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	private ListMenu chatList;
 	private TextBox chatInput;
 	private ListMenu playerList;
-#if PART_MENUS
 	private Dialog settingsDialog;
-#endif
 
 	private int masterButtonX;
 	private SeekBarScreen chatScrollBar;
@@ -87,9 +85,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		progressBarWidth = progressBars[0].Width;
 		GetControl<ImageWidget>(Module.o<string>(-417560757)).Activated2 += OnSendClicked;
 		GetControl<ImageWidget>(Module.r<string>(1746474214)).Activated2 += OnScrollDownClicked;
-#if PART_MENUS
 		GetControl<ImageWidget>(Module.o<string>(34749441)).Activated2 += OnSettingsClicked;
-#endif
 		masterButtonX = GetControl<ImageWidget>(Module.o<string>(2105571637)).LocalX;
 		for (int i = 2; i < 5; i++)
 		{
@@ -168,13 +164,11 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		{
 			if (!state.HasStarted)
 			{
-#if PART_MENUS
 				if (settingsDialog == null)
 				{
 					settingsDialog = new Dialog(GameInstance);
 					settingsDialog.StateChanged += OnSettingsChanged;
 				}
-#endif
 			}
 			else
 			{
@@ -251,7 +245,6 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		LeaveLobby();
 	}
 
-#if PART_MENUS
 	private void OnSettingsClicked(object sender, EventArgs e)
 	{
 		input.PlaySound(7000);
@@ -260,7 +253,6 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		settingsDialog.LoadState(session);
 		chatInput.Deactivate();
 	}
-#endif
 
 	private void OnSettingsChanged(object sender, GameSession state)
 	{

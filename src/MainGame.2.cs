@@ -40,17 +40,13 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private LevelScreen _levelScreen;
 
-#if PART_ONLINE
 	private PhotonClientComponent _photonClient;
-#endif
 
 	private Texture2D _logoTexture;
 
 	private Dialog _dialog;
 
-#if PART_ONLINE
 	private OnlineGame _onlineGame;
-#endif
 
 	private int _codeIndex;
 
@@ -120,10 +116,8 @@ internal class MainGame : ScreenBase, IUpdatable
 #endif
 		_optionsScreen = new OptionsScreen3(GameInstance);
 		_dialog = new Dialog(GameInstance);
-#if PART_ONLINE
 		_onlineGame = new OnlineGame(GameInstance);
 		_photonClient = (PhotonClientComponent)GameInstance.Services.GetService(typeof(PhotonClientComponent));
-#endif
 		_panelAnimation = loader.Load<SpriteAnimation>(757, (ReadContext)null);
 		_panelAnimation.IsLooping = true;
 		LoadLayout(940);
@@ -135,18 +129,14 @@ internal class MainGame : ScreenBase, IUpdatable
 		_level.Reset += OnLevelReset;
 #endif
 		GetControl<ImageWidget>(Module.r<string>(-406752822)).Activated2 += OnMultiPlayerClicked;
-#if PART_ONLINE
 		GetControl<ImageWidget>(Module.o<string>(-1138537620)).Activated2 += OnOnlineClicked;
-#endif
 		GetControl<ImageWidget>(Module.q<string>(-45504761)).Activated2 += OnCustomClicked;
 		GetControl<ImageWidget>(Module.q<string>(-1793042109)).Activated2 += OnOptionsClicked;
 		GetControl<ImageWidget>(Module.r<string>(-1691651321)).Activated2 += OnExitClicked;
 		GetControl<ImageWidget>(Module.o<string>(267989801)).Activated2 += OnUnlockClicked;
-#if PART_ONLINE
 		_onlineGame.Updated += OnOnlineGameUpdated;
 		_onlineGame.StatusChanged += OnSessionReady;
 		_onlineGame.Disconnected += OnOnlineGameDisconnected;
-#endif
 		_dialog.Closed += OnClosed;
 		_dialog.StateChanged += OnSessionReady;
 	}
@@ -283,7 +273,6 @@ internal class MainGame : ScreenBase, IUpdatable
 		_dialog.SetMode(ConnectionState.MULTIPLAYER);
 	}
 
-#if PART_ONLINE
 	private void OnOnlineClicked(object sender, EventArgs e)
 	{
 		// Online play needs the ready flag; otherwise only a prompt is shown and no connection is
@@ -305,7 +294,6 @@ internal class MainGame : ScreenBase, IUpdatable
 		_photonClient.AddListener(this);
 		_photonClient.Connect();
 	}
-#endif
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnCustomClicked(object sender, EventArgs e)
@@ -408,9 +396,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	{
 		Activate();
 		input.PlaySound(6007, 0.2f);
-#if PART_ONLINE
 		_photonClient.RemoveListener(this);
-#endif
 		manager.helpOverlay.AttachPanel(_panelAnimation);
 		_panelAnimation.StartFrame = 0;
 		_panelAnimation.SetRange(0, 2);
@@ -420,13 +406,9 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	public void OnConnected()
 	{
-#if PART_ONLINE
 		_photonClient.RemoveListener(this);
-#endif
 		manager.Remove(this);
-#if PART_ONLINE
 		_onlineGame.Activate();
-#endif
 	}
 
 	public void OnDisconnectedByClient()
@@ -650,9 +632,7 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnConnectCancelled()
 	{
-#if PART_ONLINE
 		_photonClient.RemoveListener(this);
 		_photonClient.DisconnectClient();
-#endif
 	}
 }

@@ -20,9 +20,7 @@ internal class OptionsScreen3 : ScreenBase
     private const string AudioPage = "4900";
     private const string ControlsPage = "4905";
 
-#if PART_ONLINE
     private PhotonClientComponent photon;
-#endif
     private BackgroundSprite generalPage;
     private BackgroundSprite videoPage;
     private BackgroundSprite audioPage;
@@ -63,9 +61,7 @@ internal class OptionsScreen3 : ScreenBase
 
     protected override void LoadContent()
     {
-#if PART_ONLINE
         this.photon = (PhotonClientComponent)this.GameInstance.Services.GetService(typeof(PhotonClientComponent));
-#endif
         this.LoadLayout(920);
         // The layout's window mode is the one used when the screen is not opened as modal.
         this.defaultMode = this.Mode;
@@ -404,9 +400,7 @@ internal class OptionsScreen3 : ScreenBase
         }
         // While an online game runs, only a player with the room's flag may change the speed.
         bool locked = false;
-#if PART_ONLINE
-        locked = this.photon.IsRunning && !this.photon.Properties._NC;
-#endif
+        locked = this.photon.IsRunning && !this.photon.Properties.IsLocalMaster;
         this.speedSlider.IsVisible = !locked;
         label.Color = locked ? new Color(123, 107, 83) : this.speedTextColor;
         this.SetUpKeyLabel("speed_getKey", SettingsStore.CurrentSettings.IncreaseSpeed, (code, l) => SettingsStore.CurrentSettings.IncreaseSpeed = (Keys)code);

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Photon.Realtime;
 using Xunit;
 
@@ -8,13 +9,8 @@ using Xunit;
 /// Two players in one process: each a started program with its own client, meeting in the
 /// stand-in's cloud.
 /// </summary>
-public class OnlineTests : IDisposable
+public class OnlineTests
 {
-    /// <summary>Each test's programs start with working audio, whatever games ran before.</summary>
-    public OnlineTests() => TestEnvironment.ReleaseAudio();
-
-    public void Dispose() => TestEnvironment.ReleaseAudio();
-
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
     private static void Pump(params Game[] games)
@@ -23,34 +19,39 @@ public class OnlineTests : IDisposable
             foreach (Game game in games) game.RunOneFrame();
     }
 
-    private static void Click(object screen, string handler) => screen.GetType().GetMethod(handler, Private).Invoke(screen, new object[] { null, EventArgs.Empty });
-
     private static T Get<T>(object owner, string field) => (T)owner.GetType().GetField(field, Private).GetValue(owner);
 
+    /// <summary>Presses a button as a click on it does.</summary>
+    private static void Press(CompositeComponent screen, int name) =>
+        typeof(ImageWidget).GetMethod("RaiseActivated2", Private).Invoke(screen.GetControl<ImageWidget>(Module.n<string>(name)), null);
+
     /// <summary>
-    /// A program that went online as the title's online item does: connect, then the lobby, which
-    /// connects to the saved region.
+    /// A player who started the program, skipped the credits and took the title's online item; the
+    /// lobby then connects to the saved region.
     /// </summary>
-    private static (MainGame2 Game, PhotonClientComponent Client, OnlineGame Lobby) GoOnline(string name)
+    private static (MainGame2 Game, PhotonClientComponent Client, MainGame Title, OnlineGame Lobby) GoOnline(string name)
     {
         MainGame2 game = TestEnvironment.StartProgram();
         SettingsStore.CurrentSettings.PreferredRegion = "eu";
+        typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(game.Services.GetService<InputHandler>(), new KeyboardState(Keys.Escape));
+        game.RunOneFrame();
+        var title = (MainGame)game.Services.GetService<WindowManager>().TopDialog;
         var client = game.Services.GetService<PhotonClientComponent>();
-        client.Connect();
+        Press(title, -1138537620);
         Pump(game);
         client.NickName = name;
-        var lobby = new OnlineGame(game);
-        lobby.Activate();
-        Pump(game);
-        return (game, client, lobby);
+        return (game, client, title, Get<OnlineGame>(title, "_onlineGame"));
     }
 
-    /// <summary>A creates a public room from its lobby and B joins it by the room's code.</summary>
-    private static (LodeRunnerGame A, LodeRunnerGame B) MeetInARoom(OnlineGame lobbyA, OnlineGame lobbyB, PhotonClientComponent a, PhotonClientComponent b, params Game[] games)
+    /// <summary>A creates a public room in its lobby; B enters the room's code in its lobby.</summary>
+    private static (LodeRunnerGame A, LodeRunnerGame B) MeetInARoom(OnlineGame lobbyA, OnlineGame lobbyB, PhotonClientComponent a, params Game[] games)
     {
-        Click(lobbyA, "OnCreatePublicClicked");
+        Press(lobbyA, -1845507687);
         Pump(games);
-        b.JoinRoom(a.Properties.RoomName);
+        Press(lobbyB, -1039022854);
+        var code = Get<TextEditScreen>(lobbyB, "roomCodeEditor");
+        code.SetText(a.Properties.RoomName);
+        Press(code, 141373316);
         Pump(games);
         return (Get<LodeRunnerGame>(lobbyA, "gameScreen"), Get<LodeRunnerGame>(lobbyB, "gameScreen"));
     }
@@ -58,26 +59,27 @@ public class OnlineTests : IDisposable
     [Fact]
     public void ARoomCreatedInOneLobbyIsJoinedByCodeFromAnotherAndItsChatReachesBoth()
     {
-        var (gameA, a, lobbyA) = GoOnline("ann");
+        var (gameA, a, _, lobbyA) = GoOnline("ann");
         using MainGame2 _a = gameA;
-        var (gameB, b, lobbyB) = GoOnline("bob");
+        var (gameB, b, _, lobbyB) = GoOnline("bob");
         using MainGame2 _b = gameB;
         Assert.Equal("eu", a.CloudRegion);
+        Assert.True(lobbyA.IsActive);
 
-        var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, b, gameA, gameB);
+        var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, gameA, gameB);
         Assert.True(roomA.IsActive && roomB.IsActive && !lobbyA.IsActive && !lobbyB.IsActive);
         foreach (LodeRunnerGame room in new[] { roomA, roomB })
             Assert.Equal(new[] { "ann", "bob" }, Get<ListMenu>(room, "playerList").Items.ConvertAll(item => item.Text).GetRange(0, 2));
 
         Get<TextBox>(roomB, "chatInput").Text = "hello";
-        Click(roomB, "OnSendClicked");
+        Press(roomB, -417560757);
         Pump(gameA, gameB);
         Assert.Contains(Get<ListMenu>(roomA, "chatList").Items, item => item.Text == "hello");
 
-        Click(roomB, "OnLeaveClicked");
+        Press(roomB, 244989968);
         Pump(gameA, gameB);
         Assert.True(lobbyB.IsActive);
-        Click(lobbyB, "OnJoinRandomClicked");
+        Press(lobbyB, -1819493245);
         Pump(gameA, gameB);
         Assert.True(roomB.IsActive);
         Assert.Equal(2, a.Properties.PlayerCount);
@@ -86,21 +88,25 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void ADroppedConnectionClosesTheRoomAndTheOtherPlayerIsToldItsMasterLeft()
+    public void APlayerLeavingOrADroppedConnectionShowsItsPromptAndReturnsToTheLobbyOrTitle()
     {
-        var (gameA, a, lobbyA) = GoOnline("ann");
+        var (gameA, a, _, lobbyA) = GoOnline("ann");
         using MainGame2 _a = gameA;
-        var (gameB, b, lobbyB) = GoOnline("bob");
+        var (gameB, b, titleB, lobbyB) = GoOnline("bob");
         using MainGame2 _b = gameB;
-        var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, b, gameA, gameB);
+        var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, gameA, gameB);
+        PromptScreen promptB = gameB.Services.GetService<WindowManager>().helpOverlay;
 
         a.Client.Disconnect(DisconnectCause.ClientTimeout);
         Pump(gameA, gameB);
-
         Assert.False(a.IsRunning || roomA.IsActive);
-        PromptScreen prompt = gameB.Services.GetService<WindowManager>().helpOverlay;
-        Assert.True(prompt.IsActive);
-        Assert.Equal(1, b.Properties.PlayerCount);
-        b.DisconnectClient();
+        Assert.True(promptB.IsActive);
+        Press(promptB.Children.Find(c => c is BackgroundSprite { IsVisible: true }) as BackgroundSprite, 1303529120);
+        Pump(gameB);
+        Assert.True(lobbyB.IsActive && !roomB.IsActive);
+
+        b.Client.Disconnect(DisconnectCause.ClientTimeout);
+        Pump(gameB);
+        Assert.True(titleB.IsActive && promptB.IsActive && !lobbyB.IsActive);
     }
 }
