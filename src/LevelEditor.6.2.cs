@@ -77,9 +77,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		}
 		// The flag is used by one test start only.
 		isDead = false;
-#if PART_GAMEPLAY
 		contentLoader.StartLevel(session);
-#endif
 	}
 
 	private void SyncSettings(object sender, System.EventArgs e)

@@ -9,9 +9,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     private ThemeRenderer level;
     private WindowManager dialogHost;
     private AudioManager effects;
-#if PART_GAMEPLAY
     private Level2 contentLoader;
-#endif
     private bool isExiting;
     private bool isLogging;
     private TextSpriteBatch canvas;
@@ -88,9 +86,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         inputState = (InputHandler)Game.Services.GetService(typeof(InputHandler));
         dialogHost = (WindowManager)Game.Services.GetService(typeof(WindowManager));
         effects = (AudioManager)Game.Services.GetService(typeof(AudioManager));
-#if PART_GAMEPLAY
         contentLoader = (Level2)Game.Services.GetService(typeof(Level2));
-#endif
         DisplayManager.LayoutChanged += new EventHandler<EventArgs>(OnViewportChanged);
         // The editor stays disabled and hidden until StartGame turns it on.
         Enabled = false;

@@ -32,9 +32,7 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private LevelEditor _levelEditor;
 
-#if PART_GAMEPLAY
 	private Level2 _level;
-#endif
 
 	private OptionsScreen3 _optionsScreen;
 
@@ -111,9 +109,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		LoadResources();
 		_levelScreen = (LevelScreen)GameInstance.Services.GetService(typeof(LevelScreen));
 		_levelEditor = (LevelEditor)GameInstance.Services.GetService(typeof(LevelEditor));
-#if PART_GAMEPLAY
 		_level = (Level2)GameInstance.Services.GetService(typeof(Level2));
-#endif
 		_optionsScreen = new OptionsScreen3(GameInstance);
 		_dialog = new Dialog(GameInstance);
 		_onlineGame = new OnlineGame(GameInstance);
@@ -124,10 +120,8 @@ internal class MainGame : ScreenBase, IUpdatable
 		GetControl<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
 		_optionsScreen.Closing += OnOptionsClosed;
 		_levelEditor.Cleared += OnClosed;
-#if PART_GAMEPLAY
 		_level.StatusChanged += OnLevelStatusChanged;
 		_level.Reset += OnLevelReset;
-#endif
 		GetControl<ImageWidget>(Module.r<string>(-406752822)).Activated2 += OnMultiPlayerClicked;
 		GetControl<ImageWidget>(Module.o<string>(-1138537620)).Activated2 += OnOnlineClicked;
 		GetControl<ImageWidget>(Module.q<string>(-45504761)).Activated2 += OnCustomClicked;
@@ -196,10 +190,8 @@ internal class MainGame : ScreenBase, IUpdatable
 					try
 					{
 						GameSession session = LevelSerializer.Load(text);
-#if PART_GAMEPLAY
 						_level.StartLevel(session);
 						return;
-#endif
 					}
 					catch (Exception)
 					{
@@ -325,9 +317,7 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnSessionReady(object sender, GameSession session)
 	{
-#if PART_GAMEPLAY
 		_level.StartLevel(session);
-#endif
 	}
 
 	private void OnExitClicked(object sender, EventArgs e)

@@ -24,9 +24,7 @@ public class MainGame2 : Game
 
     private readonly AudioManager audioManager;
 
-#if PART_GAMEPLAY
     private readonly Level2 level;
-#endif
 
     private readonly LevelScreen levelScreen;
 
@@ -121,10 +119,8 @@ public class MainGame2 : Game
         Components.Add(levelScreen);
         photonClient = new PhotonClientComponent(this);
         Components.Add(photonClient);
-#if PART_GAMEPLAY
         level = new Level2(this);
         Components.Add(level);
-#endif
         Components.Add(new LevelEditor(this));
     }
     #endregion
@@ -197,9 +193,7 @@ public class MainGame2 : Game
             if (!IsActive)
             {
                 audioManager.PauseMusic();
-#if PART_GAMEPLAY
                 level.Paused = true;
-#endif
                 SuppressDraw();
                 return;
             }

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework;
 using Xunit;
 
 // Joins the tests when the actors and Level2 are in the build.
-#if PART_ACTORS
 public class ActorTests : IDisposable
 {
     private MainGame2 game;
@@ -117,4 +116,3 @@ public class ActorTests : IDisposable
         Assert.Contains(cellFlags, f => f.Open && !f.Solid);
     }
 }
-#endif
