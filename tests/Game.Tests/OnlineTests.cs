@@ -109,4 +109,47 @@ public class OnlineTests
         Pump(gameB);
         Assert.True(titleB.IsActive && promptB.IsActive && !lobbyB.IsActive);
     }
+
+    /// <summary>
+    /// Both players start the room's level as they do once each has it (the master's own upload
+    /// answered, the other's download arrived; the level service's address is hidden): then each
+    /// step of the game waits until both players' turns are in.
+    /// </summary>
+    [Fact]
+    public void AnOnlineGameStepsOnlyWhileTheTurnsOfBothPlayersComeIn()
+    {
+        var (gameA, a, _, lobbyA) = GoOnline("ann");
+        using MainGame2 _a = gameA;
+        var (gameB, b, _, lobbyB) = GoOnline("bob");
+        using MainGame2 _b = gameB;
+        b.Client.UserId = "bob";
+        var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, gameA, gameB);
+
+        var session = Get<GameSession>(roomA, "session");
+        int slot = 0;
+        foreach (PlayerProperties player in a.Properties.OrderedPlayers)
+            session.cells.Add(new TileEntry { Name = player.NickName, Label = player.UserId, Lives = session.Scale, TileType = (LodeRunner.Tiles.TileTypes)(++slot) });
+        a.LocalPlayer.FlagEnabled = true;
+        Pump(gameA, gameB);
+        using (var data = new System.IO.MemoryStream())
+        {
+            using (var zip = new System.IO.Compression.GZipStream(data, System.IO.Compression.CompressionMode.Compress, true))
+                LevelFile.Save(zip, session);
+            roomB.LoadCompressedState(data.ToArray());
+        }
+        Pump(gameA, gameB);
+        Level2 levelA = gameA.Services.GetService<Level2>(), levelB = gameB.Services.GetService<Level2>();
+        Assert.True(levelA.Enabled && levelB.Enabled && !roomA.IsActive && !roomB.IsActive);
+
+        // The game holds still for its first two seconds; then both step together.
+        System.Threading.Thread.Sleep(2100);
+        for (int i = 0; i < 30; i++) Pump(gameA, gameB);
+        ushort stepA = Get<ushort>(levelA, "currentKey"), stepB = Get<ushort>(levelB, "currentKey");
+        Assert.True(stepA > 10 && stepB > 10);
+        // Without B's turns A runs out of steps within the few B sent ahead (its input delay).
+        for (int i = 0; i < 60; i++) gameA.RunOneFrame();
+        Assert.InRange(Get<ushort>(levelA, "currentKey"), stepA, stepB + 5);
+        a.DisconnectClient();
+        b.DisconnectClient();
+    }
 }
