@@ -624,7 +624,7 @@ internal sealed class RunnerActor : Actor
             return;
         if (!Map.ContainsCell(TileFlag.ExitPortal, Position.X, Position.Y))
             return;
-        if (IsInTransit() || !CanStandAt(Position.X, Position.Y))
+        if (IsInTransit())
             return;
         TileTypes tileType = Map.GetTileTypeAt(Position.X, Position.Y);
         // Character exit doors admit only their own runner. Any other ExitPortal tile admits every
@@ -652,8 +652,8 @@ internal sealed class RunnerActor : Actor
         SetState(ActorState.ExitPuzzle, true);
         Camera.PlaySound(5027);
         Sprite.StartFrame = 2;
-        // The transporter exit is hooked only when the exit starts airborne.
-        if (IsAirborne)
+        // The transporter exit is hooked only when the exit stands on a linked transporter.
+        if (CanStandAt(Position.X, Position.Y))
             Sprite.SubscribeFrame(4, MoveStep);
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, OnExitAnimationEnd);
     }

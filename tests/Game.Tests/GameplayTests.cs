@@ -66,7 +66,7 @@ public class GameplayTests : IDisposable
         Assert.Equal(new[] { TileTypes.JakePeril, TileTypes.Bungler }, level.Entities.Select(a => a.TileType));
     }
 
-    [Fact(Skip = "Known fault, open in issue 7: the runner does not yet leave through the open exit, so the level is not done")]
+    [Fact]
     public void TheLastGoldOpensTheExitAndARunnerLeavingThroughItStartsLevelTwo()
     {
         using MainGame2 game = TestEnvironment.StartProgram();
@@ -82,8 +82,15 @@ public class GameplayTests : IDisposable
         });
         Run(level, 60);
         Walk(level, Keys.Right, 6);
+        // The exit was still closed on the way: the runner walked past it.
+        Assert.Equal(6, level.Entities[0].Position2.X);
         Walk(level, Keys.Left, 4);
-        Run(level, 100);
+        // The level changes once the exit jingle has played, which the game's audio update tells.
+        for (int frame = 0; frame < 300 && State(level).Lives == 1; frame++)
+        {
+            game.RunOneFrame();
+            System.Threading.Thread.Sleep(10);
+        }
 
         Assert.Equal(2, State(level).Lives);
     }
