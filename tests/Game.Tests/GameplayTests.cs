@@ -95,6 +95,28 @@ public class GameplayTests : IDisposable
         Assert.Equal(2, State(level).Lives);
     }
 
+    [Fact]
+    public void RunningOutOfLivesAsksForTheHighScoreNameAndQuittingEndsTheGame()
+    {
+        using MainGame2 game = TestEnvironment.StartProgram();
+        Level2 level = Start(game, false, s => { s.cells[0].Lives = 1; s.cells[0].Count = 12345; });
+        LevelEventArgs ended = null;
+        level.StatusChanged += (sender, e) => ended = e;
+        Run(level, 60);
+        // What a caught runner calls: the last life is gone.
+        level.Respawn(TileTypes.JakePeril);
+        var prompt = (TextEditScreen)typeof(Level2).GetField("hudPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(level);
+        Assert.True(prompt.IsActive);
+        prompt.SetText("ACE");
+        typeof(TextEditScreen).GetMethod("OnOk", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(prompt, new object[] { null, EventArgs.Empty });
+        Assert.Contains(NetworkClient.EnumerateRecords(ConnectionState.SINGLEPLAYER, !State(level).IsFlipped, 10), r => r.Name == "ACE" && r.Score == 12345);
+
+        // Quit from the toolbar: the game ends and its mode is reported.
+        typeof(Level2).GetMethod("OnStateChanged", BindingFlags.NonPublic | BindingFlags.Instance, new[] { typeof(object), typeof(EventArgs) }).Invoke(level, new object[] { null, EventArgs.Empty });
+        Run(level, 5);
+        Assert.Equal(ConnectionState.SINGLEPLAYER, ended?.Stage);
+    }
+
     /// <summary>Holds the key until the runner stands in column x.</summary>
     private static void Walk(Level2 level, Keys key, int x)
     {
