@@ -6,7 +6,8 @@ and music, fonts with blank glyphs. The program reads the pack with src/AssetLoa
 
 Files: file N of the pack is "N.dat". 0 (main) and 13 (player files, copied out on first run) are
 archives; 2 is the XOR key (any non-zero bytes). An archive is its entries' bytes, then the index
-    int32 count, count x (string key, int16 id, string name, int32 offset, int32 length),
+    int32 count, count x (string key, int16 id, string name, int32 offset, int32 length); the name is
+    the id's digits unless an entry gives its own,
 then the int32 offset of the index (little-endian; a string is a 7-bit length and UTF-8 bytes, as
 .NET's BinaryWriter writes it). An entry is found by key and id. The key is the name of the C#
 type the program loads (Texture2D, BitmapFont, SoundEffect, StreamingSoundPlayer, Effect,
@@ -677,6 +678,9 @@ ENTRIES = {
         *[e for n in range(1, 5) for state in range(31) for e in actor(n * 1000, RUNNER_MOVES, state)],
         *[e for state in range(23) for e in actor(5000, GUARD_MOVES, state)],
         *sprite(6002, [CELL] * 8),
+        # The gas cloud (16 frames, looping 11-15), which Level2 loads by its name.
+        *[(key, id, body, hid(389876455)) if key == 'SpriteAnimation' else (key, id, body)
+          for key, id, body in sprite(6100, [CELL] * 16)],
         *[e for id in (5004, 5006, 5007, 5008, 5011, 5012, 5026, 5027, 5028, 5119, 5120, 5123, 5131,
                        6501, 6502, 6503) for e in sound(id)],
         # The title screen's logo and transition mask, its spinner (19 frames) and the level
@@ -710,11 +714,11 @@ def string(s):
 
 def archive(entries):
     data, offsets, index = bytearray(), {}, []
-    for key, id, body in entries:
+    for key, id, body, *name in entries:
         if body not in offsets:
             offsets[body] = len(data)
             data += body
-        index.append(string(key) + struct.pack('<h', id) + string(str(id))
+        index.append(string(key) + struct.pack('<h', id) + string(name[0] if name else str(id))
                      + struct.pack('<ii', offsets[body], len(body)))
     start = len(data)
     return bytes(data) + struct.pack('<i', len(index)) + b''.join(index) + struct.pack('<i', start)

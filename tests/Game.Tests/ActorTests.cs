@@ -14,6 +14,7 @@ public class ActorTests : IDisposable
     private Level2 board;
     private GameSession session;
     private readonly List<Actor.ActorState> guardStates = new List<Actor.ActorState>();
+    private readonly List<Actor.ActorState> runnerStates = new List<Actor.ActorState>();
     private readonly List<(bool Open, bool Solid)> cellFlags = new List<(bool, bool)>();
     private Point watched;
 
@@ -25,7 +26,7 @@ public class ActorTests : IDisposable
 
     /// <summary>
     /// Test-plays a level drawn as the rows above a brick floor (the last row is row 15: '#' brick,
-    /// 'H' ladder, '$' gold, 'R' the runner, 'G' a guard) with one life. The runner's buttons (bit n
+    /// 'H' ladder, '$' gold, 'g' gas, 'R' the runner, 'G' a guard) with one life. The runner's buttons (bit n
     /// is button n) are the turns' packets as its input sends them (bit 10: a button is down);
     /// each 16 ms update runs one turn.
     /// </summary>
@@ -39,7 +40,7 @@ public class ActorTests : IDisposable
             {
                 int row = y - 16 + rows.Length;
                 char c = y == 16 ? '#' : row >= 0 && x <= rows[row].Length ? rows[row][x - 1] : ' ';
-                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, _ => TileTypes.None }, x, y);
+                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, _ => TileTypes.None }, x, y);
                 if (c == 'R' || c == 'G')
                     starts.Add(new Cell { TileType = c == 'R' ? TileTypes.JakePeril : TileTypes.Bungler, X = (byte)x, Y = (byte)y });
             }
@@ -61,6 +62,7 @@ public class ActorTests : IDisposable
         {
             board.Update(turn);
             guardStates.AddRange(board.Entities.OfType<BunglerController>().Select(g => g.State));
+            runnerStates.Add(runner.State);
             cellFlags.Add((HasFlag(TileFlag.BlastedOrPhazed, watched.X, watched.Y), HasFlag(TileFlag.Solid, watched.X, watched.Y)));
         }
         return runner;
@@ -106,6 +108,15 @@ public class ActorTests : IDisposable
         Play(new[] { "  R        G" }, (30, 0), (2, 1 << 9), (300, 0));
         int stuck = guardStates.IndexOf(Actor.ActorState.StuckInHole);
         Assert.True(stuck > 0 && guardStates.IndexOf(Actor.ActorState.ClimbOutOfHole, stuck) > stuck);
+    }
+
+    [Fact]
+    public void TheRunnerPicksUpAnItemAndUsesIt()
+    {
+        // One step right onto the gas, pick it up (button 1), then use it (button 2).
+        var runner = Play(new[] { "  Rg" }, (30, 0), (6, 1 << 6), (20, 0), (1, 1 << 1), (30, 0), (1, 1 << 2), (60, 0));
+        Assert.Equal(TileTypes.None, ((Level)typeof(Level2).GetField("level", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(board)).GetTileType(4, 15));
+        Assert.Contains(Actor.ActorState.UseBefuddlementGas, runnerStates);
     }
 
     [Fact]
