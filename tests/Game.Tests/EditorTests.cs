@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using LodeRunner.Tiles;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 public class EditorTests
@@ -103,5 +104,32 @@ public class EditorTests
         Assert.Equal(4, Field<PageSet>(editor, "currentLevel").PageCount);
         Assert.Equal(4, Field<Level>(editor, "tileMap").Revision);
         Assert.Equal(TileTypes.Blastable, Row(editor, 7, 7)[0]);
+    }
+
+    [Fact]
+    public void TestPlayHandsLevel2TheCurrentPageAndTheEditorResumesOnItWhenThePlayEnds()
+    {
+        using MainGame2 game = TestEnvironment.StartProgram();
+        var input = game.Services.GetService<InputHandler>();
+        void Escape() => typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(input, new KeyboardState(Keys.Escape));
+        // Escape ends the credits, so the title screen listens to Level2.
+        Escape();
+        game.RunOneFrame();
+        string path = Path.Combine(TestEnvironment.DataHome, "play.dat");
+        File.Copy(AssetLoader.GetPath(9), path, true);
+        LevelEditor editor = Open(game, path, 2);
+
+        ToolbarButton(editor, -1421374807);
+        var play = game.Services.GetService<Level2>();
+        game.RunOneFrame();
+        Assert.True(play.Visible && !editor.Visible);
+        Assert.Equal(2, Field<Level>(play, "level").Revision);
+
+        Escape();
+        play.Update(new GameTime());
+        game.RunOneFrame();
+        Assert.False(play.Visible);
+        Assert.True(editor.Enabled && editor.Visible);
+        Assert.Equal(2, Field<Level>(editor, "tileMap").Revision);
     }
 }
