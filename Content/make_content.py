@@ -674,14 +674,15 @@ ENTRIES = {
         *hud(860, [(hid(1268573629), hid(-1381559117), hid(-969064609), hid(954425503), hid(157655760)),
                    (hid(-2024603571), hid(476505234), hid(-1432519923), hid(1185340662), hid(-1987617093))]),
         *menu(),
-        # Runners 1-4 (n * 1000 + state), guards (5000 + state index) and the dig overlay 6002.
-        *[e for n in range(1, 5) for state in range(31) for e in actor(n * 1000, RUNNER_MOVES, state)],
+        # Runners 1-4 (4000 + (n - 1) * 100 + state), guards (5000 + state index) and the dig
+        # overlay 6002.
+        *[e for n in range(1, 5) for state in range(31) for e in actor(3900 + n * 100, RUNNER_MOVES, state)],
         *[e for state in range(23) for e in actor(5000, GUARD_MOVES, state)],
         *sprite(6002, [CELL] * 8),
         # The gas cloud (16 frames, looping 11-15), which Level2 loads by its name.
         *[(key, id, body, hid(389876455)) if key == 'SpriteAnimation' else (key, id, body)
           for key, id, body in sprite(6100, [CELL] * 16)],
-        *[e for id in (5004, 5006, 5007, 5008, 5011, 5012, 5026, 5027, 5028, 5119, 5120, 5123, 5131,
+        *[e for id in (5004, 5006, 5007, 5008, 5011, 5012, 5026, 5028, 5119, 5120, 5123, 5131,
                        6501, 6502, 6503) for e in sound(id)],
         # The title screen's logo and transition mask, its spinner (19 frames) and the level
         # preview's tile sheet (15 tiles).

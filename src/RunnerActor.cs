@@ -24,8 +24,9 @@ internal sealed class RunnerActor : Actor
     {
         base.SetState(newState, force);
         // Each runner's sprites are numbered from its tile type: runner n in state s loads
-        // n * 1000 + s. The shared asset is cloned so each actor has its own playback position.
-        Sprite = Services.Load<SpriteAnimation>((int)TileType * 1000 + (int)State, new SpriteOptions
+        // 4000 + (n - 1) * 100 + s, below the guards' 5000 + s and clear of the theme images. The
+        // shared asset is cloned so each actor has its own playback position.
+        Sprite = Services.Load<SpriteAnimation>(4000 + ((int)TileType - 1) * 100 + (int)State, new SpriteOptions
         {
             IsShared = true
         }).Clone();
