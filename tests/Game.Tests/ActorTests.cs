@@ -17,6 +17,7 @@ public class ActorTests : IDisposable
     private readonly List<Actor.ActorState> runnerStates = new List<Actor.ActorState>();
     private readonly List<(bool Open, bool Solid)> cellFlags = new List<(bool, bool)>();
     private Point watched;
+    private Action<GameSession> setUp;
 
     public void Dispose()
     {
@@ -26,9 +27,10 @@ public class ActorTests : IDisposable
 
     /// <summary>
     /// Test-plays a level drawn as the rows above a brick floor (the last row is row 15: '#' brick,
-    /// 'H' ladder, '$' gold, 'g' gas, 'R' the runner, 'G' a guard) with one life. The runner's buttons (bit n
-    /// is button n) are the turns' packets as its input sends them (bit 10: a button is down);
-    /// each 16 ms update runs one turn.
+    /// 'H' ladder, '-' bar, '$' gold, 'g' gas, 'D' the guards' entry door, 'R' the runner, 'G' a
+    /// guard) with one life, unless setUp changes the session. The runner's buttons (bit n is
+    /// button n) are the turns' packets as its input sends them (bit 10: a button is down); each
+    /// 16 ms update runs one turn.
     /// </summary>
     private RunnerActor Play(string[] rows, params (int Turns, int Buttons)[] script)
     {
@@ -40,7 +42,7 @@ public class ActorTests : IDisposable
             {
                 int row = y - 16 + rows.Length;
                 char c = y == 16 ? '#' : row >= 0 && x <= rows[row].Length ? rows[row][x - 1] : ' ';
-                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, _ => TileTypes.None }, x, y);
+                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, '-' => TileTypes.HHBar, 'D' => TileTypes.BunglerEntryDoor, _ => TileTypes.None }, x, y);
                 if (c == 'R' || c == 'G')
                     starts.Add(new Cell { TileType = c == 'R' ? TileTypes.JakePeril : TileTypes.Bungler, X = (byte)x, Y = (byte)y });
             }
@@ -49,6 +51,7 @@ public class ActorTests : IDisposable
         typeof(MainGame2).GetMethod("EndCredits", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
         session = new GameSession { Difficulty = level, IsFalling = true, Attempts = 1, Speed = 1m, IsVisible = true };
         session.cells.Add(new TileEntry { TileType = TileTypes.JakePeril, Lives = 1, Count = 1 });
+        setUp?.Invoke(session);
         session.packetQueues = new ConcurrentDictionary<ushort, List<Packet>>();
         ushort key = 0;
         foreach (var (turns, buttons) in script)
@@ -125,5 +128,31 @@ public class ActorTests : IDisposable
         watched = new Point(7, 16);
         Play(new[] { "      R" }, (30, 0), (2, 1 << 3), (20, 1 << 4), (300, 0));
         Assert.Contains(cellFlags, f => f.Open && !f.Solid);
+    }
+
+    [Fact]
+    public void TheRunnerCrossesABarHandOverHandAndFallsOffItsEnd()
+    {
+        var runner = Play(new[] { "  R-----", "###", "" }, (30, 0), (46, 1 << 6), (40, 0));
+        Assert.Contains(Actor.ActorState.HHBar, runnerStates);
+        Assert.Equal(new Point(9, 15), runner.Position2);
+    }
+
+    [Fact]
+    public void ACaughtRunnerWithALifeLeftComesBackAtItsStart()
+    {
+        // In a two-player game a caught runner is regenerated where it started (alone, the level restarts).
+        setUp = s => { s.CurrentLevel = ConnectionState.MULTIPLAYER; s.cells[0].Lives = 2; };
+        var runner = Play(new[] { "  R        G" }, (30, 0), (2, 1 << 4), (150, 0));
+        Assert.Equal((1, Actor.ActorState.RunnerRegen), (session.cells[0].Lives, runner.State));
+        Assert.Equal(new Point(3, 15), runner.Position2);
+    }
+
+    [Fact]
+    public void AGuardDyingInARefilledHoleComesBackAtTheEntryDoor()
+    {
+        Play(new[] { "  R         D         G" }, (30, 0), (2, 1 << 9), (183, 0));
+        Assert.Contains(Actor.ActorState.CrushedByBrick, guardStates);
+        Assert.Equal(new Point(13, 15), board.Entities.OfType<BunglerController>().Single().Position2);
     }
 }
