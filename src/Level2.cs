@@ -382,7 +382,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		if (!newState.IsFalling)
 		{
 			this.popup = new EditorContext(base.Game);
-			this.popup.FileChanged += this.OnPopupConfirmed;
+			this.popup.Dismissed += this.OnPopupConfirmed;
 			this.cameraController = new PageScreen(base.Game);
 			this.cameraController.PageChanged += this.OnLevelSkipped;
 			this.cameraController.Closing += this.OnNetworkStateChanged;
