@@ -90,6 +90,8 @@ internal class TextEditScreen : ScreenBase
         {
             CurrentText = originalText;
         }
+        // Closed before the handler runs, as on cancel, so a handler may open the prompt again.
+        manager.Remove(this);
         EventHandler<EventArgs> eventHandler = ValueChanged;
         if (eventHandler != null)
         {
@@ -97,7 +99,6 @@ internal class TextEditScreen : ScreenBase
             // when CurrentText fell back to originalText.
             eventHandler(textBox.Text, EventArgs.Empty);
         }
-        manager.Remove(this);
     }
 
     private void OnCancel(object sender, EventArgs e)
