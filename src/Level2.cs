@@ -363,6 +363,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		{
 			string directory = Path.Combine(SettingsStore.DataDirectory, Module.p<string>(-1948931621), Module.o<string>(1834352134));
 			string fileName = string.Format(Module.n<string>(-848823768), this.state.LevelName, this.state.Difficulty.Revision, DateTime.Now.ToString(Module.q<string>(1779101508), CultureInfo.CurrentCulture));
+			Directory.CreateDirectory(directory);
 			LevelSerializer.Save(Path.Combine(directory, fileName), this.state);
 		}
 	}
