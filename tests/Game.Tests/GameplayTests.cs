@@ -117,6 +117,65 @@ public class GameplayTests : IDisposable
         Assert.Equal(ConnectionState.SINGLEPLAYER, ended?.Stage);
     }
 
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    /// <summary>Calls a screen's (sender, e) handler, as its button or event does.</summary>
+    private static void Raise(object screen, string handler) =>
+        screen.GetType().GetMethod(handler, Private, new[] { typeof(object), typeof(EventArgs) }).Invoke(screen, new object[] { null, EventArgs.Empty });
+
+    private static void Press(CompositeComponent screen, int name) =>
+        typeof(ImageWidget).GetMethod("RaiseActivated2", Private).Invoke(screen.GetControl<ImageWidget>(Module.n<string>(name)), null);
+
+    [Fact]
+    public void QuittingFromTheToolbarAndSavingWritesTheSavedGame()
+    {
+        using MainGame2 game = TestEnvironment.StartProgram();
+        Level2 level = Start(game, false);
+        Run(level, 60);
+        Run(level, 20, Keys.Right);
+        // Once play has begun, quitting asks to save first; yes opens the save dialog.
+        Raise(level, "OnStateChanged");
+        Raise(game.Services.GetService<WindowManager>().helpOverlay, "OnYes");
+        Press((EditorContext)typeof(Level2).GetField("popup", Private).GetValue(level), 141373316);
+
+        Assert.True(File.Exists(State(level).Status));
+        Assert.Equal(1, LevelFile.Load(State(level).Status).Lives);
+    }
+
+    [Fact]
+    public void AHeadToHeadGameFromTheSetupAsksBothNamesAndEndsOnItsTable()
+    {
+        using MainGame2 game = TestEnvironment.StartProgram();
+        typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(game.Services.GetService<InputHandler>(), new KeyboardState(Keys.Escape));
+        game.RunOneFrame();
+        var title = (MainGame)game.Services.GetService<WindowManager>().TopDialog;
+        var setup = (Dialog)typeof(MainGame).GetField("_dialog", Private).GetValue(title);
+        Press(title, -406752822);
+        Press(setup, 1214984645);
+        Level2 level = game.Services.GetService<Level2>();
+        for (int frame = 0; frame < 300 && !level.Enabled; frame++)
+        {
+            game.RunOneFrame();
+            System.Threading.Thread.Sleep(10);
+        }
+        Assert.Equal(new[] { TileTypes.JakePeril, TileTypes.WesReckless, TileTypes.Bungler }, level.Entities.Select(a => a.TileType));
+        Run(level, 60);
+        Run(level, 20, Keys.Right);
+
+        // Quitting without saving: each runner whose score makes the table is asked for a name.
+        Raise(level, "OnStateChanged");
+        Raise(game.Services.GetService<WindowManager>().helpOverlay, "OnNo");
+        var names = (TextEditScreen)typeof(Level2).GetField("hudPanel", Private).GetValue(level);
+        foreach (string name in new[] { "ACE", "BOB" })
+        {
+            Assert.True(names.IsActive, name);
+            names.SetText(name);
+            Raise(names, "OnOk");
+        }
+        Run(level, 2);
+        Assert.Equal("HeadToHead", typeof(MainGame).GetField("_screen", Private).GetValue(title).ToString());
+    }
+
     /// <summary>Holds the key until the runner stands in column x.</summary>
     private static void Walk(Level2 level, Keys key, int x)
     {
