@@ -56,6 +56,7 @@ internal class SpriteAnimation : IDisposable
 				Width = 22,
 				Height = 22
 			};
+			animation._sourceRects[i] = new Rectangle(0, 0, 22, 22);
 		}
 		return animation;
 	}

@@ -27,7 +27,7 @@ public class ActorTests : IDisposable
 
     /// <summary>
     /// Test-plays a level drawn as the rows above a brick floor (the last row is row 15: '#' brick,
-    /// 'H' ladder, '-' bar, '$' gold, 'g' gas, 'D' the guards' entry door, 'R' the runner, 'G' a
+    /// 'H' ladder, '-' bar, '$' gold, 'g' gas, 's' goo bucket, 'D' the guards' entry door, 'R' the runner, 'G' a
     /// guard) with one life, unless setUp changes the session. The runner's buttons (bit n is
     /// button n) are the turns' packets as its input sends them (bit 10: a button is down); each
     /// 16 ms update runs one turn.
@@ -42,7 +42,7 @@ public class ActorTests : IDisposable
             {
                 int row = y - 16 + rows.Length;
                 char c = y == 16 ? '#' : row >= 0 && x <= rows[row].Length ? rows[row][x - 1] : ' ';
-                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, '-' => TileTypes.HHBar, 'D' => TileTypes.BunglerEntryDoor, _ => TileTypes.None }, x, y);
+                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, '-' => TileTypes.HHBar, 'D' => TileTypes.BunglerEntryDoor, 's' => TileTypes.SlimeBucket, _ => TileTypes.None }, x, y);
                 if (c == 'R' || c == 'G')
                     starts.Add(new Cell { TileType = c == 'R' ? TileTypes.JakePeril : TileTypes.Bungler, X = (byte)x, Y = (byte)y });
             }
@@ -120,6 +120,14 @@ public class ActorTests : IDisposable
         var runner = Play(new[] { "  Rg" }, (30, 0), (6, 1 << 6), (20, 0), (1, 1 << 1), (30, 0), (1, 1 << 2), (60, 0));
         Assert.Equal(TileTypes.None, ((Level)typeof(Level2).GetField("level", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(board)).GetTileType(4, 15));
         Assert.Contains(Actor.ActorState.UseBefuddlementGas, runnerStates);
+    }
+
+    [Fact]
+    public void GooPouredFromTheBucketCoversTheFloorAhead()
+    {
+        Play(new[] { "  Rs" }, (30, 0), (6, 1 << 6), (20, 0), (1, 1 << 1), (30, 0), (1, 1 << 2), (200, 0));
+        var level = (Level)typeof(Level2).GetField("level", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(board);
+        Assert.Equal(TileTypes.Goo, level.GetTileTypeAt(5, 16));
     }
 
     [Fact]
