@@ -35,6 +35,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	public event EventHandler<EventArgs> Closed;
 
+	public event EventHandler<EventArgs> Disconnected;
+
 	private readonly ImageBox[] playerIcons = new ImageBox[4];
 	private readonly ImageBox[] progressBars = new ImageBox[4];
 	private readonly Rectangle[] progressSources = new Rectangle[2];
@@ -767,6 +769,8 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	public void OnDisconnected(string reason)
 	{
 		manager.Remove(this);
+		// The lobby stops listening while its room is open, so the room hands the drop on to it.
+		Disconnected?.Invoke(this, EventArgs.Empty);
 	}
 
 	public void OnConnected()

@@ -68,6 +68,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		gameScreen = new LodeRunnerGame(GameInstance);
 		gameScreen.Closed += new EventHandler<EventArgs>(this.OnGameClosed);
 		gameScreen.StateChanged += new EventHandler<GameSession>(this.OnGameStateChanged);
+		gameScreen.Disconnected += (sender, e) => this.OnDisconnected(null);
 		spinner = loader.Load<SpriteAnimation>(757, null);
 		spinner.IsLooping = true;
 	}

@@ -385,10 +385,12 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
 
   /// <summary>
   /// A listener is queued only if it implements at least one of the four listener interfaces. The
-  /// set keeps one entry per object, so registering twice has no extra effect.
+  /// set keeps one entry per object, so registering twice has no extra effect. A removal still
+  /// pending is dropped, so a screen that leaves and comes back before the next callback is told.
   /// </summary>
   public void AddListener(object listener)
   {
+    this.pendingRemovals.Remove(listener);
     if (listener is IUpdatable)
       this.pendingAdditions.Add((object) (listener as IUpdatable));
     if (listener is ILevelHost)

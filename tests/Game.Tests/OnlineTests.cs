@@ -90,16 +90,18 @@ public class OnlineTests
     [Fact]
     public void APlayerLeavingOrADroppedConnectionShowsItsPromptAndReturnsToTheLobbyOrTitle()
     {
-        var (gameA, a, _, lobbyA) = GoOnline("ann");
+        var (gameA, a, titleA, lobbyA) = GoOnline("ann");
         using MainGame2 _a = gameA;
         var (gameB, b, titleB, lobbyB) = GoOnline("bob");
         using MainGame2 _b = gameB;
         var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, gameA, gameB);
         PromptScreen promptB = gameB.Services.GetService<WindowManager>().helpOverlay;
 
+        // A drop in a room goes through the lobby to the title and its prompt.
         a.Client.Disconnect(DisconnectCause.ClientTimeout);
         Pump(gameA, gameB);
-        Assert.False(a.IsRunning || roomA.IsActive);
+        Assert.False(a.IsRunning || roomA.IsActive || lobbyA.IsActive);
+        Assert.True(titleA.IsActive && gameA.Services.GetService<WindowManager>().helpOverlay.IsActive);
         Assert.True(promptB.IsActive);
         Press(promptB.Children.Find(c => c is BackgroundSprite { IsVisible: true }) as BackgroundSprite, 1303529120);
         Pump(gameB);
@@ -108,6 +110,11 @@ public class OnlineTests
         b.Client.Disconnect(DisconnectCause.ClientTimeout);
         Pump(gameB);
         Assert.True(titleB.IsActive && promptB.IsActive && !lobbyB.IsActive);
+        // Going online again after a drop reaches the lobby.
+        Press(titleB, -1138537620);
+        Pump(gameB);
+        Assert.True(lobbyB.IsActive && !titleB.IsActive);
+        b.DisconnectClient();
     }
 
     /// <summary>
