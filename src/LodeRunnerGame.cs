@@ -779,7 +779,6 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	public void OnDisconnectedByClient()
 	{
-		throw new NotImplementedException();
 	}
 
 	public void OnDownloadData(byte[] data)

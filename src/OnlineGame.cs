@@ -298,7 +298,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		if (string.IsNullOrEmpty(this.client.CloudRegion))
 		{
 			this.manager.helpOverlay.Open(Strings.Get(98525), PromptScreen.PromptChoice.Yes);
-			this.manager.helpOverlay.SetThresholds(92526, 0, 0);
+			this.manager.helpOverlay.SetThresholds(98522, 0, 0);
 			return false;
 		}
 		return true;
@@ -367,13 +367,12 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	public void OnDisconnectedByClient()
 	{
-		// Only a region switch is handled here; any other call throws.
+		// Only a region switch reconnects here. Every other disconnect the program asks for is made
+		// by a path that has already moved on (Back, a cancelled switch), so it is left alone.
 		if (this.changingRegion)
 		{
 			this.client.Connect();
-			return;
 		}
-		throw new NotImplementedException();
 	}
 	/// <summary>
 	/// Cancelling a region switch leaves the lobby altogether instead of returning to the old
