@@ -289,10 +289,16 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
       webClient.Headers[HttpRequestHeader.ContentType] = Module.s<string>(-1676211719);
       webClient.UploadDataAsync(this.AdjustUriForPlatform(new Uri(this.uploadUrl)), data);
     }
-    finally
+    catch (Exception ex)
     {
-      if (webClient != null)
-        webClient.Dispose();
+      // The WebClient is disposed when its transfer completes; a transfer that cannot start (an
+      // address that is no URL) is disposed here and reported as a failed upload.
+      webClient.Dispose();
+      this.cancelUpload = (Action) null;
+      this.LogError(0, ex.ToString());
+      this.FlushPendingListeners();
+      foreach (object listener in this.listeners)
+        (listener as IRefreshable)?.BeginDownload(ex.Message);
     }
   }
 
@@ -312,10 +318,11 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
       webClient.DownloadDataCompleted += new DownloadDataCompletedEventHandler(this.OnDownloadDataCompleted);
       webClient.DownloadDataAsync(this.AdjustUriForPlatform(address));
     }
-    finally
+    catch
     {
-      if (webClient != null)
-        webClient.Dispose();
+      // The WebClient is disposed when its transfer completes, or here if it cannot start.
+      webClient.Dispose();
+      throw;
     }
   }
 
@@ -925,6 +932,7 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
     // The cancel delegate is cleared whatever the result, including on cancellation, so a later
     // cancel call does nothing.
     this.cancelUpload = (Action) null;
+    ((WebClient) sender).Dispose();
   }
 
   private void OnDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
@@ -974,5 +982,6 @@ class PhotonClientComponent : GameComponent, IConnectionCallbacks, IInRoomCallba
         (listener as IRefreshable)?.CancelDownload();
     }
     this.cancelDownload = (Action) null;
+    ((WebClient) sender).Dispose();
   }
 }

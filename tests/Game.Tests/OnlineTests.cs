@@ -83,6 +83,9 @@ public class OnlineTests
         Pump(gameA, gameB);
         Assert.True(roomB.IsActive);
         Assert.Equal(2, a.Properties.PlayerCount);
+        // Start uploads the level; its service's address is hidden, so the upload fails and says so.
+        Press(roomA, -25439319);
+        Assert.True(roomA.IsActive && gameA.Services.GetService<WindowManager>().helpOverlay.IsActive);
         a.DisconnectClient();
         b.DisconnectClient();
     }
