@@ -515,7 +515,7 @@ def region_screen():
     records = [panel(987, (0, 0, 300, 200), 3, 0), dropdown(987, 'PublicNetworkScene', (20, 20, 160, 20)),
                button(987, 'AdministratorEAC', (40, 160, 80, 24), 13, 1, 1),
                button(987, 'AdministratorUAC', (180, 160, 80, 24), 27, 1, 1)]
-    records += [image_box(987, code, (200, 20 + 30 * n, 80, 20), 2) for n, code in enumerate(['eu', 'us', 'asia'])]
+    records += [image_box(987, code, (200, 20 + 30 * n, 80, 20), 2) for n, code in enumerate(map(hid, (308063302, -172405156, -673016404)))]
     return [('Texture2D', 987, image([(8, 8)] * 3))] + layout(987, records)
 
 

@@ -159,7 +159,10 @@ namespace Photon.Realtime
     /// <summary>The in-process cloud: its regions, the rooms open in them, the clients on a region master.</summary>
     internal static class Cloud
     {
-        internal static readonly string[] Regions = { "eu", "us", "asia" };
+        // The program knows regions by codes it hides (Module ids 308063302, -172405156 and
+        // -673016404 among them); the Module stand-in renders an id as eight hex digits, so this
+        // cloud names three of its regions that way.
+        internal static readonly string[] Regions = { "125cac46", "f5b94e5c", "d7e295ac" };
         internal static readonly List<Room> Rooms = new();
         internal static readonly List<LoadBalancingClient> Clients = new();
         internal static readonly Stopwatch Clock = Stopwatch.StartNew();

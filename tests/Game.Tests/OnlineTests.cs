@@ -32,7 +32,7 @@ public class OnlineTests
     private static (MainGame2 Game, PhotonClientComponent Client, MainGame Title, OnlineGame Lobby) GoOnline(string name)
     {
         MainGame2 game = TestEnvironment.StartProgram();
-        SettingsStore.CurrentSettings.PreferredRegion = "eu";
+        SettingsStore.CurrentSettings.PreferredRegion = Module.p<string>(308063302);
         typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(game.Services.GetService<InputHandler>(), new KeyboardState(Keys.Escape));
         game.RunOneFrame();
         var title = (MainGame)game.Services.GetService<WindowManager>().TopDialog;
@@ -57,13 +57,32 @@ public class OnlineTests
     }
 
     [Fact]
+    public void TheRegionScreenListsTheCloudsRegionsAndTheLobbyMovesToTheOneChosen()
+    {
+        var (game, client, _, lobby) = GoOnline("ann");
+        using MainGame2 _game = game;
+        Press(lobby, 193303777);
+        Pump(game);
+        var regions = Get<RegionPingScreen>(lobby, "regionScreen");
+        var list = regions.GetControl<DropDown>("PublicNetworkScene");
+        Assert.Equal(3, list.Items.Count);
+        list.SelectedIndex = list.Items.FindIndex(i => (string)i.Tag == Module.p<string>(-172405156));
+        typeof(ImageWidget).GetMethod("RaiseActivated2", Private).Invoke(regions.GetControl<ImageWidget>("AdministratorEAC"), null);
+        Pump(game);
+        Pump(game);
+
+        Assert.Equal(Module.p<string>(-172405156), client.CloudRegion);
+        Assert.True(lobby.IsActive);
+    }
+
+    [Fact]
     public void ARoomCreatedInOneLobbyIsJoinedByCodeFromAnotherAndItsChatReachesBoth()
     {
         var (gameA, a, _, lobbyA) = GoOnline("ann");
         using MainGame2 _a = gameA;
         var (gameB, b, _, lobbyB) = GoOnline("bob");
         using MainGame2 _b = gameB;
-        Assert.Equal("eu", a.CloudRegion);
+        Assert.Equal(Module.p<string>(308063302), a.CloudRegion);
         Assert.True(lobbyA.IsActive);
 
         var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, gameA, gameB);
