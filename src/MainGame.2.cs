@@ -317,6 +317,8 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnSessionReady(object sender, GameSession session)
 	{
+		// The title's music stops as the game starts, as it does for the editor.
+		input.StopMusic();
 		_level.StartLevel(session);
 	}
 

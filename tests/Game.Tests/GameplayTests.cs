@@ -159,6 +159,8 @@ public class GameplayTests : IDisposable
             System.Threading.Thread.Sleep(10);
         }
         Assert.Equal(new[] { TileTypes.JakePeril, TileTypes.WesReckless, TileTypes.Bungler }, level.Entities.Select(a => a.TileType));
+        // The title's music has stopped: the level's own track follows after its pause.
+        Assert.NotEqual(AudioManager.AudioTracks.Menu, game.Services.GetService<AudioManager>().CurrentTrack);
         Run(level, 60);
         Run(level, 20, Keys.Right);
 
