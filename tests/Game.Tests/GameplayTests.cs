@@ -105,14 +105,14 @@ public class GameplayTests : IDisposable
         Run(level, 60);
         // What a caught runner calls: the last life is gone.
         level.Respawn(TileTypes.JakePeril);
-        var prompt = (TextEditScreen)typeof(Level2).GetField("hudPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(level);
+        var prompt = (TextEditScreen)typeof(Level2).GetField("hudPanel", Private).GetValue(level);
         Assert.True(prompt.IsActive);
         prompt.SetText("ACE");
-        typeof(TextEditScreen).GetMethod("OnOk", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(prompt, new object[] { null, EventArgs.Empty });
+        Raise(prompt, "OnOk");
         Assert.Contains(NetworkClient.EnumerateRecords(ConnectionState.SINGLEPLAYER, !State(level).IsFlipped, 10), r => r.Name == "ACE" && r.Score == 12345);
 
         // Quit from the toolbar: the game ends and its mode is reported.
-        typeof(Level2).GetMethod("OnStateChanged", BindingFlags.NonPublic | BindingFlags.Instance, new[] { typeof(object), typeof(EventArgs) }).Invoke(level, new object[] { null, EventArgs.Empty });
+        Raise(level, "OnStateChanged");
         Run(level, 5);
         Assert.Equal(ConnectionState.SINGLEPLAYER, ended?.Stage);
     }
