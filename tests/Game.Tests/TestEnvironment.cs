@@ -18,6 +18,9 @@ internal static class TestEnvironment
         string home = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         setenv("XDG_DATA_HOME", home, 1);
+        // Mesa's software renderer (Xvfb) can deadlock joining its drawing threads when a disposed
+        // program closes its display; with none it draws on the program's own thread.
+        setenv("LP_NUM_THREADS", "0", 0);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         return home;
     }
