@@ -447,7 +447,7 @@ TOOLBAR_IMAGES = [-1935784690, 422340483, 1782294355, 991980296, -1615645978, 70
 TOOLS = range(1, 15)
 SELECTABLE_TOOLS = (1, 2, 3, 4, 5, 6, 7, 9)
 PALETTE_TILES = [1, 2, 3, 4, 5, 111, 121, 127, 131, 141, 142, 143, 144, 145, 151, 161, 171, 181, 191, 8111, 8121,
-                 8161, 8171, 8181, 8191, 8221, 8231, 8410, 8420, 8430, 8440, 8610, 8810]
+                 8161, 8171, 8181, 8191, 8221, 8231, 8410, 8420, 8430, 8440, 8510, 8610, 8810]
 THEMES = [0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400]
 
 
@@ -473,7 +473,7 @@ def editor_toolbox():
 
 def tile_palette():
     """Layout 990: the tile palette, one ImageBox a tile (Index: the tile's TileTypes value)."""
-    records = [panel(990, (0, 0, 206, 118), 0, 0, centre=False, active=False)]
+    records = [panel(990, (0, 0, 206, 130), 0, 0, centre=False, active=False)]
     records += [image_box(990, 'tile%d' % tile, (4 + 25 * (n % 8), 4 + 25 * (n // 8), 22, 22), 1, index=tile)
                 for n, tile in enumerate(PALETTE_TILES)]
     return [('Texture2D', 990, image([(2, 2), (22, 22)]))] + layout(990, records)

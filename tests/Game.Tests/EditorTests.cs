@@ -69,6 +69,23 @@ public class EditorTests
     }
 
     [Fact]
+    public void EachDigitKeyPaintsItsTileAndPicksItInThePalette()
+    {
+        using MainGame2 game = TestEnvironment.StartProgram();
+        LevelEditor editor = Open(game);
+        var input = game.Services.GetService<InputHandler>();
+        var palette = Field<TilePaletteScreen>(Field<GameplayBase>(editor, "activeState"), "player");
+        var tiles = new[] { TileTypes.Blastable, TileTypes.Solid, TileTypes.Ladder, TileTypes.HHBar, TileTypes.Trapdoor, TileTypes.LadderExit, TileTypes.GoldCoin, TileTypes.Bungler, TileTypes.JakePeril };
+        for (int i = 0; i < tiles.Length; i++)
+        {
+            typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(input, new KeyboardState(Keys.D1 + i));
+            Frame(game, editor, (10 + i, 8), false);
+            Assert.Equal(tiles[i], Row(editor, 8, 10 + i)[0]);
+            Assert.Equal(TileRules.GetRenderer(tiles[i]).TileTypeId, Field<ImageBox>(palette, "selectedBox").Index);
+        }
+    }
+
+    [Fact]
     public void ALineAndABlockCoverTheCellsBetweenThePressAndTheRelease()
     {
         using MainGame2 game = TestEnvironment.StartProgram();
