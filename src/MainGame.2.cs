@@ -399,6 +399,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	public void OnConnected()
 	{
 		_photonClient.RemoveListener(this);
+		manager.Remove(manager.helpOverlay);
 		manager.Remove(this);
 		_onlineGame.Activate();
 	}

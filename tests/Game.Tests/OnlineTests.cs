@@ -87,6 +87,8 @@ public class OnlineTests
 
         var (roomA, roomB) = MeetInARoom(lobbyA, lobbyB, a, gameA, gameB);
         Assert.True(roomA.IsActive && roomB.IsActive && !lobbyA.IsActive && !lobbyB.IsActive);
+        // The title's connecting prompt closed once connected; it stood over the joiner's room and game.
+        Assert.False(gameB.Services.GetService<WindowManager>().helpOverlay.IsActive);
         foreach (LodeRunnerGame room in new[] { roomA, roomB })
             Assert.Equal(new[] { "ann", "bob" }, Get<ListMenu>(room, "playerList").Items.ConvertAll(item => item.Text).GetRange(0, 2));
 
