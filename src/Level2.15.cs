@@ -124,6 +124,8 @@ internal partial class Level2
             folder = this.CombinePath(folder, Module.p<string>(1231139174));
             fileName = this.ConcatThreeStrings(this.ToUpperWith(this.state.cells[0].Label, this.GetCurrentCulture()), Module.n<string>(-1210901055), fileName);
         }
+        // The online subfolder is made by nothing else.
+        Directory.CreateDirectory(folder);
         LevelFile.Save(this.CombinePath(folder, fileName), this.state);
     }
 

@@ -180,7 +180,10 @@ public class OnlineTests
         // Without B's turns A runs out of steps within the few B sent ahead (its input delay).
         for (int i = 0; i < 60; i++) gameA.RunOneFrame();
         Assert.InRange(Get<ushort>(levelA, "currentKey"), stepA, stepB + 5);
+        // B's connection drops in the middle of the game: A keeps a report of it and tells its player.
+        b.Client.Disconnect(DisconnectCause.ClientTimeout);
+        Pump(gameA, gameB);
+        Assert.True(gameA.Services.GetService<WindowManager>().helpOverlay.IsActive);
         a.DisconnectClient();
-        b.DisconnectClient();
     }
 }
