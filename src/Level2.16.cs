@@ -425,7 +425,6 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
 	public void OnDisconnectedByClient()
 	{
-		throw CreateNotImplemented();
 	}
 
 	public void OnPlayerJoined(PlayerProperties player)
