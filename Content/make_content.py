@@ -278,16 +278,16 @@ def digits(name, box, columns):
 def hud(id, runners):
     """The HUD strip under the board (LevelScreenBase): the menu button, the level number, the pause
     and menu boxes, and per runner its lives and score, the kill button, the carried tool and the
-    bomb counter (names as JakePerilScreen and DualPerilScreen look them up). Frames 11-18 of its
-    image are the tool icons."""
-    records = [panel(id, (0, 406, 640, 74), 0, -1, False), button(id, hid(-1572322247), (590, 410, 40, 20), 0, 0, 0),
-               digits(hid(1689753037), (290, 410, 30, 10), 3), image_box(id, hid(-792495089), (250, 430, 140, 20)),
-               image_box(id, hid(-1369383340), (250, 450, 140, 20))]
+    bomb counter (names as JakePerilScreen and DualPerilScreen look them up), placed in the strip.
+    Frames 11-18 of its image are the tool icons."""
+    records = [panel(id, (0, 406, 640, 74), 0, -1, False), button(id, hid(-1572322247), (590, 4, 40, 20), 0, 0, 0),
+               digits(hid(1689753037), (290, 4, 30, 10), 3), image_box(id, hid(-792495089), (250, 24, 140, 20)),
+               image_box(id, hid(-1369383340), (250, 44, 140, 20))]
     for n, (lives, score, kill, tool, bombs) in enumerate(runners):
         x = 10 + 400 * n
-        records += [digits(lives, (x, 410, 20, 10), 2), digits(score, (x, 425, 70, 10), 8),
-                    button(id, kill, (x + 90, 410, 40, 20), 0, 0, 0), image_box(id, tool, (x + 140, 410, 22, 22)),
-                    image_box(id, bombs, (x, 445, 44, 11))]
+        records += [digits(lives, (x, 4, 20, 10), 2), digits(score, (x, 19, 70, 10), 8),
+                    button(id, kill, (x + 90, 4, 40, 20), 0, 0, 0), image_box(id, tool, (x + 140, 4, 22, 22)),
+                    image_box(id, bombs, (x, 39, 44, 11))]
     return [('Texture2D', id, image([(22, 22)] * 19))] + layout(id, records)
 
 

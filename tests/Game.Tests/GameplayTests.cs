@@ -127,6 +127,27 @@ public class GameplayTests : IDisposable
         typeof(ImageWidget).GetMethod("RaiseActivated2", Private).Invoke(screen.GetControl<ImageWidget>(Module.n<string>(name)), null);
 
     [Fact]
+    public void ClickingTheHudsMenuButtonOpensTheInGameMenu()
+    {
+        using MainGame2 game = TestEnvironment.StartProgram();
+        Level2 level = Start(game, false);
+        Run(level, 60);
+        var hud = (JakePerilScreen)typeof(Level2).GetField("keyboardInput", Private).GetValue(level);
+        Point at = hud.GetControl<ImageWidget>(Module.n<string>(-1572322247)).Bounds.Center;
+        // The pointer on the button, pressed for a frame and released, as the input handler reports it.
+        var input = game.Services.GetService<InputHandler>();
+        var windows = game.Services.GetService<WindowManager>();
+        foreach (bool held in new[] { true, false })
+        {
+            foreach (var (name, value) in new (string, object)[] { ("pointerPosition", at), ("pressPosition", at), ("leftHeld", held), ("leftClicked", !held) })
+                typeof(InputHandler).GetField(name, Private).SetValue(input, value);
+            windows.Update(new GameTime());
+        }
+
+        Assert.True(((MainScreen)typeof(Level2).GetField("toolbar", Private).GetValue(level)).IsActive);
+    }
+
+    [Fact]
     public void QuittingFromTheToolbarAndSavingWritesTheSavedGame()
     {
         using MainGame2 game = TestEnvironment.StartProgram();
