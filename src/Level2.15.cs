@@ -193,7 +193,7 @@ internal partial class Level2
 
     private void OnPlayRestart(object sender, EventArgs e)
     {
-        // In an online room, only a player with the _NC property may send commands. Every other
+        // In an online room, only the room's master (IsLocalMaster) may send commands. Every other
         // player is refused here.
         if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
         {
@@ -278,7 +278,7 @@ internal partial class Level2
         }
         TileEntry entry = this.state.GetCellByType((TileTypes)sender);
         Actor actor = this.FindActorOfType((TileTypes)sender);
-        // A kill is sent only for cells flagged _h4. It relies on an actor of that type existing,
+        // A kill is sent only for cells flagged IsLocal. It relies on an actor of that type existing,
         // since ActorId is read without a null check.
         if (entry.IsLocal)
         {

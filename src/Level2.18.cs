@@ -479,7 +479,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 Point point = GridHelpers.ToGridCell(this.Source.Offset);
                 this.Owner.SpawnRegenerator(tileType, point.X, point.Y);
             }
-            // The rumble is weaker (0.3) for tile types matched by _93 and stronger (0.6) for the
+            // The rumble is weaker (0.3) for tile types matched by TileRules.IsBomb and stronger (0.6) for the
             // rest, and it lasts 350 ms on both motors.
             float strength = TileRules.IsBomb(tileType) ? 0.3f : 0.6f;
             foreach (Actor entity in this.Owner.Entities)
@@ -521,7 +521,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 this.Owner.SpawnTile(this.TileType, this.TileX, this.TileY);
                 return;
             }
-            // If _eT reports the cell as blocked, a regenerator is spawned again to retry later;
+            // If HasBorderAt reports the cell as blocked, a regenerator is spawned again to retry later;
             // otherwise the tile is written straight into the level.
             if (this.Owner.level.HasBorderAt(this.TileX, this.TileY))
             {

@@ -509,8 +509,8 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			this.popup,
 			this.hudPanel
 		});
-		this.screenManager.Remove(this.toolbar);
-		this.screenManager.Remove(this.currentScene);
+		this.toolbar.Reset();
+		this.currentScene.Reset();
 		// During unload, teardown stops here. No events are raised and state is left in place.
 		if (this.isLoaded)
 		{

@@ -92,7 +92,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
                 }
 
                 Cell actor;
-                // The reverse direction: a bungler's _vQ picks the entry doors that share its id.
+                // The reverse direction: a bungler's Value picks the entry doors that share its id.
                 if (tileMap.TryGetActorAt(cursorCell.X, cursorCell.Y, out actor) && actor.TileType == TileTypes.Bungler)
                 {
                     foreach (Point door in tileMap.GetPoints(TileTypes.BunglerEntryDoor, actor.Value))

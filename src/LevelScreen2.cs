@@ -12,7 +12,7 @@ internal sealed class LevelScreen2 : GameplayBase
 
 	protected override void LoadContent()
 	{
-		// The width cap is set before base setup builds and wires the children.
+		// The layout is loaded before base setup builds and wires the children.
 		this.LoadLayout(960);
 		this.Opened += this.OnOpening;
 		this.Unloaded += this.OnUnloaded;

@@ -60,7 +60,7 @@ internal class PageCacheGame : ScreenBase
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	protected override void LoadContent()
 	{
-		// Layer 950 is set before controls are looked up; the panel starts hidden and inactive at
+		// Layout 950 is loaded before controls are looked up; the panel starts hidden and inactive at
 		// the end of OnLoad, so a caller must show it.
 		this.LoadLayout(950);
 		this.GetControl<ImageWidget>(Module.r<string>(-1906722447)).Activated2 += new EventHandler<EventArgs>(OnClearClicked);

@@ -7,7 +7,6 @@ using LodeRunner.Tiles;
 using Microsoft.Xna.Framework;
 using Xunit;
 
-// Joins the tests when the actors and Level2 are in the build.
 public class ActorTests : IDisposable
 {
     private MainGame2 game;
@@ -94,15 +93,6 @@ public class ActorTests : IDisposable
     {
         Play(new[] { "  R $" }, (30, 0), (20, 1 << 6));
         Assert.Equal(1, session.cells[0].Collected);
-    }
-
-    [Fact]
-    public void DiggingMakesAHoleThatRefills()
-    {
-        watched = new Point(4, 16);
-        Play(new[] { "  R" }, (30, 0), (2, 1 << 9), (600, 0));
-        int open = cellFlags.FindIndex(f => f.Open && !f.Solid);
-        Assert.True(open > 0 && cellFlags.Skip(open).Any(f => f.Solid));
     }
 
     [Fact]

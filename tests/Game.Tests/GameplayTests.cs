@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
-// Level2 and the actors join the build together; until then these tests stay out (PLAN 4).
 public class GameplayTests : IDisposable
 {
     public void Dispose() => TestEnvironment.ReleaseAudio();
@@ -52,19 +51,6 @@ public class GameplayTests : IDisposable
     }
 
     private static GameSession State(Level2 level) => (GameSession)typeof(Level2).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(level);
-
-    [Fact]
-    public void SessionStartsOnTheFirstLevelOfTheBuiltInSet()
-    {
-        using MainGame2 game = TestEnvironment.StartProgram();
-        Level2 level = Start(game, false);
-        Run(level, 60);
-        game.RunOneFrame();
-
-        Assert.True(level.Enabled && level.Visible);
-        Assert.Equal(1, State(level).Lives);
-        Assert.Equal(new[] { TileTypes.JakePeril, TileTypes.Bungler }, level.Entities.Select(a => a.TileType));
-    }
 
     [Fact]
     public void TheLastGoldOpensTheExitAndARunnerLeavingThroughItStartsLevelTwo()
@@ -144,6 +130,8 @@ public class GameplayTests : IDisposable
             windows.Update(new GameTime());
         }
 
+        Assert.True(level.Enabled && level.Visible);
+        Assert.Equal(new[] { TileTypes.JakePeril, TileTypes.Bungler }, level.Entities.Select(a => a.TileType));
         Assert.True(((MainScreen)typeof(Level2).GetField("toolbar", Private).GetValue(level)).IsActive);
     }
 

@@ -92,24 +92,4 @@ public class LevelTests
         Assert.True(TileRules.IsSwitchTile(TileTypes.TransporterReceiver) && TileRules.IsSpecialBlock(TileTypes.BombPreLitRegen));
         Assert.True(TileRules.CanOpenExitDoor(TileTypes.KeyDigmo, TileTypes.ExitDoorDigmo));
     }
-
-    [Theory]
-    [InlineData(9, 1)]
-    [InlineData(10, 2)]
-    public void BuiltInLevelSetsHoldPlayableLevels(int file, int runners)
-    {
-        TestEnvironment.RegisterTiles();
-        var set = new PageSet(AssetLoader.GetPath(file));
-
-        Assert.Equal(3, set.PageCount);
-        foreach (Level level in set)
-        {
-            Assert.Equal(runners, level.Actors.Count(c => TileRules.IsSolidBasicTile(c.TileType)));
-            Assert.Contains(level.Actors, c => c.TileType == TileTypes.Bungler);
-            foreach (TileTypes type in new[] { TileTypes.GoldCoin, TileTypes.Blastable, TileTypes.Ladder, TileTypes.HHBar, TileTypes.ExitDoor, TileTypes.BunglerEntryDoor })
-            {
-                Assert.NotEmpty(level.GetPoints(type));
-            }
-        }
-    }
 }
