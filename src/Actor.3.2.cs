@@ -100,7 +100,7 @@ internal abstract partial class Actor
 
 	protected virtual void StartBefuddled()
 	{
-		SetPosition(Position.X - 1, Position.Y);
+		SetPosition(Position.X, Position.Y);
 		SetState(ActorState.Befuddled, true);
 		Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, ResetToHome);
 		Camera.PlaySound(5119, true, 1f);
