@@ -242,9 +242,9 @@ internal abstract partial class Actor
             case ActorState.ClimbDownLadder:
                 // On a ladder the vertical step comes from the climb direction whatever the action
                 // is, and a left or right press only clears the horizontal step when CanMoveTo
-                // allows the sideways cell at row 0.
+                // allows the sideways cell in the actor's row.
                 num = state == ActorState.ClimbLadder ? -1 : 1;
-                if ((this.Action == ActorAction.Left || this.Action == ActorAction.Right) && CanMoveTo(new Point(this.Position.X + index, 0)))
+                if ((this.Action == ActorAction.Left || this.Action == ActorAction.Right) && CanMoveTo(new Point(index, 0)))
                     index = 0;
                 break;
             case ActorState.CrossLadders:
