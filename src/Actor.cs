@@ -236,7 +236,7 @@ internal abstract partial class Actor
         dy = State == ActorState.ClimbLadder ? -1 : 1;
         // When a sideways command finds CanMoveInto true for the neighbouring column, the
         // horizontal part is cleared.
-        if ((Command == ActorCommand.Left || Command == ActorCommand.Right) && CanMoveInto(new(Position.X + dx, 0)))
+        if ((Command == ActorCommand.Left || Command == ActorCommand.Right) && CanMoveInto(new(dx, 0)))
         {
             dx = 0;
         }
