@@ -166,7 +166,7 @@ internal class AdpcmStreamPlayer : IDisposable
 			while (i < this.audioData._AU._iB)
 			{
 				// The clamp keeps the predictor index within 0..6, so the coefficient tables are
-				// always indexed in range and their last entry is never used.
+				// always indexed in range.
 				predictors[i] = (int)MathHelper.Clamp((float)this.reader.ReadByte(), 0f, 6f);
 				num++;
 				i++;
@@ -238,7 +238,7 @@ internal class AdpcmStreamPlayer : IDisposable
 		// Nibbles 8..15 are two's-complement values -8..-1.
 		int signedNibble = (nibble >= 8) ? (nibble - 16) : nibble;
 		// The prediction is a fixed-point blend of the last two samples, scaled by 256. With
-		// predictor 1, samples1 = 100 and samples2 = 40, it gives (100*512 + 40*0)/256 = 200.
+		// predictor 1, samples1 = 100 and samples2 = 40, it gives (100*512 + 40*-256)/256 = 160.
 		int num = (samples1[channel] * this.coefficients1[predictors[channel]] + samples2[channel] * this.coefficients2[predictors[channel]]) / 256;
 		num += signedNibble * deltas[channel];
 		num = (int)MathHelper.Clamp((float)num, -32768f, 32767f);
@@ -294,12 +294,12 @@ internal class AdpcmStreamPlayer : IDisposable
 
 	private readonly int[] coefficients1 = new int[]
 	{
-		256, 512, 0, 0, 0, -256, 0, 64
+		256, 512, 0, 192, 240, 460, 392
 	};
 
 	private readonly int[] coefficients2 = new int[]
 	{
-		0, 0, 0, 0, 0, 256, 256, 346
+		0, -256, 0, 64, 0, -208, -232
 	};
 
 	private readonly BinaryReader reader;
