@@ -23,6 +23,7 @@ internal class AudioManager : GameComponent {
     private Dictionary<int, bool> _releaseRequests;
     private Dictionary<int, Action> _completionCallbacks;
     private float _sfxVolume = 1f;
+    private Dictionary<int, float> _baseVolumes = new Dictionary<int, float>();
     private AudioTracks _currentTrack = AudioTracks.None;
 
     public enum AudioTracks : short {
@@ -128,6 +129,7 @@ internal class AudioManager : GameComponent {
             _sounds[id].Stop();
         // The effective volume is the per-call volume scaled by the global effect volume, e.g. 0.5
         // at a global 0.8 gives 0.4.
+        _baseVolumes[id] = volume;
         _sounds[id].Volume = volume * _sfxVolume;
         // With effects disabled the instance is still loaded and its volume set, but it is not
         // played.
@@ -170,12 +172,11 @@ internal class AudioManager : GameComponent {
         if (_sfxVolume == volume)
             return;
         _sfxVolume = MathHelper.Clamp(volume, 0f, 1f);
-        foreach (SoundEffectInstance instance in _sounds.Values) {
-            // This multiplies the instance's current volume, so repeated changes compound: 0.5
-            // then 0.5 turns a playing volume of 1 into 0.25. Stopped instances keep their old
-            // volume until PlayCue sets it again.
-            if (instance.State != SoundState.Stopped)
-                instance.Volume = instance.Volume * _sfxVolume;
+        foreach (KeyValuePair<int, SoundEffectInstance> item in _sounds) {
+            // This rescales the instance's per-call volume by the new global volume. Stopped
+            // instances keep their old volume until PlayCue sets it again.
+            if (item.Value.State != SoundState.Stopped && _baseVolumes.TryGetValue(item.Key, out float baseVolume))
+                item.Value.Volume = baseVolume * _sfxVolume;
         }
     }
 
