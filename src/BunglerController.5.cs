@@ -233,10 +233,11 @@ internal sealed partial class BunglerController : Actor
 
             runner.SetHanging(true);
             Camera.PlaySound(5011);
-            if (State == ActorState.HHBar)
+            if (State == ActorState.EatRunnerOnMonkeyBar)
             {
                 DrawOffset.X = runner.GetBounds().X - 3;
                 Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, RefreshView);
+                return;
             }
             else
             {
