@@ -249,13 +249,16 @@ internal class EditorContext : ScreenBase
     {
         base.Update(gameTime);
         FileEntry entry;
-        // Entry rows go to folder delete and file rows to file delete.
+        // Folder rows go to folder delete and file rows to file delete.
         if (scrolling.WasKeyReleased(Keys.Delete) || scrolling.WasButtonReleased(Buttons.Y))
         {
             if (fileList.SelectedIndex != -1)
             {
                 if (TryGetSelectedEntry(out entry))
-                    OnDeleteFolderClicked(this, EventArgs.Empty);
+                {
+                    if (entry.kind == 1)
+                        OnDeleteFolderClicked(this, EventArgs.Empty);
+                }
                 else
                     OnDeleteFileClicked(this, EventArgs.Empty);
             }

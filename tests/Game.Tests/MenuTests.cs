@@ -132,6 +132,13 @@ public class MenuTests
 
             Press(setup, Name(-428832697));
             Pick(list, Name(1067335924) + Strings.Get(7503) + Name(1560376590));
+            // The Delete key deletes folder rows only: on the parent row it asks nothing.
+            var input = game.Services.GetService<InputHandler>();
+            typeof(InputHandler).GetField("previousKeyboard", Private).SetValue(input, new KeyboardState());
+            typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(input, new KeyboardState(Keys.Delete));
+            files.Update(new GameTime());
+            var windows = game.Services.GetService<WindowManager>();
+            Assert.NotSame(windows.helpOverlay, windows.TopDialog);
             Press(files, Name(141373316));
             Pick(list, row("ours"));
             Press(folderActions, Name(1028925392));
