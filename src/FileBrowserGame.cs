@@ -238,8 +238,11 @@ internal class FileBrowserGame : DraggablePanel
 		// Requires a selection.
 		if ((Input._NgA(Keys.Delete) || Input._5k(Buttons.Y)) && fileList.SelectedIndex != -1)
 		{
-			if (TryGetSelectedEntry(out ListEntry _))
-				PromptDeleteFolder(this, EventArgs.Empty);
+			if (TryGetSelectedEntry(out ListEntry selected))
+			{
+				if (selected.kind == 1)
+					PromptDeleteFolder(this, EventArgs.Empty);
+			}
 			else
 				PromptDeleteFile(this, EventArgs.Empty);
 		}
@@ -326,7 +329,7 @@ internal class FileBrowserGame : DraggablePanel
 	{
 		if (TryGetSelectedEntry(out ListEntry entry))
 		{
-			if (Input._DR())
+			if (Input._DR() && !string.IsNullOrEmpty(entry.fullPath))
 			{
 				ProcessStartInfo entryInfo = new ProcessStartInfo(entry.fullPath);
 				entryInfo.UseShellExecute = true;
