@@ -29,17 +29,16 @@ internal class GameplayScene : DraggablePanel
         {
             if (child is SpriteSheet sheet)
             {
-                // The else-if chain wires at most one button per sheet. Each sheet is expected to
-                // hold a single button.
+                // Each button found in a sheet is wired, so a sheet may hold several buttons.
                 if (sheet.TryGetChild<Button>(Module.p<string>(-400962553), out noButton))
                 {
                     noButton.Ticked += OnNoTicked;
                 }
-                else if (sheet.TryGetChild<Button>(Module.p<string>(605045396), out cancelButton))
+                if (sheet.TryGetChild<Button>(Module.p<string>(605045396), out cancelButton))
                 {
                     cancelButton.Ticked += OnCancelTicked;
                 }
-                else if (sheet.TryGetChild<Button>(Module.r<string>(-843778652), out yesButton))
+                if (sheet.TryGetChild<Button>(Module.r<string>(-843778652), out yesButton))
                 {
                     yesButton.Ticked += OnYesTicked;
                 }
