@@ -23,7 +23,7 @@ internal static class GraphicsExtensions {
     public static Color ParseHexColor(this Color color, string str) {
         const string prefix = "0x";
         if (str.StartsWith(prefix, StringComparison.InvariantCulture)) {
-            str = str.Remove(0, 1);
+            str = str.Remove(0, prefix.Length);
         }
         // Parsing is culture-invariant and accepts hex digits only, so other characters throw.
         uint num = uint.Parse(str, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture);
