@@ -345,9 +345,12 @@ internal partial class Level : IDisposable {
         }
         if (helper.Target.TileType == TileTypes.Bungler) {
             // Only one Bungler is kept while Slot equals the default slot, so the existing one is
-            // replaced. In that case First throws if no Bungler is in the list yet.
+            // replaced. If no Bungler is in the list yet, the new one is simply added.
             if (this.Slot == this.defaultSlot) {
-                this.Actors.Remove(this.Actors.First(new Func<Cell, bool>(Level.PredicateCache.Instance.IsBungler)));
+                int bunglerIndex = this.Actors.FindIndex(new Predicate<Cell>(Level.PredicateCache.Instance.IsBungler));
+                if (bunglerIndex >= 0) {
+                    this.Actors.RemoveAt(bunglerIndex);
+                }
             }
         } else {
             // Any actor with the same key is replaced rather than duplicated.
