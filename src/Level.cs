@@ -162,7 +162,7 @@ internal partial class Level : IDisposable
                 output[writeIndex++] = byte.MaxValue;
                 int countIndex = writeIndex++;
                 byte literalCount = 0;
-                while (data[readIndex] != data[readIndex + 1] && readIndex < end && literalCount < 254)
+                while (readIndex < end && data[readIndex] != data[readIndex + 1] && literalCount < 254)
                 {
                     output[writeIndex++] = data[readIndex++];
                     literalCount++;
@@ -350,7 +350,7 @@ internal partial class Level : IDisposable
         {
             if (cell.TileType == TileTypes.Bungler)
             {
-                if (enemyCount++ > defaultSlot)
+                if (enemyCount++ >= defaultSlot)
                 {
                     continue;
                 }
@@ -364,7 +364,7 @@ internal partial class Level : IDisposable
             }
             else
             {
-                if (playerCount++ > tileCount)
+                if (playerCount++ >= tileCount)
                 {
                     continue;
                 }
