@@ -482,7 +482,10 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			this.EndOnlineSession();
 		}
 		this.isPending = false;
-		this.messageQueues.Clear();
+		if (this.messageQueues != this.state.packetQueues)
+		{
+			this.messageQueues.Clear();
+		}
 		this.isCompleted = false;
 		this.isFinished = false;
 		this.codec.ClearOutbox();
