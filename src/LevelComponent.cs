@@ -265,7 +265,10 @@ internal class LevelComponent : Microsoft.Xna.Framework.DrawableGameComponent
         // Space is excluded while crawling, so that holding it to speed up the text does not also
         // skip the screen.
         if (input.IsSelectPressed() && !(input.IsKeyDown(Keys.Space) && isCrawling))
+        {
             Finish(false);
+            return;
+        }
 
         if (isCrawling)
         {
