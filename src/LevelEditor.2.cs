@@ -237,11 +237,11 @@ internal partial class LevelEditor : DrawableGameComponent, IUpdatable
                 {
                     continue;
                 }
-                // break leaves the whole loop, so once a selection is active no further columns
-                // are drawn.
-                if (HasActiveSelection)
+                // While a selection is active, a column under the selection is skipped and the
+                // loop goes on with the next one.
+                if (HasActiveSelection && hoverRect.Contains(point))
                 {
-                    break;
+                    continue;
                 }
                 for (int i = 1; i <= 16; i++)
                 {
