@@ -30,9 +30,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		if (inputState.WasKeyReleased(Keys.D0))
 		{
 			SetTool(EditorTool.Erase);
-			// Passing false redraws the cell's last tile instead of removing it. A buried ladder
-			// is then topped with a blastable block again.
-			BlastTile(cursorCell, false);
+			// Passing true removes the tile under the cursor rather than redrawing it.
+			BlastTile(cursorCell, true);
 		}
 		else if (inputState.WasKeyReleased(Keys.D1))
 			tile = TileTypes.Blastable;
