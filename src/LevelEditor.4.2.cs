@@ -160,7 +160,7 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 			while (lane.Count != 0)
 			{
 				ActorState state = lane.Dequeue();
-				activeQueue.Enqueue(tileMap.BuildCell(state.Position.X, state.Packed.Y));
+				activeQueue.Enqueue(tileMap.BuildCell(state.Position.X, state.Position.Y));
 				// If a cell appears more than once in a batch, only its first saved state is
 				// restored, which is the state before any change in that batch.
 				if (!seen.Contains(state.Position))
