@@ -329,6 +329,7 @@ internal partial class LevelEditor : DrawableGameComponent, IUpdatable
                 return;
             }
 
+            bool wasModified = isLevelModified;
             isLevelModified = true;
             Vector2 origin = GraphicsExtensions.TopLeftVector(hoverRect);
             int width = hoverRect.Width / 22;
@@ -363,7 +364,7 @@ internal partial class LevelEditor : DrawableGameComponent, IUpdatable
                 // Put the flipped block back where it was before the flip, rewriting each cell
                 // location from the new list order.
                 ClampToViewport(origin);
-                isLevelModified = false;
+                isLevelModified = wasModified;
                 isSaveRequested = true;
             }
         }
