@@ -22,7 +22,6 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
 		{
 			return;
 		}
-		SettingsManager.IsLocked = false;
 		if (!session.IsHeroAlive & !SettingsManager.IsLocked)
 		{
 			ConfirmRestart();
