@@ -162,6 +162,8 @@ internal class LevelScreen : DrawableGameComponent
         // isLoaded is set here directly because this path skips LoadSequence. When credits are
         // off, the animation stays null and only the text scrolls.
         this.isLoaded = true;
+        this.drawTheme = false;
+        this.waitForMusic = false;
         if (showCredits)
         {
             this.animation = this.assetLoader.Load<AnimationPlayer>(9800);
