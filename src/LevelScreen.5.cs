@@ -133,7 +133,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
             // A fresh press fires at once and restarts the hold timer.
             holdMilliseconds = 0;
             return true;
-        } else if (inputState.WasKeyJustPressed(@as[0]) || inputState.WasKeyJustPressed(@as[1])) {
+        } else if (inputState.IsKeyDown(@as[0]) || inputState.IsKeyDown(@as[1])) {
             holdMilliseconds += GetElapsedGameTime(b).Milliseconds;
             if (holdMilliseconds > 300) {
                 holdMilliseconds = 0;
