@@ -271,7 +271,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
 
             // Goo cells check for runners only when the session has no sound; otherwise this brick
             // is done for the frame.
-            if (!session.HasSound || level.GetTileAt(cell.X, cell.Y) != TileTypes.Goo)
+            if (session.HasSound || level.GetTileAt(cell.X, cell.Y) != TileTypes.Goo)
             {
                 continue;
             }
