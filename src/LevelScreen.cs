@@ -310,8 +310,11 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
         // Online sessions also undo what PrepareLevel set up in StartSession.
         if (session.CurrentPhase == GameMode.ONLINE) ResetLevel();
         isLoaded = false;
-        actorsByKey.Clear();
-        session.Records?.Clear();
+        if (!session.IsHidden)
+        {
+            actorsByKey.Clear();
+            session.Records?.Clear();
+        }
         isLoading = false;
         isBusy2 = false;
         commandRouter.ClearQueue();
