@@ -83,7 +83,7 @@ class LineDrawer : IDisposable
 		{
 			X = (int)Start.X,
 			Y = (int)Start.Y,
-			Width = (int)(End - Start).Length() - 1,
+			Width = (int)(End - Start).Length(),
 			Height = Height
 		};
 
@@ -178,7 +178,7 @@ class LineDrawer : IDisposable
 		set
 		{
 			start = value;
-			// Geometry, including Height, is only recomputed when Start or End is set.
+			// Geometry is recomputed when Start or End is set; Height also updates it.
 			UpdateGeometry();
 		}
 	}
@@ -228,6 +228,7 @@ class LineDrawer : IDisposable
 		set
 		{
 			height = value;
+			destination.Height = value;
 		}
 	}
 }
