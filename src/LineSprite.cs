@@ -221,6 +221,7 @@ internal class LineSprite : System.IDisposable
         set
         {
             _thickness = value;
+            _bounds.Height = value;
         }
     }
 }
