@@ -156,9 +156,13 @@ internal class ListMenu : Container
 		{
 			if (listBounds.Contains(Input._e5))
 			{
-				// Maps the click's height in the list to a row, e.g. Y 45 past the list top with
-				// ItemHeight 20 gives row 2. The row count ignores Padding.Y.
-				SelectedIndex = (int)Math.Floor((Input._e5.Y - listBounds.Y) / (double)ItemHeight);
+				// Maps the click's height in the list to a row, e.g. Y 45 past the first row's top with
+				// ItemHeight 20 gives row 2. The row count skips the top Padding.Y.
+				int row = (int)Math.Floor((Input._e5.Y - listBounds.Y - Padding.Y) / (double)ItemHeight);
+				if (row >= 0)
+				{
+					SelectedIndex = row;
+				}
 			}
 			else if (headerBounds.Contains(Input._e5) && highlightIndex != -1)
 			{
