@@ -333,8 +333,8 @@ public class MainGame2 : Game
         // not stretched.
         if (SettingsStore.CurrentSettings.PillarBoxing && !SettingsStore.CurrentSettings.StretchFullScreen)
         {
-            batch.Draw(pixelTexture, new Rectangle(0, 0, DisplayManager.Viewport.X, DisplayManager.CurrentDisplayMode.Height), Color.Red);
-            batch.Draw(pixelTexture, new Rectangle(DisplayManager.Viewport.Right, 0, DisplayManager.CurrentDisplayMode.Width - DisplayManager.Viewport.Width, DisplayManager.CurrentDisplayMode.Height), Color.Red);
+            batch.Draw(pixelTexture, new Rectangle(0, 0, DisplayManager.Viewport.X, DisplayManager.CurrentDisplayMode.Height), Color.Black);
+            batch.Draw(pixelTexture, new Rectangle(DisplayManager.Viewport.Right, 0, DisplayManager.CurrentDisplayMode.Width - DisplayManager.Viewport.Width, DisplayManager.CurrentDisplayMode.Height), Color.Black);
         }
     }
 
