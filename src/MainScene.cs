@@ -82,12 +82,8 @@ internal class MainScene : DraggablePanel
   public void ApplyInputMode(bool modal)
   {
     if (!this.IsInitialized)
-    {
       this.OnInitialize();
-      this.Modality = modal ? WindowManager.WindowKind.Modal : this.defaultModality;
-      this.Audio.PlayMusic(AudioManager.AudioTracks.Intro, true);
-      return;
-    }
+    this.Modality = modal ? WindowManager.WindowKind.Modal : this.defaultModality;
     base.Uninitialize();
     this.ShowPage("4902");
     if (!this.IsEnabled)
