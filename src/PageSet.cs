@@ -247,7 +247,7 @@ internal class PageSet : IEnumerable, IEnumerable<Level>
 				// The first Int16 of the 6-byte prefix is the length without the prefix. For
 				// example, a stored 200 gives a 206-byte record.
 				int length = BitConverter.ToInt16(prefix, 0) + 6;
-				if (reader.BaseStream.Length - start < length)
+				if (reader.BaseStream.Length - reader.BaseStream.Position < length - 6)
 				{
 					throw new Exception(string.Format("Error loading Binary Level at Level {0}.", i));
 				}
