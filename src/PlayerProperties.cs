@@ -12,8 +12,8 @@ class PlayerProperties
 		if (player.IsLocal)
 		{
 			// Sends only when the key is absent or the stored value differs, so repeated identical
-			// writes cost no network traffic. ValuesEqual calls Equals on the new value, so a null
-			// value throws here when the key already exists.
+			// writes cost no network traffic. ValuesEqual compares null values as well, so a null
+			// value can be sent for a key that already exists.
 			if (!HasKey(GetCustomProperties(player), key) || !ValuesEqual(value, GetValue(GetCustomProperties(player), key)))
 			{
 				Photon.Realtime.Player target = player;
@@ -157,7 +157,7 @@ class PlayerProperties
 	}
 	internal static bool ValuesEqual(object left, object right)
 	{
-		return left.Equals(right);
+		return object.Equals(left, right);
 	}
 	internal static System.Collections.Hashtable CreateTable()
 	{
