@@ -81,9 +81,9 @@ internal class RegionPingScene : DraggablePanel
                 Color color = new Color(191, 0, 0);
                 if (region.WasPinged)
                 {
-                    // A region whose ping reaches _pingLimit gets no highlight at all; the break
-                    // skips the draw for this sprite.
-                    if (region.Ping >= this._pingLimit)
+                    // When a _pingLimit is set, a region whose ping reaches it gets no highlight at
+                    // all; the break skips the draw for this sprite.
+                    if (this._pingLimit > 0 && region.Ping >= this._pingLimit)
                     {
                         break;
                     }
