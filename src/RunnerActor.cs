@@ -563,6 +563,7 @@ internal sealed class RunnerActor : Actor
         _onBungler = false;
         _canHandOver = true;
         _slideToLadderExit = false;
+        _isSliding = false;
         _takingOut = TileTypes.None;
         _leftBungler = false;
         _hasExited = false;
