@@ -301,21 +301,21 @@ class SeekBarScreen : CompositeComponent
                     this.thumb.LocalY = position;
                 }
 
-                // The value is taken as a percentage of the track scaled by Maximum + 1. On a
-                // 180-pixel track, a pointer 90 pixels in gives 50%, so (10 + 1) * 50 / 100 = 5
-                // before snapping.
+                // The value is taken as a percentage of the track scaled by the range plus one and
+                // offset by Minimum. On a 180-pixel track, a pointer 90 pixels in gives 50%, so
+                // 1 + (10 - 1 + 1) * 50 / 100 = 6 before snapping.
                 int target;
                 if (IsHorizontal)
                 {
                     int range = this.Width - this.thumb.Width;
                     int percent = Convert.ToInt32((double)(this.scrolling.PointerPosition.X - (this.X + this.thumb.Width / 2)) / range * 100);
-                    target = (this.Maximum + 1) * percent / 100;
+                    target = this.Minimum + (this.Maximum - this.Minimum + 1) * percent / 100;
                 }
                 else
                 {
                     int range = this.Height - this.thumb.Height;
                     int percent = Convert.ToInt32((double)(position - this.trackStart) / range * 100);
-                    target = (this.Maximum + 1) * percent / 100;
+                    target = this.Minimum + (this.Maximum - this.Minimum + 1) * percent / 100;
                 }
 
                 // This writes the field directly, bypassing UpdateThumb, so dragging only raises
@@ -330,13 +330,13 @@ class SeekBarScreen : CompositeComponent
     {
         if (IsHorizontal)
         {
-            // The starting value comes from the pointer position, dividing the bar into Maximum +
-            // 1 equal cells.
-            this.currentValue = this.Snap((int)((this.scrolling.PressPosition.X - this.X) / ((float)this.Width / (this.Maximum + 1))));
+            // The starting value comes from the pointer position, dividing the bar into one equal
+            // cell per value from Minimum to Maximum.
+            this.currentValue = this.Snap(this.Minimum + (int)((this.scrolling.PressPosition.X - this.X) / ((float)this.Width / (this.Maximum - this.Minimum + 1))));
         }
         else
         {
-            this.currentValue = this.Snap((int)((this.scrolling.PressPosition.Y - this.Y) / ((float)this.Height / (this.Maximum + 1))));
+            this.currentValue = this.Snap(this.Minimum + (int)((this.scrolling.PressPosition.Y - this.Y) / ((float)this.Height / (this.Maximum - this.Minimum + 1))));
         }
 
         this.UpdateThumb(this.currentValue);
