@@ -202,11 +202,11 @@ internal class SpriteAnimation : IDisposable
 		this._currentFrame += (this.IsReversed ? -1 : 1);
 		this.TicksInFrame++;
 		// A loop wraps when the frame reaches EndFrame, not FrameTotal, so SetRange can loop a
-		// sub-range. Only forward play reaches this check, since reverse play counts down.
-		if (this.IsLooping && this._currentFrame == this.EndFrame)
+		// sub-range. Reverse play wraps when it drops below StartIndex.
+		if (this.IsLooping && (this.IsReversed ? this._currentFrame < this.StartIndex : this._currentFrame == this.EndFrame))
 		{
 			this.Raise(SpriteAnimation.AnimationEvent.End, 0);
-			this._currentFrame = this.StartIndex;
+			this._currentFrame = (this.IsReversed ? this.EndFrame - 1 : this.StartIndex);
 			this.CycleCount++;
 		}
 		// Frame callbacks are matched against the raw frame, which can be -1 or FrameTotal just
@@ -422,16 +422,21 @@ internal class SpriteAnimation : IDisposable
 		// handler adds a callback during the loop.
 		for (int i = this._callbacks.Count - 1; i >= 0; i--)
 		{
-			if (!this._callbacks[i].HasFired && this._callbacks[i].Trigger == eventKind && this._callbacks[i].FrameIndex == frame)
+			if (i >= this._callbacks.Count)
 			{
-				Action handler = this._callbacks[i].Handler;
+				continue;
+			}
+			SpriteAnimation.CallbackEntry entry = this._callbacks[i];
+			if (!entry.HasFired && entry.Trigger == eventKind && entry.FrameIndex == frame)
+			{
+				Action handler = entry.Handler;
 				if (handler != null)
 				{
 					handler();
 				}
-				if (this._callbacks[i].RunOnce)
+				if (entry.RunOnce)
 				{
-					this._callbacks[i].HasFired = true;
+					entry.HasFired = true;
 				}
 			}
 		}
