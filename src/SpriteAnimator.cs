@@ -125,6 +125,7 @@ internal class SpriteAnimator : IDisposable
                 Width = 22,
                 Height = 22
             };
+            animator.frameOffsets[i] = new Rectangle(0, 0, 22, 22);
         }
         return animator;
     }
@@ -263,12 +264,12 @@ internal class SpriteAnimator : IDisposable
         // lie one step outside the valid frame range.
         currentIndex += (Reversed ? (-1) : 1);
         CycleCountValue++;
-        // The wrap test uses equality against RangeEnd, so it only triggers while walking forward.
+        // The wrap test triggers at RangeEnd walking forward and below RangeStart walking in reverse.
         // With RangeStart 0 and RangeEnd 4, index 3 steps to 4, which fires End and wraps to 0.
-        if (Looping && currentIndex == RangeEnd)
+        if (Looping && (Reversed ? currentIndex < RangeStart : currentIndex == RangeEnd))
         {
             RaiseEvent(AnimationEvent.End);
-            currentIndex = RangeStart;
+            currentIndex = Reversed ? (RangeEnd - 1) : RangeStart;
             RepeatCount++;
         }
         // Per-frame callbacks receive the index after wrapping, so a callback on RangeEnd never
@@ -536,7 +537,7 @@ internal class SpriteAnimator : IDisposable
             Action callback;
             if (callbacks[num].Kind == type && (type != AnimationEvent.Custom || frame == callbacks[num].FrameIndex) && !callbacks[num].Fired)
             {
-                callbacks[num].Fired = true;
+                callbacks[num].Fired = callbacks[num].Once;
                 callback = callbacks[num].Callback;
                 if (callback != null)
                 {
