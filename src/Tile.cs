@@ -51,10 +51,10 @@ class Tile {
 	/// <param name="name">Named definition</param>
 	/// <returns>A new SpriteAnimation object clone with the configured values</returns>
 	public SpriteAnimation FindActor(string name) {
-		// This throws when no animation has been added yet, because the list is only created by
-		// the first add. The first case-insensitive name match wins, and null is returned when
+		// Having no animations yet is allowed, because the list is only created by the first add.
+		// The first case-insensitive name match wins, and null is returned when
 		// nothing matches.
-		foreach (var image in actors) {
+		foreach (var image in actors ?? new List<SpriteAnimation>()) {
 			if (string.Equals(name, image.Name, System.StringComparison.InvariantCultureIgnoreCase)) {
 				return image.Clone();
 			}
