@@ -330,7 +330,7 @@ internal partial class TileMap : IDisposable
 		{
 			if (tile._D2 != TileTypes.Bungler)
 			{
-				if (standard++ > columnCount)
+				if (standard++ >= columnCount)
 				{
 					continue;
 				}
@@ -341,7 +341,7 @@ internal partial class TileMap : IDisposable
 			}
 			else
 			{
-				if (bunglers++ > rowCount)
+				if (bunglers++ >= rowCount)
 				{
 					continue;
 				}
