@@ -153,7 +153,7 @@ internal sealed partial class BunglerActor : Actor
 
 			// On a bar the enemy only aligns horizontally and then moves on; elsewhere it also
 			// aligns to the runner's bottom and falls after the animation ends.
-			if (State == ActorState.HHBar)
+			if (State == ActorState.EatRunnerOnMonkeyBar)
 			{
 				DrawOffset.X = runner.GetCollisionBox().X - 3;
 				Body.Subscribe(SpriteAnimator.AnimationEvent.End, MoveToCurrentTarget);
