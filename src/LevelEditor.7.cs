@@ -45,7 +45,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         // them untouched.
         if (HasPendingTiles && spriteEffects != SpriteEffects.None)
         {
-            // Stays set only while the tiles are moved out and back, and is cleared at the end.
+            // Stays set while the tiles are moved out and back, and gets its old value back at the
+            // end.
+            bool wasMoved = hasMoved;
             hasMoved = true;
 
             // Taken before the move so the selection can be returned to this point after flipping.
@@ -95,7 +97,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
             MoveSelectionBy(startingPoint);
 
-            hasMoved = false;
+            hasMoved = wasMoved;
             isComplete = true;
         }
     }

@@ -101,6 +101,22 @@ public class EditorTests
         Assert.Equal(Enumerable.Repeat(TileTypes.Blastable, 4), Row(editor, 3, 10, 11, 12, 13));
         Assert.Equal(new[] { TileTypes.Blastable, TileTypes.None, TileTypes.None, TileTypes.Blastable }, Row(editor, 5, 10, 11, 12, 13));
         Assert.Equal(Enumerable.Repeat(TileTypes.Blastable, 4), Row(editor, 6, 10, 11, 12, 13));
+
+        // A block moved, flipped and moved again leaves the tiles it floated over alone.
+        var input = game.Services.GetService<InputHandler>();
+        void Key(params Keys[] keys)
+        {
+            typeof(InputHandler).GetField("currentKeyboard", Private).SetValue(input, new KeyboardState(keys));
+            Frame(game, editor, (20, 15), false);
+        }
+        Tool(editor, 9);
+        Drag(game, editor, false, (10, 3), (11, 3));
+        Key(Keys.Down);
+        Key();
+        Tool(editor, 13);
+        Key(Keys.Down);
+        Assert.Equal(new[] { TileTypes.None, TileTypes.None, TileTypes.Blastable, TileTypes.Blastable }, Row(editor, 3, 10, 11, 12, 13));
+        Assert.Equal(new[] { TileTypes.Blastable, TileTypes.None }, Row(editor, 4, 10, 11));
     }
 
     [Fact]
