@@ -181,7 +181,12 @@ class DropDown: CompositeComponent
         if (!IsOpen)
         {
             if (listBounds.Contains(scrolling.PointerPosition))
-                SelectedIndex = (int)Math.Floor((scrolling.PointerPosition.Y - listBounds.Y) / (double)ItemHeight);
+            {
+                // Rows are drawn below the top padding, so it is left out of the row count.
+                int row = (int)Math.Floor((scrolling.PointerPosition.Y - listBounds.Y - Padding.Y) / (double)ItemHeight);
+                if (row >= 0)
+                    SelectedIndex = row;
+            }
 
             else if (headerBounds.Contains(scrolling.PointerPosition) && highlightIndex != -1)
                 SelectedIndex = highlightIndex;
