@@ -154,9 +154,7 @@ internal class RecordFile : IEnumerable<TileMap>, IEnumerable
 				// The stored length excludes the 6-byte record header, so a stored 200 gives a
 				// 206-byte record buffer that includes that header.
 				int size = BitConverter.ToInt16(recordHeader, 0) + 6;
-				// This compares against the whole length from the start, not the bytes remaining,
-				// so a record near the end can still pass this check.
-				if (reader.BaseStream.Length - start < size)
+				if (reader.BaseStream.Length - reader.BaseStream.Position < size - 6)
 				{
 					throw new Exception(string.Format("Record {0} extends past the end of the file.", index));
 				}
