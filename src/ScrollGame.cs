@@ -155,17 +155,17 @@ class ScrollGame:Container{
 			thumb.RelativeX=offset;
 		else
 			thumb.RelativeY=offset;
-		// For example, 50% with MaxPosition 10 gives 11 * 50 / 100 = 5.
+		// For example, 50% with MinPosition 1 and MaxPosition 10 gives 1 + 10 * 50 / 100 = 6.
 		int range,percent,value;
 		if(IsLandscape){
 			range=Width-thumb.Width;
 			percent=Convert.ToInt32((double)(Input._e5.X-(PositionX+thumb.Width/2))/(double)range*100d);
-			value=(MaxPosition+1)*percent/100;
+			value=MinPosition+(MaxPosition-MinPosition+1)*percent/100;
 		}
 		else{
 			range=Height-thumb.Height;
 			percent=Convert.ToInt32((double)(offset-trackStart)/(double)range*100d);
-			value=(MaxPosition+1)*percent/100;
+			value=MinPosition+(MaxPosition-MinPosition+1)*percent/100;
 		}
 		// Sets the field directly, so PositionChanged waits until the thumb is exited.
 		position=Snap(value);
@@ -173,11 +173,12 @@ class ScrollGame:Container{
 	}
 	void OnActivated(object sender,EventArgs e){
 		int value;
-		// Splits the control into MaxPosition+1 equal cells and picks the one under the pointer.
+		// Splits the control into one equal cell per position from MinPosition to MaxPosition and
+		// picks the one under the pointer.
 		if(IsLandscape)
-			value=(int)((Input._iO.X-PositionX)/((float)Width/(MaxPosition+1)));
+			value=MinPosition+(int)((Input._iO.X-PositionX)/((float)Width/(MaxPosition-MinPosition+1)));
 		else
-			value=(int)((Input._iO.Y-PositionY)/((float)Height/(MaxPosition+1)));
+			value=MinPosition+(int)((Input._iO.Y-PositionY)/((float)Height/(MaxPosition-MinPosition+1)));
 		position=Snap(value);
 		PlaceThumb(position);
 	}
