@@ -82,14 +82,14 @@ internal class AssetLoader : GameComponent
         return type == typeof(Element[]) ? typeof(Texture2D).Name : type.Name;
     }
 
-    public bool _lX<T>(int id, out TextEntry entry)
+    public bool TryGetEntry<T>(int id, out TextEntry entry)
     {
         return _index.TryGetValue((KeyOf(typeof(T)), id), out entry);
     }
 
     public T Load<T>(int id, ReadContext options = null)
     {
-        if (!_lX<T>(id, out TextEntry entry))
+        if (!TryGetEntry<T>(id, out TextEntry entry))
             throw new ContentLoadException(string.Format("The content pack has no {0} {1}.", typeof(T).Name, id));
         return LoadEntry<T>(entry, options);
     }
@@ -121,7 +121,7 @@ internal class AssetLoader : GameComponent
         T result;
         // Each load opens its own stream, so a reader may load other entries in the middle of a read.
         using (FileStream stream = File.OpenRead(entry.Note))
-            result = _aQ<T>(stream, entry, options);
+            result = ReadEntry<T>(stream, entry, options);
         if (shared)
         {
             // A value-type result is boxed once, so the use count finds the shared copy again.
@@ -136,7 +136,7 @@ internal class AssetLoader : GameComponent
     /// Reads an entry from a stream of the file that holds it; the parts of a bundle or sprite are
     /// read this way from their parent's stream.
     /// </summary>
-    public T _aQ<T>(Stream stream, TextEntry entry, ReadContext options = null)
+    public T ReadEntry<T>(Stream stream, TextEntry entry, ReadContext options = null)
     {
         if (typeof(T) == typeof(Texture2D))
             return (T)(object)ReadTexture(stream, entry, options as SpriteOptions);
@@ -150,7 +150,7 @@ internal class AssetLoader : GameComponent
     /// </summary>
     private Texture2D ReadTexture(Stream stream, TextEntry entry, SpriteOptions options)
     {
-        Element[] frames = _aQ<Element[]>(stream, entry);
+        Element[] frames = ReadEntry<Element[]>(stream, entry);
         int width = frames.Max(frame => frame.X + frame.Width);
         Color[] pixels = new Color[width * frames.Max(frame => frame.Y + frame.Height)];
         BinaryReader reader = new BinaryReader(stream);
@@ -195,7 +195,7 @@ internal class AssetLoader : GameComponent
     /// <summary>
     /// An entry's raw bytes as a stream: position 0 is the entry's first byte.
     /// </summary>
-    public Stream _pU(int id, string typeKey)
+    public Stream OpenRawStream(int id, string typeKey)
     {
         if (!_index.TryGetValue((typeKey, id), out TextEntry entry))
             throw new ContentLoadException(string.Format("The content pack has no {0} {1}.", typeKey, id));
@@ -206,12 +206,12 @@ internal class AssetLoader : GameComponent
         }
     }
 
-    public IEnumerable<TextEntry> _BD(int fileIndex)
+    public IEnumerable<TextEntry> GetEntries(int fileIndex)
     {
         return _entries.Where(entry => entry.Note == GetPath(fileIndex));
     }
 
-    public IEnumerable<TextEntry> _BD<T>()
+    public IEnumerable<TextEntry> GetEntries<T>()
     {
         return _entries.Where(entry => entry.Key == KeyOf(typeof(T)));
     }
@@ -219,7 +219,7 @@ internal class AssetLoader : GameComponent
     /// <summary>
     /// An entry can be read while the file that holds it is there.
     /// </summary>
-    public bool _DE(TextEntry entry)
+    public bool IsAvailable(TextEntry entry)
     {
         return File.Exists(entry.Note);
     }

@@ -79,11 +79,11 @@ class AudioManager : GameComponent
     public override void Initialize()
     {
         _assetLoader = (AssetLoader)Game.Services.GetService(typeof(AssetLoader));
-        _musicEntries = _assetLoader._BD<StreamingSoundPlayer>();
+        _musicEntries = _assetLoader.GetEntries<StreamingSoundPlayer>();
         // Music is considered present only when there is a first entry, it has a non-empty Note
         // and the loader accepts it.
         if (!string.IsNullOrEmpty(_musicEntries.FirstOrDefault().Note))
-            HasMusic = _assetLoader._DE(_musicEntries.ElementAt(0));
+            HasMusic = _assetLoader.IsAvailable(_musicEntries.ElementAt(0));
         _soundInstances = new Dictionary<int, SoundEffectInstance>();
         _playOnceSounds = new Dictionary<int, bool>();
         _completionCallbacks = new Dictionary<int, System.Action>();

@@ -174,18 +174,18 @@ internal class ResourceBundleReader : ContentReaderBase {
         TextEntry entry;
 
         // The sprite sheet is looked up under Flag - 10, and the other parts under Flag itself.
-        if (Services._lX<Texture2D>(Header.Flag - 10, out entry))
-            player.SpriteSheet = Services._aQ<Texture2D>(GetStream3(Reader), entry);
+        if (Services.TryGetEntry<Texture2D>(Header.Flag - 10, out entry))
+            player.SpriteSheet = Services.ReadEntry<Texture2D>(GetStream3(Reader), entry);
 
         // Any part that is not found stays unset on the player, so no part is required.
-        if (Services._lX<SequenceDefinition>(Header.Flag, out entry))
-            player.Definition = Services._aQ<SequenceDefinition>(GetStream3(Reader), entry);
+        if (Services.TryGetEntry<SequenceDefinition>(Header.Flag, out entry))
+            player.Definition = Services.ReadEntry<SequenceDefinition>(GetStream3(Reader), entry);
 
-        if (Services._lX<Frame[]>(Header.Flag, out entry))
-            player.Frames = Services._aQ<Frame[]>(GetStream3(Reader), entry);
+        if (Services.TryGetEntry<Frame[]>(Header.Flag, out entry))
+            player.Frames = Services.ReadEntry<Frame[]>(GetStream3(Reader), entry);
 
-        if (Services._lX<SpriteAnimation>(Header.Flag, out entry))
-            player.Renderer = Services._aQ<SpriteAnimation>(GetStream3(Reader), entry);
+        if (Services.TryGetEntry<SpriteAnimation>(Header.Flag, out entry))
+            player.Renderer = Services.ReadEntry<SpriteAnimation>(GetStream3(Reader), entry);
 
         return player;
     }

@@ -48,30 +48,30 @@ internal class FontFileReader : ContentReaderBase {
             int chunkSize = ReadInt32(Reader);
 
             if (AreEqual(chunkId, "fmt ")) {
-                result._Yo = new _YJ {
-                    _tX = ReadUInt16(Reader),
-                    _kY = ReadUInt16(Reader),
-                    _WO = ReadUInt32(Reader),
-                    _PP = ReadUInt32(Reader),
-                    _mj = ReadUInt16(Reader),
-                    _GJ = ReadUInt16(Reader),
-                    _ak = ReadUInt16(Reader)
+                result.Format = new WaveFormat {
+                    FormatTag = ReadUInt16(Reader),
+                    Channels = ReadUInt16(Reader),
+                    SampleRate = ReadUInt32(Reader),
+                    AverageBytesPerSecond = ReadUInt32(Reader),
+                    BlockAlign = ReadUInt16(Reader),
+                    BitsPerSample = ReadUInt16(Reader),
+                    ExtraSize = ReadUInt16(Reader)
                 };
-                result._yK = ReadUInt16(Reader);
-                result._LD = ReadUInt16(Reader);
-                // Always seven slots, so more than seven entries in _LD makes the loop below throw
+                result.SamplesPerBlock = ReadUInt16(Reader);
+                result.CoefficientCount = ReadUInt16(Reader);
+                // Always seven slots, so more than seven entries in CoefficientCount makes the loop below throw
                 // IndexOutOfRangeException.
-                result._FO = new _aO[7];
+                result.Coefficients = new CoefficientPair[7];
 
-                for (tmp = 0; tmp < result._LD; tmp++) {
-                    result._FO[tmp]._pC = ReadInt16(Reader);
-                    result._FO[tmp]._no = ReadInt16(Reader);
+                for (tmp = 0; tmp < result.CoefficientCount; tmp++) {
+                    result.Coefficients[tmp].First = ReadInt16(Reader);
+                    result.Coefficients[tmp].Second = ReadInt16(Reader);
                 }
 
-                // Only _tX == 2 and _GJ == 4 are accepted; other values fail the load.
-                if (result._Yo._tX != 2)
+                // Only FormatTag == 2 and BitsPerSample == 4 are accepted; other values fail the load.
+                if (result.Format.FormatTag != 2)
                     throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
-                if (result._Yo._GJ != 4)
+                if (result.Format.BitsPerSample != 4)
                     throw CreateLoadException(Concat("Failed to load dialog file. name: ", Header.Flag.ToString()));
             } else if (AreEqual(chunkId, "data")) {
                 // A separate file stream is opened so playback doesn't depend on the shared

@@ -33,7 +33,7 @@ internal partial class Level2
         // hero's stage list.
         for (int i = 0; i <= 4; i++)
         {
-            Stream stream = this.contentLoader._pU(i + 2000, Module.n<string>(31064211));
+            Stream stream = this.contentLoader.OpenRawStream(i + 2000, Module.n<string>(31064211));
             try
             {
                 byte[] buffer = new byte[this.GetStreamLength(stream)];

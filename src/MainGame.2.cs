@@ -418,7 +418,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		_maskTexture = loader.Load<Texture2D>(941, (ReadContext)null);
 		_font = loader.Load<BitmapFont>(901, (ReadContext)null);
 		SpriteOptions obj = new SpriteOptions();
-		obj._uh = new LodeRunner.Size(1024, 1024);
+		obj.TextureSize = new LodeRunner.Size(1024, 1024);
 		_logoTexture = loader.Load<Texture2D>(830, (ReadContext)obj);
 	}
 

@@ -369,7 +369,7 @@ public class MainGame2 : Game
     private void ExtractPlayerFiles()
     {
         Dictionary<int, string> files = new Dictionary<int, string>();
-        using (StreamReader streamReader = new StreamReader(assetLoader._pU(1, "LodeRunner.Player.dat")))
+        using (StreamReader streamReader = new StreamReader(assetLoader.OpenRawStream(1, "LodeRunner.Player.dat")))
         {
             do
             {
@@ -390,7 +390,7 @@ public class MainGame2 : Game
         {
             using (BinaryReader binaryReader = new BinaryReader(File.OpenRead(AssetLoader.GetPath(13))))
             {
-                foreach (TextEntry entry in assetLoader._BD(13))
+                foreach (TextEntry entry in assetLoader.GetEntries(13))
                 {
                     if (files.ContainsKey((int)entry.Flag))
                     {

@@ -76,7 +76,7 @@ internal class OptionsScreen3 : ScreenBase
         this.controlsPage = this.GetControl<BackgroundSprite>("page" + ControlsPage);
         this.Closing += this.OnHidden;
         // The level the previews show.
-        using (Stream input = this.loader._pU(920, "LODERUNN"))
+        using (Stream input = this.loader.OpenRawStream(920, "LODERUNN"))
         {
             byte[] buffer = new byte[input.Length];
             input.Read(buffer, 0, buffer.Length);

@@ -130,7 +130,7 @@ internal abstract class ScreenBase : CompositeComponent
     /// </summary>
     public void LoadLayout(int id)
     {
-        using (BinaryReader reader = new BinaryReader(this.loader._pU(id, Module.t<string>(-1198156324))))
+        using (BinaryReader reader = new BinaryReader(this.loader.OpenRawStream(id, Module.t<string>(-1198156324))))
         {
             GridHelpers.ReadHexString(reader, 55);
             CompositeComponent parent = this;

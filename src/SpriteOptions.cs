@@ -12,5 +12,5 @@ internal class SpriteOptions : ReadContext
     public Point Offset;
     public Color MaskColor;
     public bool DisposeAfterUse;
-    public LodeRunner.Size _uh;
+    public LodeRunner.Size TextureSize;
 }

@@ -4,31 +4,31 @@
 /// </summary>
 internal struct StreamHeader
 {
-    public _YJ _Yo;
-    public ushort _yK;
-    public ushort _LD;
-    public _aO[] _FO;
+    public WaveFormat Format;
+    public ushort SamplesPerBlock;
+    public ushort CoefficientCount;
+    public CoefficientPair[] Coefficients;
 }
 
 /// <summary>
 /// Format tag, channels, sample rate, bytes per second, block size, bits per sample, extra size.
 /// </summary>
-internal struct _YJ
+internal struct WaveFormat
 {
-    public ushort _tX;
-    public ushort _kY;
-    public uint _WO;
-    public uint _PP;
-    public ushort _mj;
-    public ushort _GJ;
-    public ushort _ak;
+    public ushort FormatTag;
+    public ushort Channels;
+    public uint SampleRate;
+    public uint AverageBytesPerSecond;
+    public ushort BlockAlign;
+    public ushort BitsPerSample;
+    public ushort ExtraSize;
 }
 
 /// <summary>
 /// One pair of prediction coefficients, 256 meaning 1.0.
 /// </summary>
-internal struct _aO
+internal struct CoefficientPair
 {
-    public short _pC;
-    public short _no;
+    public short First;
+    public short Second;
 }

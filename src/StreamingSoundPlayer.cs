@@ -71,15 +71,15 @@ internal class StreamingSoundPlayer : IDisposable
 		_reader = new BinaryReader(stream);
 		_startOffset = stream.Position;
 		_length = length;
-		_firstCoefficients = new int[header._FO.Length];
-		_secondCoefficients = new int[header._FO.Length];
-		for (int i = 0; i < header._FO.Length; i++)
+		_firstCoefficients = new int[header.Coefficients.Length];
+		_secondCoefficients = new int[header.Coefficients.Length];
+		for (int i = 0; i < header.Coefficients.Length; i++)
 		{
-			_firstCoefficients[i] = header._FO[i]._pC;
-			_secondCoefficients[i] = header._FO[i]._no;
+			_firstCoefficients[i] = header.Coefficients[i].First;
+			_secondCoefficients[i] = header.Coefficients[i].Second;
 		}
 		_scaleMultipliers = new int[] { 230, 230, 230, 230, 307, 409, 512, 614, 768, 614, 512, 409, 307, 230, 230, 230 };
-		_instance = new DynamicSoundEffectInstance((int)header._Yo._WO, header._Yo._kY == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
+		_instance = new DynamicSoundEffectInstance((int)header.Format.SampleRate, header.Format.Channels == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
 	}
 
 	/// <summary>
@@ -229,12 +229,12 @@ internal class StreamingSoundPlayer : IDisposable
 		}
 		// The output holds the header's sample count per block for each channel, two bytes a
 		// sample; bytes not written stay zero, and the whole backing array is returned.
-		byte[] data = new byte[_header._yK * _header._Yo._kY * 2];
+		byte[] data = new byte[_header.SamplesPerBlock * _header.Format.Channels * 2];
 		int bytesRead;
 		using (BinaryWriter writer = new BinaryWriter(new MemoryStream(data, 0, data.Length, true, true)))
 		{
 			bytesRead = 0;
-			int channels = (int)_header._Yo._kY;
+			int channels = (int)_header.Format.Channels;
 			int[] coefficientIndices = new int[channels];
 			short[] scales = new short[channels];
 			short[] history1 = new short[channels];
@@ -280,7 +280,7 @@ internal class StreamingSoundPlayer : IDisposable
 			// Decoding stops once the block's encoded byte count reaches the header's block size;
 			// each byte yields two samples, high nibble first, so the high nibble always goes to
 			// channel 0 and the low nibble to the last channel (channel 1 in stereo).
-			while (bytesRead < _header._Yo._mj)
+			while (bytesRead < _header.Format.BlockAlign)
 			{
 				byte value = _reader.ReadByte();
 				bytesRead++;

@@ -27,21 +27,21 @@ internal class TextureRegionReader : ContentReaderBase {
 
         // The rectangle entry must exist; without a sequence definition the sprite gets the default
         // one.
-        if (!Services._lX<Rectangle[]>(Header.Flag, out regionEntry)) {
+        if (!Services.TryGetEntry<Rectangle[]>(Header.Flag, out regionEntry)) {
             throw CreateLoadError(FormatMessage(
                 "Failed to load {0} resource with ID of '{1}'.",
                 Header.Text,
                 (object)Header.Flag));
         }
 
-        // Every _aQ call is given the same base stream, so each one has to seek to its own entry
+        // Every ReadEntry call is given the same base stream, so each one has to seek to its own entry
         // rather than read on from here.
-        elements = Services._aQ<Element[]>(GetStream4(Reader), Header);
+        elements = Services.ReadEntry<Element[]>(GetStream4(Reader), Header);
 
-        Texture2D texture = Services._aQ<Texture2D>(GetStream4(Reader), Header, spot);
-        Rectangle[] regions = Services._aQ<Rectangle[]>(GetStream4(Reader), regionEntry);
-        SequenceDefinition definition = Services._lX<SequenceDefinition>(Header.Flag, out TextEntry definitionEntry)
-            ? Services._aQ<SequenceDefinition>(GetStream4(Reader), definitionEntry) : default(SequenceDefinition);
+        Texture2D texture = Services.ReadEntry<Texture2D>(GetStream4(Reader), Header, spot);
+        Rectangle[] regions = Services.ReadEntry<Rectangle[]>(GetStream4(Reader), regionEntry);
+        SequenceDefinition definition = Services.TryGetEntry<SequenceDefinition>(Header.Flag, out TextEntry definitionEntry)
+            ? Services.ReadEntry<SequenceDefinition>(GetStream4(Reader), definitionEntry) : default(SequenceDefinition);
 
         return new SpriteAnimation(texture, elements, regions, definition) {
             Name = definition.Label

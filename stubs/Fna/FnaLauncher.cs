@@ -19,12 +19,12 @@ namespace Microsoft.Xna.Framework
 
 internal static class LogWriter
 {
-    [DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories", SetLastError = true)]
-    internal static extern bool _00(int directoryFlags);
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern bool SetDefaultDllDirectories(int directoryFlags);
 
-    [DllImport("kernel32.dll", EntryPoint = "AddDllDirectory", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern IntPtr _0D(string path);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    internal static extern IntPtr AddDllDirectory(string path);
 
-    [DllImport("kernel32.dll", EntryPoint = "SetDllDirectory", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern bool _Ip(string path);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    internal static extern bool SetDllDirectory(string path);
 }

@@ -88,8 +88,8 @@ public class ContentTests
         using Game game = Start();
         var loader = game.Services.GetService<AssetLoader>();
 
-        Assert.NotEqual(0, loader._pU(1, "LodeRunner.Player.dat").Length);
-        Assert.Contains(loader._BD(13), entry => entry.Flag == 100);
+        Assert.NotEqual(0, loader.OpenRawStream(1, "LodeRunner.Player.dat").Length);
+        Assert.Contains(loader.GetEntries(13), entry => entry.Flag == 100);
         Assert.Throws<Microsoft.Xna.Framework.Content.ContentLoadException>(() => loader.Load<SoundEffect>(5999));
     }
 
