@@ -33,12 +33,12 @@ internal class Launcher
       {
         // If either call throws, the catch below still points native loading at the architecture
         // subfolder, so a missing or failing first call does not stop startup.
-        LogWriter.SetDefaultDllDirectories(4096);
-        LogWriter.AddDllDirectory(Launcher.CombinePath(Launcher.GetBaseDirectory(Launcher.GetAppDomain()), Launcher.Is64BitProcess() ? Module.p<string>(-779527583) : Module.r<string>(-1428448236)));
+        Kernel32.SetDefaultDllDirectories(4096);
+        Kernel32.AddDllDirectory(Launcher.CombinePath(Launcher.GetBaseDirectory(Launcher.GetAppDomain()), Launcher.Is64BitProcess() ? Module.p<string>(-779527583) : Module.r<string>(-1428448236)));
       }
       catch (Exception)
       {
-        LogWriter.SetDllDirectory(Launcher.CombinePath(Launcher.GetBaseDirectory(Launcher.GetAppDomain()), Launcher.Is64BitProcess() ? Module.p<string>(-779527583) : Module.n<string>(1553996644)));
+        Kernel32.SetDllDirectory(Launcher.CombinePath(Launcher.GetBaseDirectory(Launcher.GetAppDomain()), Launcher.Is64BitProcess() ? Module.p<string>(-779527583) : Module.n<string>(1553996644)));
       }
     }
     MainGame2 game = new MainGame2();

@@ -12,7 +12,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     {
         SpriteAnimation animation = TileRules.GetRenderer(TileTypes.Snare).FindActor("DigAni_Dig");
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
-        animation.Tag = (object)tileType;
+        animation.Tag = tileType;
         this.activeSprites.Add(animation);
     }
 
@@ -68,7 +68,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             {
                 // Once the owning actor no longer overlaps, the tag is cleared so the next update
                 // can try to cover the hole; returning skips removal for this frame.
-                sprite.Tag = (object)TileTypes.None;
+                sprite.Tag = TileTypes.None;
                 return;
             }
         }
@@ -129,7 +129,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     public void SpawnTile(TileTypes tileType, int x, int y)
     {
         SpriteAnimation animation = TileRules.GetRenderer(tileType).GetActor(0);
-        animation.Tag = (object)tileType;
+        animation.Tag = tileType;
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
         animation.IsLooping = true;
         // Loops frames 1 to 4; UpdateRegenSprites ends the loop after nine cycles.
@@ -168,7 +168,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         regen.TileY = y;
         regen.Source = TileRules.GetRenderer(regen.TileType).GetActor(2);
         regen.Source.Subscribe(SpriteAnimation.AnimationEvent.End, new Action(regen.PlaceTileAndFinish));
-        regen.Source.Tag = (object)regen.TileType;
+        regen.Source.Tag = regen.TileType;
         regen.Source.Offset = GridHelpers.GridCellToPosition(regen.TileX, regen.TileY);
         this.AdvanceRegenTimer(regen.Source);
         regen.Source.Play(false);

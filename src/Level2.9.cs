@@ -301,7 +301,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
     public void SpawnEffectSprite(TileTypes type, int x, int y, Point direction)
     {
         EffectSpawner spawner = new EffectSpawner();
-        spawner.Actor = contentLoader.Load<SpriteAnimation>(Module.p<string>(389876455), (ReadContext)null).Clone();
+        spawner.Actor = contentLoader.Load<SpriteAnimation>(Module.p<string>(389876455)).Clone();
         spawner.Actor.Offset = GridHelpers.GridCellToPosition(x + direction.X, y - 1);
         spawner.Actor.Effects = GridHelpers.DirectionToEffects(direction);
         spawner.Actor.Tag = type;

@@ -46,7 +46,7 @@ internal abstract class LevelScreenBase : ScreenBase
         // The screen starts inactive and hidden until something activates it.
         IsActive = (false);
         IsVisible = (false);
-        elements = loader.Load<Element[]>(itemCount, ((ReadContext)(null)));
+        elements = loader.Load<Element[]>(itemCount);
         // The table has one entry per tool family, so each key is added only once and a second
         // LoadContent call would throw on the duplicate keys.
         this.tileBounds.Add(TileTypes.Bomb, elements[11].Bounds);

@@ -22,8 +22,8 @@ internal class LevelTileMap : UiComponent
         : base(g)
     {
         digits = new int[0];
-        texture = loader.Load<Texture2D>(890, (ReadContext)null);
-        elements = loader.Load<Element[]>(890, (ReadContext)null);
+        texture = loader.Load<Texture2D>(890);
+        elements = loader.Load<Element[]>(890);
     }
 
     protected internal override void Deserialize(BinaryReader input)

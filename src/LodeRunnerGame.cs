@@ -55,7 +55,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	protected override void LoadContent()
 	{
 		LoadLayout(993);
-		Element[] elements = loader.Load<Element[]>(Index, (ReadContext)null);
+		Element[] elements = loader.Load<Element[]>(Index);
 		propertyKeys = new Dictionary<SettingKey, string>
 		{
 			{ SettingKey.AllowCheats, Module.q<string>(37949854) },

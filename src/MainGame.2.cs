@@ -114,7 +114,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		_dialog = new Dialog(GameInstance);
 		_onlineGame = new OnlineGame(GameInstance);
 		_photonClient = (PhotonClientComponent)GameInstance.Services.GetService(typeof(PhotonClientComponent));
-		_panelAnimation = loader.Load<SpriteAnimation>(757, (ReadContext)null);
+		_panelAnimation = loader.Load<SpriteAnimation>(757);
 		_panelAnimation.IsLooping = true;
 		LoadLayout(940);
 		GetControl<ImageWidget>(Module.q<string>(894845933)).Activated2 += OnSinglePlayerClicked;
@@ -411,15 +411,13 @@ internal class MainGame : ScreenBase, IUpdatable
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void LoadResources()
 	{
-		_transitionEffect = loader.Load<Effect>(871, (ReadContext)null);
+		_transitionEffect = loader.Load<Effect>(871);
 		_maskParameter = _transitionEffect.Parameters[Module.p<string>(-2095381150)];
 		_progressParameter = _transitionEffect.Parameters[Module.o<string>(1860713593)];
 		_offsetParameter = _transitionEffect.Parameters[Module.r<string>(1029427040)];
-		_maskTexture = loader.Load<Texture2D>(941, (ReadContext)null);
-		_font = loader.Load<BitmapFont>(901, (ReadContext)null);
-		SpriteOptions obj = new SpriteOptions();
-		obj.TextureSize = new LodeRunner.Size(1024, 1024);
-		_logoTexture = loader.Load<Texture2D>(830, (ReadContext)obj);
+		_maskTexture = loader.Load<Texture2D>(941);
+		_font = loader.Load<BitmapFont>(901);
+		_logoTexture = loader.Load<Texture2D>(830, new SpriteOptions { TextureSize = new LodeRunner.Size(1024, 1024) });
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

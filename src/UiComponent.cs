@@ -90,7 +90,7 @@ internal abstract class UiComponent
         // Items are loaded only when the count is positive. With a count of zero or less, items
         // keeps its earlier value, which may be null.
         if (this.itemCount > 0)
-            this.items = this.loader.Load<Element[]>(this.itemCount, default(ReadContext));
+            this.items = this.loader.Load<Element[]>(this.itemCount);
     }
 
     protected Microsoft.Xna.Framework.Rectangle GetItemBounds(int index)

@@ -1,6 +1,6 @@
 // Stand-in for the outside calls the launcher makes that MonoGame does not have: the engine log
 // hooks of FNA (FNALoggerEXT) and the Windows calls that point native library loading at the
-// architecture folder (LogWriter, kernel32). Only the members the launcher calls are here.
+// architecture folder (kernel32). Only the members the launcher calls are here.
 using System;
 using System.Runtime.InteropServices;
 
@@ -17,7 +17,7 @@ namespace Microsoft.Xna.Framework
     }
 }
 
-internal static class LogWriter
+internal static class Kernel32
 {
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern bool SetDefaultDllDirectories(int directoryFlags);
