@@ -89,14 +89,14 @@ class DropDown: CompositeComponent
     {
         base.Update(gtc);
 
-        if (scrolling.WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons.A) && scrolling.IsPointerInside(headerBounds))
+        if (scrolling.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.A) && scrolling.IsPointerInside(headerBounds))
             Toggle(this, EventArgs.Empty);
 
         if (!IsOpen)
             return;
 
-        if (scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Up) ||
-            scrolling.WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
+        if (scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up) ||
+            scrolling.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
         {
             highlightIndex--;
 
@@ -105,8 +105,8 @@ class DropDown: CompositeComponent
                 highlightIndex = Items.Count - 1;
         }
 
-        if (scrolling.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Down) ||
-            scrolling.WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
+        if (scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down) ||
+            scrolling.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
         {
             highlightIndex++;
 

@@ -250,7 +250,7 @@ internal class EditorContext : ScreenBase
         base.Update(gameTime);
         FileEntry entry;
         // Folder rows go to folder delete and file rows to file delete.
-        if (scrolling.WasKeyReleased(Keys.Delete) || scrolling.WasButtonReleased(Buttons.Y))
+        if (scrolling.WasKeyPressed(Keys.Delete) || scrolling.WasButtonPressed(Buttons.Y))
         {
             if (fileList.SelectedIndex != -1)
             {
@@ -263,11 +263,11 @@ internal class EditorContext : ScreenBase
                     OnDeleteFileClicked(this, EventArgs.Empty);
             }
         }
-        if (scrolling.WasKeyReleased(Keys.F5))
+        if (scrolling.WasKeyPressed(Keys.F5))
             OnNameSubmitted(null, EventArgs.Empty);
         object focused = manager.FocusedWidget;
         // Gamepad A confirms only while the list or this screen has focus.
-        if ((focused == fileList || focused == this) && scrolling.WasButtonReleased(Buttons.A))
+        if ((focused == fileList || focused == this) && scrolling.WasButtonPressed(Buttons.A))
             OnConfirmClicked(this, EventArgs.Empty);
     }
 

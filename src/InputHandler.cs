@@ -103,7 +103,7 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 		this.currentKeyboard = InputHandler.GetKeyboardState();
 	}
 
-	public bool WasKeyReleased(Microsoft.Xna.Framework.Input.Keys key) {
+	public bool WasKeyPressed(Microsoft.Xna.Framework.Input.Keys key) {
 		if (SettingsStore.CurrentSettings.RemoveFKey) {
 			if (key >= Microsoft.Xna.Framework.Input.Keys.F1 && key <= Microsoft.Xna.Framework.Input.Keys.F9) {
 				// When the setting is on, F1 to F9 map onto the digit keys D1 to D9 by their
@@ -112,7 +112,7 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 			}
 		}
 
-		// This is true only on the first frame the key is down, despite the name.
+		// This is true only on the first frame the key is down.
 		if (this.currentKeyboard.IsKeyDown(key)) {
 			return !this.previousKeyboard.IsKeyDown(key);
 		}
@@ -464,7 +464,7 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 		return false;
 	}
 
-	public bool WasButtonReleased(Microsoft.Xna.Framework.Input.Buttons bt) {
+	public bool WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons bt) {
 		// This is true only on the first frame the button is down, and false whenever the pad is
 		// disconnected.
 		return this.currentGamePad.IsConnected && this.currentGamePad.IsButtonDown(bt) && !this.previousGamePad.IsButtonDown(bt);

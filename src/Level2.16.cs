@@ -330,7 +330,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			return;
 		}
-		bool flag4 = this.clock.WasKeyReleased(Keys.Enter);
+		bool flag4 = this.clock.WasKeyPressed(Keys.Enter);
 		if (!flag4)
 		{
 			return;

@@ -438,7 +438,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             {
                 SendNetworkMessage(GameCommand.AdjustSpeed, state.Speed + change);
             }
-            if (clock.WasKeyReleased(Keys.F7))
+            if (clock.WasKeyPressed(Keys.F7))
             {
                 SendNetworkMessage(GameCommand.AdjustSpeed, 0.45m);
             }
@@ -461,15 +461,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         }
         if (clock.IsMacCommandHeld())
         {
-            if (clock.WasKeyReleased(Keys.OemOpenBrackets))
+            if (clock.WasKeyPressed(Keys.OemOpenBrackets))
             {
                 OnSkipPuzzle(false);
             }
-            if (clock.WasKeyReleased(Keys.OemCloseBrackets))
+            if (clock.WasKeyPressed(Keys.OemCloseBrackets))
             {
                 OnSkipPuzzle(true);
             }
-            if (clock.WasKeyReleased(Keys.G))
+            if (clock.WasKeyPressed(Keys.G))
             {
                 OnNextStepRequested(this, EventArgs.Empty);
             }
@@ -479,30 +479,30 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             return;
         }
         // Cmd+F3 makes the Bunglers move one at a time, Tab steps to the next one.
-        if (state.CurrentLevel != ConnectionState.ONLINE && clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.F3))
+        if (state.CurrentLevel != ConnectionState.ONLINE && clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F3))
         {
             isLocked = !isLocked;
             AdvanceFrame(!isLocked);
         }
-        if (isLocked && clock.WasKeyReleased(Keys.Tab))
+        if (isLocked && clock.WasKeyPressed(Keys.Tab))
         {
             AdvanceFrame(false);
         }
-        if (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.F4))
+        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F4))
         {
             SendNetworkMessage(GameCommand.RemoveBunglers);
         }
         // Cmd+F6 runs two turns a frame, at speed 1.
-        if (state.CurrentLevel != ConnectionState.ONLINE && clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.F6))
+        if (state.CurrentLevel != ConnectionState.ONLINE && clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F6))
         {
             hasPendingEdit = !hasPendingEdit;
             state.Speed = decimal.One;
         }
-        if (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.F7))
+        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F7))
         {
             SendNetworkMessage(GameCommand.CollectAllGold, TileTypes.None, 0, 0);
         }
-        if (!state.IsFalling && clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.F8))
+        if (!state.IsFalling && clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F8))
         {
             if (state.CurrentLevel == ConnectionState.SINGLEPLAYER && state.IsFlipped)
             {

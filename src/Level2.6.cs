@@ -124,10 +124,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         // level input is skipped for the frame.
         if (state.IsVisible)
         {
-            if (clock.WasKeyReleased(Keys.Space) || clock.WasButtonReleased(Buttons.B))
+            if (clock.WasKeyPressed(Keys.Space) || clock.WasButtonPressed(Buttons.B))
                 isFinished = !isFinished;
 
-            if (clock.WasKeyReleased(Keys.Escape) || clock.WasButtonReleased(Buttons.Back))
+            if (clock.WasKeyPressed(Keys.Escape) || clock.WasButtonPressed(Buttons.Back))
                 exitRequested = true;
             return;
         }
@@ -146,7 +146,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Pause
         //
-        if (clock.WasKeyReleased(Keys.Pause) || clock.WasButtonReleased(Buttons.Start) || (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.P)))
+        if (clock.WasKeyPressed(Keys.Pause) || clock.WasButtonPressed(Buttons.Start) || (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.P)))
             SendPauseState(!Paused);
 
         // While paused, any button pressed by an actor unpauses the game. The loop stops after the
@@ -168,7 +168,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Life transfer
         //
-        if (clock.WasKeyReleased(Keys.F2))
+        if (clock.WasKeyPressed(Keys.F2))
         {
             int fewestLives = int.MaxValue;
             int mostLives = int.MinValue;
@@ -209,12 +209,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         // Online, only the master client may restart the puzzle. Offline, anyone can.
         bool mayRestart = state.CurrentLevel != ConnectionState.ONLINE;
         mayRestart = mayRestart || session.Properties.IsLocalMaster;
-        if (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.R) && mayRestart)
+        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.R) && mayRestart)
             SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
 
         ProcessFrame(gameTime);
 
-        if (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.S))
+        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.S))
         {
             OnFadeComplete(this, EventArgs.Empty);
             OnOptionsChosen(this, EventArgs.Empty);
@@ -226,12 +226,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (SettingsStore.UseLoadingFlag && clock.IsShiftHeld() && state.CurrentLevel != ConnectionState.ONLINE)
         {
             bool changed = false;
-            if (clock.WasKeyReleased(Keys.Q))
+            if (clock.WasKeyPressed(Keys.Q))
             {
                 changed = true;
                 state.PlaySounds = !state.PlaySounds;
             }
-            if (clock.WasKeyReleased(Keys.C))
+            if (clock.WasKeyPressed(Keys.C))
             {
                 changed = true;
                 state.IsPaused = !state.IsPaused;
@@ -257,12 +257,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Leaving the level
         //
-        if (clock.WasKeyReleased(Keys.Escape) || clock.WasButtonReleased(Buttons.Back))
+        if (clock.WasKeyPressed(Keys.Escape) || clock.WasButtonPressed(Buttons.Back))
             OnFadeComplete(this, EventArgs.Empty);
 
         // Offline, the game pauses before the state change. Online it keeps running, since a pause
         // there would affect the other players.
-        if (clock.IsMacCommandHeld() && clock.WasKeyReleased(Keys.Q))
+        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.Q))
         {
             // Online, pausing goes through SendPauseState rather than being set here.
             if (state.CurrentLevel != ConnectionState.ONLINE)
@@ -270,7 +270,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             OnStateChanged(this, EventArgs.Empty);
         }
 
-        if (clock.IsAltHeld() && clock.WasKeyReleased(Keys.Q))
+        if (clock.IsAltHeld() && clock.WasKeyPressed(Keys.Q))
             ConfirmExit();
     }
 }

@@ -29,8 +29,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
 	private bool IsHoldElapsed(GameTime gameTime, Keys[] keys)
 	{
-		// A release of either key counts as a press. keys needs at least two entries.
-		if (this.clock.WasKeyReleased(keys[0]) || this.clock.WasKeyReleased(keys[1]))
+		// A fresh press of either key counts at once. keys needs at least two entries.
+		if (this.clock.WasKeyPressed(keys[0]) || this.clock.WasKeyPressed(keys[1]))
 		{
 			this.holdTimer = 0f;
 			return true;

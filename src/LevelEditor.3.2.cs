@@ -9,13 +9,13 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	private void ProcessEditorKeys()
 	{
 		Point cell = cursorCell;
-		if (inputState.WasKeyReleased(Keys.Left))
+		if (inputState.WasKeyPressed(Keys.Left))
 			cell.X--;
-		if (inputState.WasKeyReleased(Keys.Right))
+		if (inputState.WasKeyPressed(Keys.Right))
 			cell.X++;
-		if (inputState.WasKeyReleased(Keys.Up))
+		if (inputState.WasKeyPressed(Keys.Up))
 			cell.Y--;
-		if (inputState.WasKeyReleased(Keys.Down))
+		if (inputState.WasKeyPressed(Keys.Down))
 			cell.Y++;
 		// Keeps the cursor inside columns 1 to 28 and rows 1 to 16. A step past an edge is clamped
 		// back, so the cursor just stays put there.
@@ -27,29 +27,29 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			inputState.PointerPosition = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(cell));
 
 		TileTypes tile = TileTypes.None;
-		if (inputState.WasKeyReleased(Keys.D0))
+		if (inputState.WasKeyPressed(Keys.D0))
 		{
 			SetTool(EditorTool.Erase);
 			// Passing true removes the tile under the cursor rather than redrawing it.
 			BlastTile(cursorCell, true);
 		}
-		else if (inputState.WasKeyReleased(Keys.D1))
+		else if (inputState.WasKeyPressed(Keys.D1))
 			tile = TileTypes.Blastable;
-		else if (inputState.WasKeyReleased(Keys.D2))
+		else if (inputState.WasKeyPressed(Keys.D2))
 			tile = TileTypes.Solid;
-		else if (inputState.WasKeyReleased(Keys.D3))
+		else if (inputState.WasKeyPressed(Keys.D3))
 			tile = TileTypes.Ladder;
-		else if (inputState.WasKeyReleased(Keys.D4))
+		else if (inputState.WasKeyPressed(Keys.D4))
 			tile = TileTypes.HHBar;
-		else if (inputState.WasKeyReleased(Keys.D5))
+		else if (inputState.WasKeyPressed(Keys.D5))
 			tile = TileTypes.Trapdoor;
-		else if (inputState.WasKeyReleased(Keys.D6))
+		else if (inputState.WasKeyPressed(Keys.D6))
 			tile = TileTypes.LadderExit;
-		else if (inputState.WasKeyReleased(Keys.D7))
+		else if (inputState.WasKeyPressed(Keys.D7))
 			tile = TileTypes.GoldCoin;
-		else if (inputState.WasKeyReleased(Keys.D8))
+		else if (inputState.WasKeyPressed(Keys.D8))
 			tile = TileTypes.Bungler;
-		else if (inputState.WasKeyReleased(Keys.D9))
+		else if (inputState.WasKeyPressed(Keys.D9))
 			tile = TileTypes.JakePeril;
 
 		if (tile == TileTypes.None)
@@ -64,26 +64,26 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void ProcessCommandKeys()
 	{
-		if (inputState.WasKeyReleased(Keys.F8))
+		if (inputState.WasKeyPressed(Keys.F8))
 			activeState.IsActive = !activeState.IsActive;
 
 		if (inputState.IsMacCommandHeld())
 		{
-			if (inputState.WasKeyReleased(Keys.R))
+			if (inputState.WasKeyPressed(Keys.R))
 				ScanLevelTiles();
-			if (inputState.WasKeyReleased(Keys.G))
+			if (inputState.WasKeyPressed(Keys.G))
 				showGrid = !showGrid;
-			if (inputState.WasKeyReleased(Keys.A))
+			if (inputState.WasKeyPressed(Keys.A))
 			{
 				SetTool(EditorTool.SelectRegion);
 				SetSelectionRect(GridHelpers.BoardBounds);
 				SelectTilesInRect();
 			}
-			if (inputState.WasKeyReleased(Keys.Y))
+			if (inputState.WasKeyPressed(Keys.Y))
 				ProcessResultQueue();
 		}
 
-		if (inputState.WasKeyReleased(Keys.Delete) || inputState.WasKeyReleased(Keys.Back))
+		if (inputState.WasKeyPressed(Keys.Delete) || inputState.WasKeyPressed(Keys.Back))
 		{
 			PlaceSelectedTiles();
 			ClearSelection();

@@ -202,7 +202,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		handler.Args = e;
 		// Escape with pending tiles commits the move and does not close, even when there are
 		// unsaved changes.
-		if (inputState.WasKeyReleased(Keys.Escape) && HasPendingTiles)
+		if (inputState.WasKeyPressed(Keys.Escape) && HasPendingTiles)
 		{
 			CommitMove();
 			return;

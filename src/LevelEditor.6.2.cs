@@ -158,19 +158,19 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		if (HasPendingTiles)
 		{
 			Point p = GridHelpers.ToGridCell(cameraBounds.Location);
-			if (inputState.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Left))
+			if (inputState.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Left))
 			{
 				p.X--;
 			}
-			if (inputState.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Right))
+			if (inputState.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Right))
 			{
 				p.X++;
 			}
-			if (inputState.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Up))
+			if (inputState.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up))
 			{
 				p.Y--;
 			}
-			if (inputState.WasKeyReleased(Microsoft.Xna.Framework.Input.Keys.Down))
+			if (inputState.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down))
 			{
 				p.Y++;
 			}

@@ -150,7 +150,7 @@ internal class ListMenu : UiComponent
 	{
 		base.Update(gameTime);
 		bool flag = false;
-		bool flag2 = this.scrolling.WasKeyReleased(Keys.Up) || this.scrolling.WasButtonReleased(Buttons.DPadUp);
+		bool flag2 = this.scrolling.WasKeyPressed(Keys.Up) || this.scrolling.WasButtonPressed(Buttons.DPadUp);
 		if (flag2)
 		{
 			flag = true;
@@ -168,7 +168,7 @@ internal class ListMenu : UiComponent
 		}
 		else
 		{
-			bool flag4 = this.scrolling.WasKeyReleased(Keys.Down) || this.scrolling.WasButtonReleased(Buttons.DPadDown);
+			bool flag4 = this.scrolling.WasKeyPressed(Keys.Down) || this.scrolling.WasButtonPressed(Buttons.DPadDown);
 			if (flag4)
 			{
 				flag = true;

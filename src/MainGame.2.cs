@@ -225,7 +225,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		// off; once the flag is set this block never runs again.
 		if (!SettingsStore.UseSavingFlag && _codeEnabled)
 		{
-			if (scrolling.WasKeyReleased(_code[_codeIndex]))
+			if (scrolling.WasKeyPressed(_code[_codeIndex]))
 			{
 				_codeIndex++;
 			}
@@ -238,7 +238,7 @@ internal class MainGame : ScreenBase, IUpdatable
 				input.PlaySound(6007);
 			}
 		}
-		if (scrolling.IsMacCommandHeld() && scrolling.WasKeyReleased(Keys.A))
+		if (scrolling.IsMacCommandHeld() && scrolling.WasKeyPressed(Keys.A))
 		{
 			StartLevelScreen();
 		}

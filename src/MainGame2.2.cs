@@ -225,24 +225,24 @@ public class MainGame2 : Game
                 audioManager.PauseMusic();
             }
         }
-        if (input.WasKeyReleased(Keys.F11))
+        if (input.WasKeyPressed(Keys.F11))
         {
             SaveScreenshot();
         }
-        if (input.IsAltHeld() && input.IsMacCommandHeld() && input.WasKeyReleased(Keys.OemTilde))
+        if (input.IsAltHeld() && input.IsMacCommandHeld() && input.WasKeyPressed(Keys.OemTilde))
         {
             SettingsStore.UseLoadingFlag = !SettingsStore.UseLoadingFlag;
         }
-        if (SettingsStore.UseLoadingFlag && input.IsShiftHeld() && input.WasKeyReleased(Keys.D))
+        if (SettingsStore.UseLoadingFlag && input.IsShiftHeld() && input.WasKeyPressed(Keys.D))
         {
             SettingsStore.UseDirtyFlag = !SettingsStore.UseDirtyFlag;
         }
-        if (input.IsMacCommandHeld() && input.WasKeyReleased(Keys.F1))
+        if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.F1))
         {
             SDL.SDL_MinimizeWindow(Window.Handle);
         }
-        // Both F1 checks fire on a Command+F1 release, so minimizing also toggles balloon help.
-        if (input.WasKeyReleased(Keys.F1))
+        // Both F1 checks fire on a Command+F1 press, so minimizing also toggles balloon help.
+        if (input.WasKeyPressed(Keys.F1))
         {
             SettingsStore.CurrentSettings.EnableBalloonHelp = !SettingsStore.CurrentSettings.EnableBalloonHelp;
         }
@@ -474,7 +474,7 @@ public class MainGame2 : Game
             return;
         }
         // Alt+Enter is excluded because it toggles fullscreen in Update instead of skipping.
-        if ((input.IsKeyDown(Keys.Enter) && !input.IsAltHeld()) || input.IsKeyDown(Keys.Space) || input.ShouldShowCursor() || input.IsKeyDown(Keys.Escape) || input.WasButtonReleased(Buttons.B))
+        if ((input.IsKeyDown(Keys.Enter) && !input.IsAltHeld()) || input.IsKeyDown(Keys.Space) || input.ShouldShowCursor() || input.IsKeyDown(Keys.Escape) || input.WasButtonPressed(Buttons.B))
         {
             audioManager.StopSound(6000);
             EndCredits();

@@ -123,7 +123,7 @@ internal class OptionsScreen3 : ScreenBase
         this.captureTimer += gameTime.ElapsedGameTime.Milliseconds;
         // Escape first ends an active capture. It cancels the whole window only when nothing is being
         // captured.
-        if (this.scrolling.WasKeyReleased(Keys.Escape))
+        if (this.scrolling.WasKeyPressed(Keys.Escape))
         {
             if (this.capturingLabel != null)
                 this.EndCapture();
@@ -147,7 +147,7 @@ internal class OptionsScreen3 : ScreenBase
             else if (this.captureKeyboard)
             {
                 // Backspace unbinds the action by storing code 0 with the unmapped glyph.
-                if (this.scrolling.WasKeyReleased(Keys.Back))
+                if (this.scrolling.WasKeyPressed(Keys.Back))
                 {
                     this.AssignBinding(0, this.unmappedGlyph, true);
                 }
@@ -163,7 +163,7 @@ internal class OptionsScreen3 : ScreenBase
                     }
                 }
             }
-            else if (this.scrolling.WasButtonReleased(Buttons.Back))
+            else if (this.scrolling.WasButtonPressed(Buttons.Back))
             {
                 this.AssignBinding(0, this.unmappedGlyph, false);
             }
@@ -184,9 +184,9 @@ internal class OptionsScreen3 : ScreenBase
         // Speed hotkeys adjust the slider only while the general page is showing.
         if (!this.generalPage.IsActive)
             return;
-        if (this.scrolling.WasKeyReleased(SettingsStore.CurrentSettings.IncreaseSpeed))
+        if (this.scrolling.WasKeyPressed(SettingsStore.CurrentSettings.IncreaseSpeed))
             this.speedSlider.Value += this.speedSlider.Step;
-        else if (this.scrolling.WasKeyReleased(SettingsStore.CurrentSettings.DecreaseSpeed))
+        else if (this.scrolling.WasKeyPressed(SettingsStore.CurrentSettings.DecreaseSpeed))
             this.speedSlider.Value -= this.speedSlider.Step;
     }
 

@@ -211,11 +211,11 @@ internal abstract class ScreenBase : CompositeComponent
             return;
         int direction = 0;
         // The D-pad is ignored while input is not captured, but Tab still cycles the focus.
-        if (this.CapturesInput && this.scrolling.WasButtonReleased(Buttons.DPadRight))
+        if (this.CapturesInput && this.scrolling.WasButtonPressed(Buttons.DPadRight))
             direction = 1;
-        else if (this.CapturesInput && this.scrolling.WasButtonReleased(Buttons.DPadLeft))
+        else if (this.CapturesInput && this.scrolling.WasButtonPressed(Buttons.DPadLeft))
             direction = -1;
-        else if (this.scrolling.WasKeyReleased(Keys.Tab))
+        else if (this.scrolling.WasKeyPressed(Keys.Tab))
             direction = 1;
         if (direction == 0)
             return;

@@ -113,13 +113,13 @@ class SeekBarScreen : CompositeComponent
         if (this.IsHorizontal && this.scrolling.IsPointerInside(this.thumb.Bounds))
         {
             bool moved = false;
-            if (this.scrolling.WasButtonReleased(Buttons.DPadUp) || this.scrolling.WasKeyReleased(Keys.Up))
+            if (this.scrolling.WasButtonPressed(Buttons.DPadUp) || this.scrolling.WasKeyPressed(Keys.Up))
             {
                 this.StepBackward(this, EventArgs.Empty);
                 moved = true;
             }
 
-            if (this.scrolling.WasButtonReleased(Buttons.DPadDown) || this.scrolling.WasKeyReleased(Keys.Down))
+            if (this.scrolling.WasButtonPressed(Buttons.DPadDown) || this.scrolling.WasKeyPressed(Keys.Down))
             {
                 this.StepForward(this, EventArgs.Empty);
                 moved = true;

@@ -226,21 +226,21 @@ internal class TextBox : UiComponent
 
         // A fresh press moves one step immediately. The repeat timer below handles holding the
         // key.
-        if (scrolling.WasKeyReleased(Keys.Left))
+        if (scrolling.WasKeyPressed(Keys.Left))
         {
             MoveCaret(caretIndex - 1);
         }
-        if (scrolling.WasKeyReleased(Keys.Right))
+        if (scrolling.WasKeyPressed(Keys.Right))
         {
             MoveCaret(caretIndex + 1);
         }
 
         // Home and End come as the codes 2 and 3, which MonoGame's text input does not send.
-        if (textInputActive && scrolling.WasKeyReleased(Keys.Home))
+        if (textInputActive && scrolling.WasKeyPressed(Keys.Home))
         {
             OnTextInput((char)2);
         }
-        if (textInputActive && scrolling.WasKeyReleased(Keys.End))
+        if (textInputActive && scrolling.WasKeyPressed(Keys.End))
         {
             OnTextInput((char)3);
         }
@@ -455,7 +455,7 @@ internal class TextBox : UiComponent
         bool hasSelection = !(selectionStart == -1) & !(selectionEnd == -1);
 
         #region select all text
-        if (scrolling.WasKeyReleased(Keys.A))
+        if (scrolling.WasKeyPressed(Keys.A))
         {
             selectionStart = 0;
             selectionStartX = 0;
@@ -469,7 +469,7 @@ internal class TextBox : UiComponent
         #endregion
 
         #region cut to clipboard
-        if (scrolling.WasKeyReleased(Keys.X) && hasSelection)
+        if (scrolling.WasKeyPressed(Keys.X) && hasSelection)
         {
             SetClipboard(SubstringOf(text, start, length));
             DeleteSelection();
@@ -482,7 +482,7 @@ internal class TextBox : UiComponent
         #endregion
 
         #region copy to clipboard
-        if (scrolling.WasKeyReleased(Keys.C) && hasSelection)
+        if (scrolling.WasKeyPressed(Keys.C) && hasSelection)
         {
             SetClipboard(SubstringOf(text, start, length));
             selectionEnd = -1;
@@ -491,7 +491,7 @@ internal class TextBox : UiComponent
 
         #region paste from clipboard
         // The rest of the method is paste handling only; without Ctrl+V it exits here.
-        if (!scrolling.WasKeyReleased(Keys.V))
+        if (!scrolling.WasKeyPressed(Keys.V))
         {
             return;
         }

@@ -140,11 +140,11 @@ public class ContentTests
         input.Update(Tick);
         keys.Add(Keys.D3);
         input.Update(Tick);
-        Assert.False(input.WasKeyReleased(Keys.F3));
+        Assert.False(input.WasKeyPressed(Keys.F3));
         settings.RemoveFKey = true;
-        Assert.True(input.WasKeyReleased(Keys.F3));
+        Assert.True(input.WasKeyPressed(Keys.F3));
         input.Update(Tick);
-        Assert.False(input.WasKeyReleased(Keys.D3));
+        Assert.False(input.WasKeyPressed(Keys.D3));
         Assert.True(input.IsKeyDown(Keys.D3));
 
         // Player 1's "left", rebound to the left stick, counts past the dead zone on the stronger axis.
