@@ -101,11 +101,11 @@ internal class Dialog : ScreenBase {
         seekBar = this.GetControl<SeekBarScreen>(Module.n<string>(688382993));
         // Pressing and releasing on the level preview step the seek bar back and forward, so the
         // preview doubles as a pager.
-        levelRenderer.Pressed += seekBar.StepBackward;
+        levelRenderer.ScrolledUp += seekBar.StepBackward;
         this.GetControl<ImageWidget>(Module.p<string>(-740997031)).Activated2 += new EventHandler<EventArgs>(OnNextClicked);
         optionsScreen = new OptionsScreen(GameInstance);
         seekBar.PositionChanged += OnSeekPositionChanged;
-        levelRenderer.Released += seekBar.StepForward;
+        levelRenderer.ScrolledDown += seekBar.StepForward;
         editor = new EditorContext(GameInstance);
         this.GetControl<ImageWidget>(Module.p<string>(556687357)).Activated2 += new EventHandler<EventArgs>(OnPreviousClicked);
         seekBar.Committed += OnSeekCommitted;

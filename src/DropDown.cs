@@ -31,8 +31,8 @@ class DropDown: CompositeComponent
     public DropDown(Game game)
     : base(game)
     {
-        // Initialized fires Toggle, and Toggle returns at once while Items is empty.
-        Initialized += Toggle;
+        // Clicked fires Toggle, and Toggle returns at once while Items is empty.
+        Clicked += Toggle;
 
         Items = new List<ListItem>();
 

@@ -51,9 +51,9 @@ internal sealed class DualPerilScreen : LevelScreenBase
 		// regions of that texture.
 		wesSwappedTileImage.Texture = TilesTexture;
 		wesRemovedTilesMap = GetControl<LevelTileMap>(Module.n<string>(-2024603571));
-		wesRemovedTilesMap.Initialized += OnWesRemovedTilesInitialized;
+		wesRemovedTilesMap.Clicked += OnWesRemovedTilesClicked;
 		jakeSwappedTileImage.Texture = TilesTexture;
-		jakeRemovedTilesMap.Initialized += OnJakeRemovedTilesInitialized;
+		jakeRemovedTilesMap.Clicked += OnJakeRemovedTilesClicked;
 		jakeCountOrigin = GetControl<ImageBox>(Module.r<string>(157655760)).Location;
 		wesCountOrigin = GetControl<ImageBox>(Module.n<string>(-1987617093)).Location;
 		base.LoadContent();
@@ -176,9 +176,9 @@ internal sealed class DualPerilScreen : LevelScreenBase
 	}
 
 	/// <summary>
-	/// Each map's Initialized event reports a tile change for the character that owns that map.
+	/// Each map's Clicked event reports a tile change for the character that owns that map.
 	/// </summary>
-	private void OnJakeRemovedTilesInitialized(object sender, EventArgs e)
+	private void OnJakeRemovedTilesClicked(object sender, EventArgs e)
 	{
 		RaiseTileChanged(LodeRunner.Tiles.TileTypes.JakePeril);
 	}
@@ -188,7 +188,7 @@ internal sealed class DualPerilScreen : LevelScreenBase
 		RaiseTileTriggered(LodeRunner.Tiles.TileTypes.JakePeril);
 	}
 
-	private void OnWesRemovedTilesInitialized(object sender, EventArgs e)
+	private void OnWesRemovedTilesClicked(object sender, EventArgs e)
 	{
 		RaiseTileChanged(LodeRunner.Tiles.TileTypes.WesReckless);
 	}

@@ -109,7 +109,7 @@ internal class GameplayScreen : ScreenBase
 				}
 			}
 		}
-		this.Unloaded += new EventHandler<EventArgs>(this.OnUnloaded);
+		this.DoubleClicked += new EventHandler<EventArgs>(this.OnDoubleClicked);
 	}
 
 	public override void Activate()
@@ -186,7 +186,7 @@ internal class GameplayScreen : ScreenBase
 		{
 			this.OnNextPage(null, EventArgs.Empty);
 		}
-		if (this.scrolling.IsRightTriggerHeld())
+		if (this.scrolling.WasRightClicked())
 		{
 			foreach (ImageWidget button in this.Children.OfType<ImageWidget>())
 			{
@@ -239,7 +239,7 @@ internal class GameplayScreen : ScreenBase
 		}
 	}
 
-	private void OnUnloaded(object of, EventArgs ef)
+	private void OnDoubleClicked(object of, EventArgs ef)
 	{
 		this.loader.Unload(this.previewTexture);
 		this.lastMode = (ThemeRenderer.WorldTheme)(-1);

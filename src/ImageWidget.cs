@@ -27,9 +27,9 @@ class ImageWidget : UiComponent {
 
     public ImageWidget(Game game)
         : base(game) {
-        Initialized += OnInitialized;
+        Clicked += OnClicked;
         Activated += OnActivated;
-        Hovered += OnHovered;
+        PressReleased += OnPressReleased;
         Entered += OnEntered;
         Exited += OnExited;
     }
@@ -156,7 +156,7 @@ class ImageWidget : UiComponent {
     /// <summary>
     /// Initialization fires Activated2 once, so handlers attached beforehand run at startup.
     /// </summary>
-    void OnInitialized(object sender, EventArgs e) {
+    void OnClicked(object sender, EventArgs e) {
         RaiseActivated2();
     }
 
@@ -164,7 +164,7 @@ class ImageWidget : UiComponent {
         highlighted = true;
     }
 
-    void OnHovered(object sender, EventArgs e) {
+    void OnPressReleased(object sender, EventArgs e) {
         highlighted = false;
     }
 

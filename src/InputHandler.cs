@@ -334,7 +334,7 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 		return this.currentMouse.LeftButton == Microsoft.Xna.Framework.Input.ButtonState.Released && this.currentMouse.RightButton == Microsoft.Xna.Framework.Input.ButtonState.Released && (this.currentGamePad.IsConnected && this.currentGamePad.Triggers.Left == 0f && this.currentGamePad.Triggers.Right == 0f || !this.currentGamePad.IsConnected);
 	}
 
-	public bool ShouldShowCursor() {
+	public bool WasClickedInWindow() {
 		bool result;
 		if (this.leftClicked) result = true;
 		else if (!this.rightClicked) result = this.middleClicked;
@@ -351,11 +351,11 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 		return from.Contains(to.Location + this.LastClickPosition);
 	}
 
-	public bool IsMiddleButtonHeld() {
+	public bool WasLeftClicked() {
 		return this.leftClicked;
 	}
 
-	public bool IsTriggerHeld() {
+	public bool WasDoubleClicked() {
 		return this.doubleClicked;
 	}
 
@@ -363,7 +363,7 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 		return this.leftHeld;
 	}
 
-	public bool IsRightTriggerHeld() {
+	public bool WasRightClicked() {
 		return this.rightClicked;
 	}
 
@@ -371,7 +371,7 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 		return this.rightHeld;
 	}
 
-	public bool IsMouseHoldLatched() {
+	public bool WasMiddleClicked() {
 		return this.middleClicked;
 	}
 

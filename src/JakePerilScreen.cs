@@ -37,7 +37,7 @@ internal sealed class JakePerilScreen : LevelScreenBase
 		GetControl<ImageWidget>(Module.p<string>(-29110759)).Activated2 += OnTriggerActivated;
 		swappedTileImage = GetControl<ImageBox>(Module.q<string>(288313699));
 		swappedTileImage.Texture = TilesTexture;
-		removedTilesMap.Initialized += OnRemovedTilesInitialized;
+		removedTilesMap.Clicked += OnRemovedTilesClicked;
 		// Only the location of this control is kept; it anchors the row of counter tiles drawn in
 		// Draw.
 		countOrigin = GetControl<ImageBox>(Module.n<string>(-1817609360)).Location;
@@ -127,7 +127,7 @@ internal sealed class JakePerilScreen : LevelScreenBase
 		}
 	}
 
-	private void OnRemovedTilesInitialized(object sender, EventArgs e)
+	private void OnRemovedTilesClicked(object sender, EventArgs e)
 	{
 		// Both handlers always raise JakePeril, not ActiveTile, even if ActiveTile has been
 		// changed.

@@ -246,7 +246,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Flare
         //
-        if (state.CurrentLevel == ConnectionState.ONLINE && clock.IsRightTriggerHeld() && GridHelpers.BoardBounds.Contains(clock.PointerPosition))
+        if (state.CurrentLevel == ConnectionState.ONLINE && clock.WasRightClicked() && GridHelpers.BoardBounds.Contains(clock.PointerPosition))
         {
             // The flare is tagged with the local player's tile type. It is sent on every frame the
             // trigger is held, not just once.

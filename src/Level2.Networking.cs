@@ -494,12 +494,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		return Crc32.ComputeHash(sink.Data);
 	}
 
-	private void OnActivated(object sender, EventArgs e)
+	private void OnJakePerilPauseClicked(object sender, EventArgs e)
 	{
 		this.SendPauseState(false);
 	}
 
-	private void OnDeactivated(object sender, EventArgs e)
+	private void OnDualPerilPauseClicked(object sender, EventArgs e)
 	{
 		this.SendPauseState(false);
 	}

@@ -289,21 +289,21 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         {
             if (state.CurrentLevel == ConnectionState.MULTIPLAYER)
             {
-                keyboardInput.ActiveTile = TileTypes.JakePeril;
+                jakePerilHud.ActiveTile = TileTypes.JakePeril;
             }
             else
             {
-                keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
+                jakePerilHud.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
             }
         }
         SetTextureParameter(effectParameter, contentLoader.Load<CachedTexture>(ThemeRenderer.GetThemeOffset(level.Style), null).Texture);
         if (level.Mode != 1)
         {
-            currentScene = gamepadInput;
+            currentScene = dualPerilHud;
         }
         else
         {
-            currentScene = keyboardInput;
+            currentScene = jakePerilHud;
         }
         // The HUD is opened (and loaded the first time) before it is reset; a replay hides it.
         currentScene.Activate();
@@ -324,7 +324,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         screen.ShowMessage(messageIndex, level.Title);
         LoadTileMap();
         state.Lives = level.Revision;
-        keyboardInput.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
+        jakePerilHud.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
         assets.LoadTheme(level.Style, level.Lives, true);
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {

@@ -9,7 +9,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	{
 		// Any of these inputs shows the pointer and restarts the five-second idle countdown. The
 		// stored position is what the next frame compares against to detect movement.
-		if (this.isPaused || this.clock.PointerPosition != this.cameraOffset || this.clock.IsMiddleButtonHeld() || this.clock.IsRightTriggerHeld())
+		if (this.isPaused || this.clock.PointerPosition != this.cameraOffset || this.clock.WasLeftClicked() || this.clock.WasRightClicked())
 		{
 			this.clock.IsEnabled = true;
 			this.cameraOffset = this.clock.PointerPosition;

@@ -178,7 +178,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			{
 				MoveSelectionBy(GridHelpers.GridCellToPosition(p));
 			}
-			if (inputState.IsMiddleButtonHeld() && !cameraBounds.Contains(inputState.PointerPosition) && !activeState.Bounds.Contains(inputState.PressPosition))
+			if (inputState.WasLeftClicked() && !cameraBounds.Contains(inputState.PointerPosition) && !activeState.Bounds.Contains(inputState.PressPosition))
 			{
 				CommitMove();
 				return;

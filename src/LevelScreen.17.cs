@@ -242,7 +242,7 @@ internal class LevelScreen : DrawableGameComponent
         // Space only ends a sequence that is not scrolling, because during a roll it speeds the
         // scroll up instead. B, a visible cursor or Escape always end the sequence, and they
         // report it as not completed.
-        if ((this.input.IsKeyDown(Keys.Space) && !this.scrolling) || this.input.WasButtonPressed(Buttons.B) || this.input.ShouldShowCursor() || this.input.IsKeyDown(Keys.Escape))
+        if ((this.input.IsKeyDown(Keys.Space) && !this.scrolling) || this.input.WasButtonPressed(Buttons.B) || this.input.WasClickedInWindow() || this.input.IsKeyDown(Keys.Escape))
         {
             this.Finish(false);
             return;

@@ -15,7 +15,7 @@ internal sealed class LevelScreen2 : GameplayBase
 		// The layout is loaded before base setup builds and wires the children.
 		this.LoadLayout(960);
 		this.Opened += this.OnOpening;
-		this.Unloaded += this.OnUnloaded;
+		this.DoubleClicked += this.OnDoubleClicked;
 		base.LoadContent();
 	}
 
@@ -60,7 +60,7 @@ internal sealed class LevelScreen2 : GameplayBase
 		this.player.Refresh2();
 	}
 
-	private void OnUnloaded(object sender, EventArgs e)
+	private void OnDoubleClicked(object sender, EventArgs e)
 	{
 		// Moves the screen back to its default spot only if the mouse is over it when it unloads.
 		if (this.Bounds.Contains(this.scrolling.PointerPosition))

@@ -38,11 +38,11 @@ internal abstract class LevelScreenBase : ScreenBase
         Element[] elements;
         this.GetControl<ImageWidget>(Module.q<string>(-1572322247)).Activated2 += (new EventHandler<EventArgs>(this.OnWidgetActivated));
         HudPanel = this.GetControl<LevelTileMap>(Module.p<string>(1689753037));
-        HudPanel.Initialized += (new EventHandler<EventArgs>(this.OnHudInitialized));
+        HudPanel.Clicked += (new EventHandler<EventArgs>(this.OnHudClicked));
         pauseBox = this.GetControl<ImageBox>(Module.q<string>(-792495089));
-        pauseBox.Initialized += (new EventHandler<EventArgs>(this.OnPauseBoxInitialized));
+        pauseBox.Clicked += (new EventHandler<EventArgs>(this.OnPauseBoxClicked));
         menuBox = this.GetControl<ImageBox>(Module.q<string>(-1369383340));
-        menuBox.Initialized += (new EventHandler<EventArgs>(this.OnMenuBoxInitialized));
+        menuBox.Clicked += (new EventHandler<EventArgs>(this.OnMenuBoxClicked));
         // The screen starts inactive and hidden until something activates it.
         IsActive = (false);
         IsVisible = (false);
@@ -189,7 +189,7 @@ internal abstract class LevelScreenBase : ScreenBase
             handler(sender, e);
         }
     }
-    private void OnHudInitialized(object sender, EventArgs e)
+    private void OnHudClicked(object sender, EventArgs e)
     {
         EventHandler<EventArgs> handler = this.HudUpdated;
         if (handler != null)
@@ -197,7 +197,7 @@ internal abstract class LevelScreenBase : ScreenBase
             handler(sender, e);
         }
     }
-    private void OnPauseBoxInitialized(object sender, EventArgs e)
+    private void OnPauseBoxClicked(object sender, EventArgs e)
     {
         EventHandler<EventArgs> handler = this.PauseChanged;
         if (handler != null)
@@ -205,7 +205,7 @@ internal abstract class LevelScreenBase : ScreenBase
             handler(sender, e);
         }
     }
-    private void OnMenuBoxInitialized(object sender, EventArgs e)
+    private void OnMenuBoxClicked(object sender, EventArgs e)
     {
         EventHandler<EventArgs> handler = this.MenuToggled;
         if (handler != null)

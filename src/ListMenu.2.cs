@@ -54,8 +54,8 @@ internal class ListMenu : UiComponent
 
 	public ListMenu(Game game) : base(game)
 	{
-		this.Initialized += this.SelectItemUnderPointer;
-		this.Unloaded += this.ActivateItemUnderPointer;
+		this.Clicked += this.SelectItemUnderPointer;
+		this.DoubleClicked += this.ActivateItemUnderPointer;
 	}
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -94,8 +94,8 @@ internal class ListMenu : UiComponent
 			this.host.Committed += this.OnHostScrolled;
 			this.host.PositionChanged += this.OnHostScrolled;
 			// Pointer press and release step the host backward and forward.
-			this.Pressed += this.host.StepBackward;
-			this.Released += this.host.StepForward;
+			this.ScrolledUp += this.host.StepBackward;
+			this.ScrolledDown += this.host.StepForward;
 			screen.Configure();
 			this.hasHost = true;
 		}

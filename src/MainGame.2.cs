@@ -491,7 +491,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		{
 			ShowScreen(_screen + 1, true);
 		}
-		if (!scrolling.IsMiddleButtonHeld())
+		if (!scrolling.WasLeftClicked())
 		{
 			return;
 		}

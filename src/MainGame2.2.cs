@@ -474,7 +474,7 @@ public class MainGame2 : Game
             return;
         }
         // Alt+Enter is excluded because it toggles fullscreen in Update instead of skipping.
-        if ((input.IsKeyDown(Keys.Enter) && !input.IsAltHeld()) || input.IsKeyDown(Keys.Space) || input.ShouldShowCursor() || input.IsKeyDown(Keys.Escape) || input.WasButtonPressed(Buttons.B))
+        if ((input.IsKeyDown(Keys.Enter) && !input.IsAltHeld()) || input.IsKeyDown(Keys.Space) || input.WasClickedInWindow() || input.IsKeyDown(Keys.Escape) || input.WasButtonPressed(Buttons.B))
         {
             audioManager.StopSound(6000);
             EndCredits();

@@ -140,7 +140,7 @@ internal class OptionsScreen3 : ScreenBase
                 this.capturingLabel.Color = this.capturingLabel.Color == GridHelpers.HighlightColor ? Color.Transparent : GridHelpers.HighlightColor;
             }
             // A click outside the capturing label ends the capture without changing the binding.
-            if (!this.capturingLabel.Bounds.Contains(this.scrolling.PointerPosition) && this.scrolling.IsMiddleButtonHeld())
+            if (!this.capturingLabel.Bounds.Contains(this.scrolling.PointerPosition) && this.scrolling.WasLeftClicked())
             {
                 this.EndCapture();
             }
@@ -413,7 +413,7 @@ internal class OptionsScreen3 : ScreenBase
         TextLabel label = this.generalPage.GetControl<TextLabel>(name);
         if (!this.generalPageReady)
         {
-            label.Initialized += (sender, e) =>
+            label.Clicked += (sender, e) =>
             {
                 this.BeginCapture(sender, e);
                 this.captureKeyboard = true;
@@ -629,7 +629,7 @@ internal class OptionsScreen3 : ScreenBase
             }
             for (int key = 0; key < 10; ++key)
             {
-                this.controlsPage.GetControl<TextLabel>("set_key_" + key).Initialized += (sender, e) =>
+                this.controlsPage.GetControl<TextLabel>("set_key_" + key).Clicked += (sender, e) =>
                 {
                     this.captureKeyboard = keyboardToggle.IsFocused;
                     this.BeginCapture(sender, e);

@@ -98,7 +98,7 @@ internal class PageCacheGame : ScreenBase
 		// Hover is recomputed each frame and is true only while the mouse is pressed or held
 		// inside the bottom strip; plain movement without a button never counts.
 		isHovered = false;
-		if (scrolling.IsMiddleButtonHeld() || scrolling.IsLeftButtonHeld())
+		if (scrolling.WasLeftClicked() || scrolling.IsLeftButtonHeld())
 		{
 			// Bottom 32 pixels of the panel, e.g. at Y=100 and Height=300 the strip spans Y 368 to
 			// 399.

@@ -55,8 +55,8 @@ internal class PageScreen : ScreenBase
 		this.titleLabel = this.GetControl<TextLabel>(Module.p<string>(-1855893532));
 		this.seekBar = this.GetControl<SeekBarScreen>(Module.o<string>(616573922));
 		// A press on the preview steps back one level and a release steps forward.
-		this.levelRenderer.Pressed += this.seekBar.StepBackward;
-		this.levelRenderer.Released += this.seekBar.StepForward;
+		this.levelRenderer.ScrolledUp += this.seekBar.StepBackward;
+		this.levelRenderer.ScrolledDown += this.seekBar.StepForward;
 		this.seekBar.Committed += this.OnSeekCommitted;
 		this.seekBar.PositionChanged += this.OnSeekPositionChanged;
 		this.GetControl<ImageWidget>(Module.o<string>(2023101343)).Activated2 += this.OnNextClicked;

@@ -52,8 +52,8 @@ internal abstract class ScreenBase : CompositeComponent
     {
         this.IsActive = false;
         this.Activated += this.OnPointerPressed;
-        this.Hovered += this.OnClosed;
-        this.Clicked += this.ClampToScreen;
+        this.PressReleased += this.OnClosed;
+        this.PointerMoved += this.ClampToScreen;
     }
 
     public override bool IsVisible

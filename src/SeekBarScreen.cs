@@ -49,18 +49,18 @@ class SeekBarScreen : CompositeComponent
     public SeekBarScreen(Game game)
         : base(game)
     {
-        this.Initialized += new EventHandler<EventArgs>(OnInitialized);
-        // Both the bar and its thumb step backward on Pressed and forward on Released.
-        this.Pressed += new EventHandler<EventArgs>(this.StepBackward);
-        this.Released += new EventHandler<EventArgs>(this.StepForward);
+        this.Clicked += new EventHandler<EventArgs>(OnClicked);
+        // Both the bar and its thumb step backward on ScrolledUp and forward on ScrolledDown.
+        this.ScrolledUp += new EventHandler<EventArgs>(this.StepBackward);
+        this.ScrolledDown += new EventHandler<EventArgs>(this.StepForward);
 
         this.thumb = new ImageWidget(game);
         this.thumb.Parent = this;
         this.thumb.Activated += new EventHandler<EventArgs>(this.OnThumbActivated);
-        this.thumb.Hovered += new EventHandler<EventArgs>(this.OnThumbHovered);
-        this.thumb.Clicked += new EventHandler<EventArgs>(this.OnThumbClicked);
-        this.thumb.Pressed += new EventHandler<EventArgs>(this.StepBackward);
-        this.thumb.Released += new EventHandler<EventArgs>(this.StepForward);
+        this.thumb.PressReleased += new EventHandler<EventArgs>(this.OnThumbReleased);
+        this.thumb.PointerMoved += new EventHandler<EventArgs>(this.OnThumbMoved);
+        this.thumb.ScrolledUp += new EventHandler<EventArgs>(this.StepBackward);
+        this.thumb.ScrolledDown += new EventHandler<EventArgs>(this.StepForward);
 
         this.AddChild(this.thumb);
     }
@@ -256,7 +256,7 @@ class SeekBarScreen : CompositeComponent
     }
 
 
-    private void OnThumbClicked(object sender, EventArgs e)
+    private void OnThumbMoved(object sender, EventArgs e)
     {
         if (this.dragging)
         {
@@ -326,7 +326,7 @@ class SeekBarScreen : CompositeComponent
         }
     }
 
-    private void OnInitialized(object sender, EventArgs e)
+    private void OnClicked(object sender, EventArgs e)
     {
         if (IsHorizontal)
         {
@@ -355,7 +355,7 @@ class SeekBarScreen : CompositeComponent
         this.dragStartValue = this.currentValue;
     }
 
-    private void OnThumbHovered(object sender, EventArgs e)
+    private void OnThumbReleased(object sender, EventArgs e)
     {
         // Ends the drag and commits only if the value differs from where the drag began.
         this.dragging = false;

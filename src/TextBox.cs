@@ -181,7 +181,7 @@ internal class TextBox : UiComponent
     public TextBox(Game game) : base(game)
     {
         Activated += OnEntered;
-        Clicked += OnSelected;
+        PointerMoved += OnSelected;
         // One texture is stretched into both the caret bar and the selection highlight.
         pixelTexture = loader.Load<Texture2D>(130, null);
     }
@@ -554,7 +554,7 @@ internal class TextBox : UiComponent
         {
             return;
         }
-        if (!scrolling.IsTriggerHeld())
+        if (!scrolling.WasDoubleClicked())
         {
             return;
         }

@@ -64,7 +64,7 @@ internal class TilePaletteScreen : ScreenBase
                 manager.Remove(this);
             }
         }
-        else if (scrolling.IsMiddleButtonHeld() || scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Escape))
+        else if (scrolling.WasLeftClicked() || scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Escape))
         {
             ApplySelection();
             manager.Remove(this);

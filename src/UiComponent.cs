@@ -30,16 +30,16 @@ internal abstract class UiComponent
     private bool _visible = true;
     private bool _active = true;
 
-    protected internal event EventHandler<EventArgs> Initialized;
-    protected internal event EventHandler<EventArgs> Unloaded;
+    protected internal event EventHandler<EventArgs> Clicked;
+    protected internal event EventHandler<EventArgs> DoubleClicked;
     protected internal event EventHandler<EventArgs> Activated;
-    protected internal event EventHandler<EventArgs> Hovered;
+    protected internal event EventHandler<EventArgs> PressReleased;
     protected internal event EventHandler<EventArgs> Entered;
     protected internal event EventHandler<EventArgs> Exited;
-    protected internal event EventHandler<EventArgs> Clicked;
+    protected internal event EventHandler<EventArgs> PointerMoved;
     protected internal event EventHandler<EventArgs> Changed;
-    protected internal event EventHandler<EventArgs> Pressed;
-    protected internal event EventHandler<EventArgs> Released;
+    protected internal event EventHandler<EventArgs> ScrolledUp;
+    protected internal event EventHandler<EventArgs> ScrolledDown;
 
     /// <summary>
     /// The InputHandler, AssetLoader, WindowManager and AudioManager services must be registered
@@ -180,41 +180,41 @@ internal abstract class UiComponent
         if (!this.IsVisible)
             return;
         this.pointerPosition = this.scrolling.PointerPosition;
-        // Clicked fires on any change in pointer position, not on a button press.
+        // PointerMoved fires on any change in pointer position.
         if (this.lastPointerPosition != this.pointerPosition)
         {
-            if (this.Clicked != null)
-                this.Clicked(this, EventArgs.Empty);
+            if (this.PointerMoved != null)
+                this.PointerMoved(this, EventArgs.Empty);
             this.lastPointerPosition = this.pointerPosition;
         }
-        // Pressed and Released track the scroll value rising or falling compared with the previous
-        // one.
+        // ScrolledUp and ScrolledDown track the scroll value rising or falling compared with the
+        // previous one.
         if (this.scrolling.GetScrollValue() > this.scrolling.GetPreviousScrollValue())
         {
-            if (this.Pressed != null)
-                this.Pressed(this, EventArgs.Empty);
+            if (this.ScrolledUp != null)
+                this.ScrolledUp(this, EventArgs.Empty);
         }
         else if (this.scrolling.GetScrollValue() < this.scrolling.GetPreviousScrollValue())
         {
-            if (this.Released != null)
-                this.Released(this, EventArgs.Empty);
+            if (this.ScrolledDown != null)
+                this.ScrolledDown(this, EventArgs.Empty);
         }
         if (!this.scrolling.IsLeftButtonHeld())
         {
-            // Only the widget that took the press handles the release. Hovered fires on any
+            // Only the widget that took the press handles the release. PressReleased fires on any
             // release of that press, even outside the bounds.
             if (this.manager.PressedWidget != this)
                 return;
             this.manager.PressedWidget = (UiComponent)null;
-            if (this.Hovered != null)
-                this.Hovered(this, EventArgs.Empty);
+            if (this.PressReleased != null)
+                this.PressReleased(this, EventArgs.Empty);
             Microsoft.Xna.Framework.Rectangle bounds = this.Bounds;
             if (!bounds.Contains(this.scrolling.PointerPosition))
                 return;
-            if (!this.scrolling.IsMiddleButtonHeld())
+            if (!this.scrolling.WasLeftClicked())
             {
-                if (this.scrolling.IsTriggerHeld() && this.Unloaded != null)
-                    this.Unloaded(this, EventArgs.Empty);
+                if (this.scrolling.WasDoubleClicked() && this.DoubleClicked != null)
+                    this.DoubleClicked(this, EventArgs.Empty);
                 return;
             }
             // Drag ownership moves to this widget. The previous owner's RaiseChanged clears
@@ -225,8 +225,8 @@ internal abstract class UiComponent
                     this.manager.DraggedWidget.RaiseChanged();
                 this.manager.DraggedWidget = this;
             }
-            if (this.Initialized != null)
-                this.Initialized(this, EventArgs.Empty);
+            if (this.Clicked != null)
+                this.Clicked(this, EventArgs.Empty);
         }
         else
         {

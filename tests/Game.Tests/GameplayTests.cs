@@ -118,7 +118,7 @@ public class GameplayTests : IDisposable
         using MainGame2 game = TestEnvironment.StartProgram();
         Level2 level = Start(game, false);
         Run(level, 60);
-        var hud = (JakePerilScreen)typeof(Level2).GetField("keyboardInput", Private).GetValue(level);
+        var hud = (JakePerilScreen)typeof(Level2).GetField("jakePerilHud", Private).GetValue(level);
         Point at = hud.GetControl<ImageWidget>(Module.n<string>(-1572322247)).Bounds.Center;
         // The pointer on the button, pressed for a frame and released, as the input handler reports it.
         var input = game.Services.GetService<InputHandler>();
