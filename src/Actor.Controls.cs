@@ -10,9 +10,9 @@ internal abstract partial class Actor
 {
 	public void UpdateInput()
 	{
-		// Input is read only while IsRemoved is true and IsActive2 is false; otherwise
+		// Input is read only while IsInPlay is true and IsActive2 is false; otherwise
 		// buttonStates keep their last values.
-		if (!this.IsRemoved || this.IsActive2)
+		if (!this.IsInPlay || this.IsActive2)
 		{
 			return;
 		}
@@ -171,8 +171,8 @@ internal abstract partial class Actor
 
 	public int EncodeInput()
 	{
-		// Returns 0, meaning no buttons, while IsRemoved is false.
-		if (!this.IsRemoved)
+		// Returns 0, meaning no buttons, while IsInPlay is false.
+		if (!this.IsInPlay)
 		{
 			return 0;
 		}
@@ -235,7 +235,7 @@ internal abstract partial class Actor
 				BunglerActor candidate = enumerator.Current;
 				// Skips any bungler in this actor's own slot and any already caught in a rope
 				// trap; only the first match is returned.
-				if (candidate.Location.X == x && candidate.Location.Y == y && candidate.IsEnabled && candidate.IsRemoved && candidate.Slot != this.Slot && candidate.State != Actor.ActorState.StuckInRopeTrap)
+				if (candidate.Location.X == x && candidate.Location.Y == y && candidate.IsEnabled && candidate.IsInPlay && candidate.Slot != this.Slot && candidate.State != Actor.ActorState.StuckInRopeTrap)
 				{
 					bungler = candidate;
 					return true;
@@ -285,8 +285,8 @@ internal abstract partial class Actor
 			while (enumerator.MoveNext())
 			{
 				Actor actor = enumerator.Current;
-				// Only actors with IsRemoved true count as occupying a cell.
-				if (actor.Location.X == x && actor.Location.Y == y && actor.IsRemoved)
+				// Only actors with IsInPlay true count as occupying a cell.
+				if (actor.Location.X == x && actor.Location.Y == y && actor.IsInPlay)
 				{
 					return true;
 				}

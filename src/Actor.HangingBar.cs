@@ -23,14 +23,14 @@ internal abstract partial class Actor
 
 	protected virtual bool CanFall()
 	{
-		// Falling is only allowed while IsRemoved is true; otherwise this returns false at once.
-		if (!IsRemoved)
+		// Falling is only allowed while IsInPlay is true; otherwise this returns false at once.
+		if (!IsInPlay)
 		{
 			return false;
 		}
 		Actor.ActorState state = State;
 		// Swimming, blasted or crushed characters are held in place and never fall, even when
-		// IsRemoved is true.
+		// IsInPlay is true.
 		return state != Actor.ActorState.Swim && state != Actor.ActorState.BlastedByBomb && state != Actor.ActorState.CrushedByBrick;
 	}
 
@@ -43,7 +43,7 @@ internal abstract partial class Actor
 	}
 
 	/// <summary>
-	/// Decides from the current state whether a new move may start. The default is IsRemoved, so
+	/// Decides from the current state whether a new move may start. The default is IsInPlay, so
 	/// states not listed follow the same gate as CanFall.
 	/// </summary>
 	protected virtual bool CanMoveTo()
@@ -62,7 +62,7 @@ internal abstract partial class Actor
 			return false;
 		case Actor.ActorState.Blast:
 			// A blast only allows movement once its animation has reached the last frame.
-			return Body.IsAtEnd() && IsRemoved;
+			return Body.IsAtEnd() && IsInPlay;
 		case Actor.ActorState.StuckInRopeTrap:
 			// LeftEdge marks that no way out was chosen. If neither _MT check passes, the
 			// comparison below returns false without calling CanStepTo.
@@ -77,7 +77,7 @@ internal abstract partial class Actor
 			}
 			return direction != LeftEdge && CanStepTo(direction);
 		default:
-			return IsRemoved;
+			return IsInPlay;
 		}
 	}
 

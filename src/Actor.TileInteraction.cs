@@ -320,7 +320,7 @@ internal abstract partial class Actor
     /// <summary>
     /// This property is stored in the isClimbing field.
     /// </summary>
-    public bool IsRemoved
+    public bool IsInPlay
     {
         get
         {

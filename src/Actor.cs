@@ -40,15 +40,15 @@ internal abstract partial class Actor
 
     public void Die()
     {
-        IsRemoved = true;
+        IsInPlay = true;
         EnterTrapState();
     }
 
     public virtual void Update()
     {
-        // Actors with IsRemoved false skip the whole frame, and Draw and GetCollisionBox skip them
+        // Actors with IsInPlay false skip the whole frame, and Draw and GetCollisionBox skip them
         // the same way.
-        if (!IsRemoved) return;
+        if (!IsInPlay) return;
         Body!.Update2();
         if (Snapshot!.Stopped) Snapshot.Update2();
         // An idle actor whose body animation has no cycles and is not running is frozen. Gravity
@@ -124,7 +124,7 @@ internal abstract partial class Actor
 
     public virtual void Draw(DrawContext context)
     {
-        if (!IsRemoved) return;
+        if (!IsInPlay) return;
         if (Snapshot!.Stopped) Snapshot.Draw(context, default);
         // These vertical offsets must match GetCollisionBox and GetHitBox. A Bungler in the
         // default state is drawn 2px higher, and any non-default state is drawn 1px lower.
@@ -272,7 +272,7 @@ internal abstract partial class Actor
 
     public Rectangle GetCollisionBox()
     {
-        if (!IsRemoved)
+        if (!IsInPlay)
         {
             return Rectangle.Empty;
         }

@@ -30,7 +30,7 @@ internal sealed partial class BunglerActor : Actor
     {
         base.ResetState();
         this.IsBunglerPending = false;
-        this.IsRemoved = true;
+        this.IsInPlay = true;
         this.carriedTile = TileTypes.None;
         this.TargetPosition = Point.Zero;
         this.HoldCount = 0;
@@ -45,7 +45,7 @@ internal sealed partial class BunglerActor : Actor
         if (this.Map._CH(TileFlag.BuriedBungler, this.Position.X, this.Position.Y))
         {
             this.IsBunglerPending = true;
-            this.IsRemoved = false;
+            this.IsInPlay = false;
             this.ChangeAnimation(Actor.ActorState.Idle, false);
             this.SetTilePosition(this.Position.X - 1, this.Position.Y - 1);
             this.EnterHole();
@@ -57,7 +57,7 @@ internal sealed partial class BunglerActor : Actor
         {
             this.ChangeAnimation(Actor.ActorState.Idle, false);
             this.IsBunglerPending = true;
-            this.IsRemoved = false;
+            this.IsInPlay = false;
             return;
         }
 

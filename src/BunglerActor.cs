@@ -62,11 +62,11 @@ internal sealed partial class BunglerActor : Actor
             // once this actor is gone.
             Map.ClearTile(TileFlag.BuriedBungler, Position.X, Position.Y);
             IsBunglerPending = false;
-            IsRemoved = true;
+            IsInPlay = true;
             return;
         }
         // The decision logic below runs only once the actor is marked removed.
-        if (!IsRemoved)
+        if (!IsInPlay)
         {
             return;
         }

@@ -178,7 +178,7 @@ internal class Dialog : ScreenBase {
                     }
                 );
             }
-            session.PlaySounds = session.Hero.IsWritable;
+            session.QuirksMode = session.Hero.IsWritable;
             session.IsPaused = session.Hero.IsVisible;
         }
         else if (session.CurrentLevel == ConnectionState.ONLINE && mode != ConnectionState.ONLINE) {

@@ -34,7 +34,7 @@ internal class GameSaveFile
 			WriteByte(binaryWriter, ConvertObjectToByte(mode, GetInvariantCulture()));
 			WriteInt(binaryWriter, state.SelectedIndex);
 			WriteString(binaryWriter, state.Title);
-			WriteBool(binaryWriter, state.HasSound);
+			WriteBool(binaryWriter, state.QuirksMode);
 			WriteBool(binaryWriter, state.IsRunning);
 			WriteInt(binaryWriter, state.LevelIndex);
 			WriteDecimal(binaryWriter, state.Speed);
@@ -170,7 +170,7 @@ internal class GameSaveFile
 					// to fixed values on every load.
 					state.IsHidden = true;
 					state.Multiplier = 1;
-					state.HasSound = ReadBool(dataReader);
+					state.QuirksMode = ReadBool(dataReader);
 					state.IsRunning = ReadBool(dataReader);
 					state.LevelIndex = ReadInt(dataReader);
 					state.Speed = ReadDecimal(dataReader);

@@ -26,7 +26,7 @@ internal class GameSession : EventArgs
     public ConcurrentDictionary<ushort, List<Packet>> packetQueues;
     private int _attempts;
     private bool _showHints = true;
-    private bool _playSounds = true;
+    private bool _quirksMode = true;
     private int _scale = 5;
     private TimeSpan _elapsed = TimeSpan.FromSeconds(0);
     /// <summary>
@@ -77,10 +77,10 @@ internal class GameSession : EventArgs
         set => _showHints = value;
     }
 
-    public bool PlaySounds
+    public bool QuirksMode
     {
-        get => _playSounds;
-        set => _playSounds = value;
+        get => _quirksMode;
+        set => _quirksMode = value;
     }
 
     public bool IsPaused

@@ -114,7 +114,7 @@ internal class GameplayScreen : DraggablePanel
 					FrameDelay = this.session.LevelIndex
 				});
 			}
-			this.session.HasSound = this.session.Player.IsHidden;
+			this.session.QuirksMode = this.session.Player.IsHidden;
 			this.session.IsRunning = this.session.Player.IsLocked;
 		}
 		else if (this.session.CurrentPhase == GameMode.ONLINE && this.mode != GameMode.ONLINE)

@@ -55,7 +55,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 					lastIndex = item2.ActorId;
 				}
 			}
-			item2.SetMovementFlags(state.PlaySounds, state.IsPaused, isLocked);
+			item2.SetMovementFlags(state.QuirksMode, state.IsPaused, isLocked);
 			if (item2.TileType == LodeRunner.Tiles.TileTypes.Bungler || entry.Lives > 0) {
 				item2.Begin();
 			}

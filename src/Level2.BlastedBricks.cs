@@ -105,7 +105,7 @@ internal partial class Level2
         }
         ClearHole(x, y);
         level.ClearCell(TileFlag.Solid, x, y);
-        if (state.PlaySounds)
+        if (state.QuirksMode)
         {
             level.SetCell(TileFlag.Solid, x, y);
         }

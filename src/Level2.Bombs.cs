@@ -266,7 +266,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             }
             // With sounds on, explosive tiles other than BombBig stay in place here rather than
             // being cleared by this blast.
-            if (this.state.PlaySounds && tileType != TileTypes.BombBig && TileRules.IsBigBomb(tileType))
+            if (this.state.QuirksMode && tileType != TileTypes.BombBig && TileRules.IsBigBomb(tileType))
             {
                 continue;
             }
@@ -284,7 +284,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 this.SpawnTile(tileType, current.X, current.Y);
             }
         }
-        if (!this.state.PlaySounds)
+        if (!this.state.QuirksMode)
         {
             return;
         }

@@ -19,7 +19,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (state.IsVisible)
             ColoredTextQueue.EnqueueRed(string.Format("Message Queues: {0}", messageQueues.Count));
         ColoredTextQueue.EnqueueRed(string.Format("Player Tile: {0}", playerTile));
-        ColoredTextQueue.EnqueueRed(string.Concat("Play Sounds: ", state.PlaySounds.ToString(CultureInfo.InvariantCulture)));
+        ColoredTextQueue.EnqueueRed(string.Concat("Play Sounds: ", state.QuirksMode.ToString(CultureInfo.InvariantCulture)));
         ColoredTextQueue.EnqueueRed(string.Concat("Paused: ", state.IsPaused.ToString(CultureInfo.InvariantCulture)));
         ColoredTextQueue.EnqueueRed(string.Concat("Locked: ", isLocked.ToString(CultureInfo.InvariantCulture)));
         ColoredTextQueue.EnqueueRed(string.Format("Time Bonus: {0}", Math.Round(bonusTimer, 1)));
@@ -229,7 +229,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             if (clock.WasKeyPressed(Keys.Q))
             {
                 changed = true;
-                state.PlaySounds = !state.PlaySounds;
+                state.QuirksMode = !state.QuirksMode;
             }
             if (clock.WasKeyPressed(Keys.C))
             {
@@ -239,7 +239,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             if (changed)
             {
                 foreach (Actor actor in Entities)
-                    actor.SetMovementFlags(state.PlaySounds, state.IsPaused, isLocked);
+                    actor.SetMovementFlags(state.QuirksMode, state.IsPaused, isLocked);
             }
         }
 

@@ -198,7 +198,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         animation.IsEnabled = true;
         Point point = GridHelpers.ToGridCell(animation.Offset);
         // The hole is cleared here only when sounds are off.
-        if (!state.PlaySounds)
+        if (!state.QuirksMode)
         {
             ClearHole(point.X, point.Y);
         }
@@ -241,7 +241,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
             level.SetTile(point.X, point.Y, TileTypes.Phaze);
         }
         // Only an actor standing directly above the cell gets a crumbling brick.
-        if (!state.PlaySounds && IsActorAt(point.X, point.Y - 1))
+        if (!state.QuirksMode && IsActorAt(point.X, point.Y - 1))
         {
             SpawnBrick(point.X, point.Y - 1, CrumbleStage.Crumbling);
         }

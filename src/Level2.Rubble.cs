@@ -97,7 +97,7 @@ internal partial class Level2
                 // Any earlier dig animation on this cell is removed before the crumbling one is
                 // added, so the cell holds one of them at a time.
                 ClearHole(e.TileX, e.TileY);
-                if (!state.PlaySounds)
+                if (!state.QuirksMode)
                 {
                     TileTypes tileBelow = level.GetTileTypeAt(e.TileX, e.TileY + 1);
                     // Over a fading phaze tile the crumble starts at frame 2 and runs 6 frames,
@@ -172,7 +172,7 @@ internal partial class Level2
                     return;
                 }
             }
-            if (!state.PlaySounds
+            if (!state.QuirksMode
                 && level.GetTileTypeAt(matcher.Target.X, matcher.Target.Y) == TileTypes.Phaze
                 && level.ContainsCell(TileFlag.Solid, matcher.Target.X, matcher.Target.Y))
             {

@@ -361,7 +361,7 @@ internal partial class LevelEditor : DrawableGameComponent, IUpdatable
     state.Opponent = this.board.Duplicate();
     state.Score = this.board.Mode;
     state.IsCustom = true;
-    state.HasSound = this.currentLevel.IsHidden;
+    state.QuirksMode = this.currentLevel.IsHidden;
     state.IsRunning = this.currentLevel.IsLocked;
     // The drag flag is handed to the session and then reset, so it affects only this one test run.
     state.IsDirty = this.isDragging;

@@ -55,7 +55,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			Difficulty = tileMap.Clone(),
 			Attempts = tileMap.Mode,
 			IsFalling = true,
-			PlaySounds = currentLevel.IsWritable,
+			QuirksMode = currentLevel.IsWritable,
 			IsPaused = currentLevel.IsVisible,
 			IsLocked = isDead
 		};

@@ -42,7 +42,7 @@ internal class LevelFile
             WriteInt(writer, session.Round);
             WriteBool(writer, session.IsFlipped);
             WriteBool(writer, session.IsCompleted);
-            WriteBool(writer, session.PlaySounds);
+            WriteBool(writer, session.QuirksMode);
             WriteBool(writer, session.IsPaused);
             WriteBool(writer, session.IsMuted);
             WriteInt(writer, session.Scale);
@@ -172,7 +172,7 @@ internal class LevelFile
                 session.Round = ReadInt(data);
                 session.IsFlipped = ReadBool(data);
                 session.IsCompleted = ReadBool(data);
-                session.PlaySounds = ReadBool(data);
+                session.QuirksMode = ReadBool(data);
                 session.IsPaused = ReadBool(data);
                 session.IsMuted = ReadBool(data);
                 session.Scale = ReadInt(data);

@@ -264,7 +264,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
             }
             // When the session has sound, big-bomb variants other than BombBig are left unchained
             // here.
-            if (this.session.HasSound && tileTypes2 != TileTypes.BombBig && TileRegistry.IsBigBomb(tileTypes2))
+            if (this.session.QuirksMode && tileTypes2 != TileTypes.BombBig && TileRegistry.IsBigBomb(tileTypes2))
             {
                 continue;
             }
@@ -293,7 +293,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
             }
         }
         // The line clear below runs only for a big bomb in a session with sound.
-        if (!this.session.HasSound)
+        if (!this.session.QuirksMode)
         {
             return;
         }

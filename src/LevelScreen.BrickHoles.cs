@@ -82,7 +82,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
 		{
 			this.ClearRubble(b, a);
 			this.level.ClearTile(TileFlag.Solid, b, a);
-			if (this.session.HasSound)
+			if (this.session.QuirksMode)
 			{
 				this.level.FillTile(TileFlag.Solid, b, a);
 			}
@@ -119,8 +119,8 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
 			{
 				foreach (Actor guard in this.guards)
 				{
-					// Only guards whose IsRemoved is true are checked; all others are skipped.
-					if (!guard.IsRemoved)
+					// Only guards whose IsInPlay is true are checked; all others are skipped.
+					if (!guard.IsInPlay)
 					{
 						continue;
 					}

@@ -17,7 +17,7 @@ internal partial class LevelScreen
 				ColoredMessageQueue.QueueWithDefaultColor(FormatString(Module.r<string>(1977451092), actorsByKey.Count));
 			}
 			ColoredMessageQueue.QueueWithDefaultColor(FormatString(Module.s<string>(779210490), cursorCell));
-			bool flag = session.HasSound;
+			bool flag = session.QuirksMode;
 			ColoredMessageQueue.QueueWithDefaultColor(Concat(Module.r<string>(-295185368), flag.ToString(GetInvariantCulture())));
 			flag = session.IsRunning;
 			ColoredMessageQueue.QueueWithDefaultColor(Concat(Module.r<string>(-640815038), flag.ToString(GetInvariantCulture())));
@@ -201,7 +201,7 @@ internal partial class LevelScreen
 			if (inputState.WasKeyJustPressed(Keys.Q))
 			{
 				changed = true;
-				session.HasSound = !session.HasSound;
+				session.QuirksMode = !session.QuirksMode;
 			}
 			if (inputState.WasKeyJustPressed(Keys.C))
 			{
@@ -212,7 +212,7 @@ internal partial class LevelScreen
 			{
 				foreach (Actor item in guards)
 				{
-					item._kc(session.HasSound, session.IsRunning);
+					item._kc(session.QuirksMode, session.IsRunning);
 				}
 			}
 		}

@@ -116,7 +116,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
                 for (var index = 0; index < array.Length; index++)
                 {
                     var point = array[index];
-                    if (TileMap.InBounds(point.X, point.Y))
+                    if (TileMap.IsOutsideGrid(point.X, point.Y))
                     {
                         continue;
                     }
@@ -176,7 +176,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
                 }
             }
 
-            item2._kc(session.HasSound, session.IsRunning);
+            item2._kc(session.QuirksMode, session.IsRunning);
             if (item2.CurrentTileType == LodeRunner.Tiles.TileTypes.Bungler || definition.FrameDelay > 0)
             {
                 // Bunglers and players whose definition still has a positive FrameDelay are killed

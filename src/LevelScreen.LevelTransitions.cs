@@ -168,7 +168,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
         {
             foreach (RunnerCharacter runner in guards.OfType<RunnerCharacter>())
             {
-                if (runner.IsRemoved)
+                if (runner.IsInPlay)
                 {
                     return;
                 }

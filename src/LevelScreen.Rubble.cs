@@ -47,7 +47,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
                 // Crumbling first removes any effect left in this cell, so the old rubble is gone
                 // before the crumble plays.
                 ClearRubble(context.X, context.Y);
-                if (!session.HasSound)
+                if (!session.QuirksMode)
                 {
                     TileTypes below = level.GetTileAt(context.X, context.Y + 1);
                     if ((below == TileTypes.Phaze || below == TileTypes.PhazeExit) && level.ContainsTile(TileFlag.FadeOut, context.X, context.Y + 1))
@@ -126,7 +126,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
                 }
             }
 
-            if (!session.HasSound && level.GetTileAt(scan.Cell.X, scan.Cell.Y) == TileTypes.Phaze && level.ContainsTile(TileFlag.Solid, scan.Cell.X, scan.Cell.Y))
+            if (!session.QuirksMode && level.GetTileAt(scan.Cell.X, scan.Cell.Y) == TileTypes.Phaze && level.ContainsTile(TileFlag.Solid, scan.Cell.X, scan.Cell.Y))
             {
                 RebuildTilesAround(scan.Cell);
                 animator.Visible = true;
@@ -271,7 +271,7 @@ internal partial class LevelScreen : DrawableGameComponent, IUpdatable, IRestart
 
             // Goo cells check for runners only when the session has no sound; otherwise this brick
             // is done for the frame.
-            if (session.HasSound || level.GetTileAt(cell.X, cell.Y) != TileTypes.Goo)
+            if (session.QuirksMode || level.GetTileAt(cell.X, cell.Y) != TileTypes.Goo)
             {
                 continue;
             }

@@ -229,7 +229,7 @@ internal partial class LevelScreen : DrawableGameComponent
     {
       foreach (BunglerActor bungler in System.Linq.Enumerable.OfType<BunglerActor>(guards))
       {
-        bungler.IsRemoved = false;
+        bungler.IsInPlay = false;
         bungler.DiscardTile();
       }
     }

@@ -35,7 +35,7 @@ internal class LevelSerializer
             WriteByte(payloadWriter, ConvertToByte((object) state, InvariantCulture()));
             WriteInt32(payloadWriter, session.SelectedIndex);
             WriteString(payloadWriter, session.LevelName);
-            WriteBool(payloadWriter, session.PlaySounds);
+            WriteBool(payloadWriter, session.QuirksMode);
             WriteBool(payloadWriter, session.IsPaused);
             WriteInt32(payloadWriter, session.Scale);
             WriteDecimal(payloadWriter, session.Speed);
@@ -163,7 +163,7 @@ internal class LevelSerializer
                     // these fixed values.
                     session.IsVisible = true;
                     session.Lives = 1;
-                    session.PlaySounds = ReadBool(payloadReader);
+                    session.QuirksMode = ReadBool(payloadReader);
                     session.IsPaused = ReadBool(payloadReader);
                     session.Scale = ReadInt32(payloadReader);
                     session.Speed = ReadDecimal(payloadReader);

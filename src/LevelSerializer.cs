@@ -40,7 +40,7 @@ internal static class LevelSerializer
             body.Write(level.Step);
             body.Write(level.HasKey);
             body.Write(level.IsHeroAlive);
-            body.Write(level.HasSound);
+            body.Write(level.QuirksMode);
             body.Write(level.IsRunning);
             body.Write(level.IsLevelComplete);
             body.Write(level.LevelIndex);
@@ -147,7 +147,7 @@ internal static class LevelSerializer
                 level.Step = body.ReadInt32();
                 level.HasKey = body.ReadBoolean();
                 level.IsHeroAlive = body.ReadBoolean();
-                level.HasSound = body.ReadBoolean();
+                level.QuirksMode = body.ReadBoolean();
                 level.IsRunning = body.ReadBoolean();
                 level.IsLevelComplete = body.ReadBoolean();
                 level.LevelIndex = body.ReadInt32();

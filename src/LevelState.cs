@@ -22,7 +22,7 @@ internal class LevelState:EventArgs
     public ConcurrentDictionary<ushort, List<SaveRecord>> Records;
     private int _score;
     private bool _isEnabled = true;
-    private bool _hasSound = true;
+    private bool _quirksMode = true;
     private int _levelIndex=5;
     /// <summary>
     /// These initializers read SettingsManager each time an instance is built, so those settings
@@ -54,7 +54,7 @@ internal class LevelState:EventArgs
 
     public GameMode CurrentPhase {get=>_currentPhase; set=>_currentPhase=value;}     
     public bool IsEnabled {get=>_isEnabled; set=>_isEnabled=value;}    
-    public bool HasSound {get=>_hasSound; set=>_hasSound=value;}     
+    public bool QuirksMode {get=>_quirksMode; set=>_quirksMode=value;}     
     public bool IsRunning {get=>_isRunning; set=>_isRunning = value;}     
     public bool IsLevelComplete {get=>_isLevelComplete; set=>_isLevelComplete=value;}
 

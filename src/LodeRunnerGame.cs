@@ -498,7 +498,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			properties.Add(propertyKeys[SettingKey.PuzzleTitle], session.Hero.Pages[session.Lives - 1].Title);
 			properties.Add(propertyKeys[SettingKey.PuzzleNumber], session.Lives);
 			properties.Add(propertyKeys[SettingKey.LimitedLives], session.IsMuted);
-			properties.Add(propertyKeys[SettingKey.QuirksMode], session.PlaySounds);
+			properties.Add(propertyKeys[SettingKey.QuirksMode], session.QuirksMode);
 			properties.Add(propertyKeys[SettingKey.ClassicMode], session.IsPaused);
 			properties.Add(propertyKeys[SettingKey.AllowCheats], session.ShowHints);
 			properties.Add(propertyKeys[SettingKey.IsRestoredGame], session.HasStarted);

@@ -1,6 +1,6 @@
 internal class OptionsScreen : ScreenBase
 {
-	private ImageWidget _soundToggle;
+	private ImageWidget _quirksModeToggle;
 
 	private ImageWidget _pauseToggle;
 
@@ -29,8 +29,8 @@ internal class OptionsScreen : ScreenBase
 		LoadLayout(992);
 		this.GetControl<ImageWidget>(Module.o<string>(2105571637)).Activated2 += OnCancelClicked;
 		this.GetControl<ImageWidget>(Module.q<string>(-1955850132)).Activated2 += OnOkClicked;
-		_soundToggle = this.GetControl<ImageWidget>(Module.r<string>(633215513));
-		_soundToggle.Activated2 += OnToggleClicked;
+		_quirksModeToggle = this.GetControl<ImageWidget>(Module.r<string>(633215513));
+		_quirksModeToggle.Activated2 += OnToggleClicked;
 		_muteToggle = this.GetControl<ImageWidget>(Module.p<string>(-81426102));
 		_muteToggle.Activated2 += OnToggleClicked;
 		_pauseToggle = this.GetControl<ImageWidget>(Module.p<string>(410237828));
@@ -62,7 +62,7 @@ internal class OptionsScreen : ScreenBase
 		_timeBar.IsVisible = !session.IsActive;
 		// The toggles are set before the rows, which read them.
 		_pauseToggle.IsFocused = session.IsPaused;
-		_soundToggle.IsFocused = session.PlaySounds;
+		_quirksModeToggle.IsFocused = session.QuirksMode;
 		_muteToggle.IsFocused = session.IsMuted;
 		UpdateRow(Module.o<string>(1365891829), session.IsActive);
 		UpdateRow(Module.o<string>(1050181175), session.IsActive);
@@ -85,7 +85,7 @@ internal class OptionsScreen : ScreenBase
 	private void OnOkClicked(object sender, System.EventArgs e)
 	{
 		input.PlaySound(7001);
-		_session.PlaySounds = _soundToggle.IsFocused;
+		_session.QuirksMode = _quirksModeToggle.IsFocused;
 		_session.IsPaused = _pauseToggle.IsFocused;
 		// The bar value is read as whole minutes, so a session time of 2.5 minutes that was shown
 		// as 2 is saved back as exactly 2 minutes.

@@ -27,9 +27,9 @@ internal sealed class RunnerCharacter : Actor
 
     public override void Update()
     {
-        // Updates proceed only while IsRemoved is true, and Regenerate and OnExitReached change
+        // Updates proceed only while IsInPlay is true, and Regenerate and OnExitReached change
         // that flag, so it acts as this actor's "in play" marker rather than meaning removed.
-        if (!IsRemoved) return;
+        if (!IsInPlay) return;
         CheckExitPuzzle();
         base.Update();
         // Any command given during the regen animation ends it through Die.
@@ -518,7 +518,7 @@ internal sealed class RunnerCharacter : Actor
         entry.Owner = this;
         // The base reset runs first; the flags below then override it for puzzle entry.
         base.EnterTrapState();
-        IsRemoved = false;
+        IsInPlay = false;
         IsInPuzzle = true;
         CanAct = true;
         // Entry falls when no ladder is reachable or the start cell is blocking or liquid.
@@ -546,10 +546,10 @@ internal sealed class RunnerCharacter : Actor
 
     public void Regenerate()
     {
-        // Regenerate runs only when IsRemoved is false and the runner has not exited.
-        if (IsRemoved) return;
+        // Regenerate runs only when IsInPlay is false and the runner has not exited.
+        if (IsInPlay) return;
         if (hasExited) return;
-        IsRemoved = true;
+        IsInPlay = true;
         SetTilePosition(CurrentTile.StartX, CurrentTile.StartY);
         ChangeAnimation(ActorState.RunnerRegen, true);
         Body.StartIndex = 1;
@@ -603,7 +603,7 @@ internal sealed class RunnerCharacter : Actor
         }
         else
         {
-            IsRemoved = false;
+            IsInPlay = false;
         }
         Level.SetInPuzzle(CurrentTileType, false);
         ResetState();
@@ -640,7 +640,7 @@ internal sealed class RunnerCharacter : Actor
 
     internal bool IsInteractable()
     {
-        if (!IsRemoved) return false;
+        if (!IsInPlay) return false;
         switch (State)
         {
             case ActorState.EnterPuzzleFalling:
@@ -659,7 +659,7 @@ internal sealed class RunnerCharacter : Actor
 
     internal bool CanMoveFreely()
     {
-        if (!IsRemoved) return false;
+        if (!IsInPlay) return false;
         switch (State)
         {
             case ActorState.EnterPuzzleFalling:
@@ -1190,7 +1190,7 @@ internal sealed class RunnerCharacter : Actor
 
     private void OnExitReached()
     {
-        IsRemoved = false;
+        IsInPlay = false;
         hasExited = true;
         Level.ExitRunner(Position.X, Position.Y, CurrentTileType);
     }

@@ -48,7 +48,7 @@ internal class SettingsGame : DraggablePanel
         completeButton.IsBusy = state.IsLevelComplete;
         // Each call passes CanExit as the lock flag, so all three options lock or unlock together.
         UpdateOption(Module.s<string>(-691534771), state.CanExit);
-        soundButton.IsBusy = state.HasSound;
+        soundButton.IsBusy = state.QuirksMode;
         UpdateOption(Module.t<string>(-2063678057), state.CanExit);
         UpdateOption(Module.p<string>(-140576163), state.CanExit);
         runningButton.IsBusy = state.IsRunning;
@@ -69,7 +69,7 @@ internal class SettingsGame : DraggablePanel
         Audio.Play(7001);
         // Only accept copies the toggles and scroll position into levelState; cancel closes
         // without writing, so toggling alone never changes the saved state.
-        levelState.HasSound = soundButton.IsBusy;
+        levelState.QuirksMode = soundButton.IsBusy;
         levelState.IsLevelComplete = completeButton.IsBusy;
         levelState.IsRunning = runningButton.IsBusy;
         levelState.LevelIndex = levelScroll.Position;

@@ -50,7 +50,7 @@ internal partial class TileMap
                 if (x * ry * x * ry + y * rx * y * rx > rx * ry * rx * ry)
                     continue;
                 Point p = new Point(center.X + x, center.Y + y);
-                if (InBounds(p.X, p.Y))
+                if (IsOutsideGrid(p.X, p.Y))
                     yield return p;
             }
     }
@@ -63,7 +63,7 @@ internal partial class TileMap
                 Point p = new Point(center.X - distX, center.Y - distY);
                 // This is a diamond, |dx|+|dy| <= maxDistance, so a radius of 1 gives the center
                 // plus its four edge neighbours. A negative maxDistance yields nothing.
-                if (Math.Abs(p.X - center.X) + Math.Abs(p.Y - center.Y) < maxDistance + 1 && InBounds(p.X, p.Y))
+                if (Math.Abs(p.X - center.X) + Math.Abs(p.Y - center.Y) < maxDistance + 1 && IsOutsideGrid(p.X, p.Y))
                     yield return p;
             }
     }

@@ -19,7 +19,7 @@ internal partial class TileMap : IDisposable
 
 	public void FillTiles(TileFlag[] flags, int x, int y)
 	{
-		if (InBounds(x, y))
+		if (IsOutsideGrid(x, y))
 		{
 			return;
 		}
@@ -52,7 +52,7 @@ internal partial class TileMap : IDisposable
 
 	public void ClearTiles(TileFlag[] flags, int x, int y)
 	{
-		if (InBounds(x, y))
+		if (IsOutsideGrid(x, y))
 		{
 			return;
 		}
@@ -115,7 +115,7 @@ internal partial class TileMap : IDisposable
 	/// </summary>
 	public bool ContainsAnyTile(TileFlag[] flags, int x, int y)
 	{
-		if (InBounds(x, y))
+		if (IsOutsideGrid(x, y))
 		{
 			return false;
 		}
@@ -152,7 +152,7 @@ internal partial class TileMap : IDisposable
 		if (TileRegistry.IsSwitchTile(tile) && tile != TileTypes.TransporterReceiver)
 		{
 			result = new Point(TileAt(5, x, y), TileAt(6, x, y));
-			if (InBounds(result.X, result.Y))
+			if (IsOutsideGrid(result.X, result.Y))
 			{
 				result = Point.Zero;
 			}
@@ -194,7 +194,7 @@ internal partial class TileMap : IDisposable
 
 	public bool IsOutOfBounds(int x, int y)
 	{
-		return !InBounds(TileAt(5, x, y), TileAt(6, x, y));
+		return !IsOutsideGrid(TileAt(5, x, y), TileAt(6, x, y));
 	}
 
 	public IEnumerable<Point> EnumerateMatchingPoints(Point center, TileTypes tileType)

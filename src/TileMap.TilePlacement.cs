@@ -132,7 +132,7 @@ internal partial class TileMap : IDisposable
 
     public void PlaceTile(TileTypes type, int x, int y)
     {
-        if(InBounds(x, y))
+        if(IsOutsideGrid(x, y))
         {
             return;
         }
@@ -171,7 +171,7 @@ internal partial class TileMap : IDisposable
             return;
         }
 
-        if(InBounds(x, y))
+        if(IsOutsideGrid(x, y))
         {
             return;
         }

@@ -254,7 +254,7 @@ internal partial class TileMap : IDisposable
 	public int TileAt(int i, int xx, int yy)
 	{
 		// A true result gives -1 and leaves the buffer unread.
-		if (InBounds(xx, yy))
+		if (IsOutsideGrid(xx, yy))
 		{
 			return -1;
 		}
@@ -265,7 +265,7 @@ internal partial class TileMap : IDisposable
 
 	public void SetCell(int i, int xx, int yy, int v)
 	{
-		if (!InBounds(xx, yy))
+		if (!IsOutsideGrid(xx, yy))
 		{
 			data[-250 + i * 540 + xx * 18 + yy] = (byte)v;
 		}
@@ -283,7 +283,7 @@ internal partial class TileMap : IDisposable
 	/// Returns true outside the interior, meaning x outside 1..28 or y outside 1..16. TileAt and
 	/// SetCell act only on the interior.
 	/// </summary>
-	public static bool InBounds(int x, int y)
+	public static bool IsOutsideGrid(int x, int y)
 	{
 		if (x >= 1 && x <= 28)
 		{
