@@ -220,7 +220,7 @@ abstract partial class Actor {
         {
             if(Sprite.Effects != SpriteEffects.None)
             {
-                DrawOffset.X = offset - (22 + (int)-origin.X + -frame.X + -frame.Width);
+                DrawOffset.X = offset - (GridHelpers.TileSize + (int)-origin.X + -frame.X + -frame.Width);
             }
             else
             {
@@ -236,7 +236,7 @@ abstract partial class Actor {
             }
             else
             {
-                DrawOffset.X = offset - (22 + (int)-origin.X + -frame.X + -frame.Width);
+                DrawOffset.X = offset - (GridHelpers.TileSize + (int)-origin.X + -frame.X + -frame.Width);
                 DrawOffset.X -= frame.Width;
             }
         }

@@ -114,7 +114,7 @@ internal abstract partial class Actor
             }
             return;
         }
-        if (GetBounds().Bottom >= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f && !IsBlockedAt(Position.X, Position.Y + 1))
+        if (GetBounds().Bottom >= GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + GridHelpers.TileSize && !IsBlockedAt(Position.X, Position.Y + 1))
         {
             SetPosition(Position.X, Position.Y);
             if (!IsBlockedAt(Position.X, Position.Y) && CanFallDown())
@@ -193,7 +193,7 @@ internal abstract partial class Actor
             float left = GridHelpers.GridCellToPosition(Position.X, Position.Y).X;
             if (!IsIdleOrDead())
                 Sprite.Effects = GridHelpers.DirectionToEffects(direction);
-            else if (direction.X > 0 ? bounds.Right > left + 22f : bounds.Left < left)
+            else if (direction.X > 0 ? bounds.Right > left + GridHelpers.TileSize : bounds.Left < left)
                 OnTick(false);
             return;
         }

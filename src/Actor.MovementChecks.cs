@@ -225,7 +225,7 @@ internal abstract partial class Actor
 		Point opposite = facing == Down2 ? DownDirection : Down2;
 		// The 22 pixel offset equals one cell width, aligning to the far side of the cell when
 		// facing DownDirection.
-		int offset = facing == DownDirection ? 22 : 0;
+		int offset = facing == DownDirection ? GridHelpers.TileSize : 0;
 		AlignDrawOffset(opposite, GridHelpers.GridCellToPosition(cell.X, cell.Y).X + offset);
 	}
 
@@ -250,7 +250,7 @@ internal abstract partial class Actor
 		{
 			cell = new Point(origin.X - 1, origin.Y);
 		}
-		bounds = new Rectangle(cell.X, cell.Y, 22, 22);
+		bounds = new Rectangle(cell.X, cell.Y, GridHelpers.TileSize, GridHelpers.TileSize);
 		// Point.Zero doubles as the "no tile found" marker, so a neighbour whose origin is exactly
 		// (0, 0) reads as not found.
 		return cell != Point.Zero;
@@ -265,7 +265,7 @@ internal abstract partial class Actor
 	protected bool IntersectsTileBounds(int x, int y, bool useHitBox = false)
 	{
 		Point origin = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(x, y));
-		return IntersectsBounds(new Rectangle(origin.X, origin.Y, 22, 22), useHitBox);
+		return IntersectsBounds(new Rectangle(origin.X, origin.Y, GridHelpers.TileSize, GridHelpers.TileSize), useHitBox);
 	}
 
 	protected virtual bool CanMoveTo(Point direction)
@@ -319,7 +319,7 @@ internal abstract partial class Actor
 	{
 		Point below = new Point(Position.X, Position.Y + 1);
 		// Rows past 16 are never fallen into, so a character on the bottom row reports no fall.
-		if (below.Y > 16)
+		if (below.Y > GridHelpers.Rows)
 		{
 			return false;
 		}

@@ -332,7 +332,7 @@ internal abstract partial class Actor
     /// </summary>
     protected virtual void OnTick()
     {
-        if (State != ActorState.Fall || CanFallDown() || GetBounds().Bottom < GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + 22f)
+        if (State != ActorState.Fall || CanFallDown() || GetBounds().Bottom < GridHelpers.GridCellToPosition(Position.X, Position.Y).Y + GridHelpers.TileSize)
         {
             return;
         }

@@ -201,7 +201,7 @@ internal abstract partial class Actor
             index1 = point1.X;
         else if (point2.X > point1.X + 1)
             index1 = point1.X + 1;
-        else if (GridHelpers.GridCellToPosition(point1.X, point1.Y).X + 22f - bounds.X > bounds.X + boundingRectangle.Width - GridHelpers.GridCellToPosition(point2.X, point2.Y).X)
+        else if (GridHelpers.GridCellToPosition(point1.X, point1.Y).X + GridHelpers.TileSize - bounds.X > bounds.X + boundingRectangle.Width - GridHelpers.GridCellToPosition(point2.X, point2.Y).X)
             index1 = point1.X;
         else
             index1 = point2.X;
@@ -211,7 +211,7 @@ internal abstract partial class Actor
             index2 = point1.Y;
         else if (point2.Y > point1.Y + 1)
             index2 = point1.Y + 1;
-        else if (GridHelpers.GridCellToPosition(point1.X, point1.Y).Y + 22f - bounds.Y > bounds.Y + boundingRectangle.Height - GridHelpers.GridCellToPosition(point2.X, point2.Y).Y)
+        else if (GridHelpers.GridCellToPosition(point1.X, point1.Y).Y + GridHelpers.TileSize - bounds.Y > bounds.Y + boundingRectangle.Height - GridHelpers.GridCellToPosition(point2.X, point2.Y).Y)
             index2 = point1.Y;
         else
             index2 = point2.Y;
@@ -290,7 +290,7 @@ internal abstract partial class Actor
         if (this.Sprite.Effects != SpriteEffects.FlipHorizontally)
             rectangle2.X = (int)(this.DrawOffset.X + this.Sprite.OriginPosition.X + rectangle1.X);
         else
-            rectangle2.X = (int)(this.DrawOffset.X + 22f - this.Sprite.OriginPosition.X - rectangle1.X - rectangle1.Width);
+            rectangle2.X = (int)(this.DrawOffset.X + GridHelpers.TileSize - this.Sprite.OriginPosition.X - rectangle1.X - rectangle1.Width);
         return rectangle2;
     }
 

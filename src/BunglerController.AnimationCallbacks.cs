@@ -200,7 +200,7 @@ internal sealed partial class BunglerController : Actor
             Vector2 cell = GridHelpers.GridCellToPosition(Owner.Position2.X, Owner.Position2.Y - 1);
             // The area is 44 wide and 22 high, starting 11 left of the cell above. Overlap is only
             // judged at frame 8 and is false on every other frame.
-            Rectangle area = new Rectangle((int)cell.X - 11, (int)cell.Y, 44, 22);
+            Rectangle area = new Rectangle((int)cell.X - 11, (int)cell.Y, 44, GridHelpers.TileSize);
             if (Owner.Sprite.CurrentFrameIndex != 8)
             {
                 return false;

@@ -105,7 +105,7 @@ internal sealed partial class BunglerController : Actor
         // Moving in DownDirection targets 22 pixels right of the cell's left edge; other
         // directions target the edge itself.
         float destination = GridHelpers.GridCellToPosition(Position.X, Position.Y).X
-                + (previous == DownDirection ? 22 : 0);
+                + (previous == DownDirection ? GridHelpers.TileSize : 0);
 
         AlignDrawOffset(previous, destination);
     }

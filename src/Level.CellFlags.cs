@@ -318,9 +318,9 @@ internal partial class Level : IDisposable
         }
         // Visits only the inner cells, 28 columns by 16 rows starting at 1. Column 0, row 0 and
         // anything beyond 28 or 16 are never passed to the action.
-        for (int i = 1; i <= 28; i++)
+        for (int i = 1; i <= GridHelpers.Columns; i++)
         {
-            for (int j = 1; j <= 16; j++)
+            for (int j = 1; j <= GridHelpers.Rows; j++)
             {
                 action(new Point(i, j));
             }

@@ -99,9 +99,9 @@ internal partial class Level : IDisposable
                 }
                 yield break;
             }
-            for (int x = 1; x <= 28; x++)
+            for (int x = 1; x <= GridHelpers.Columns; x++)
             {
-                for (int y = 1; y <= 16; y++)
+                for (int y = 1; y <= GridHelpers.Rows; y++)
                 {
                     TileTypes type = Grid.GetTileType(x, y);
                     if (TileRules.IsSwitchTile(type) && type != TileTypes.TransporterReceiver

@@ -331,8 +331,8 @@ internal partial class Level : IDisposable {
         private bool ScanGrid(Level level) {
             // Row is reset to 1 only when advancing the column, so a resumed scan keeps its row;
             // resuming from states 2 and 3 bumps row first to avoid yielding the same cell again.
-            for (; column <= 28; column++, row = 1) {
-                for (; row <= 16; row++) {
+            for (; column <= GridHelpers.Columns; column++, row = 1) {
+                for (; row <= GridHelpers.Rows; row++) {
                     if (!level.MatchesFilter(column, row, ref walker))
                         continue;
 

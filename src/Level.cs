@@ -42,7 +42,7 @@ internal partial class Level : IDisposable
         Revision = 1;
         Title = Module.n<string>(1443687539);
         LoadItems();
-        for (int i = 1; i <= 16; i++)
+        for (int i = 1; i <= GridHelpers.Rows; i++)
         {
             SetTile(8, 0, i, 1);
             SetTile(8, 29, i, 1);
@@ -302,9 +302,9 @@ internal partial class Level : IDisposable
     {
         if (x >= 1)
         {
-            if (y >= 1 && x <= 28)
+            if (y >= 1 && x <= GridHelpers.Columns)
             {
-                return y > 16;
+                return y > GridHelpers.Rows;
             }
             return true;
         }

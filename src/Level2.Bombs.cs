@@ -62,7 +62,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             Vector2 vector = GridHelpers.GridCellToPosition(point);
             // Cell-sized box shifted down one pixel, so an actor merely touching the cell's top
             // edge may not count as overlapping.
-            Rectangle rectangle = new Rectangle((int)vector.X, (int)vector.Y + 1, 22, 22);
+            Rectangle rectangle = new Rectangle((int)vector.X, (int)vector.Y + 1, GridHelpers.TileSize, GridHelpers.TileSize);
             Rectangle actorBounds = this.FindActorOfType((TileTypes)sprite.Tag).GetBounds();
             if (!actorBounds.Intersects(rectangle))
             {

@@ -95,8 +95,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // Cells are 22 pixels square and the grid is 1-based, so cell (1,1) starts at the
             // board's top-left corner. For example, cell (3,2) starts 44 pixels right of and 22
             // pixels below that corner.
-            Point selectedTile = new Point((playerTile.X - 1) * 22 + GridHelpers.BoardBounds.X, (playerTile.Y - 1) * 22 + GridHelpers.BoardBounds.Y);
-            effectBatch.DrawBorder(renderer, new Rectangle(selectedTile.X, selectedTile.Y, 22, 22), true, 22, Color.WhiteSmoke * 0.6f);
+            Point selectedTile = new Point((playerTile.X - 1) * GridHelpers.TileSize + GridHelpers.BoardBounds.X, (playerTile.Y - 1) * GridHelpers.TileSize + GridHelpers.BoardBounds.Y);
+            effectBatch.DrawBorder(renderer, new Rectangle(selectedTile.X, selectedTile.Y, GridHelpers.TileSize, GridHelpers.TileSize), true, 22, Color.WhiteSmoke * 0.6f);
         }
 
         if (state.CurrentLevel == ConnectionState.ONLINE)

@@ -261,7 +261,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
         if (x < 1) {
             return false;
         }
-        if (x > 28) {
+        if (x > GridHelpers.Columns) {
             return false;
         }
         if (level.ContainsCell(TileFlag.Solid, x, y)) {

@@ -324,9 +324,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     private void LoadTileMap()
     {
         // The grid is 1-based: 28 columns by 16 rows, both bounds inclusive.
-        for (int x = 1; x <= 28; x++)
+        for (int x = 1; x <= GridHelpers.Columns; x++)
         {
-            for (int y = 1; y <= 16; y++)
+            for (int y = 1; y <= GridHelpers.Rows; y++)
             {
                 Point point = new Point(x, y);
                 // Flags from a previous run never carry over.

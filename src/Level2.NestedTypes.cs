@@ -264,7 +264,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             // Each step moves the actor down by 22 pixels, which matches one grid row, so after N
             // steps the actor is N rows lower.
-            this.Actor.Offset = new Vector2(this.Actor.Offset.X, this.Actor.Offset.Y + 22f);
+            this.Actor.Offset = new Vector2(this.Actor.Offset.X, this.Actor.Offset.Y + GridHelpers.TileSize);
         }
 
         internal void LandOrFall()
@@ -349,7 +349,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         internal void DropOneRow()
         {
-            this.Actor.Offset = new Vector2(this.Actor.Offset.X, this.Actor.Offset.Y + 22f);
+            this.Actor.Offset = new Vector2(this.Actor.Offset.X, this.Actor.Offset.Y + GridHelpers.TileSize);
         }
 
         internal void SpawnRubble()

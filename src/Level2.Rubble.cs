@@ -22,7 +22,7 @@ internal partial class Level2
             // The hit box is 22 pixels high and as wide as the current frame; it is tested against
             // the actor's position shifted by 11 pixels on each axis.
             rectangle_1.Y = (int)(erosion_effect_1.Offset.Y + erosion_effect_1.OriginPosition.Y);
-            rectangle_1.Height = 22;
+            rectangle_1.Height = GridHelpers.TileSize;
             rectangle_1.Width = erosion_effect_1.GetCurrentFrameRect().Width;
             rectangle_1.X = erosion_effect_1.GetBounds().X;
             return rectangle_1.Contains(point_1.X + 11, point_1.Y + 11);

@@ -11,10 +11,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     {
         int x = 1;
         // Columns run 1 to 28 and rows 1 to 16 inclusive, so cell coordinates here are 1-based.
-        while (x <= 28)
+        while (x <= GridHelpers.Columns)
         {
             int y = 1;
-            while (y <= 16)
+            while (y <= GridHelpers.Rows)
             {
                 Vector2 position = GridHelpers.GridCellToPosition(x, y);
                 TileTypes tile = level.GetTileTypeAt(x, y);

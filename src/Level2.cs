@@ -152,14 +152,14 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.activeEffects = new List<SpriteAnimation>();
 		this.ladders = new List<SpriteAnimation>();
 		this.cells = new Dictionary<Point, SpriteAnimation>();
-		this.columnLimits = new int[28];
+		this.columnLimits = new int[GridHelpers.Columns];
 		this.pendingTiles = new List<Level2.CacheEntry>();
 		this.cellSprites = new Dictionary<Point, SpriteAnimation>();
 		this.frameTimer = new Stopwatch();
 		this.Entities = new List<Actor>();
-		this.columns = 16;
+		this.columns = GridHelpers.Rows;
 		this.colMax = 1;
-		this.colTarget = 28;
+		this.colTarget = GridHelpers.Columns;
 		this.rowMax = 1;
 		this.enemies = new List<SpriteAnimation>();
 		this.actors2 = new List<SpriteAnimation>();

@@ -44,9 +44,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			{
 				// Only the inner 28 by 16 cells are scanned; a match in row or column 0 is not
 				// counted here.
-				for (int x = 1; x <= 28 && !isLevelComplete; x++)
+				for (int x = 1; x <= GridHelpers.Columns && !isLevelComplete; x++)
 				{
-					for (int y = 1; y <= 16 && !isLevelComplete; y++)
+					for (int y = 1; y <= GridHelpers.Rows && !isLevelComplete; y++)
 					{
 						foreach (TileTypes tile in level[x, y])
 						{

@@ -55,8 +55,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
             MoveSelectionBy(ConversionExtensions.RectangleToVector2(GridHelpers.BoardBounds));
 
             // Mirror extent is the camera bounds divided by 22, rounded down.
-            int width = ((cameraBounds.Width)/22);
-            int height = ((cameraBounds.Height)/22);
+            int width = ((cameraBounds.Width)/GridHelpers.TileSize);
+            int height = ((cameraBounds.Height)/GridHelpers.TileSize);
 
             var list = new List<Point>();
             var bunchy = new Level();

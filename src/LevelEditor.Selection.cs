@@ -247,14 +247,14 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		cameraBounds.Location = ConversionExtensions.Vector2ToPoint(snapped);
 		// Cell size is 22 pixels, so a 66x44 block has 3 columns and 2 rows. These counts must
 		// match finishedItems.Count.
-		int width = cameraBounds.Width / 22;
-		int height = cameraBounds.Height / 22;
+		int width = cameraBounds.Width / GridHelpers.TileSize;
+		int height = cameraBounds.Height / GridHelpers.TileSize;
 		int num = 0;
 		for (int j = 0; j < width; j++)
 		{
 			for (int i = 0; i < height; i++)
 			{
-				p = GridHelpers.ToGridCell(cameraBounds.X + j * 22, cameraBounds.Y + i * 22);
+				p = GridHelpers.ToGridCell(cameraBounds.X + j * GridHelpers.TileSize, cameraBounds.Y + i * GridHelpers.TileSize);
 				finishedItems[num++].Position = p;
 			}
 		}
@@ -354,7 +354,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		num = num - num3 + 1;
 		num2 = num2 - num4 + 1;
 		finishedItems.AddRange(activeItems);
-		cameraBounds = new Rectangle(GridHelpers.BoardBounds.X, GridHelpers.BoardBounds.Y, num * 22, num2 * 22);
+		cameraBounds = new Rectangle(GridHelpers.BoardBounds.X, GridHelpers.BoardBounds.Y, num * GridHelpers.TileSize, num2 * GridHelpers.TileSize);
 		MoveSelectionBy(ConversionExtensions.RectangleToVector2(GridHelpers.BoardBounds));
 		isComplete = true;
 	}

@@ -68,15 +68,15 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 		Microsoft.Xna.Framework.Point mouseCell = GridHelpers.ToGridCell(inputState.PressPosition);
 		// Cells are converted back to pixel corners with a 22-pixel tile size and a one-based
 		// grid, so cell (1,1) maps to the top-left corner of the board.
-		Microsoft.Xna.Framework.Vector2 mouseCorner = new Microsoft.Xna.Framework.Vector2((float)((mouseCell.X - 1) * 22 + GridHelpers.BoardBounds.X), (float)((mouseCell.Y - 1) * 22 + GridHelpers.BoardBounds.Y));
-		Microsoft.Xna.Framework.Vector2 cursorCorner = new Microsoft.Xna.Framework.Vector2((float)((cursorCell.X - 1) * 22 + GridHelpers.BoardBounds.X), (float)((cursorCell.Y - 1) * 22 + GridHelpers.BoardBounds.Y));
+		Microsoft.Xna.Framework.Vector2 mouseCorner = new Microsoft.Xna.Framework.Vector2((float)((mouseCell.X - 1) * GridHelpers.TileSize + GridHelpers.BoardBounds.X), (float)((mouseCell.Y - 1) * GridHelpers.TileSize + GridHelpers.BoardBounds.Y));
+		Microsoft.Xna.Framework.Vector2 cursorCorner = new Microsoft.Xna.Framework.Vector2((float)((cursorCell.X - 1) * GridHelpers.TileSize + GridHelpers.BoardBounds.X), (float)((cursorCell.Y - 1) * GridHelpers.TileSize + GridHelpers.BoardBounds.Y));
 		Microsoft.Xna.Framework.Rectangle bounds = default(Microsoft.Xna.Framework.Rectangle);
 		bounds.X = (int)MinFloat(mouseCorner.X, cursorCorner.X);
 		bounds.Y = (int)MinFloat(mouseCorner.Y, cursorCorner.Y);
 		// Adding one tile to the span includes both end cells, so a click and release on the same
 		// cell still gives a 22 by 22 box.
-		bounds.Width = (int)AbsFloat(cursorCorner.X - mouseCorner.X) + 22;
-		bounds.Height = (int)AbsFloat(cursorCorner.Y - mouseCorner.Y) + 22;
+		bounds.Width = (int)AbsFloat(cursorCorner.X - mouseCorner.X) + GridHelpers.TileSize;
+		bounds.Height = (int)AbsFloat(cursorCorner.Y - mouseCorner.Y) + GridHelpers.TileSize;
 		return bounds;
 	}
 
@@ -87,11 +87,11 @@ internal partial class LevelEditor : Microsoft.Xna.Framework.DrawableGameCompone
 			Microsoft.Xna.Framework.Rectangle area = dirtyRegion;
 			// The inner rectangle is the region shrunk by one 22-pixel cell on every side, so only
 			// the outline cells fall outside it and get drawn.
-			Microsoft.Xna.Framework.Rectangle inner = new Microsoft.Xna.Framework.Rectangle(area.Left + 22, area.Top + 22, area.Right - 22 - (area.X + 22), area.Height - 44);
+			Microsoft.Xna.Framework.Rectangle inner = new Microsoft.Xna.Framework.Rectangle(area.Left + GridHelpers.TileSize, area.Top + GridHelpers.TileSize, area.Right - GridHelpers.TileSize - (area.X + GridHelpers.TileSize), area.Height - 44);
 			Microsoft.Xna.Framework.Rectangle interior = Microsoft.Xna.Framework.Rectangle.Intersect(area, inner);
-			for (int x = area.Left; x < area.Right; x += 22)
+			for (int x = area.Left; x < area.Right; x += GridHelpers.TileSize)
 			{
-				for (int y = area.Top; y < area.Bottom; y += 22)
+				for (int y = area.Top; y < area.Bottom; y += GridHelpers.TileSize)
 				{
 					// Cells inside the interior are skipped, which turns the dragged region into a
 					// one-cell-wide rectangle outline.

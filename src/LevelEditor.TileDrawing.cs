@@ -18,7 +18,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		{
 			Point location = GridHelpers.ToGridCell(this.cameraBounds.Location);
 			// Dividing by 22 turns pixel size into cells: 220 by 132 pixels is 10 by 6 cells.
-			ColoredTextQueue.EnqueueRed(string.Format(Module.q<string>(1929138143), new Rectangle(location.X, location.Y, this.cameraBounds.Width / 22, this.cameraBounds.Height / 22), this.finishedItems.Count()));
+			ColoredTextQueue.EnqueueRed(string.Format(Module.q<string>(1929138143), new Rectangle(location.X, location.Y, this.cameraBounds.Width / GridHelpers.TileSize, this.cameraBounds.Height / GridHelpers.TileSize), this.finishedItems.Count()));
 		}
 		ColoredTextQueue.EnqueueRed(string.Format(Module.n<string>(267907736), this.currentLane.Count, MaxStackDepth));
 		Rectangle boardBounds = GridHelpers.BoardBounds;
@@ -44,9 +44,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 	private void DrawTiles()
 	{
 		// Columns 1 to 28 and rows 1 to 16 are visited, so cell index 0 is never drawn here.
-		for (int x = 1; x <= 28; x++)
+		for (int x = 1; x <= GridHelpers.Columns; x++)
 		{
-			for (int y = 1; y <= 16; y++)
+			for (int y = 1; y <= GridHelpers.Rows; y++)
 			{
 				Vector2 position = GridHelpers.GridCellToPosition(x, y);
 				// While tiles are pending, cells under the camera rectangle are skipped so the
@@ -100,7 +100,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		Point position = ConversionExtensions.Vector2ToPoint(GridHelpers.GridCellToPosition(x, y));
 		position.Y += 5;
 		// Centers the digits in a 22-pixel cell: two digits 7 wide each give (22 - 14) / 2 = 4.
-		position.X += (22 - digits.Length * this.hudOverlay.TileSize.Width) / 2;
+		position.X += (GridHelpers.TileSize - digits.Length * this.hudOverlay.TileSize.Width) / 2;
 		this.hudOverlay.ColumnCount = digits.Length;
 		this.hudOverlay.Level = value;
 		this.hudOverlay.X = position.X;

@@ -19,8 +19,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 			cell.Y++;
 		// Keeps the cursor inside columns 1 to 28 and rows 1 to 16. A step past an edge is clamped
 		// back, so the cursor just stays put there.
-		cell.X = (int)ClampFloat(cell.X, 1f, 28f);
-		cell.Y = (int)ClampFloat(cell.Y, 1f, 16f);
+		cell.X = (int)ClampFloat(cell.X, 1f, GridHelpers.Columns);
+		cell.Y = (int)ClampFloat(cell.Y, 1f, GridHelpers.Rows);
 		// The mouse is moved only when the cell actually changed, so an idle frame never snaps the
 		// pointer back onto a cell.
 		if (cell != cursorCell)

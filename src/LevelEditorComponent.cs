@@ -31,7 +31,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
                     {
                         Vector2 position = GridHelpers.GridCellToPosition(pathPoints[index]);
 
-                        burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, 22, 22), true, Color.White); //render pixel
+                        burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, GridHelpers.TileSize, GridHelpers.TileSize), true, Color.White); //render pixel
                     }
 
                     if (SettingsStore.UseLoadingFlag)
@@ -60,7 +60,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
             // AdjustSettings, and the plain cursor cell is drawn only when neither applies.
             if (IsToolAvailable() && !(TryAdjustTiles() | TrySelectNeighbors()))
             {
-                burstEffect.DrawBorder(canvas, new Rectangle((int)cursorPixel.X, (int)cursorPixel.Y, 22, 22), true, Color.WhiteSmoke); //render cursor cell
+                burstEffect.DrawBorder(canvas, new Rectangle((int)cursorPixel.X, (int)cursorPixel.Y, GridHelpers.TileSize, GridHelpers.TileSize), true, Color.WhiteSmoke); //render cursor cell
             }
 
             Rectangle bounds = GridHelpers.BoardBounds;
@@ -164,7 +164,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
             {
                 Vector2 position = GridHelpers.GridCellToPosition(point.X, point.Y);
 
-                burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, 22, 22), true, Color.OrangeRed);
+                burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, GridHelpers.TileSize, GridHelpers.TileSize), true, Color.OrangeRed);
 
                 bool matched = false;
 
@@ -254,7 +254,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
                 Vector2 position = GridHelpers.GridCellToPosition(point);
 
-                burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, 22, 22), true, Color.Yellow * opacity); //draw the highlighter
+                burstEffect.DrawBorder(canvas, new Rectangle((int)position.X, (int)position.Y, GridHelpers.TileSize, GridHelpers.TileSize), true, Color.Yellow * opacity); //draw the highlighter
             }
 
             DrawTile(actor.TileType, cursorCell.X, cursorCell.Y);
@@ -273,8 +273,8 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         target = GridHelpers.GridCellToPosition(to);
         // Adding half of the 22 pixel cell moves the endpoints from the cell's corner to its
         // center.
-        lineDrawer.Start = new Vector2(origin.X + 22 * 0.5f, origin.Y + 22 * 0.5f);
-        lineDrawer.End = new Vector2(target.X + 22 * 0.5f, target.Y + 22 * 0.5f);
+        lineDrawer.Start = new Vector2(origin.X + GridHelpers.TileSize * 0.5f, origin.Y + GridHelpers.TileSize * 0.5f);
+        lineDrawer.End = new Vector2(target.X + GridHelpers.TileSize * 0.5f, target.Y + GridHelpers.TileSize * 0.5f);
 
         lineDrawer.Draw(canvas, Color.Red * 0.7f);
     }

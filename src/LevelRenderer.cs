@@ -113,9 +113,9 @@ internal class LevelRenderer : UiComponent
     {
         if (IsActive)
         {
-            for (int col = 0; col < 28; col++)
+            for (int col = 0; col < GridHelpers.Columns; col++)
             {
-                for (int row = 0; row < 16; row++)
+                for (int row = 0; row < GridHelpers.Rows; row++)
                 {
                     // Grid coordinates are 1-based, so column 0 maps to x 1. Tile at col 2, row 3
                     // lands at (X+24, Y+36).
@@ -152,9 +152,9 @@ internal class LevelRenderer : UiComponent
         }
 
         List<int> targets = new List<int>();
-        for (int x = 1; x <= 28; x++)
+        for (int x = 1; x <= GridHelpers.Columns; x++)
         {
-            for (int y = 1; y <= 16; y++)
+            for (int y = 1; y <= GridHelpers.Rows; y++)
             {
                 TileTypes tile = LevelGrid.GetTileTypeAt(x, y);
                 // Exit links to the secret level are left out of the list.

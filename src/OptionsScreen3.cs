@@ -243,7 +243,7 @@ internal class OptionsScreen3 : ScreenBase
                 int x = column + 1 + cell.X, y = row + 1 + cell.Y;
                 foreach (TileTypes tile in this.previewMap[x, y])
                 {
-                    Vector2 position = new Vector2(origin.X + offset.X + column * 22, origin.Y + offset.Y + row * 22);
+                    Vector2 position = new Vector2(origin.X + offset.X + column * GridHelpers.TileSize, origin.Y + offset.Y + row * GridHelpers.TileSize);
                     Rectangle source = GridHelpers.ClipRectangle(ref position, TileRules.GetRenderer(tile).GetBounds(this.previewMap.GetTile(10, x, y), false), clip);
                     spriteBatch.Draw(this.tileRenderer.spriteTexture, position, source, Color.White);
                 }
@@ -274,13 +274,13 @@ internal class OptionsScreen3 : ScreenBase
     {
         this.DrawLevelPreview(spriteBatch, frame, offset, new Point(0, 5));
         Vector2 origin = new Vector2(frame.X + 3, frame.Y + 3);
-        this.secondPreviewSprite.Offset = new Vector2(origin.X + 22f + offset.X, origin.Y + 22f - offset.Y);
+        this.secondPreviewSprite.Offset = new Vector2(origin.X + GridHelpers.TileSize + offset.X, origin.Y + GridHelpers.TileSize - offset.Y);
         this.secondPreviewSprite.StartFrame = 3;
         this.secondPreviewSprite.Draw(spriteBatch, new Rectangle());
-        this.firstPreviewSprite.Offset = new Vector2(origin.X + 22f + offset.X, origin.Y + 22f - offset.Y - this.firstPreviewSprite.OriginPosition.Y + 1f);
+        this.firstPreviewSprite.Offset = new Vector2(origin.X + GridHelpers.TileSize + offset.X, origin.Y + GridHelpers.TileSize - offset.Y - this.firstPreviewSprite.OriginPosition.Y + 1f);
         this.firstPreviewSprite.StartFrame = 3;
         this.firstPreviewSprite.Draw(spriteBatch, new Rectangle());
-        this.thirdPreviewSprite.Offset = new Vector2(origin.X + 66f + offset.X + 5f, origin.Y + 22f - offset.Y - this.thirdPreviewSprite.OriginPosition.Y + 1f);
+        this.thirdPreviewSprite.Offset = new Vector2(origin.X + 66f + offset.X + 5f, origin.Y + GridHelpers.TileSize - offset.Y - this.thirdPreviewSprite.OriginPosition.Y + 1f);
         this.thirdPreviewSprite.StartFrame = 5;
         this.thirdPreviewSprite.Effects = SpriteEffects.FlipHorizontally;
         this.thirdPreviewSprite.Draw(spriteBatch, new Rectangle());

@@ -352,7 +352,7 @@ internal sealed class RunnerActor : Actor
         if (IsBlockedAt(Position.X, Position.Y))
             return;
         // Refuses over an open gap the runner would fall through, except on row 16.
-        if (Position.Y != 16 && !Map.IsBlockedAt(Position.X, Position.Y + 1) && CanFallDown())
+        if (Position.Y != GridHelpers.Rows && !Map.IsBlockedAt(Position.X, Position.Y + 1) && CanFallDown())
             return;
         SetState(ActorState.UseRopeTrap, true);
         SetPosition(Position.X, Position.Y);
@@ -1029,7 +1029,7 @@ internal sealed class RunnerActor : Actor
             }
             else
             {
-                _slideTargetX = 28;
+                _slideTargetX = GridHelpers.Columns;
                 // Mirror of the leftward scan: it checks every second column up to 27 or 28 (x <
                 // 29), skipping LadderExit tiles, and falls back to column 28.
                 for (int x = Position.X + 1; x < 29; x += 2)
@@ -1184,7 +1184,7 @@ internal sealed class RunnerActor : Actor
         if (Map.GetTileTypeAt(x, y) == TileTypes.HHBar || Map.ContainsCell(TileFlag.Rubble, x, y))
             return;
         // Unless on row 16 or above a ladder, a runner that can still fall is not buried.
-        if (y + 1 <= 16 && !TileRules.IsLadder(Map.GetTileTypeAt(x, y + 1)) && CanFallDown())
+        if (y + 1 <= GridHelpers.Rows && !TileRules.IsLadder(Map.GetTileTypeAt(x, y + 1)) && CanFallDown())
             return;
         Sprite.ClearCallbacks();
         // The cell is marked Solid while the runner is buried there, and callbacks are replaced so

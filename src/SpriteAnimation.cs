@@ -51,12 +51,12 @@ internal class SpriteAnimation : IDisposable
 			int tile = first + i;
 			animation.Frames[i] = new Rectangle
 			{
-				X = tile % columns * 22,
-				Y = tile / columns * 22,
-				Width = 22,
-				Height = 22
+				X = tile % columns * GridHelpers.TileSize,
+				Y = tile / columns * GridHelpers.TileSize,
+				Width = GridHelpers.TileSize,
+				Height = GridHelpers.TileSize
 			};
-			animation._sourceRects[i] = new Rectangle(0, 0, 22, 22);
+			animation._sourceRects[i] = new Rectangle(0, 0, GridHelpers.TileSize, GridHelpers.TileSize);
 		}
 		return animation;
 	}
@@ -147,7 +147,7 @@ internal class SpriteAnimation : IDisposable
 		}
 		else
 		{
-			x = (int)position.X + 22 - this.Origin.Group - this._sourceRects[this.CurrentFrameIndex].X - this._sourceRects[this.CurrentFrameIndex].Width;
+			x = (int)position.X + GridHelpers.TileSize - this.Origin.Group - this._sourceRects[this.CurrentFrameIndex].X - this._sourceRects[this.CurrentFrameIndex].Width;
 			y = (int)position.Y + this.Origin.Priority + this._sourceRects[this.CurrentFrameIndex].Y;
 		}
 		Rectangle current = this.GetCurrentFrameRect();
@@ -245,7 +245,7 @@ internal class SpriteAnimation : IDisposable
 		// When mirrored, the offset is measured from the right edge of the 22-pixel tile. For
 		// example, origin group 2, rect X 3 and width 10 give position.X + 22 - 2 - 3 - 10, which
 		// is position.X + 7.
-		Vector2 drawPosition = ((this.Effects == SpriteEffects.None) ? new Vector2(position.X + (float)this.Origin.Group + (float)this._sourceRects[this.CurrentFrameIndex].X, position.Y + (float)this.Origin.Priority + (float)this._sourceRects[this.CurrentFrameIndex].Y) : new Vector2(position.X + 22f - (float)this.Origin.Group - (float)this._sourceRects[this.CurrentFrameIndex].X - (float)this._sourceRects[this.CurrentFrameIndex].Width, position.Y + (float)this.Origin.Priority + (float)this._sourceRects[this.CurrentFrameIndex].Y));
+		Vector2 drawPosition = ((this.Effects == SpriteEffects.None) ? new Vector2(position.X + (float)this.Origin.Group + (float)this._sourceRects[this.CurrentFrameIndex].X, position.Y + (float)this.Origin.Priority + (float)this._sourceRects[this.CurrentFrameIndex].Y) : new Vector2(position.X + GridHelpers.TileSize - (float)this.Origin.Group - (float)this._sourceRects[this.CurrentFrameIndex].X - (float)this._sourceRects[this.CurrentFrameIndex].Width, position.Y + (float)this.Origin.Priority + (float)this._sourceRects[this.CurrentFrameIndex].Y));
 		Rectangle source = this.Frames[this.CurrentFrameIndex];
 		source = GridHelpers.ClipRectangle(ref drawPosition, source, clip);
 		spriteBatch.Draw(this.Texture, drawPosition, new Rectangle?(source), Color.White, 0f, Vector2.Zero, 1f, this.Effects, 0f);

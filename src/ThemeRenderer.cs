@@ -292,20 +292,20 @@ class ThemeRenderer : DrawableGameComponent {
         if (!(SettingsStore.UseLoadingFlag || showGrid))
             return;
         int column, row;
-        for (column = 0; column < 28; column++)
+        for (column = 0; column < GridHelpers.Columns; column++)
         {
             // Each cell gets a line on its left and right edge, so neighbouring cells draw
             // adjacent lines one pixel apart.
-            batch.Draw(pixelTexture, new Rectangle(bounds.X + (column * 22), bounds.Y, 1, bounds.Height), Color.White * 0.1f);
-            batch.Draw(pixelTexture, new Rectangle(bounds.X + (column * 22) + 22 - 1, bounds.Y, 1,
+            batch.Draw(pixelTexture, new Rectangle(bounds.X + (column * GridHelpers.TileSize), bounds.Y, 1, bounds.Height), Color.White * 0.1f);
+            batch.Draw(pixelTexture, new Rectangle(bounds.X + (column * GridHelpers.TileSize) + GridHelpers.TileSize - 1, bounds.Y, 1,
                 bounds.Height), Color.White * 0.1f);
         }
         // 16 rows of 22 give 352, the panel height.
-        for (row = 0; row < 16; row++)
+        for (row = 0; row < GridHelpers.Rows; row++)
         {
-            batch.Draw(pixelTexture, new Rectangle(bounds.X, bounds.Y + (row * 22), bounds.Width, 1),
+            batch.Draw(pixelTexture, new Rectangle(bounds.X, bounds.Y + (row * GridHelpers.TileSize), bounds.Width, 1),
                 Color.White * 0.1f);
-            batch.Draw(pixelTexture, new Rectangle(bounds.X, bounds.Y + (row * 22) + 22 - 1, bounds.Width, 1),
+            batch.Draw(pixelTexture, new Rectangle(bounds.X, bounds.Y + (row * GridHelpers.TileSize) + GridHelpers.TileSize - 1, bounds.Width, 1),
                 Color.White * 0.1f);
         }
     }

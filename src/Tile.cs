@@ -179,10 +179,10 @@ class Tile {
 		// Sheet cells are 22 pixels square, 17 per row. For example, index 40 gives column 6 and
 		// row 2, so the rectangle starts at (132, 44).
 		result = new Rectangle(
-			i % tilesPerRow * 22,
-			(i / tilesPerRow) * 22,
-			22,
-			22
+			i % tilesPerRow * GridHelpers.TileSize,
+			(i / tilesPerRow) * GridHelpers.TileSize,
+			GridHelpers.TileSize,
+			GridHelpers.TileSize
 		);
 
 		return result;
