@@ -314,14 +314,14 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			case FakeTargetEdge.eFakeTargetTopEdgeRight:
 				column++;
-				if (column == colTarget)
+				if (column == lastColumn)
 				{
 					edge = FakeTargetEdge.eFakeTargetDownLeft;
 				}
 				break;
 			case FakeTargetEdge.eFakeTargetBottomEdgeRight:
 				column++;
-				if (column == colTarget)
+				if (column == lastColumn)
 				{
 					edge = FakeTargetEdge.eFakeTargetUpLeft;
 				}
@@ -329,29 +329,29 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			case FakeTargetEdge.eFakeTargetDownLeft:
 				// Column and row move toward their targets one cell per move; the edge changes
 				// only when both are reached.
-				if (column > colMax)
+				if (column > firstColumn)
 				{
 					column--;
 				}
-				if (cursorY < columns)
+				if (cursorY < lastRow)
 				{
 					cursorY++;
 				}
-				if (column == colMax && cursorY == columns)
+				if (column == firstColumn && cursorY == lastRow)
 				{
 					edge = FakeTargetEdge.eFakeTargetBottomEdgeRight;
 				}
 				break;
 			case FakeTargetEdge.eFakeTargetUpLeft:
-				if (column > colMax)
+				if (column > firstColumn)
 				{
 					column--;
 				}
-				if (cursorY > rowMax)
+				if (cursorY > firstRow)
 				{
 					cursorY--;
 				}
-				if (column == colMax && cursorY == rowMax)
+				if (column == firstColumn && cursorY == firstRow)
 				{
 					edge = FakeTargetEdge.eFakeTargetTopEdgeRight;
 				}
