@@ -361,7 +361,7 @@ abstract partial class Actor {
 
         Buttons padButton = SettingsStore.CurrentSettings.GamepadBindings[index];
 
-        padDown = Assets.IsButtonActive((current ? CurrentGamePad : PreviousGamePad), padButton);
+        padDown = input.IsButtonActive((current ? CurrentGamePad : PreviousGamePad), padButton);
 
         // A binding equal to 0 counts as unbound, so it never reports the pad as down.
         if(padButton == 0)
@@ -384,7 +384,7 @@ abstract partial class Actor {
     {
         if(UsesGamepad())
         {
-            Assets.AddRumble(ControllerIndex, leftMotor, rightMotor, duration, fadeIn, fadeOut);
+            input.AddRumble(ControllerIndex, leftMotor, rightMotor, duration, fadeIn, fadeOut);
         }
     }
     #endregion Rumble.

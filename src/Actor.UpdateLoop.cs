@@ -13,7 +13,7 @@ internal abstract partial class Actor
     protected readonly Point Home = new Point(0, -1);
     protected readonly Point Exit = new Point(0, 1);
     protected AssetLoader Services;
-    private readonly InputHandler Assets;
+    private readonly InputHandler input;
     protected Level2 Board;
     protected AudioManager Camera;
     private bool[] ButtonStates = new bool[10];
@@ -51,7 +51,7 @@ internal abstract partial class Actor
     public Actor(Game game, Level level, Cell cell)
     {
         Services = (AssetLoader)game.Services.GetService(typeof(AssetLoader));
-        Assets = (InputHandler)game.Services.GetService(typeof(InputHandler));
+        input = (InputHandler)game.Services.GetService(typeof(InputHandler));
         Board = (Level2)game.Services.GetService(typeof(Level2));
         Camera = (AudioManager)game.Services.GetService(typeof(AudioManager));
         Map = level;

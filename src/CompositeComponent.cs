@@ -41,7 +41,7 @@ abstract class CompositeComponent : UiComponent {
         }
         for (int i = Children.Count - 1; i >= 0; i--) {
             Rectangle bounds = Children[i].Bounds;
-            if (!bounds.Contains(scrolling.PointerPosition)) {
+            if (!bounds.Contains(input.PointerPosition)) {
                 continue;
             }
             if (!Children[i].IsActive) {
@@ -90,12 +90,12 @@ abstract class CompositeComponent : UiComponent {
     /// </summary>
     public bool HitTest() {
         Rectangle bounds = Bounds;
-        if (bounds.Contains(scrolling.PointerPosition)) {
+        if (bounds.Contains(input.PointerPosition)) {
             return true;
         }
         foreach (UiComponent child in Children) {
             bounds = child.Bounds;
-            if (bounds.Contains(scrolling.PointerPosition)) {
+            if (bounds.Contains(input.PointerPosition)) {
                 return true;
             }
         }

@@ -234,14 +234,14 @@ internal class Dialog : ScreenBase {
         // raises StateChanged.
         if (session.CurrentLevel != ConnectionState.ONLINE) {
             IsVisible = false;
-            input.StopAllSounds();
-            input.PlaySound(5027);
+            audio.StopAllSounds();
+            audio.PlaySound(5027);
             playButton.IsFocused = true;
-            input.AddCompletionCallback(5027, CompleteStart);
+            audio.AddCompletionCallback(5027, CompleteStart);
             return;
         }
         // Online start raises StateChanged at once, without the delayed sound.
-        input.PlaySound(7001);
+        audio.PlaySound(7001);
         manager.Remove(this);
         // The handler is copied to a local so a concurrent unsubscribe cannot null it between the
         // check and the call.
@@ -251,7 +251,7 @@ internal class Dialog : ScreenBase {
         }
     }
     private void OnBackClicked(object sender, EventArgs e) {
-        input.PlaySound(7002);
+        audio.PlaySound(7002);
         // Resets the page set before leaving so the closed dialog leaves it in its reset state.
         PageSet hero = session.Hero;
         if (hero != null) {
@@ -264,16 +264,16 @@ internal class Dialog : ScreenBase {
         }
     }
     private void OnResetClicked(object sender, EventArgs e) {
-        input.PlaySound(0x1B58);
+        audio.PlaySound(0x1B58);
         this.ResetSession();
     }
     private void OnOptionsClicked(object sender, EventArgs e) {
-        input.PlaySound(0x1B58);
+        audio.PlaySound(0x1B58);
         optionsScreen.Show(session);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnBrowseClicked(object sender, EventArgs e) {
-        input.PlaySound(0x1B58);
+        audio.PlaySound(0x1B58);
         editor.OpenFiles(new string[3] {
             Module.r<string>(-785320372),
             Module.r<string>(-1898579073),

@@ -89,14 +89,14 @@ class DropDown: CompositeComponent
     {
         base.Update(gtc);
 
-        if (scrolling.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.A) && scrolling.IsPointerInside(headerBounds))
+        if (input.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.A) && input.IsPointerInside(headerBounds))
             Toggle(this, EventArgs.Empty);
 
         if (!IsOpen)
             return;
 
-        if (scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up) ||
-            scrolling.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
+        if (input.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Up) ||
+            input.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadUp))
         {
             highlightIndex--;
 
@@ -105,8 +105,8 @@ class DropDown: CompositeComponent
                 highlightIndex = Items.Count - 1;
         }
 
-        if (scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down) ||
-            scrolling.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
+        if (input.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Down) ||
+            input.WasButtonPressed(Microsoft.Xna.Framework.Input.Buttons.DPadDown))
         {
             highlightIndex++;
 
@@ -116,10 +116,10 @@ class DropDown: CompositeComponent
         }
 
         // Point.Zero means no click is pending, so the list stays open.
-        if (scrolling.LastClickPosition == Point.Zero)
+        if (input.LastClickPosition == Point.Zero)
             return;
 
-        if (headerBounds.Contains(scrolling.LastClickPosition) || listBounds.Contains(scrolling.LastClickPosition))
+        if (headerBounds.Contains(input.LastClickPosition) || listBounds.Contains(input.LastClickPosition))
             return;
 
         // A click outside both the header and the list closes it without changing the selection.
@@ -168,7 +168,7 @@ class DropDown: CompositeComponent
         ((CompositeComponent)Parent).Children.Insert(childIndex, this);
 
         // Clears the click so the same click is not handled again.
-        scrolling.ResetInputState();
+        input.ResetInputState();
     }
 
     void Toggle(object ibo, EventArgs e)
@@ -180,15 +180,15 @@ class DropDown: CompositeComponent
 
         if (!IsOpen)
         {
-            if (listBounds.Contains(scrolling.PointerPosition))
+            if (listBounds.Contains(input.PointerPosition))
             {
                 // Rows are drawn below the top padding, so it is left out of the row count.
-                int row = (int)Math.Floor((scrolling.PointerPosition.Y - listBounds.Y - Padding.Y) / (double)ItemHeight);
+                int row = (int)Math.Floor((input.PointerPosition.Y - listBounds.Y - Padding.Y) / (double)ItemHeight);
                 if (row >= 0)
                     SelectedIndex = row;
             }
 
-            else if (headerBounds.Contains(scrolling.PointerPosition) && highlightIndex != -1)
+            else if (headerBounds.Contains(input.PointerPosition) && highlightIndex != -1)
                 SelectedIndex = highlightIndex;
 
             Close();
@@ -236,7 +236,7 @@ class DropDown: CompositeComponent
         // siblings.
         ovY.Children.Add(this);
 
-        scrolling.ResetInputState();
+        input.ResetInputState();
     }
 
     public ListItem SelectedItem

@@ -250,7 +250,7 @@ internal class EditorContext : ScreenBase
         base.Update(gameTime);
         FileEntry entry;
         // Folder rows go to folder delete and file rows to file delete.
-        if (scrolling.WasKeyPressed(Keys.Delete) || scrolling.WasButtonPressed(Buttons.Y))
+        if (input.WasKeyPressed(Keys.Delete) || input.WasButtonPressed(Buttons.Y))
         {
             if (fileList.SelectedIndex != -1)
             {
@@ -263,11 +263,11 @@ internal class EditorContext : ScreenBase
                     OnDeleteFileClicked(this, EventArgs.Empty);
             }
         }
-        if (scrolling.WasKeyPressed(Keys.F5))
+        if (input.WasKeyPressed(Keys.F5))
             OnNameSubmitted(null, EventArgs.Empty);
         object focused = manager.FocusedWidget;
         // Gamepad A confirms only while the list or this screen has focus.
-        if ((focused == fileList || focused == this) && scrolling.WasButtonPressed(Buttons.A))
+        if ((focused == fileList || focused == this) && input.WasButtonPressed(Buttons.A))
             OnConfirmClicked(this, EventArgs.Empty);
     }
 
@@ -343,7 +343,7 @@ internal class EditorContext : ScreenBase
                 EventHandler<EventArgs> handler = FileChanged;
                 if (handler != null)
                     handler(this, EventArgs.Empty);
-                input.PlaySound(7001);
+                audio.PlaySound(7001);
                 manager.Remove(this);
                 ClearEntries();
                 return;
@@ -376,7 +376,7 @@ internal class EditorContext : ScreenBase
 
     void OnCancelClicked(object O, EventArgs Q)
     {
-        input.PlaySound(7002);
+        audio.PlaySound(7002);
         manager.Remove(this);
         Refreshed?.Invoke(this, EventArgs.Empty);
         ClearEntries();
@@ -562,7 +562,7 @@ internal class EditorContext : ScreenBase
 
     void Finish(string path)
     {
-        input.PlaySound(7001);
+        audio.PlaySound(7001);
         manager.Remove(this);
         ClearEntries();
         // Set after ClearEntries and before Dismissed so handlers see the chosen path.

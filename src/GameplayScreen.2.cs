@@ -178,21 +178,21 @@ internal class GameplayScreen : ScreenBase
 
 	public override void Update(GameTime gameTime)
 	{
-		if (this.scrolling.IsScrollUp())
+		if (this.input.IsScrollUp())
 		{
 			this.OnPreviousPage(null, EventArgs.Empty);
 		}
-		if (this.scrolling.IsScrollDown())
+		if (this.input.IsScrollDown())
 		{
 			this.OnNextPage(null, EventArgs.Empty);
 		}
-		if (this.scrolling.WasRightClicked())
+		if (this.input.WasRightClicked())
 		{
 			foreach (ImageWidget button in this.Children.OfType<ImageWidget>())
 			{
 				Rectangle bounds = button.Bounds;
 				// LoadContent tags only the buttons with an index of 1100 or less, which carry a track.
-				if (bounds.Contains(this.scrolling.PointerPosition) && button.IsChecked && true.Equals(button.Tag))
+				if (bounds.Contains(this.input.PointerPosition) && button.IsChecked && true.Equals(button.Tag))
 				{
 					// Clicking the button whose track is already on turns the music off; clicking
 					// any other moves the marker and switches to that button's track.
@@ -213,7 +213,7 @@ internal class GameplayScreen : ScreenBase
 
 	private void OnConfirm(object of, EventArgs ef)
 	{
-		this.input.PlaySound(7001);
+		this.audio.PlaySound(7001);
 		this.LoadedMode = this.mode;
 		this.LoadedPage = this.page;
 		// The screen is removed before Changed fires, so handlers already see it closed, with
@@ -224,7 +224,7 @@ internal class GameplayScreen : ScreenBase
 
 	private void OnCancel(object of, EventArgs ef)
 	{
-		this.input.PlaySound(7002);
+		this.audio.PlaySound(7002);
 		this.manager.Remove(this);
 		// The previews loaded a theme on the live renderer, so the saved theme is loaded again
 		// only when the mode or page changed.
@@ -247,7 +247,7 @@ internal class GameplayScreen : ScreenBase
 
 	private void OnThemeClicked(object of, EventArgs ef)
 	{
-		this.input.PlaySound(7000);
+		this.audio.PlaySound(7000);
 		ImageWidget button = of as ImageWidget;
 		this.ResetSelection();
 		if (button.Index > 1100)

@@ -106,7 +106,7 @@ class ImageWidget : UiComponent {
 
         // A gamepad A press while the pointer is over the widget fires it and bypasses the
         // shortcut checks below.
-        if (scrolling.IsPointerInside(Bounds) && scrolling.WasButtonPressed(Buttons.A)) {
+        if (input.IsPointerInside(Bounds) && input.WasButtonPressed(Buttons.A)) {
             RaiseActivated2();
             return;
         }
@@ -118,16 +118,16 @@ class ImageWidget : UiComponent {
 
         // In this mode the shortcut fires only while Ctrl is held, and plain presses are ignored.
         if (IsActive2) {
-            if (scrolling.IsMacCommandHeld() && scrolling.WasKeyPressed(PressedKey)) {
+            if (input.IsMacCommandHeld() && input.WasKeyPressed(PressedKey)) {
                 RaiseActivated2();
             }
             return;
         }
 
         // Otherwise it fires on a press without Ctrl, or on a key repeat even if Ctrl is held.
-        if ((!scrolling.IsMacCommandHeld() && scrolling.WasKeyPressed(PressedKey)) || scrolling.IsKeyMappedToGamePad(PressedKey)) {
+        if ((!input.IsMacCommandHeld() && input.WasKeyPressed(PressedKey)) || input.IsKeyMappedToGamePad(PressedKey)) {
             // Alt+Enter is left for other handling and does not fire this widget.
-            if (PressedKey == Keys.Enter && scrolling.IsAltHeld()) {
+            if (PressedKey == Keys.Enter && input.IsAltHeld()) {
                 return;
             }
             RaiseActivated2();

@@ -63,7 +63,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	}
 
 	private void PollGamePads() {
-		int num = clock.CountConnectedGamePads();
+		int num = input.CountConnectedGamePads();
 		int num2 = 0;
 		foreach (Actor item in Entities) {
 			int playerIndex = item.GetPlayerIndex();
@@ -80,7 +80,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 			Microsoft.Xna.Framework.Input.GamePadState gamePadState = GetGamePadState(index);
 			if (gamePadState.IsConnected) {
 				item.ControllerIndex = index;
-				clock.SetLightBar(index, TileEntry.GetColor(item.TileType));
+				input.SetLightBar(index, TileEntry.GetColor(item.TileType));
 				num2++;
 			}
 		}

@@ -32,7 +32,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Contents of the cell under the mouse
         //
-        if (GridHelpers.BoardBounds.Contains(clock.PointerPosition))
+        if (GridHelpers.BoardBounds.Contains(input.PointerPosition))
         {
             List<string> lines = new List<string>();
             foreach (Actor actor in Entities)
@@ -90,7 +90,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             effectBatch.FillRectangle(renderer, new Rectangle(bounds.Right - 1, bounds.Bottom - 2, 1, 2), marker(3));
         }
 
-        if (GridHelpers.BoardBounds.Contains(clock.PointerPosition))
+        if (GridHelpers.BoardBounds.Contains(input.PointerPosition))
         {
             // Cells are 22 pixels square and the grid is 1-based, so cell (1,1) starts at the
             // board's top-left corner. For example, cell (3,2) starts 44 pixels right of and 22
@@ -117,17 +117,17 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
     {
         // playerTile holds the cell under the mouse, not the player's position. Both the debug
         // readout and the selection box read it.
-        playerTile = GridHelpers.ToGridCell(clock.PointerPosition);
+        playerTile = GridHelpers.ToGridCell(input.PointerPosition);
         UpdateRestart(gameTime);
 
         // While this state is visible, only Space/B and Escape/Back are handled. The rest of the
         // level input is skipped for the frame.
         if (state.IsVisible)
         {
-            if (clock.WasKeyPressed(Keys.Space) || clock.WasButtonPressed(Buttons.B))
+            if (input.WasKeyPressed(Keys.Space) || input.WasButtonPressed(Buttons.B))
                 isFinished = !isFinished;
 
-            if (clock.WasKeyPressed(Keys.Escape) || clock.WasButtonPressed(Buttons.Back))
+            if (input.WasKeyPressed(Keys.Escape) || input.WasButtonPressed(Buttons.Back))
                 exitRequested = true;
             return;
         }
@@ -138,15 +138,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         // instead of the level.
         if (screenManager.TopDialog != currentScene || !currentScene.IsActive)
         {
-            clock.UseGamePadCursor = true;
+            input.UseGamePadCursor = true;
             return;
         }
-        clock.UseGamePadCursor = false;
+        input.UseGamePadCursor = false;
 
         //
         // Pause
         //
-        if (clock.WasKeyPressed(Keys.Pause) || clock.WasButtonPressed(Buttons.Start) || (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.P)))
+        if (input.WasKeyPressed(Keys.Pause) || input.WasButtonPressed(Buttons.Start) || (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.P)))
             SendPauseState(!Paused);
 
         // While paused, any button pressed by an actor unpauses the game. The loop stops after the
@@ -168,7 +168,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Life transfer
         //
-        if (clock.WasKeyPressed(Keys.F2))
+        if (input.WasKeyPressed(Keys.F2))
         {
             int fewestLives = int.MaxValue;
             int mostLives = int.MinValue;
@@ -209,12 +209,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         // Online, only the master client may restart the puzzle. Offline, anyone can.
         bool mayRestart = state.CurrentLevel != ConnectionState.ONLINE;
         mayRestart = mayRestart || session.Properties.IsLocalMaster;
-        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.R) && mayRestart)
+        if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.R) && mayRestart)
             SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
 
         ProcessFrame(gameTime);
 
-        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.S))
+        if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.S))
         {
             OnFadeComplete(this, EventArgs.Empty);
             OnOptionsChosen(this, EventArgs.Empty);
@@ -223,15 +223,15 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Cheat toggles
         //
-        if (SettingsStore.UseLoadingFlag && clock.IsShiftHeld() && state.CurrentLevel != ConnectionState.ONLINE)
+        if (SettingsStore.UseLoadingFlag && input.IsShiftHeld() && state.CurrentLevel != ConnectionState.ONLINE)
         {
             bool changed = false;
-            if (clock.WasKeyPressed(Keys.Q))
+            if (input.WasKeyPressed(Keys.Q))
             {
                 changed = true;
                 state.QuirksMode = !state.QuirksMode;
             }
-            if (clock.WasKeyPressed(Keys.C))
+            if (input.WasKeyPressed(Keys.C))
             {
                 changed = true;
                 state.IsPaused = !state.IsPaused;
@@ -246,23 +246,23 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         //
         // Flare
         //
-        if (state.CurrentLevel == ConnectionState.ONLINE && clock.WasRightClicked() && GridHelpers.BoardBounds.Contains(clock.PointerPosition))
+        if (state.CurrentLevel == ConnectionState.ONLINE && input.WasRightClicked() && GridHelpers.BoardBounds.Contains(input.PointerPosition))
         {
             // The flare is tagged with the local player's tile type. It is sent on every frame the
             // trigger is held, not just once.
-            Point cell = GridHelpers.ToGridCell(clock.PointerPosition);
+            Point cell = GridHelpers.ToGridCell(input.PointerPosition);
             SendNetworkMessage(GameCommand.Flare, new object[] { state.GetCellById(session.ActorNumber).TileType, cell.X, cell.Y });
         }
 
         //
         // Leaving the level
         //
-        if (clock.WasKeyPressed(Keys.Escape) || clock.WasButtonPressed(Buttons.Back))
+        if (input.WasKeyPressed(Keys.Escape) || input.WasButtonPressed(Buttons.Back))
             OnFadeComplete(this, EventArgs.Empty);
 
         // Offline, the game pauses before the state change. Online it keeps running, since a pause
         // there would affect the other players.
-        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.Q))
+        if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.Q))
         {
             // Online, pausing goes through SendPauseState rather than being set here.
             if (state.CurrentLevel != ConnectionState.ONLINE)
@@ -270,7 +270,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             OnStateChanged(this, EventArgs.Empty);
         }
 
-        if (clock.IsAltHeld() && clock.WasKeyPressed(Keys.Q))
+        if (input.IsAltHeld() && input.WasKeyPressed(Keys.Q))
             ConfirmExit();
     }
 }

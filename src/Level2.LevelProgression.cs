@@ -419,11 +419,11 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             change = -step;
         }
-        if (SettingsStore.UseLoadingFlag && clock.IsScrollDown() && state.Speed > decimal.Zero)
+        if (SettingsStore.UseLoadingFlag && input.IsScrollDown() && state.Speed > decimal.Zero)
         {
             change = -step;
         }
-        if (state.Speed < decimal.One && (IsHoldElapsed(gameTime, new Keys[] { Keys.F6, SettingsStore.CurrentSettings.IncreaseSpeed }) || (SettingsStore.UseLoadingFlag && clock.IsScrollUp())))
+        if (state.Speed < decimal.One && (IsHoldElapsed(gameTime, new Keys[] { Keys.F6, SettingsStore.CurrentSettings.IncreaseSpeed }) || (SettingsStore.UseLoadingFlag && input.IsScrollUp())))
         {
             change = step;
         }
@@ -432,13 +432,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             ApplySpeed(change);
         }
-        else if (!clock.IsMacCommandHeld())
+        else if (!input.IsMacCommandHeld())
         {
             if (change != decimal.Zero)
             {
                 SendNetworkMessage(GameCommand.AdjustSpeed, state.Speed + change);
             }
-            if (clock.WasKeyPressed(Keys.F7))
+            if (input.WasKeyPressed(Keys.F7))
             {
                 SendNetworkMessage(GameCommand.AdjustSpeed, 0.45m);
             }
@@ -459,17 +459,17 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
-        if (clock.IsMacCommandHeld())
+        if (input.IsMacCommandHeld())
         {
-            if (clock.WasKeyPressed(Keys.OemOpenBrackets))
+            if (input.WasKeyPressed(Keys.OemOpenBrackets))
             {
                 OnSkipPuzzle(false);
             }
-            if (clock.WasKeyPressed(Keys.OemCloseBrackets))
+            if (input.WasKeyPressed(Keys.OemCloseBrackets))
             {
                 OnSkipPuzzle(true);
             }
-            if (clock.WasKeyPressed(Keys.G))
+            if (input.WasKeyPressed(Keys.G))
             {
                 OnNextStepRequested(this, EventArgs.Empty);
             }
@@ -479,30 +479,30 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             return;
         }
         // Cmd+F3 makes the Bunglers move one at a time, Tab steps to the next one.
-        if (state.CurrentLevel != ConnectionState.ONLINE && clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F3))
+        if (state.CurrentLevel != ConnectionState.ONLINE && input.IsMacCommandHeld() && input.WasKeyPressed(Keys.F3))
         {
             isLocked = !isLocked;
             AdvanceFrame(!isLocked);
         }
-        if (isLocked && clock.WasKeyPressed(Keys.Tab))
+        if (isLocked && input.WasKeyPressed(Keys.Tab))
         {
             AdvanceFrame(false);
         }
-        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F4))
+        if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.F4))
         {
             SendNetworkMessage(GameCommand.RemoveBunglers);
         }
         // Cmd+F6 runs two turns a frame, at speed 1.
-        if (state.CurrentLevel != ConnectionState.ONLINE && clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F6))
+        if (state.CurrentLevel != ConnectionState.ONLINE && input.IsMacCommandHeld() && input.WasKeyPressed(Keys.F6))
         {
             hasPendingEdit = !hasPendingEdit;
             state.Speed = decimal.One;
         }
-        if (clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F7))
+        if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.F7))
         {
             SendNetworkMessage(GameCommand.CollectAllGold, TileTypes.None, 0, 0);
         }
-        if (!state.IsFalling && clock.IsMacCommandHeld() && clock.WasKeyPressed(Keys.F8))
+        if (!state.IsFalling && input.IsMacCommandHeld() && input.WasKeyPressed(Keys.F8))
         {
             if (state.CurrentLevel == ConnectionState.SINGLEPLAYER && state.IsFlipped)
             {

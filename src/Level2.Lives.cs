@@ -83,14 +83,14 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             }
 
             this.soundPlayer.PauseAll();
-            this.clock.DisableRumble();
+            this.input.DisableRumble();
         } else {
             if (this.state.CurrentLevel == ConnectionState.ONLINE) {
                 this.soundPlayer.PlaySound(7004);
             }
 
             this.soundPlayer.ResumeAll();
-            this.clock.EnableRumble();
+            this.input.EnableRumble();
         }
     }
 

@@ -488,7 +488,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                 // index.
                 if (entity.UsesGamepad())
                 {
-                    this.Owner.clock.AddRumble(entity.ControllerIndex, strength, strength, 350f);
+                    this.Owner.input.AddRumble(entity.ControllerIndex, strength, strength, 350f);
                 }
             }
         }

@@ -325,12 +325,12 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			this.screenManager.Remove(this.pendingScreen);
 			return;
 		}
-		bool flag3 = this.clock.IsAltHeld();
+		bool flag3 = this.input.IsAltHeld();
 		if (flag3)
 		{
 			return;
 		}
-		bool flag4 = this.clock.WasKeyPressed(Keys.Enter);
+		bool flag4 = this.input.WasKeyPressed(Keys.Enter);
 		if (!flag4)
 		{
 			return;

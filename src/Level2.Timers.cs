@@ -9,19 +9,19 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	{
 		// Any of these inputs shows the pointer and restarts the five-second idle countdown. The
 		// stored position is what the next frame compares against to detect movement.
-		if (this.isPaused || this.clock.PointerPosition != this.cameraOffset || this.clock.WasLeftClicked() || this.clock.WasRightClicked())
+		if (this.isPaused || this.input.PointerPosition != this.cameraOffset || this.input.WasLeftClicked() || this.input.WasRightClicked())
 		{
-			this.clock.IsEnabled = true;
-			this.cameraOffset = this.clock.PointerPosition;
+			this.input.IsEnabled = true;
+			this.cameraOffset = this.input.PointerPosition;
 			this.bonusTimer = 5.0;
 		}
-		if (this.clock.IsEnabled)
+		if (this.input.IsEnabled)
 		{
 			this.bonusTimer -= this.GetElapsedGameTime(gameTime).TotalSeconds;
 			// After five idle seconds, hides the pointer and rearms the countdown.
 			if (this.bonusTimer <= 0.0)
 			{
-				this.clock.IsEnabled = false;
+				this.input.IsEnabled = false;
 				this.bonusTimer = 5.0;
 			}
 		}
@@ -30,13 +30,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 	private bool IsHoldElapsed(GameTime gameTime, Keys[] keys)
 	{
 		// A fresh press of either key counts at once. keys needs at least two entries.
-		if (this.clock.WasKeyPressed(keys[0]) || this.clock.WasKeyPressed(keys[1]))
+		if (this.input.WasKeyPressed(keys[0]) || this.input.WasKeyPressed(keys[1]))
 		{
 			this.holdTimer = 0f;
 			return true;
 		}
 		// Holding either key repeats every 300 ms.
-		if (!this.clock.IsKeyDown(keys[0]) && !this.clock.IsKeyDown(keys[1]))
+		if (!this.input.IsKeyDown(keys[0]) && !this.input.IsKeyDown(keys[1]))
 		{
 			return false;
 		}

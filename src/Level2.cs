@@ -13,7 +13,7 @@ using System.Threading;
 internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, IRenderable, IUpdatable, IResettable, ILevelHost
 {
 	private readonly Game game;
-	private InputHandler clock;
+	private InputHandler input;
 	private ThemeRenderer assets;
 	private AssetLoader contentLoader;
 	private WindowManager screenManager;
@@ -262,7 +262,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.contentLoader = (AssetLoader)base.Game.Services.GetService(typeof(AssetLoader));
 		base.Enabled = false;
 		this.session = (PhotonClientComponent)base.Game.Services.GetService(typeof(PhotonClientComponent));
-		this.clock = (InputHandler)base.Game.Services.GetService(typeof(InputHandler));
+		this.input = (InputHandler)base.Game.Services.GetService(typeof(InputHandler));
 		this.assets = (ThemeRenderer)base.Game.Services.GetService(typeof(ThemeRenderer));
 		this.gameSession = (LevelScreen)base.Game.Services.GetService(typeof(LevelScreen));
 		this.screenManager = (WindowManager)base.Game.Services.GetService(typeof(WindowManager));
@@ -427,9 +427,9 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		// currentScene must already exist here. StartLevel does not create it.
 		this.currentScene.IsPaused = false;
 		this.exitRequested = false;
-		this.clock.IsEnabled = false;
+		this.input.IsEnabled = false;
 		// Caches the cursor position while input is disabled for play.
-		this.cameraOffset = this.clock.PointerPosition;
+		this.cameraOffset = this.input.PointerPosition;
 		// Seeding from SelectedIndex gives the same random sequence each time the same session is
 		// started, so replays line up. capacity records how many queued message keys the session
 		// supplied.
@@ -463,7 +463,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		// Setting exitRequested here as well as in WriteLogEntry marks the level as leaving,
 		// whatever path ended it.
 		this.exitRequested = true;
-		this.clock.UseGamePadCursor = true;
+		this.input.UseGamePadCursor = true;
 		this.ResetLevelData();
 		PageSet hero = this.state.Hero;
 		if (hero != null)
@@ -491,7 +491,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.codec.ClearOutbox();
 		this.currentKey = 0;
 		this.checksumSlot = 0;
-		this.clock.IsEnabled = true;
+		this.input.IsEnabled = true;
 		this.onConfirm = null;
 		this.musicDelay = 0f;
 		this.currentTrack = AudioManager.AudioTracks.None;
@@ -586,6 +586,6 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		this.hideTiles = false;
 		// The edge is reset to this fixed starting value on every reset.
 		this.edge = Level2.FakeTargetEdge.eFakeTargetTopEdgeRight;
-		this.clock.ResetRumble();
+		this.input.ResetRumble();
 	}
 }

@@ -63,7 +63,7 @@ internal sealed class LevelScreen2 : GameplayBase
 	private void OnDoubleClicked(object sender, EventArgs e)
 	{
 		// Moves the screen back to its default spot only if the mouse is over it when it unloads.
-		if (this.Bounds.Contains(this.scrolling.PointerPosition))
+		if (this.Bounds.Contains(this.input.PointerPosition))
 		{
 			this.PlaceWithinBounds(-1, -1);
 		}

@@ -150,7 +150,7 @@ internal class ListMenu : UiComponent
 	{
 		base.Update(gameTime);
 		bool flag = false;
-		bool flag2 = this.scrolling.WasKeyPressed(Keys.Up) || this.scrolling.WasButtonPressed(Buttons.DPadUp);
+		bool flag2 = this.input.WasKeyPressed(Keys.Up) || this.input.WasButtonPressed(Buttons.DPadUp);
 		if (flag2)
 		{
 			flag = true;
@@ -168,7 +168,7 @@ internal class ListMenu : UiComponent
 		}
 		else
 		{
-			bool flag4 = this.scrolling.WasKeyPressed(Keys.Down) || this.scrolling.WasButtonPressed(Buttons.DPadDown);
+			bool flag4 = this.input.WasKeyPressed(Keys.Down) || this.input.WasButtonPressed(Buttons.DPadDown);
 			if (flag4)
 			{
 				flag = true;
@@ -336,7 +336,7 @@ internal class ListMenu : UiComponent
 	{
 		// The row is counted from the top of the content. For example, pointer Y 130, Y 100,
 		// padding 6 and RowHeight 24 give floor(24 / 24) = 1.
-		int num = (int)Math.Floor((double)(this.scrolling.PointerPosition.Y - this.Y - this.Padding.Y) / (double)this.RowHeight);
+		int num = (int)Math.Floor((double)(this.input.PointerPosition.Y - this.Y - this.Padding.Y) / (double)this.RowHeight);
 		bool flag = num < 0;
 		int result;
 		if (flag)

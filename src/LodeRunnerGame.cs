@@ -204,7 +204,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	private void OnStartClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7001);
+		audio.PlaySound(7001);
 		if (session.HasStarted)
 		{
 			if (photon.Properties.PlayerCount != session.cells.Count())
@@ -243,13 +243,13 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 
 	private void OnLeaveClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7002);
+		audio.PlaySound(7002);
 		LeaveLobby();
 	}
 
 	private void OnSettingsClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7000);
+		audio.PlaySound(7000);
 		settingsDialog.Initialize();
 		settingsDialog.Mode = WindowManager.WindowMode.Modal;
 		settingsDialog.LoadState(session);
@@ -608,7 +608,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings.Get(99324), player.NickName), GridHelpers.HighlightColor);
 		if (!GameInstance.IsActive)
 		{
-			input.PlaySound(7004);
+			audio.PlaySound(7004);
 		}
 	}
 
@@ -627,7 +627,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 		AddChatLine(string.Format(CultureInfo.InvariantCulture, Strings.Get(99325), player.NickName), GridHelpers.HighlightColor);
 		if (!GameInstance.IsActive)
 		{
-			input.PlaySound(7004);
+			audio.PlaySound(7004);
 		}
 	}
 
@@ -638,7 +638,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 			AddChatLine((string)content, TileEntry.GetColor((TileTypes)(GetSlot(actorNumber) + 1)));
 			if (!GameInstance.IsActive)
 			{
-				input.PlaySound(7004);
+				audio.PlaySound(7004);
 			}
 		}
 	}
@@ -805,7 +805,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	{
 		if (uploadRetried)
 		{
-			input.PlaySound(6007, 0.2f);
+			audio.PlaySound(6007, 0.2f);
 			manager.helpOverlay.Open(Strings.Get(99342), PromptScreen.PromptChoice.Yes);
 			manager.helpOverlay.SetThresholds(9934, 0, 0);
 			manager.helpOverlay.SetCallbacks(LeaveLobby, null, null);
@@ -851,7 +851,7 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	{
 		if (downloadRetried)
 		{
-			input.PlaySound(6007, 0.2f);
+			audio.PlaySound(6007, 0.2f);
 			manager.helpOverlay.Open(Strings.Get(99343), PromptScreen.PromptChoice.Yes);
 			manager.helpOverlay.SetThresholds(9934, 0, 0);
 			manager.helpOverlay.SetCallbacks(LeaveLobby, null, null);

@@ -200,15 +200,15 @@ internal class MainGame : ScreenBase, IUpdatable
 			}
 		}
 		base.Activate();
-		scrolling.IsEnabled = true;
-		scrolling.UseGamePadCursor = true;
+		input.IsEnabled = true;
+		input.UseGamePadCursor = true;
 		RenderTables();
 		ShowScreen(screen, false);
 		// Music is restarted only when neither the intro nor the menu track is playing, so
 		// returning to the menu does not cut the current track.
-		if (input.CurrentTrack != AudioManager.AudioTracks.Intro && input.CurrentTrack != AudioManager.AudioTracks.Menu)
+		if (audio.CurrentTrack != AudioManager.AudioTracks.Intro && audio.CurrentTrack != AudioManager.AudioTracks.Menu)
 		{
-			input.PlayMusic(AudioManager.AudioTracks.Menu, true);
+			audio.PlayMusic(AudioManager.AudioTracks.Menu, true);
 		}
 		manager.ShowDialog(this);
 	}
@@ -225,7 +225,7 @@ internal class MainGame : ScreenBase, IUpdatable
 		// off; once the flag is set this block never runs again.
 		if (!SettingsStore.UseSavingFlag && _codeEnabled)
 		{
-			if (scrolling.WasKeyPressed(_code[_codeIndex]))
+			if (input.WasKeyPressed(_code[_codeIndex]))
 			{
 				_codeIndex++;
 			}
@@ -235,10 +235,10 @@ internal class MainGame : ScreenBase, IUpdatable
 			{
 				_codeEnabled = true;
 				SettingsStore.UseSavingFlag = true;
-				input.PlaySound(6007);
+				audio.PlaySound(6007);
 			}
 		}
-		if (scrolling.IsMacCommandHeld() && scrolling.WasKeyPressed(Keys.A))
+		if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.A))
 		{
 			StartLevelScreen();
 		}
@@ -253,14 +253,14 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnSinglePlayerClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7003);
+		audio.PlaySound(7003);
 		manager.Remove(this);
 		_dialog.SetMode(ConnectionState.SINGLEPLAYER);
 	}
 
 	private void OnMultiPlayerClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7003);
+		audio.PlaySound(7003);
 		manager.Remove(this);
 		_dialog.SetMode(ConnectionState.MULTIPLAYER);
 	}
@@ -274,7 +274,7 @@ internal class MainGame : ScreenBase, IUpdatable
 			manager.helpOverlay.Open(Strings.Get(94016), PromptScreen.PromptChoice.Yes);
 			return;
 		}
-		input.PlaySound(7003);
+		audio.PlaySound(7003);
 		manager.helpOverlay.AttachPanel(_panelAnimation);
 		// Frames 2 to 18 play the connecting animation; ShowMessage uses frames 0 to 2 for the
 		// error panel.
@@ -291,8 +291,8 @@ internal class MainGame : ScreenBase, IUpdatable
 	private void OnCustomClicked(object sender, EventArgs e)
 	{
 		string text = null;
-		input.PlaySound(7003);
-		input.StopMusic();
+		audio.PlaySound(7003);
+		audio.StopMusic();
 		manager.Remove(this);
 		// With a debugger attached the editor opens a fixed file; otherwise null starts it empty.
 		if (Debugger.IsAttached)
@@ -304,21 +304,21 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnOptionsClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7000);
+		audio.PlaySound(7000);
 		_optionsScreen.Activate();
 	}
 
 	private void OnOptionsClosed(object sender, EventArgs e)
 	{
 		ShowScreen(ScreenId.Logo, false);
-		input.PlayMusic(AudioManager.AudioTracks.Menu, false);
+		audio.PlayMusic(AudioManager.AudioTracks.Menu, false);
 		manager.ShowDialog(this);
 	}
 
 	private void OnSessionReady(object sender, GameSession session)
 	{
 		// The title's music stops as the game starts, as it does for the editor.
-		input.StopMusic();
+		audio.StopMusic();
 		_level.StartLevel(session);
 	}
 
@@ -334,7 +334,7 @@ internal class MainGame : ScreenBase, IUpdatable
 
 	private void OnLevelReset(object sender, EventArgs e)
 	{
-		input.StopMusic();
+		audio.StopMusic();
 		_levelEditor.Restart();
 	}
 
@@ -387,7 +387,7 @@ internal class MainGame : ScreenBase, IUpdatable
 	public void OnDisconnected(string message)
 	{
 		Activate();
-		input.PlaySound(6007, 0.2f);
+		audio.PlaySound(6007, 0.2f);
 		_photonClient.RemoveListener(this);
 		manager.helpOverlay.AttachPanel(_panelAnimation);
 		_panelAnimation.StartFrame = 0;
@@ -491,26 +491,26 @@ internal class MainGame : ScreenBase, IUpdatable
 		{
 			ShowScreen(_screen + 1, true);
 		}
-		if (!scrolling.WasLeftClicked())
+		if (!input.WasLeftClicked())
 		{
 			return;
 		}
 		// Click zones across the table: right strip (x 593-617) jumps forward without fade, the
 		// middle (47-592) advances with a fade, the left strip (22-45) steps back.
 		item = new Rectangle(593, 62, 25, _tableSize.Height);
-		if (item.Contains(scrolling.PointerPosition))
+		if (item.Contains(input.PointerPosition))
 		{
 			ShowScreen(_screen + 1, false);
 			return;
 		}
 		item = new Rectangle(47, 62, 546, _tableSize.Height);
-		if (item.Contains(scrolling.PointerPosition))
+		if (item.Contains(input.PointerPosition))
 		{
 			ShowScreen(_screen + 1, true);
 			return;
 		}
 		item = new Rectangle(22, 62, 24, _tableSize.Height);
-		if (item.Contains(scrolling.PointerPosition))
+		if (item.Contains(input.PointerPosition))
 		{
 			ShowScreen(_screen - 1, false);
 		}

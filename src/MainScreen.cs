@@ -192,7 +192,7 @@ internal class MainScreen : ScreenBase {
     /// before the screen is closed, so they still see it open.
     /// </summary>
     private void RaiseAndClose(EventHandler<EventArgs> eventHandler) {
-        input.PlaySound(7000);
+        audio.PlaySound(7000);
         // An event with no subscribers holds null; the button still plays its cue and closes the
         // screen.
         if (eventHandler != null) {

@@ -40,15 +40,15 @@ internal sealed class MouseController : GameplayBase
 	public override void Activate()
 	{
 		base.Activate();
-		this.PlaceWithinBounds(-1, this.scrolling.PointerPosition.Y);
+		this.PlaceWithinBounds(-1, this.input.PointerPosition.Y);
 	}
 
 	public override void Update(GameTime gameTime)
 	{
 		base.Update(gameTime);
 		// A press that stays within the threshold is a click on a button.
-		if (this.IsClosing && (Math.Abs(this.scrolling.PointerPosition.X - this.scrolling.PressPosition.X) > DragThreshold
-			|| Math.Abs(this.scrolling.PointerPosition.Y - this.scrolling.PressPosition.Y) > DragThreshold))
+		if (this.IsClosing && (Math.Abs(this.input.PointerPosition.X - this.input.PressPosition.X) > DragThreshold
+			|| Math.Abs(this.input.PointerPosition.Y - this.input.PressPosition.Y) > DragThreshold))
 		{
 			this.NotifyCompleted();
 		}

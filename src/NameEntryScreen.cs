@@ -62,7 +62,7 @@ internal class NameEntryScreen : ScreenBase
 
     private void OnOkActivated(object sender, EventArgs e)
     {
-        input.PlaySound(7001);
+        audio.PlaySound(7001);
         // An unchanged name closes the dialog without raising Confirmed, so listeners never see a
         // no-op rename.
         if (initialName != nameBox.Text)
@@ -78,7 +78,7 @@ internal class NameEntryScreen : ScreenBase
         // Cancel clears the remembered name and never raises Confirmed; the text box keeps
         // whatever was typed.
         initialName = string.Empty;
-        input.PlaySound(7002);
+        audio.PlaySound(7002);
         manager.Remove(this);
     }
 

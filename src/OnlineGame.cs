@@ -117,7 +117,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnBackClicked(object sender, EventArgs e)
 	{
-		this.input.PlaySound(7002);
+		this.audio.PlaySound(7002);
 		this.manager.Remove(this);
 		// The screen is removed before disconnecting, and Updated is raised last so listeners see
 		// the lobby already gone.
@@ -136,7 +136,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.PlaySound(7001);
+		this.audio.PlaySound(7001);
 		this.manager.helpOverlay.Open(Strings.Get(98531), PromptScreen.PromptChoice.None);
 		// Public room with no expected players; the waiting prompt stays open until a connection
 		// callback replaces or removes it.
@@ -149,7 +149,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.PlaySound(7001);
+		this.audio.PlaySound(7001);
 		if (this.levelPicker == null)
 		{
 			this.levelPicker = new EditorContext(GameInstance);
@@ -207,7 +207,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.PlaySound(7001);
+		this.audio.PlaySound(7001);
 		// Remembered so OnShutdown can choose the random-room or room-code failure message.
 		this.joiningRandomRoom = true;
 		this.client.JoinRandomRoom();
@@ -218,7 +218,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 		{
 			return;
 		}
-		this.input.PlaySound(7001);
+		this.audio.PlaySound(7001);
 		if (this.roomCodeEditor == null)
 		{
 			this.roomCodeEditor = new TextEditScreen(this.GameInstance);
@@ -256,7 +256,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnChangeNameClicked(object sender, EventArgs e)
 	{
-		this.input.PlaySound(7000);
+		this.audio.PlaySound(7000);
 		this.nameEntry.SetName(this.nameLabel.Text);
 		this.nameEntry.SetLimits(98516, 98517, 98518);
 		this.nameEntry.MaxLength = 16;
@@ -268,7 +268,7 @@ internal class OnlineGame : ScreenBase, IUpdatable, IConnectionAware
 	}
 	private void OnChangeRegionClicked(object sender, EventArgs e)
 	{
-		this.input.PlaySound(7000);
+		this.audio.PlaySound(7000);
 		this.regionScreen.Activate();
 	}
 	private void OnRegionSelected(object sender, EventArgs e)

@@ -84,7 +84,7 @@ internal class OptionsScreen : ScreenBase
 	/// </summary>
 	private void OnOkClicked(object sender, System.EventArgs e)
 	{
-		input.PlaySound(7001);
+		audio.PlaySound(7001);
 		_session.QuirksMode = _quirksModeToggle.IsFocused;
 		_session.IsPaused = _pauseToggle.IsFocused;
 		// The bar value is read as whole minutes, so a session time of 2.5 minutes that was shown
@@ -100,7 +100,7 @@ internal class OptionsScreen : ScreenBase
 	/// </summary>
 	private void OnCancelClicked(object sender, System.EventArgs e)
 	{
-		input.PlaySound(7002);
+		audio.PlaySound(7002);
 		manager.Remove(this);
 	}
 

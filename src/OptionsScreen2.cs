@@ -55,7 +55,7 @@ internal class OptionsScreen2 : ScreenBase
 
 	private void OnConfirmClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7001);
+		audio.PlaySound(7001);
 		// Listeners are told only when a value was assigned since the last Configure; closing
 		// happens either way.
 		if (this.isModified)
@@ -71,7 +71,7 @@ internal class OptionsScreen2 : ScreenBase
 
 	private void OnCancelClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7002);
+		audio.PlaySound(7002);
 		manager.Remove(this);
 	}
 

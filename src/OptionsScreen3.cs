@@ -100,17 +100,17 @@ internal class OptionsScreen3 : ScreenBase
         this.Mode = modal ? WindowManager.WindowMode.Modal : this.defaultMode;
         // The pointer state is kept while the screen is open, for OnHidden to restore.
         if (!this.IsActive)
-            this.savedMouseState = this.scrolling.UseGamePadCursor;
+            this.savedMouseState = this.input.UseGamePadCursor;
         base.Activate();
         this.ShowPage(GeneralPage);
         if (!modal)
-            this.input.PlayMusic(AudioManager.AudioTracks.Intro, true);
+            this.audio.PlayMusic(AudioManager.AudioTracks.Intro, true);
     }
 
     public override void Update(GameTime gameTime)
     {
         base.Update(gameTime);
-        int padCount = this.scrolling.CountConnectedGamePads();
+        int padCount = this.input.CountConnectedGamePads();
         // Controls-page widgets refresh only when the pad count changes. The starting value of -1
         // forces a refresh on the first frame.
         if (padCount != this.lastGamePadCount)
@@ -123,7 +123,7 @@ internal class OptionsScreen3 : ScreenBase
         this.captureTimer += gameTime.ElapsedGameTime.Milliseconds;
         // Escape first ends an active capture. It cancels the whole window only when nothing is being
         // captured.
-        if (this.scrolling.WasKeyPressed(Keys.Escape))
+        if (this.input.WasKeyPressed(Keys.Escape))
         {
             if (this.capturingLabel != null)
                 this.EndCapture();
@@ -140,14 +140,14 @@ internal class OptionsScreen3 : ScreenBase
                 this.capturingLabel.Color = this.capturingLabel.Color == GridHelpers.HighlightColor ? Color.Transparent : GridHelpers.HighlightColor;
             }
             // A click outside the capturing label ends the capture without changing the binding.
-            if (!this.capturingLabel.Bounds.Contains(this.scrolling.PointerPosition) && this.scrolling.WasLeftClicked())
+            if (!this.capturingLabel.Bounds.Contains(this.input.PointerPosition) && this.input.WasLeftClicked())
             {
                 this.EndCapture();
             }
             else if (this.captureKeyboard)
             {
                 // Backspace unbinds the action by storing code 0 with the unmapped glyph.
-                if (this.scrolling.WasKeyPressed(Keys.Back))
+                if (this.input.WasKeyPressed(Keys.Back))
                 {
                     this.AssignBinding(0, this.unmappedGlyph, true);
                 }
@@ -155,7 +155,7 @@ internal class OptionsScreen3 : ScreenBase
                 {
                     // AssignBinding ends the capture after the first accepted key, so later keys
                     // of the same frame are not assigned.
-                    foreach (Keys key in this.scrolling.CurrentKeyboard.GetPressedKeys())
+                    foreach (Keys key in this.input.CurrentKeyboard.GetPressedKeys())
                     {
                         char glyph = this.GetKeyGlyph(key);
                         if (this.capturingLabel != null && key != Keys.Back && glyph != this.unmappedGlyph)
@@ -163,14 +163,14 @@ internal class OptionsScreen3 : ScreenBase
                     }
                 }
             }
-            else if (this.scrolling.WasButtonPressed(Buttons.Back))
+            else if (this.input.WasButtonPressed(Buttons.Back))
             {
                 this.AssignBinding(0, this.unmappedGlyph, false);
             }
             else
             {
                 // Only the first button with a glyph is taken.
-                foreach (Buttons button in this.scrolling.PressedButtons(GamePad.GetState(PlayerIndex.One)))
+                foreach (Buttons button in this.input.PressedButtons(GamePad.GetState(PlayerIndex.One)))
                 {
                     char glyph = this.GetButtonGlyph(button);
                     if (glyph != this.unmappedGlyph)
@@ -184,9 +184,9 @@ internal class OptionsScreen3 : ScreenBase
         // Speed hotkeys adjust the slider only while the general page is showing.
         if (!this.generalPage.IsActive)
             return;
-        if (this.scrolling.WasKeyPressed(SettingsStore.CurrentSettings.IncreaseSpeed))
+        if (this.input.WasKeyPressed(SettingsStore.CurrentSettings.IncreaseSpeed))
             this.speedSlider.Value += this.speedSlider.Step;
-        else if (this.scrolling.WasKeyPressed(SettingsStore.CurrentSettings.DecreaseSpeed))
+        else if (this.input.WasKeyPressed(SettingsStore.CurrentSettings.DecreaseSpeed))
             this.speedSlider.Value -= this.speedSlider.Step;
     }
 
@@ -292,7 +292,7 @@ internal class OptionsScreen3 : ScreenBase
     /// </summary>
     private void OnAccept(object sender, EventArgs e)
     {
-        this.input.PlaySound(7001);
+        this.audio.PlaySound(7001);
         this.ApplyLanguage();
         this.ApplyScreenMode();
         this.ScreenChanged?.Invoke(null, EventArgs.Empty);
@@ -307,14 +307,14 @@ internal class OptionsScreen3 : ScreenBase
     private void OnCancel(object sender, EventArgs e)
     {
         SettingsStore.Load();
-        this.input.ApplyVolumeSettings();
-        this.input.PlaySound(7002);
+        this.audio.ApplyVolumeSettings();
+        this.audio.PlaySound(7002);
         this.manager.Remove(this);
     }
 
     private void OnResetDefaults(object sender, EventArgs e)
     {
-        this.input.PlaySound(7000);
+        this.audio.PlaySound(7000);
         this.manager.helpOverlay.Open(Strings.Get(9208), PromptScreen.PromptChoice.YesCancel);
         this.manager.helpOverlay.SetThresholds(9209, 0, 92010);
         this.manager.helpOverlay.SetCallbacks(this.ResetToDefaults, null, null);
@@ -326,7 +326,7 @@ internal class OptionsScreen3 : ScreenBase
     /// </summary>
     private void OnHidden(object sender, EventArgs e)
     {
-        this.scrolling.UseGamePadCursor = this.savedMouseState;
+        this.input.UseGamePadCursor = this.savedMouseState;
         this.EndCapture();
         this.keyAssigned = null;
     }
@@ -360,7 +360,7 @@ internal class OptionsScreen3 : ScreenBase
         // The tab of the page showing is marked, and clicking it again does nothing.
         if (tab.IsFocused)
             return;
-        this.input.PlaySound(7003);
+        this.audio.PlaySound(7003);
         this.ShowPage(tab.Name.Remove(0, 3));
     }
 
@@ -546,8 +546,8 @@ internal class OptionsScreen3 : ScreenBase
         this.SetUpToggle(this.audioPage, "en_sfx", SettingsStore.CurrentSettings.PlaySfx, this.audioPageReady, (s, e) => this.ToggleOption(s, ref SettingsStore.CurrentSettings.PlaySfx));
         // The MIDI option is greyed out unless there is music, and its handler is attached only
         // then.
-        this.audioPage.GetControl<ImageBox>("sync_en_midi").IsActive = !this.input.HasMusic;
-        if (this.input.HasMusic)
+        this.audioPage.GetControl<ImageBox>("sync_en_midi").IsActive = !this.audio.HasMusic;
+        if (this.audio.HasMusic)
             this.SetUpToggle(this.audioPage, "en_midi", SettingsStore.CurrentSettings.PlayMidi, this.audioPageReady, this.OnMidiToggled);
         this.audioPageReady = true;
     }
@@ -560,7 +560,7 @@ internal class OptionsScreen3 : ScreenBase
         SeekBarScreen slider = sender as SeekBarScreen;
         SettingsStore.CurrentSettings.MusicVolume = (float)(Math.Round(slider.Value / 100.0 / 0.05) * 0.05);
         this.audioPage.GetControl<TextLabel>("music_volume_text").Text = slider.Value.ToString();
-        this.input.SetMusicVolume(SettingsStore.CurrentSettings.MusicVolume);
+        this.audio.SetMusicVolume(SettingsStore.CurrentSettings.MusicVolume);
     }
 
     private void OnSfxVolumeChanged(object sender, EventArgs e)
@@ -571,8 +571,8 @@ internal class OptionsScreen3 : ScreenBase
         // The sample sound plays only while the audio page shows, so setting the page up is
         // silent.
         if (this.audioPage.IsActive)
-            this.input.PlaySound(5005, true, SettingsStore.CurrentSettings.SfxVolume);
-        this.input.SetSfxVolume(SettingsStore.CurrentSettings.SfxVolume);
+            this.audio.PlaySound(5005, true, SettingsStore.CurrentSettings.SfxVolume);
+        this.audio.SetSfxVolume(SettingsStore.CurrentSettings.SfxVolume);
     }
 
     private void OnMusicToggled(object sender, EventArgs e)
@@ -581,12 +581,12 @@ internal class OptionsScreen3 : ScreenBase
         if (SettingsStore.CurrentSettings.PlayMusic)
         {
             // The intro track starts only when another track is current; then the music resumes.
-            if (this.input.CurrentTrack != AudioManager.AudioTracks.Intro)
-                this.input.PlayMusic(AudioManager.AudioTracks.Intro, true);
-            this.input.ResumeMusic();
+            if (this.audio.CurrentTrack != AudioManager.AudioTracks.Intro)
+                this.audio.PlayMusic(AudioManager.AudioTracks.Intro, true);
+            this.audio.ResumeMusic();
             return;
         }
-        this.input.PauseMusic();
+        this.audio.PauseMusic();
     }
 
     /// <summary>
@@ -595,8 +595,8 @@ internal class OptionsScreen3 : ScreenBase
     private void OnMidiToggled(object sender, EventArgs e)
     {
         this.ToggleOption(sender, ref SettingsStore.CurrentSettings.PlayMidi);
-        this.input.StopMusic();
-        this.input.PlayMusic(AudioManager.AudioTracks.Intro, true);
+        this.audio.StopMusic();
+        this.audio.PlayMusic(AudioManager.AudioTracks.Intro, true);
     }
 
     private void InitializeControlsPage()
@@ -652,10 +652,10 @@ internal class OptionsScreen3 : ScreenBase
             this.ToggleOption(s, ref SettingsStore.CurrentSettings.EnableForceFeedback);
             // Turning force feedback on rumbles player one's pad as a test.
             if (SettingsStore.CurrentSettings.EnableForceFeedback)
-                this.scrolling.AddRumble(PlayerIndex.One, 1f, 1f, 250f);
+                this.input.AddRumble(PlayerIndex.One, 1f, 1f, 250f);
         });
         // The pad bindings open first only when a pad is connected and player 1 uses one.
-        bool usingGamepad = this.scrolling.CountConnectedGamePads() > 0 && SettingsStore.CurrentSettings.PlayerUsingGamepad[0];
+        bool usingGamepad = this.input.CountConnectedGamePads() > 0 && SettingsStore.CurrentSettings.PlayerUsingGamepad[0];
         this.ShowBindings(0, !usingGamepad);
         this.controlsPageReady = true;
     }
@@ -746,7 +746,7 @@ internal class OptionsScreen3 : ScreenBase
     {
         ImageWidget button = sender as ImageWidget;
         option = button.IsChecked ? Convert.ToBoolean(button.Index) : !button.IsFocused;
-        this.input.PlaySound(7000);
+        this.audio.PlaySound(7000);
         (button.Parent as CompositeComponent).ResetSelection();
         button.IsFocused = !button.IsFocused;
     }
@@ -850,7 +850,7 @@ internal class OptionsScreen3 : ScreenBase
             return;
         // The pad cursor and the screen's pad input stay off while a key is captured, so the
         // pressed key or button isn't also taken as a click or shortcut.
-        this.scrolling.UseGamePadCursor = false;
+        this.input.UseGamePadCursor = false;
         this.CapturesInput = false;
         this.capturingLabel = sender as TextLabel;
     }
@@ -865,7 +865,7 @@ internal class OptionsScreen3 : ScreenBase
         {
             this.capturingLabel.Color = GridHelpers.HighlightColor;
             this.captureTimer = 0.0f;
-            this.scrolling.UseGamePadCursor = true;
+            this.input.UseGamePadCursor = true;
             this.CapturesInput = true;
         }
         this.capturingLabel = null;
@@ -886,7 +886,7 @@ internal class OptionsScreen3 : ScreenBase
     private void ResetToDefaults()
     {
         SettingsStore.ResetToDefaults();
-        this.input.ApplyVolumeSettings();
+        this.audio.ApplyVolumeSettings();
         this.Activate();
     }
 

@@ -98,12 +98,12 @@ internal class PageCacheGame : ScreenBase
 		// Hover is recomputed each frame and is true only while the mouse is pressed or held
 		// inside the bottom strip; plain movement without a button never counts.
 		isHovered = false;
-		if (scrolling.WasLeftClicked() || scrolling.IsLeftButtonHeld())
+		if (input.WasLeftClicked() || input.IsLeftButtonHeld())
 		{
 			// Bottom 32 pixels of the panel, e.g. at Y=100 and Height=300 the strip spans Y 368 to
 			// 399.
 			Rectangle rect = new Rectangle(X, Y + Height - 32, Width, 32);
-			isHovered = rect.Contains(scrolling.PointerPosition);
+			isHovered = rect.Contains(input.PointerPosition);
 		}
 		if (!isHovered)
 		{
@@ -162,7 +162,7 @@ internal class PageCacheGame : ScreenBase
 	/// </summary>
 	private void RaiseRequest(EventHandler<EventArgs> handler)
 	{
-		input.PlaySound(7000);
+		audio.PlaySound(7000);
 		// Copied to a local so a handler unsubscribing during the call cannot null the field
 		// between check and invoke.
 		EventHandler<EventArgs> eventHandler = CancelRequested;

@@ -124,7 +124,7 @@ internal class PageScreen : ScreenBase
 
 	private void OnConfirmClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7001);
+		audio.PlaySound(7001);
 		if (this.isDirty)
 		{
 			foreach (Level level in this.workingPages)
@@ -146,7 +146,7 @@ internal class PageScreen : ScreenBase
 
 	private void OnCancelClicked(object sender, EventArgs e)
 	{
-		input.PlaySound(7002);
+		audio.PlaySound(7002);
 		manager.Remove(this);
 	}
 

@@ -206,19 +206,19 @@ internal class PromptScreen : ScreenBase
 
     private void OnYes(object sender, EventArgs e)
     {
-        input.PlaySound(7001);
+        audio.PlaySound(7001);
         InvokeAndClose(yesAction);
     }
 
     private void OnNo(object sender, EventArgs e)
     {
-        input.PlaySound(6007, 0.3f);
+        audio.PlaySound(6007, 0.3f);
         InvokeAndClose(noAction);
     }
 
     private void OnCancel(object sender, EventArgs e)
     {
-        input.PlaySound(7002);
+        audio.PlaySound(7002);
         InvokeAndClose(cancelAction);
     }
 

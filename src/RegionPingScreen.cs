@@ -186,7 +186,7 @@ internal class RegionPingScreen : ScreenBase
 
 	private void OnOkClicked(object sender, global::System.EventArgs e)
 	{
-		input.PlaySound(7001);
+		audio.PlaySound(7001);
 		if (this.regionDropDown.SelectedIndex != -1)
 		{
 			// Stored before the event is raised so handlers can read SelectedRegionCode.
@@ -204,7 +204,7 @@ internal class RegionPingScreen : ScreenBase
 
 	private void OnCancelClicked(object sender, global::System.EventArgs e)
 	{
-		input.PlaySound(7002);
+		audio.PlaySound(7002);
 		// Closes the screen without changing SelectedRegionCode or raising RegionSelected.
 		this.manager.Remove(this);
 	}

@@ -211,11 +211,11 @@ internal abstract class ScreenBase : CompositeComponent
             return;
         int direction = 0;
         // The D-pad is ignored while input is not captured, but Tab still cycles the focus.
-        if (this.CapturesInput && this.scrolling.WasButtonPressed(Buttons.DPadRight))
+        if (this.CapturesInput && this.input.WasButtonPressed(Buttons.DPadRight))
             direction = 1;
-        else if (this.CapturesInput && this.scrolling.WasButtonPressed(Buttons.DPadLeft))
+        else if (this.CapturesInput && this.input.WasButtonPressed(Buttons.DPadLeft))
             direction = -1;
-        else if (this.scrolling.WasKeyPressed(Keys.Tab))
+        else if (this.input.WasKeyPressed(Keys.Tab))
             direction = 1;
         if (direction == 0)
             return;
@@ -231,7 +231,7 @@ internal abstract class ScreenBase : CompositeComponent
             this.focusIndex = list.Count - 1;
         // The pointer moves to the centre of the focused control, so the focus follows the pointer.
         UiComponent focused = list[this.focusIndex];
-        this.scrolling.PointerPosition = new Point(focused.X + focused.Width / 2, focused.Y + focused.Height / 2);
+        this.input.PointerPosition = new Point(focused.X + focused.Width / 2, focused.Y + focused.Height / 2);
     }
 
     public override void Draw(TextSpriteBatch spriteBatch)
@@ -321,8 +321,8 @@ internal abstract class ScreenBase : CompositeComponent
         if (!this.IsClosing)
             return;
         // The screen keeps the pointer's offset from its top-left corner at press time.
-        this.windowPosition.X = this.scrolling.PointerPosition.X - (this.pressPoint.X - this.X);
-        this.windowPosition.Y = this.scrolling.PointerPosition.Y - (this.pressPoint.Y - this.Y);
+        this.windowPosition.X = this.input.PointerPosition.X - (this.pressPoint.X - this.X);
+        this.windowPosition.Y = this.input.PointerPosition.Y - (this.pressPoint.Y - this.Y);
         // In full screen the pointer is offset by the render offset, so the offset is added here
         // and removed again when the drag ends.
         if (DisplayManager.NeedsRefresh)
@@ -347,7 +347,7 @@ internal abstract class ScreenBase : CompositeComponent
             return;
         // IsClosing marks a drag in progress; Draw outlines the screen only while it is set.
         this.IsClosing = true;
-        this.pressPoint = this.scrolling.PressPosition;
+        this.pressPoint = this.input.PressPosition;
         this.ClampToScreen(sender, e);
     }
 

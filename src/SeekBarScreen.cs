@@ -110,16 +110,16 @@ class SeekBarScreen : CompositeComponent
         base.Update(gameTime);
 
         // Up and Down step a horizontal bar only while the pointer is over its thumb.
-        if (this.IsHorizontal && this.scrolling.IsPointerInside(this.thumb.Bounds))
+        if (this.IsHorizontal && this.input.IsPointerInside(this.thumb.Bounds))
         {
             bool moved = false;
-            if (this.scrolling.WasButtonPressed(Buttons.DPadUp) || this.scrolling.WasKeyPressed(Keys.Up))
+            if (this.input.WasButtonPressed(Buttons.DPadUp) || this.input.WasKeyPressed(Keys.Up))
             {
                 this.StepBackward(this, EventArgs.Empty);
                 moved = true;
             }
 
-            if (this.scrolling.WasButtonPressed(Buttons.DPadDown) || this.scrolling.WasKeyPressed(Keys.Down))
+            if (this.input.WasButtonPressed(Buttons.DPadDown) || this.input.WasKeyPressed(Keys.Down))
             {
                 this.StepForward(this, EventArgs.Empty);
                 moved = true;
@@ -129,7 +129,7 @@ class SeekBarScreen : CompositeComponent
             // next step.
             if (moved)
             {
-                this.scrolling.PointerPosition = new Point(this.thumb.X + this.thumb.Width / 2, this.thumb.Y + this.thumb.Height / 2);
+                this.input.PointerPosition = new Point(this.thumb.X + this.thumb.Width / 2, this.thumb.Y + this.thumb.Height / 2);
             }
         }
     }
@@ -145,7 +145,7 @@ class SeekBarScreen : CompositeComponent
             // pressing at a limit is silent.
             if (previous != this.Value && this.Interactive)
             {
-                this.input.PlaySound(7000, true, 1.0f);
+                this.audio.PlaySound(7000, true, 1.0f);
             }
         }
     }
@@ -159,7 +159,7 @@ class SeekBarScreen : CompositeComponent
 
             if (previous != this.Value && this.Interactive)
             {
-                this.input.PlaySound(7000, true, 1.0f);
+                this.audio.PlaySound(7000, true, 1.0f);
             }
         }
     }
@@ -264,22 +264,22 @@ class SeekBarScreen : CompositeComponent
             int previous;
             if (IsHorizontal)
             {
-                current = this.scrolling.PointerPosition.X;
-                previous = this.scrolling.PressPosition.X;
+                current = this.input.PointerPosition.X;
+                previous = this.input.PressPosition.X;
             }
             else
             {
-                current = this.scrolling.PointerPosition.Y;
-                previous = this.scrolling.PressPosition.Y;
+                current = this.input.PointerPosition.Y;
+                previous = this.input.PressPosition.Y;
             }
 
             // Work is done only when the pointer moved along the bar's own axis.
             if (current != previous)
             {
-                int position = this.scrolling.PointerPosition.Y - this.Y - this.thumb.Height / 2;
+                int position = this.input.PointerPosition.Y - this.Y - this.thumb.Height / 2;
                 if (IsHorizontal)
                 {
-                    position = this.scrolling.PointerPosition.X - this.X - this.thumb.Width / 2;
+                    position = this.input.PointerPosition.X - this.X - this.thumb.Width / 2;
                 }
 
                 // Keeps the thumb inside the track while the pointer runs past either end.
@@ -308,7 +308,7 @@ class SeekBarScreen : CompositeComponent
                 if (IsHorizontal)
                 {
                     int range = this.Width - this.thumb.Width;
-                    int percent = Convert.ToInt32((double)(this.scrolling.PointerPosition.X - (this.X + this.thumb.Width / 2)) / range * 100);
+                    int percent = Convert.ToInt32((double)(this.input.PointerPosition.X - (this.X + this.thumb.Width / 2)) / range * 100);
                     target = this.Minimum + (this.Maximum - this.Minimum + 1) * percent / 100;
                 }
                 else
@@ -332,11 +332,11 @@ class SeekBarScreen : CompositeComponent
         {
             // The starting value comes from the pointer position, dividing the bar into one equal
             // cell per value from Minimum to Maximum.
-            this.currentValue = this.Snap(this.Minimum + (int)((this.scrolling.PressPosition.X - this.X) / ((float)this.Width / (this.Maximum - this.Minimum + 1))));
+            this.currentValue = this.Snap(this.Minimum + (int)((this.input.PressPosition.X - this.X) / ((float)this.Width / (this.Maximum - this.Minimum + 1))));
         }
         else
         {
-            this.currentValue = this.Snap(this.Minimum + (int)((this.scrolling.PressPosition.Y - this.Y) / ((float)this.Height / (this.Maximum - this.Minimum + 1))));
+            this.currentValue = this.Snap(this.Minimum + (int)((this.input.PressPosition.Y - this.Y) / ((float)this.Height / (this.Maximum - this.Minimum + 1))));
         }
 
         this.UpdateThumb(this.currentValue);

@@ -226,27 +226,27 @@ internal class TextBox : UiComponent
 
         // A fresh press moves one step immediately. The repeat timer below handles holding the
         // key.
-        if (scrolling.WasKeyPressed(Keys.Left))
+        if (input.WasKeyPressed(Keys.Left))
         {
             MoveCaret(caretIndex - 1);
         }
-        if (scrolling.WasKeyPressed(Keys.Right))
+        if (input.WasKeyPressed(Keys.Right))
         {
             MoveCaret(caretIndex + 1);
         }
 
         // Home and End come as the codes 2 and 3, which MonoGame's text input does not send.
-        if (textInputActive && scrolling.WasKeyPressed(Keys.Home))
+        if (textInputActive && input.WasKeyPressed(Keys.Home))
         {
             OnTextInput((char)2);
         }
-        if (textInputActive && scrolling.WasKeyPressed(Keys.End))
+        if (textInputActive && input.WasKeyPressed(Keys.End))
         {
             OnTextInput((char)3);
         }
 
-        var left = scrolling.IsKeyDown(Keys.Left);
-        var right = scrolling.IsKeyDown(Keys.Right);
+        var left = input.IsKeyDown(Keys.Left);
+        var right = input.IsKeyDown(Keys.Right);
         if (left || right)
         {
             // Holding an arrow key waits 500 ms before the first repeat, then repeats every 50 ms.
@@ -278,7 +278,7 @@ internal class TextBox : UiComponent
 
         // While any key is held, the next toggle keeps being pushed back. Draw also shows the
         // caret while typing, so it stays solid during input.
-        isTyping = scrolling.AnyKeyPressed();
+        isTyping = input.AnyKeyPressed();
         if (isTyping)
         {
             nextBlinkTime = GetTotalTime(gameTime).TotalMilliseconds + blinkInterval;
@@ -289,7 +289,7 @@ internal class TextBox : UiComponent
         if (limitSoundPending && (GetTotalTime(gameTime) - lastLimitSound).TotalMilliseconds > 250)
         {
             lastLimitSound = GetTotalTime(gameTime);
-            input.PlaySound(6007, 0.2f);
+            audio.PlaySound(6007, 0.2f);
             this.limitSoundPending = false;
         }
 
@@ -443,7 +443,7 @@ internal class TextBox : UiComponent
 
     private void HandleShortcuts()
     {
-        if (!scrolling.IsMacCommandHeld())
+        if (!input.IsMacCommandHeld())
         {
             return;
         }
@@ -455,7 +455,7 @@ internal class TextBox : UiComponent
         bool hasSelection = !(selectionStart == -1) & !(selectionEnd == -1);
 
         #region select all text
-        if (scrolling.WasKeyPressed(Keys.A))
+        if (input.WasKeyPressed(Keys.A))
         {
             selectionStart = 0;
             selectionStartX = 0;
@@ -469,7 +469,7 @@ internal class TextBox : UiComponent
         #endregion
 
         #region cut to clipboard
-        if (scrolling.WasKeyPressed(Keys.X) && hasSelection)
+        if (input.WasKeyPressed(Keys.X) && hasSelection)
         {
             SetClipboard(SubstringOf(text, start, length));
             DeleteSelection();
@@ -482,7 +482,7 @@ internal class TextBox : UiComponent
         #endregion
 
         #region copy to clipboard
-        if (scrolling.WasKeyPressed(Keys.C) && hasSelection)
+        if (input.WasKeyPressed(Keys.C) && hasSelection)
         {
             SetClipboard(SubstringOf(text, start, length));
             selectionEnd = -1;
@@ -491,7 +491,7 @@ internal class TextBox : UiComponent
 
         #region paste from clipboard
         // The rest of the method is paste handling only; without Ctrl+V it exits here.
-        if (!scrolling.WasKeyPressed(Keys.V))
+        if (!input.WasKeyPressed(Keys.V))
         {
             return;
         }
@@ -522,7 +522,7 @@ internal class TextBox : UiComponent
         // played at once.
         if (GetLength(this.text) == MaxLength & MaxLength != 0)
         {
-            input.PlaySound(6007, 0.2f);
+            audio.PlaySound(6007, 0.2f);
             return;
         }
 
@@ -550,11 +550,11 @@ internal class TextBox : UiComponent
         }
 
         var bounds = Bounds;
-        if (!bounds.Contains(scrolling.PointerPosition))
+        if (!bounds.Contains(input.PointerPosition))
         {
             return;
         }
-        if (!scrolling.WasDoubleClicked())
+        if (!input.WasDoubleClicked())
         {
             return;
         }
@@ -791,7 +791,7 @@ internal class TextBox : UiComponent
         // the click. A click past the last character's midpoint plus half its width goes after it.
         index = GetLength(visibleText) - 1;
 
-        x = scrolling.PressPosition.X - X - Padding.X;
+        x = input.PressPosition.X - X - Padding.X;
 
         foreach (var span in charSpans)
         {
@@ -824,7 +824,7 @@ internal class TextBox : UiComponent
         {
             return;
         }
-        if (!scrolling.IsLeftButtonHeld())
+        if (!input.IsLeftButtonHeld())
         {
             return;
         }
@@ -834,7 +834,7 @@ internal class TextBox : UiComponent
 
         // Dragging left of the text area scrolls one character back. The selection anchor's x is
         // shifted right by one character width, capped at the inner width.
-        if (scrolling.PointerPosition.X < X + Padding.X)
+        if (input.PointerPosition.X < X + Padding.X)
         {
             int previousScroll = scrollOffset;
 
@@ -855,7 +855,7 @@ internal class TextBox : UiComponent
                 }
             }
         }
-        else if (scrolling.PointerPosition.X > X + Width + Padding.X)
+        else if (input.PointerPosition.X > X + Width + Padding.X)
         {
             MoveCaret(caretIndex + 1);
 
@@ -874,7 +874,7 @@ internal class TextBox : UiComponent
 
         index = GetLength(visibleText) - 1;
 
-        x = scrolling.PointerPosition.X - X - Padding.X;
+        x = input.PointerPosition.X - X - Padding.X;
 
         // Same midpoint test as a click. The result becomes the moving end of the selection, and
         // the caret follows it.

@@ -82,7 +82,7 @@ internal class TextEditScreen : ScreenBase
 
     private void OnOk(object sender, EventArgs e)
     {
-        input.PlaySound(7001);
+        audio.PlaySound(7001);
         CurrentText = textBox.Text;
         // An empty or null entry falls back to the text passed to Configure, so CurrentText is
         // never left empty when OK is pressed.
@@ -103,7 +103,7 @@ internal class TextEditScreen : ScreenBase
 
     private void OnCancel(object sender, EventArgs e)
     {
-        input.PlaySound(7002);
+        audio.PlaySound(7002);
         // On cancel the screen closes before CurrentText is reverted and Saved is raised.
         manager.Remove(this);
         CurrentText = originalText;

@@ -41,7 +41,7 @@ internal class TilePaletteScreen : ScreenBase
         // index is kept.
         for (int i = 0; i < Children.Count; i++)
         {
-            if (scrolling.IsPointerInside(Children[i].Bounds))
+            if (input.IsPointerInside(Children[i].Bounds))
             {
                 hoveredIndex = i;
                 break;
@@ -52,19 +52,19 @@ internal class TilePaletteScreen : ScreenBase
         {
             foreach (UiComponent item in Children)
             {
-                if (scrolling.IsPointerInside(item.Bounds))
+                if (input.IsPointerInside(item.Bounds))
                 {
                     manager.SetBalloonTarget(true, item);
                 }
             }
 
-            if (scrolling.IsIdle())
+            if (input.IsIdle())
             {
                 ApplySelection();
                 manager.Remove(this);
             }
         }
-        else if (scrolling.WasLeftClicked() || scrolling.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Escape))
+        else if (input.WasLeftClicked() || input.WasKeyPressed(Microsoft.Xna.Framework.Input.Keys.Escape))
         {
             ApplySelection();
             manager.Remove(this);
@@ -100,7 +100,7 @@ internal class TilePaletteScreen : ScreenBase
     private void ApplySelection()
     {
         // A close with the pointer outside the palette keeps the old selection and raises nothing.
-        if (scrolling.IsPointerInside(Bounds))
+        if (input.IsPointerInside(Bounds))
         {
             if (hoveredIndex > -1)
             {

@@ -5,11 +5,11 @@ using Microsoft.Xna.Framework.Graphics;
 
 internal abstract class UiComponent
 {
-    protected InputHandler scrolling;
+    protected InputHandler input;
     protected AssetLoader loader;
     protected WindowManager manager;
     protected Microsoft.Xna.Framework.Game GameInstance;
-    protected AudioManager input;
+    protected AudioManager audio;
     private Microsoft.Xna.Framework.Point pointerPosition;
     private Microsoft.Xna.Framework.Point lastPointerPosition;
     internal int itemCount;
@@ -48,10 +48,10 @@ internal abstract class UiComponent
     public UiComponent(Microsoft.Xna.Framework.Game game)
     {
         this.GameInstance = game;
-        this.scrolling = (InputHandler)this.GameInstance.Services.GetService(typeof(InputHandler));
+        this.input = (InputHandler)this.GameInstance.Services.GetService(typeof(InputHandler));
         this.loader = (AssetLoader)this.GameInstance.Services.GetService(typeof(AssetLoader));
         this.manager = (WindowManager)this.GameInstance.Services.GetService(typeof(WindowManager));
-        this.input = (AudioManager)this.GameInstance.Services.GetService(typeof(AudioManager));
+        this.audio = (AudioManager)this.GameInstance.Services.GetService(typeof(AudioManager));
     }
 
     protected internal abstract void Deserialize(BinaryReader binaryReader);
@@ -151,7 +151,7 @@ internal abstract class UiComponent
 
     public virtual void Refresh()
     {
-        if (this.scrolling.IsPointerInside(this.Bounds) && this.IsActive)
+        if (this.input.IsPointerInside(this.Bounds) && this.IsActive)
         {
             if (this.manager.FocusedWidget != this)
             {
@@ -179,7 +179,7 @@ internal abstract class UiComponent
         // Invisible widgets still give up focus above but get no further events.
         if (!this.IsVisible)
             return;
-        this.pointerPosition = this.scrolling.PointerPosition;
+        this.pointerPosition = this.input.PointerPosition;
         // PointerMoved fires on any change in pointer position.
         if (this.lastPointerPosition != this.pointerPosition)
         {
@@ -189,17 +189,17 @@ internal abstract class UiComponent
         }
         // ScrolledUp and ScrolledDown track the scroll value rising or falling compared with the
         // previous one.
-        if (this.scrolling.GetScrollValue() > this.scrolling.GetPreviousScrollValue())
+        if (this.input.GetScrollValue() > this.input.GetPreviousScrollValue())
         {
             if (this.ScrolledUp != null)
                 this.ScrolledUp(this, EventArgs.Empty);
         }
-        else if (this.scrolling.GetScrollValue() < this.scrolling.GetPreviousScrollValue())
+        else if (this.input.GetScrollValue() < this.input.GetPreviousScrollValue())
         {
             if (this.ScrolledDown != null)
                 this.ScrolledDown(this, EventArgs.Empty);
         }
-        if (!this.scrolling.IsLeftButtonHeld())
+        if (!this.input.IsLeftButtonHeld())
         {
             // Only the widget that took the press handles the release. PressReleased fires on any
             // release of that press, even outside the bounds.
@@ -209,11 +209,11 @@ internal abstract class UiComponent
             if (this.PressReleased != null)
                 this.PressReleased(this, EventArgs.Empty);
             Microsoft.Xna.Framework.Rectangle bounds = this.Bounds;
-            if (!bounds.Contains(this.scrolling.PointerPosition))
+            if (!bounds.Contains(this.input.PointerPosition))
                 return;
-            if (!this.scrolling.WasLeftClicked())
+            if (!this.input.WasLeftClicked())
             {
-                if (this.scrolling.WasDoubleClicked() && this.DoubleClicked != null)
+                if (this.input.WasDoubleClicked() && this.DoubleClicked != null)
                     this.DoubleClicked(this, EventArgs.Empty);
                 return;
             }
@@ -234,7 +234,7 @@ internal abstract class UiComponent
             // The test uses PressPosition rather than the current pointer, so only a press that
             // began inside the bounds counts. The PressedWidget check keeps Activated from firing
             // again on every frame the button stays held.
-            if (!bounds.Contains(this.scrolling.PressPosition) || this.manager.PressedWidget == this)
+            if (!bounds.Contains(this.input.PressPosition) || this.manager.PressedWidget == this)
                 return;
             this.manager.PressedWidget = this;
             this.manager.FocusedComponent = this;
