@@ -171,7 +171,7 @@ internal abstract partial class Actor
             AlignDrawOffset(direction, direction == Down2 ? wall.Right : wall.Left);
             DrawOffset.X += shift;
             if (TileType != TileTypes.Bungler)
-                Camera.PlaySound(5007, true, 1f);
+                Audio.PlaySound(5007, true, 1f);
         }
         else if (direction == LeftDirection && IsIdleOrDead())
             OnTick(false);
@@ -321,7 +321,7 @@ internal abstract partial class Actor
         Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, UpdateHangingBar);
         Board.DrawBlastEffect(Position.X + direction.X, Position.Y + 1, Sprite.Effects);
         Animation.Play(false);
-        Camera.PlaySound(5004);
+        Audio.PlaySound(5004);
         // Only the motor on the dig's side shakes, harder while a trigger is bound to the dig.
         ApplyInput(direction == Down2 ? 0.5f : 0f, direction == DownDirection ? 0.5f : 0f,
             direction == Down2 && IsGamepadBindingActive(7) ? 0.7f : 0f,
@@ -516,7 +516,7 @@ internal abstract partial class Actor
     protected void MoveStep()
     {
         SetState(ActorState.TeleportTransmit, true);
-        Camera.PlaySound(5131);
+        Audio.PlaySound(5131);
         ActionAtLocation arrival = new ActionAtLocation();
         arrival.Target = Map.FindTransporterExit(Position.X, Position.Y);
         arrival.Owner = this;

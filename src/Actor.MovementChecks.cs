@@ -103,7 +103,7 @@ internal abstract partial class Actor
 		SetPosition(Position.X, Position.Y);
 		SetState(ActorState.Befuddled, true);
 		Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, ResetToHome);
-		Camera.PlaySound(5119, true, 1f);
+		Audio.PlaySound(5119, true, 1f);
 	}
 
 	public void TryBefuddle()

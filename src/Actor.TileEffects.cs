@@ -61,7 +61,7 @@ internal abstract partial class Actor
                     // Sound 6503 is stopped for every tile type except Bungler.
                     if (TileType != TileTypes.Bungler)
                     {
-                        Camera.StopSound(6503);
+                        Audio.StopSound(6503);
                     }
 
                     PursueTarget();
@@ -168,7 +168,7 @@ internal abstract partial class Actor
         int sound = TileType == TileTypes.Bungler ? 5028 : 5012;
         if (playSound)
         {
-            Camera.PlaySound(sound);
+            Audio.PlaySound(sound);
         }
 
         // PursueTarget runs when the crush animation reaches its end event.

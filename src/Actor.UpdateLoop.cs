@@ -15,7 +15,7 @@ internal abstract partial class Actor
     protected AssetLoader Services;
     private readonly InputHandler input;
     protected Level2 Board;
-    protected AudioManager Camera;
+    protected AudioManager Audio;
     private bool[] ButtonStates = new bool[10];
     protected bool IsActive = true;
     protected KeyboardState CurrentKeyboard;
@@ -53,7 +53,7 @@ internal abstract partial class Actor
         Services = (AssetLoader)game.Services.GetService(typeof(AssetLoader));
         input = (InputHandler)game.Services.GetService(typeof(InputHandler));
         Board = (Level2)game.Services.GetService(typeof(Level2));
-        Camera = (AudioManager)game.Services.GetService(typeof(AudioManager));
+        Audio = (AudioManager)game.Services.GetService(typeof(AudioManager));
         Map = level;
         Cell = cell;
         SpawnTile = new Point((int)cell.X, (int)cell.Y);

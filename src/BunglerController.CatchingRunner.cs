@@ -124,7 +124,7 @@ internal sealed partial class BunglerController : Actor
     protected override void UpdateSwimming()
     {
         base.UpdateSwimming();
-        Camera.PlaySound(6501);
+        Audio.PlaySound(6501);
     }
 
     protected override void OnTick()
@@ -232,7 +232,7 @@ internal sealed partial class BunglerController : Actor
             else SetState(ActorState.EatRunnerOnMonkeyBar, true);
 
             runner.SetHanging(true);
-            Camera.PlaySound(5011);
+            Audio.PlaySound(5011);
             if (State == ActorState.EatRunnerOnMonkeyBar)
             {
                 DrawOffset.X = runner.GetBounds().X - 3;

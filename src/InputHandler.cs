@@ -45,9 +45,9 @@ internal class InputHandler : Microsoft.Xna.Framework.GameComponent {
 
 	public override void Initialize() {
 		this.InitializeBase();
-		AssetLoader spriteSheet = (AssetLoader)this.Game.Services.GetService(typeof(AssetLoader));
-		this.cursorTexture = spriteSheet.Load<Microsoft.Xna.Framework.Graphics.Texture2D>(740);
-		this.cursorFrames = spriteSheet.Load<Element[]>(740);
+		AssetLoader loader = (AssetLoader)this.Game.Services.GetService(typeof(AssetLoader));
+		this.cursorTexture = loader.Load<Microsoft.Xna.Framework.Graphics.Texture2D>(740);
+		this.cursorFrames = loader.Load<Element[]>(740);
 		// Frame positions come from the sheet, but the size is forced to 21x20 for both cursor
 		// frames.
 		this.cursorFrames[0] = new Element { X = this.cursorFrames[0].X, Y = this.cursorFrames[0].Y, Width = 21, Height = 20 };

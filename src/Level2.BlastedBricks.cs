@@ -257,7 +257,7 @@ internal partial class Level2
         notifier.Actor.Offset = GridHelpers.GridCellToPosition(x, y);
         notifier.Actor.Effects = effects;
         notifier.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, notifier.NotifyOwner);
-        notifier.Actor.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(x, y), false));
+        notifier.Actor.InitializeShader(effect, themeRenderer.spriteTexture, TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(x, y), false));
         notifier.Actor.Play(false);
         actors.Add(notifier.Actor);
     }
@@ -326,7 +326,7 @@ internal partial class Level2
         dropper.Actor.Offset = GridHelpers.GridCellToPosition(cell);
         dropper.Actor.Subscribe(SpriteAnimation.AnimationEvent.Start, dropper.Drop);
         dropper.Actor.Subscribe(SpriteAnimation.AnimationEvent.End, dropper.Hold);
-        dropper.Actor.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(cell.X, cell.Y), false));
+        dropper.Actor.InitializeShader(effect, themeRenderer.spriteTexture, TileRules.GetRenderer(TileTypes.Blastable).GetBounds(level.GetTileValue(cell.X, cell.Y), false));
         return dropper.Actor;
     }
 

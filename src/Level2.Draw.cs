@@ -14,7 +14,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			return;
 		}
 		this.BeginSprites(this.renderer, SpriteSortMode.Deferred, BlendState.AlphaBlend);
-		this.assets.DrawGrid(this.renderer, false);
+		this.themeRenderer.DrawGrid(this.renderer, false);
 		this.DrawTiles();
 		foreach (SpriteAnimation brick in this.bricks)
 		{

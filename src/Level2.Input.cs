@@ -102,9 +102,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {
             ColoredTextQueue.EnqueueRed(string.Empty);
-            ColoredTextQueue.EnqueueRed(string.Format("Random Seed: {0}", session.RandomSeed));
-            ColoredTextQueue.EnqueueRed(string.Format("Networking In: {0}KB   Out: {1}KB", Math.Round(session.BytesIn / 1024d, 0), Math.Round(session.BytesOut / 1024d, 0)));
-            ColoredTextQueue.EnqueueRed(string.Format("Round Trip: {0}", session.RoundTripTime));
+            ColoredTextQueue.EnqueueRed(string.Format("Random Seed: {0}", photonClient.RandomSeed));
+            ColoredTextQueue.EnqueueRed(string.Format("Networking In: {0}KB   Out: {1}KB", Math.Round(photonClient.BytesIn / 1024d, 0), Math.Round(photonClient.BytesOut / 1024d, 0)));
+            ColoredTextQueue.EnqueueRed(string.Format("Round Trip: {0}", photonClient.RoundTripTime));
             ColoredTextQueue.EnqueueRed(string.Format("Checksum Slot: {0}", checksumSlot));
         }
     }
@@ -197,7 +197,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // Online, the local player always gives the life, even if another player has more. The
             // receiver is still the non-Bungler entry with the fewest lives.
             if (state.CurrentLevel == ConnectionState.ONLINE)
-                donorType = state.GetCellById(session.ActorNumber).TileType;
+                donorType = state.GetCellById(photonClient.ActorNumber).TileType;
 
             // Nothing is sent when the donor and receiver are the same type. This happens when
             // only one non-Bungler entry exists, when every entry is a Bungler (both stay None),
@@ -208,7 +208,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
         // Online, only the master client may restart the puzzle. Offline, anyone can.
         bool mayRestart = state.CurrentLevel != ConnectionState.ONLINE;
-        mayRestart = mayRestart || session.Properties.IsLocalMaster;
+        mayRestart = mayRestart || photonClient.Properties.IsLocalMaster;
         if (input.IsMacCommandHeld() && input.WasKeyPressed(Keys.R) && mayRestart)
             SendNetworkMessage(GameCommand.RestartPuzzle, new object[] { true });
 
@@ -251,7 +251,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // The flare is tagged with the local player's tile type. It is sent on every frame the
             // trigger is held, not just once.
             Point cell = GridHelpers.ToGridCell(input.PointerPosition);
-            SendNetworkMessage(GameCommand.Flare, new object[] { state.GetCellById(session.ActorNumber).TileType, cell.X, cell.Y });
+            SendNetworkMessage(GameCommand.Flare, new object[] { state.GetCellById(photonClient.ActorNumber).TileType, cell.X, cell.Y });
         }
 
         //

@@ -85,9 +85,9 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {
             // The other players see the property and do not take this player's leaving as a fault.
-            session.LocalPlayer.SetLocalProperty(levelName, true);
+            photonClient.LocalPlayer.SetLocalProperty(levelName, true);
             isFinished = true;
-            session.ScheduleCallback(1200, RequestRedraw);
+            photonClient.ScheduleCallback(1200, RequestRedraw);
             return;
         }
         clearAction = FinishGame;
@@ -409,7 +409,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
-        if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties.IsLocalMaster)
+        if (state.CurrentLevel == ConnectionState.ONLINE && !photonClient.Properties.IsLocalMaster)
         {
             return;
         }
@@ -455,7 +455,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         {
             return;
         }
-        if (state.CurrentLevel == ConnectionState.ONLINE && !session.Properties.IsLocalMaster)
+        if (state.CurrentLevel == ConnectionState.ONLINE && !photonClient.Properties.IsLocalMaster)
         {
             return;
         }

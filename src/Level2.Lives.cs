@@ -57,7 +57,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (this.IsEnabled()) {
             TileTypes tile = default(TileTypes);
             if (this.state.CurrentLevel == ConnectionState.ONLINE)
-                tile = this.state.GetCellById(this.session.ActorNumber).TileType;
+                tile = this.state.GetCellById(this.photonClient.ActorNumber).TileType;
             this.SendNetworkMessage(GameCommand.PauseGame, paused, tile);
         }
     }
@@ -148,7 +148,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         }
 
         if (this.state.CurrentLevel == ConnectionState.ONLINE) {
-            return this.session.Properties.AllPlayersHaveRequiredProperties();
+            return this.photonClient.Properties.AllPlayersHaveRequiredProperties();
         }
 
         return true;

@@ -195,7 +195,7 @@ internal partial class Level2
     {
         // In an online room, only the room's master (IsLocalMaster) may send commands. Every other
         // player is refused here.
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.photonClient.Properties.IsLocalMaster)
         {
             this.SendChatMessage(Strings.Get(20039));
             return;
@@ -252,7 +252,7 @@ internal partial class Level2
 
     private void OnSpeedChanged(object sender, EventArgs e)
     {
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.photonClient.Properties.IsLocalMaster)
         {
             this.PollGamePads();
             return;
@@ -306,7 +306,7 @@ internal partial class Level2
             return;
         }
         this.exitCallback = null;
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.photonClient.Properties.IsLocalMaster)
         {
             return;
         }
@@ -315,7 +315,7 @@ internal partial class Level2
 
     private void OnRestartRequested(object sender, EventArgs e)
     {
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.photonClient.Properties.IsLocalMaster)
         {
             return;
         }
@@ -328,7 +328,7 @@ internal partial class Level2
         {
             return;
         }
-        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.session.Properties.IsLocalMaster)
+        if (this.state.CurrentLevel == ConnectionState.ONLINE && !this.photonClient.Properties.IsLocalMaster)
         {
             return;
         }

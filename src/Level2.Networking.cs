@@ -77,10 +77,10 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			return;
 		}
 		this.isEditing = true;
-		this.session.LocalPlayer.ExtraFlagEnabled = true;
-		this.session.AddListener(this);
+		this.photonClient.LocalPlayer.ExtraFlagEnabled = true;
+		this.photonClient.AddListener(this);
 		// After 2 seconds the scheduled ClearPauseFlag callback runs.
-		this.session.ScheduleCallback(2000, new Action(this.ClearPauseFlag));
+		this.photonClient.ScheduleCallback(2000, new Action(this.ClearPauseFlag));
 		this.backgroundTexture = this.contentLoader.Load<Texture2D>(130, null);
 		this.isPending = true;
 		this.holeTileId = (ushort)(this.goldTileId / 2);
@@ -101,14 +101,14 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			this.lives = 0;
 			this.highestLevel = 0;
 			this.frameHistory.Clear();
-			this.session.DisconnectClient();
+			this.photonClient.DisconnectClient();
 			bool flag2 = this.hoveredTile != null;
 			if (flag2)
 			{
 				this.hoveredTile.Dispose();
 			}
 			this.isEditing = false;
-			this.session.RemoveListener(this);
+			this.photonClient.RemoveListener(this);
 		}
 	}
 
@@ -118,7 +118,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		{
 			Id = turn,
 			Channel = (byte)this.lastIndex,
-			Priority = (byte)this.ClampValue(this.session.RoundTripTime, 0f, 255f)
+			Priority = (byte)this.ClampValue(this.photonClient.RoundTripTime, 0f, 255f)
 		};
 		// A lastIndex of 255 means no local actor, so the turn goes out with no input, sequence or
 		// chat payload, but it is still registered and sent to keep the turn stream going.
@@ -140,7 +140,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		// The local turn is registered through the same path as turns received in OnEvent, so
 		// every client processes identical turn data.
 		this.RegisterSprite(cf);
-		this.session.RaiseEvent(2, cf.ToBytes(), true);
+		this.photonClient.RaiseEvent(2, cf.ToBytes(), true);
 	}
 
 	private void UpdateLatencyMarker()
@@ -153,7 +153,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		// Only the first actor measures lag. It averages the Priority values, which hold the
 		// clamped RTTs, over a window of goldTileId turns and broadcasts one marker for everyone
 		// to use.
-		if (this.session.Properties.IsLocalMaster)
+		if (this.photonClient.Properties.IsLocalMaster)
 		{
 			foreach (Packet current in this.messageQueues[this.currentKey])
 			{
@@ -182,7 +182,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 				{
 					this.currentMarker = 2;
 				}
-				this.session.RaiseEvent(5, this.currentMarker, true);
+				this.photonClient.RaiseEvent(5, this.currentMarker, true);
 				this.frameHistory.Clear();
 			}
 		}
@@ -219,7 +219,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			{
 				this.WriteResyncReport();
 				this.screenManager.helpOverlay.Open(Strings.Get(20033), PromptScreen.PromptChoice.None);
-				this.session.ScheduleCallback(this.levelNumber, new Action(this.ResumeAfterResync));
+				this.photonClient.ScheduleCallback(this.levelNumber, new Action(this.ResumeAfterResync));
 				this.isFinished = true;
 				// The resync counter restarts whenever the level revision changes, so only
 				// repeated mismatches on the same revision move toward the fatal limit in
@@ -248,7 +248,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 			// of the other players.
 			uint item = this.ComputeLocalChecksum();
 			this.frameIds.Add(item);
-			this.session.RaiseEvent(4, item, true);
+			this.photonClient.RaiseEvent(4, item, true);
 			this.exitTileId = this.ToTileKey(this.currentKey + this.slotCount);
 		}
 	}
@@ -259,7 +259,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.AppendLine(builder, "melb.ln.resync.printf");
 		this.AppendNewLine(builder);
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.timer", this.currentKey));
-		this.AppendLine(builder, this.FormatOne("melb.ln.resync.time", this.session.RandomSeed));
+		this.AppendLine(builder, this.FormatOne("melb.ln.resync.time", this.photonClient.RandomSeed));
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.rng", this.NextAny(PhotonClientComponent.RandomSource)));
 		this.AppendLine(builder, this.FormatOne("melb.ln.resync.lde", this.level.Revision));
 		this.AppendLine(builder, this.ConcatThreeStrings("melb.ln.resync.settings", SettingsStore.AssemblyVersion, "melb.ln.resync.sep"));
@@ -352,8 +352,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 
 	private void SendChatMessage(string text)
 	{
-		TileEntry entry = this.state.GetCellById(this.session.ActorNumber);
-		this.session.RaiseEvent(3, text, false);
+		TileEntry entry = this.state.GetCellById(this.photonClient.ActorNumber);
+		this.photonClient.RaiseEvent(3, text, false);
 		this.AddMessage(text, entry.GetColor(), false);
 	}
 
@@ -407,7 +407,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
 		this.SaveReport();
 		this.isFinished = true;
 		this.screenManager.helpOverlay.Open(Strings.Get(messageId), PromptScreen.PromptChoice.None);
-		this.session.ScheduleCallback(this.levelNumber, new Action(this.MarkPanelDirty));
+		this.photonClient.ScheduleCallback(this.levelNumber, new Action(this.MarkPanelDirty));
 	}
 
 	private void OnTileChanged(TileTypes type, int x, int y)

@@ -155,7 +155,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
     {
         SpriteAnimation animation = TileRules.GetRenderer(TileTypes.Phaze).GetFirstActor();
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
-        animation.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(x, y), false));
+        animation.InitializeShader(effect, themeRenderer.spriteTexture, TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(x, y), false));
         // Default repeat count; StartEffect overwrites it with the score-based value.
         animation.Repeats = 58;
         activeEffects.Add(animation);
@@ -168,7 +168,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         // Same as CreatePhaze except for the animation key and a horizontal flip.
         SpriteAnimation animation = TileRules.GetRenderer(TileTypes.Phaze).FindActor(_bn._Bk[-450890866]);
         animation.Offset = GridHelpers.GridCellToPosition(x, y);
-        animation.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(x, y), false));
+        animation.InitializeShader(effect, themeRenderer.spriteTexture, TileRules.GetRenderer(TileTypes.Phaze).GetBounds(level.GetTileValue(x, y), false));
         animation.Effects = SpriteEffects.FlipHorizontally;
         animation.Repeats = 58;
         activeEffects.Add(animation);
@@ -293,7 +293,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
             }
             else
             {
-                jakePerilHud.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
+                jakePerilHud.ActiveTile = state.GetCellById(photonClient.ActorNumber).TileType;
             }
         }
         SetTextureParameter(effectParameter, contentLoader.Load<CachedTexture>(ThemeRenderer.GetThemeOffset(level.Style), null).Texture);
@@ -324,8 +324,8 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, global::IUpd
         screen.ShowMessage(messageIndex, level.Title);
         LoadTileMap();
         state.Lives = level.Revision;
-        jakePerilHud.ActiveTile = state.GetCellById(session.ActorNumber).TileType;
-        assets.LoadTheme(level.Style, level.Lives, true);
+        jakePerilHud.ActiveTile = state.GetCellById(photonClient.ActorNumber).TileType;
+        themeRenderer.LoadTheme(level.Style, level.Lives, true);
         if (state.CurrentLevel == ConnectionState.ONLINE)
         {
             RefreshMusic();

@@ -305,7 +305,7 @@ internal partial class Level2
         // This string names the animation to create; it is passed through unchanged.
         SpriteAnimation e = TileRules.GetRenderer(TileTypes.Blastable).FindActor("2555aab19aeb3d65844bc8bf1c205c48273acccc35e98c7dc2390dddf435cdc8");
         // The shader is set up with the frame of this cell's solid tile value.
-        e.InitializeShader(effect, assets.spriteTexture, TileRules.GetRenderer(TileTypes.Solid).GetBounds(level.GetTileValue(context.TileX, context.TileY), false));
+        e.InitializeShader(effect, themeRenderer.spriteTexture, TileRules.GetRenderer(TileTypes.Solid).GetBounds(level.GetTileValue(context.TileX, context.TileY), false));
         e.Offset = GridHelpers.GridCellToPosition(context.TileX, context.TileY);
         e.StartFrame = 1;
         e.Play(false);

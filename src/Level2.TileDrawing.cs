@@ -88,7 +88,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                         case TileTypes.BunglerEntryDoor:
                             if (SettingsStore.UseLoadingFlag)
                             {
-                                DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(false), Color.White);
+                                DrawTexture(renderer, themeRenderer.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(false), Color.White);
                                 handled = true;
                             }
                             break;
@@ -108,13 +108,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                         // Liquid is never drawn from the static sprite sheet here.
                         if (visible && tile != TileTypes.Liquid)
                         {
-                            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(tileValue, false), Color.White);
+                            DrawTexture(renderer, themeRenderer.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(tileValue, false), Color.White);
                         }
                         // In the loading view a trapdoor gets a second, alternate frame drawn over
                         // its normal one.
                         if (SettingsStore.UseLoadingFlag && tile == TileTypes.Trapdoor)
                         {
-                            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(tileValue, true), Color.White);
+                            DrawTexture(renderer, themeRenderer.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(tileValue, true), Color.White);
                         }
                         if (TileRules.IsExitDoor(tile) && TileRules.IsCharacterExitDoor(tile))
                         {
@@ -140,13 +140,13 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
                     // and the cell is also flagged as buried.
                     if (level.TryGetActorAt(x, y, out cell) && cell.TileType == TileTypes.Bungler && level.ContainsCell(TileFlag.BuriedBungler, x, y))
                     {
-                        DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(TileTypes.Bungler).GetBounds(true), Color.White);
+                        DrawTexture(renderer, themeRenderer.spriteTexture, position, TileRules.GetRenderer(TileTypes.Bungler).GetBounds(true), Color.White);
                     }
                     // Reveals the item held inside a visible blastable or sticky tile by drawing
                     // its alternate frame over the tile.
                     if (item > 0 && (tile == TileTypes.Blastable || tile == TileTypes.Goo) && visible)
                     {
-                        DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(item).GetBounds(true), Color.White);
+                        DrawTexture(renderer, themeRenderer.spriteTexture, position, TileRules.GetRenderer(item).GetBounds(true), Color.White);
                     }
                 }
                 y++;
@@ -168,7 +168,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
             // existing for this cell.
             TryFindEntry(x, y, out entry);
             entry.Animation.Draw(renderer, position, default(Rectangle));
-            DrawTexture(renderer, assets.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(false), Color.White);
+            DrawTexture(renderer, themeRenderer.spriteTexture, position, TileRules.GetRenderer(tile).GetBounds(false), Color.White);
         }
     }
 
@@ -179,7 +179,7 @@ internal partial class Level2 : DrawableGameComponent, IRenderable, IUpdatable, 
         if (edge > 0)
         {
             Vector2 position = GridHelpers.GridCellToPosition(x, y);
-            DrawTexture(batch, assets.spriteTexture, position, TileRules.GetRenderer(TileTypes.LegendReturnsEdge).GetBounds(edge, false), Color.White);
+            DrawTexture(batch, themeRenderer.spriteTexture, position, TileRules.GetRenderer(TileTypes.LegendReturnsEdge).GetBounds(edge, false), Color.White);
         }
     }
 }

@@ -14,7 +14,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 {
 	private readonly Game game;
 	private InputHandler input;
-	private ThemeRenderer assets;
+	private ThemeRenderer themeRenderer;
 	private AssetLoader contentLoader;
 	private WindowManager screenManager;
 	private AudioManager soundPlayer;
@@ -119,7 +119,7 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 	private readonly List<SpriteAnimation> activeSprites;
 	private readonly List<SpriteAnimation> bricks;
 	private readonly List<SpriteAnimation> digSprites;
-	private PhotonClientComponent session;
+	private PhotonClientComponent photonClient;
 	private TileTypes selectedTile;
 	private TileTypes exitedFirst;
 	private bool isEditing;
@@ -261,9 +261,9 @@ internal partial class Level2 : Microsoft.Xna.Framework.DrawableGameComponent, I
 		base.DrawOrder = 10;
 		this.contentLoader = (AssetLoader)base.Game.Services.GetService(typeof(AssetLoader));
 		base.Enabled = false;
-		this.session = (PhotonClientComponent)base.Game.Services.GetService(typeof(PhotonClientComponent));
+		this.photonClient = (PhotonClientComponent)base.Game.Services.GetService(typeof(PhotonClientComponent));
 		this.input = (InputHandler)base.Game.Services.GetService(typeof(InputHandler));
-		this.assets = (ThemeRenderer)base.Game.Services.GetService(typeof(ThemeRenderer));
+		this.themeRenderer = (ThemeRenderer)base.Game.Services.GetService(typeof(ThemeRenderer));
 		this.gameSession = (LevelScreen)base.Game.Services.GetService(typeof(LevelScreen));
 		this.screenManager = (WindowManager)base.Game.Services.GetService(typeof(WindowManager));
 		this.soundPlayer = (AudioManager)base.Game.Services.GetService(typeof(AudioManager));

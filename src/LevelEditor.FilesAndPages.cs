@@ -186,7 +186,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 
 	private void PlayAlertSound()
 	{
-		effects.PlaySound(6007, 0.15f);
+		audio.PlaySound(6007, 0.15f);
 	}
 
 	private void OnExitRequested(object sender, EventArgs e)

@@ -6,10 +6,10 @@ using Microsoft.Xna.Framework;
 internal partial class LevelEditor : DrawableGameComponent, IRenderable
 {
     private InputHandler inputState;
-    private ThemeRenderer level;
+    private ThemeRenderer themeRenderer;
     private WindowManager dialogHost;
-    private AudioManager effects;
-    private Level2 contentLoader;
+    private AudioManager audio;
+    private Level2 playScreen;
     private bool isExiting;
     private bool isLogging;
     private TextSpriteBatch canvas;
@@ -82,11 +82,11 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     public LevelEditor(Microsoft.Xna.Framework.Game game) : base(game) { game.Services.AddService(typeof(LevelEditor), this); }
     public override void Initialize()
     {
-        level = (ThemeRenderer)Game.Services.GetService(typeof(ThemeRenderer));
+        themeRenderer = (ThemeRenderer)Game.Services.GetService(typeof(ThemeRenderer));
         inputState = (InputHandler)Game.Services.GetService(typeof(InputHandler));
         dialogHost = (WindowManager)Game.Services.GetService(typeof(WindowManager));
-        effects = (AudioManager)Game.Services.GetService(typeof(AudioManager));
-        contentLoader = (Level2)Game.Services.GetService(typeof(Level2));
+        audio = (AudioManager)Game.Services.GetService(typeof(AudioManager));
+        playScreen = (Level2)Game.Services.GetService(typeof(Level2));
         DisplayManager.LayoutChanged += new EventHandler<EventArgs>(OnViewportChanged);
         // The editor stays disabled and hidden until StartGame turns it on.
         Enabled = false;
@@ -195,7 +195,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         OnViewportChanged(this, EventArgs.Empty);
         SetTool(EditorTool.Paint);
         previousTool = EditorTool.Paint;
-        effects.StopMusic();
+        audio.StopMusic();
 
         inputState.IsEnabled = true;
         inputState.UseGamePadCursor = true;
@@ -310,10 +310,10 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
         page = (int)MathHelper.Clamp(page, 1f, currentLevel.PageCount);
         tileMap = currentLevel[page];
 
-        level.LoadTheme(tileMap.Style, tileMap.Lives, true);
+        themeRenderer.LoadTheme(tileMap.Style, tileMap.Lives, true);
         toolbar.SetToggleState(tileMap.IsLocked);
         toolbar.SetLevel(tileMap.Revision);
-        activeState.SetTexture(level.spriteTexture);
+        activeState.SetTexture(themeRenderer.spriteTexture);
 
         // Undo history is indexed by page revision minus one, so history must already hold a lane
         // for every revision; ResetHistory runs before the page load in StartGame for this reason.

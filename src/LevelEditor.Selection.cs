@@ -77,7 +77,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		}
 		// The flag is used by one test start only.
 		isDead = false;
-		contentLoader.StartLevel(session);
+		playScreen.StartLevel(session);
 	}
 
 	private void SyncSettings(object sender, System.EventArgs e)
@@ -101,15 +101,15 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 				Vector2 vector = GridHelpers.GridCellToPosition(current.Position);
 				if (current.PrimaryTile != 0)
 				{
-					DrawTexture(batch, level.spriteTexture, vector, TileRules.GetRenderer(current.PrimaryTile).GetBounds(current.Values[10], true), Color.White);
+					DrawTexture(batch, themeRenderer.spriteTexture, vector, TileRules.GetRenderer(current.PrimaryTile).GetBounds(current.Values[10], true), Color.White);
 				}
 				if (current.SecondaryTile != 0)
 				{
-					DrawTexture(batch, level.spriteTexture, vector, TileRules.GetRenderer(current.SecondaryTile).GetBounds(current.PrimaryTile != 0), Color.White);
+					DrawTexture(batch, themeRenderer.spriteTexture, vector, TileRules.GetRenderer(current.SecondaryTile).GetBounds(current.PrimaryTile != 0), Color.White);
 				}
 				if (current.Packed.TileType > 0)
 				{
-					DrawTexture(batch, level.spriteTexture, vector, TileRules.GetRenderer(current.Packed.TileType).GetBounds(current.PrimaryTile != 0), Color.White);
+					DrawTexture(batch, themeRenderer.spriteTexture, vector, TileRules.GetRenderer(current.Packed.TileType).GetBounds(current.PrimaryTile != 0), Color.White);
 				}
 			}
 		}

@@ -60,12 +60,12 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 					Tile tile = TileRules.GetRenderer(tileType);
 					if (tile.IsLadder)
 					{
-						this.canvas.Draw(this.level.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);
+						this.canvas.Draw(this.themeRenderer.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);
 					}
 					else
 					{
 						// Items and actors take the frame for a cell with terrain under them.
-						this.canvas.Draw(this.level.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.IsBlockedAt(x, y))), Color.White);
+						this.canvas.Draw(this.themeRenderer.spriteTexture, position, new Rectangle?(tile.GetBounds(this.tileMap.IsBlockedAt(x, y))), Color.White);
 					}
 					if (this.currentTool == EditorTool.AdjustSettings && tile.IsSolid)
 					{
@@ -85,12 +85,12 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		Tile tile = TileRules.GetRenderer(tileType);
 		if (tile.IsLadder)
 		{
-			this.canvas.Draw(this.level.spriteTexture, GridHelpers.GridCellToPosition(x, y), new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);
+			this.canvas.Draw(this.themeRenderer.spriteTexture, GridHelpers.GridCellToPosition(x, y), new Rectangle?(tile.GetBounds(this.tileMap.GetTileValue(x, y), true)), Color.White);
 		}
 		else
 		{
 			// Non-ladder tiles always use the unblocked sprite here, whatever the cell's state.
-			this.canvas.Draw(this.level.spriteTexture, GridHelpers.GridCellToPosition(x, y), new Rectangle?(tile.GetBounds(false)), Color.White);
+			this.canvas.Draw(this.themeRenderer.spriteTexture, GridHelpers.GridCellToPosition(x, y), new Rectangle?(tile.GetBounds(false)), Color.White);
 		}
 	}
 

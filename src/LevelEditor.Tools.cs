@@ -161,7 +161,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		else
 			activeState = defaultState;
 		activeState.Activate();
-		activeState.SetTexture(level.spriteTexture);
+		activeState.SetTexture(themeRenderer.spriteTexture);
 		activeState.TileType = brushTile;
 		activeState.ResetSelection();
 		((ImageWidget)activeState.FindChild((int)currentTool)).IsFocused = true;

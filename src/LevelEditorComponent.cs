@@ -10,7 +10,7 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
     {
         canvas.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
 
-        level.DrawGrid(canvas, showGrid); //render base level / grid
+        themeRenderer.DrawGrid(canvas, showGrid); //render base level / grid
 
         if (!modeState.IsActive)
         {

@@ -359,7 +359,7 @@ internal sealed class RunnerActor : Actor
         Sprite.SubscribeFrame(Sprite.FrameTotal - 1, OnRopeTrapPlaced);
         ClearCarriedItem();
         Board.RemoveTile(TileType);
-        Camera.PlaySound(5123);
+        Audio.PlaySound(5123);
     }
 
     private void UseBefuddlementGas()
@@ -603,7 +603,7 @@ internal sealed class RunnerActor : Actor
             Sprite.StartFrame = 1;
             Sprite.Subscribe(SpriteAnimation.AnimationEvent.End, sequence.ContinueExit);
         }
-        Camera.PlaySound(5026, true, 1f);
+        Audio.PlaySound(5026, true, 1f);
         Board.SetRunnerInPlay(TileType, true);
     }
 
@@ -652,7 +652,7 @@ internal sealed class RunnerActor : Actor
         }
         SetPosition(Position.X, Position.Y);
         SetState(ActorState.ExitPuzzle, true);
-        Camera.PlaySound(5027);
+        Audio.PlaySound(5027);
         Sprite.StartFrame = 2;
         // The transporter exit is hooked only when the exit stands on a linked transporter.
         if (CanStandAt(Position.X, Position.Y))
@@ -677,7 +677,7 @@ internal sealed class RunnerActor : Actor
         int previousCenter = previous.X + previous.Width / 2;
         SpriteEffects effects = Sprite.Effects;
         SetState(ActorState.EatenByBungler, true);
-        Camera.PlaySound(!silent ? 5007 : -1);
+        Audio.PlaySound(!silent ? 5007 : -1);
         Rectangle bounds = GetBounds();
         DrawOffset.X = bounds.X;
         int center = bounds.X + bounds.Width / 2;
@@ -843,7 +843,7 @@ internal sealed class RunnerActor : Actor
     {
         DrawOffset.Y -= 1f + Sprite.OriginPosition.Y;
         SetState(ActorState.Fall, true);
-        Camera.PlaySound(5006);
+        Audio.PlaySound(5006);
         // _leftBungler is a one-shot flag and is consumed by the first fall after leaving a
         // bungler.
         if (_leftBungler)
@@ -1196,7 +1196,7 @@ internal sealed class RunnerActor : Actor
     protected override void UpdateSwimming()
     {
         base.UpdateSwimming();
-        Camera.PlaySound(6502);
+        Audio.PlaySound(6502);
         Sprite.SubscribeFrame(30, SwitchSwimSound);
     }
 
@@ -1228,7 +1228,7 @@ internal sealed class RunnerActor : Actor
         if (Position.Y != Cell.Y && IntersectsTileBounds(Position.X, Position.Y + 1, false))
         {
             SetState(ActorState.IdleStraight, true);
-            Camera.PlaySound(5008);
+            Audio.PlaySound(5008);
         }
         AdvanceHorizontal(Home);
         AlignDrawOffset(Exit, top);
@@ -1360,8 +1360,8 @@ internal sealed class RunnerActor : Actor
 
     private void SwitchSwimSound()
     {
-        Camera.StopSound(6502);
-        Camera.PlaySound(6503);
+        Audio.StopSound(6502);
+        Audio.PlaySound(6503);
     }
 
     private sealed class DigRequest
@@ -1382,7 +1382,7 @@ internal sealed class RunnerActor : Actor
 
         internal void PlayPickAxeEffect()
         {
-            Owner.Camera.PlaySound(5120);
+            Owner.Audio.PlaySound(5120);
             Owner.ApplyInput(0.8f, 0.8f, 0f, 0f, 200f);
         }
 
