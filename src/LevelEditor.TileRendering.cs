@@ -237,12 +237,6 @@ internal partial class LevelEditor : DrawableGameComponent, IUpdatable
                 {
                     continue;
                 }
-                // While a selection is active, a column under the selection is skipped and the
-                // loop goes on with the next one.
-                if (HasActiveSelection && hoverRect.Contains(point))
-                {
-                    continue;
-                }
                 for (int i = 1; i <= 16; i++)
                 {
                     Vector2 vector = GridHelper.CellToPixel(num, i);
