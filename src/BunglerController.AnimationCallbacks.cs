@@ -86,8 +86,8 @@ internal sealed partial class BunglerController : Actor
                 frame = 4;
             }
 
-            // Checks run only while the sprite sits on the chosen frame; every path returns except
-            // the ladder-crossing one, which goes back to the top.
+            // Checks run only while the sprite sits on the chosen frame; a ladder-crossing neighbour
+            // that does not hold this enemy passes on to the falling-bungler check.
             while (Owner.Sprite.CurrentFrameIndex == frame)
             {
                 if (Owner.HasBunglerAt(x + Owner.Origin2.X, y))
@@ -105,7 +105,6 @@ internal sealed partial class BunglerController : Actor
                         HoldFrame();
                         return;
                     }
-                    continue;
                 }
                 if (Owner.HasBunglerAt(x + Offset.X, y - 1, ref other)
                     && (other.State == ActorState.Fall || other.State == ActorState.FallInHole)
