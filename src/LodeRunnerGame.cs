@@ -821,11 +821,11 @@ internal class LodeRunnerGame : ScreenBase, IUpdatable, IRefreshable, ILevelHost
 	{
 		using MemoryStream stream = new MemoryStream(data);
 		using MemoryStream memoryStream = new MemoryStream();
-		using GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
-		gZipStream.CopyTo(memoryStream);
-		memoryStream.Position = 0L;
 		try
 		{
+			using GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
+			gZipStream.CopyTo(memoryStream);
+			memoryStream.Position = 0L;
 			session = LevelFile.Load(memoryStream);
 			photon.LocalPlayer.FlagEnabled = true;
 		}

@@ -166,8 +166,13 @@ public class OnlineTests
         {
             using (var zip = new System.IO.Compression.GZipStream(data, System.IO.Compression.CompressionMode.Compress, true))
                 LevelFile.Save(zip, session);
-            roomB.LoadCompressedState(data.ToArray());
+            // A download that arrives damaged is fetched once more from the room's address.
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString());
+            System.IO.File.WriteAllBytes(file, data.ToArray());
+            b.Properties.RoomCustomProperties[Module.n<string>(896677862)] = new Uri(file).AbsoluteUri;
+            roomB.LoadCompressedState(new byte[] { 1, 2, 3 });
         }
+        for (int i = 0; i < 100 && !b.LocalPlayer.FlagEnabled; i++) System.Threading.Thread.Sleep(20);
         Pump(gameA, gameB);
         Level2 levelA = gameA.Services.GetService<Level2>(), levelB = gameB.Services.GetService<Level2>();
         Assert.True(levelA.Enabled && levelB.Enabled && !roomA.IsActive && !roomB.IsActive);
