@@ -216,7 +216,7 @@ internal sealed partial class BunglerController : Actor
 
             if (Map.GetTileTypeAt(Position.X, Position.Y) == TileTypes.HHBar)
             {
-                if (!HasBunglerAt(Position.X - 1, Position.Y))
+                if (!HasBunglerAt(Position.X + previous.X, Position.Y))
                     UpdateRopeMovement(GridHelpers.EffectsToDirection(Sprite.Effects));
                 return;
             }

@@ -27,7 +27,7 @@ public class ActorTests : IDisposable
     /// <summary>
     /// Test-plays a level drawn as the rows above a brick floor (the last row is row 15: '#' brick,
     /// 'H' ladder, '-' bar, '$' gold, 'g' gas, 's' goo bucket, 'D' the guards' entry door, 'R' the runner, 'G' a
-    /// guard) with one life, unless setUp changes the session. The runner's buttons (bit n is
+    /// guard, 'b' a guard on a bar) with one life, unless setUp changes the session. The runner's buttons (bit n is
     /// button n) are the turns' packets as its input sends them (bit 10: a button is down); each
     /// 16 ms update runs one turn.
     /// </summary>
@@ -41,8 +41,8 @@ public class ActorTests : IDisposable
             {
                 int row = y - 16 + rows.Length;
                 char c = y == 16 ? '#' : row >= 0 && x <= rows[row].Length ? rows[row][x - 1] : ' ';
-                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, '-' => TileTypes.HHBar, 'D' => TileTypes.BunglerEntryDoor, 's' => TileTypes.SlimeBucket, _ => TileTypes.None }, x, y);
-                if (c == 'R' || c == 'G')
+                level.PlaceTile(c switch { '#' => TileTypes.Blastable, 'H' => TileTypes.Ladder, '$' => TileTypes.GoldCoin, 'g' => TileTypes.BefuddlementGas, '-' or 'b' => TileTypes.HHBar, 'D' => TileTypes.BunglerEntryDoor, 's' => TileTypes.SlimeBucket, _ => TileTypes.None }, x, y);
+                if (c == 'R' || c == 'G' || c == 'b')
                     starts.Add(new Cell { TileType = c == 'R' ? TileTypes.JakePeril : TileTypes.Bungler, X = (byte)x, Y = (byte)y });
             }
         level.SaveTiles(starts.OrderBy(s => s.TileType));
@@ -134,6 +134,13 @@ public class ActorTests : IDisposable
         var runner = Play(new[] { "  R-----", "###", "" }, (30, 0), (46, 1 << 6), (40, 0));
         Assert.Contains(Actor.ActorState.HHBar, runnerStates);
         Assert.Equal(new Point(9, 15), runner.Position2);
+    }
+
+    [Fact]
+    public void TwoGuardsSideBySideOnABarGoAlongItAndCatchTheRunner()
+    {
+        Play(new[] { "  bb-------R" }, (30, 0), (2, 1 << 6), (150, 0));
+        Assert.Contains(Actor.ActorState.EatRunnerOnMonkeyBar, guardStates);
     }
 
     [Fact]
