@@ -423,8 +423,8 @@ class AudioManager : GameComponent
 
         _loopMusic = loop;
 
-        // Clear previous music if it is playing
-        if (IsMusicPlaying())
+        // Clear previous music, playing, paused or finished
+        if (_musicPlayer != null)
         {
             _musicPlayer.Stop();
             _musicPlayer.Dispose();

@@ -231,7 +231,7 @@ internal class AudioManager : GameComponent {
         // An unknown track leaves the current music and loop flag unchanged.
         if (TryGetTrackId(track, out int assetId)) {
             _loopMusic = loop;
-            if (IsMusicPlaying()) {
+            if (_musicPlayer != null) {
                 _musicPlayer.Stop();
                 _musicPlayer.Dispose();
             }

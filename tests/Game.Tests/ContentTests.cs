@@ -120,9 +120,13 @@ public class ContentTests
         Assert.Equal(AudioManager.AudioTracks.Menu, audio.CurrentTrack);
         Assert.False(audio.IsMidiFallbackUsed());
         Assert.True(audio.IsMusicPlaying());
+        var paused = (StreamingSoundPlayer)typeof(AudioManager).GetField("_musicPlayer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(audio);
+        audio.PauseMusic();
+        audio.PlayMusic(AudioManager.AudioTracks.Intro);
+        Assert.True(paused.IsDisposed);
         settings.PlayMusic = false;
         audio.PlayMusic(AudioManager.AudioTracks.Credits);
-        Assert.Equal(AudioManager.AudioTracks.Menu, audio.CurrentTrack);
+        Assert.Equal(AudioManager.AudioTracks.Intro, audio.CurrentTrack);
         audio.StopMusic();
         Assert.False(audio.IsMusicPlaying());
     }
