@@ -387,6 +387,15 @@ public class MainGame2 : Game {
         GraphicsDevice.SetRenderTarget(null);
         GraphicsDevice.Clear(Color.Black);
 
+        // The Wrap sampler lets a source rectangle larger than the tile repeat the tile across the
+        // screen.
+        samplerState = SettingsManager.Settings.BilinearFiltering ? SamplerState.LinearWrap : SamplerState.PointWrap;
+        _spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, samplerState, DepthStencilState.Default, RasterizerState.CullNone);
+        // The backdrop is drawn first in its own batch, under the canvases. It shows only once the
+        // intro has ended.
+        DrawBackdrop(_spriteBatch);
+        _spriteBatch.End();
+
         samplerState = SettingsManager.Settings.BilinearFiltering ? SamplerState.LinearClamp : SamplerState.PointClamp;
         _spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, samplerState, DepthStencilState.Default, RasterizerState.CullNone);
         // With Immediate sort mode the sampler is also set on the device directly, so the choice
@@ -404,15 +413,6 @@ public class MainGame2 : Game {
         _windowManager.DrawBalloon(_spriteBatch);
         _windowManager.DrawDebugOverlay(_spriteBatch);
         _inputManager.DrawCursor(_spriteBatch);
-        _spriteBatch.End();
-
-        // The Wrap sampler lets a source rectangle larger than the tile repeat the tile across the
-        // screen.
-        samplerState = SettingsManager.Settings.BilinearFiltering ? SamplerState.LinearWrap : SamplerState.PointWrap;
-        _spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, samplerState, DepthStencilState.Default, RasterizerState.CullNone);
-        // The backdrop is drawn after everything else in its own batch. It shows only once the
-        // intro has ended.
-        DrawBackdrop(_spriteBatch);
         _spriteBatch.End();
     }
 
