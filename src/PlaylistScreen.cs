@@ -145,13 +145,13 @@ internal class PlaylistScreen : DraggablePanel
 		base.Uninitialize();
 		recordFile = file;
 		workingCopy = recordFile.Clone();
-		playfield.SetMap(currentMap, false);
 		playfield.IsValid = editable;
 		changed = false;
 		// Levels are 1-based here, so an index of 0 becomes 1 and one past the end becomes the
 		// count; for example, 9 with 5 maps gives 5.
 		index = (int)Microsoft.Xna.Framework.MathHelper.Clamp(index, 1f, workingCopy.Count);
 		currentMap = workingCopy[index];
+		playfield.SetMap(currentMap, false);
 		// Sized from the original file, which has the same count as its clone.
 		scroller.MaxPosition = file.Count;
 		scroller.Position = index;
