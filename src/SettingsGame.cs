@@ -46,12 +46,12 @@ internal class SettingsGame : DraggablePanel
     {
         base.Uninitialize();
         completeButton.IsBusy = state.IsLevelComplete;
+        soundButton.IsBusy = state.QuirksMode;
+        runningButton.IsBusy = state.IsRunning;
         // Each call passes CanExit as the lock flag, so all three options lock or unlock together.
         UpdateOption(Module.s<string>(-691534771), state.CanExit);
-        soundButton.IsBusy = state.QuirksMode;
         UpdateOption(Module.t<string>(-2063678057), state.CanExit);
         UpdateOption(Module.p<string>(-140576163), state.CanExit);
-        runningButton.IsBusy = state.IsRunning;
         // The same state object is kept and written back on accept, so the caller sees the changes
         // without a copy.
         levelState = state;
