@@ -118,9 +118,6 @@ internal class BitmapFont
             {
                 continue;
             }
-            // The index is resolved before the newline check, so a font with no '\n' glyph and no
-            // fallback throws here even for a plain line break.
-            int index = GetGlyphIndex(CharAt(text, i));
             if (CharAt(text, i) == '\n')
             {
                 // Width is the widest line, so each line's width is folded in on '\n' and once
@@ -130,6 +127,7 @@ internal class BitmapFont
                 lineWidth = 0f;
                 continue;
             }
+            int index = GetGlyphIndex(CharAt(text, i));
             lineWidth += _glyphOffsets[index].Z + GetKerning(previous, CharAt(text, i));
             previous = CharAt(text, i);
             // Height is at least the summed line spacing and grows to the tallest source rectangle
