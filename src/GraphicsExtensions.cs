@@ -53,11 +53,11 @@ internal static class GraphicsExtensions {
         else {
             b.Insert(0, 0);
         }
-        // Padding zeros are appended after the digits, so 7 with minLength 3 gives {7, 0, 0}.
+        // Padding zeros go before the digits, so 7 with minLength 3 gives {0, 0, 7}.
         if (b.Count < minLength) {
             int zeros = minLength - b.Count;
             for (int i = 0; i < zeros; i++) {
-                b.Add(0);
+                b.Insert(0, 0);
             }
         }
         return b.ToArray();
