@@ -90,9 +90,9 @@ internal partial class LevelEditor : DrawableGameComponent, IRenderable
 		// The file kind depends on the isLevelComplete value from the most recent CountTiles run,
 		// so CountTiles must run before this, as OnLevelChanged does.
 		currentLevel.Kind = isLevelComplete ? PageSet.PageKind.Five : PageSet.PageKind.Four;
-		// The change counter is reset before writing, so it is already 0 if SaveFile throws.
-		changeCount = 0;
 		currentLevel.SaveFile(path);
+		// The change counter is reset only once the file is written, so a failed save keeps it.
+		changeCount = 0;
 		// Runs whatever prompt flow queued this save, such as NewLevel or ResetState after a Yes
 		// answer.
 		pendingAction?.Invoke();

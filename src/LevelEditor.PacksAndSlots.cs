@@ -19,10 +19,10 @@ internal partial class LevelEditor : DrawableGameComponent, IUpdatable
   private void OpenLevel(string b)
   {
     this.currentLevel.Tier = !this.hasRegion ? RecordFile.TierLevel.Standard : RecordFile.TierLevel.Extended;
+    this.currentLevel.Save(b);
     // A successful save clears the unsaved-change count before the deferred action runs. That way
     // the action, such as a new pack or a close, is not prompted again.
     this.moveCount = 0;
-    this.currentLevel.Save(b);
     // The pending action is the step that was deferred while waiting for the save prompt. It is
     // null when the save was started on its own.
     Action action = this.pendingAction;
