@@ -167,7 +167,7 @@ public class OnlineTests
             using (var zip = new System.IO.Compression.GZipStream(data, System.IO.Compression.CompressionMode.Compress, true))
                 LevelFile.Save(zip, session);
             // A download that arrives damaged is fetched once more from the room's address.
-            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString());
+            string file = System.IO.Path.Combine(TestEnvironment.DataHome, "download.gz");
             System.IO.File.WriteAllBytes(file, data.ToArray());
             b.Properties.RoomCustomProperties[Module.n<string>(896677862)] = new Uri(file).AbsoluteUri;
             roomB.LoadCompressedState(new byte[] { 1, 2, 3 });
