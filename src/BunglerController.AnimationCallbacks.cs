@@ -86,9 +86,9 @@ internal sealed partial class BunglerController : Actor
                 frame = 4;
             }
 
-            // Checks run only while the sprite sits on the chosen frame; a ladder-crossing neighbour
+            // Checks run only when the sprite sits on the chosen frame; a ladder-crossing neighbour
             // that does not hold this enemy passes on to the falling-bungler check.
-            while (Owner.Sprite.CurrentFrameIndex == frame)
+            if (Owner.Sprite.CurrentFrameIndex == frame)
             {
                 if (Owner.HasBunglerAt(x + Owner.Origin2.X, y))
                 {
